@@ -1,0 +1,47 @@
+using System;
+using Microsoft.WindowsAzure.Storage.Table;
+
+
+namespace Cyvivik.eContracts365.TableEntities
+{
+    /// <summary>
+    /// One activity log row for an item within a contract.
+    /// </summary>
+    public class ContractActivitiesEntity : TableEntity
+    {
+
+        /// <summary>
+        /// Strings start empty so each column is written even when unset.
+        /// </summary>
+        public ContractActivitiesEntity()
+            {
+              ItemTitle = "";
+              ItemID = "";
+              ParentItemID = "";
+              ParentItemName = "";
+              ContractID = "";
+              Action = "";
+              User = "";
+              ItemStatus = "";
+              ItemCategory = "";
+            }
+
+        public string ItemTitle { get; set; }
+        public string ItemID { get; set; }
+        public string ParentItemID { get; set; }
+        public string ParentItemName { get; set; }
+        public string ContractID { get; set; }
+        public string Action { get; set; }
+        /// <summary>
+        /// Either date may be null and is then left out of the row, so readers must allow for a
+        /// missing start or end.
+        /// </summary>
+        public DateTime? ActionStartDate { get; set; }
+        public DateTime? ActionEndDate { get; set; }
+        public string User { get; set; }
+        public string ItemStatus { get; set; }
+        public string ItemCategory { get; set; }
+        public TimeSpan? TimeTaken { get; set; }
+
+    }
+}
