@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Cyvivik.eContracts365.SPWeb.MvcApplication" Language="C#" %>
