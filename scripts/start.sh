@@ -8,7 +8,7 @@ SITE="$ROOT/018_CyvivikeContracts365SPWeb/src"
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-9000}
 mkdir -p run/nginx
-bash scripts/azurite.sh
+bash scripts/services.sh
 export MONO_IOMAP=all
 if ! (exec 3<>/dev/tcp/127.0.0.1/$FCGI_PORT) 2>/dev/null; then
   nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FCGI_PORT > run/fastcgi.log 2>&1 &

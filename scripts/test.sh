@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")/.."
 bash scripts/setup.sh
-bash scripts/azurite.sh
+bash scripts/services.sh
 export MONO_IOMAP=all
 mkdir -p run
 dotnet build eContracts365.slnx -nologo -clp:ErrorsOnly

@@ -1,0 +1,23 @@
+// A local SMTP sink for the run and the tests: accepts any sender and login over STARTTLS on
+// 127.0.0.1:2525 and writes each message it receives to run/mail/<time>-<n>.eml, so that a sent mail can be read back.
+const fs = require('fs');
+const path = require('path');
+const { SMTPServer } = require('smtp-server');
+const root = path.join(__dirname, '..', 'run');
+const dir = path.join(root, 'mail');
+fs.mkdirSync(dir, { recursive: true });
+let n = 0;
+new SMTPServer({
+  key: fs.readFileSync(path.join(root, 'cert', 'key.pem')),
+  cert: fs.readFileSync(path.join(root, 'cert', 'cert.pem')),
+  authOptional: true,
+  onAuth(auth, session, callback) { callback(null, { user: auth.username }); },
+  onData(stream, session, callback) {
+    const chunks = [];
+    stream.on('data', c => chunks.push(c));
+    stream.on('end', () => {
+      fs.writeFileSync(path.join(dir, `${Date.now()}-${++n}.eml`), Buffer.concat(chunks));
+      callback();
+    });
+  }
+}).listen(2525, '127.0.0.1');
