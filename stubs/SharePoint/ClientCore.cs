@@ -1,48 +1,37 @@
 // Stand-in for SharePoint Online's client object model (Microsoft.SharePointOnline.CSOM, not served here): in-memory
-// client core (ClientContext, Load/LoadQuery/ExecuteQuery, collections, results, errors) and the static store that keeps
-// every site's web by its URL. What the code writes is kept and given back when read; nothing goes over the network.
+// client core (ClientContext, Load/LoadQuery/ExecuteQuery, client objects and collections, ServerException) and the
+// static store that keeps every site's web by its URL. What the code writes is kept and given back when read.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
-using Microsoft.SharePoint.Client.Utilities;
 
 namespace Microsoft.SharePoint.Client
 {
     /// <summary>
-    /// The stand-in's own static entry point (not part of CSOM): one web per site URL, the current user of each
-    /// site (the user that Web.CurrentUser answers), and the mails that Utility.SendEmail recorded.
+    /// The stand-in's own static entry point (not part of CSOM): one web per site URL, and the current user of each
+    /// site (the user that Web.CurrentUser answers).
     /// </summary>
     public static class SharePointStandIn
     {
         internal static readonly object Sync = new object();
         private static readonly Dictionary<string, Web> webs = new Dictionary<string, Web>(StringComparer.OrdinalIgnoreCase);
-        private static readonly List<EmailProperties> sentMails = new List<EmailProperties>();
 
-        internal static string Key(string url)
-        {
-            if (string.IsNullOrEmpty(url)) return string.Empty;
-            return url.Split('?')[0].TrimEnd('/').ToLowerInvariant();
-        }
-
-        /// <summary>The site's web, made empty on first use.</summary>
+        /// <summary>The site's web (made empty on first use), to read what the code wrote.</summary>
         public static Web GetWeb(string siteUrl)
         {
+            string url = siteUrl.Split('?')[0].TrimEnd('/');
             lock (Sync)
             {
                 Web web;
-                if (!webs.TryGetValue(Key(siteUrl), out web))
-                {
-                    web = new Web(siteUrl.Split('?')[0].TrimEnd('/'));
-                    webs[Key(siteUrl)] = web;
-                }
+                if (!webs.TryGetValue(url, out web)) webs[url] = web = new Web(url);
                 return web;
             }
         }
 
-        /// <summary>Makes the named user a user of the site (if not yet) and the one that Web.CurrentUser answers.</summary>
+        /// <summary>Makes the user a user of the site (if not yet) and the one that the site's Web.CurrentUser answers.</summary>
         public static User SetCurrentUser(string siteUrl, string loginName, string email, string title)
         {
             Web web = GetWeb(siteUrl);
@@ -54,34 +43,16 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
-        /// <summary>Mails that Utility.SendEmail was asked to send, oldest first.</summary>
-        public static IList<EmailProperties> SentMails
-        {
-            get { lock (Sync) { return sentMails.ToList(); } }
-        }
-
-        internal static void RecordMail(EmailProperties mail)
-        {
-            lock (Sync) { sentMails.Add(mail); }
-        }
-
-        /// <summary>Forgets every site and mail.</summary>
+        /// <summary>Forgets every site.</summary>
         public static void Reset()
         {
-            lock (Sync) { webs.Clear(); sentMails.Clear(); }
+            lock (Sync) { webs.Clear(); }
         }
     }
 
     public class ServerException : Exception
     {
         public ServerException(string message) : base(message) { }
-        public string ServerErrorTypeName { get { return "Microsoft.SharePoint.SPException"; } }
-        public int ServerErrorCode { get { return -2146232832; } }
-    }
-
-    public class PropertyOrFieldNotInitializedException : InvalidOperationException
-    {
-        public PropertyOrFieldNotInitializedException() : base("The property or field has not been initialized.") { }
     }
 
     public enum ClientAuthenticationMode { Default, FormsAuthentication, Anonymous }
@@ -92,6 +63,7 @@ namespace Microsoft.SharePoint.Client
         public WebRequestExecutor WebRequestExecutor { get; private set; }
     }
 
+    /// <summary>Holds the headers a request would carry (the access token); no request is sent.</summary>
     public class WebRequestExecutor
     {
         private readonly WebHeaderCollection headers = new WebHeaderCollection();
@@ -111,7 +83,6 @@ namespace Microsoft.SharePoint.Client
 
         public string Url { get; private set; }
         public int RequestTimeout { get; set; }
-        public ICredentials Credentials { get; set; }
         public event EventHandler<WebRequestEventArgs> ExecutingWebRequest;
 
         /// <summary>Records an error that the next ExecuteQuery throws, as the server would.</summary>
@@ -124,7 +95,9 @@ namespace Microsoft.SharePoint.Client
         {
             if (clientObject == null) throw new ArgumentNullException("clientObject");
             clientObject.Context = this;
-            clientObject.OnLoad(retrievals == null ? new string[0] : retrievals.Select(MemberName).ToArray());
+            // Loading only "Exists" of an object that is not there is allowed, as on the server.
+            bool onlyExists = retrievals != null && retrievals.Length > 0 && retrievals.All(r => MemberName(r) == "Exists");
+            if (!onlyExists) clientObject.FailIfMissing();
             IRefreshable refreshable = clientObject as IRefreshable;
             if (refreshable != null) lock (loaded) { loaded.Add(refreshable); }
         }
@@ -140,6 +113,7 @@ namespace Microsoft.SharePoint.Client
             return new DeferredQuery<T>(() => clientObjects.ToList());
         }
 
+        /// <summary>Work is done as the code calls; this reads loaded collections anew and throws the first recorded error.</summary>
         public void ExecuteQuery()
         {
             EventHandler<WebRequestEventArgs> handler = ExecutingWebRequest;
@@ -166,6 +140,7 @@ namespace Microsoft.SharePoint.Client
             return member != null ? member.Member.Name : string.Empty;
         }
 
+        /// <summary>LoadQuery's result: read when enumerated, that is after ExecuteQuery.</summary>
         private class DeferredQuery<T> : IEnumerable<T>
         {
             private readonly Func<IEnumerable<T>> source;
@@ -181,6 +156,7 @@ namespace Microsoft.SharePoint.Client
         public ClientContext(Uri webFullUrl) : this(webFullUrl.AbsoluteUri) { }
 
         public ClientAuthenticationMode AuthenticationMode { get; set; }
+        public bool FormDigestHandlingEnabled { get; set; }
 
         public Web Web
         {
@@ -191,11 +167,6 @@ namespace Microsoft.SharePoint.Client
                 return web;
             }
         }
-
-        public Site Site
-        {
-            get { return new Site(Web) { Context = this }; }
-        }
     }
 
     internal interface IRefreshable { void Refresh(); }
@@ -204,18 +175,12 @@ namespace Microsoft.SharePoint.Client
     {
         public ClientRuntimeContext Context { get; internal set; }
 
-        /// <summary>Set on a stand-in for an object the server does not have: any use of it fails at ExecuteQuery.</summary>
+        /// <summary>Set on a stand-in for an object the server does not have: its use fails at ExecuteQuery with this message.</summary>
         internal string MissingError { get; set; }
 
-        public bool ServerObjectIsNull { get { return MissingError != null; } }
+        internal ClientObjectCollection ParentCollection { get; set; }
 
-        internal virtual void OnLoad(string[] members)
-        {
-            // Loading only "Exists" of an object that is not there is allowed, as on the server.
-            if (MissingError != null && !(members.Length > 0 && members.All(m => m == "Exists"))) FailIfMissing();
-        }
-
-        /// <summary>True when the object is there; else records the server's error on the context.</summary>
+        /// <summary>True (and the server's error recorded on the context) when the object is not there.</summary>
         internal bool FailIfMissing()
         {
             if (MissingError == null) return false;
@@ -223,23 +188,20 @@ namespace Microsoft.SharePoint.Client
             return true;
         }
 
-        internal ClientObjectCollection ParentCollection { get; set; }
-
         /// <summary>Takes the object out of the collection it was read from, as CSOM's DeleteObject does.</summary>
         internal void RemoveFromParentCollection()
         {
             if (ParentCollection != null) ParentCollection.Forget(this);
         }
 
+        /// <summary>Hands out an object through this one: same context; what comes from a missing object is missing too.</summary>
         internal T With<T>(T obj) where T : ClientObject
         {
-            if (obj != null && obj.Context == null) obj.Context = Context;
+            if (obj == null) return null;
+            if (Context != null) obj.Context = Context;
+            if (MissingError != null && obj.MissingError == null) obj.MissingError = MissingError;
             return obj;
         }
-
-        public bool IsPropertyAvailable(string propertyName) { return true; }
-        public bool IsObjectPropertyInstantiated(string propertyName) { return true; }
-        public void RefreshLoad() { }
     }
 
     public class ClientObjectCollection : ClientObject
@@ -248,8 +210,8 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>
-    /// A collection read from the store: its content is taken when first read and taken again at the ExecuteQuery
-    /// after a Load; DeleteObject takes the object out of it, as CSOM does.
+    /// A collection read from the store: its content is taken when first read, and again after the ExecuteQuery that
+    /// follows a Load; DeleteObject takes an object out of it, as in CSOM.
     /// </summary>
     public class ClientObjectCollection<T> : ClientObjectCollection, IEnumerable<T>, IQueryable<T>, IRefreshable where T : ClientObject
     {
@@ -258,24 +220,28 @@ namespace Microsoft.SharePoint.Client
 
         internal ClientObjectCollection(Func<IEnumerable<T>> source) { this.source = source; }
 
-        internal List<T> Items
+        private List<T> Items
         {
             get
             {
                 if (items == null)
                 {
-                    lock (SharePointStandIn.Sync) { items = source().ToList(); }
-                    foreach (T item in items)
+                    List<T> read = new List<T>();
+                    if (MissingError == null) lock (SharePointStandIn.Sync) { read = source().ToList(); }
+                    foreach (T item in read)
                     {
                         if (Context != null) item.Context = Context;
                         item.ParentCollection = this;
                     }
+                    items = read;
                 }
                 return items;
             }
         }
 
         void IRefreshable.Refresh() { items = null; }
+
+        internal void Refresh() { items = null; }
 
         internal override void Forget(ClientObject obj)
         {
@@ -284,7 +250,6 @@ namespace Microsoft.SharePoint.Client
 
         public int Count { get { return Items.Count; } }
         public T this[int index] { get { return Items[index]; } }
-        public bool AreItemsAvailable { get { return true; } }
 
         public IEnumerator<T> GetEnumerator() { return Items.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -294,24 +259,10 @@ namespace Microsoft.SharePoint.Client
         IQueryProvider IQueryable.Provider { get { return Items.ToList().AsQueryable().Provider; } }
     }
 
-    public static class ClientObjectQueryableExtension
-    {
-        public static IQueryable<T> Include<T>(this IQueryable<T> clientObjects, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
-        {
-            return clientObjects;
-        }
-
-        public static IQueryable<T> IncludeWithDefaultProperties<T>(this IQueryable<T> clientObjects, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
-        {
-            return clientObjects;
-        }
-    }
-
     public class ClientResult<T>
     {
-        public ClientResult() { }
         internal ClientResult(T value) { Value = value; }
-        public T Value { get; internal set; }
+        public T Value { get; private set; }
     }
 
     public class ClientValueObject { }

@@ -25,8 +25,6 @@ namespace Microsoft.SharePoint.Client
         public EventReceiverType EventType { get; set; }
         public string ReceiverName { get; set; }
         public string ReceiverUrl { get; set; }
-        public string ReceiverAssembly { get; set; }
-        public string ReceiverClass { get; set; }
         public int SequenceNumber { get; set; }
         public EventReceiverSynchronization Synchronization { get; set; }
     }
@@ -38,27 +36,22 @@ namespace Microsoft.SharePoint.Client
         internal EventReceiverDefinition(List owner, EventReceiverDefinitionCreationInformation info)
         {
             this.owner = owner;
-            ReceiverId = Guid.NewGuid();
             EventType = info.EventType;
             ReceiverName = info.ReceiverName;
             ReceiverUrl = info.ReceiverUrl;
-            ReceiverAssembly = info.ReceiverAssembly;
-            ReceiverClass = info.ReceiverClass;
             SequenceNumber = info.SequenceNumber;
             Synchronization = info.Synchronization;
         }
 
-        public Guid ReceiverId { get; private set; }
         public EventReceiverType EventType { get; private set; }
         public string ReceiverName { get; private set; }
         public string ReceiverUrl { get; private set; }
-        public string ReceiverAssembly { get; private set; }
-        public string ReceiverClass { get; private set; }
         public int SequenceNumber { get; private set; }
         public EventReceiverSynchronization Synchronization { get; private set; }
 
         public void DeleteObject()
         {
+            if (FailIfMissing()) return;
             lock (SharePointStandIn.Sync) { owner.EventReceiverStore.Remove(this); }
             RemoveFromParentCollection();
         }
@@ -73,9 +66,9 @@ namespace Microsoft.SharePoint.Client
         public EventReceiverDefinition Add(EventReceiverDefinitionCreationInformation eventReceiverCreationInformation)
         {
             EventReceiverDefinition definition = new EventReceiverDefinition(owner, eventReceiverCreationInformation);
-            if (owner.FailIfMissing()) return definition;
+            if (FailIfMissing()) return With(definition);
             lock (SharePointStandIn.Sync) { owner.EventReceiverStore.Add(definition); }
-            ((IRefreshable)this).Refresh();
+            Refresh();
             return With(definition);
         }
     }
@@ -92,18 +85,13 @@ namespace Microsoft.SharePoint.Client.EventReceivers
         ItemFileConverted = 10010, ItemVersionDeleted = 10011, AppInstalled = 10601, AppUpgraded = 10602, AppUninstalling = 10603
     }
 
-    public enum SPRemoteEventServiceStatus { Continue = 0, CancelNoError = 1, CancelWithError = 2, CancelWithRedirectUrl = 3 }
-
     [DataContract(Namespace = "http://schemas.microsoft.com/sharepoint/remoteapp/")]
     public class SPRemoteItemEventProperties
     {
         [DataMember] public string WebUrl { get; set; }
-        [DataMember] public Guid ListId { get; set; }
         [DataMember] public string ListTitle { get; set; }
         [DataMember] public int ListItemId { get; set; }
         [DataMember] public string UserDisplayName { get; set; }
-        [DataMember] public string UserLoginName { get; set; }
-        [DataMember] public int CurrentUserId { get; set; }
         [DataMember] public string BeforeUrl { get; set; }
         [DataMember] public string AfterUrl { get; set; }
         [DataMember] public Dictionary<string, object> BeforeProperties { get; set; }
@@ -114,10 +102,6 @@ namespace Microsoft.SharePoint.Client.EventReceivers
     public class SPRemoteEventProperties
     {
         [DataMember] public SPRemoteEventType EventType { get; set; }
-        [DataMember] public string ContextToken { get; set; }
-        [DataMember] public Guid CorrelationId { get; set; }
-        [DataMember] public int CultureLCID { get; set; }
-        [DataMember] public int UICultureLCID { get; set; }
         [DataMember] public SPRemoteItemEventProperties ItemEventProperties { get; set; }
     }
 
@@ -129,9 +113,6 @@ namespace Microsoft.SharePoint.Client.EventReceivers
             ChangedItemProperties = new Dictionary<string, object>();
         }
 
-        [DataMember] public SPRemoteEventServiceStatus Status { get; set; }
-        [DataMember] public string ErrorMessage { get; set; }
-        [DataMember] public string RedirectUrl { get; set; }
         [DataMember] public Dictionary<string, object> ChangedItemProperties { get; set; }
     }
 

@@ -1,10 +1,12 @@
 // Stand-in for SharePoint Online's client object model (Microsoft.SharePointOnline.CSOM, not served here): keyword
-// search over the store. A row is a list item of the site whose file name or any field value holds every word of the
-// query text (a quoted query must hold the whole phrase); the search index's ranking and file-content search are not here.
+// search over the store. A row is a list item of the site whose file name or other field values hold every word of the
+// query text as a whole word (a quoted query: the whole phrase); the search index's ranking, stemming and file-content
+// search are not here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Microsoft.SharePoint.Client.Search.Query
 {
@@ -13,13 +15,12 @@ namespace Microsoft.SharePoint.Client.Search.Query
         public KeywordQuery(ClientRuntimeContext context)
         {
             Context = context;
-            RowLimit = 500;
         }
 
         public string QueryText { get; set; }
+
+        /// <summary>Kept; every matching item is a row of its own here in any case.</summary>
         public bool TrimDuplicates { get; set; }
-        public int RowLimit { get; set; }
-        public int StartRow { get; set; }
     }
 
     public class SearchExecutor : ClientObject
@@ -29,6 +30,25 @@ namespace Microsoft.SharePoint.Client.Search.Query
             Context = context;
         }
 
+        private static readonly string[] Skipped = { "ID", "FileRef", "FileDirRef", "FSObjType", "ContentTypeId", "Created", "Modified", "_UIVersionString", "File_x0020_Size" };
+
+        /// <summary>Whether the text holds the word as a whole word, or the phrase (with a space) anywhere.</summary>
+        private static bool Holds(string text, string word)
+        {
+            if (word.Contains(" ")) return text.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0;
+            return Regex.Split(text, @"\W+").Any(t => string.Equals(t, word, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static string Text(object value)
+        {
+            FieldLookupValue lookup = value as FieldLookupValue;
+            if (lookup != null) return lookup.LookupValue;
+            FieldUrlValue url = value as FieldUrlValue;
+            if (url != null) return url.Description;
+            return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>One table (the relevant results) with a row for each matching item: Title, Path, HitHighlightedSummary.</summary>
         public ClientResult<ResultTableCollection> ExecuteQuery(KeywordQuery query)
         {
             string text = (query.QueryText ?? string.Empty).Trim();
@@ -44,36 +64,29 @@ namespace Microsoft.SharePoint.Client.Search.Query
                 {
                     foreach (ListItem item in list.ItemStore.ToList())
                     {
-                        string[] texts = item.FieldValues.Values.Select(FieldStringValues.AsText).Where(s => !string.IsNullOrEmpty(s)).ToArray();
-                        if (words.Length == 0 || !words.All(w => texts.Any(t => t.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))) continue;
+                        string[] texts = item.AllValues().Where(p => !Skipped.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
+                            .Select(p => Text(p.Value)).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+                        if (words.Length == 0 || !words.All(w => texts.Any(t => Holds(t, w)))) continue;
                         string path = Convert.ToString(item["FileRef"]);
                         if (string.IsNullOrEmpty(path)) path = list.RootFolderData.ServerRelativeUrl + "/DispForm.aspx?ID=" + item.Id;
-                        string hit = texts.First(t => t.IndexOf(words[0], StringComparison.OrdinalIgnoreCase) >= 0);
+                        string hit = texts.First(t => Holds(t, words[0]));
                         rows.Add(new Dictionary<string, object>
                         {
                             { "Title", item["Title"] ?? item["FileLeafRef"] },
                             { "Path", site.GetLeftPart(UriPartial.Authority) + path },
-                            { "HitHighlightedSummary", hit },
-                            { "FileExtension", System.IO.Path.GetExtension(Convert.ToString(item["FileLeafRef"])).TrimStart('.') },
-                            { "ListId", list.Id.ToString() },
-                            { "ListItemId", item.Id }
+                            { "HitHighlightedSummary", hit }
                         });
                     }
                 }
             }
-            int total = rows.Count;
-            rows = rows.Skip(query.StartRow).Take(query.RowLimit).ToList();
-            ResultTable table = new ResultTable { TableType = "RelevantResults", ResultRows = rows, RowCount = rows.Count, TotalRows = total };
+            ResultTable table = new ResultTable { ResultRows = rows };
             return new ClientResult<ResultTableCollection>(new ResultTableCollection(new List<ResultTable> { table }));
         }
     }
 
     public class ResultTable
     {
-        public string TableType { get; internal set; }
         public IEnumerable<IDictionary<string, object>> ResultRows { get; internal set; }
-        public int RowCount { get; internal set; }
-        public int TotalRows { get; internal set; }
     }
 
     public class ResultTableCollection : IEnumerable<ResultTable>
@@ -82,7 +95,6 @@ namespace Microsoft.SharePoint.Client.Search.Query
         internal ResultTableCollection(List<ResultTable> tables) { this.tables = tables; }
 
         public ResultTable this[int index] { get { return tables[index]; } }
-        public int Count { get { return tables.Count; } }
         public IEnumerator<ResultTable> GetEnumerator() { return tables.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }

@@ -1,7 +1,6 @@
 // Stand-in for SharePoint Online's client object model (Microsoft.SharePointOnline.CSOM, not served here): the
-// managed metadata (taxonomy) members the code reads. Each site has one term store with no groups: nothing in the
-// code writes terms, so a lookup by name finds nothing and fails at ExecuteQuery as on a store without that group.
-using System;
+// managed metadata (taxonomy) members the code reads. Each site has one term store, without groups: nothing in the
+// code writes terms, so a group looked up by name is not there and ExecuteQuery fails as on such a store.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -9,8 +8,6 @@ namespace Microsoft.SharePoint.Client.Taxonomy
 {
     public class TaxonomySession : ClientObject
     {
-        private static readonly Dictionary<string, TermStore> stores = new Dictionary<string, TermStore>();
-
         public static TaxonomySession GetTaxonomySession(ClientRuntimeContext context)
         {
             return new TaxonomySession { Context = context };
@@ -20,13 +17,12 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         {
             get
             {
-                TermStore store;
+                Web web = SharePointStandIn.GetWeb(Context.Url);
                 lock (SharePointStandIn.Sync)
                 {
-                    string key = SharePointStandIn.Key(Context.Url);
-                    if (!stores.TryGetValue(key, out store)) stores[key] = store = new TermStore();
+                    if (web.TermStoreData == null) web.TermStoreData = new TermStore();
+                    return With(new TermStoreCollection(web.TermStoreData));
                 }
-                return With(new TermStoreCollection(store));
             }
         }
     }
@@ -39,15 +35,6 @@ namespace Microsoft.SharePoint.Client.Taxonomy
     public class TermStore : ClientObject
     {
         internal readonly List<TermGroup> GroupStore = new List<TermGroup>();
-
-        internal TermStore()
-        {
-            Id = Guid.NewGuid();
-            Name = "Taxonomy_" + Id.ToString("N").Substring(0, 22);
-        }
-
-        public Guid Id { get; private set; }
-        public string Name { get; private set; }
         public TermGroupCollection Groups { get { return With(new TermGroupCollection(this)); } }
     }
 
@@ -68,20 +55,9 @@ namespace Microsoft.SharePoint.Client.Taxonomy
     public class TermGroup : ClientObject
     {
         internal readonly List<TermSet> TermSetStore = new List<TermSet>();
-
-        internal TermGroup(string name)
-        {
-            Id = Guid.NewGuid();
-            Name = name;
-        }
-
-        public Guid Id { get; private set; }
-        public string Name { get; private set; }
-
-        public TermSetCollection TermSets
-        {
-            get { FailIfMissing(); return With(new TermSetCollection(this)); }
-        }
+        internal TermGroup(string name) { Name = name; }
+        internal string Name { get; private set; }
+        public TermSetCollection TermSets { get { return With(new TermSetCollection(this)); } }
     }
 
     public class TermSetCollection : ClientObjectCollection<TermSet>
@@ -91,7 +67,5 @@ namespace Microsoft.SharePoint.Client.Taxonomy
 
     public class TermSet : ClientObject
     {
-        public Guid Id { get; internal set; }
-        public string Name { get; internal set; }
     }
 }

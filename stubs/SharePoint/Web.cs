@@ -1,77 +1,55 @@
-// Stand-in for SharePoint Online's client object model (Microsoft.SharePointOnline.CSOM, not served here): in-memory
-// Web and Site. A Web keeps its lists, folders, users, groups, role definitions and role assignments.
+// Stand-in for SharePoint Online's client object model (Microsoft.SharePointOnline.CSOM, not served here): the
+// in-memory Web, which keeps its lists, folders, users, groups, role definitions and role assignments.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Microsoft.SharePoint.Client
 {
-    public class Site : ClientObject
-    {
-        private readonly Web rootWeb;
-        internal Site(Web rootWeb) { this.rootWeb = rootWeb; }
-        public Web RootWeb { get { return With(rootWeb); } }
-        public string Url { get { return rootWeb.Url; } }
-        public string ServerRelativeUrl { get { return rootWeb.ServerRelativeUrl; } }
-        public Guid Id { get { return rootWeb.Id; } }
-    }
-
     public class Web : SecurableObject
     {
         internal readonly List<List> ListStore = new List<List>();
         internal readonly List<User> UserStore = new List<User>();
         internal readonly List<Group> GroupStore = new List<Group>();
         internal readonly List<RoleDefinition> RoleDefinitionStore = new List<RoleDefinition>();
-        internal readonly List<Field> FieldStore = new List<Field>();
-        internal readonly List<ContentType> ContentTypeStore = new List<ContentType>();
-        private readonly Folder rootFolder;
+        internal readonly Folder RootFolderData;
+        internal Taxonomy.TermStore TermStoreData;
         private int lastPrincipalId;
 
+        /// <summary>A new site: its root folder, SharePoint's role definitions, and its owners', members' and visitors' groups.</summary>
         internal Web(string url)
         {
             Url = url;
-            string path = new Uri(url).AbsolutePath.TrimEnd('/');
-            ServerRelativeUrl = path.Length == 0 ? "/" : Uri.UnescapeDataString(path);
-            Id = Guid.NewGuid();
-            Title = ServerRelativeUrl == "/" ? new Uri(url).Host : ServerRelativeUrl.Split('/').Last();
-            Created = DateTime.UtcNow;
-            AllProperties = new PropertyValues();
-            rootFolder = new Folder(this, null, ServerRelativeUrl == "/" ? string.Empty : ServerRelativeUrl);
+            string path = Uri.UnescapeDataString(new Uri(url).AbsolutePath.TrimEnd('/'));
+            ServerRelativeUrl = path.Length == 0 ? "/" : path;
+            Title = path.Length == 0 ? new Uri(url).Host : path.Split('/').Last();
+            RootFolderData = new Folder(this, null, path);
             OwnWeb = this;
             HasUniqueRoleAssignmentsData = true;
-            RoleDefinitionStore.Add(new RoleDefinition(1073741829, "Full Control", RoleType.Administrator, 1));
-            RoleDefinitionStore.Add(new RoleDefinition(1073741828, "Design", RoleType.WebDesigner, 2));
-            RoleDefinitionStore.Add(new RoleDefinition(1073741830, "Edit", RoleType.Editor, 3));
-            RoleDefinitionStore.Add(new RoleDefinition(1073741827, "Contribute", RoleType.Contributor, 4));
-            RoleDefinitionStore.Add(new RoleDefinition(1073741826, "Read", RoleType.Reader, 5));
-            RoleDefinitionStore.Add(new RoleDefinition(1073741825, "Limited Access", RoleType.Guest, 6));
-            OwnerGroup = AddGroup(Title + " Owners", "Full Control");
-            MemberGroup = AddGroup(Title + " Members", "Edit");
-            VisitorGroup = AddGroup(Title + " Visitors", "Read");
+            RoleDefinitionStore.Add(new RoleDefinition(1073741829, "Full Control", RoleType.Administrator));
+            RoleDefinitionStore.Add(new RoleDefinition(1073741828, "Design", RoleType.WebDesigner));
+            RoleDefinitionStore.Add(new RoleDefinition(1073741830, "Edit", RoleType.Editor));
+            RoleDefinitionStore.Add(new RoleDefinition(1073741827, "Contribute", RoleType.Contributor));
+            RoleDefinitionStore.Add(new RoleDefinition(1073741826, "Read", RoleType.Reader));
+            RoleDefinitionStore.Add(new RoleDefinition(1073741825, "Limited Access", RoleType.Guest));
+            OwnerGroup = AddGroup(Title + " Owners", RoleType.Administrator);
+            MemberGroup = AddGroup(Title + " Members", RoleType.Editor);
+            VisitorGroup = AddGroup(Title + " Visitors", RoleType.Reader);
+            foreach (Group group in GroupStore) group.Owner = OwnerGroup;
         }
 
-        public Guid Id { get; private set; }
         public string Url { get; private set; }
         public string ServerRelativeUrl { get; private set; }
         public string Title { get; set; }
-        public string Description { get; set; }
-        public DateTime Created { get; private set; }
-        public PropertyValues AllProperties { get; private set; }
         internal User CurrentUserData { get; set; }
         internal Group OwnerGroup { get; private set; }
         internal Group MemberGroup { get; private set; }
         internal Group VisitorGroup { get; private set; }
 
         public ListCollection Lists { get { return With(new ListCollection(this)); } }
-        public Folder RootFolder { get { return With(rootFolder); } }
-        public FolderCollection Folders { get { return RootFolder.Folders; } }
         public UserCollection SiteUsers { get { return With(new UserCollection(this, null)); } }
-        public GroupCollection SiteGroups { get { return With(new GroupCollection(this, null)); } }
+        public GroupCollection SiteGroups { get { return With(new GroupCollection(this)); } }
         public RoleDefinitionCollection RoleDefinitions { get { return With(new RoleDefinitionCollection(this)); } }
-        public FieldCollection Fields { get { return With(new FieldCollection(this, null)); } }
-        public FieldCollection AvailableFields { get { return Fields; } }
-        public ContentTypeCollection ContentTypes { get { return With(new ContentTypeCollection(this, null)); } }
-        public ContentTypeCollection AvailableContentTypes { get { return ContentTypes; } }
         public Group AssociatedOwnerGroup { get { return With(OwnerGroup); } }
         public Group AssociatedMemberGroup { get { return With(MemberGroup); } }
         public Group AssociatedVisitorGroup { get { return With(VisitorGroup); } }
@@ -91,8 +69,8 @@ namespace Microsoft.SharePoint.Client
         }
 
         /// <summary>
-        /// Adds the user to the site's users. Without a directory here, a name with '@' (an email or a claims login)
-        /// names a user; anything else cannot be found.
+        /// Makes the user a user of the site. Without a directory here, a name with '@' (an email, or a claims login
+        /// ending in one) names a user; anything else cannot be found.
         /// </summary>
         public User EnsureUser(string logonName)
         {
@@ -101,8 +79,8 @@ namespace Microsoft.SharePoint.Client
                 User user = FindUser(logonName);
                 if (user == null && logonName != null && logonName.Contains("@"))
                 {
-                    string email = logonName.Split('|').Last();
-                    user = FindOrAddUser("i:0#.f|membership|" + email, email, email.Split('@')[0]);
+                    string email = logonName.Split('|').Last().Trim();
+                    user = FindOrAddUser(logonName.Contains("|") ? logonName : "i:0#.f|membership|" + email, email, email.Split('@')[0]);
                 }
                 if (user != null) return With(user);
             }
@@ -111,11 +89,6 @@ namespace Microsoft.SharePoint.Client
                 Context = Context,
                 MissingError = "The specified user " + logonName + " could not be found."
             };
-        }
-
-        public User GetUserById(int userId)
-        {
-            return SiteUsers.GetById(userId);
         }
 
         public Folder GetFolderByServerRelativeUrl(string serverRelativeUrl)
@@ -131,11 +104,8 @@ namespace Microsoft.SharePoint.Client
             File file;
             lock (SharePointStandIn.Sync) { file = FindFile(serverRelativeUrl); }
             if (file != null) return With(file);
-            string path = FullPath(serverRelativeUrl);
-            return new File(null, path.Split('/').Last(), path) { Context = Context, MissingError = "File Not Found." };
+            return new File(null, FullPath(serverRelativeUrl)) { Context = Context, MissingError = "File Not Found." };
         }
-
-        public void Update() { }
 
         internal int NextPrincipalId() { return ++lastPrincipalId; }
 
@@ -143,32 +113,45 @@ namespace Microsoft.SharePoint.Client
         internal string FullPath(string url)
         {
             url = (url ?? string.Empty).Replace('\\', '/');
-            if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                url = Uri.UnescapeDataString(new Uri(url).AbsolutePath);
+            if (url.Contains("://")) url = Uri.UnescapeDataString(new Uri(url).AbsolutePath);
             if (!url.StartsWith("/")) url = ServerRelativeUrl.TrimEnd('/') + "/" + url;
             while (url.Contains("//")) url = url.Replace("//", "/");
             return url.Length > 1 ? url.TrimEnd('/') : url;
         }
 
+        /// <summary>The folder at the URL; a URL without a leading '/' is looked for under this web, then under the host's root.</summary>
         internal Folder FindFolder(string url)
         {
-            string path = FullPath(url);
-            if (string.Equals(path, rootFolder.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase) || path == "/") return rootFolder;
-            return rootFolder.Descendants().FirstOrDefault(f => string.Equals(f.ServerRelativeUrl, path, StringComparison.OrdinalIgnoreCase));
+            Folder folder = FindFolderAt(FullPath(url));
+            if (folder == null && url != null && !url.StartsWith("/") && !url.Contains("://")) folder = FindFolderAt(FullPath("/" + url));
+            return folder;
         }
 
         internal File FindFile(string url)
         {
-            string path = FullPath(url);
+            File file = FindFileAt(FullPath(url));
+            if (file == null && url != null && !url.StartsWith("/") && !url.Contains("://")) file = FindFileAt(FullPath("/" + url));
+            return file;
+        }
+
+        private Folder FindFolderAt(string path)
+        {
+            if (string.Equals(path, RootFolderData.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase)) return RootFolderData;
+            return RootFolderData.Descendants().FirstOrDefault(f => string.Equals(f.ServerRelativeUrl, path, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private File FindFileAt(string path)
+        {
             int cut = path.LastIndexOf('/');
-            Folder parent = FindFolder(cut <= 0 ? "/" : path.Substring(0, cut));
+            Folder parent = FindFolderAt(cut <= 0 ? "/" : path.Substring(0, cut));
             return parent == null ? null : parent.FileStore.FirstOrDefault(f => string.Equals(f.ServerRelativeUrl, path, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>The user with this login name (or the login's last part, email or display name).</summary>
         internal User FindUser(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            string last = name.Split('|').Last();
+            string last = name.Split('|').Last().Trim();
             return UserStore.FirstOrDefault(u => string.Equals(u.LoginName, name, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(u.LoginName.Split('|').Last(), last, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(u.Email, last, StringComparison.OrdinalIgnoreCase)
@@ -180,8 +163,9 @@ namespace Microsoft.SharePoint.Client
             User user = FindUser(loginName) ?? FindUser(email);
             if (user == null)
             {
-                if (!string.IsNullOrEmpty(loginName) && !loginName.Contains("|") && loginName.Contains("@")) loginName = "i:0#.f|membership|" + loginName;
-                user = new User(this, NextPrincipalId(), loginName ?? email, email ?? string.Empty, title ?? email ?? loginName);
+                if (string.IsNullOrEmpty(loginName)) loginName = email;
+                if (!loginName.Contains("|") && loginName.Contains("@")) loginName = "i:0#.f|membership|" + loginName;
+                user = new User(this, NextPrincipalId(), loginName, email ?? string.Empty, title ?? email ?? loginName);
                 UserStore.Add(user);
             }
             else
@@ -192,28 +176,14 @@ namespace Microsoft.SharePoint.Client
             return user;
         }
 
-        private Group AddGroup(string title, string roleName)
+        private Group AddGroup(string title, RoleType role)
         {
             Group group = new Group(this, NextPrincipalId(), title);
             GroupStore.Add(group);
             RoleAssignment assignment = new RoleAssignment(this, group);
-            assignment.BindingStore.Add(RoleDefinitionStore.First(r => r.Name == roleName));
+            assignment.BindingStore.Add(RoleDefinitionStore.First(r => r.RoleTypeKind == role));
             RoleAssignmentStore.Add(assignment);
             return group;
         }
-    }
-
-    /// <summary>Property bag of a web or folder.</summary>
-    public class PropertyValues : ClientObject
-    {
-        private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
-        public object this[string propertyName]
-        {
-            get { lock (values) { object v; return values.TryGetValue(propertyName, out v) ? v : null; } }
-            set { lock (values) { values[propertyName] = value; } }
-        }
-
-        public Dictionary<string, object> FieldValues { get { lock (values) { return new Dictionary<string, object>(values); } } }
     }
 }
