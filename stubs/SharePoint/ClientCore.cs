@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
+using System.Threading;
 
 namespace Microsoft.SharePoint.Client
 {
@@ -72,6 +73,7 @@ namespace Microsoft.SharePoint.Client
 
     public class ClientRuntimeContext : IDisposable
     {
+        private static readonly AsyncLocal<ClientRuntimeContext> current = new AsyncLocal<ClientRuntimeContext>();
         private readonly List<string> errors = new List<string>();
         private readonly List<IRefreshable> loaded = new List<IRefreshable>();
 
@@ -79,7 +81,16 @@ namespace Microsoft.SharePoint.Client
         {
             Url = webFullUrl;
             RequestTimeout = 180000;
+            MakeCurrent();
         }
+
+        /// <summary>
+        /// The context this flow of work (thread or async flow, each Parallel.ForEach body its own) used last. The stored
+        /// objects are shared by every context of a site, so what they hand out, and their errors, go to this context.
+        /// </summary>
+        internal static ClientRuntimeContext Current { get { return current.Value; } }
+
+        internal void MakeCurrent() { current.Value = this; }
 
         public string Url { get; private set; }
         public int RequestTimeout { get; set; }
@@ -94,6 +105,7 @@ namespace Microsoft.SharePoint.Client
         public void Load<T>(T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
         {
             if (clientObject == null) throw new ArgumentNullException("clientObject");
+            MakeCurrent();
             clientObject.Context = this;
             // Loading only "Exists" of an object that is not there is allowed, as on the server.
             bool onlyExists = retrievals != null && retrievals.Length > 0 && retrievals.All(r => MemberName(r) == "Exists");
@@ -110,12 +122,14 @@ namespace Microsoft.SharePoint.Client
 
         public IEnumerable<T> LoadQuery<T>(IQueryable<T> clientObjects) where T : ClientObject
         {
+            MakeCurrent();
             return new DeferredQuery<T>(() => clientObjects.ToList());
         }
 
         /// <summary>Work is done as the code calls; this reads loaded collections anew and throws the first recorded error.</summary>
         public void ExecuteQuery()
         {
+            MakeCurrent();
             EventHandler<WebRequestEventArgs> handler = ExecutingWebRequest;
             if (handler != null) handler(this, new WebRequestEventArgs(new WebRequestExecutor()));
             List<IRefreshable> toRefresh;
@@ -163,6 +177,7 @@ namespace Microsoft.SharePoint.Client
             get
             {
                 Web web = SharePointStandIn.GetWeb(Url);
+                MakeCurrent();
                 web.Context = this;
                 return web;
             }
@@ -188,6 +203,13 @@ namespace Microsoft.SharePoint.Client
             return true;
         }
 
+        /// <summary>Records an error of an operation on this object; the next ExecuteQuery of the current context throws it.</summary>
+        internal void Report(string message)
+        {
+            ClientRuntimeContext target = ClientRuntimeContext.Current ?? Context;
+            if (target != null) target.Fail(message);
+        }
+
         /// <summary>Takes the object out of the collection it was read from, as CSOM's DeleteObject does.</summary>
         internal void RemoveFromParentCollection()
         {
@@ -198,7 +220,8 @@ namespace Microsoft.SharePoint.Client
         internal T With<T>(T obj) where T : ClientObject
         {
             if (obj == null) return null;
-            if (Context != null) obj.Context = Context;
+            ClientRuntimeContext context = ClientRuntimeContext.Current ?? Context;
+            if (context != null) obj.Context = context;
             if (MissingError != null && obj.MissingError == null) obj.MissingError = MissingError;
             return obj;
         }

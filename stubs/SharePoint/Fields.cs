@@ -35,7 +35,7 @@ namespace Microsoft.SharePoint.Client
             if (FailIfMissing()) return;
             lock (SharePointStandIn.Sync)
             {
-                if (Standard) { Context.Fail("You cannot delete a hidden column."); return; }
+                if (Standard) { Report("You cannot delete a hidden column."); return; }
                 owner.Remove(this);
             }
             RemoveFromParentCollection();
@@ -72,7 +72,7 @@ namespace Microsoft.SharePoint.Client
             {
                 if ((options & AddFieldOptions.AddFieldCheckDisplayName) != 0 && store.Any(f => string.Equals(f.Title, field.Title, StringComparison.OrdinalIgnoreCase)))
                 {
-                    Context.Fail("A duplicate field name \"" + field.Title + "\" was found.");
+                    Report("A duplicate field name \"" + field.Title + "\" was found.");
                     return With(field);
                 }
                 string name = field.InternalName;

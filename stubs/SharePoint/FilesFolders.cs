@@ -228,7 +228,7 @@ namespace Microsoft.SharePoint.Client
             if (FailIfMissing()) return;
             lock (SharePointStandIn.Sync)
             {
-                if (Level == FileLevel.Published) { Context.Fail("This file has already been published."); return; }
+                if (Level == FileLevel.Published) { Report("This file has already been published."); return; }
                 KeepVersion();
                 CheckInComment = comment ?? string.Empty;
                 NextVersion(false);
@@ -241,7 +241,7 @@ namespace Microsoft.SharePoint.Client
             if (FailIfMissing()) return;
             lock (SharePointStandIn.Sync)
             {
-                if (Level != FileLevel.Published || OwnList == null || !OwnList.EnableMinorVersions) { Context.Fail("This file is not published."); return; }
+                if (Level != FileLevel.Published || OwnList == null || !OwnList.EnableMinorVersions) { Report("This file is not published."); return; }
                 KeepVersion();
                 CheckInComment = comment ?? string.Empty;
                 majorVersion--;
@@ -309,11 +309,11 @@ namespace Microsoft.SharePoint.Client
             int cut = path.LastIndexOf('/');
             name = path.Substring(cut + 1);
             target = OwnWeb.FindFolder(cut <= 0 ? "/" : path.Substring(0, cut));
-            if (target == null) { Context.Fail("File Not Found."); return false; }
+            if (target == null) { Report("File Not Found."); return false; }
             File existing = target.FileStore.FirstOrDefault(f => string.Equals(f.ServerRelativeUrl, path, StringComparison.OrdinalIgnoreCase));
             if (existing != null && existing != this)
             {
-                if (!overwrite) { Context.Fail("A file with the name " + path + " already exists."); return false; }
+                if (!overwrite) { Report("A file with the name " + path + " already exists."); return false; }
                 existing.RemoveFromFolder();
             }
             return true;
@@ -351,7 +351,7 @@ namespace Microsoft.SharePoint.Client
                 file = folder.FileStore.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
                 if (file != null && !parameters.Overwrite)
                 {
-                    Context.Fail("A file with the name " + file.ServerRelativeUrl + " already exists.");
+                    Report("A file with the name " + file.ServerRelativeUrl + " already exists.");
                     return With(file);
                 }
                 file = AddTo(folder, name, parameters.Content ?? ReadAll(parameters.ContentStream));
@@ -443,7 +443,7 @@ namespace Microsoft.SharePoint.Client
             if (FailIfMissing()) return;
             lock (SharePointStandIn.Sync)
             {
-                if (file.VersionStore.RemoveAll(v => v.VersionLabel == versionlabel) == 0) Context.Fail("Version does not exist.");
+                if (file.VersionStore.RemoveAll(v => v.VersionLabel == versionlabel) == 0) Report("Version does not exist.");
             }
             Refresh();
         }
@@ -455,7 +455,7 @@ namespace Microsoft.SharePoint.Client
             lock (SharePointStandIn.Sync)
             {
                 FileVersion version = file.VersionStore.FirstOrDefault(v => v.VersionLabel == versionlabel);
-                if (version == null) { Context.Fail("Version does not exist."); return; }
+                if (version == null) { Report("Version does not exist."); return; }
                 file.Save(version.Content);
             }
             Refresh();

@@ -135,7 +135,7 @@ namespace Microsoft.SharePoint.Client
             {
                 if (web.ListStore.Any(l => string.Equals(l.Title, parameters.Title, StringComparison.OrdinalIgnoreCase)))
                 {
-                    Context.Fail("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.");
+                    Report("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.");
                     return GetByTitle(parameters.Title);
                 }
                 List list = new List(web, parameters.Title, parameters.TemplateType) { Description = parameters.Description };

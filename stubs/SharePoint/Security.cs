@@ -303,7 +303,7 @@ namespace Microsoft.SharePoint.Client
             {
                 if (!owner.HasUniqueRoleAssignmentsData)
                 {
-                    Context.Fail("This operation is not allowed on an object that inherits permissions.");
+                    Report("This operation is not allowed on an object that inherits permissions.");
                     return assignment;
                 }
                 assignment = owner.RoleAssignmentStore.FirstOrDefault(ra => ra.Member == principal) ?? assignment;
