@@ -102,14 +102,13 @@ namespace Microsoft.SharePoint.Client
             lock (errors) { errors.Add(message); }
         }
 
+        /// <summary>Everything is there to read at once; the retrievals are not needed. A missing object fails at ExecuteQuery.</summary>
         public void Load<T>(T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
         {
             if (clientObject == null) throw new ArgumentNullException("clientObject");
             MakeCurrent();
             clientObject.Context = this;
-            // Loading only "Exists" of an object that is not there is allowed, as on the server.
-            bool onlyExists = retrievals != null && retrievals.Length > 0 && retrievals.All(r => MemberName(r) == "Exists");
-            if (!onlyExists) clientObject.FailIfMissing();
+            clientObject.FailIfMissing();
             IRefreshable refreshable = clientObject as IRefreshable;
             if (refreshable != null) lock (loaded) { loaded.Add(refreshable); }
         }
@@ -145,14 +144,6 @@ namespace Microsoft.SharePoint.Client
         }
 
         public void Dispose() { }
-
-        private static string MemberName<T>(Expression<Func<T, object>> retrieval)
-        {
-            Expression body = retrieval.Body;
-            while (body is UnaryExpression) body = ((UnaryExpression)body).Operand;
-            MemberExpression member = body as MemberExpression;
-            return member != null ? member.Member.Name : string.Empty;
-        }
 
         /// <summary>LoadQuery's result: read when enumerated, that is after ExecuteQuery.</summary>
         private class DeferredQuery<T> : IEnumerable<T>
@@ -278,7 +269,16 @@ namespace Microsoft.SharePoint.Client
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
         Type IQueryable.ElementType { get { return typeof(T); } }
-        Expression IQueryable.Expression { get { return Items.ToList().AsQueryable().Expression; } }
+        /// <summary>A LINQ query over the collection (for LoadQuery) reads it as it is now; on a missing object it fails at ExecuteQuery.</summary>
+        Expression IQueryable.Expression
+        {
+            get
+            {
+                FailIfMissing();
+                return Items.ToList().AsQueryable().Expression;
+            }
+        }
+
         IQueryProvider IQueryable.Provider { get { return Items.ToList().AsQueryable().Provider; } }
     }
 
