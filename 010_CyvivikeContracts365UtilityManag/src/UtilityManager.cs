@@ -11,7 +11,7 @@ using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using System.Text;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Microsoft.Azure;
 using System.IO;
 using System.Net.Mime;
