@@ -7,9 +7,12 @@ const root = path.join(__dirname, '..', 'run');
 const dir = path.join(root, 'mail');
 fs.mkdirSync(dir, { recursive: true });
 let n = 0;
-new SMTPServer({
+const server = new SMTPServer({
   key: fs.readFileSync(path.join(root, 'cert', 'key.pem')),
   cert: fs.readFileSync(path.join(root, 'cert', 'cert.pem')),
+  // Mono's SmtpClient negotiates TLS 1.0 for STARTTLS: allow it.
+  minVersion: 'TLSv1',
+  ciphers: 'DEFAULT:@SECLEVEL=0',
   authOptional: true,
   onAuth(auth, session, callback) { callback(null, { user: auth.username }); },
   onData(stream, session, callback) {
@@ -20,4 +23,6 @@ new SMTPServer({
       callback();
     });
   }
-}).listen(2525, '127.0.0.1');
+});
+server.on('error', err => console.error(err.message));
+server.listen(2525, '127.0.0.1');
