@@ -3,7 +3,7 @@
 cd "$(dirname "$0")/.."
 if ! (exec 3<>/dev/tcp/127.0.0.4/443) 2>/dev/null; then
   nohup azurite --silent --location run/azurite/data --blobHost 127.0.0.2 --blobPort 443 --queueHost 127.0.0.3 --queuePort 443 \
-    --tableHost 127.0.0.4 --tablePort 443 --cert run/cert/cert.pem --key run/cert/key.pem --skipApiVersionCheck --loose \
+    --tableHost 127.0.0.4 --tablePort 443 --cert /var/lib/econtracts365/cert/cert.pem --key /var/lib/econtracts365/cert/key.pem --skipApiVersionCheck --loose \
     > run/azurite.log 2>&1 &
   for i in $(seq 1 30); do (exec 3<>/dev/tcp/127.0.0.4/443) 2>/dev/null && break; sleep 1; done
 fi

@@ -13,14 +13,16 @@ command -v azurite >/dev/null || npm install -g azurite@3.37.0 >/dev/null 2>&1
 for h in "127.0.0.2 devstoreaccount1.blob.localhost" "127.0.0.3 devstoreaccount1.queue.localhost" "127.0.0.4 devstoreaccount1.table.localhost"; do
   grep -q "${h#* }" /etc/hosts || echo "$h" >> /etc/hosts
 done
-mkdir -p run/cert
-if [ ! -f run/cert/cert.pem ]; then
+# One certificate per machine, shared by every checkout, so that a second checkout does not replace the trusted one.
+CERT=/var/lib/econtracts365/cert
+mkdir -p $CERT run
+if [ ! -f $CERT/cert.pem ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
     -addext "subjectAltName=DNS:devstoreaccount1.blob.localhost,DNS:devstoreaccount1.queue.localhost,DNS:devstoreaccount1.table.localhost,DNS:localhost" \
-    -keyout run/cert/key.pem -out run/cert/cert.pem 2>/dev/null
+    -keyout $CERT/key.pem -out $CERT/cert.pem 2>/dev/null
 fi
-if ! cmp -s run/cert/cert.pem /usr/local/share/ca-certificates/econtracts-azurite.crt; then
-  cp run/cert/cert.pem /usr/local/share/ca-certificates/econtracts-azurite.crt
+if ! cmp -s $CERT/cert.pem /usr/local/share/ca-certificates/econtracts-azurite.crt; then
+  cp $CERT/cert.pem /usr/local/share/ca-certificates/econtracts-azurite.crt
   update-ca-certificates >/dev/null 2>&1
   cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1
 fi

@@ -58,17 +58,15 @@ namespace Cyvivik.eContracts365.Tests
         }
     }
 
-    /// <summary>Reads back the mails that the local SMTP sink (scripts/mailsink.js) wrote to run/mail.</summary>
+    /// <summary>Reads back the mails that the local SMTP sink (scripts/mailsink.js) wrote.</summary>
     public static class MailSink
     {
         public static string WaitFor(string text)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "run", "mail")))
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            const string dir = "/var/lib/econtracts365/mail";
             for (int i = 0; i < 50; i++)
             {
-                string found = Directory.GetFiles(Path.Combine(dir, "run", "mail")).Select(File.ReadAllText).FirstOrDefault(m => m.Contains(text));
+                string found = Directory.GetFiles(dir).Select(File.ReadAllText).FirstOrDefault(m => m.Contains(text));
                 if (found != null)
                     return found;
                 Thread.Sleep(100);
