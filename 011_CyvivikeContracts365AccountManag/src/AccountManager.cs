@@ -112,6 +112,8 @@ namespace Cyvivik.eContracts365.AccountManager
                     accountSetting.Created = asDetails.Created;
                     accountSetting.CreatedBy = asDetails.CreatedBy;
                     accountSetting.Modified = DateTime.UtcNow;
+                    // A merge needs an ETag; the posted entity has none, so take the stored row's.
+                    accountSetting.ETag = asDetails.ETag;
 
                     // If Created date is min then update with date "12/26/2013"                    
                     if (accountSetting.Created.ToShortDateString() == "01/01/0001")
