@@ -132,5 +132,14 @@ namespace Cyvivik.eContracts365.Tests
             manager.AddUser(account, User("Cy"));
             Assert.Equal(2, manager.GetLicenseLimit(account).CoreUsersUsed);
         }
+
+        [Fact]
+        public void AccountHistoryIsReadNewestFirst()
+        {
+            manager.AddAccountHistory(account, new AccountHistory { Message = "Installed", ActivityDate = DateTime.UtcNow.AddDays(-1) });
+            manager.AddAccountHistory(account, new AccountHistory { Message = "Upgraded", ActivityDate = DateTime.UtcNow });
+
+            Assert.Equal(new[] { "Upgraded", "Installed" }, manager.GetAccountHistory(account).Select(h => h.Message));
+        }
     }
 }
