@@ -406,7 +406,7 @@ namespace Cyvivik.eContracts365.SecurityManager
                 // A null or empty ID means a new set with a generated row key. Any other value
                 // reuses that ID as the row key within the account's partition.
                 permissionSet.RowKey = string.IsNullOrEmpty(permissionSetID) ? objTableStorage.GenerateRowKey() : permissionSetID;
-                objTableStorage.InsertItem("PermissionSet", permissionSet,true);
+                objTableStorage.InsertOrUpdate("PermissionSet", permissionSet,true);
                 return true;
             }
             catch (Exception ex)
