@@ -1115,12 +1115,10 @@ namespace Cyvivik.eContracts365.ClauseManager
                                     }
                                 }
                             }
+                            // A tag's clauses are added once, however many of the values match it.
+                            count++;
                         }
                     }                   
-                    // Resetting count here has no effect on matching: count is never incremented,
-                    // so the count == 0 test above is always true and every semicolon-separated
-                    // value that matches adds the tag's clauses again, which can produce
-                    // duplicates in the result.
                     count = 0;
                 }
 
