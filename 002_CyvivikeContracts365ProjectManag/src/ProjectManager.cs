@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 
@@ -158,8 +159,8 @@ namespace Cyvivik.eContracts365.ProjectManager
                 // If the project is not found, a null entity is passed to Delete. Any exception
                 // that causes is caught below, and the method returns false.
                 ProjectEntity objProject = GetProjectDetails(accountID, entityID);
-                objTableStorage.Delete("Projects", objProject, true);
-                return true;
+                // The handler returns null instead of throwing when the delete fails.
+                return objTableStorage.Delete("Projects", objProject, true) != null;
 
             }
             catch (Exception ex)
@@ -322,7 +323,7 @@ namespace Cyvivik.eContracts365.ProjectManager
                     // orderBy "desc" gives "ProjectName DESC". The list is materialized first, so
                     // the sort runs in memory over the whole filtered result rather than in the
                     // table service.
-                    query = query.ToList().OrderBy(sortBy + " " + orderBy.ToUpper());
+                    query = query.ToList().AsQueryable().OrderBy(sortBy + " " + orderBy.ToUpper());
                 }
             }
             catch (Exception ex)
