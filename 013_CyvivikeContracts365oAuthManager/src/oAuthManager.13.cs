@@ -14,6 +14,7 @@ using System.Web.Configuration;
 
 using Microsoft.WindowsAzure.ServiceRuntime;
 
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.WindowsAzure.Storage.Table;

@@ -15,6 +15,8 @@ using Microsoft.SharePoint.Client;
 using Microsoft.WindowsAzure.ServiceRuntime;
 using Microsoft.WindowsAzure.Storage.Table;
 
+using ListItem = Microsoft.SharePoint.Client.ListItem;
+
 namespace Cyvivik.eContracts365.oAuthManager
 {
     public partial class oAuthManager

@@ -34,6 +34,8 @@ using Cyvivik.eContracts365.ErrorLogManager;
 using System.Web.Script.Serialization;
 using System.ServiceModel;
 
+using ListItem = Microsoft.SharePoint.Client.ListItem;
+
 namespace Cyvivik.eContracts365.oAuthManager
 {
     public partial class oAuthManager

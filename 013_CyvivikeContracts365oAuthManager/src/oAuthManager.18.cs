@@ -163,7 +163,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                                 // The field list is loaded but never read in this
                                                                 // branch. It costs one extra round trip for each
                                                                 // created folder.
-                                                                IEnumerable<Field> fields = clientContext.LoadQuery(parentList1.Fields);
+                                                                IEnumerable<Field> folderFields = clientContext.LoadQuery(parentList1.Fields);
                                                                 clientContext.ExecuteQuery();
                                                                 // New folders are tagged "Folder" so that
                                                                 // GetSubFolderStructureToFetchFile, which lists only
@@ -203,7 +203,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                             clientContext.Load(parentList1);
                                                             clientContext.ExecuteQuery();
 
-                                                            IEnumerable<Field> fields = clientContext.LoadQuery(parentList1.Fields);
+                                                            IEnumerable<Field> folderFields = clientContext.LoadQuery(parentList1.Fields);
                                                             clientContext.ExecuteQuery();
                                                             newItem1["ContractId"] = "Folder";
 
@@ -250,7 +250,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     clientContext.Load(parentList1);
                                                     clientContext.ExecuteQuery();
 
-                                                    IEnumerable<Field> fields = clientContext.LoadQuery(parentList1.Fields);
+                                                    IEnumerable<Field> folderFields = clientContext.LoadQuery(parentList1.Fields);
                                                     clientContext.ExecuteQuery();
                                                     newItem1["ContractId"] = "Folder";
 

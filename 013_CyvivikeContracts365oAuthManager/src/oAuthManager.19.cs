@@ -715,7 +715,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                         ListCollection lstcol = web.Lists;
                         // The match is on the list title, so the display title must be passed
                         // here, not the URL name.
-                        var lstColQuery = context.LoadQuery(lstcol.Where(list => list.Title == libraryName));
+                        var lstColQuery = context.LoadQuery(lstcol.Where(l => l.Title == libraryName));
                         context.ExecuteQuery();
                         // When no list has this title, list is null. The next call then throws,
                         // and the error is logged with false returned.

@@ -86,7 +86,12 @@ namespace Cyvivik.eContracts365.TableEntities
         FullControl,
         Contribute,
         Readonly,
-        NoAccess
+        NoAccess,
+        // The names oAuthManager's permission methods compare against (new values after the first four).
+        Administrator,
+        Contributor,
+        Reader,
+        ReadWrite
     }
 
 }
