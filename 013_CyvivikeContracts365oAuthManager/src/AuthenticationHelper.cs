@@ -1,0 +1,55 @@
+using System;
+using System.Threading.Tasks;
+using Microsoft.Azure.ActiveDirectory.GraphClient;
+using Microsoft.IdentityModel.Clients.ActiveDirectory;
+
+namespace Cyvivik.eContracts365.oAuthManager
+{
+    /// <summary>
+    /// Signs the add-in's Azure AD application in to the directory (client id and key) and hands
+    /// out the Azure AD Graph client or a Microsoft Graph access token. The settings are static:
+    /// the caller sets them right before each use.
+    /// </summary>
+    public static class AuthenticationHelper
+    {
+        public static string ADDomainName { get; set; }
+        public static string ADDomainId { get; set; }
+        public static string ADApplicationId { get; set; }
+        public static string ADApplicationKey { get; set; }
+
+        /// <summary>
+        /// The sign-in authority, such as "https://login.windows.net/" followed by the domain name.
+        /// </summary>
+        public static string AuthString { get; set; }
+
+        /// <summary>
+        /// The service the token is asked for ("https://graph.windows.net" or "https://graph.microsoft.com").
+        /// </summary>
+        public static string ResourceUrl { get; set; }
+
+        /// <summary>
+        /// An Azure AD Graph client for the directory ADDomainId under ResourceUrl, signed in as the application.
+        /// </summary>
+        public static ActiveDirectoryClient GetActiveDirectoryClientAsApplication()
+        {
+            Uri serviceRoot = new Uri(new Uri(ResourceUrl), ADDomainId);
+            return new ActiveDirectoryClient(serviceRoot, async () => await AcquireTokenAsyncForApplication());
+        }
+
+        /// <summary>
+        /// An access token of the application for ResourceUrl (Microsoft Graph).
+        /// </summary>
+        public static async Task<string> getAccessTokenForMicrosoftGraph()
+        {
+            return await AcquireTokenAsyncForApplication();
+        }
+
+        private static async Task<string> AcquireTokenAsyncForApplication()
+        {
+            AuthenticationContext authenticationContext = new AuthenticationContext(AuthString, false);
+            ClientCredential clientCredential = new ClientCredential(ADApplicationId, ADApplicationKey);
+            AuthenticationResult authenticationResult = await authenticationContext.AcquireTokenAsync(ResourceUrl, clientCredential);
+            return authenticationResult.AccessToken;
+        }
+    }
+}
