@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Microsoft.Azure;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 
@@ -46,10 +47,22 @@ namespace Cyvivik.eContracts365.oAuthManager
 
         private static async Task<string> AcquireTokenAsyncForApplication()
         {
-            AuthenticationContext authenticationContext = new AuthenticationContext(AuthString, false);
+            AuthenticationContext authenticationContext = new AuthenticationContext(Authority(), false);
             ClientCredential clientCredential = new ClientCredential(ADApplicationId, ADApplicationKey);
             AuthenticationResult authenticationResult = await authenticationContext.AcquireTokenAsync(ResourceUrl, clientCredential);
             return authenticationResult.AccessToken;
+        }
+
+        /// <summary>
+        /// AuthString; where the ADAuthority setting names another sign-in service (such as one on
+        /// this machine), the same tenant path on that service.
+        /// </summary>
+        private static string Authority()
+        {
+            string authorityHost = CloudConfigurationManager.GetSetting("ADAuthority");
+            if (string.IsNullOrEmpty(authorityHost))
+                return AuthString;
+            return authorityHost.TrimEnd('/') + new Uri(AuthString).AbsolutePath;
         }
     }
 }
