@@ -170,6 +170,20 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void SiteUsersNotYetRegisteredAreOffered()
+        {
+            new TableStorageHandler().InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "1", UserName = "Ann", O365EmailID = "Ann@Contoso.com" }, false);
+            using (var context = new ClientContext(host))
+            {
+                context.Load(context.Web.EnsureUser("bob@contoso.com"));
+                context.ExecuteQuery();
+            }
+
+            var offered = new OAuth("").GetUsersFromO365(account).Result;
+            Assert.Equal(new[] { "bob@contoso.com" }, offered.Select(u => u.EmailID));
+        }
+
+        [Fact]
         public void MissingListFileOrRefusedTokenGivesNoResult()
         {
             var oauth = new OAuth("");
