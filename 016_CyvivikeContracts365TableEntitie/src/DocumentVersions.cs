@@ -40,10 +40,7 @@ namespace Cyvivik.eContracts365.TableEntities
         public string FullControllPermission { get; set; }
         public string ContributePermission { get; set; }
         public string ReadOnlyPermission { get; set; }
-        // Read by oAuthManager.UpdateFolderPermission: the folder, the user to grant, or put back on inherited permissions.
-        public string LocationURL { get; set; }
-        public string Email { get; set; }
-        public bool Inherit { get; set; }
+
 
     }
 }
