@@ -1,16 +1,15 @@
 // Stand-in for the Azure AD sign-in authority (login.windows.net) that ADAL asks for application tokens: HTTPS on
-// 127.0.0.1:8443 (the certificate of run/cert names localhost), POST /<tenant>/oauth2/token with the client
+// 127.0.0.1:8443 (the machine's certificate in /var/lib/econtracts365/cert names localhost), POST /<tenant>/oauth2/token with the client
 // credentials grant answers a bearer token for the resource to any client that gives an id and a secret.
 const fs = require('fs');
 const path = require('path');
 const https = require('https');
 const querystring = require('querystring');
 const crypto = require('crypto');
-const root = path.join(__dirname, '..', 'run');
 const b64 = o => Buffer.from(JSON.stringify(o)).toString('base64url');
 const server = https.createServer({
-  key: fs.readFileSync(path.join(root, 'cert', 'key.pem')),
-  cert: fs.readFileSync(path.join(root, 'cert', 'cert.pem'))
+  key: fs.readFileSync('/var/lib/econtracts365/cert/key.pem'),
+  cert: fs.readFileSync('/var/lib/econtracts365/cert/cert.pem')
 }, (req, res) => {
   let body = '';
   req.on('data', c => body += c);
