@@ -2,7 +2,6 @@
 // 127.0.0.1:8443 (the machine's certificate in /var/lib/econtracts365/cert names localhost), POST /<tenant>/oauth2/token with the client
 // credentials grant answers a bearer token for the resource to any client that gives an id and a secret.
 const fs = require('fs');
-const path = require('path');
 const https = require('https');
 const querystring = require('querystring');
 const crypto = require('crypto');
