@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Cyvivik.eContracts365.SPWeb;
+using Cyvivik.eContracts365.SPWeb.Controllers;
+using Cyvivik.eContracts365.oAuthManager;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
+using Xunit;
+
+namespace Cyvivik.eContracts365.Tests
+{
+    /// <summary>The add-in's start: the launch check of the pages SharePoint opens, and the feature gate of the pages.</summary>
+    public class StartTests
+    {
+        private readonly string host = "https://t" + Guid.NewGuid().ToString("N") + ".sharepoint.com/sites/contracts";
+
+        /// <summary>Runs the filter on the request as MVC does before an action (Counterparty/Index).</summary>
+        private static ActionResult Run(ActionFilterAttribute filter, TestRequest request)
+        {
+            var controllerContext = new ControllerContext(request, new RouteData(), new CounterpartyController());
+            var action = new ReflectedControllerDescriptor(typeof(CounterpartyController)).FindAction(controllerContext, "Index");
+            var context = new ActionExecutingContext(controllerContext, action, new Dictionary<string, object>());
+            filter.OnActionExecuting(context);
+            return context.Result;
+        }
+
+        [Fact]
+        public void LaunchNeedsTheSiteAndAValidLaunchTokenOrALaunchedSession()
+        {
+            using (new WebRequestScope())
+            {
+                // The add-in's registration, as the controllers set it from the account (AccountsEntity.ClientID/ClientSecret).
+                TokenHelper.ClientId = TokenServiceStandIn.ClientId;
+                TokenHelper.ClientSecret = TokenServiceStandIn.ClientSecret;
+                var filter = new SharePointContextFilterAttribute();
+                string site = "?SPHostUrl=" + Uri.EscapeDataString(host);
+                string token = TokenServiceStandIn.IssueContextToken(host, "localhost", "i:0#.f|membership|ann@contoso.com", "ann@contoso.com", "Ann");
+
+                Assert.Equal("Error", ((ViewResult)Run(filter, new TestRequest("http://localhost/?SPAppToken=" + token))).ViewName);
+                Assert.StartsWith(host + "/_layouts/15/AppRedirect.aspx?client_id=", ((RedirectResult)Run(filter, new TestRequest("http://localhost/" + site))).Url);
+                string otherAddress = TokenServiceStandIn.IssueContextToken(host, "localhost:8080", "i:0#.f|membership|ann@contoso.com", "ann@contoso.com", "Ann");
+                Assert.IsType<ViewResult>(Run(filter, new TestRequest("http://localhost/" + site + "&SPAppToken=" + otherAddress, "POST")));
+
+                var launch = new TestRequest("http://localhost/" + site, "POST", token);
+                Assert.Null(Run(filter, launch));
+                Assert.False(string.IsNullOrEmpty(SharePointContextProvider.Current.GetSharePointContext(launch).UserAccessTokenForSPHost));
+                // The session's next page names the site only, as the add-in's links do.
+                Assert.Null(Run(filter, new TestRequest("http://localhost/Contracts/Index" + site, session: launch.Session)));
+            }
+        }
+
+        [Fact]
+        public void FeatureGatedPagesAreServedOnlyWhileTheirFeatureIsOn()
+        {
+            string account = Guid.NewGuid().ToString("N");
+            var request = new TestRequest("http://localhost/Counterparty");
+            request.Session["AccountID"] = account;
+            var filter = new FeatureActionFiltersAttribute();
+            Assert.Null(Run(filter, request));
+
+            var feature = new FeaturesEntity { PartitionKey = account, RowKey = "7", FeatureName = "Counterparty", Status = "OFF" };
+            new TableStorageHandler().InsertItem("Features", feature, false);
+            new TableStorageHandler().InsertItem("Features", new FeaturesEntity { PartitionKey = account, RowKey = "18", FeatureName = "Auto Label", Status = "OFF" }, false);
+            var result = (RedirectToRouteResult)Run(filter, request);
+            Assert.Equal("Error/SettingFeatureNotEnabled", result.RouteValues["controller"] + "/" + result.RouteValues["action"]);
+
+            feature.Status = "ON";
+            feature.ETag = "*";
+            new TableStorageHandler().Replace("Features", feature, false);
+            Assert.Null(Run(filter, request));
+        }
+
+        /// <summary>A request (GET unless named otherwise, the launch token on the form) in a session of its own or the one given.</summary>
+        private class TestRequest : HttpContextBase
+        {
+            private readonly RequestData request;
+            private readonly HttpSessionStateBase session;
+
+            public TestRequest(string url, string method = "GET", string formToken = null, HttpSessionStateBase session = null)
+            {
+                request = new RequestData(new Uri(url), method);
+                if (formToken != null) request.Form["SPAppToken"] = formToken;
+                this.session = session ?? new SessionData();
+            }
+
+            public override HttpRequestBase Request { get { return request; } }
+            public override HttpSessionStateBase Session { get { return session; } }
+        }
+
+        private class RequestData : HttpRequestBase
+        {
+            private readonly Uri url;
+            private readonly string method;
+            private readonly NameValueCollection query, form = new NameValueCollection(), headers = new NameValueCollection();
+            private readonly HttpCookieCollection cookies = new HttpCookieCollection();
+
+            public RequestData(Uri url, string method)
+            {
+                this.url = url;
+                this.method = method;
+                query = HttpUtility.ParseQueryString(url.Query);
+            }
+
+            public override Uri Url { get { return url; } }
+            public override string HttpMethod { get { return method; } }
+            public override NameValueCollection QueryString { get { return query; } }
+            public override NameValueCollection Form { get { return form; } }
+            public override NameValueCollection Headers { get { return headers; } }
+            public override HttpCookieCollection Cookies { get { return cookies; } }
+        }
+
+        private class SessionData : HttpSessionStateBase
+        {
+            private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+            public override object this[string name]
+            {
+                get { object value; return values.TryGetValue(name, out value) ? value : null; }
+                set { values[name] = value; }
+            }
+        }
+    }
+}
