@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Starts the program: Azurite, the mail sink, fastcgi-mono-server4 with the site and nginx in front of it on 127.0.0.1.
+# Starts the program: Azurite, the mail sink, fastcgi-mono-server4 with the site and nginx in front of it on 127.0.0.1,
+# then opens the site once, so that its start runs the host's install step (stubs/HostInstall: the account and first user
+# of stubs/HostInstall/account.json), and prints the launch address that the install step wrote to run/fastcgi.log.
 # Run scripts/setup.sh and build the web project first (the README's commands do both).
 set -e
 cd "$(dirname "$0")/.."
@@ -10,6 +12,8 @@ FCGI_PORT=${FCGI_PORT:-9000}
 mkdir -p run/nginx
 bash scripts/services.sh
 export MONO_IOMAP=all
+# The add-in's address, for the launch token the install step makes (its audience is this host and port).
+export APP_URL="http://127.0.0.1:$PORT/"
 if ! (exec 3<>/dev/tcp/127.0.0.1/$FCGI_PORT) 2>/dev/null; then
   nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FCGI_PORT > run/fastcgi.log 2>&1 &
   for i in $(seq 1 30); do (exec 3<>/dev/tcp/127.0.0.1/$FCGI_PORT) 2>/dev/null && break; sleep 1; done
@@ -44,4 +48,9 @@ if [ -f run/nginx/nginx.pid ] && kill -0 "$(cat run/nginx/nginx.pid)" 2>/dev/nul
 else
   nginx -c "$ROOT/run/nginx/nginx.conf"
 fi
-echo "eContracts365 is running: open http://127.0.0.1:$PORT/"
+exec 3<>/dev/tcp/127.0.0.1/$PORT
+printf 'GET /Error/Index?errorMessage=started HTTP/1.0\r\nHost: 127.0.0.1:%s\r\n\r\n' "$PORT" >&3
+cat <&3 >/dev/null
+exec 3<&-
+LAUNCH=$(sed -n 's/^Launch: //p' run/fastcgi.log | tail -1)
+echo "eContracts365 is running: open ${LAUNCH:-http://127.0.0.1:$PORT/}"
