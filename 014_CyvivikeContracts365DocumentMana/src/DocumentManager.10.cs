@@ -10,9 +10,8 @@ using Cyvivik.eContracts365.ContractManager;
 
 namespace Cyvivik.eContracts365.DocumentManager
 {
-    public class DocumentManager
+    public partial class DocumentManager
     {
-        private eContracts365ErrorLog objErrorLog;
 
         /// <summary>
         /// This method will accept document entities that are fetched from various flows (Pending Approval.) and

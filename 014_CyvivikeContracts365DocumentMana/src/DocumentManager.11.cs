@@ -11,10 +11,9 @@ namespace Cyvivik.eContracts365.DocumentManager
     /// Works out document level permissions for one user by combining the user's role, business
     /// areas and the contract's custom or general sharing.
     /// </summary>
-    public class DocumentManager
+    public partial class DocumentManager
     {
         #region Declaration
-        eContracts365ErrorLog objErrorLog;
         #endregion
 
 

@@ -24,7 +24,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml;
 using LinqKit;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Cyvivik.eContracts365.ContractManager;
 #endregion
 using System.Web.Hosting;

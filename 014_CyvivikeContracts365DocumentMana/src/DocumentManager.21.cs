@@ -32,9 +32,8 @@ using DocumentFormat.OpenXml.CustomProperties;
 
 namespace Cyvivik.eContracts365.DocumentManager
 {
-    public class DocumentManager
+    public partial class DocumentManager
     {
-        eContracts365ErrorLog objErrorLog;
 
         public AdvancedDocuSign GetAdvanceDocuSignDetails(string accountID, string rowKey)
         {

@@ -10,7 +10,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
 using Cyvivik.eContracts365.ErrorLogManager;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Cyvivik.eContracts365.UtilityManager;
 using Cyvivik.eContracts365.CacheManager;
 using Cyvivik.eContracts365.oAuthManager;

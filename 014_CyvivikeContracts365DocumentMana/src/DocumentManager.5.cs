@@ -7,7 +7,7 @@ using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using Microsoft.WindowsAzure.Storage.Table;
 using System.Linq.Expressions;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 using LinqKit;
 using Cyvivik.eContracts365.ErrorLogManager;

@@ -1,7 +1,7 @@
 using System;
-using Cyvivik.cyveRa.TableEntities;
-using Cyvivik.cyveRa.ErrorLogManager;
-using Cyvivik.cyveRa.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.ErrorLogManager;
+using Cyvivik.eContracts365.StorageHandler;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +17,7 @@ using System.Xml;
 using System.Web.Services;
 using System.Net.Mail;
 
-namespace Cyvivik.cyveRa.DocumentManager
+namespace Cyvivik.eContracts365.DocumentManager
 {
     public partial class DocumentManager
     {
@@ -159,7 +159,7 @@ namespace Cyvivik.cyveRa.DocumentManager
 
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "DocumentManager : RejectionDocumentEmail", accountid, LogPriority.Critical.ToString(), ModuleType.Document.ToString(), LogType.Error.ToString(), new string[] { "", "", "", "" });
                 return false;
@@ -236,7 +236,7 @@ namespace Cyvivik.cyveRa.DocumentManager
 
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "DocumentManager : GenerateNotificationDescriptionRejectedVersion", accountid, LogPriority.Critical.ToString(), ModuleType.Document.ToString(), LogType.Error.ToString(), new string[] { "", "", "", "" });
             }
@@ -434,7 +434,7 @@ namespace Cyvivik.cyveRa.DocumentManager
 
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "DocumentManager : ReplaceDocumentEmail", accountid, LogPriority.Critical.ToString(), ModuleType.Document.ToString(), LogType.Error.ToString(), new string[] { "", "", "", "" });
 
@@ -469,7 +469,7 @@ namespace Cyvivik.cyveRa.DocumentManager
             {
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "DocumentManager : GetDocumentCollaborationDetail", accountId, LogPriority.Critical.ToString(), ModuleType.Document.ToString(), LogType.Error.ToString(), new string[] { collaborationId });
             }
@@ -508,7 +508,7 @@ namespace Cyvivik.cyveRa.DocumentManager
             {
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "DocumentManager : GetAllDocumentCollaborationByDocumentID", accountId, LogPriority.Critical.ToString(), ModuleType.Document.ToString(), LogType.Error.ToString(), new string[] { DocumentID });
             }
@@ -532,7 +532,7 @@ namespace Cyvivik.cyveRa.DocumentManager
             {
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 StringWriter sw = new StringWriter();
                 System.Xml.Serialization.XmlSerializer xmlSerializer = new System.Xml.Serialization.XmlSerializer(documentCollaboration.GetType());
@@ -571,7 +571,7 @@ namespace Cyvivik.cyveRa.DocumentManager
             {
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "DocumentManager : GetDocumentCollaborationUserStatus", accountId, LogPriority.Critical.ToString(), ModuleType.Document.ToString(), LogType.Error.ToString(), new string[] { collaborationId, status });
             }

@@ -1,8 +1,8 @@
-using Cyvivik.cyveRa.ContractManager;
-using Cyvivik.cyveRa.ErrorLogManager;
-using Cyvivik.cyveRa.StorageHandler;
-using Cyvivik.cyveRa.TableEntities;
-using Cyvivik.cyveRa.UtilityManager;
+using Cyvivik.eContracts365.ContractManager;
+using Cyvivik.eContracts365.ErrorLogManager;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.UtilityManager;
 using LinqKit;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
@@ -15,7 +15,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 
-namespace Cyvivik.cyveRa.DocumentManager
+namespace Cyvivik.eContracts365.DocumentManager
 {
 	public partial class DocumentManager
 	{
@@ -26,7 +26,7 @@ namespace Cyvivik.cyveRa.DocumentManager
 		/// </summary>
 		public bool AcceptDocumentEmail(string accountid, DocumentCollaboration documentCollaboration, string strDisclose, string documentCollaborationUserID)
 		{
-			Cyvivik.cyveRa.ContractManager.ContractManager contractManager = new Cyvivik.cyveRa.ContractManager.ContractManager();
+			Cyvivik.eContracts365.ContractManager.ContractManager contractManager = new Cyvivik.eContracts365.ContractManager.ContractManager();
 			DocumentEntity documentDetails = this.GetDocumentDetails(accountid, documentCollaboration.DocumentID);
 			string text = "MM/dd/yyyy";
 			string text2 = "no-reply@notifications.example";
@@ -456,7 +456,7 @@ namespace Cyvivik.cyveRa.DocumentManager
 			{
 				if (this.objErrorLog == null)
 				{
-					this.objErrorLog = new cyveRaErrorLog();
+					this.objErrorLog = new eContracts365ErrorLog();
 				}
 				// The log label names ReplaceDocumentEmail, so search logs under that name for
 				// errors from this method.
@@ -478,7 +478,7 @@ namespace Cyvivik.cyveRa.DocumentManager
 		/// </summary>
 		public bool AcceptedShareDocumentEmail(string accountid, DocumentCollaboration documentCollaboration, string strDisclose, string documentCollaborationUserID)
 		{
-			Cyvivik.cyveRa.ContractManager.ContractManager contractManager = new Cyvivik.cyveRa.ContractManager.ContractManager();
+			Cyvivik.eContracts365.ContractManager.ContractManager contractManager = new Cyvivik.eContracts365.ContractManager.ContractManager();
 			bool result = false;
 			DocumentEntity documentDetails = this.GetDocumentDetails(accountid, documentCollaboration.DocumentID);
 			string text = "MM/dd/yyyy";
@@ -680,7 +680,7 @@ namespace Cyvivik.cyveRa.DocumentManager
 			{
 				if (this.objErrorLog == null)
 				{
-					this.objErrorLog = new cyveRaErrorLog();
+					this.objErrorLog = new eContracts365ErrorLog();
 				}
 				this.objErrorLog.LogError(ex, "DocumentManager : ReplaceDocumentEmail", accountid, LogPriority.Medium.ToString(), ModuleType.Document.ToString(), LogType.Error.ToString(), new string[]
 				{
