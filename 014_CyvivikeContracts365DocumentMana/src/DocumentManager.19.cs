@@ -15,7 +15,7 @@ using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Table;
 using Microsoft.WindowsAzure.Storage.Queue;
 using Microsoft.WindowsAzure.Storage.Blob;
-using Cyvivik.eContracts365.StorageHandler.oAuth;
+using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.oAuthManager;
 using System.Security.Cryptography;
 using System.Reflection;
