@@ -20,12 +20,8 @@ namespace Cyvivik.eContracts365.ContractManager
     /// Loads contract details for duplication, queues created/duplicated notices, and narrows
     /// contract lists by keyword. Handlers and the error log are created on first use and reused.
     /// </summary>
-    public class ContractManager
+    public partial class ContractManager
     {
-
-        private TableStorageHandler objTableStorage;
-        private QueueStorageHandler objQueueStorage;
-        private eContracts365ErrorLog objErrorLog;
 
         /// <summary>
         /// To Get Contract Details for New Duplicate Document
