@@ -43,7 +43,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 contractRecord.Description = contractRecord.Description != null ? contractRecord.Description : "";
 
                 //Get current contract
-                var contractResult = GetContractDetails(accountID: accountID, contractId: contractID);
+                var contractResult = GetContractDetails(accountID, "", contractID, "", "");
                 // The stored contract's PreviousStatus is read before the write, so the status
                 // logic compares against what is persisted, not against the incoming record.
                 contractRecord = UpdateContractStatus(accountID, contractRecord, contractResult.PreviousStatus);
@@ -373,7 +373,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     objTableStorage = new TableStorageHandler();
                 }
                 //Get current contract
-                var contractResult = GetContractDetails(accountID: accountID, contractId: contractID);
+                var contractResult = GetContractDetails(accountID, "", contractID, "", "");
                 // The source contract is stamped with the duplicate activity and saved first. The
                 // same object is then changed and reused as the copy.
                 contractResult.LastActivityOn = DateTime.UtcNow;
@@ -436,7 +436,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 ((TableEntity)contractRecord).ETag = "*";
 
                 //Get current contract
-                var contractResult = GetContractDetails(accountID: accountID, contractId: contractID);
+                var contractResult = GetContractDetails(accountID, "", contractID, "", "");
 
                 var result = objTableStorage.Merge("Contracts", (TableEntity)contractRecord, updateCache);
                 bool isDraftSubmitted = false;
@@ -488,7 +488,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     objTableStorage = new TableStorageHandler();
                 }
                 //Get current contract
-                var contractResult = GetContractDetails(accountID: accountID, contractId: contractID);
+                var contractResult = GetContractDetails(accountID, "", contractID, "", "");
                 // Delete is called twice on the same entity. The second call acts on one that has
                 // already been removed.
                 var result = objTableStorage.Delete("Contracts", contractResult, true);

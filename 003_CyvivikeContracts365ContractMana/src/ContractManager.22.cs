@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 using LinqKit;
 using System.Web;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.UtilityManager;

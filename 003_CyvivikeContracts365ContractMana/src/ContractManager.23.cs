@@ -16,7 +16,7 @@ using Cyvivik.eContracts365.DocumentManager;
 using System.Security.Cryptography;
 using System.Data;
 using LinqKit;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 
 namespace Cyvivik.eContracts365.ContractManager
