@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Web.Configuration;
+using FileInfo = Cyvivik.eContracts365.DocumentManager.com.echosign.secure.FileInfo;
 
 namespace Cyvivik.eContracts365.DocumentManager
 {
