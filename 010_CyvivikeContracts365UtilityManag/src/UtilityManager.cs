@@ -196,6 +196,29 @@ namespace Cyvivik.eContracts365.UtilityManager
             }
         }
 
+        /// <summary>
+        /// Every row of the table whose RowKey is the given ID, in any account (partition).
+        /// </summary>
+        public IEnumerable<T> GetEntityByID<T>(string tableName, string rowKey) where T : TableEntity, new()
+        {
+            try
+            {
+                if (objTableStorage == null)
+                    objTableStorage = new TableStorageHandler();
+                CloudTable cloudTable = objTableStorage.GetTableReference(tableName);
+                TableQuery<T> query = new TableQuery<T>().Where(TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.Equal, rowKey));
+                return cloudTable.ExecuteQuery(query).ToList();
+            }
+            catch (Exception ex)
+            {
+                // Log Error
+                if (objErrorLog == null)
+                    objErrorLog = new eContracts365ErrorLog();
+                objErrorLog.LogError(ex, "UtilityManager : GetEntityByID", "", LogPriority.Critical.ToString(), "Utility", LogType.DisplayIssue.ToString(), new string[] { tableName, rowKey });
+                return null;
+            }
+        }
+
         public T GetSingleEntity<T>(string accountID, string tableName, string column, string columnValue) where T : TableEntity, new()
         {
             try

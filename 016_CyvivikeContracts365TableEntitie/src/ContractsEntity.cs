@@ -418,6 +418,10 @@ namespace Cyvivik.eContracts365.TableEntities
 
 
         public string PreviousStatus { get; set; }
+        /// <summary>
+        /// The ;-separated mail IDs of the contract's owners, as DocumentManager.UpdateGlobalOwnerforContractFolder sets them.
+        /// </summary>
+        public string ShareMailIDs { get; set; }
         public string ShareWorkflow { get; set; }
         public string CloseOut { get; set; }
 

@@ -240,6 +240,16 @@ namespace Cyvivik.eContracts365.TableEntities
         public string IsOCRDoc { get; set; }
         public string PreviousStatus { get; set; }
         /// <summary>
+        /// The folder and the ;-separated mail IDs of the users who share, read and edit the
+        /// document, as DocumentManager.UpdateGlobalOwnerforContractFolder sets them; there
+        /// "Yes" in UserCustomPermission keeps a copy's own users.
+        /// </summary>
+        public string FolderID { get; set; }
+        public string ShareMailIDs { get; set; }
+        public string ReadMailIDs { get; set; }
+        public string EditMailIDs { get; set; }
+        public string UserCustomPermission { get; set; }
+        /// <summary>
         /// MemberwiseClone copies references, so the copy shares ChildrenData and both byte arrays
         /// with the original. Changing the list through one is visible through the other, while
         /// reassigning a property is not.
