@@ -412,18 +412,6 @@ namespace Cyvivik.eContracts365.General
             return isExist;
         }
 
-        /// <summary>
-        /// Null and empty values are returned as given. Only "&lt;" and "&gt;" are escaped, so
-        /// ampersands in the value reach the stored XML as they are.
-        /// </summary>
-        private static string EscapeAngleBrackets(string value)
-        {
-            if (string.IsNullOrEmpty(value))
-            {
-                return value;
-            }
-            return value.Replace("<", "&lt;").Replace(">", "&gt;");
-        }
         #endregion
 
         #region LegalEntity
