@@ -70,7 +70,7 @@ namespace Cyvivik.eContracts365.General
                 // Order is stored as text and converted for sorting. A null Order sorts as 0, and
                 // a non-numeric Order throws. Because the query is deferred, that throw surfaces
                 // at the first enumeration below, which is still inside the try.
-                var objContractFields = objManager.GetContractFieldsPrimaryGroup(accountID).OrderBy(u => Convert.ToInt32(u.Order));                
+                IEnumerable<ContractFieldsEntity> objContractFields = objManager.GetContractFieldsPrimaryGroup(accountID).OrderBy(u => Convert.ToInt32(u.Order));                
                 ContractFieldsEntity ccontractTermNotes = null;
                 // The presence of a ContractTermType field is what triggers the exclusion of the
                 // term and notice related fields below.
