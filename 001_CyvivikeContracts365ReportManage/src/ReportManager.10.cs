@@ -15,8 +15,7 @@ using Cyvivik.eContracts365.UtilityManager;
 using Microsoft.WindowsAzure.Storage.Table;
 using Microsoft.WindowsAzure.Storage;
 using System.Globalization;
-using iTextSharp.xmp;
-using CacheManager;
+using Cyvivik.eContracts365.CacheManager;
 
 
 namespace Cyvivik.eContracts365.ReportManager

@@ -12,12 +12,6 @@ namespace Cyvivik.eContracts365.ReportManager
 {
     public partial class ReportManager
     {
-        #region Variable Declarations
-
-        eContracts365ErrorLog obj; //VariableDeclaration to call methods from eContracts365ErrorLog
-
-        #endregion
-
         #region Get Pipeline Contract Summary
 
         /// <summary>

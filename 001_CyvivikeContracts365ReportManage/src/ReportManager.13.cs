@@ -15,9 +15,6 @@ namespace Cyvivik.eContracts365.ReportManager
 {
     public partial class ReportManager
     {
-        TableStorageHandler tbl;
-        eContracts365ErrorLog obj;
-
         public IEnumerable<IContractsEntity> GetUntendedPipelineContracts(string accountID, string businessAreaPath, string userID, string filterBy)
         {
             IEnumerable<ContractsEntity> contractsEntity = null;

@@ -25,11 +25,8 @@ namespace Cyvivik.eContracts365.ReportManager
     /// Reads and writes report data in Azure Table Storage. The storage handler and the error
     /// logger are created on first use and then reused for later calls on this instance.
     /// </summary>
-    public class ReportManager
+    public partial class ReportManager
     {
-        private TableStorageHandler tbl;
-        private eContracts365ErrorLog obj;
-
         public IEnumerable<NotesEntity> GetContractNoteSummaryReportWithBusinessArea(string accountID, string businessAreaPath, string filterBy)
         {
             IEnumerable<NotesEntity> notes = null;

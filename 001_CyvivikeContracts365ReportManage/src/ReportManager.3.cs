@@ -584,18 +584,5 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             return oblAccountResultBA;
         }
-
-        /// <summary>
-        /// Accepts non-empty names that start with a letter or underscore and contain only letters,
-        /// digits and underscores, such as "DueDate" or "Contract_Value".
-        /// </summary>
-        private static bool IsTablePropertyName(string name)
-        {
-            if (string.IsNullOrEmpty(name) || char.IsDigit(name[0]))
-            {
-                return false;
-            }
-            return name.All(ch => char.IsLetterOrDigit(ch) || ch == '_');
-        }
     }
 }

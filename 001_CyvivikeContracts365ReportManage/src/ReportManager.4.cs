@@ -13,12 +13,8 @@ namespace Cyvivik.eContracts365.ReportManager
     /// <summary>
     /// Builds report data from table storage, using the contract cache for contract details.
     /// </summary>
-    public class ReportManager
+    public partial class ReportManager
     {
-        TableStorageHandler tbl = null;
-
-        eContracts365ErrorLog obj = null;
-       
         /// <summary>
         /// Builds the obligation summary for one account. filterBy has the form
         /// "Name:value1~value2;Name2:value". It returns catalog entries that belong to active

@@ -20,14 +20,8 @@ using iTextSharp.text.pdf;
 
 namespace Cyvivik.eContracts365.ReportManager
 {
-    public class ReportManager
+    public partial class ReportManager
     {
-        /// <summary>
-        /// The storage handler and error logger are created lazily and then reused by later calls
-        /// on the same instance.
-        /// </summary>
-        TableStorageHandler tbl;
-        eContracts365ErrorLog obj;
         #region GetContractAmmendmentSummaryReportWithBusinessArea
         /// <summary>
         /// GetContractAmmendmentSummaryReportWithBusinessArea

@@ -14,10 +14,8 @@ namespace Cyvivik.eContracts365.ReportManager
     /// Builds report lists from table storage for one account. The TableStorageHandler and error
     /// logger are created lazily and then reused by every method on the same instance.
     /// </summary>
-    public class ReportManager
+    public partial class ReportManager
     {
-        TableStorageHandler tbl;
-        eContracts365ErrorLog obj;
         /// <summary>
         /// Returns the collaboration rows for an account's shared contracts. filterBy has the form
         /// "Column:v1~v2;Column2:v3". Values inside one column are ORed, separate columns are

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.CacheManager;
-using Cyvivik.eContracts365.Utility;
+using Cyvivik.eContracts365.UtilityManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using System.Globalization;
 

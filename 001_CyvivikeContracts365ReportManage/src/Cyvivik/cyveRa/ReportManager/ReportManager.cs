@@ -7,14 +7,14 @@ using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Queue;
 using Microsoft.WindowsAzure.Storage.Table;
-using Cyvivik.cyveRa.TableEntities;
-using Cyvivik.cyveRa.StorageHandler;
-using Cyvivik.cyveRa.UtilityManager;
-using Cyvivik.cyveRa.ErrorLogManager;
-using Cyvivik.cyveRa.CacheManager;
+using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.UtilityManager;
+using Cyvivik.eContracts365.ErrorLogManager;
+using Cyvivik.eContracts365.CacheManager;
 using System.Globalization;
 
-namespace Cyvivik.cyveRa.ReportManager
+namespace Cyvivik.eContracts365.ReportManager
 {
     public partial class ReportManager
     {
@@ -206,7 +206,7 @@ namespace Cyvivik.cyveRa.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null) { obj = new cyveRaErrorLog(); }
+                if (obj == null) { obj = new eContracts365ErrorLog(); }
                 obj.LogError(ex, "ReportManager : GetRenewalandExpirationsContractSummary", accountID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), businessAreaPath, userID, filterBy);
             }
 
@@ -319,7 +319,7 @@ namespace Cyvivik.cyveRa.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null) { obj = new cyveRaErrorLog(); }
+                if (obj == null) { obj = new eContracts365ErrorLog(); }
                 obj.LogError(ex, "ReportManager : SendReportShare", tenantID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), reportTitle, sendBy, description, sendTo, filename);
             }
 
@@ -402,7 +402,7 @@ namespace Cyvivik.cyveRa.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null) { obj = new cyveRaErrorLog(); }
+                if (obj == null) { obj = new eContracts365ErrorLog(); }
                 obj.LogError(ex, "ReportManager : SendReportShareSchedule", tenantID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), reportTitle, sendBy, description, sendTo, filename);
             }
 
