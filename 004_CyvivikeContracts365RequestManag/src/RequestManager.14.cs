@@ -21,8 +21,6 @@ namespace Cyvivik.eContracts365.RequestManager
 {
     public partial class RequestManager
     {
-        eContracts365ErrorLog objErrorLog;
-        UtilityManager.UtilityManager objUtilityManager;
 
         /// <summary>
         /// Builds the pending-action summary shown for a request. Keys are only added when their

@@ -15,7 +15,7 @@ using Microsoft.WindowsAzure.Storage.Blob;
 
 namespace Cyvivik.eContracts365.RequestManager
 {
-    public class RequestManager
+    public partial class RequestManager
     {
         QueueStorageHandler objQueueStorage = new QueueStorageHandler("requests");
         TableStorageHandler objTableStorage = new TableStorageHandler();
