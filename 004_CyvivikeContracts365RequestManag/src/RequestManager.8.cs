@@ -55,9 +55,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 }
                 // This log entry uses the method name GetRequestDocumentDetailsByRequestID, so
                 // errors from the recycle bin lookup appear under that name.
-                objErrorLog.LogError(ex, method: "RequestManager : GetRequestDocumentDetailsByRequestID", accountID: accountID,
-                    priority: LogPriority.Error.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { requestID });
+                objErrorLog.LogError(ex, "RequestManager : GetRequestDocumentDetailsByRequestID", accountID,
+                    LogPriority.Error.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { requestID });
             }
             // Returns null when the query failed and an empty list when nothing matched, so
             // callers must handle both.
@@ -114,9 +114,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : GetRequestDocumentDetails", accountID: accountID,
-                    priority: LogPriority.Error.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { requestID, documentID, documentName });
+                objErrorLog.LogError(ex, "RequestManager : GetRequestDocumentDetails", accountID,
+                    LogPriority.Error.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { requestID, documentID, documentName });
             }
             return objRequest;
         }
@@ -166,9 +166,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : GetRequestDocumentDetailsByNameAndType", accountID: accountID,
-                                    priority: LogPriority.Error.ToString(), module: ModuleType.Request.ToString(),
-                                    type: LogType.Exception.ToString(), parameters: new string[] { RequestID, documentName });
+                objErrorLog.LogError(ex, "RequestManager : GetRequestDocumentDetailsByNameAndType", accountID,
+                                    LogPriority.Error.ToString(), ModuleType.Request.ToString(),
+                                    LogType.Exception.ToString(), new string[] { RequestID, documentName });
             }
             return objRequest;
         }
@@ -219,9 +219,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : DeleteDocumentByDocID", accountID: accountID,
-                    priority: LogPriority.Error.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { documentID });
+                objErrorLog.LogError(ex, "RequestManager : DeleteDocumentByDocID", accountID,
+                    LogPriority.Error.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { documentID });
             }
             return blnRet;
         }
@@ -267,9 +267,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : DeleteRequestDocumentDetails", accountID: accountID,
-                    priority: LogPriority.Warning.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { requestID, requestDocumentName });
+                objErrorLog.LogError(ex, "RequestManager : DeleteRequestDocumentDetails", accountID,
+                    LogPriority.Warning.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { requestID, requestDocumentName });
                 return false;
             }
         }
@@ -305,9 +305,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : DeleteRequestDocumentDetailsAll", accountID: accountID,
-                    priority: LogPriority.Warning.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { requestID });
+                objErrorLog.LogError(ex, "RequestManager : DeleteRequestDocumentDetailsAll", accountID,
+                    LogPriority.Warning.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { requestID });
             }
         }
 
@@ -348,9 +348,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : DeleteRequestDocumentDetails", accountID: accountID,
-                    priority: LogPriority.Warning.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { requestID, requestDocumentName });
+                objErrorLog.LogError(ex, "RequestManager : DeleteRequestDocumentDetails", accountID,
+                    LogPriority.Warning.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { requestID, requestDocumentName });
                 return false;
             }
         }
@@ -384,9 +384,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : GetRequestStatus", accountID: accountID,
-                    priority: LogPriority.Error.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { });
+                objErrorLog.LogError(ex, "RequestManager : GetRequestStatus", accountID,
+                    LogPriority.Error.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { });
             }
             // Returns null if the query failed, so callers cannot tell a failed read from an
             // account that has no statuses.
@@ -437,9 +437,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : GetRequestsByCounterparty", accountID: accountID,
-                    priority: LogPriority.Error.ToString(), module: ModuleType.Request.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { counterparty, userID }); ;
+                objErrorLog.LogError(ex, "RequestManager : GetRequestsByCounterparty", accountID,
+                    LogPriority.Error.ToString(), ModuleType.Request.ToString(),
+                    LogType.Exception.ToString(), new string[] { counterparty, userID }); ;
             }
             return lstReqEntity;
         }
@@ -482,9 +482,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : GetRequestTypes", accountID: accountID,
-                    priority: LogPriority.Error.ToString(), module: ModuleType.Settings.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { });
+                objErrorLog.LogError(ex, "RequestManager : GetRequestTypes", accountID,
+                    LogPriority.Error.ToString(), ModuleType.Settings.ToString(),
+                    LogType.Exception.ToString(), new string[] { });
             }
             return lstReqTypes;
         }
@@ -525,9 +525,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                objErrorLog.LogError(ex, method: "RequestManager : GetRequestTypesAll", accountID: accountID,
-                    priority: LogPriority.Error.ToString(), module: ModuleType.Settings.ToString(),
-                    type: LogType.Exception.ToString(), parameters: new string[] { });
+                objErrorLog.LogError(ex, "RequestManager : GetRequestTypesAll", accountID,
+                    LogPriority.Error.ToString(), ModuleType.Settings.ToString(),
+                    LogType.Exception.ToString(), new string[] { });
             }
             return lstReqTypes;
         }

@@ -9,7 +9,7 @@ using System.Linq;
 using Cyvivik.eContracts365.UtilityManager;
 using System.Web;
 using Cyvivik.eContracts365.CacheManager;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 
 namespace Cyvivik.eContracts365.RequestManager
