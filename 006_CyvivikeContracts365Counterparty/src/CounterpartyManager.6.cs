@@ -14,7 +14,7 @@ using System.Web.UI.HtmlControls;
 using Cyvivik.eContracts365.TableEntities;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Table;
-using Cyvivik.eContracts365.StorageManager;
+using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.UtilityManager;
 using Cyvivik.eContracts365.ContractManager;
