@@ -14,7 +14,7 @@ using System.Xml.Serialization;
 using Cyvivik.eContracts365.CacheManager;
 using Cyvivik.eContracts365.UtilityManager;
 using LinqKit;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 
 namespace Cyvivik.eContracts365.CounterpartyManager
 {
