@@ -20,8 +20,6 @@ namespace Cyvivik.eContracts365.WorkflowManager
     public partial class WorkflowManager 
     {
      
-        TableStorageHandler objTableStorage;
-        eContracts365ErrorLog objErrorLog;
 
         /// <summary>
         /// Get a list that contains all filtered records.

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Xml.Serialization;
-using Cyvivik.eContracts365.AccountManager.AD;
 using Cyvivik.eContracts365.DocumentManager;
 using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.AccountManager;

@@ -1,9 +1,9 @@
-using Cyvivik.cyveRa.AccountManager;
-using Cyvivik.cyveRa.ErrorLogManager;
-using Cyvivik.cyveRa.General;
-using Cyvivik.cyveRa.StorageHandler;
-using Cyvivik.cyveRa.TableEntities;
-using Cyvivik.cyveRa.UtilityManager;
+using Cyvivik.eContracts365.AccountManager;
+using Cyvivik.eContracts365.ErrorLogManager;
+using Cyvivik.eContracts365.General;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.UtilityManager;
 using Microsoft.Azure;
 using Microsoft.WindowsAzure.Storage.Table;
 using System;
@@ -14,7 +14,7 @@ using System.Linq;
 using System.Web;
 using System.Xml.Serialization;
 
-namespace Cyvivik.cyveRa.WorkflowManager
+namespace Cyvivik.eContracts365.WorkflowManager
 {
     public partial class WorkflowManager
     {
@@ -94,7 +94,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
         }
         private string GenerateNotificationDescriptionTaskReminder(WorkflowTaskEntity task, string comment, string user = "")
         {
-            Cyvivik.cyveRa.AccountManager.AccountManager accountManagement = new Cyvivik.cyveRa.AccountManager.AccountManager();
+            Cyvivik.eContracts365.AccountManager.AccountManager accountManagement = new Cyvivik.eContracts365.AccountManager.AccountManager();
             // Each {…} placeholder is filled by a Replace call below. Renaming a token here
             // requires the same change in its Replace.
             string sb = @"<font color=""#656565"" face=""verdana"" size=""2"">The <b>{Task Title}</b> is pending.<br><br><table style=""padding:5px 0"" cellpadding=""0"" cellspacing=""0"" width=""100%""><tbody><tr><td style=""padding:5px 5px 3px 0px;color: #a6a6a6;font-size: 12px;"" align=""left"" width=""25%"">Task Due: </td><td width=""70%""> {Task Due Date}</td></tr><tr><td style=""padding:5px 5px 3px 0px;color: #a6a6a6;font-size: 12px;"" align=""left"" width=""25%"">Assigned by: </td><td width=""70%""> {Assigned By}</td></tr><tr><td style=""padding:5px 5px 3px 0px;color: #a6a6a6;font-size: 12px;"" align=""left"" width=""25%"">Comments : </td><td width=""70%""> {Notes}</td></tr></tbody></table><br><a target="""" title=""View Task Details"" href=""{Task URL}""><font color=""#44A6D8"">View Task Details</font></a></font>";
@@ -165,7 +165,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
 
         public Hashtable GetUserFromGroupAndUser(string accountID, string groupAndUser)
         {
-            Cyvivik.cyveRa.AccountManager.AccountManager accountManagement = new Cyvivik.cyveRa.AccountManager.AccountManager();
+            Cyvivik.eContracts365.AccountManager.AccountManager accountManagement = new Cyvivik.eContracts365.AccountManager.AccountManager();
             Hashtable ht = new Hashtable();
             try
             {
@@ -197,7 +197,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
                 // If a lookup throws, the error is logged and the names collected so far are still
                 // returned.
@@ -232,7 +232,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
                 // On failure the error is logged and null is returned, the same result as when the
                 // account has no settings.
@@ -263,7 +263,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
 
                 // The input entity is serialized to XML so that the log records what was being
@@ -433,7 +433,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
                 StringWriter SW = new StringWriter();
                 XmlSerializer XS = new XmlSerializer(workflowConfiguration.GetType());
@@ -458,7 +458,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
                 StringWriter SW = new StringWriter();
                 XmlSerializer XS = new XmlSerializer(workflowRuleEntity.GetType());
@@ -498,7 +498,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
 
                 this.objErrorLog.LogError(ex, "WorkflowManager : DeleteWorkflowConfiguration", accountID, Convert.ToString(LogPriority.Medium), Convert.ToString(ModuleType.Workflow), Convert.ToString(LogType.Service), new string[] { workflowid });
@@ -540,7 +540,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
 
                 this.objErrorLog.LogError(ex, "WorkflowManager : CheckWorkflowConfiguration", accountID, Convert.ToString(LogPriority.High), Convert.ToString(ModuleType.Workflow), Convert.ToString(LogType.Service), new string[] { workflowType, workflowtitle, workflowid });
@@ -586,7 +586,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    this.objErrorLog = new cyveRaErrorLog();
+                    this.objErrorLog = new eContracts365ErrorLog();
                 }
 
                 this.objErrorLog.LogError(ex, "WorkflowManager : GetWorkflowConfiguration", accountID, Convert.ToString(LogPriority.Medium), Convert.ToString(ModuleType.Workflow), Convert.ToString(LogType.Service), new string[] { workflowType, contractArea, businessArea });

@@ -2,25 +2,25 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Cyvivik.cyveRa.TableEntities;
-using Cyvivik.cyveRa.ContractManager;
-using Cyvivik.cyveRa.RequestManager;
-using Cyvivik.cyveRa.CounterpartyManager;
-using Cyvivik.cyveRa.DocumentManager;
-using Cyvivik.cyveRa.ErrorLogManager;
-using Cyvivik.cyveRa.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.ContractManager;
+using Cyvivik.eContracts365.RequestManager;
+using Cyvivik.eContracts365.CounterpartyManager;
+using Cyvivik.eContracts365.DocumentManager;
+using Cyvivik.eContracts365.ErrorLogManager;
+using Cyvivik.eContracts365.StorageHandler;
 using Microsoft.WindowsAzure.Storage.Table;
-using Cyvivik.cyveRa.UtilityManager;
-using Cyvivik.cyveRa.General;
-using Cyvivik.cyveRa.AccountManager;
+using Cyvivik.eContracts365.UtilityManager;
+using Cyvivik.eContracts365.General;
+using Cyvivik.eContracts365.AccountManager;
 using System.Web;
 using System.Collections;
-using Cyvivik.cyveRa.oAuthManager;
+using Cyvivik.eContracts365.oAuthManager;
 using System.Web.Configuration;
 using Microsoft.Azure;
 
 
-namespace Cyvivik.cyveRa.WorkflowManager
+namespace Cyvivik.eContracts365.WorkflowManager
 {
     public partial class WorkflowManager
     {
@@ -226,7 +226,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
                 if (Object == "Contracts")
                 {
                     ContractManager.ContractManager objContract = new ContractManager.ContractManager();
-                    contract = objContract.GetContractDetails(task.PartitionKey, "", ObjectID);
+                    contract = objContract.GetContractDetails(task.PartitionKey, "", ObjectID, "", "");
                     // The lookup result is used without a null check, so a missing contract throws
                     // here.
                     Title = Title.Replace("{Item Title}", contract.ContractTitle);
@@ -289,7 +289,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
                         if (SendSummary == "Yes" && document.ContractID != null && document.ContractID != "")
                         {
                             ContractManager.ContractManager objContract = new ContractManager.ContractManager();
-                            contract = objContract.GetContractDetails(task.PartitionKey, "", document.ContractID);
+                            contract = objContract.GetContractDetails(task.PartitionKey, "", document.ContractID, "", "");
                             if (contract != null)
                             {
                                 if (contract.SummeryBlobURL != null && contract.SummeryBlobURL != "")
@@ -339,7 +339,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
                         if (SendSummary == "Yes" && document.ContractID != null && document.ContractID != "")
                         {
                             ContractManager.ContractManager objContract = new ContractManager.ContractManager();
-                            contract = objContract.GetContractDetails(task.PartitionKey, "", document.ContractID);
+                            contract = objContract.GetContractDetails(task.PartitionKey, "", document.ContractID, "", "");
                             if (contract != null)
                             {
                                 if (contract.SummeryBlobURL != null && contract.SummeryBlobURL != "")
@@ -355,7 +355,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
                 {
                     // Request and amendment lookups are used without a null check, so a missing
                     // record throws on the next line.
-                    request = GetRequestDetails(task.PartitionKey, ObjectID);
+                    request = GetRequestDetails(task.PartitionKey, ObjectID, "");
                     Title = Title.Replace("{Item Title}", request.RequestTitle);
                     NotificationText = NotificationText.Replace("{Item Title}", HttpUtility.HtmlEncode(request.RequestTitle));
                     Title = Title.Replace("{Item URL}", request.RequestTitle);
@@ -627,7 +627,7 @@ namespace Cyvivik.cyveRa.WorkflowManager
             {
                 if (objErrorLog == null)
                 {
-                    objErrorLog = new cyveRaErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 // Failures are logged with high priority together with the workflow id and the
                 // assignee, and the caller receives null.
