@@ -225,7 +225,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 if (System.Web.HttpContext.Current != null)
                 {
                     ContractCache objCache = new ContractCache();
-                    List<ContractsEntity> ContractList = objCache.GetContractCache(accountID);
+                    List<ContractsEntity> ContractList = objCache.GetContractCache(accountID).ToList();
                     // A contract matches on its title as given or on the cleaned-up variant,
                     // either exactly or ignoring case. The filter is deferred and runs when the
                     // caller enumerates it.

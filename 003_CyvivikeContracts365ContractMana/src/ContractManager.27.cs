@@ -108,6 +108,23 @@ namespace Cyvivik.eContracts365.ContractManager
         #endregion 
         #endregion
 
+        /// <summary>
+        /// A search key holding a double quote is searched as one phrase.
+        /// </summary>
+        private bool SearchKeyContainsQuotes(string searchKey)
+        {
+            return searchKey.Contains("\"");
+        }
+
+        /// <summary>
+        /// Puts the most recently changed records first (the order that ties keep in the sorts
+        /// below, as in GlobalContractSearch).
+        /// </summary>
+        private IEnumerable<object> SortByMatchHistory(IEnumerable<object> contractList)
+        {
+            return contractList.OrderByDescending(c => c is ITableEntity ? ((ITableEntity)c).Timestamp : DateTimeOffset.MinValue);
+        }
+
         #region Sort By
         public IEnumerable<T> GetSortedContractList<T>(IEnumerable<T> contractList, string sortBy, bool isAsc, string furtherSortByProperty = null, bool furtherIsAsc = false) where T : ContractsEntity
         {
@@ -183,7 +200,7 @@ namespace Cyvivik.eContracts365.ContractManager
         public object GetSortInfo<T>(IEnumerable<T> contractList, string sortBy, string isAsc, string businessAreaPath, out string sortProperty, out string isAscProperty) where T : ContractsEntity
         {
             IEnumerable<object> ownContractList;
-            IEnumerable<T> otherContractList = contractList;
+            IEnumerable<object> otherContractList = contractList;
 
             sortProperty = sortBy;
             isAscProperty = isAsc;

@@ -98,7 +98,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         contracts = contracts.Where(p => searchKeyArr.Any(s => p.ContractIdGenerated.ToLower().Contains(s) || p.Summary.ToLower().Contains(s) || p.ContractNumber.ToLower().Contains(s) ||
                 p.Description.ToLower().Contains(s) || p.ContractingParty.ToLower().Contains(s) || p.Counterparty.ToLower().Contains(s) || p.Source.ToLower().Contains(s) ||
                 p.Department.ToLower().Contains(s) || p.Owner.ToLower().Contains(s) || p.Status.ToLower().Contains(s) || p.ContractExecution.ToLower().Contains(s) ||
-                p.ContractType.ToLower().Contains(s) || p.ContractValue.ToLower().Contains(s) || p.Role.ToLower().Contains(s) || p.Region.ToLower().Contains(s) ||
+                p.ContractType.ToLower().Contains(s) || p.ContractValue.ToString().ToLower().Contains(s) || p.Role.ToLower().Contains(s) || p.Region.ToLower().Contains(s) ||
                 p.Sowref.ToLower().Contains(s) || p.OSow.ToLower().Contains(s) || p.VendorCode.ToLower().Contains(s) || p.Sector.ToLower().Contains(s) ||
                 p.Parent.ToLower().Contains(s) || p.VersionNo.ToLower().Contains(s) || p.AmendmentIds.ToLower().Contains(s) || p.Zone.ToLower().Contains(s) ||
                 p.Renewal.ToLower().Contains(s) || p.ValueUnits.ToLower().Contains(s)));
@@ -109,7 +109,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         contracts = contracts.Where(p => p.ContractIdGenerated.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Summary.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ContractNumber.ToLower().Contains(searchKeyArr.First().ToLower()) ||
                 p.Description.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ContractingParty.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Counterparty.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Source.ToLower().Contains(searchKeyArr.First().ToLower()) ||
                 p.Department.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Owner.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Status.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ContractExecution.ToLower().Contains(searchKeyArr.First().ToLower()) ||
-                p.ContractType.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ContractValue.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Role.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Region.ToLower().Contains(searchKeyArr.First().ToLower()) ||
+                p.ContractType.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ContractValue.ToString().ToLower().Contains(searchKeyArr.First().ToLower()) || p.Role.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Region.ToLower().Contains(searchKeyArr.First().ToLower()) ||
                 p.Sowref.ToLower().Contains(searchKeyArr.First().ToLower()) || p.OSow.ToLower().Contains(searchKeyArr.First().ToLower()) || p.VendorCode.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Sector.ToLower().Contains(searchKeyArr.First().ToLower()) ||
                 p.Parent.ToLower().Contains(searchKeyArr.First().ToLower()) || p.VersionNo.ToLower().Contains(searchKeyArr.First().ToLower()) || p.AmendmentIds.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Zone.ToLower().Contains(searchKeyArr.First().ToLower()) ||
                 p.Renewal.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ValueUnits.ToLower().Contains(searchKeyArr.First().ToLower()));
@@ -121,7 +121,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         contracts = contracts.Where(p => searchKeyArr.All(s => p.ContractIdGenerated.ToLower().Contains(s) || p.Summary.ToLower().Contains(s) || p.ContractNumber.ToLower().Contains(s) ||
                 p.Description.ToLower().Contains(s) || p.ContractingParty.ToLower().Contains(s) || p.Counterparty.ToLower().Contains(s) || p.Source.ToLower().Contains(s) ||
                 p.Department.ToLower().Contains(s) || p.Owner.ToLower().Contains(s) || p.Status.ToLower().Contains(s) || p.ContractExecution.ToLower().Contains(s) ||
-                p.ContractType.ToLower().Contains(s) || p.ContractValue.ToLower().Contains(s) || p.Role.ToLower().Contains(s) || p.Region.ToLower().Contains(s) ||
+                p.ContractType.ToLower().Contains(s) || p.ContractValue.ToString().ToLower().Contains(s) || p.Role.ToLower().Contains(s) || p.Region.ToLower().Contains(s) ||
                 p.Sowref.ToLower().Contains(s) || p.OSow.ToLower().Contains(s) || p.VendorCode.ToLower().Contains(s) || p.Sector.ToLower().Contains(s) ||
                 p.Parent.ToLower().Contains(s) || p.VersionNo.ToLower().Contains(s) || p.AmendmentIds.ToLower().Contains(s) || p.Zone.ToLower().Contains(s) ||
                 p.Renewal.ToLower().Contains(s) || p.ValueUnits.ToLower().Contains(s)));

@@ -22,7 +22,7 @@ namespace Cyvivik.eContracts365.CacheManager
         private TableStorageHandler objTableStorage = new TableStorageHandler();
         private eContracts365ErrorLog objErrorLog = new eContracts365ErrorLog();
 
-        public List<ContractsEntity> GetContractCache(string accountID)
+        public IEnumerable<ContractsEntity> GetContractCache(string accountID)
         {
             List<ContractsEntity> lstContractsEntity = new List<ContractsEntity>();
             List<IContractsEntity> lstIContractsEntity = new List<IContractsEntity>();

@@ -10,7 +10,7 @@ namespace Cyvivik.eContracts365.TableEntities
     /// the old name will not fill it. When a row is read, any column missing from it keeps the
     /// constructor default.
     /// </summary>
-    public class ContractsEntity : TableEntity
+    public partial class ContractsEntity : TableEntity
     {
         /// <summary>
         /// String fields start as "", most Yes/No flags start as "No" and AlertsEnabled starts as
