@@ -270,5 +270,14 @@ namespace Cyvivik.eContracts365.ReportManager
             return tableEntityCollection;
         }
         #endregion
+
+        /// <summary>
+        /// True when one of the contract's ';'-separated Labels, trimmed and lower-cased, is in
+        /// labels (which the caller has trimmed and lower-cased).
+        /// </summary>
+        private static bool LabelsFilter(ContractsEntity contract, List<string> labels)
+        {
+            return !string.IsNullOrEmpty(contract.Labels) && contract.Labels.Split(';').Select(l => l.Trim().ToLower()).Any(l => labels.Contains(l));
+        }
     }
 }

@@ -49,17 +49,17 @@ namespace Cyvivik.eContracts365.ReportManager
               // uses RequestedForSignatureDate rather than a due date. ToList fixes the result so
               // the later filters work on one materialized set.
               iContractsEntity = iContractsEntity.Where(x => x.ContainsKey("Status") && x["Status"].StringValue != "Expired" && valueArr.Contains(x["Status"].StringValue)
-                  && ((x["ReviewWorkflow"] != null && x["ReviewWorkflow"].ObjectValue.ToString() == "In Progress" &&
+                  && ((x["ReviewWorkflow"] != null && x["ReviewWorkflow"].PropertyAsObject.ToString() == "In Progress" &&
                   x["ReviewReminderOption"] != null && !string.IsNullOrEmpty(x["ReviewReminderOption"].StringValue) &&
                   x["ReviewDueDate"] != null && ((x["ReviewReminderOption"].StringValue == "1" && x["ReviewDueDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-1).Date) ||
                   (x["ReviewReminderOption"].StringValue == "2" && x["ReviewDueDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-3).Date) ||
                   (x["ReviewReminderOption"].StringValue == "3" && x["ReviewDueDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-5).Date)))
-                  || (x["ApprovalWorkflow"] != null && x["ApprovalWorkflow"].ObjectValue.ToString() == "In Progress" &&
+                  || (x["ApprovalWorkflow"] != null && x["ApprovalWorkflow"].PropertyAsObject.ToString() == "In Progress" &&
                   x["ApprovalReminderOption"] != null && !string.IsNullOrEmpty(x["ApprovalReminderOption"].StringValue) &&
                   x["ApprovalDueDate"] != null && ((x["ApprovalReminderOption"].StringValue == "1" && x["ApprovalDueDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-1).Date) ||
                   (x["ApprovalReminderOption"].StringValue == "2" && x["ApprovalDueDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-3).Date) ||
                   (x["ApprovalReminderOption"].StringValue == "3" && x["ApprovalDueDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-5).Date)))
-                  || (x["SignatureWorkflow"] != null && x["SignatureWorkflow"].ObjectValue.ToString() == "In Progress" && x["RequestedForSignatureDate"] != null && 
+                  || (x["SignatureWorkflow"] != null && x["SignatureWorkflow"].PropertyAsObject.ToString() == "In Progress" && x["RequestedForSignatureDate"] != null && 
                   x["SignatureReminderOption"] != null && !string.IsNullOrEmpty(x["SignatureReminderOption"].StringValue) &&
                   ((x["SignatureReminderOption"].StringValue == "1" && x["RequestedForSignatureDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-1).Date) ||
                   (x["SignatureReminderOption"].StringValue == "2" && x["RequestedForSignatureDate"].DateTimeOffsetValue.Value.Date < dateVal.AddDays(-3).Date) ||
@@ -112,7 +112,7 @@ namespace Cyvivik.eContracts365.ReportManager
                               {
                                   containsLabel = true;
                                   // Labels are trimmed and lower-cased here so they can be
-                                  // compared with the lower-cased AssetLabels later.
+                                  // compared with the contract's lower-cased Labels later.
                                   labelsList.AddRange(currentColumns.Split(':').Last().Split('~').Where(x => !string.IsNullOrEmpty(x)).Select(x => x.Trim().ToLower()).ToList());
                                   break;
                               }
@@ -135,10 +135,10 @@ namespace Cyvivik.eContracts365.ReportManager
                                   switch (currentColumns.Split(':').Last())
                                   {
                                       case "1":
-                                          iContractsEntity = iContractsEntity.Where(x => (x["Status"].StringValue == "New" && (x["UntendedTerm"] == null || x["UntendedTerm"].ObjectValue.ToString() == "0"))).ToList();
+                                          iContractsEntity = iContractsEntity.Where(x => (x["Status"].StringValue == "New" && (x["UntendedTerm"] == null || x["UntendedTerm"].PropertyAsObject.ToString() == "0"))).ToList();
                                           break;
                                       case "2":
-                                          iContractsEntity = iContractsEntity.Where(x => (x["Status"].StringValue == "Drafting" && (x["UntendedTerm"] == null || x["UntendedTerm"].ObjectValue.ToString() == "0"))).ToList();
+                                          iContractsEntity = iContractsEntity.Where(x => (x["Status"].StringValue == "Drafting" && (x["UntendedTerm"] == null || x["UntendedTerm"].PropertyAsObject.ToString() == "0"))).ToList();
                                           break;
                                       case "3":
                                           iContractsEntity = iContractsEntity.Where(x => x["Status"].StringValue == "In Negotiation" || x["Status"].StringValue == "Negotiation Complete").ToList();
@@ -290,10 +290,10 @@ namespace Cyvivik.eContracts365.ReportManager
 
               if (containsLabel)
               {
-                  // The whole AssetLabels value, lower-cased, must equal one of the selected
+                  // The whole Labels value, lower-cased, must equal one of the selected
                   // labels. A contract whose labels hold several entries matches only if that
                   // exact combined text was selected.
-                  contractsEntity = contractsEntity.Where(contract => !string.IsNullOrEmpty(contract.AssetLabels) && labelsList.Contains(contract.AssetLabels.ToLower()));
+                  contractsEntity = contractsEntity.Where(contract => !string.IsNullOrEmpty(contract.Labels) && labelsList.Contains(contract.Labels.ToLower()));
               }
 
               // The permission filter applies only when a user is given. With no user, every

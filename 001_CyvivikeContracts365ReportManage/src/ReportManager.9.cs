@@ -257,7 +257,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 {
                     // A contract's Labels are split on ';', trimmed and lowercased, and one match
                     // with the filter list is enough.
-                    lmContractcustom = lmContractcustom.Where(x => (x.ContainsKey("Labels") && !string.IsNullOrEmpty(x.Labels.StringValue) && x.Labels.StringValue.Split(';').Select(a => a.Trim().ToLower()).Any(y=> LabelsLt.Contains(y))) ).ToList();
+                    lmContractcustom = lmContractcustom.Where(x => (!string.IsNullOrEmpty(x.Labels) && x.Labels.Split(';').Select(a => a.Trim().ToLower()).Any(y=> LabelsLt.Contains(y))) ).ToList();
                 }
 
                 #endregion

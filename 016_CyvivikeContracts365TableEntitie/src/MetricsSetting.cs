@@ -92,5 +92,14 @@ namespace Cyvivik.eContracts365.TableEntities
         public string Month { get; set; }
         public string MetricsType { get; set; }
         public string ManualAutomatic { get; set; }
+
+        /// <summary>
+        /// The values ManualAutomatic holds: a snapshot a user saved, or one the metrics job made.
+        /// </summary>
+        public enum ModeSnapshot
+        {
+            Manual,
+            Automatic
+        }
     }
 }

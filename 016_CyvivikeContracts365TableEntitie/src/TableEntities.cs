@@ -505,6 +505,14 @@ namespace Cyvivik.eContracts365.TableEntities
         public string Reviewers { get; set; }
         public string Approvers { get; set; }
         public string InRecycleBin { get; set; }
+        /// <summary>
+        /// True when the request is in the recycle bin (InRecycleBin "Yes"). Read-only, so it is
+        /// not a stored column.
+        /// </summary>
+        public bool? IsDeleted
+        {
+            get { return InRecycleBin == "Yes"; }
+        }
         public string CreatedBy { get; set; }
         public DateTime? Created { get; set; }
         public string ModifiedBy { get; set; }

@@ -92,9 +92,9 @@ namespace Cyvivik.eContracts365.ReportManager
                                     DateTime.TryParseExact(dates1[1], "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out dtToDate);
                                     DateTime DateVal = DateTime.Now;
 
-                                    // Date1 is compared against these midnight bounds, so any time
+                                    // The DateTime value is compared against these midnight bounds, so any time
                                     // of day on the "to" date falls after it.
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey(columnName) && x[columnName].Date1 >= dtFromDate && x[columnName].Date1 <= dtToDate && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateVal).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey(columnName) && x[columnName].DateTime >= dtFromDate && x[columnName].DateTime <= dtToDate && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateVal).ToList<IContractsEntity>();
 
                                 }
                                 else if (columnName == "Status" && f != "All" && f != "0")
@@ -108,7 +108,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                     // when it is the latest version. Either way it must also not
                                     // have ended yet. A contract with DocStatus but no "IsLatest"
                                     // key throws here.
-                                    iContractsEntities = iContractsEntities.Where(x => (x.ContainsKey("ContractStatus") && valueArr.Contains(x["ContractStatus"].StringValue) || (x.ContainsKey("DocStatus") && valueArr.Contains(x["DocStatus"].StringValue) && x["IsLatest"].BooleanValue == true)) && (x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now)).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => (x.ContainsKey("ContractStatus") && valueArr.Contains(x["ContractStatus"].StringValue) || (x.ContainsKey("DocStatus") && valueArr.Contains(x["DocStatus"].StringValue) && x["IsLatest"].BooleanValue == true)) && (x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now)).ToList<IContractsEntity>();
                                     break;
 
                                 }
@@ -122,42 +122,42 @@ namespace Cyvivik.eContracts365.ReportManager
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray();
                                     // A null stored value becomes "", which never matches because
                                     // empty entries were removed above.
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("CounterpartyNameID") && valueArr.Contains(x["CounterpartyNameID"].StringValue!=null ? x["CounterpartyNameID"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("CounterpartyNameID") && valueArr.Contains(x["CounterpartyNameID"].StringValue!=null ? x["CounterpartyNameID"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
                                 else if (columnName == "CompanyProfile" && f != "All" && f != "0")
                                 {
                                     valueArr = s.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray();
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("CompanyProfileID") && valueArr.Contains(x["CompanyProfileID"].StringValue != null ? x["CompanyProfileID"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("CompanyProfileID") && valueArr.Contains(x["CompanyProfileID"].StringValue != null ? x["CompanyProfileID"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
                                 else if (columnName == "Approvers" && f != "All" && f != "0")
                                 {
                                     valueArr = s.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray();
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("ApproverIDs") && x["ApproverIDs"] != null && valueArr.Contains(x["ApproverIDs"].StringValue != null ? x["ApproverIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("ApproverIDs") && x["ApproverIDs"] != null && valueArr.Contains(x["ApproverIDs"].StringValue != null ? x["ApproverIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
                                 else if (columnName == "Reviewers" && f != "All" && f != "0")
                                 {
                                     valueArr = s.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray();
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("ReviewerIDs") && x["ReviewerIDs"] != null && valueArr.Contains(x["ReviewerIDs"].StringValue != null ? x["ReviewerIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("ReviewerIDs") && x["ReviewerIDs"] != null && valueArr.Contains(x["ReviewerIDs"].StringValue != null ? x["ReviewerIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
                                 else if (columnName == "Signees" && f != "All" && f != "0")
                                 {
                                     valueArr = s.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray();
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("SigneeIDs") && valueArr.Contains(x["SigneeIDs"].StringValue != null ? x["SigneeIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("SigneeIDs") && valueArr.Contains(x["SigneeIDs"].StringValue != null ? x["SigneeIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
                                 else if (columnName == "ContractManagers" && f != "All" && f != "0")
                                 {
                                     valueArr = s.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray();
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("ContractManagerIDs") && x["ContractManagerIDs"] != null && valueArr.Contains(x["ContractManagerIDs"].StringValue != null ? x["ContractManagerIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("ContractManagerIDs") && x["ContractManagerIDs"] != null && valueArr.Contains(x["ContractManagerIDs"].StringValue != null ? x["ContractManagerIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
                                 else
@@ -167,7 +167,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                     // columns whose value has no " to ". It matches the raw,
                                     // untrimmed values exactly. Unlike the branches above, it does
                                     // not skip "All" or "0".
-                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey(columnName) && valueArr.Contains(x[columnName].StringValue) && x.ContainsKey("EndDate") && x["EndDate"].Date1 > DateTime.Now).ToList<IContractsEntity>();
+                                    iContractsEntities = iContractsEntities.Where(x => x.ContainsKey(columnName) && valueArr.Contains(x[columnName].StringValue) && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
                             }
