@@ -118,7 +118,140 @@ namespace Cyvivik.eContracts365.General
             }
             return lstChildren.Distinct().ToList();
         }
+
+        /// <summary>
+        /// The business area of that ID, or null if there is none or the read fails.
+        /// </summary>
+        public BusinessAreasEntity GetBusinessAreaDetails(string accountID, string businessAreaID)
+        {
+            BusinessAreasEntity objBusinessArea = null;
+            try
+            {
+                if (objTableStorage == null)
+                {
+                    objTableStorage = new TableStorageHandler();
+                }
+                CloudTable tblBusinessAreas = objTableStorage.GetTableReference("BusinessAreas");
+                tblBusinessAreas.CreateIfNotExists();
+                TableQuery<BusinessAreasEntity> query = new TableQuery<BusinessAreasEntity>().Where(TableQuery.CombineFilters(
+                    TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID), TableOperators.And,
+                    TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.Equal, businessAreaID)));
+                objBusinessArea = tblBusinessAreas.ExecuteQuery(query).FirstOrDefault();
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : GetBusinessAreaDetails", accountID, LogPriority.High.ToString(), ModuleType.BusinessArea.ToString(), LogType.Error.ToString(), businessAreaID);
+            }
+            return objBusinessArea;
+        }
+
+        /// <summary>
+        /// The path of the business area from its contract area down, names joined by " > "
+        /// ("Contract Area > Business Area"), as OwnerOfBusinessAreas stores it. "" if the area
+        /// is not found.
+        /// </summary>
+        public string GetBusinessAreaLocation(string accountID, string businessAreaID)
+        {
+            List<string> lstPath = new List<string>();
+            try
+            {
+                Dictionary<string, BusinessAreasEntity> areas = GetBusinessAreas(accountID).ToDictionary(a => a.RowKey);
+                string currentID = businessAreaID;
+                // The walk stops at the top ("0") or at a parent that is missing or seen already.
+                while (!string.IsNullOrEmpty(currentID) && currentID != "0" && areas.ContainsKey(currentID) && lstPath.Count <= areas.Count)
+                {
+                    BusinessAreasEntity area = areas[currentID];
+                    lstPath.Insert(0, area.BusinessAreaName);
+                    currentID = area.ParentBusinessAreaID == area.RowKey ? "" : area.ParentBusinessAreaID;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : GetBusinessAreaLocation", accountID, LogPriority.High.ToString(), ModuleType.BusinessArea.ToString(), LogType.Error.ToString(), businessAreaID);
+            }
+            return string.Join(" > ", lstPath);
+        }
+
+        /// <summary>
+        /// The contract areas: the top-level business areas (ParentBusinessAreaID "0").
+        /// </summary>
+        public IEnumerable<BusinessAreasEntity> GetContractAreas(string accountID)
+        {
+            IEnumerable<BusinessAreasEntity> areas = GetBusinessAreas(accountID);
+            return areas == null ? null : areas.Where(a => a.ParentBusinessAreaID == "0").ToList();
+        }
+
+        /// <summary>
+        /// The direct children of the business area of that ID ("0" gives the contract areas).
+        /// </summary>
+        public IEnumerable<BusinessAreasEntity> GetChildBusinessAreaByID(string accountID, string businessAreaID)
+        {
+            return new UtilityManager.UtilityManager().GetChildBusinessAreaByID(accountID, businessAreaID);
+        }
+
+        /// <summary>
+        /// Merges the business area over the stored row of that ID, whatever its current version.
+        /// </summary>
+        public void UpdateBusinessArea(string accountID, string businessAreaID, BusinessAreasEntity businessArea)
+        {
+            try
+            {
+                if (objTableStorage == null)
+                {
+                    objTableStorage = new TableStorageHandler();
+                }
+                businessArea.PartitionKey = accountID;
+                businessArea.RowKey = businessAreaID;
+                businessArea.ETag = "*";
+                objTableStorage.Merge("BusinessAreas", businessArea, true);
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : UpdateBusinessArea", accountID, LogPriority.High.ToString(), ModuleType.BusinessArea.ToString(), LogType.Error.ToString(), businessAreaID);
+            }
+        }
         #endregion
+
+        /// <summary>
+        /// Merges every row of the list into the table, whatever their current versions.
+        /// </summary>
+        public bool UpdateBulk<T>(string accountID, IEnumerable<T> entities, string tableName) where T : ITableEntity
+        {
+            try
+            {
+                if (objTableStorage == null)
+                {
+                    objTableStorage = new TableStorageHandler();
+                }
+                List<T> lstEntities = entities.ToList();
+                foreach (T entity in lstEntities)
+                {
+                    entity.ETag = "*";
+                }
+                return lstEntities.Count == 0 || objTableStorage.MergeBulk(tableName, lstEntities, true);
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : UpdateBulk", accountID, LogPriority.High.ToString(), ModuleType.General.ToString(), LogType.Error.ToString(), tableName);
+                return false;
+            }
+        }
 
         #region Products
         /// <summary>
@@ -238,7 +371,8 @@ namespace Cyvivik.eContracts365.General
         }
 
         /// <summary>
-        /// Merges the amendment over the stored row of that ID, whatever its current version.
+        /// Merges the amendment over the stored row of that ID, whatever its current version; false
+        /// if the write fails.
         /// </summary>
         public bool UpdateAmendment(string accountID, string amendmentID, AmendmentsEntity amendment)
         {
@@ -251,8 +385,7 @@ namespace Cyvivik.eContracts365.General
                 amendment.PartitionKey = accountID;
                 amendment.RowKey = amendmentID;
                 amendment.ETag = "*";
-                objTableStorage.Merge("Amendments", amendment, true);
-                return true;
+                return objTableStorage.Merge("Amendments", amendment, true) != null;
             }
             catch (Exception ex)
             {
@@ -268,8 +401,8 @@ namespace Cyvivik.eContracts365.General
 
         #region GlobalSettings
         /// <summary>
-        /// The account's global settings row; a new row with its defaults if none is stored yet,
-        /// null if the read fails.
+        /// The account's global settings row; if none is stored yet, a new row with its defaults
+        /// (PartitionKey and RowKey the account ID); null if the read fails.
         /// </summary>
         public GlobalSettingsEntity GetGlobalSettings(string accountID)
         {
@@ -283,7 +416,14 @@ namespace Cyvivik.eContracts365.General
                 CloudTable tblGlobalSettings = objTableStorage.GetTableReference("GlobalSettings");
                 tblGlobalSettings.CreateIfNotExists();
                 TableQuery<GlobalSettingsEntity> query = new TableQuery<GlobalSettingsEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID));
-                objGlobalSettings = tblGlobalSettings.ExecuteQuery(query).FirstOrDefault() ?? new GlobalSettingsEntity();
+                objGlobalSettings = tblGlobalSettings.ExecuteQuery(query).FirstOrDefault();
+                if (objGlobalSettings == null)
+                {
+                    // Not saved yet: the defaults, keyed as the settings page saves them.
+                    objGlobalSettings = new GlobalSettingsEntity();
+                    objGlobalSettings.PartitionKey = accountID;
+                    objGlobalSettings.RowKey = accountID;
+                }
             }
             catch (Exception ex)
             {
@@ -295,6 +435,242 @@ namespace Cyvivik.eContracts365.General
             }
             return objGlobalSettings;
         }
+
+        /// <summary>
+        /// Stores the settings row (PartitionKey and RowKey the account ID), replacing the stored
+        /// one; false if the write fails.
+        /// </summary>
+        public bool InsertOrUpdateGlobalSettings(GlobalSettingsEntity globalSettings)
+        {
+            try
+            {
+                if (objTableStorage == null)
+                {
+                    objTableStorage = new TableStorageHandler();
+                }
+                return objTableStorage.InsertOrUpdate("GlobalSettings", globalSettings, true) != null;
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : InsertOrUpdateGlobalSettings", globalSettings.PartitionKey, LogPriority.High.ToString(), ModuleType.GlobalSettings.ToString(), LogType.Error.ToString());
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The backup of that ID, or null.
+        /// </summary>
+        public BackupHistoryEntity GetBackupHistoryById(string accountID, string backupHistoryID)
+        {
+            return GetEntity<BackupHistoryEntity>(accountID, "BackupHistory", backupHistoryID);
+        }
         #endregion
+
+        #region ContractRoles and ContractRelationships
+        /// <summary>
+        /// All contract roles of the account; null if the read fails.
+        /// </summary>
+        public IEnumerable<ContractRoleEntity> GetContractsByRoleAll(string accountID)
+        {
+            return GetEntities<ContractRoleEntity>(accountID, "ContractRole");
+        }
+
+        /// <summary>
+        /// The contract role of that (internal) name, or null.
+        /// </summary>
+        public ContractRoleEntity GetContractRoleByRoleName(string accountID, string contractRoleName)
+        {
+            IEnumerable<ContractRoleEntity> roles = GetContractsByRoleAll(accountID);
+            return roles == null ? null : roles.FirstOrDefault(r => r.ContractRoleName == contractRoleName);
+        }
+
+        /// <summary>
+        /// Saves a contract role: an edit merges over the stored row of its RowKey, a new role is
+        /// inserted under a new RowKey.
+        /// </summary>
+        public void UpdateSettingContractRole(string accountID, ContractRoleEntity contractRole, bool isEdit)
+        {
+            try
+            {
+                if (objTableStorage == null)
+                {
+                    objTableStorage = new TableStorageHandler();
+                }
+                contractRole.PartitionKey = accountID;
+                if (isEdit)
+                {
+                    contractRole.ETag = "*";
+                    objTableStorage.Merge("ContractRole", contractRole, true);
+                }
+                else
+                {
+                    contractRole.RowKey = objTableStorage.GenerateRowKey();
+                    objTableStorage.InsertItem("ContractRole", contractRole, true);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : UpdateSettingContractRole", accountID, LogPriority.High.ToString(), ModuleType.Settings.ToString(), LogType.Error.ToString(), contractRole.ContractRoleName);
+            }
+        }
+
+        /// <summary>
+        /// The account's contract relationship types; null if the read fails.
+        /// </summary>
+        public IEnumerable<ContractRelationshipEntity> GetContractRelationships(string accountID)
+        {
+            return GetEntities<ContractRelationshipEntity>(accountID, "ContractRelationship");
+        }
+        #endregion
+
+        #region IntegrationSettings
+        /// <summary>
+        /// All integration settings of the account; null if the read fails.
+        /// </summary>
+        public IEnumerable<IntegrationSettingsEntity> GetIntegrationSettings(string accountID)
+        {
+            return GetEntities<IntegrationSettingsEntity>(accountID, "IntegrationSettings");
+        }
+
+        /// <summary>
+        /// The integration setting of that ID, or null.
+        /// </summary>
+        public IntegrationSettingsEntity GetIntegrationSettings(string accountID, string integrationID)
+        {
+            return GetEntity<IntegrationSettingsEntity>(accountID, "IntegrationSettings", integrationID);
+        }
+
+        /// <summary>
+        /// Inserts the setting under the keys it carries; false if the write fails.
+        /// </summary>
+        public bool InsertIntegrationSettings(IntegrationSettingsEntity integrationSettings)
+        {
+            return WriteIntegrationSettings(integrationSettings, false);
+        }
+
+        /// <summary>
+        /// Merges the setting over the stored row of its keys; false if the write fails.
+        /// </summary>
+        public bool UpdateIntegrationSettings(IntegrationSettingsEntity integrationSettings)
+        {
+            return WriteIntegrationSettings(integrationSettings, true);
+        }
+
+        private bool WriteIntegrationSettings(IntegrationSettingsEntity integrationSettings, bool isUpdate)
+        {
+            try
+            {
+                if (objTableStorage == null)
+                {
+                    objTableStorage = new TableStorageHandler();
+                }
+                if (isUpdate)
+                {
+                    integrationSettings.ETag = "*";
+                    return objTableStorage.Merge("IntegrationSettings", integrationSettings, true) != null;
+                }
+                return objTableStorage.InsertItem("IntegrationSettings", integrationSettings, true) != null;
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : " + (isUpdate ? "UpdateIntegrationSettings" : "InsertIntegrationSettings"), integrationSettings.PartitionKey, LogPriority.High.ToString(), ModuleType.Settings.ToString(), LogType.Error.ToString(), integrationSettings.RowKey);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Deletes the setting of that ID; nothing happens if there is none.
+        /// </summary>
+        public void DeleteIntegrationSettings(string accountID, string integrationID)
+        {
+            try
+            {
+                IntegrationSettingsEntity integrationSettings = GetIntegrationSettings(accountID, integrationID);
+                if (integrationSettings != null)
+                {
+                    objTableStorage.Delete("IntegrationSettings", integrationSettings, true);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : DeleteIntegrationSettings", accountID, LogPriority.High.ToString(), ModuleType.Settings.ToString(), LogType.Error.ToString(), integrationID);
+            }
+        }
+        #endregion
+
+        #region Milestones and Obligations
+        /// <summary>
+        /// Merges the milestone over the stored row of that ID, whatever its current version.
+        /// </summary>
+        public void UpdateMilestone(string accountID, string milestoneID, MilestonesEntity milestone)
+        {
+            milestone.PartitionKey = accountID;
+            milestone.RowKey = milestoneID;
+            UpdateBulk(accountID, new[] { milestone }, "Milestones");
+        }
+
+        /// <summary>
+        /// Merges the obligation over the stored row of that ID, whatever its current version.
+        /// </summary>
+        public void UpdateObligation(string accountID, string obligationID, ObligationsEntity obligation)
+        {
+            obligation.PartitionKey = accountID;
+            obligation.RowKey = obligationID;
+            UpdateBulk(accountID, new[] { obligation }, "Obligations");
+        }
+        #endregion
+
+        /// <summary>
+        /// All rows of the account in the table; null if the read fails.
+        /// </summary>
+        private IEnumerable<T> GetEntities<T>(string accountID, string tableName) where T : TableEntity, new()
+        {
+            IEnumerable<T> objEntities = null;
+            try
+            {
+                if (objTableStorage == null)
+                {
+                    objTableStorage = new TableStorageHandler();
+                }
+                CloudTable table = objTableStorage.GetTableReference(tableName);
+                table.CreateIfNotExists();
+                TableQuery<T> query = new TableQuery<T>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID));
+                objEntities = table.ExecuteQuery(query).ToList();
+            }
+            catch (Exception ex)
+            {
+                if (objErrorLog == null)
+                {
+                    objErrorLog = new eContracts365ErrorLog();
+                }
+                objErrorLog.LogError(ex, "General : GetEntities", accountID, LogPriority.High.ToString(), ModuleType.General.ToString(), LogType.Error.ToString(), tableName);
+            }
+            return objEntities;
+        }
+
+        /// <summary>
+        /// The row of the account with that RowKey, or null.
+        /// </summary>
+        private T GetEntity<T>(string accountID, string tableName, string rowKey) where T : TableEntity, new()
+        {
+            IEnumerable<T> objEntities = GetEntities<T>(accountID, tableName);
+            return objEntities == null ? null : objEntities.FirstOrDefault(e => e.RowKey == rowKey);
+        }
     }
 }
