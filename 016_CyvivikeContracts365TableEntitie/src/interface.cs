@@ -80,6 +80,7 @@ namespace Cyvivik.eContracts365.TableEntities
             ApprovalWorkflow = "";
             CCUsers = "";
             ApprovedBy = "";
+            AmendmentFinalized = "";
             AmendmentFinalizedBy = "";
             FunderOrAccountName = "";
             FunderOrAccountNumber = "";
