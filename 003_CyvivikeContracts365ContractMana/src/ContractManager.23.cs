@@ -76,7 +76,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         arryBAR = userDetail.BusinessAreaRead.Split(';').Select(x => x.Trim()).ToArray();
 
                         // Stage One (Get records based on Full Cotnrol Permission) - START--------------------------
-                        List<ContractsEntity> contractsFCP = contracts.Where(d => d.BusinessAreaOwners.Contains(userName) || d.FullControlPermissions.Contains(userName)).ToList();
+                        List<ContractsEntity> contractsFCP = contracts.Where(d => IsInUserList(d.BusinessAreaOwners, userName) || IsInUserList(d.FullControlPermissions, userName)).ToList();
 
                         // Set permission
                         contractsFCP.ForEach(d => d.Permission = "Manage");
@@ -93,7 +93,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         // Stage Two (Get records based on Read-Write Permission) - START------------------- 
                         if (contracts.Count() > 0)
                         {
-                            List<ContractsEntity> contractsRWP = contracts.Where(d => d.ReadWritePermissions.Contains(userName)).ToList();
+                            List<ContractsEntity> contractsRWP = contracts.Where(d => IsInUserList(d.ReadWritePermissions, userName)).ToList();
 
                             // Set permission
                             contractsRWP.ForEach(d => d.Permission = "Contribute");
@@ -112,7 +112,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         {
                             // Public contracts fall to View only when no stronger permission was
                             // found earlier for this user.
-                            List<ContractsEntity> contractsR = contracts.Where(d => d.ReadOnlyPermissions.Contains(userName) || d.IsPublic == "Yes").ToList();
+                            List<ContractsEntity> contractsR = contracts.Where(d => IsInUserList(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
 
                             // Set permission
                             contractsR.ForEach(d => d.Permission = "View");

@@ -257,11 +257,11 @@ namespace Cyvivik.eContracts365.ContractManager
 
                         // This first pass keeps only contracts where the user appears in some
                         // permission field, or contracts that are public.
-                        contracts = contracts.Where(d => d.ContractAreaAdministrators.Contains(userName) || d.BusinessAreaOwners.Contains(userName) || d.FullControlPermissions.Contains(userName) || d.ReadWritePermissions.Contains(userName) || d.ReadOnlyPermissions.Contains(userName) || d.IsPublic == "Yes").ToList();
+                        contracts = contracts.Where(d => IsInUserList(d.ContractAreaAdministrators, userName) || IsInUserList(d.BusinessAreaOwners, userName) || IsInUserList(d.FullControlPermissions, userName) || IsInUserList(d.ReadWritePermissions, userName) || IsInUserList(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
 
                         // Business area owners and full control holders get Manage. They are
                         // picked first so that a lower grant never overrides this one.
-                        var list = contracts.Where(d => d.BusinessAreaOwners.Contains(userName) || d.FullControlPermissions.Contains(userName)).ToList();
+                        var list = contracts.Where(d => IsInUserList(d.BusinessAreaOwners, userName) || IsInUserList(d.FullControlPermissions, userName)).ToList();
                         list.ForEach(d => d.Permission = "Manage");
                         if (list.Count() > 0)
                         {
@@ -278,7 +278,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         if (contracts.Count() > 0)
                         {
 
-                            list = contracts.Where(d => d.ReadWritePermissions.Contains(userName)).ToList();
+                            list = contracts.Where(d => IsInUserList(d.ReadWritePermissions, userName)).ToList();
                             list.ForEach(d => d.Permission = "Contribute");
                             if (list.Count() > 0)
                             {
@@ -294,7 +294,7 @@ namespace Cyvivik.eContracts365.ContractManager
 
                             // Public contracts fall to View only if no higher grant matched them
                             // earlier.
-                            list = contracts.Where(d => d.ReadOnlyPermissions.Contains(userName) || d.IsPublic == "Yes").ToList();
+                            list = contracts.Where(d => IsInUserList(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
                             list.ForEach(d => d.Permission = "View");
                             if (list.Count() > 0)
                             {
@@ -359,7 +359,7 @@ namespace Cyvivik.eContracts365.ContractManager
 
                     userName = user.UserName;
 
-                    var list = contracts.Where(d => d.FullControlPermissions.Contains(userName)).ToList();
+                    var list = contracts.Where(d => IsInUserList(d.FullControlPermissions, userName)).ToList();
                     list.ForEach(d => d.Permission = "Manage");
                     if (list.Count > 0)
                     {
@@ -373,7 +373,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     if (contracts.Count() > 0)
                     {
 
-                        list = contracts.Where(d => d.ReadWritePermissions.Contains(userName)).ToList();
+                        list = contracts.Where(d => IsInUserList(d.ReadWritePermissions, userName)).ToList();
                         list.ForEach(d => d.Permission = "Contribute");
                         if (list.Count > 0)
                         {
@@ -390,7 +390,7 @@ namespace Cyvivik.eContracts365.ContractManager
 
                         // Anything left that is read-only for the user or public gets View.
                         // Contracts matching none of the checks are left out of the result.
-                        list = contracts.Where(d => d.ReadOnlyPermissions.Contains(userName) || d.IsPublic == "Yes").ToList();
+                        list = contracts.Where(d => IsInUserList(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
                         list.ForEach(d => d.Permission = "View");
                         if (list.Count > 0)
                         {
