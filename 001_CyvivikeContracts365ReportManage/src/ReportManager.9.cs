@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.CacheManager;
-using Cyvivik.eContracts365.Utility;
+using Cyvivik.eContracts365.UtilityManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using System.Globalization;
 
@@ -257,7 +257,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 {
                     // A contract's Labels are split on ';', trimmed and lowercased, and one match
                     // with the filter list is enough.
-                    lmContractcustom = lmContractcustom.Where(x => (x.ContainsKey("Labels") && !string.IsNullOrEmpty(x.Labels.StringValue) && x.Labels.StringValue.Split(';').Select(a => a.Trim().ToLower()).Any(y=> LabelsLt.Contains(y))) ).ToList();
+                    lmContractcustom = lmContractcustom.Where(x => (!string.IsNullOrEmpty(x.Labels) && x.Labels.Split(';').Select(a => a.Trim().ToLower()).Any(y=> LabelsLt.Contains(y))) ).ToList();
                 }
 
                 #endregion

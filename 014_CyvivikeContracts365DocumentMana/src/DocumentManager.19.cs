@@ -15,7 +15,7 @@ using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Table;
 using Microsoft.WindowsAzure.Storage.Queue;
 using Microsoft.WindowsAzure.Storage.Blob;
-using Cyvivik.eContracts365.StorageHandler.oAuth;
+using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.oAuthManager;
 using System.Security.Cryptography;
 using System.Reflection;
@@ -24,7 +24,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml;
 using LinqKit;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Cyvivik.eContracts365.ContractManager;
 #endregion
 using System.Web.Hosting;

@@ -10,7 +10,7 @@ namespace Cyvivik.eContracts365.TableEntities
     /// the old name will not fill it. When a row is read, any column missing from it keeps the
     /// constructor default.
     /// </summary>
-    public class ContractsEntity : TableEntity
+    public partial class ContractsEntity : TableEntity
     {
         /// <summary>
         /// String fields start as "", most Yes/No flags start as "No" and AlertsEnabled starts as
@@ -418,6 +418,10 @@ namespace Cyvivik.eContracts365.TableEntities
 
 
         public string PreviousStatus { get; set; }
+        /// <summary>
+        /// The ;-separated mail IDs of the contract's owners, as DocumentManager.UpdateGlobalOwnerforContractFolder sets them.
+        /// </summary>
+        public string ShareMailIDs { get; set; }
         public string ShareWorkflow { get; set; }
         public string CloseOut { get; set; }
 
