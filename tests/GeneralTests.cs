@@ -1,0 +1,184 @@
+using System;
+using System.Linq;
+using Cyvivik.eContracts365.General;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Microsoft.WindowsAzure.Storage.Queue;
+using Xunit;
+
+namespace Cyvivik.eContracts365.Tests
+{
+    public class GeneralTests
+    {
+        static string NewAccount()
+        {
+            return Guid.NewGuid().ToString("N");
+        }
+
+        /// <summary>The first message on the relationaldata queue that holds all the texts, or null.</summary>
+        static string RelationalMessage(params string[] texts)
+        {
+            CloudQueue queue = new TableStorageHandler().GetCloudStorageAccount().CreateCloudQueueClient().GetQueueReference("relationaldata");
+            for (int i = 0; i < 20; i++)
+            {
+                foreach (CloudQueueMessage message in queue.GetMessages(32, TimeSpan.FromSeconds(2)))
+                {
+                    if (texts.All(t => message.AsString.Contains(t)))
+                        return message.AsString;
+                }
+            }
+            return null;
+        }
+
+        [Fact]
+        public void OrganisationsAreListedByNameAndAnUpdateKeepsTheirCreation()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            lookups.AddOrganisation(account, new OrganisationsEntity { OrganisationName = "Zeta", CreatedBy = "bea" });
+            lookups.AddOrganisation(account, new OrganisationsEntity { OrganisationName = "Acme", CreatedBy = "al" });
+            Assert.Equal(new[] { "Acme", "Zeta" }, lookups.GetOrganisations(account).Select(o => o.OrganisationName));
+
+            string acmeID = lookups.GetOrganisations(account).First().RowKey;
+            lookups.UpdateOrganisation(account, acmeID, new OrganisationsEntity { OrganisationName = "Acme Ltd", City = "Leeds" });
+            OrganisationsEntity acme = lookups.GetOrganisationDetail(account, acmeID);
+            Assert.Equal("Acme Ltd", acme.OrganisationName);
+            Assert.Equal("al", acme.CreatedBy);
+
+            lookups.DeleteOrganisation(account, acmeID);
+            Assert.Null(lookups.GetOrganisationDetail(account, acmeID));
+            Assert.Equal(new[] { "Zeta" }, lookups.GetOrganisations(account).Select(o => o.OrganisationName));
+        }
+
+        [Fact]
+        public void LegalEntityBringsItsCurrencyAndARenameIsSentToTheWorker()
+        {
+            string account = NewAccount();
+            string currency = "Crown " + account;
+            new TableStorageHandler().InsertItem("MasterCurrencies", new MasterCurrenciesEntity { PartitionKey = "Master", RowKey = account, Currency = currency, Abbreviation = "XCR" }, false);
+            var lookups = new LookupValuesManager();
+
+            lookups.AddLegalEntity(account, new LegalEntity { LegalEntityName = "North", DefaultCurrency = currency, CreatedBy = "bea" });
+            LegalEntity north = lookups.GetLegalEntityDetailByName(account, "North");
+            Assert.Equal(new[] { currency }, lookups.GetCurrencies(account).Select(c => c.Currency));
+
+            lookups.UpdateLegalEntity(account, north.RowKey, new LegalEntity { LegalEntityName = "North Ltd", DefaultCurrency = currency });
+            Assert.Equal("bea", lookups.GetLegalEntityDetail(account, north.RowKey).CreatedBy);
+            Assert.Single(lookups.GetCurrencies(account));
+            Assert.NotNull(RelationalMessage("<TenantID>" + account + "</TenantID>", "<NewLegalEntity>North Ltd</NewLegalEntity><OldLegalEntity>North</OldLegalEntity>"));
+        }
+
+        [Fact]
+        public void MilestoneTypesAreAddedRenamedAndDeletedInTheSettingsList()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            var lookups = new LookupValuesManager();
+
+            lookups.AddMilestoneType(account, "Payment", "bea");
+            lookups.AddMilestoneType(account, "Delivery", "bea");
+            Assert.Equal(new[] { "Delivery", "Payment" }, lookups.GetMilestoneTypes(account).Select(t => t.TypeName));
+            Assert.True(lookups.CheckMilestoneTypeExist(account, "", "payment"));
+
+            lookups.UpdateMilestoneType(account, "Payment", "Invoice", "al");
+            lookups.DeleteMilestoneType(account, "Delivery", "al");
+            Assert.Equal(new[] { "Invoice" }, lookups.GetMilestoneTypes(account).Select(t => t.TypeName));
+        }
+
+        [Fact]
+        public void BusinessAreasGiveTheirPathAndTheirChildrenByName()
+        {
+            string account = NewAccount();
+            var tsh = new TableStorageHandler();
+            tsh.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "ca", ParentBusinessAreaID = "0", BusinessAreaName = "Sales" }, false);
+            tsh.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "ba", ParentBusinessAreaID = "ca", BusinessAreaName = "Europe" }, false);
+            tsh.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "sub", ParentBusinessAreaID = "ba", BusinessAreaName = "France" }, false);
+
+            var general = new General.General();
+            Assert.Equal("Sales > Europe > France", general.GetBusinessAreaLocation(account, "sub"));
+            Assert.Equal("", general.GetBusinessAreaLocation(account, "none"));
+            Assert.Equal(new[] { "Europe", "France" }, general.GetChildBusinessAreaListByName(account, "Sales").OrderBy(n => n));
+            Assert.Equal(new[] { "Sales" }, general.GetContractAreas(account).Select(a => a.BusinessAreaName));
+        }
+
+        [Fact]
+        public void GlobalSettingsStartFromTheirDefaultsAndAreSaved()
+        {
+            string account = NewAccount();
+            var general = new General.General();
+            GlobalSettingsEntity settings = general.GetGlobalSettings(account);
+            Assert.Equal("Yes", settings.CreateCounterpartyContract);
+
+            settings.UpForRenewal = "30";
+            Assert.True(general.InsertOrUpdateGlobalSettings(settings));
+            Assert.Equal("30", general.GetGlobalSettings(account).UpForRenewal);
+        }
+
+        [Fact]
+        public void NotificationsStayUnviewedUntilTheUserOpensThem()
+        {
+            string account = NewAccount();
+            var notifications = new NotificationManager();
+            var record = new NotificationsEntity { UserID = "bea", NotificationTitle = "Contract signed" };
+            Assert.True(notifications.CreateNotification(account, record));
+            notifications.CreateNotification(account, new NotificationsEntity { UserID = "al", NotificationTitle = "Other user" });
+
+            Assert.Equal(new[] { "Contract signed" }, notifications.GetNotificationsUserUnViewed(account, "bea", 0, 0).Select(n => n.NotificationTitle));
+            Assert.True(notifications.UpdateNotificaionStatus(account, record.RowKey, "No"));
+            Assert.Empty(notifications.GetNotificationsUserUnViewed(account, "bea", 0, 0));
+            Assert.Equal("Yes", notifications.GetNotificationDetails(account, record.RowKey).UserViewed);
+        }
+
+        [Fact]
+        public void ContractAlertsGoToEnabledUsersWhoOptedInOnTheChannelsTheyKept()
+        {
+            string account = NewAccount();
+            var tsh = new TableStorageHandler();
+            tsh.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "u1", UserName = "Bea", EmailID = "bea@customer.test" }, false);
+            tsh.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "u2", UserName = "Al", EmailID = "al@customer.test" }, false);
+            tsh.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "u3", UserName = "Cy", EmailID = "cy@customer.test", IsEnabled = "No" }, false);
+            var notifications = new NotificationManager();
+            notifications.SaveUserAlerts(account, new UserAlertsEntity { RowKey = "u1", OwnershipAssigned = "Yes", OwnershipUpdate = "App Alert; Email Notification", Unsubscribe = "App Alert" });
+            notifications.SaveUserAlerts(account, new UserAlertsEntity { RowKey = "u2", OwnershipAssigned = "No", OwnershipUpdate = "App Alert", Unsubscribe = "App Alert" });
+            notifications.SaveUserAlerts(account, new UserAlertsEntity { RowKey = "u3", OwnershipAssigned = "Yes", OwnershipUpdate = "App Alert", Unsubscribe = "App Alert" });
+
+            var users = notifications.GetUsersToSendContractAlerts(account, "Bea; Al;Cy;Bea", "Contract Ownership Assigned", new ContractsEntity { RelatedRequestID = "" });
+            UserAlerts bea = Assert.Single(users);
+            Assert.Equal("u1", bea.UserID);
+            Assert.True(bea.SendAsNotification);
+            Assert.False(bea.SendAsEmail);
+        }
+
+        [Fact]
+        public void UserActivityIsListedForItsObjectAndItsUser()
+        {
+            string account = NewAccount();
+            var activity = new UserActivityManager();
+            activity.CreateUserActivity(account, new UserActivityEntity { ActionType = "Create", Object = "Contract", ObjectID = "c1", UserID = "bea", Activity = "Created contract" });
+            activity.CreateUserActivity(account, new UserActivityEntity { ActionType = "Update", Object = "Document", ObjectID = "d1", ParentObject = "Contract", ParentObjectID = "c1", UserID = "al", Activity = "Edited document" });
+            activity.CreateUserActivity(account, new UserActivityEntity { ActionType = "Create", Object = "Contract", ObjectID = "c2", UserID = "bea", Activity = "Other contract" });
+
+            Assert.Equal(new[] { "Created contract", "Edited document" }, activity.GetActivitiesForObject(account, "c1", "Contract", "all").Select(a => a.Activity).OrderBy(a => a));
+            Assert.Equal(new[] { "Created contract" }, activity.GetActivitiesForObject(account, "c1", "Contract", "Create").Select(a => a.Activity));
+            Assert.Equal(2, activity.GetUserActivities(account, "bea").Count());
+        }
+
+        [Fact]
+        public void IssuesAreResolvedAndDeleted()
+        {
+            string account = NewAccount();
+            var issues = new IssueManager();
+            var issue = new IssuesEntity { IssueName = "Late delivery", AssignTo = "bea", Resolved = "No", ResolvedDate = DateTime.UtcNow };
+            Assert.True(issues.CreateIssue(account, issue));
+            issues.CreateIssue(account, new IssuesEntity { IssueName = "Other", AssignTo = "al", Resolved = "No", ResolvedDate = DateTime.UtcNow });
+            Assert.Equal(new[] { "Late delivery" }, issues.GetIssuesByAssignedToStatus(account, "No", "bea").Select(i => i.IssueName));
+
+            Assert.True(issues.UpdateIssueStatus(account, issue.RowKey, "Yes"));
+            Assert.Equal(new[] { "Late delivery" }, issues.GetIssuesByResolvedStatus(account, "Yes").Select(i => i.IssueName));
+
+            Assert.True(issues.DeleteIssue(account, issue.RowKey));
+            Assert.Null(issues.GetIssueDetails(account, issue.RowKey));
+            Assert.False(issues.DeleteIssue(account, issue.RowKey));
+        }
+    }
+}
