@@ -18,7 +18,7 @@ namespace Cyvivik.eContracts365.UtilityManager
         /// <returns>return the sorted records</returns>
         public static List<T> OrderBy<T>(this IEnumerable<T> list, string sortExpression)
         {
-            return list.AsQueryable().OrderBy(sortExpression).ToList();
+            return DynamicQueryableExtensions.OrderBy(list.AsQueryable(), sortExpression).ToList();
         }
     }
 }
