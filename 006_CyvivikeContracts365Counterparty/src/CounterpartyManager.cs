@@ -201,9 +201,9 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                                 // catch block then returns the full account list.
                                 string field = GetFilterPropertyName(key);
                                 if (string.IsNullOrEmpty(temp))
-                                    temp = field + " = " + "\"" + value.Replace("\"", "\"\"") + "\"";
+                                    temp = field + " = " + "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                                 else
-                                    temp = temp + " OR " + field + " = " + "\"" + value.Replace("\"", "\"\"") + "\"";
+                                    temp = temp + " OR " + field + " = " + "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                             }
                         }
 
@@ -225,9 +225,9 @@ namespace Cyvivik.eContracts365.CounterpartyManager
 
                 if (!string.IsNullOrEmpty(finalQuery))
                 {
-                    // The string is parsed as a Dynamic LINQ predicate. Doubled quotes inside a
-                    // value form an escaped quote in its string literal, so a value cannot close
-                    // the literal early.
+                    // The string is parsed as a Dynamic LINQ predicate (System.Linq.Dynamic.Core,
+                    // whose string literals escape with a backslash). Backslashes and quotes inside
+                    // a value are escaped, so a value cannot close the literal early.
                     counterpartyList = counterpartyList.AsQueryable().Where(finalQuery);
                 }
 
@@ -301,9 +301,9 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                                 {
                                     string field = GetFilterPropertyName(key);
                                     if (string.IsNullOrEmpty(temp))
-                                        temp = field + " = " + "\"" + val.Replace("\"", "\"\"") + "\"";
+                                        temp = field + " = " + "\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                                     else
-                                        temp = temp + " OR " + field + " = " + "\"" + val.Replace("\"", "\"\"") + "\"";
+                                        temp = temp + " OR " + field + " = " + "\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                                 }
                             }
                         }

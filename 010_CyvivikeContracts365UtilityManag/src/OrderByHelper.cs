@@ -18,7 +18,9 @@ namespace Cyvivik.eContracts365.UtilityManager
         /// <returns>return the sorted records</returns>
         public static List<T> OrderBy<T>(this IEnumerable<T> list, string sortExpression)
         {
-            return list.AsQueryable().OrderBy(sortExpression).ToList();
+            // Named in full: inside this class a plain .OrderBy(string) binds to this method itself
+            // (the nearer extension scope), which recursed until the stack overflowed.
+            return DynamicQueryableExtensions.OrderBy(list.AsQueryable(), sortExpression).ToList();
         }
     }
 }
