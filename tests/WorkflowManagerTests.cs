@@ -17,6 +17,10 @@ namespace Cyvivik.eContracts365.Tests
 
         public WorkflowManagerTests()
         {
+            // Under Mono, System.Web's first use outside a request (HtmlEncode in the notifications) swaps in a
+            // configuration system that finds no settings, and the mail settings vanish: the scope makes that
+            // swap and puts the application's configuration back.
+            using (new WebRequestScope()) { }
             foreach (string name in new[] { "Ini", "Ann", "Bob", "Cat", "Dan" })
                 User(name);
             Alert("Contract Approval");
@@ -205,7 +209,7 @@ namespace Cyvivik.eContracts365.Tests
         public void RequestApprovalMarksTheRequestAndTellsTheApprover()
         {
             string request = Guid.NewGuid().ToString("N");
-            tables.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = request, RequestTitle = "Laptops " + account, Status = "New" }, false);
+            tables.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = request, RequestTitle = "Laptops " + tag, Status = "New" }, false);
 
             WorkflowEntity workflow = Start("Requests", request, "Request Approval", Stage(1, "Bob"));
 
