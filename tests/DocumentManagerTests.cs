@@ -168,6 +168,32 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void WordDocumentIsCopiedForCollaborationWithChangesTracked()
+        {
+            DocumentEntity doc = StoreDocument("lease.docx", WordDocument(Field("ContractTitle", "Contracts", "Lease")));
+            // The copy is made in the site's ExportedFiles folder: a site folder of the test's own, for this request.
+            string site = Path.Combine(Path.GetTempPath(), account);
+            Directory.CreateDirectory(Path.Combine(site, "ExportedFiles"));
+            string url;
+            AppDomain.CurrentDomain.SetData(".appPath", site + "/");
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            try
+            {
+                using (new WebRequestScope())
+                    url = manager.SaveDocumentInBlobForCollaboration(account, doc.RowKey);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.SetData(".appPath", null);
+                AppDomain.CurrentDomain.SetData(".appVPath", null);
+            }
+
+            Assert.EndsWith("/documents-collaboration/lease_" + account + "_" + doc.RowKey + ".docx", url);
+            using (var word = WordprocessingDocument.Open(new BlobStorageHandler().GetFileFromPath("documents-collaboration/" + url.Split('/').Last()), false))
+                Assert.NotNull(word.MainDocumentPart.DocumentSettingsPart.Settings.GetFirstChild<TrackRevisions>());
+        }
+
+        [Fact]
         public void SharedDocumentIsMailedToEachCollaboratorWithTheirCode()
         {
             AddAlert("External Share", "{Item Title} shared by {Shared By}", "<p>Dear {User Name}, see {Task URL} until {Valid till date}. {Comment}</p>");
