@@ -352,6 +352,19 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void DocumentSentForSignatureThroughRightSignatureIsFoundByItsGuid()
+        {
+            DocumentEntity doc = StoreDocument("lease.pdf", Encoding.UTF8.GetBytes("%PDF lease"));
+
+            string[] sent = manager.SendDocumentForSignature("rs-key", account, doc.RowKey, doc.DocumentUrl, "Please sign", "lease", "bob@partner.test", "", "5");
+            Assert.Equal("OK", sent[0]);
+            XElement details = new RightSignatureAPI("rs-key").GetDocumentDetails(sent[1]).Root;
+            Assert.Equal(new[] { "pending", "lease.pdf", "bob@partner.test" }, new[] { (string)details.Element("state"), (string)details.Element("original-filename"), details.Descendants("email").Single().Value });
+            // The service refuses a request without an API key.
+            Assert.Equal("Fail", manager.SendDocumentForSignature("", account, doc.RowKey, doc.DocumentUrl, "", "", "bob@partner.test", "", "5")[0]);
+        }
+
+        [Fact]
         public void SignatureRequestsAreFoundByDocumentAndStatus()
         {
             manager.AddDocumentSendForSignature(account, new DocumentInSignature { PartitionKey = account, RowKey = "env1", DocumentID = "d1", Status = "In Progress" });
