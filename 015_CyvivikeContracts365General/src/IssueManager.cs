@@ -229,10 +229,8 @@ namespace Cyvivik.eContracts365.General
                 if (objTableStorage == null) { objTableStorage = new TableStorageHandler(); }
                 // Only the keys and Resolved are set on this new entity, so the merge targets just
                 // the status of the existing issue.
-                IssuesEntity objIssues = new IssuesEntity();
-                objIssues.PartitionKey = accountID;
-                objIssues.RowKey = issueID;
-                objIssues.Resolved = status;
+                DynamicTableEntity objIssues = new DynamicTableEntity(accountID, issueID);
+                objIssues.Properties["Resolved"] = new EntityProperty(status);
                 // The "*" ETag makes the merge unconditional, so it overwrites whatever version is
                 // stored without a concurrency check.
                 objIssues.ETag = "*";
