@@ -1,7 +1,5 @@
 using System;
-using System.Configuration;
 using System.IO;
-using System.Reflection;
 using System.Web;
 using System.Web.Configuration;
 
@@ -18,9 +16,7 @@ namespace Cyvivik.eContracts365.Tests
         {
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
             try { WebConfigurationManager.AppSettings.Get("StorageName"); } catch (NullReferenceException) { }
-            Type client = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, Activator.CreateInstance(client, true));
+            AppConfigAttribute.Restore();
         }
 
         public void Dispose()
