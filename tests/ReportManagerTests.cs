@@ -55,6 +55,173 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void RenewalAndExpiryReportsTakeTheirDateBounds()
+        {
+            DateTime now = DateTime.UtcNow;
+            Contract("soon", "Active", c => { c.IsFinalized = "Yes"; c.RenewalDate = now.AddDays(20); c.EndDate = now.AddDays(30); c.IsRenewed = "No"; c.ContractType = "NDA"; });
+            Contract("renewed", "Active", c => { c.IsFinalized = "Yes"; c.RenewalDate = now.AddDays(200); c.LastRenewedDate = now.AddDays(-5); c.EndDate = now.AddDays(400); c.IsRenewed = "Yes"; });
+            Contract("ended", "Expired", c => { c.IsFinalized = "Yes"; c.RenewalDate = now.AddDays(-40); c.EndDate = now.AddDays(-10); c.ContractType = "NDA"; });
+            Contract("open", "Drafting", c => c.EndDate = now.AddDays(30));
+
+            Assert.Equal(new[] { "soon" }, reports.GetContractUpcomingRenewalReports(account, "", null, null, now, now.AddDays(60), "").Select(c => c.RowKey));
+            Assert.Equal(new[] { "renewed" }, reports.GetContractUpcomingRenewalReports(account, "Yes", now.AddDays(-7), now, null, null, "Status:Active").Select(c => c.RowKey));
+
+            Assert.Equal(new[] { "ended", "renewed", "soon" }, reports.GetRenewalandExpirationsContractSummary(account, "Sales", "", "").Select(c => c.RowKey).OrderBy(k => k));
+            string window = now.AddDays(-1).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture) + " to " + now.AddDays(60).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            Assert.Equal(new[] { "soon" }, reports.GetRenewalandExpirationsContractSummary(account, "", "", "EndDate:" + window).Select(c => c.RowKey));
+            Assert.Equal(new[] { "soon" }, reports.GetRenewalandExpirationsContractSummary(account, "", "", "ContractType:NDA~Lease").Select(c => c.RowKey));
+        }
+
+        [Fact]
+        public void FinancialReportTakesTransactionTypesAndTheValueRange()
+        {
+            Contract("buy", "Active", c => { c.TransactionType = "Buy"; c.ContractValue = 500; });
+            Contract("sell", "Active", c => { c.TransactionType = "Sell"; c.ContractValue = 5000; });
+            Contract("lease", "Active", c => { c.TransactionType = "Lease"; c.ContractValue = 12000; c.ContractCurrency = "EUR"; });
+
+            Assert.Equal(new[] { "buy", "sell" }, reports.GetContractFinancialReport(account, "Buy,Sell", 0, 0, "").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "lease", "sell" }, reports.GetContractFinancialReport(account, "", 5000, 12000, "").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "lease" }, reports.GetContractFinancialReport(account, "", 1000, 0, "ContractCurrency:EUR").Select(c => c.RowKey));
+        }
+
+        [Fact]
+        public void MilestoneReportsKeepTheAreasContractsAndTheDelayedOnes()
+        {
+            Contract("a", "Active");
+            Contract("b", "Active", c => c.BusinessAreaPath = "Legal");
+            Contract("draft", "New", c => c.IsDraft = "Yes");
+            Action<string, string, int, string, string> milestone = (key, contract, days, completed, owner) =>
+                tsh.InsertItem("Milestones", new MilestonesEntity { PartitionKey = account, RowKey = key, ContractID = contract, MilestoneDate = DateTime.UtcNow.AddDays(days), MilestoneCompleted = completed, MilestoneStatus = "Open", MilestoneOwner = owner }, false);
+            milestone("late", "a", -3, "No", "Bea Smith");
+            milestone("next", "a", 10, "No", "Al");
+            milestone("done", "b", -3, "Yes", "Al");
+            milestone("drafted", "draft", -3, "No", "Al");
+
+            Assert.Equal(new[] { "late", "next" }, reports.GetMilestoneSummaryReportWithBusinessArea(account, "Sales", "").Select(m => m.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "late" }, reports.GetMilestoneSummaryReportWithBusinessArea(account, "", "Delayed:Yes").Select(m => m.RowKey));
+            Assert.Equal(new[] { "done", "next" }, reports.GetMilestoneSummaryReportWithBusinessArea(account, "All", "Delayed:No").Select(m => m.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "late" }, reports.GetMilestoneSummaryReportWithBusinessArea(account, "", "MilestoneOwner:Bea").Select(m => m.RowKey));
+            Assert.Empty(reports.GetMilestoneSummaryReportWithBusinessArea(account, "", "Milestone Date:Open"));
+
+            Assert.Equal(4, reports.GetMilestoneSummary(account, "MilestoneStatus:Open~All").Count());
+            Assert.Equal(new[] { "done" }, reports.GetMilestoneSummary(account, "MilestoneCompleted:Yes").Select(m => m.RowKey));
+        }
+
+        [Fact]
+        public void ObligationReportKeepsTheAreasContractsAndTheCatalogFilters()
+        {
+            Contract("a", "Active");
+            Contract("b", "Active", c => c.BusinessAreaPath = "Legal");
+            Action<string, string, string, int, string> obligation = (key, contract, text, days, status) =>
+                tsh.InsertItem("Obligations", new ObligationsEntity { PartitionKey = account, RowKey = key, ContractID = contract, ObligationText = text, DueDate = DateTime.UtcNow.AddDays(days), ObligationStatus = status, ObligationOwner = "Bea" }, false);
+            obligation("fee", "a", "Pay fee", -2, "Pending");
+            obligation("report", "a", "Send report", 5, "Pending");
+            obligation("audit", "b", "Audit", -2, "Complete");
+            tsh.InsertItem("ObligationCatalog", new ObligationCatalogEntity { PartitionKey = account, RowKey = "c1", ObligationText = "Pay fee", ObligationAmount = 250, ObligationTransactionType = "Payable" }, false);
+
+            Assert.Equal(new[] { "fee", "report" }, reports.GetObligationSummaryReportWithBusinessArea(account, "Sales", "").Select(o => o.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "fee" }, reports.GetObligationSummaryReportWithBusinessArea(account, "", "Delayed:Yes").Select(o => o.RowKey));
+            Assert.Equal(new[] { "fee" }, reports.GetObligationSummaryReportWithBusinessArea(account, "", "FinancialAvailable:Yes").Select(o => o.RowKey));
+            Assert.Equal(new[] { "audit", "report" }, reports.GetObligationSummaryReportWithBusinessArea(account, "", "FinancialAvailable:No").Select(o => o.RowKey).OrderBy(k => k));
+            Assert.Empty(reports.GetObligationSummaryReportWithBusinessArea(account, "", "TransactionType:Receivable"));
+        }
+
+        [Fact]
+        public void CounterpartyReportsTakeTheFilterGroups()
+        {
+            Action<string, string, string, string> counterparty = (key, name, type, status) =>
+                tsh.InsertItem("Counterparty", new CounterpartyEntity { PartitionKey = account, RowKey = key, CounterpartyName = name, CounterpartyType = type, Status = status }, false);
+            counterparty("1", "Acme", "Supplier", "Active");
+            counterparty("2", "Globex", "Customer", "Active");
+            counterparty("3", "Initech", "Supplier", "Inactive");
+            tsh.InsertItem("CounterpartyContacts", new CounterpartyContactEntity { PartitionKey = account, RowKey = "k1", CounterpartyID = "1" }, false);
+
+            Assert.Equal(new[] { "1", "3" }, reports.GetCounterpartySummary(account, "CounterpartyType:Supplier").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "1" }, reports.GetCounterpartySummary(account, "CounterpartyType:Supplier~Customer;Status:Active~0;CounterpartyName:Acme").Select(c => c.RowKey));
+            Assert.Equal(3, reports.GetCounterpartySummary(account, "Status:All").Count());
+            Assert.Equal(new[] { "k1" }, reports.GetCounterpartyContactsAll(account, "CounterpartyID:1~2").Select(c => c.RowKey));
+        }
+
+        [Fact]
+        public void WorkflowAndTodoActivityReportsTakeTheirFilters()
+        {
+            Action<string, string, string, DateTime> workflow = (key, type, status, created) =>
+                tsh.InsertItem("Workflows", new WorkflowEntity { PartitionKey = account, RowKey = key, WorkflowType = type, Status = status, BusinessAreaPath = "Sales", StartDate = created }, false);
+            workflow("w1", "Contract Approval", "In Progress", new DateTime(2024, 5, 31, 18, 0, 0, DateTimeKind.Utc));
+            workflow("w2", "Document Review", "Completed", new DateTime(2024, 6, 1, 9, 0, 0, DateTimeKind.Utc));
+            workflow("w3", "Document Review", "In Progress", new DateTime(2024, 7, 1, 9, 0, 0, DateTimeKind.Utc));
+
+            Assert.Equal(new[] { "w1", "w3" }, reports.GetWorkflowActivitySummary(account, "Sales", "", "Status:In Progress~0").Select(w => w.RowKey));
+            Assert.Equal(new[] { "w1", "w2" }, reports.GetWorkflowActivitySummary(account, "", "", "StartDate:05/01/2024 to 06/01/2024").Select(w => w.RowKey));
+            Assert.Equal(new[] { "w3" }, reports.GetWorkflowActivitySummary(account, "", "", "WorkflowType:Document Review;Status:In Progress").Select(w => w.RowKey));
+            Assert.Null(reports.GetWorkflowActivitySummary(account, "", "", "Workflow Type:Document Review"));
+
+            Action<string, string, string> todo = (key, type, status) =>
+                tsh.InsertItem("Todos", new TodosEntity { PartitionKey = account, RowKey = key, TodoType = type, Status = status }, false);
+            todo("t1", "Review", "Pending");
+            todo("t2", "Sign", "Pending");
+            todo("t3", "Review", "Done");
+            Assert.Equal(new[] { "t1", "t2" }, reports.GetContractActivityReport(account, "Review,Sign,", "Pending").Select(t => t.RowKey));
+            Assert.Equal(new[] { "t1", "t3" }, reports.GetContractActivityReport(account, "Review", "").Select(t => t.RowKey));
+        }
+
+        [Fact]
+        public void RequestSummaryLeavesOutDeletedRequestsAndTakesTheStage()
+        {
+            Action<string, string, string, string> request = (key, status, assignedTo, inBin) =>
+                tsh.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = key, Status = status, AssignedTo = assignedTo, BusinessAreaPath = "Sales", RequestType = "NDA", InRecycleBin = inBin, CreatedBy = "Cy" }, false);
+            request("r1", "New", "Bea Smith", "No");
+            request("r2", "Completed", "Al", "No");
+            request("r3", "New", "Al", "Yes");
+
+            Assert.Equal(new[] { "r1", "r2" }, reports.GetRequestSummary(account, "Sales", "", "", "").Select(r => r.RowKey));
+            Assert.Equal(new[] { "r1" }, reports.GetRequestSummary(account, "", "", "", "PendingRequests").Select(r => r.RowKey));
+            Assert.Equal(new[] { "r2" }, reports.GetRequestSummary(account, "", "", "AssignedTo:Al;RequestType:NDA", "").Select(r => r.RowKey));
+
+            string al = User("Al");
+            Assert.Equal(new[] { "r2" }, reports.GetRequestSummary(account, "", al, "", "").Select(r => r.RowKey));
+        }
+
+        [Fact]
+        public void PipelineReportTakesThePendingActivityAndTheDuration()
+        {
+            DateTime start = DateTime.UtcNow.AddDays(-10);
+            Contract("approving", "Awaiting Approval", c => { c.ApprovalWorkflow = "In Progress"; c.StartDate = start; c.EndDate = start.AddDays(100); });
+            Contract("reviewing", "Awaiting Review", c => { c.StartDate = start; c.EndDate = start.AddDays(1000); });
+            Contract("signing", "Approved", c => c.Labels = "Urgent");
+            Contract("idle", "New");
+            tsh.InsertItem("Workflows", new WorkflowEntity { PartitionKey = account, RowKey = "w", WorkflowType = "Document Review", Status = "Stopped", ParObjectID = "reviewing" }, false);
+            tsh.InsertItem("DocumentInSignature", new DocumentInSignature { PartitionKey = account, RowKey = "s", Status = "In Progress", ContractID = "signing" }, false);
+
+            Func<string, string[]> pipeline = filter => reports.GetPipelineContractSummary(account, "Sales", "", filter).Select(c => c.RowKey).OrderBy(k => k).ToArray();
+            Assert.Equal(new[] { "approving", "idle", "reviewing", "signing" }, pipeline(""));
+            Assert.Equal(new[] { "approving", "reviewing", "signing" }, pipeline("PendingActivity:Any"));
+            Assert.Equal(new[] { "reviewing" }, pipeline("PendingActivity:ReviewWorkflow"));
+            Assert.Equal(new[] { "signing" }, pipeline("PendingActivity:SignatureWorkflow"));
+            Assert.Equal(new[] { "approving" }, pipeline("Duration:1"));
+            Assert.Equal(new[] { "signing" }, pipeline("Labels:urgent"));
+            Assert.Equal(new[] { "idle" }, pipeline("Status:New~Cancelled"));
+        }
+
+        [Fact]
+        public void CycleTimeReportsTakeActionsCategoriesAndContractFilters()
+        {
+            Action<string, string, string> activity = (key, action, category) =>
+                tsh.InsertItem("ContractActivities", new ContractActivitiesEntity { PartitionKey = account, RowKey = key, Action = action, ItemCategory = category }, false);
+            activity("1", "Created", "Contract");
+            activity("2", "Approved", "Contract");
+            activity("3", "Approved", "Request");
+            Assert.Equal(new[] { "1", "2" }, reports.GetCycleTimePipeline(account, "Created;Approved", "Contract").Select(a => a.RowKey));
+            Assert.Equal(new[] { "3" }, reports.GetCycleTimePipeline(account, "", "Request").Select(a => a.RowKey));
+
+            Contract("small", "Active", c => c.ContractValue = 1000);
+            Contract("large", "Active", c => c.ContractValue = 9000);
+            Contract("binned", "Active", c => { c.ContractValue = 1000; c.InRecycleBin = "Yes"; });
+            Assert.Equal(new[] { "small" }, reports.getCycleTimeContracts(account, "Sales", "ContractValue:500~1000", "").Select(c => c.RowKey));
+            Assert.Equal(new[] { "large", "small" }, reports.getCycleTimeContracts(account, "", "Status:Active", "").Select(c => c.RowKey).OrderBy(k => k));
+        }
+
+        [Fact]
         public void SavedReportsAreCreatedFoundUpdatedAndDeleted()
         {
             var saved = new UserSavedReportsEntity { ReportFor = "Contracts", ReportName = "Q1 Report", CreatedBy = "bea", ParentReportName = "Contract Summary", ReportQuery = "Status:New" };
