@@ -222,6 +222,50 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AutomaticMetricsSnapshotHoldsTheSettingsComponents()
+        {
+            var metrics = new Metrics();
+            Assert.True(metrics.SaveMetricsSetting(account, new MetricsSettingEntity { MetricsType = "Status Metrics", SnapshotReportingperiod = "This Year",
+                Components = "<Components><Component><Left>ByStatus</Left><Right>ByType</Right></Component></Components>" }));
+            Assert.True(metrics.SaveMetricsSetting(account, new MetricsSettingEntity { MetricsType = "Financial Metrics", Components = "<Components />" }));
+            Assert.True(metrics.SaveComponent(account, new MetricsComponents { ComponentName = "ByStatus", FilterOption = "ContractType:Pie", NoOfResults = "5" }));
+            Assert.True(metrics.SaveComponent(account, new MetricsComponents { ComponentName = "ByType" }));
+            Assert.True(metrics.SaveComponent(account, new MetricsComponents { ComponentName = "ByStatus", NoOfResults = "3" }));
+            Assert.True(metrics.SaveMetricsSummary(account, new MetricsSummary { Summary = "Counts:ByStatus," }));
+
+            metrics.AutomaticSnapShot(account, "Bea Smith");
+            MetricsSnapshots snapshot = metrics.GetMetricsSnapshots(account).Single();
+            Assert.Equal("Automatic", snapshot.ManualAutomatic);
+            Assert.StartsWith("eContracts_AutomaticSnap_" + account + "_BeaSmith_", snapshot.FileName);
+            var xml = System.Xml.Linq.XDocument.Parse(snapshot.SnapshotUrl);
+            Assert.Equal(new[] { "Status Metrics", "Summary Metrics" }, xml.Root.Elements("Metrics").Select(m => (string)m.Element("Name")));
+            var byStatus = xml.Root.Elements("Metrics").First().Elements("Component").Single(c => (string)c.Element("CompName") == "ByStatus");
+            Assert.Equal("Pie", (string)byStatus.Element("ChartType"));
+            Assert.Equal("3", (string)byStatus.Element("NoOfResults"));
+            Assert.Equal(new DateTime(DateTime.UtcNow.Year, 1, 1).ToString(), (string)byStatus.Element("StartDate"));
+            Assert.NotNull(metrics.GetMetricsSummary(account).Single().LastSnapshotDate);
+
+            Assert.True(metrics.DeleteSnapshotsDetail(account, snapshot.RowKey));
+            Assert.Null(metrics.GetSnapshotsDetail(account, snapshot.RowKey));
+        }
+
+        [Fact]
+        public void MetricsCountTheAreasTheUsersAndTheFinalizedItems()
+        {
+            var metrics = new Metrics();
+            Contract("signed", "Active", c => { c.IsFinalized = "Yes"; c.ContractManagers = "Bea Smith; Al"; });
+            Contract("drafting", "Drafting", c => { c.BusinessAreaPath = "Legal"; c.Approvers = "bea smith"; });
+            Contract("draft", "New", c => { c.IsDraft = "Yes"; c.ContractManagers = "Bea Smith"; });
+            tsh.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = "r", AssignedTo = "Bea Smith", BusinessAreaPath = "Sales" }, false);
+
+            Assert.Equal(new[] { "signed" }, metrics.GetContractsMetrics(account, true, "", "", "").Select(c => c.RowKey));
+            Assert.Equal(new[] { "drafting" }, metrics.GetContractsMetrics(account, false, "", "Legal", "Al").Select(c => c.RowKey));
+            Assert.Equal(new[] { "drafting", "signed" }, metrics.GetContractsMetrics(account, null, "", "", "Bea Smith").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "r" }, metrics.GetRequestMetrics(account, "", "", "bea smith").Select(r => r.RowKey));
+            Assert.Empty(metrics.GetRequestMetrics(account, "", "Legal", ""));
+        }
+
+        [Fact]
         public void SavedReportsAreCreatedFoundUpdatedAndDeleted()
         {
             var saved = new UserSavedReportsEntity { ReportFor = "Contracts", ReportName = "Q1 Report", CreatedBy = "bea", ParentReportName = "Contract Summary", ReportQuery = "Status:New" };

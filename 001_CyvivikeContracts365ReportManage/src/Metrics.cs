@@ -1310,7 +1310,7 @@ namespace Cyvivik.eContracts365.ReportManager
                     // call returned without throwing.
                     if (msnap != null)
                     {
-                        objTableStorage.Delete("MetricsSnapShots", msnap, true);
+                        objTableStorage.Delete("MetricsSnapshots", msnap, true);
                         TisPass = true;
                     }
                 }
