@@ -222,6 +222,43 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void NoteAndAmendmentReportsFollowTheirContracts()
+        {
+            Contract("a", "Active", c => c.ContractType = "NDA");
+            Contract("b", "Active", c => { c.BusinessAreaPath = "Legal"; c.ContractType = "Lease"; c.ContractManagers = "Bea Smith"; });
+            tsh.InsertItem("Notes", new NotesEntity { PartitionKey = account, RowKey = "n1", ContractID = "a", Note = "call back" }, false);
+            tsh.InsertItem("Notes", new NotesEntity { PartitionKey = account, RowKey = "n2", ContractID = "b", Note = "signed" }, false);
+            tsh.InsertItem("Notes", new NotesEntity { PartitionKey = account, RowKey = "n3", ContractID = "a", Note = "old", InRecycleBin = "Yes" }, false);
+            Assert.Equal(new[] { "n1", "n2" }, reports.GetContractNoteSummaryReportWithBusinessArea(account, "", "").Select(n => n.RowKey));
+            Assert.Equal(new[] { "n1" }, reports.GetContractNoteSummaryReportWithBusinessArea(account, "Sales", "ContractType:NDA~Lease").Select(n => n.RowKey));
+
+            tsh.InsertItem("Amendments", new AmendmentsEntity { PartitionKey = account, RowKey = "m1", ContractID = "a", AmendmentType = "Price" }, false);
+            tsh.InsertItem("Amendments", new AmendmentsEntity { PartitionKey = account, RowKey = "m2", ContractID = "b", AmendmentType = "Term" }, false);
+            Assert.Equal(new[] { "m1" }, reports.GetContractAmmendmentSummaryReportWithBusinessArea(account, "Sales", "").Select(m => m.RowKey));
+            Assert.Equal(new[] { "m2" }, reports.GetContractAmmendmentSummaryReportWithBusinessArea(account, "", "AmendmentType:Term~All").Select(m => m.RowKey));
+            Assert.Equal(new[] { "m2" }, reports.GetContractAmmendmentSummaryReportWithBusinessArea(account, "", "ContractOwners:bea").Select(m => m.RowKey));
+        }
+
+        [Fact]
+        public void SharedContractAndDocumentReportsTakeTheParticipants()
+        {
+            Contract("a", "Active");
+            Contract("b", "Active", c => c.BusinessAreaPath = "Legal");
+            Contract("draft", "New", c => c.IsDraft = "Yes");
+            tsh.InsertItem("ContractCollaboration", new ContractCollaboration { PartitionKey = account, RowKey = "c1", ContractID = "a", Status = "Open", Participants = "Bea;Al" }, false);
+            tsh.InsertItem("ContractCollaboration", new ContractCollaboration { PartitionKey = account, RowKey = "c2", ContractID = "b", Status = "Closed", Participants = "Cy" }, false);
+            tsh.InsertItem("ContractCollaboration", new ContractCollaboration { PartitionKey = account, RowKey = "c3", ContractID = "draft", Status = "Open", Participants = "Bea" }, false);
+            Assert.Equal(new[] { "c1", "c2" }, reports.GetContractSharedSummaryReportWithBusinessArea(account, "", "").Select(c => c.RowKey));
+            Assert.Equal(new[] { "c1" }, reports.GetContractSharedSummaryReportWithBusinessArea(account, "", "Participants:Al").Select(c => c.RowKey));
+            Assert.Equal(new[] { "c2" }, reports.GetContractSharedSummaryReportWithBusinessArea(account, "Legal", "Status:Closed~Open").Select(c => c.RowKey));
+
+            tsh.InsertItem("DocumentCollaboration", new DocumentCollaboration { PartitionKey = account, RowKey = "d1", ContractID = "a", Status = "Open", Participants = "Bea" }, false);
+            tsh.InsertItem("DocumentCollaboration", new DocumentCollaboration { PartitionKey = account, RowKey = "d2", ContractID = "b", Status = "Open", Participants = "Cy; Al" }, false);
+            Assert.Equal(new[] { "d1" }, reports.GetContractDocumentSharedSummaryReportWithBusinessArea(account, "Sales", "").Select(d => d.RowKey));
+            Assert.Equal(new[] { "d2" }, reports.GetContractDocumentSharedSummaryReportWithBusinessArea(account, "", "Participants:Al").Select(d => d.RowKey));
+        }
+
+        [Fact]
         public void AutomaticMetricsSnapshotHoldsTheSettingsComponents()
         {
             var metrics = new Metrics();
@@ -360,6 +397,22 @@ namespace Cyvivik.eContracts365.Tests
                 Assert.Equal(new[] { "Acme & Co", "1200" }, rows[1]);
                 Assert.Equal(new[] { "Globex", "" }, rows[2]);
             }
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void ReportIsSharedByMailWithTheExportedFile()
+        {
+            tsh.InsertItem("Alerts", new AlertsEntity { PartitionKey = account, RowKey = "a", EventName = "External Share",
+                AlertTitle = "{Collaboration Of} {Item Title} from {Shared By} " + account, AlertText = "<p>Dear {User Name}, see the {Collaboration Of}: {Comment}</p>" }, false);
+            string path = Path.Combine(Path.GetTempPath(), account + ".pdf");
+            new GenerateFile().GeneratePdfFilefromHTML(ReportTable, path);
+
+            Assert.True(reports.SendReportShare(account, "Renewals", "Bea", "due soon", "Al Jones(al@x.test);", path));
+            string mail = MailSink.WaitFor("Report Renewals from Bea " + account);
+            Assert.Contains("al@x.test", mail);
+            Assert.Contains("Dear Al Jones, see the report: due soon", mail);
+            Assert.Contains(account + ".pdf", mail);
             File.Delete(path);
         }
 
