@@ -259,6 +259,38 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void UntendedReportsFindOpenContractsAndOverdueWorkflows()
+        {
+            Contract("new", "New", c => c.CompanyProfile = "Acme");
+            Contract("approved", "Approved");
+            Contract("active", "Active");
+            Assert.Equal(new[] { "approved", "new" }, reports.GetUntendedContractSummary(account, "Sales", "", "").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "new" }, reports.GetUntendedContractSummary(account, "", "", "CompanyProfile:Acme").Select(c => c.RowKey));
+            Assert.Empty(reports.GetUntendedPipelineContracts(account, "", "", ""));
+
+            // The reminder columns are not declared on ContractsEntity: the rows carry them as further columns.
+            string other = Guid.NewGuid().ToString("N");
+            Action<string, string, string, string, int> row = (key, status, workflow, option, daysAgo) =>
+            {
+                var c = new IContractsEntity { PartitionKey = other, RowKey = key };
+                c.Add("Status", status);
+                c.Add("BusinessAreaPath", "Sales");
+                foreach (string w in new[] { "Review", "Approval", "Signature" })
+                {
+                    c.Add(w + "Workflow", w == workflow ? "In Progress" : "");
+                    c.Add(w + "ReminderOption", w == workflow ? option : "");
+                }
+                c.Add(workflow + "DueDate", DateTime.Now.AddDays(-daysAgo));
+                tsh.InsertItem("Contracts", c, false);
+            };
+            row("late review", "Awaiting Review", "Review", "1", 3);
+            row("early approval", "Awaiting Approval", "Approval", "3", 3);
+            row("late approval", "Awaiting Approval", "Approval", "3", 7);
+            row("active", "Active", "Review", "1", 3);
+            Assert.Equal(new[] { "late approval", "late review" }, reports.GetUntendedPipelineContracts(other, "Sales", "", "").Select(c => c.RowKey).OrderBy(k => k));
+        }
+
+        [Fact]
         public void AutomaticMetricsSnapshotHoldsTheSettingsComponents()
         {
             var metrics = new Metrics();

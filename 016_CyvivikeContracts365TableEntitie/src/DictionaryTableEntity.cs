@@ -63,9 +63,13 @@ namespace Cyvivik.eContracts365.TableEntities
             properties.Add(key, new EntityProperty(value));
         }
 
+        /// <summary>
+        /// The column by name, or null when the row has no such column (callers such as the
+        /// ReportManager filters test row["Column"] == null for a missing column).
+        /// </summary>
         public EntityProperty this[string key]
         {
-            get { return properties[key]; }
+            get { EntityProperty value; return properties.TryGetValue(key, out value) ? value : null; }
             set { properties[key] = value; }
         }
 
