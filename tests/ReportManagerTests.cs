@@ -127,6 +127,33 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ProductAndYearlyReportsFollowTheObligationCatalog()
+        {
+            Contract("a", "Active");
+            Contract("b", "Active", c => c.BusinessAreaPath = "Legal");
+            Action<string, string, string, DateTime> obligation = (key, contract, text, due) =>
+                tsh.InsertItem("Obligations", new ObligationsEntity { PartitionKey = account, RowKey = key, ContractID = contract, ObligationText = text, DueDate = due, ObligationOwner = "Bea" }, false);
+            obligation("o1", "a", "Pay fee", new DateTime(2024, 3, 10, 0, 0, 0, DateTimeKind.Utc));
+            obligation("o2", "a", "Deliver kits", new DateTime(2024, 8, 1, 0, 0, 0, DateTimeKind.Utc));
+            obligation("o3", "b", "Pay fee", new DateTime(DateTime.Now.Year, 6, 1, 0, 0, 0, DateTimeKind.Utc));
+            Action<string, string, string, string, string, double, string> catalog = (key, contract, text, id, name, amount, quantity) =>
+                tsh.InsertItem("ObligationCatalog", new ObligationCatalogEntity { PartitionKey = account, RowKey = key, ContractID = contract, ObligationText = text, ObligationID = id, ObligationCatalogName = name, ObligationAmount = amount, ObligationQuantity = quantity }, false);
+            catalog("c1", "a", "Pay fee", "o1", "Fee", 250, "");
+            catalog("c2", "a", "Deliver kits", "o2", "Kits", 0, "10");
+            catalog("c3", "b", "Pay fee", "o3", "Fee", 90, "");
+
+            Assert.Equal(new[] { "c1", "c2" }, reports.GetObligationProductsSummaryReportWithBusinessArea(account, "Sales", "").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "c1" }, reports.GetObligationProductsSummaryReportWithBusinessArea(account, "Sales", "FinancialAvailable:Yes").Select(c => c.RowKey));
+            Assert.Equal(new[] { "c2" }, reports.GetObligationProductsSummaryReportWithBusinessArea(account, "Sales", "ProductAvailable:Yes").Select(c => c.RowKey));
+
+            Assert.Equal(new[] { "c1" }, reports.GetProductsYearlySummaryReport(account, "Sales", "DueDate:01/01/2024 to 06/30/2024").Select(c => c.RowKey));
+            // Without a DueDate range the yearly reports take this year's obligations.
+            Assert.Equal(new[] { "c3" }, reports.GetCounterpartyYearlySummaryReport(account, "", "ObligationCatalogName:Fee~Kits").Select(c => c.RowKey));
+            Assert.Equal(new[] { "c1", "c2" }, reports.GetCounterpartyYearlySummaryReport(account, "Sales", "DueDate:01/01/2024 to 12/31/2024").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(3, reports.GetObligationCatalogs(account).Count());
+        }
+
+        [Fact]
         public void CounterpartyReportsTakeTheFilterGroups()
         {
             Action<string, string, string, string> counterparty = (key, name, type, status) =>
