@@ -52,6 +52,7 @@ namespace Cyvivik.eContracts365.Tests
             string bea = User("Bea");
             var mine = reports.GetContractSummary(account, "", bea, "", "Contracts").OrderBy(c => c.RowKey).ToList();
             Assert.Equal(new[] { "approved", "draft" }, mine.Select(c => c.RowKey));
+            Assert.Equal(3, reports.GetContractSummary(account, "", User("Cy", "Global Contract Owner"), "", "Contracts").Count());
         }
 
         [Fact]
@@ -190,6 +191,34 @@ namespace Cyvivik.eContracts365.Tests
             todo("t3", "Review", "Done");
             Assert.Equal(new[] { "t1", "t2" }, reports.GetContractActivityReport(account, "Review,Sign,", "Pending").Select(t => t.RowKey));
             Assert.Equal(new[] { "t1", "t3" }, reports.GetContractActivityReport(account, "Review", "").Select(t => t.RowKey));
+        }
+
+        [Fact]
+        public void DocumentTaskUserAndStaleContractReportsTakeTheirFilters()
+        {
+            tsh.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = "d1", BusinessAreaPath = "Sales", DocumentStatus = "Final" }, false);
+            tsh.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = "d2", BusinessAreaPath = "Sales", DocumentStatus = "Draft" }, false);
+            tsh.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = "d3", BusinessAreaPath = "Legal", DocumentStatus = "Final" }, false);
+            Assert.Equal(new[] { "d1" }, reports.GetDocumentRecentlyUpdatedSummary(account, "Sales", "", "DocumentStatus:Final").Select(d => d.RowKey));
+            Assert.Equal(3, reports.GetDocumentRecentlyUpdatedSummary(account, "All", "", "").Count());
+
+            tsh.InsertItem("WorkflowTasks", new WorkflowTaskEntity { PartitionKey = account, RowKey = "t1", BusinessAreaPath = "Sales", Status = "Pending", AssignTo = "Bea" }, false);
+            tsh.InsertItem("WorkflowTasks", new WorkflowTaskEntity { PartitionKey = account, RowKey = "t2", BusinessAreaPath = "Sales", Status = "Completed", AssignTo = "Al" }, false);
+            Assert.Equal(new[] { "t1" }, reports.GetWorkflowTaskActivitySummary(account, "Sales", "", "Status:Pending~0").Select(t => t.RowKey));
+
+            tsh.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "u1", UserName = "Bea", BusinessAreaContribute = "Legal;Sales" }, false);
+            tsh.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "u2", UserName = "Al", BusinessArea = "Sales" }, false);
+            tsh.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "g", UserName = "Team", BusinessAreaContribute = "Sales", IsGroup = "Yes" }, false);
+            Assert.Equal(new[] { "Bea" }, reports.GetUsersByBusinessAreaPathandAcess(account, "Sales", "Contribute").Select(u => u.UserName));
+            Assert.Equal(new[] { "Al", "Bea" }, reports.GetUsersByBusinessAreaPathandAcess(account, "", "Read").Select(u => u.UserName));
+
+            // Contracts that nobody touched since the date: activity on the contract or on one of its items counts.
+            tsh.InsertItem("UserActivity", new UserActivityEntity { PartitionKey = account, RowKey = "x1", ObjectID = "a" }, false);
+            tsh.InsertItem("UserActivity", new UserActivityEntity { PartitionKey = account, RowKey = "x2", ObjectID = "doc", ParentObjectID = "b" }, false);
+            var contracts = new[] { "a", "b", "c" }.Select(k => new ContractsEntity { RowKey = k }).ToList();
+            Assert.Equal(new[] { "c" }, reports.GetActivities(account, contracts, DateTime.UtcNow.AddDays(-1)).Select(c => c.RowKey));
+            Assert.Equal(3, reports.GetActivities(account, contracts, DateTime.UtcNow.AddDays(1)).Count());
+            Assert.Equal(2, reports.GetActivities(account).Count());
         }
 
         [Fact]
