@@ -43,18 +43,28 @@ namespace Cyvivik.eContracts365.Tests
             return manager.GetContractDetails(account, "", id, "", "");
         }
 
-        // The messages of this account on the "contracts" queue (taken off the queue).
+        // The messages of this account on the "contracts" queue, taken off it. Nothing but the
+        // tests reads that queue and other tests post to it too, so it is gone through once (a
+        // message read stays hidden for the pass, which ends when the queue is empty or shows a
+        // message again), and messages left there over ten minutes ago are taken off as well.
         List<string> Messages()
         {
             CloudQueue queue = storage.GetCloudStorageAccount().CreateCloudQueueClient().GetQueueReference("contracts");
             List<string> mine = new List<string>();
-            List<CloudQueueMessage> batch;
-            while ((batch = queue.GetMessages(32, TimeSpan.FromSeconds(1)).ToList()).Any())
+            HashSet<string> seen = new HashSet<string>();
+            bool again = false;
+            while (!again)
             {
-                foreach (CloudQueueMessage message in batch.Where(m => m.AsString.Contains("<TenantID>" + account + "</TenantID>")))
+                List<CloudQueueMessage> batch = queue.GetMessages(32, TimeSpan.FromSeconds(30)).ToList();
+                again = batch.Count == 0;
+                foreach (CloudQueueMessage message in batch)
                 {
-                    mine.Add(message.AsString);
-                    queue.DeleteMessage(message);
+                    again |= !seen.Add(message.Id);
+                    bool isMine = message.AsString.Contains("<TenantID>" + account + "</TenantID>");
+                    if (isMine)
+                        mine.Add(message.AsString);
+                    if (isMine || message.InsertionTime < DateTimeOffset.UtcNow.AddMinutes(-10))
+                        queue.DeleteMessage(message);
                 }
             }
             return mine;
