@@ -160,6 +160,27 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void FilteredListMatchesFieldGroupsAndKeywordAndIsSorted()
+        {
+            Action<string, string, string> add = (title, status, type) =>
+            {
+                var record = Contract(title);
+                record["ContractType"].StringValue = type;
+                record.Add("Status", status);
+                Create(record);
+            };
+            add("Office lease", "Active", "NDA");
+            add("Harbour lease", "Expired", "NDA");
+            add("New lease", "New", "NDA");
+            add("Parking lease", "Active", "Lease");
+            add("Catering", "Active", "NDA");
+
+            // values of one field are ORed, fields ANDed, field names ignore case, empty values add nothing
+            IEnumerable<ContractsEntity> list = manager.GetFilteredContracts(account, "All", "", "", "LEASE", "status:Active,Expired,;ContractType:NDA", "ContractTitle", "desc");
+            Assert.Equal(new[] { "Office lease", "Harbour lease" }, list.Select(c => c.ContractTitle));
+        }
+
+        [Fact]
         public void AmendmentSearchFindsTheContractsOfMatchingAmendments()
         {
             string lease = Create(Contract("Office lease"));
