@@ -1,12 +1,5 @@
-using Cyvivik.eContracts365.ErrorLogManager;
-using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
-using Microsoft.WindowsAzure.Storage.Table;
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.Caching;
-using System.Web;
 
 namespace Cyvivik.eContracts365.CacheManager
 {
@@ -16,77 +9,9 @@ namespace Cyvivik.eContracts365.CacheManager
     /// </summary>
     public class DocCache
     {
-        private TableStorageHandler objTableStorage = new TableStorageHandler();
-        private eContracts365ErrorLog objErrorLog = new eContracts365ErrorLog();
-
         public IEnumerable<DocumentEntity> GetDocCache(string accountID)
         {
-            List<DocumentEntity> lstDocumentEntity = new List<DocumentEntity>();
-
-            try
-            {
-                ObjectCache OCache = null;
-                string strLatestTimestamp = "";
-                long[] alltimestamps = new long[] { };
-
-                // MemoryCache is only used inside a web request. Without HttpContext, OCache stays
-                // null and the account is read straight from storage.
-                if (HttpContext.Current != null)
-                {
-                    OCache = MemoryCache.Default;
-
-                    // Cache keys are "Doc_{accountID}_{stamp}" with the stamp written as
-                    // yyyyMMddHHmmssfff, so the largest stamp is the newest version.
-                    alltimestamps = (from ck in OCache where ck.Key.StartsWith("Doc_" + accountID + "_") select (Int64.Parse((ck.Key.Split('_')).Last()))).ToArray();
-
-                    if (alltimestamps.Length > 0)
-                        strLatestTimestamp = alltimestamps.Max().ToString();
-                }
-
-                if (OCache == null || OCache["Doc_" + accountID + "_" + strLatestTimestamp] == null)
-                {
-                    if (objTableStorage == null) { objTableStorage = new TableStorageHandler(); }
-
-                    CloudTable mytbl = objTableStorage.GetTableReference("ContractDocuments");
-                    mytbl.CreateIfNotExists();
-
-                    string filter = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID);
-                    var query = new TableQuery<DocumentEntity>().Where(filter);
-
-                    lstDocumentEntity = mytbl.ExecuteQuery(query).ToList<DocumentEntity>();
-
-                    strLatestTimestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                    CacheItemPolicy policy = new CacheItemPolicy();
-                    policy.AbsoluteExpiration = DateTimeOffset.Now.AddMonths(6);
-
-                    if (OCache != null)
-                        OCache.Add("Doc_" + accountID + "_" + strLatestTimestamp, lstDocumentEntity, policy);
-                }
-                else
-                {
-                    lstDocumentEntity = (List<DocumentEntity>)OCache["Doc_" + accountID + "_" + strLatestTimestamp];
-                }
-
-                // This drops null entries so callers never see them.
-                lstDocumentEntity = lstDocumentEntity.Where(d => d != null).ToList();
-
-                //delete the previous cache
-                if (alltimestamps.Length > 1 && OCache != null)
-                {
-                    foreach (Int64 strEachTimestamp in alltimestamps)
-                    {
-                        if (strEachTimestamp.ToString() != strLatestTimestamp)
-                            OCache.Remove("Doc_" + accountID + "_" + strEachTimestamp.ToString());
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                this.objErrorLog.LogError(ex, "CacheManager : GetDocCache", accountID, LogPriority.Low.ToString(),
-                ModuleType.API.ToString(), LogType.User.ToString());
-            }
-
-            return lstDocumentEntity;
+            return TableCache.Get<DocumentEntity>(accountID, "Doc", "ContractDocuments", "GetDocCache");
         }
     }
 }
