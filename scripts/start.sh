@@ -54,3 +54,5 @@ cat <&3 >/dev/null
 exec 3<&-
 LAUNCH=$(sed -n 's/^Launch: //p' run/fastcgi.log | tail -1)
 echo "eContracts365 is running: open ${LAUNCH:-http://127.0.0.1:$PORT/}"
+APIKEY=$(sed -n 's/^API key: //p' run/fastcgi.log | tail -1)
+[ -n "$APIKEY" ] && echo "Public API (/api/...): header eContracts-ApiKey: $APIKEY"

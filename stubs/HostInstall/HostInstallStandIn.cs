@@ -4,7 +4,7 @@
 // the HostInstallFile setting names a data file (account.json beside this file: the account, its SharePoint site and
 // the first user). It adds the account (the add-in's registration: ClientId, ClientSecret and a refresh token of the
 // token service stand-in) and the first user unless the site's account and that user are there already, makes the
-// user the stand-in site's current user, and prints the launch URL: the add-in's start page (APP_URL, set by
+// user the stand-in site's current user, gives the account its public API key (printed), and prints the launch URL: the add-in's start page (APP_URL, set by
 // scripts/start.sh) with SPHostUrl and the launch token SPAppToken, as SharePoint opens it.
 using System;
 using System.IO;
@@ -44,6 +44,13 @@ namespace Microsoft.SharePoint.Client
                 };
                 accountManager.AddAccount(account);
             }
+            if (string.IsNullOrEmpty(account.ApiKey))
+            {
+                // The account's key for the public API (header eContracts-ApiKey): "accountID~secret", encrypted as the
+                // API's ApplicationAuthenticationHandler decrypts it.
+                account.ApiKey = accountManager.Encrypt(account.PartitionKey + "~" + Guid.NewGuid().ToString("N"));
+                accountManager.UpdateAccount(account.PartitionKey, account);
+            }
             if (accountManager.GetUserDetails(account.PartitionKey, "", email, "") == null)
             {
                 accountManager.AddUser(account.PartitionKey, new UsersEntity
@@ -54,6 +61,7 @@ namespace Microsoft.SharePoint.Client
             }
 
             string launchToken = TokenServiceStandIn.IssueContextToken(hostUrl, new Uri(appUrl).Authority, loginName, email, userName);
+            Console.WriteLine("API key: " + account.ApiKey);
             Console.WriteLine("Launch: " + appUrl + "?SPHostUrl=" + Uri.EscapeDataString(hostUrl) + "&SPAppToken=" + launchToken);
         }
     }

@@ -12,6 +12,7 @@ using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.General;
 using Cyvivik.eContracts365.ContractManager;
 using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.CacheManager;
 using System.Web;
 
 namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
@@ -135,6 +136,8 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                         string returnCounterpartyId = "";
                         returnCounterpartyId = oCounterpartyManager.CreateCounterparty(account_id, oCounterpartyProperties);
                         oCounterpartyProperties.RowKey = returnCounterpartyId;
+                        // The queue's cache keeper is not part of this site: the account's cached list takes the new counterparty here.
+                        new CounterpartyCache().UpdateCounterpartyCache(account_id, returnCounterpartyId);
 
                         if (returnCounterpartyId == "")
                         {
@@ -225,7 +228,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                             if (!string.IsNullOrEmpty(values))
                             {
                                 DateTime dt = Convert.ToDateTime(HttpUtility.UrlDecode(values));
-                                oNewICounterpartyProperties.Add(sFieldName, dt);
+                                oNewICounterpartyProperties[sFieldName] = new EntityProperty((DateTime?)dt);
                             }
                         }
                         else
@@ -234,6 +237,11 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                             if (!oNewICounterpartyProperties.ContainsKey(sFieldName))
                             {
                                 oNewICounterpartyProperties.Add(sFieldName, HttpUtility.UrlDecode(values.Trim()));
+                            }
+                            else
+                            {
+                                // The counterparty's stored value is replaced by the one given.
+                                oNewICounterpartyProperties[sFieldName] = new EntityProperty(HttpUtility.UrlDecode(values.Trim()));
                             }
                         }
                     }
@@ -269,6 +277,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                         bool isupdated = true;
 
                         isupdated = oCounterpartyManager.UpdateCounterparty(account_id, counterpartyid, oNewICounterpartyProperties);
+                        new CounterpartyCache().UpdateCounterpartyCache(account_id, counterpartyid);
                         ContractManager.ContractManager oContractManager = new ContractManager.ContractManager();
                         cntctEntity = oContractManager.GetContractsByCounterpartyAll(account_id, oOldCounterpartyProperties.CounterpartyName).FirstOrDefault();
                         if (cntctEntity != null)
