@@ -1,6 +1,7 @@
 using Cyvivik.eContracts365.AccountManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.General;
+using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.SecurityManager;
 using Cyvivik.eContracts365.TableEntities;
 using Microsoft.SharePoint.Client;
@@ -126,7 +127,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 hostWebUrl = @Convert.ToString(System.Web.HttpContext.Current.Request.QueryString["SPHostUrl"]);
             }
 
-            AccountManager AccountInformation = new AccountManager();
+            AccountManager.AccountManager AccountInformation = new AccountManager.AccountManager();
             AccountsEntity Account = new AccountsEntity();
             Account = AccountInformation.GetAccountByHostURL(hostWebUrl);
 
