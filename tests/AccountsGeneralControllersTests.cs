@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using System.Web.SessionState;
+using Cyvivik.eContracts365.SPWeb.Controllers;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Xunit;
+
+namespace Cyvivik.eContracts365.Tests
+{
+    /// <summary>The pages and JSON actions of AccountsController and GeneralController, called as MVC calls them.</summary>
+    public class AccountsGeneralControllersTests
+    {
+        readonly string account = Guid.NewGuid().ToString("N");
+        readonly AccountManager.AccountManager manager = new AccountManager.AccountManager();
+
+        /// <summary>The controller in a request whose session holds the account (none when null).</summary>
+        static T Mvc<T>(T controller, string accountID) where T : Controller
+        {
+            var http = new Http();
+            if (accountID != null) http.Session["AccountID"] = accountID;
+            controller.ControllerContext = new ControllerContext(http, new RouteData(), controller);
+            return controller;
+        }
+
+        static object Message(ActionResult result)
+        {
+            object data = ((JsonResult)result).Data;
+            return data.GetType().GetProperty("message").GetValue(data);
+        }
+
+        [Fact]
+        public void SubscriptionShowsTheAccountsSettingsAndAPlanChangeNeedsAnAccount()
+        {
+            manager.UpdateAccountSetting(account, new AccountSettingEntity { PartitionKey = account, RowKey = account, CompanyName = "Acme" });
+            Assert.Equal("Acme", ((AccountSettingEntity)((ViewResult)Mvc(new AccountsController(), account).Subscription()).Model).CompanyName);
+            Assert.Equal("Account ID Not Available", Message(Mvc(new AccountsController(), null).SubscriptionChangePlan(new FormCollection())));
+            Assert.Equal("Account ID Not Available", Message(Mvc(new AccountsController(), null).SaveAccountSettings(new FormCollection())));
+        }
+
+        [Fact]
+        public void AccountSettingAnswersTheSettingsOrSaysWhyNot()
+        {
+            var controller = Mvc(new AccountsController(), account);
+            Assert.Equal("Invalid account id", ((JsonResult)controller.GetAccountSetting("{accountid}")).Data);
+            Assert.Equal("No Settings Found", ((JsonResult)controller.GetAccountSetting(account)).Data);
+            manager.UpdateAccountSetting(account, new AccountSettingEntity { PartitionKey = account, RowKey = account, CompanyName = "Acme", City = "Utrecht" });
+            Assert.Equal("Utrecht", ((AccountSettingEntity)((JsonResult)controller.GetAccountSetting(account)).Data).City);
+            Assert.Equal("Utrecht", ((AccountSettingEntity)((ViewResult)controller.AccountSettings()).Model).City);
+        }
+
+        [Fact]
+        public void AccountResourcesCountTheUsersAgainstTheLicence()
+        {
+            manager.AddUser(account, new UsersEntity { UserName = "Bea", O365EmailID = "bea@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            manager.AddUser(account, new UsersEntity { UserName = "Cy", O365EmailID = "cy@" + account + ".test", UserType = "Business User", IsEnabled = "No", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            var licence = (LicenseLimit)((ViewResult)Mvc(new AccountsController(), account).AccountResources(account)).Model;
+            Assert.Equal(new[] { 2, 1, 1, 0 }, new[] { licence.CoreUsersUsed, licence.CoreUsersActive, licence.BusinessUserUsed, licence.CoreUsersLimit });
+        }
+
+        [Fact]
+        public void UserProfileHandsTheBusinessAreaTree()
+        {
+            var table = new TableStorageHandler();
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "root", ParentBusinessAreaID = "root", BusinessAreaName = "Acme" }, false);
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "legal", ParentBusinessAreaID = "root", BusinessAreaName = "Legal" }, false);
+            var tree = Newtonsoft.Json.Linq.JObject.Parse((string)((ViewResult)Mvc(new GeneralController(), account).UserProfile(account)).ViewBag.Source);
+            Assert.Equal("Acme", (string)tree["businessAreaName"]);
+            Assert.Equal("Legal", (string)tree["childrenData"][0]["businessAreaName"]);
+        }
+
+        [Fact]
+        public void LogOutClearsTheSession()
+        {
+            using (new WebRequestScope())
+            {
+                var session = new HttpSessionStateContainer("s", new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+                SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, session);
+                HttpContext.Current.Session["AccountID"] = account;
+                HttpContext.Current.Session["UserName"] = "Ann";
+                Assert.IsType<ViewResult>(Mvc(new GeneralController(), account).LogOut());
+                Assert.Null(HttpContext.Current.Session["AccountID"]);
+                Assert.Null(HttpContext.Current.Session["UserName"]);
+            }
+        }
+
+        private class Http : HttpContextBase
+        {
+            private readonly Session session = new Session();
+            public override HttpSessionStateBase Session { get { return session; } }
+        }
+
+        private class Session : HttpSessionStateBase
+        {
+            private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+            public override object this[string name]
+            {
+                get { object value; return values.TryGetValue(name, out value) ? value : null; }
+                set { values[name] = value; }
+            }
+        }
+    }
+}
