@@ -1,3 +1,4 @@
+using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365;
 using Cyvivik.eContracts365.ErrorLogManager;

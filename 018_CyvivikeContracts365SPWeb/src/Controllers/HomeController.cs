@@ -1,3 +1,4 @@
+using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.AccountManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.General;
@@ -44,7 +45,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             {
                 context_SPHostUrl = Convert.ToString(System.Web.HttpContext.Current.Request.QueryString["SPHostUrl"]);
             }
-            var accountManager = new AccountManager();
+            var accountManager = new AccountManager.AccountManager();
             var account = new AccountsEntity();
             account = accountManager.GetAccountByHostURL(context_SPHostUrl);
 
