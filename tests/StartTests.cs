@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
+using System.Web.SessionState;
+using Cyvivik.eContracts365.AccountManager;
 using Cyvivik.eContracts365.SPWeb;
 using Cyvivik.eContracts365.SPWeb.Controllers;
 using Cyvivik.eContracts365.oAuthManager;
@@ -73,6 +76,61 @@ namespace Cyvivik.eContracts365.Tests
             feature.ETag = "*";
             new TableStorageHandler().Replace("Features", feature, false);
             Assert.Null(Run(filter, request));
+        }
+
+        /// <summary>
+        /// Opens the add-in as SharePoint does (SPHostUrl and the launch token on the query) for an account and its user
+        /// added through AccountManager: the launch check runs, then the action as MVC calls it, in a request with a session.
+        /// </summary>
+        private static ActionResult Launch(Controller controller, string action, string isEnabled, out HttpSessionStateBase session)
+        {
+            string host = "https://t" + Guid.NewGuid().ToString("N") + ".sharepoint.com/sites/contracts";
+            string accountID = Guid.NewGuid().ToString();
+            var accounts = new AccountManager.AccountManager();
+            accounts.AddAccount(new AccountsEntity { PartitionKey = accountID, RowKey = accountID, AccountName = "Acme", HostURL = host, ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            accounts.AddUser(accountID, new UsersEntity { UserName = "Ann Lee", EmailID = "ann@contoso.com", O365EmailID = "ann@contoso.com", UserType = "Account Owner", IsEnabled = isEnabled, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string token = TokenServiceStandIn.IssueContextToken(host, "localhost", "i:0#.f|membership|ann@contoso.com", "ann@contoso.com", "Ann Lee");
+
+            var http = new HttpContext(new HttpRequest("", "http://localhost/" + action, "SPHostUrl=" + Uri.EscapeDataString(host) + "&SPAppToken=" + token), new HttpResponse(TextWriter.Null));
+            SessionStateUtility.AddHttpSessionStateToContext(http, new HttpSessionStateContainer("s", new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            HttpContext.Current = http;
+            var wrapper = new HttpContextWrapper(http);
+            session = wrapper.Session;
+            controller.ControllerContext = new ControllerContext(wrapper, new RouteData(), controller);
+            var descriptor = new ReflectedControllerDescriptor(controller.GetType()).FindAction(controller.ControllerContext, action);
+            var executing = new ActionExecutingContext(controller.ControllerContext, descriptor, new Dictionary<string, object>());
+            new SharePointContextFilterAttribute().OnActionExecuting(executing);
+            return executing.Result ?? (ActionResult)descriptor.Execute(controller.ControllerContext, new Dictionary<string, object>());
+        }
+
+        [Fact]
+        public void HomeIndexPutsTheSitesAccountAndItsCurrentUserInTheSession()
+        {
+            using (new WebRequestScope())
+            {
+                HttpSessionStateBase session;
+                Assert.IsType<ViewResult>(Launch(new HomeController(), "Index", "Yes", out session));
+                Assert.Equal("Ann Lee", session["UserName"]);
+                Assert.Equal("Account Owner", session["UserType"]);
+                var user = new AccountManager.AccountManager().GetUserDetails((string)session["AccountID"], "", "ann@contoso.com", "");
+                Assert.False(string.IsNullOrEmpty(user.RefreshToken));
+
+                var disabled = (RedirectToRouteResult)Launch(new HomeController(), "Index", "No", out session);
+                Assert.Equal("Error/UserDisabled", disabled.RouteValues["controller"] + "/" + disabled.RouteValues["action"]);
+            }
+        }
+
+        [Fact]
+        public void PendingActivityPutsTheSitesAccountAndItsCurrentUserInTheSession()
+        {
+            using (new WebRequestScope())
+            {
+                HttpSessionStateBase session;
+                Assert.IsType<ViewResult>(Launch(new ActivityController(), "MyPendingActivity", "Yes", out session));
+                Assert.Equal("Account Owner", session["UserType"]);
+                Assert.Equal(new AccountManager.AccountManager().GetAccountByHostURL((string)session["SPHostUrl"]).PartitionKey, session["AccountID"]);
+                Assert.Equal("i:0#.f|membership|ann@contoso.com", session["CurrentUserLoginName"]);
+            }
         }
 
         /// <summary>A request (GET unless named otherwise, the launch token on the form) in a session of its own or the one given.</summary>
