@@ -59,19 +59,7 @@ namespace Cyvivik.eContracts365.CacheManager
 
                     lstIContractsEntity = mytbl.ExecuteQuery(query).ToList<IContractsEntity>();
 
-                    OperationContext operationContext = new OperationContext();
-
-                    foreach (var objContractsNewEntity in lstIContractsEntity)
-                    {
-                        var objContractsEntity = new ContractsEntity();
-                        objContractsEntity.RowKey = objContractsNewEntity.RowKey;
-                        objContractsEntity.PartitionKey = objContractsNewEntity.PartitionKey;
-
-                        objContractsEntity.Timestamp = objContractsNewEntity.Timestamp;
-                        objContractsEntity.ReadEntity((IDictionary<string, EntityProperty>)objContractsNewEntity, operationContext);
-
-                        lstContractsEntity.Add(objContractsEntity);
-                    }
+                    lstContractsEntity = ToContracts(lstIContractsEntity);
 
                     strLatestTimestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                     CacheItemPolicy policy = new CacheItemPolicy();
@@ -148,21 +136,7 @@ namespace Cyvivik.eContracts365.CacheManager
                     if (OCache != null)
                     {
                         lstIContractsEntity = mytbl.ExecuteQuery(query).ToList<IContractsEntity>();
-                        List<ContractsEntity> lstContractsEntity = new List<ContractsEntity>();
-
-                        OperationContext operationContext = new OperationContext();
-
-                        foreach (var objContractsNewEntity in lstIContractsEntity)
-                        {
-                            var objContractsEntity = new ContractsEntity();
-                            objContractsEntity.RowKey = objContractsNewEntity.RowKey;
-                            objContractsEntity.PartitionKey = objContractsNewEntity.PartitionKey;
-
-                            objContractsEntity.Timestamp = objContractsNewEntity.Timestamp;
-                            objContractsEntity.ReadEntity((IDictionary<string, EntityProperty>)objContractsNewEntity, operationContext);
-
-                            lstContractsEntity.Add(objContractsEntity);
-                        }
+                        List<ContractsEntity> lstContractsEntity = ToContracts(lstIContractsEntity);
 
                         strLatestTimestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         OCache["Contract_" + accountID + "_" + strLatestTimestamp] = lstContractsEntity;
@@ -198,6 +172,26 @@ namespace Cyvivik.eContracts365.CacheManager
             }
 
             return lstIContractsEntity;
+        }
+
+        /// <summary>
+        /// The typed rows of the whole rows: keys and Timestamp copied, then the columns read by name.
+        /// </summary>
+        private static List<ContractsEntity> ToContracts(IEnumerable<IContractsEntity> lstIContractsEntity)
+        {
+            List<ContractsEntity> lstContractsEntity = new List<ContractsEntity>();
+            OperationContext operationContext = new OperationContext();
+
+            foreach (var objContractsNewEntity in lstIContractsEntity)
+            {
+                var objContractsEntity = new ContractsEntity();
+                objContractsEntity.RowKey = objContractsNewEntity.RowKey;
+                objContractsEntity.PartitionKey = objContractsNewEntity.PartitionKey;
+                objContractsEntity.Timestamp = objContractsNewEntity.Timestamp;
+                objContractsEntity.ReadEntity((IDictionary<string, EntityProperty>)objContractsNewEntity, operationContext);
+                lstContractsEntity.Add(objContractsEntity);
+            }
+            return lstContractsEntity;
         }
     }
 }
