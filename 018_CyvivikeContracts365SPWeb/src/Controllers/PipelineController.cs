@@ -5,7 +5,7 @@ using System;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using TokenHelper = Cyvivik.eContracts365.SPWeb.TokenHelper;
+using TokenHelper = Cyvivik.eContracts365.oAuthManager.TokenHelper;
 using Microsoft.SharePoint.Client;
 using System.Configuration;
 using System.Web.Configuration;

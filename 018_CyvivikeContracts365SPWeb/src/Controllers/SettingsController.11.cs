@@ -16,7 +16,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
     [HandleError(View = "Error")]
 
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         /// <summary>
         /// This action loads every lookup list for the signed-in tenant into ViewBag for the

@@ -14,7 +14,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
     /// their own exceptions and answer with JSON instead.
     /// </summary>
     [HandleError(View = "Error")]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         #region :: Milestone Type ::
 

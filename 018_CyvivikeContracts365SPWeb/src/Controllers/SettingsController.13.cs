@@ -16,7 +16,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
     /// own exceptions and returns JSON instead.
     /// </summary>
     [HandleError(View = "Error")]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
 
 

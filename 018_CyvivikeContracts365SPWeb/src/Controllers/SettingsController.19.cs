@@ -19,7 +19,7 @@ using Cyvivik.eContracts365.StorageHandler;
 namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
     [HandleError(View = "Error")]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         #region "Update Global Contract Owner"
         [HttpPut]

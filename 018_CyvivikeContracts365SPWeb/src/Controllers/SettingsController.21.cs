@@ -22,7 +22,7 @@ using Cyvivik.eContracts365.oAuthManager;
 namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
     [HandleError(View = "Error")]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         #region Settings
 

@@ -27,7 +27,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
     [HandleError(View = "Error")]
 
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         /// <summary>
         /// Lists the fields of one field group for the request type given by "requesttypeid" in the

@@ -24,7 +24,7 @@ using System.Xml.Serialization;
 namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
     [HandleError(View = "Error")]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
 
         #region Contract Approval Sheets Actions

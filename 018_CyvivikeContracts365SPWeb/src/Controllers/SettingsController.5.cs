@@ -11,7 +11,7 @@ using System.Web.Mvc;
 namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
     [HandleError(View = "Error")]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         [HttpPost]
         [AntiForgeryToken]

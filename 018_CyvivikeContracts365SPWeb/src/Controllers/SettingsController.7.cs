@@ -12,7 +12,7 @@ using System.Xml.Linq;
 namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
     [HandleError(View= "Error")]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         #region SaveContractFieldAndMetadata
         /// <summary>
