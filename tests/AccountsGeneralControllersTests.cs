@@ -20,7 +20,7 @@ namespace Cyvivik.eContracts365.Tests
         /// <summary>The controller in a request whose session holds the account (none when null).</summary>
         static T Mvc<T>(T controller, string accountID) where T : Controller
         {
-            var http = new Http();
+            var http = new TestRequest("http://localhost/");
             if (accountID != null) http.Session["AccountID"] = accountID;
             controller.ControllerContext = new ControllerContext(http, new RouteData(), controller);
             return controller;
@@ -84,23 +84,6 @@ namespace Cyvivik.eContracts365.Tests
                 Assert.IsType<ViewResult>(Mvc(new GeneralController(), account).LogOut());
                 Assert.Null(HttpContext.Current.Session["AccountID"]);
                 Assert.Null(HttpContext.Current.Session["UserName"]);
-            }
-        }
-
-        private class Http : HttpContextBase
-        {
-            private readonly Session session = new Session();
-            public override HttpSessionStateBase Session { get { return session; } }
-        }
-
-        private class Session : HttpSessionStateBase
-        {
-            private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-
-            public override object this[string name]
-            {
-                get { object value; return values.TryGetValue(name, out value) ? value : null; }
-                set { values[name] = value; }
             }
         }
     }
