@@ -6,6 +6,9 @@ using Microsoft.WindowsAzure.Storage.Table;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
+using System.IO.Compression;
+using System.Xml.Linq;
 
 namespace Cyvivik.eContracts365.General
 {
@@ -591,6 +594,32 @@ namespace Cyvivik.eContracts365.General
         }
 
         /// <summary>
+        /// The next run of an integration: RecurrenceDate is the run it counts from (the last run, or now
+        /// when there was none) and RecurrenceStartDate the next one, one "Hourly", "Daily", "Weekly",
+        /// "Monthly" or "Yearly" step later (UTC). The start option "Immediately" with no last run starts
+        /// now. Another recurrence type gives no next date.
+        /// </summary>
+        public IntegrationOccurrence GetIntegrationValues(string accountID, string recurrenceType, string recurrenceStartOption, DateTime? lastRecurrenceDate)
+        {
+            DateTime from = lastRecurrenceDate ?? DateTime.UtcNow;
+            IntegrationOccurrence occurrence = new IntegrationOccurrence { RecurrenceDate = from };
+            if (lastRecurrenceDate == null && string.Equals(recurrenceStartOption, "Immediately", StringComparison.OrdinalIgnoreCase))
+            {
+                occurrence.RecurrenceStartDate = from;
+                return occurrence;
+            }
+            switch ((recurrenceType ?? "").Trim().ToLower())
+            {
+                case "hourly": occurrence.RecurrenceStartDate = from.AddHours(1); break;
+                case "daily": occurrence.RecurrenceStartDate = from.AddDays(1); break;
+                case "weekly": occurrence.RecurrenceStartDate = from.AddDays(7); break;
+                case "monthly": occurrence.RecurrenceStartDate = from.AddMonths(1); break;
+                case "yearly": occurrence.RecurrenceStartDate = from.AddYears(1); break;
+            }
+            return occurrence;
+        }
+
+        /// <summary>
         /// Deletes the setting of that ID; nothing happens if there is none.
         /// </summary>
         public void DeleteIntegrationSettings(string accountID, string integrationID)
@@ -616,6 +645,75 @@ namespace Cyvivik.eContracts365.General
 
         #region Milestones and Obligations
         /// <summary>
+        /// The account's milestones, of the contract if one is given, of the owner if one is given (one of the
+        /// ;-separated MilestoneOwner names, any case), holding the keyword, matching the "Key:v1,v2;Key2:v"
+        /// filters, without those dated before today (UTC) when hidePastDates is "Yes"; sorted by sortBy
+        /// (orderBy ASC/DESC) or by MilestoneDate, and a page of pageSize from startIndex when pageSize is above 0.
+        /// </summary>
+        public IEnumerable<MilestonesEntity> GetFilteredMilestones(string accountID, string contractID, string milestoneOwner, string searchKeyword, string customQuery, string sortBy, string orderBy, int? pageSize, int? startIndex, string hidePastDates)
+        {
+            IEnumerable<MilestonesEntity> milestones = (GetEntities<MilestonesEntity>(accountID, "Milestones") ?? new List<MilestonesEntity>())
+                .Where(m => string.IsNullOrEmpty(contractID) || m.ContractID == contractID)
+                .Where(m => IsNamedIn(m.MilestoneOwner, milestoneOwner))
+                .Where(m => hidePastDates != "Yes" || m.MilestoneDate == null || m.MilestoneDate >= DateTime.UtcNow.Date)
+                .Where(m => HasKeyword(searchKeyword, m.MilestoneTitle, m.MilestoneDescription, m.MilestoneType, m.ContractTitle, m.MilestoneStatus, m.MilestoneOwner));
+            return SortAndPage(FilterByCustomQuery(milestones, customQuery), sortBy, orderBy, m => m.MilestoneDate, pageSize, startIndex);
+        }
+
+        /// <summary>
+        /// The account's obligations of the owner if one is given (one of the ;-separated ObligationOwner
+        /// names, any case), holding the keyword, matching the "Key:v1,v2" filters; sorted by sortBy or
+        /// by DueDate, and a page of pageSize from startIndex when pageSize is above 0.
+        /// </summary>
+        public IEnumerable<ObligationsEntity> GetFilteredObligations(string accountID, string obligationOwner, string searchKeyword, string customQuery, string sortBy, string orderBy, int? pageSize, int? startIndex)
+        {
+            IEnumerable<ObligationsEntity> obligations = (GetEntities<ObligationsEntity>(accountID, "Obligations") ?? new List<ObligationsEntity>())
+                .Where(o => IsNamedIn(o.ObligationOwner, obligationOwner))
+                .Where(o => HasKeyword(searchKeyword, o.ObligationTitle, o.Description, o.ObligationType, o.ContractTitle, o.ObligationStatus, o.ObligationOwner));
+            return SortAndPage(FilterByCustomQuery(obligations, customQuery), sortBy, orderBy, o => o.DueDate, pageSize, startIndex);
+        }
+
+        private static bool IsNamedIn(string names, string name)
+        {
+            return string.IsNullOrEmpty(name) || (names ?? "").Split(';').Any(n => string.Equals(n.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static bool HasKeyword(string keyword, params string[] values)
+        {
+            return string.IsNullOrEmpty(keyword) || values.Any(v => v != null && v.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        /// <summary>
+        /// Keeps the rows whose column Key holds one of v1, v2 for each "Key:v1,v2" part; "All" and empty values are skipped.
+        /// </summary>
+        private static IEnumerable<T> FilterByCustomQuery<T>(IEnumerable<T> rows, string customQuery)
+        {
+            foreach (string part in (customQuery ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                System.Reflection.PropertyInfo property = typeof(T).GetProperty(part.Split(':').First().Trim());
+                string[] values = part.Split(':').Last().Split(',').Where(v => !string.IsNullOrEmpty(v) && v != "All").ToArray();
+                if (property != null && values.Length > 0)
+                {
+                    rows = rows.Where(r => values.Contains(Convert.ToString(property.GetValue(r)))).ToList();
+                }
+            }
+            return rows;
+        }
+
+        private static IEnumerable<T> SortAndPage<T>(IEnumerable<T> rows, string sortBy, string orderBy, Func<T, DateTime?> defaultOrder, int? pageSize, int? startIndex)
+        {
+            System.Reflection.PropertyInfo property = string.IsNullOrEmpty(sortBy) ? null : typeof(T).GetProperty(sortBy);
+            bool descending = string.Equals(orderBy, "DESC", StringComparison.OrdinalIgnoreCase);
+            IEnumerable<T> sorted = property == null ? rows.OrderBy(defaultOrder)
+                : descending ? rows.OrderByDescending(r => property.GetValue(r)) : rows.OrderBy(r => property.GetValue(r));
+            if (pageSize > 0)
+            {
+                sorted = sorted.Skip(startIndex ?? 0).Take(pageSize.Value);
+            }
+            return sorted.ToList();
+        }
+
+        /// <summary>
         /// Merges the milestone over the stored row of that ID, whatever its current version.
         /// </summary>
         public void UpdateMilestone(string accountID, string milestoneID, MilestonesEntity milestone)
@@ -633,6 +731,160 @@ namespace Cyvivik.eContracts365.General
             obligation.PartitionKey = accountID;
             obligation.RowKey = obligationID;
             UpdateBulk(accountID, new[] { obligation }, "Obligations");
+        }
+        #endregion
+
+        #region Export and import
+        // The tables each export holds (the account's rows); an import writes back only the tables of its kind.
+        private static readonly string[] ConfigurationTables = { "BusinessAreas", "ContractTypes", "ContractFields", "ContractFieldGroups", "ContractStatus", "ContractRole", "ContractTermTypes", "CounterpartyFields", "CustomLookups", "LegalEntities", "Currencies", "Labels", "LabelCategory", "LabelRules", "Features", "GlobalFieldConfiguration", "GlobalSettings", "ApprovalSheetTemplate", "ApprovalFieldGroups", "DocumentSettings", "RequestTypes", "Organisations", "Amendments", "Products", "Alerts" };
+        private static readonly string[] CounterpartyTables = { "Counterparty", "CounterpartyContacts", "RelatedCounterparties" };
+        private static readonly string[] ContractsandMetadataTables = { "Contracts", "ContractTerms", "RelatedContracts", "Milestones", "Obligations" };
+
+        /// <summary>
+        /// Writes the account's settings tables as the XML file fileName inside the zip file at zipFilePath.
+        /// </summary>
+        public void GetExportConfiguration(string accountID, string fileName, string zipFilePath)
+        {
+            ExportTables(accountID, ConfigurationTables, fileName, zipFilePath);
+        }
+
+        /// <summary>
+        /// Writes the account's counterparties, their contacts and relations as the XML file fileName inside the zip file at zipFilePath.
+        /// </summary>
+        public void GetExportCounterparty(string accountID, string fileName, string zipFilePath)
+        {
+            ExportTables(accountID, CounterpartyTables, fileName, zipFilePath);
+        }
+
+        /// <summary>
+        /// Writes the account's contracts with their terms, relations, milestones and obligations as the XML file fileName inside the zip file at zipFilePath.
+        /// </summary>
+        public void GetExportContractsandMetadata(string accountID, string fileName, string zipFilePath)
+        {
+            ExportTables(accountID, ContractsandMetadataTables, fileName, zipFilePath);
+        }
+
+        /// <summary>
+        /// Writes the settings tables of an export (the zip file, or its XML file, at filePath) into the account.
+        /// </summary>
+        public void GetImportConfiguration(string accountID, string filePath)
+        {
+            ImportTables(accountID, ConfigurationTables, filePath);
+        }
+
+        /// <summary>
+        /// Writes the counterparty tables of an export (the zip file, or its XML file, at filePath) into the account.
+        /// </summary>
+        public void GetImportCounterparty(string accountID, string filePath)
+        {
+            ImportTables(accountID, CounterpartyTables, filePath);
+        }
+
+        /// <summary>
+        /// Writes the contract tables of an export (the zip file, or its XML file, at filePath) into the account.
+        /// </summary>
+        public void GetImportContractsandMetadata(string accountID, string filePath)
+        {
+            ImportTables(accountID, ContractsandMetadataTables, filePath);
+        }
+
+        /// <summary>
+        /// &lt;Export&gt;&lt;Table Name&gt;&lt;Row RowKey&gt;&lt;Column Name Type&gt;value... of the account's rows, zipped. A failure throws to the caller.
+        /// </summary>
+        private void ExportTables(string accountID, string[] tableNames, string fileName, string zipFilePath)
+        {
+            if (objTableStorage == null)
+            {
+                objTableStorage = new TableStorageHandler();
+            }
+            XElement export = new XElement("Export", new XAttribute("AccountID", accountID));
+            foreach (string tableName in tableNames)
+            {
+                XElement tableElement = new XElement("Table", new XAttribute("Name", tableName));
+                CloudTable table = objTableStorage.GetTableReference(tableName);
+                if (table.Exists())
+                {
+                    TableQuery<DynamicTableEntity> query = new TableQuery<DynamicTableEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID));
+                    foreach (DynamicTableEntity row in table.ExecuteQuery(query))
+                    {
+                        tableElement.Add(new XElement("Row", new XAttribute("RowKey", row.RowKey),
+                            row.Properties.Where(p => p.Value.PropertyAsObject != null).Select(p => new XElement("Column", new XAttribute("Name", p.Key), new XAttribute("Type", p.Value.PropertyType), ColumnText(p.Value)))));
+                    }
+                }
+                export.Add(tableElement);
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(zipFilePath));
+            using (FileStream zipStream = new FileStream(zipFilePath, FileMode.Create))
+            using (ZipArchive zip = new ZipArchive(zipStream, ZipArchiveMode.Create))
+            using (Stream entry = zip.CreateEntry(fileName).Open())
+            {
+                new XDocument(export).Save(entry);
+            }
+        }
+
+        private void ImportTables(string accountID, string[] tableNames, string filePath)
+        {
+            if (objTableStorage == null)
+            {
+                objTableStorage = new TableStorageHandler();
+            }
+            XDocument document;
+            if (string.Equals(Path.GetExtension(filePath), ".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                using (ZipArchive zip = new ZipArchive(File.OpenRead(filePath), ZipArchiveMode.Read))
+                using (Stream entry = zip.Entries.First(e => e.Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)).Open())
+                {
+                    document = XDocument.Load(entry);
+                }
+            }
+            else
+            {
+                document = XDocument.Load(filePath);
+            }
+            foreach (XElement tableElement in document.Root.Elements("Table").Where(t => tableNames.Contains((string)t.Attribute("Name"))))
+            {
+                string tableName = (string)tableElement.Attribute("Name");
+                List<DynamicTableEntity> rows = tableElement.Elements("Row").Select(r =>
+                {
+                    DynamicTableEntity row = new DynamicTableEntity(accountID, (string)r.Attribute("RowKey"));
+                    foreach (XElement column in r.Elements("Column"))
+                    {
+                        row.Properties[(string)column.Attribute("Name")] = ParseColumn((EdmType)Enum.Parse(typeof(EdmType), (string)column.Attribute("Type")), column.Value);
+                    }
+                    return row;
+                }).ToList();
+                objTableStorage.GetTableReference(tableName).CreateIfNotExists();
+                if (rows.Count > 0 && !objTableStorage.InsertOrMergeBulk(tableName, rows, true))
+                {
+                    throw new InvalidOperationException("The rows of " + tableName + " were not written.");
+                }
+            }
+        }
+
+        private static string ColumnText(EntityProperty property)
+        {
+            switch (property.PropertyType)
+            {
+                case EdmType.Binary: return Convert.ToBase64String(property.BinaryValue);
+                case EdmType.DateTime: return property.DateTime.Value.ToUniversalTime().ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+                default: return Convert.ToString(property.PropertyAsObject, System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
+
+        private static EntityProperty ParseColumn(EdmType type, string text)
+        {
+            System.Globalization.CultureInfo invariant = System.Globalization.CultureInfo.InvariantCulture;
+            switch (type)
+            {
+                case EdmType.Binary: return new EntityProperty(Convert.FromBase64String(text));
+                case EdmType.Boolean: return new EntityProperty(bool.Parse(text));
+                case EdmType.DateTime: return new EntityProperty(DateTime.Parse(text, invariant, System.Globalization.DateTimeStyles.RoundtripKind));
+                case EdmType.Double: return new EntityProperty(double.Parse(text, invariant));
+                case EdmType.Guid: return new EntityProperty(Guid.Parse(text));
+                case EdmType.Int32: return new EntityProperty(int.Parse(text, invariant));
+                case EdmType.Int64: return new EntityProperty(long.Parse(text, invariant));
+                default: return new EntityProperty(text);
+            }
         }
         #endregion
 

@@ -327,6 +327,13 @@ namespace Cyvivik.eContracts365.TableEntities
         public string BusinessAreaPath { get; set; }
         public string BusinessAreaOwners { get; set; }
         public string ContractAreaAdministrators { get; set; }
+        /// <summary>
+        /// Set when a user's roles are handed to another user (SettingsController's replace of a user):
+        /// the contract's owner, contract area administrator or business area owner changed, so its permissions are updated.
+        /// </summary>
+        public bool IsContractOwner { get; set; }
+        public bool IsContractAreaAdmin { get; set; }
+        public bool IsBusinessAreaOwner { get; set; }
         public string ApprovalWorkflow { get; set; }
         /// <summary>
         /// ReviewWorkflow, SignatureWorkflow, ContractAutoTerm, AutoContractRenewTermCount and

@@ -12,6 +12,7 @@ namespace Cyvivik.eContracts365.TableEntities
         DocumentCollaboration,
         Notifications,
         UserActivity,
-        Users
+        Users,
+        ContractStatus
     }
 }

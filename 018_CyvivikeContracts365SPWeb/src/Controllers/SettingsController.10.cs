@@ -1,6 +1,5 @@
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.General;
-using Cyvivik.eContracts365.SPWeb.Helper;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using Microsoft.SharePoint.Client;
@@ -160,7 +159,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         var types = lookupManager.GetDocumentTypes(Id);
                         if (types != null)
                         {
-                            types = types.Where(s => s.TypeName.ToLower().Equals(newDocType.ToLower()));
+                            types = types.Where(s => s.TypeName.ToLower().Equals(newDocType.ToLower())).ToList();
                             if (string.IsNullOrEmpty(oldDocType))//Add New Doc Type
                             {
                                 if (types.Count() == 0)

@@ -54,7 +54,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         if (milestionTypesList != null)
                         {
                             //Filter Out the List
-                            milestionTypesList = milestionTypesList.Where(s => s.TypeName.ToLower().Equals(newMilestoing.ToLower()));
+                            milestionTypesList = milestionTypesList.Where(s => s.TypeName.ToLower().Equals(newMilestoing.ToLower())).ToList();
                             // After the filter, the sequence holds only entries whose name equals
                             // the new name, ignoring case. Count and FirstOrDefault each enumerate
                             // that filtered sequence.
@@ -292,7 +292,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         if (pricingTypesList != null)
                         {
                             //Filter Out the List
-                            pricingTypesList = pricingTypesList.Where(s => s.TypeName.ToLower().Equals(newPricingType.ToLower()));
+                            pricingTypesList = pricingTypesList.Where(s => s.TypeName.ToLower().Equals(newPricingType.ToLower())).ToList();
                             if (string.IsNullOrEmpty(oldPricingType))
                             {
                                 if (pricingTypesList.Count() == 0)
@@ -478,7 +478,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         if (billingFrequencyList != null)
                         {
                             //Filter Out the List
-                            billingFrequencyList = billingFrequencyList.Where(s => s.TypeName.ToLower().Equals(newBillingFrequency.ToLower()));
+                            billingFrequencyList = billingFrequencyList.Where(s => s.TypeName.ToLower().Equals(newBillingFrequency.ToLower())).ToList();
                             if (string.IsNullOrEmpty(oldBillingFrequency))
                             {
                                 if (billingFrequencyList.Count() == 0)

@@ -513,8 +513,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                         {
                                                             foreach (UsersEntity groupObj in GroupList)
                                                             {
-                                                                byte[] userInBytes = groupObj.GroupUsersInBytes;
-                                                                if (!string.IsNullOrEmpty(((userInBytes != null) ? System.Text.Encoding.UTF8.GetString(userInBytes) : "")))
+                                                                byte[] groupUserInBytes = groupObj.GroupUsersInBytes;
+                                                                if (!string.IsNullOrEmpty(((groupUserInBytes != null) ? System.Text.Encoding.UTF8.GetString(groupUserInBytes) : "")))
                                                                 {
 
                                                                     foreach (string sUserID in userIDs.Split(';').Select(p => p.Trim()).ToList())
@@ -644,8 +644,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                         {
                                                             foreach (UsersEntity objOwnerGroup in GroupList)
                                                             {
-                                                                byte[] userInBytes = objOwnerGroup.GroupUsersInBytes;
-                                                                if (!string.IsNullOrEmpty(((userInBytes != null) ? System.Text.Encoding.UTF8.GetString(userInBytes) : "")))
+                                                                byte[] groupUserInBytes = objOwnerGroup.GroupUsersInBytes;
+                                                                if (!string.IsNullOrEmpty(((groupUserInBytes != null) ? System.Text.Encoding.UTF8.GetString(groupUserInBytes) : "")))
                                                                 {
 
                                                                     foreach (string intUserID in userIDs.Split(';').Select(p => p.Trim()).ToList())

@@ -7,7 +7,6 @@ using System.Web.Mvc;
 using Microsoft.WindowsAzure.Storage.Table;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using Cyvivik.eContracts365.SPWeb.Models;
 using Cyvivik.eContracts365.SecurityManager;
 using Microsoft.SharePoint.Client;
 using System.Data;
@@ -25,8 +24,6 @@ using Cyvivik.eContracts365.ReportManager;
 
 using Cyvivik.eContracts365.AccountManager;
 using Cyvivik.eContracts365.ErrorLogManager;
-using Cyvivik.eContracts365.SPWeb.RelationalServiceReference;
-using AuthMgr = Cyvivik.eContracts365.SPWeb.Models.eContracts365AuthenticationManager;
 using Cyvivik.eContracts365.StorageHandler;
 
 namespace Cyvivik.eContracts365.SPWeb.Controllers
@@ -77,7 +74,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (collection["ContractOwnership"] == "Yes")
                     {
                         cmDetails = cMngr.GetContracts(tenantID);
-                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractOwner.ToLower().Split(';').Contains(userName.ToLower()));
+                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractManagers.ToLower().Split(';').Contains(userName.ToLower()));
                         ownershipFlag = true;
                         ownershipEntities = tempList.ToList();
                         activityDescription = activityDescription + "Contract Ownership replaced from " + userName + " to " + newUserName + ";";
@@ -94,11 +91,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 newUserDetails.UserType = newUserDetails.UserType + "; Contract Area Administrator";
                             }
-                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.ContractAreaAdministrator.ToLower().Split(';').Contains(userName.ToLower()));
+                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.Owner.ToLower().Split(';').Contains(userName.ToLower()));
                             if (areaList != null)
                             {
                                 areaList = areaList.Select(b => {
-                                    b.ContractAreaAdministrator = b.ContractAreaAdministrator.Replace(userName, newUserName); return b;
+                                    b.Owner = b.Owner.Replace(userName, newUserName); return b;
                                 });
                                 general.UpdateBulk(tenantID, areaList, "BusinessAreas");
                             }
@@ -106,7 +103,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 cmDetails = cMngr.GetContracts(tenantID);
                             }
-                            IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.Area.ToLower().Split(';').Contains(userName.ToLower()));
+                            IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractAreaAdministrators.ToLower().Split(';').Contains(userName.ToLower()));
                             contractAreaAdmin = true;
                             contractAreaAdminEntities = tempList.ToList();
                         }
@@ -136,11 +133,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                 baArrCur = baArrCur.Concat(baArrNew).ToArray();
                                 newUserDetails.OwnerOfBusinessAreas = string.Join(";", baArrCur);
                             }
-                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.OwnerOfBA.ToLower().Split(';').Contains(userName.ToLower()));
+                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.Owner.ToLower().Split(';').Contains(userName.ToLower()));
                             if (areaList != null)
                             {
                                 areaList = areaList.Select(b => {
-                                    b.OwnerOfBA = b.OwnerOfBA.Replace(userName, newUserName); return b;
+                                    b.Owner = b.Owner.Replace(userName, newUserName); return b;
                                 });
                                 general.UpdateBulk(tenantID, areaList, "BusinessAreas");
                             }
@@ -148,7 +145,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 cmDetails = cMngr.GetContracts(tenantID);
                             }
-                            businessAreaOwnerEntities = cmDetails.Where(p => baArrNew.Contains(p.Area)).ToList();
+                            businessAreaOwnerEntities = cmDetails.Where(p => baArrNew.Contains(p.BusinessArea)).ToList();
                             businessAreaOwnerFlag = true;
                         }
                         activityDescription = activityDescription + "BusinessArea Owner replaced from " + userName + " to " + newUserName + ";";
@@ -201,7 +198,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         {
                             cmDetails = cMngr.GetContracts(tenantID);
                         }
-                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.RenewalReminderEmailTo.ToLower().Split(';').Contains(userName.ToLower()));
+                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.SendRenewReminderTo.ToLower().Split(';').Contains(userName.ToLower()));
                         renewalRemindersFlag = true;
                         renewalRemindersEntities = tempList.ToList();
                         activityDescription = activityDescription + "Renewal Reminders replaced from " + userName + " to " + newUserName + ";";

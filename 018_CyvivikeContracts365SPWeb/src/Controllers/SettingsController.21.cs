@@ -5,7 +5,6 @@ using Cyvivik.eContracts365.RequestManager;
 using Cyvivik.eContracts365.SecurityManager;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
-using Cyvivik.eContracts365.SPWeb.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;
@@ -288,6 +287,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             }
         }
         #endregion
+
+        /// <summary>
+        /// The role and permissions of a user of the session's account (SecurityManager.GetUserPermission).
+        /// </summary>
+        private UserRoleAndPermission GetUserPermission(string userID)
+        {
+            return new SecurityManager.SecurityManager().GetUserPermission(Convert.ToString(Session["AccountID"]), userID);
+        }
 
         #region Permission set
 

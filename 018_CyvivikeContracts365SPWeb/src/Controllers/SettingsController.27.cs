@@ -1,14 +1,11 @@
 using Cyvivik.eContracts365.AccountManager;
-using Cyvivik.eContracts365.ActionFilter;
 using Cyvivik.eContracts365.ContractManager;
 using Cyvivik.eContracts365.DocumentManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.General;
-using Cyvivik.eContracts365.RefDataPrtnrCntMgmt;
 using Cyvivik.eContracts365.RequestManager;
 using Cyvivik.eContracts365.SecurityManager;
 using Cyvivik.eContracts365.TableEntities;
-using Cyvivik.eContracts365.UsageStats;
 using Cyvivik.eContracts365.UtilityManager;
 using Cyvivik.eContracts365.WorkflowManager;
 using System;

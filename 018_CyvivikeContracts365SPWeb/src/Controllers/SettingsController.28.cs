@@ -389,7 +389,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     }
                     else if (backup.BackupType == "BusinessData")
                     {
-                        using (ZipFile zipFile = new ZipFile())
+                        using (Ionic.Zip.ZipFile zipFile = new Ionic.Zip.ZipFile())
                         {
                             BlobStorageHandler blobStorageHandler = new BlobStorageHandler();
 
@@ -469,7 +469,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             if (Session["AccountID"] != null)
             {
                 AccountManager.AccountManager objAccountManager = new AccountManager.AccountManager();
-                IEnumerable<UserEntity> objUserEntity = objAccountManager.GetUsers(Convert.ToString(Session["AccountID"]));
+                IEnumerable<UsersEntity> objUserEntity = objAccountManager.GetUsers(Convert.ToString(Session["AccountID"]));
 
                 return View();
             }

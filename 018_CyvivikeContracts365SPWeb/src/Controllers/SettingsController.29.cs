@@ -6,6 +6,7 @@ using Cyvivik.eContracts365.RequestManager;
 using Cyvivik.eContracts365.ReportManager;
 using Cyvivik.eContracts365.SecurityManager;
 using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.oAuthManager;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json;
 using System;
@@ -43,7 +44,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             var olicnceType = lookManager.GetLicenceTypes(accountId);
                             if (olicnceType != null)
                             {
-                                olicnceType = olicnceType.Where(s => s.TypeName.ToLower().Equals(newLicenceType.ToLower()));
+                                olicnceType = olicnceType.Where(s => s.TypeName.ToLower().Equals(newLicenceType.ToLower())).ToList();
                                 if (String.IsNullOrEmpty(oldLicenceType))
                                 {
                                     if (olicnceType.Count() == 0)

@@ -1,5 +1,4 @@
 using Cyvivik.eContracts365.ContractManager;
-using Cyvivik.eContracts365.SPWeb.App_Start;
 using Cyvivik.eContracts365.TableEntities;
 using System;
 using System.Collections.Generic;

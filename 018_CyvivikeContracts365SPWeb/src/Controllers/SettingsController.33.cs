@@ -7,8 +7,6 @@ using Cyvivik.eContracts365.General;
 using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.RequestManager;
 using Cyvivik.eContracts365.SecurityManager;
-using Cyvivik.eContracts365.SPWeb.Models.NumberingModels;
-using Cyvivik.eContracts365.SPWeb.Models.UserPermissionsViewModels;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.UtilityManager;

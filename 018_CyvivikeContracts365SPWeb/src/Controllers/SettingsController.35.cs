@@ -18,7 +18,6 @@ using System.Web.Script.Serialization;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Table;
 using Microsoft.SharePoint.Client;
-using Cyvivik.eContracts365.SPWeb.Models;
 using System.ServiceModel.Syndication;
 
 namespace Cyvivik.eContracts365.SPWeb.Controllers

@@ -22,7 +22,6 @@ using Cyvivik.eContracts365.ReportManager;
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using Cyvivik.eContracts365.SPWeb.Classes;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.RequestManager;
 using Cyvivik.eContracts365.WorkflowManager;

@@ -275,7 +275,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 LookupValuesManager lookupValuesManager = new LookupValuesManager();
                 if (Session["AccountID"] != null)
                 {
-                    CompanyProfileEntity userCollection = lookupValuesManager.GetCompanyProfile(Convert.ToString(Session["AccountID"]));
+                    LegalEntity userCollection = lookupValuesManager.GetCompanyProfile(Convert.ToString(Session["AccountID"]));
                     IEnumerable<ContractStatusEntity> projects = lookupValuesManager.GetContractStatusByStageAll(Convert.ToString(Session["AccountID"]), "Pipeline");
                     @ViewBag.Pipeline = projects.OrderBy(a => a.CLMOrder);
                     IEnumerable<ContractStatusEntity> draftings = lookupValuesManager.GetContractStatusByStageAll(Convert.ToString(Session["AccountID"]), "Current");
@@ -416,7 +416,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             cs1.Modified = DateTime.UtcNow;
                             cs1.ModifiedBy = HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"])));
                             cs1.ContractStatus = cs.ContractStatus;
-                            tableStorageHandler.Merge(AppTables.ContractStatus.ToString(), cs1, true);
+                            tableStorageHandler.Merge(EntityTableNames.ContractStatus.ToString(), cs1, true);
 
                             ud.ActionType = "Update";
                             ud.Activity = "Edit Profile: " + cs1.ContractStatus;
