@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Cyvivik.eContracts365.SPWeb.Controllers;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Xunit;
+
+namespace Cyvivik.eContracts365.Tests
+{
+    /// <summary>The settings pages and JSON actions of SettingsController pieces .cs and .2-.17, called as MVC calls them.</summary>
+    public class SettingsControllerTests
+    {
+        readonly string account = Guid.NewGuid().ToString("N");
+        readonly TableStorageHandler table = new TableStorageHandler();
+
+        /// <summary>The controller in a request whose session holds the account (none when null) and a user name.</summary>
+        static SettingsController Mvc(string accountID)
+        {
+            var controller = new SettingsController();
+            var http = new TestRequest("http://localhost/");
+            if (accountID != null) http.Session["AccountID"] = accountID;
+            http.Session["UserName"] = "Ann";
+            http.Session["CurrentUserId"] = "Ann";
+            controller.ControllerContext = new ControllerContext(http, new RouteData(), controller);
+            return controller;
+        }
+
+        static object Field(ActionResult result, string name)
+        {
+            object data = ((JsonResult)result).Data;
+            return data.GetType().GetProperty(name).GetValue(data);
+        }
+
+        static FormCollection Form(params string[] pairs)
+        {
+            var form = new FormCollection();
+            for (int i = 0; i < pairs.Length; i += 2) form[pairs[i]] = pairs[i + 1];
+            return form;
+        }
+
+        [Fact]
+        public void FeaturesAreListedAndSwitched()
+        {
+            table.InsertItem("Features", new FeaturesEntity { PartitionKey = account, RowKey = "7", FeatureName = "Projects", Status = "OFF" }, false);
+            var features = (IEnumerable<FeaturesEntity>)((ViewResult)Mvc(account).ManageFeatures()).Model;
+            Assert.Equal("Projects", features.Single().FeatureName);
+
+            Assert.Equal("Updated", Field(Mvc(account).UpdateFeature(Form("RowKey", "7", "Status", "ON", "username", "Ann")), "errorMessage"));
+            var feature = new General.LookupValuesManager().GetAllFeatures(account).Single();
+            Assert.Equal(new[] { "ON", "Ann" }, new[] { feature.Status, feature.ActivatedBy });
+            Assert.Equal("Account ID not available", Field(Mvc(null).UpdateFeature(Form("RowKey", "7", "Status", "OFF")), "errorMessage"));
+        }
+
+        [Fact]
+        public void ContractStatusesAreShownByStage()
+        {
+            table.InsertItem("ContractStatus", new ContractStatusEntity { PartitionKey = account, RowKey = "s2", ContractStatus = "Signed", ContractStage = "Current", CLMOrder = 2 }, false);
+            table.InsertItem("ContractStatus", new ContractStatusEntity { PartitionKey = account, RowKey = "s1", ContractStatus = "Draft", ContractStage = "Pipeline", CLMOrder = 1 }, false);
+            var view = (ViewResult)Mvc(account).ContractStatus();
+            Assert.Equal("Draft", ((IEnumerable<ContractStatusEntity>)view.ViewBag.Pipeline).Single().ContractStatus);
+            Assert.Equal("Signed", ((IEnumerable<ContractStatusEntity>)view.ViewBag.Current).Single().ContractStatus);
+            Assert.Empty((IEnumerable<ContractStatusEntity>)view.ViewBag.Past);
+        }
+
+        [Fact]
+        public void CurrencyIsSavedListedAndANameOrAbbreviationTakenIsRefused()
+        {
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveCurrency(Form("Currency", " Euro ", "Abbreviation", "EUR", "TranslationRate", "1.1", "BaseCurrency", "No", "RowKey", ""))).Data);
+            var currency = ((IEnumerable<CurrenciesEntity>)((ViewResult)Mvc(account).ContractValue()).Model).Single();
+            Assert.Equal(new object[] { "Euro", "EUR", 1.1 }, new object[] { currency.Currency, currency.Abbreviation, currency.TranslationRate });
+
+            Assert.Equal("'EURO' Currency exist.", Field(Mvc(account).SaveCurrency(Form("Currency", "EURO", "Abbreviation", "EU", "TranslationRate", "1", "RowKey", "")), "error"));
+            Assert.Equal("'eur' abbreviation exist.", Field(Mvc(account).SaveCurrency(Form("Currency", "Euro2", "Abbreviation", "eur", "TranslationRate", "1", "RowKey", "")), "error"));
+            Assert.Equal("Account ID Not Available", ((JsonResult)Mvc(null).SaveCurrency(Form())).Data);
+        }
+
+        [Fact]
+        public void LookupTypesAreAddedRenamedListedAndADuplicateIsRefused()
+        {
+            table.InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            Assert.Equal("Saved", Field(Mvc(account).SavePaymentType(Form("NewPaymentType", " Cash ", "OldPaymentType", "")), "message"));
+            Assert.Equal("'cash' Payment Type Exist", Field(Mvc(account).SavePaymentType(Form("NewPaymentType", "cash", "OldPaymentType", "")), "message"));
+            Assert.Equal(true, Field(Mvc(account).SavePaymentType(Form("NewPaymentType", "Card", "OldPaymentType", "Cash")), "success"));
+            Assert.Equal(true, Field(Mvc(account).SaveMilestoneType(Form("NewMilestoneType", "Kick-off", "OldMilestoneType", "")), "success"));
+
+            var view = (ViewResult)Mvc(account).LookupValues();
+            Assert.Equal(new[] { "Card" }, ((IEnumerable<LookupType>)view.ViewBag.PaymentTypes).Select(t => t.TypeName));
+            Assert.Contains("Kick-off", ((IEnumerable<LookupType>)view.ViewBag.MilestoneTypes).Select(t => t.TypeName));
+        }
+
+        [Fact]
+        public void ContractTypeIsSavedAndListed()
+        {
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractType(Form("ContractType", "NDA", "Description", "Non-disclosure", "Active", "true", "Renewable", "Yes", "RowKey", ""))).Data);
+            var type = ((IEnumerable<ContractTypesEntity>)((ViewResult)Mvc(account).ContractTypes()).Model).Single();
+            Assert.Equal(new object[] { "NDA", "Renewable", true }, new object[] { type.ContractType, type.Summary, type.Active });
+            Assert.Equal("Account ID Not Available", ((JsonResult)Mvc(null).SaveContractType(Form())).Data);
+        }
+
+        [Fact]
+        public void CompanyProfileTermsAndTemplatesPagesGetTheirRows()
+        {
+            table.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "le", LegalEntityName = "Acme BV", Country = "NL" }, false);
+            table.InsertItem("Terms", new TermsEntity { PartitionKey = account, RowKey = "t", TermTitle = "Payment", TermCategory = "Finance", TermText = "30 days" }, false);
+            table.InsertItem("TemplateDocuments", new DocumentTemplateEntity { PartitionKey = account, RowKey = "d1", TemplateName = "Lease", IsBlankDocument = "No" }, false);
+            table.InsertItem("TemplateDocuments", new DocumentTemplateEntity { PartitionKey = account, RowKey = "d0", TemplateName = "Blank", IsBlankDocument = "Yes" }, false);
+            new AccountManager.AccountManager().UpdateAccountSetting(account, new AccountSettingEntity { PartitionKey = account, RowKey = account, DateFormat = "DD/MM/YYYY" });
+
+            Assert.Equal("Acme BV", ((IEnumerable<LegalEntity>)((ViewResult)Mvc(account).CompanyProfile()).Model).Single().LegalEntityName);
+            Assert.Equal("30 days", ((IEnumerable<TermsEntity>)((ViewResult)Mvc(account).Terms()).Model).Single().TermText);
+            var templates = (ViewResult)Mvc(account).UploadTemplate();
+            Assert.Equal(new[] { "Blank", "Lease" }, ((IEnumerable<DocumentTemplateEntity>)templates.Model).Select(t => t.TemplateName));
+            Assert.Equal("dd/MM/yyyy", templates.ViewBag.DateFormat);
+        }
+
+        [Fact]
+        public void ExportedConfigurationIsImportedIntoAnotherAccountAndABadFileFails()
+        {
+            table.InsertItem("ContractTypes", new ContractTypesEntity { PartitionKey = account, RowKey = "ct", ContractType = "Lease", Active = true, Modified = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc) }, false);
+            table.InsertItem("Counterparty", new CounterpartyEntity { PartitionKey = account, RowKey = "cp", CounterpartyName = "Globex" }, false);
+            string zip = Path.Combine(Path.GetTempPath(), account + ".zip");
+            new General.General().GetExportConfiguration(account, "eContracts_Configuration.xml", zip);
+
+            string target = Guid.NewGuid().ToString("N");
+            Assert.Equal("Successfully Imported Configurations", ((JsonResult)Mvc(target).GetImportConfiguration(zip)).Data);
+            var type = new General.LookupValuesManager().GetContractTypesAll(target).Single();
+            Assert.Equal(new object[] { "Lease", true, new DateTime(2026, 3, 1) }, new object[] { type.ContractType, type.Active, type.Modified.ToUniversalTime() });
+            Assert.Empty(new CounterpartyManager.CounterpartyManager().GetCounterparties(target) ?? new CounterpartyEntity[0]);
+            Assert.Equal("Failed to Imported Configurations", ((JsonResult)Mvc(target).GetImportConfiguration(zip + ".missing.xml")).Data);
+        }
+
+        [Fact]
+        public void MilestonesAndObligationsAreFoundByOneOfTheirOwnersAndIntegrationsGetTheirNextRun()
+        {
+            var general = new General.General();
+            table.InsertItem("Milestones", new MilestonesEntity { PartitionKey = account, RowKey = "m1", MilestoneTitle = "Start", MilestoneOwner = "Bob; ann" }, false);
+            table.InsertItem("Milestones", new MilestonesEntity { PartitionKey = account, RowKey = "m2", MilestoneTitle = "End", MilestoneOwner = "Annette" }, false);
+            table.InsertItem("Obligations", new ObligationsEntity { PartitionKey = account, RowKey = "o1", ObligationTitle = "Pay", ObligationOwner = "Ann" }, false);
+            Assert.Equal(new[] { "Start" }, general.GetFilteredMilestones(account, "", "Ann", "", "", "", "", 0, 0, "No").Select(m => m.MilestoneTitle));
+            Assert.Equal(new[] { "Pay" }, general.GetFilteredObligations(account, "Ann", "", "", "", "", 0, 0).Select(o => o.ObligationTitle));
+
+            var last = new DateTime(2026, 1, 31, 8, 0, 0, DateTimeKind.Utc);
+            Assert.Equal(new DateTime(2026, 2, 28, 8, 0, 0), general.GetIntegrationValues(account, "Monthly", "", last).RecurrenceStartDate);
+            Assert.Equal(last.AddDays(7), general.GetIntegrationValues(account, "Weekly", "Immediately", last).RecurrenceStartDate);
+            Assert.Null(general.GetIntegrationValues(account, "Sometimes", "", last).RecurrenceStartDate);
+        }
+    }
+}
