@@ -102,6 +102,29 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ContractFieldIsSavedUnderAFreeNameAndListed()
+        {
+            var first = (ContractFieldsEntity)((JsonResult)Mvc(account).SaveContractField(Form("FieldDisplayName", "Vendor Code", "FieldType", "Single Line Text", "FieldGroup", "Other", "RowKey", ""))).Data;
+            var second = (ContractFieldsEntity)((JsonResult)Mvc(account).SaveContractField(Form("FieldDisplayName", "Vendor Code", "FieldType", "Number", "FieldGroup", "Other", "RowKey", ""))).Data;
+            Assert.Equal(new[] { "VendorCode", "VendorCode1", "Show" }, new[] { first.FieldName, second.FieldName, first.Newform });
+            var fields = (IEnumerable<ContractFieldsEntity>)((ViewResult)Mvc(account).ContractFields()).Model;
+            Assert.Equal(new[] { "VendorCode", "VendorCode1" }, fields.Select(f => f.FieldName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void NumberingAndAlertSenderAreKeptInTheAccountSettingsAndDocumentTypesInTheirList()
+        {
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractNumber(Form("NumberAssignment", "Automatic", "NumberFormat", "CT-{0000}"))).Data);
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveAlertNotification(Form("Signature", "Legal team", "FromAddress", "legal@acme.test"))).Data);
+            var settings = new General.LookupValuesManager().GetSettings(account);
+            Assert.Equal(new[] { "Automatic", "CT-{0000}", "Legal team", "legal@acme.test" }, new[] { settings.ContractNumberAssignment, settings.ContractNumberFormat, settings.AlertEmailSignature, settings.AlertFrom });
+
+            Assert.Equal("Saved", Field(Mvc(account).SaveDocumentType(Form("NewDocType", "Invoice", "OldDocType", "", "ContractArea", "")), "message"));
+            Assert.Equal("'INVOICE' Document Type already exists", Field(Mvc(account).SaveDocumentType(Form("NewDocType", "INVOICE", "OldDocType", "", "ContractArea", "")), "message"));
+            Assert.Contains("Invoice", ((IEnumerable<LookupType>)((ViewResult)Mvc(account).DocumentTypes()).ViewBag.DocumentTypes).Select(t => t.TypeName));
+        }
+
+        [Fact]
         public void CompanyProfileTermsAndTemplatesPagesGetTheirRows()
         {
             table.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "le", LegalEntityName = "Acme BV", Country = "NL" }, false);
