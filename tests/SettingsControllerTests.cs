@@ -141,6 +141,18 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void RecycleBinShowsTheDeletedRequestsAndAUsersDetailIsGiven()
+        {
+            table.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = "r1", RequestTitle = "Old lease", InRecycleBin = "Yes" }, false);
+            table.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = "r2", RequestTitle = "New lease", InRecycleBin = "No" }, false);
+            Assert.Equal(new[] { "Old lease" }, ((IEnumerable<RequestEntity>)((ViewResult)Mvc(account).RecycleBinRequests()).Model).Select(r => r.RequestTitle));
+
+            table.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "u1", UserName = "Bea", O365EmailID = "bea@acme.test", Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            Assert.Equal("bea@acme.test", ((UsersEntity)((JsonResult)Mvc(account).GetUserDetail("u1")).Data).O365EmailID);
+            Assert.Equal("Not Found", ((JsonResult)Mvc(null).GetUserDetail("u1")).Data);
+        }
+
+        [Fact]
         public void ExportedConfigurationIsImportedIntoAnotherAccountAndABadFileFails()
         {
             table.InsertItem("ContractTypes", new ContractTypesEntity { PartitionKey = account, RowKey = "ct", ContractType = "Lease", Active = true, Modified = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc) }, false);
