@@ -43,7 +43,9 @@ namespace Cyvivik.eContracts365.Tests
             CloudQueue queue = storage.GetCloudStorageAccount().CreateCloudQueueClient().GetQueueReference("requests");
             List<string> mine = new List<string>();
             IEnumerable<CloudQueueMessage> batch;
-            while ((batch = queue.GetMessages(32, TimeSpan.FromSeconds(2)).ToList()).Any())
+            // Other accounts' messages stay and come round again: one pass over the queue is enough.
+            HashSet<string> seen = new HashSet<string>();
+            while ((batch = queue.GetMessages(32, TimeSpan.FromSeconds(2)).Where(m => seen.Add(m.Id)).ToList()).Any())
             {
                 foreach (CloudQueueMessage message in batch.Where(m => m.AsString.Contains("<TenantID>" + account + "</TenantID>")))
                 {
