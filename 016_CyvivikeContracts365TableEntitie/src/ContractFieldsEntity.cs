@@ -133,5 +133,20 @@ namespace Cyvivik.eContracts365.TableEntities
         public string CommentNo { get; set; }
         public string CommentRequired { get; set; }
         public string FinancialField { get; set; }
+        /// <summary>
+        /// The number the master-data settings pages use for a row: its RowKey (0 for a row keyed otherwise).
+        /// </summary>
+        [IgnoreProperty]
+        public int Id { get { int id; return int.TryParse(RowKey, out id) ? id : 0; } set { RowKey = value.ToString(); } }
+        /// <summary>The settings pages' names for FieldDisplayName, FieldName and ModifiedBy.</summary>
+        [IgnoreProperty]
+        public string Title { get { return FieldDisplayName; } set { FieldDisplayName = value; } }
+        [IgnoreProperty]
+        public string CustomTitle { get { return FieldName; } set { FieldName = value; } }
+        [IgnoreProperty]
+        public string UpdatedBy { get { return ModifiedBy; } set { ModifiedBy = value; } }
+        /// <summary>Name of the lookup type whose values the field offers.</summary>
+        public string CustomLookups { get; set; }
+        public string IntTitle { get; set; }
     }
 }

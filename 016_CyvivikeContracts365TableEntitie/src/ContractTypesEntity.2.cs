@@ -39,6 +39,21 @@ namespace Cyvivik.eContracts365.TableEntities
         public System.DateTime Created { get; set; }
         public string ModifiedBy { get; set; }
         public System.DateTime Modified { get; set; }
+        /// <summary>
+        /// The number the master-data settings pages use for a row: its RowKey (0 for a row keyed otherwise).
+        /// </summary>
+        [IgnoreProperty]
+        public int Id { get { int id; return int.TryParse(RowKey, out id) ? id : 0; } set { RowKey = value.ToString(); } }
+        /// <summary>The settings pages' names for ContractStatus, ModifiedBy and CLMOrder.</summary>
+        [IgnoreProperty]
+        public string Status { get { return ContractStatus; } set { ContractStatus = value; } }
+        [IgnoreProperty]
+        public string UpdatedBy { get { return ModifiedBy; } set { ModifiedBy = value; } }
+        [IgnoreProperty]
+        public int DisplayOrder { get { return CLMOrder; } set { CLMOrder = value; } }
+        public bool ToSign { get; set; }
+        public string Color { get; set; }
+        public string SubStatus { get; set; }
     }
 
     public class ContractKeywordsEntity : TableEntity

@@ -204,5 +204,17 @@ namespace Cyvivik.eContracts365.TableEntities
             public string ModifiedBy { get; set; }
             public DateTime? Modified { get; set; }
             public string ContractType { get; set; }
+            /// <summary>
+            /// The number the master-data settings pages use for a row: its RowKey (0 for a row keyed otherwise).
+            /// </summary>
+            [IgnoreProperty]
+            public int Id { get { int id; return int.TryParse(RowKey, out id) ? id : 0; } set { RowKey = value.ToString(); } }
+            /// <summary>The settings pages' name for MilestoneTitle.</summary>
+            [IgnoreProperty]
+            public string Name { get { return MilestoneTitle; } set { MilestoneTitle = value; } }
+            public string Code { get; set; }
+            public string Description { get; set; }
+            public int DisplayOrder { get; set; }
+            public bool IsActive { get; set; }
     }
 }

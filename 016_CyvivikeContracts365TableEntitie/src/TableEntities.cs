@@ -392,6 +392,18 @@ namespace Cyvivik.eContracts365.TableEntities
         public DateTime? Created { get; set; }
         public string ModifiedBy { get; set; }
         public DateTime? Modified { get; set; }
+        /// <summary>
+        /// The number the project setup page uses for a row: its RowKey (0 for a row keyed otherwise).
+        /// </summary>
+        [IgnoreProperty]
+        public int Id { get { int id; return int.TryParse(RowKey, out id) ? id : 0; } set { RowKey = value.ToString(); } }
+        /// <summary>Due date of the project's current milestone (MilestoneId), for the case CaseId.</summary>
+        public DateTime? OverDue { get; set; }
+        public int Progress { get; set; }
+        public int MilestoneId { get; set; }
+        public int CaseId { get; set; }
+        public DateTime? ActualStartDate { get; set; }
+        public DateTime? ActualEndDate { get; set; }
     }
 
 

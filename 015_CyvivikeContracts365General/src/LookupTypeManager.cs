@@ -1,0 +1,26 @@
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Microsoft.WindowsAzure.Storage.Table;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Cyvivik.eContracts365.General
+{
+    /// <summary>
+    /// The lookup types ("LookupTypes") of the account of the session.
+    /// </summary>
+    public class LookupTypeManager
+    {
+        TableStorageHandler objTableStorage = new TableStorageHandler();
+
+        /// <summary>The account's lookup types by name, as Id and Name for a dropdown.</summary>
+        public object GetLookupDropdown()
+        {
+            CloudTable table = objTableStorage.GetTableReference("LookupTypes");
+            table.CreateIfNotExists();
+            TableQuery<LookupTypeEntity> query = new TableQuery<LookupTypeEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, Convert.ToString(GeneralHandler.SessionGet("AccountID"))));
+            return table.ExecuteQuery(query).OrderBy(l => l.Name).Select(l => new { l.Id, l.Name }).ToList();
+        }
+    }
+}
