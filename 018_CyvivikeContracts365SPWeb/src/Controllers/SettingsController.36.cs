@@ -25,13 +25,13 @@ using System.Security.Claims;
 using System.Web.Http;
 using System.Data.OleDb;
 using Cyvivik.eContracts365.StorageHandler;
-using Utils = Cyvivik.eContracts365.General.Utils;
+// using Utils = Cyvivik.eContracts365.General.Utils; -- nothing in the project holds it and nothing here uses it
 using Cyvivik.eContracts365.DocumentManager;
 using static Cyvivik.eContracts365.SPWeb.Utilities.ActiveDirectoryADAL;
 using Microsoft.SharePoint.Client;
-using Cyvivik.eContracts365.Utilities.Mapper.Esign;
-using Cyvivik.eContracts365.Utilities.Mapper.Legacy;
-using HEX = Cyvivik.eContracts365.Utilities.Encrypt.HexStringEncrypt;
+// using Cyvivik.eContracts365.Utilities.Mapper.Esign; -- nothing in the project holds it and nothing here uses it
+// using Cyvivik.eContracts365.Utilities.Mapper.Legacy; -- nothing in the project holds it and nothing here uses it
+// using HEX = Cyvivik.eContracts365.Utilities.Encrypt.HexStringEncrypt; -- nothing in the project holds it and nothing here uses it
 using Cyvivik.eContracts365.WorkflowManager;
 
 namespace Cyvivik.eContracts365.SPWeb.Controllers
