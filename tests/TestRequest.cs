@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Security.Principal;
 using System.Web;
 
 namespace Cyvivik.eContracts365.Tests
@@ -20,6 +21,7 @@ namespace Cyvivik.eContracts365.Tests
 
         public override HttpRequestBase Request { get { return request; } }
         public override HttpSessionStateBase Session { get { return session; } }
+        public override IPrincipal User { get; set; }
     }
 
     internal class RequestData : HttpRequestBase
@@ -40,6 +42,7 @@ namespace Cyvivik.eContracts365.Tests
         public override string HttpMethod { get { return method; } }
         public override NameValueCollection QueryString { get { return query; } }
         public override NameValueCollection Form { get { return form; } }
+        public override NameValueCollection Params { get { var all = new NameValueCollection(query); all.Add(form); return all; } }
         public override NameValueCollection Headers { get { return headers; } }
         public override HttpCookieCollection Cookies { get { return cookies; } }
     }

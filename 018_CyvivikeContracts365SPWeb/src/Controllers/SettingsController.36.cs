@@ -788,7 +788,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             var mappingField = xEle.Elements().Where(x =>
             (x.Element("LookupType").Value).Trim().ToLower() == "mapping")
             .Single().Elements().Where(x =>
-            x.Element("CustomLookupsValue").Value.Trim().ToLower() == OldFieldName.Trim().ToLower()).SingleOrDefault();
+            x.Element("CustomLookupsValue") != null && x.Element("CustomLookupsValue").Value.Trim().ToLower() == OldFieldName.Trim().ToLower()).SingleOrDefault();
             IEnumerable<XElement> res = null;
 
             if (mappingField == null)
