@@ -11,6 +11,7 @@ using Newtonsoft.Json.Serialization;
 using ClientContext = Microsoft.SharePoint.Client.ClientContext;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.oAuthManager;
 
 namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
