@@ -583,7 +583,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 if (objCollaboraionUser != null)
                 {
                     objCollaboraionUser.Status = "Complete";
-                    cm.CompleteContractCollaborationUser(accountid, objCollaboraionUser);
+                    blnStatus = cm.CompleteContractCollaborationUser(accountid, objCollaboraionUser);
                     IEnumerable<ContractCollaborationUser> objUsers = null;
                     objUsers = cm.GetContractCollaborationUserStatus(accountid,
                         objCollaboraionUser.ContractCollaborationID, "In Progress");
