@@ -95,8 +95,9 @@ namespace Cyvivik.eContracts365.Tests
         {
             string contractID;
             string collaborationID = Share("", out contractID, "Gil");
-            var answer = JsonConvert.DeserializeObject<ContractCollaboration>((string)Data(Mvc().GetContractCollaboration(account, collaborationID)));
-            Assert.Equal(contractID, answer.ContractID);
+            var found = (JsonResult)Mvc().GetContractCollaboration(account, collaborationID);
+            Assert.Equal(contractID, JsonConvert.DeserializeObject<ContractCollaboration>((string)found.Data).ContractID);
+            Assert.Equal(JsonRequestBehavior.AllowGet, found.JsonRequestBehavior); // MVC refuses a DenyGet answer to a GET
             Assert.Equal("Invalid account id", Data(Mvc().GetContractCollaboration("{accountid}", collaborationID)));
             Assert.Equal("No contract found", Data(Mvc().GetContractCollaboration(account, "none")));
         }

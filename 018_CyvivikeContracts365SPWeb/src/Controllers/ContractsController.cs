@@ -332,7 +332,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(JsonConvert.SerializeObject(contractCollaborationComment), JsonRequestBehavior.DenyGet);
+            return Json(JsonConvert.SerializeObject(contractCollaborationComment), JsonRequestBehavior.AllowGet);
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(url, JsonRequestBehavior.DenyGet);
+            return Json(url, JsonRequestBehavior.AllowGet);
         }
 
 
@@ -416,7 +416,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(contractCollaborationUser, JsonRequestBehavior.DenyGet);
+            return Json(contractCollaborationUser, JsonRequestBehavior.AllowGet);
         }
 
 
@@ -556,7 +556,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(JsonConvert.SerializeObject(contractCollaboration), JsonRequestBehavior.DenyGet);
+            return Json(JsonConvert.SerializeObject(contractCollaboration), JsonRequestBehavior.AllowGet);
         }
 
 
