@@ -1,6 +1,7 @@
 using Cyvivik.eContracts365.AccountManager;
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.ErrorLogManager;
+using Cyvivik.eContracts365.oAuthManager;
 using System;
 using System.Linq;
 using System.Web;
@@ -136,7 +137,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 SPHostUrl = Convert.ToString(System.Web.HttpContext.Current.Request.QueryString["SPHostUrl"]);
             }
             // Get Account id 
-            AccountManager objAccountManager = new AccountManager();
+            AccountManager.AccountManager objAccountManager = new AccountManager.AccountManager();
             AccountsEntity objAccount = new AccountsEntity();
             objAccount = objAccountManager.GetAccountByHostURL(SPHostUrl);
             if (objAccount != null)
