@@ -54,7 +54,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         }
 
         [FeatureActionFilters]
-        public ActionResult Create(int id)
+        public ActionResult Edit(int id)
         {
             return View();
         }
