@@ -20,6 +20,16 @@ namespace Cyvivik.eContracts365.Tests
 
         public override HttpRequestBase Request { get { return request; } }
         public override HttpSessionStateBase Session { get { return session; } }
+        public override HttpServerUtilityBase Server { get { return new ServerData(); } }
+    }
+
+    /// <summary>The site's paths: "~/..." lies under the test's own folder.</summary>
+    internal class ServerData : HttpServerUtilityBase
+    {
+        public override string MapPath(string path)
+        {
+            return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.TrimStart('~', '/'));
+        }
     }
 
     internal class RequestData : HttpRequestBase
