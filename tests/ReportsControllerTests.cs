@@ -7,6 +7,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using System.Web.SessionState;
+using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
 using Cyvivik.eContracts365.ReportManager;
 using Cyvivik.eContracts365.SPWeb.Controllers;
 using Cyvivik.eContracts365.StorageHandler;
@@ -46,6 +47,37 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ReportPageOpenedFromSharePointPutsTheSitesAccountAndUserInTheSession()
+        {
+            string host = "https://t" + account + ".sharepoint.com/sites/contracts";
+            var accounts = new AccountManager.AccountManager();
+            accounts.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", HostURL = host, ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            accounts.AddUser(account, new UsersEntity { UserName = "Ann Lee", EmailID = "ann@contoso.com", O365EmailID = "ann@contoso.com", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string token = TokenServiceStandIn.IssueContextToken(host, "localhost", "i:0#.f|membership|ann@contoso.com", "ann@contoso.com", "Ann Lee");
+            foreach (string site in new[] { "https://unknown.sharepoint.com/sites/x", host })
+            {
+                using (new WebRequestScope())
+                {
+                    var http = new HttpContext(new HttpRequest("", "http://localhost/Reports/Metrics", "SPHostUrl=" + Uri.EscapeDataString(site) + "&SPAppToken=" + token), new HttpResponse(TextWriter.Null));
+                    SessionStateUtility.AddHttpSessionStateToContext(http, new HttpSessionStateContainer("s", new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+                    HttpContext.Current = http;
+                    var controller = new ReportsController();
+                    controller.ControllerContext = new ControllerContext(new HttpContextWrapper(http), new RouteData(), controller);
+                    Assert.IsType<ViewResult>(controller.Metrics());
+                    if (site != host)
+                    {
+                        // A site without an account leaves the session empty
+                        Assert.Null(http.Session["AccountID"]);
+                        continue;
+                    }
+                    Assert.Equal(account, http.Session["AccountID"]);
+                    Assert.Equal("Ann Lee", HttpUtility.UrlDecode(Uri.UnescapeDataString((string)http.Session["UserName"])));
+                    Assert.Equal(accounts.GetUserDetails(account, "", "ann@contoso.com", "").RowKey, http.Session["UserID"]);
+                }
+            }
+        }
+
+        [Fact]
         public void ReportPageShowsTheAccountsFiltersAndColumns()
         {
             new General.LookupValuesManager().AddReport(account, new ReportsEntity
@@ -72,8 +104,9 @@ namespace Cyvivik.eContracts365.Tests
             var controller = Mvc();
             string link = (string)((JsonResult)controller.ExportToExcel(Table, "Q1: Renewals (" + account + ")!")).Data;
             Assert.StartsWith("../ExportedFiles/eContracts_Q1 Renewals " + account + "_", link);
-            foreach (string path in new[] { Exported(controller.ExportToExcel(Table, "Renewals")), Exported(controller.ExportToExcelShare(Table, "Renewals")) })
+            foreach (Func<string, string, ActionResult> export in new Func<string, string, ActionResult>[] { controller.ExportToExcel, controller.ExportToExcelShare })
             {
+                string path = Exported(export(Table, export.Method.Name + " " + account));
                 using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
                 {
                     var rows = doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Row>()
@@ -90,9 +123,10 @@ namespace Cyvivik.eContracts365.Tests
         {
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportedFiles"));
             var controller = Mvc();
-            foreach (string path in new[] { Exported(controller.ExportToPdf(Table, "Renewals " + account)), Exported(controller.ExportToPdfShare(Table, "Renewals " + account)) })
+            foreach (Func<string, string, ActionResult> export in new Func<string, string, ActionResult>[] { controller.ExportToPdf, controller.ExportToPdfShare })
             {
-                Assert.Contains("eContracts_Renewals " + account + "_", path);
+                string path = Exported(export(Table, export.Method.Name + " " + account));
+                Assert.Contains("eContracts_" + export.Method.Name + " " + account + "_", path);
                 var reader = new PdfReader(path);
                 string page = Encoding.ASCII.GetString(reader.GetPageContent(1));
                 reader.Close();
