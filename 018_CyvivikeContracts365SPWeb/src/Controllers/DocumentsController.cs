@@ -19,7 +19,6 @@ using Cyvivik.eContracts365.DocumentManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.General;
 using Cyvivik.eContracts365.oAuthManager;
-using Cyvivik.eContracts365.SPWeb.HelperClasses;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.UtilityManager;
@@ -2616,8 +2615,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                 DocumentEntityString += "<ContractID>" + ContractID + "</ContractID>";
                                 DocumentEntityString += "<RelationalData>ContractLabelAutoUpdate</RelationalData>";
                                 DocumentEntityString += "</Message>";
-                                QueueStorageHandler qHandler = new QueueStorageHandler("relationaldata");
-                                qHandler.InsertMessage(DocumentEntityString);
+                                QueueStorageHandler qHandlerRelational = new QueueStorageHandler("relationaldata");
+                                qHandlerRelational.InsertMessage(DocumentEntityString);
                             }
 
                         }
