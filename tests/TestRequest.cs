@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Web;
 
 namespace Cyvivik.eContracts365.Tests
@@ -28,6 +29,7 @@ namespace Cyvivik.eContracts365.Tests
         private readonly string method;
         private readonly NameValueCollection query, form = new NameValueCollection(), headers = new NameValueCollection();
         private readonly HttpCookieCollection cookies = new HttpCookieCollection();
+        private readonly PostedFiles files = new PostedFiles();
 
         public RequestData(Uri url, string method)
         {
@@ -42,6 +44,38 @@ namespace Cyvivik.eContracts365.Tests
         public override NameValueCollection Form { get { return form; } }
         public override NameValueCollection Headers { get { return headers; } }
         public override HttpCookieCollection Cookies { get { return cookies; } }
+        public override HttpFileCollectionBase Files { get { return files; } }
+
+        /// <summary>The request's body, as InputStream reads it (empty unless set).</summary>
+        public Stream Body { get; set; } = Stream.Null;
+        public override Stream InputStream { get { return Body; } }
+    }
+
+    /// <summary>The files posted with the request (a multipart form), by field name.</summary>
+    internal class PostedFiles : HttpFileCollectionBase
+    {
+        public void Add(string field, string fileName, byte[] content) { BaseAdd(field, new PostedFile(fileName, content)); }
+
+        public override int Count { get { return BaseGetAllKeys().Length; } }
+        public override string[] AllKeys { get { return BaseGetAllKeys(); } }
+        public override HttpPostedFileBase this[string name] { get { return (HttpPostedFileBase)BaseGet(name); } }
+        public override System.Collections.IEnumerator GetEnumerator() { return BaseGetAllKeys().GetEnumerator(); }
+    }
+
+    internal class PostedFile : HttpPostedFileBase
+    {
+        private readonly string fileName;
+        private readonly MemoryStream content;
+
+        public PostedFile(string fileName, byte[] content)
+        {
+            this.fileName = fileName;
+            this.content = new MemoryStream(content);
+        }
+
+        public override string FileName { get { return fileName; } }
+        public override int ContentLength { get { return (int)content.Length; } }
+        public override Stream InputStream { get { return content; } }
     }
 
     internal class SessionData : HttpSessionStateBase
@@ -53,5 +87,8 @@ namespace Cyvivik.eContracts365.Tests
             get { object value; return values.TryGetValue(name, out value) ? value : null; }
             set { values[name] = value; }
         }
+
+        public override void Add(string name, object value) { values[name] = value; }
+        public override void Remove(string name) { values.Remove(name); }
     }
 }

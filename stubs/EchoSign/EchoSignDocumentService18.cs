@@ -11,7 +11,7 @@ namespace Cyvivik.eContracts365.DocumentManager.com.echosign.secure
 {
     /// <summary>
     /// The stand-in's own static entry point (not part of the web reference): the documents the service holds, and
-    /// what a signer does at the service (sign).
+    /// what a signer does at the service (sign or decline).
     /// </summary>
     public static class EchoSignStandIn
     {
@@ -35,6 +35,17 @@ namespace Cyvivik.eContracts365.DocumentManager.com.echosign.secure
                 StoredDocument stored = EchoSignDocumentService18.Find(documentKey);
                 stored.Status = AgreementStatus.SIGNED;
                 stored.Events.Add(new DocumentHistoryEvent { date = DateTime.UtcNow, description = "Document e-signed by " + signerEmail });
+            }
+        }
+
+        /// <summary>The signer declines to sign: the agreement is ABORTED, and the service calls the site back with that status.</summary>
+        public static void Decline(string documentKey, string signerEmail)
+        {
+            lock (Sync)
+            {
+                StoredDocument stored = EchoSignDocumentService18.Find(documentKey);
+                stored.Status = AgreementStatus.ABORTED;
+                stored.Events.Add(new DocumentHistoryEvent { date = DateTime.UtcNow, description = "Document declined by " + signerEmail });
             }
         }
     }

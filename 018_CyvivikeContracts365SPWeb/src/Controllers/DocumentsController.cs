@@ -757,6 +757,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         userActivityEntity.Activity = "New version has been uploaded by " + UserName + ". Comment: " + PostComment;
                         UserActivityManager userActivityManager = new UserActivityManager();
                         userActivityManager.CreateUserActivity(AccountID, userActivityEntity);
+                        result = true;
                     }
                 }
             }
@@ -1269,7 +1270,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     DocumentCollaborationCommentEntity.PostBy = documentUser.SendTo;
 
                     DocumentCollaborationCommentEntity.DocumentCollaborationID = documentCollaboration.RowKey;
-                    documentManager.CreateDocumentCollaborationComment(accountid, DocumentCollaborationCommentEntity);
+                    result = documentManager.CreateDocumentCollaborationComment(accountid, DocumentCollaborationCommentEntity);
 
                 }
             }
