@@ -76,7 +76,11 @@ namespace Cyvivik.eContracts365.Tests
             return data.GetType().GetProperty(name).GetValue(data);
         }
 
-        /// <summary>This account's messages on the queue, taken off it (messages of others are left to them).</summary>
+        /// <summary>
+        /// This account's messages on the queue, taken off it. The queue is gone through once (a message read stays hidden
+        /// for the pass, which ends when the queue is empty or shows a message again); as in ContractManagerTests, messages
+        /// left there over ten minutes ago are taken off too, since nothing but the tests reads these queues here.
+        /// </summary>
         private List<string> Messages(string queueName)
         {
             CloudQueue queue = table.GetCloudStorageAccount().CreateCloudQueueClient().GetQueueReference(queueName);
@@ -84,16 +88,16 @@ namespace Cyvivik.eContracts365.Tests
             var seen = new HashSet<string>();
             for (bool again = false; !again;)
             {
-                List<CloudQueueMessage> batch = queue.GetMessages(32, TimeSpan.FromSeconds(1)).ToList();
+                List<CloudQueueMessage> batch = queue.GetMessages(32, TimeSpan.FromSeconds(30)).ToList();
                 again = batch.Count == 0;
                 foreach (CloudQueueMessage message in batch)
                 {
                     again |= !seen.Add(message.Id);
-                    if (message.AsString.Contains(account))
-                    {
+                    bool isMine = message.AsString.Contains(account);
+                    if (isMine)
                         mine.Add(message.AsString);
+                    if (isMine || message.InsertionTime < DateTimeOffset.UtcNow.AddMinutes(-10))
                         queue.DeleteMessage(message);
-                    }
                 }
             }
             return mine;
@@ -131,6 +135,34 @@ namespace Cyvivik.eContracts365.Tests
                 doc.DocumentUrl = oauth.UploadDocumentInO365(account, contractID, "/" + Library + "/", "", name, stream, new DocumentEntity { RowKey = Guid.NewGuid().ToString("N") });
             manager.UploadContractDocument(account, doc);
             return doc;
+        }
+
+        /// <summary>The contract "Office lease" (its id).</summary>
+        private string CreateContract()
+        {
+            var contract = new IContractsEntity();
+            contract.Add("ContractTitle", "Office lease");
+            contract.Add("ContractType", "Lease");
+            contract.Add("BusinessArea", "Sales");
+            contract.Add("ContractArea", "EMEA");
+            contract.Add("CreatedBy", "Ann");
+            contract.Add("ModifiedBy", "Ann");
+            contract.Add("Created", DateTime.UtcNow);
+            new ContractManager.ContractManager().CreateContract(account, contract);
+            return contract.RowKey;
+        }
+
+        private ContractsEntity Contract(string id)
+        {
+            return new ContractManager.ContractManager().GetContractDetails(account, "", id, "", "");
+        }
+
+        /// <summary>A request whose body is the text (a service's call-back).</summary>
+        private static TestRequest Body(string text)
+        {
+            var request = new TestRequest("http://localhost/", "POST");
+            ((RequestData)request.Request).Body = new MemoryStream(Encoding.UTF8.GetBytes(text));
+            return request;
         }
 
         /// <summary>The document shared with Bob by Ann: the share and Bob's entry in it.</summary>
@@ -288,7 +320,9 @@ namespace Cyvivik.eContracts365.Tests
 
             Assert.Contains(manager.GetDocumentCollaborationComment(account, shared.Item1.RowKey), c => c.Comment == comment && c.PostBy == "Bob");
             Assert.NotNull(Mail("ann." + account + "@contoso.test", "Bob wrote " + comment));
-            Assert.NotNull(Mail(bob, "Ann has added a comment to the document version", comment));
+            // The initiator's answer goes to the collaborator.
+            Mvc(request).PostShareComment(account, new DocumentCollaborationComment { DocumentCollaborationID = shared.Item1.RowKey, Comment = "agreed " + account, PostBy = "Ann", IsSendToUser = true });
+            Assert.NotNull(Mail(bob, "Ann has added a comment to the document version", "agreed " + account));
         }
 
         [Fact]
@@ -354,18 +388,15 @@ namespace Cyvivik.eContracts365.Tests
         public void EchoSignCallbackQueuesASignedDocumentAndDeclinesAnAbortedOne()
         {
             table.InsertItem("Features", new FeaturesEntity { PartitionKey = account, RowKey = "1", FeatureName = "E-Signature", Status = "ON", Configuration = "<Config><Provider>Echo Sign</Provider><Key>echo-key</Key></Config>" }, false);
-            var contract = new IContractsEntity();
-            contract.Add("ContractTitle", "Office lease");
-            contract.Add("CreatedBy", "Ann");
-            new ContractManager.ContractManager().CreateContract(account, contract);
-            DocumentEntity doc = StoreDocument("lease.pdf", "%PDF lease", contract.RowKey);
+            string contract = CreateContract();
+            DocumentEntity doc = StoreDocument("lease.pdf", "%PDF lease", contract);
             doc.DocumentStatus = "Awaiting Signatures";
             doc.PreviousStatus = "Draft";
             doc.SentForSign = "Bob";
             manager.UpdateDocument(account, doc.RowKey, doc);
             string key = manager.SendDocumentForSignatureEcho("echo-key", account, doc.RowKey, doc.DocumentUrl, "", "please sign", new[] { bob }, new string[0], "5", "No", "", "")[1];
             EchoSignStandIn.Decline(key, bob);
-            manager.AddDocumentSendForSignature(account, new DocumentInSignature { PartitionKey = account, RowKey = key, DocumentID = "1~" + doc.RowKey, ContractID = contract.RowKey, DocumentURL = doc.DocumentUrl, Status = "In Progress", AutoUpdateStatus = "Yes", CreatedBy = "Ann", CC = "" });
+            manager.AddDocumentSendForSignature(account, new DocumentInSignature { PartitionKey = account, RowKey = key, DocumentID = "1~" + doc.RowKey, ContractID = contract, DocumentURL = doc.DocumentUrl, Status = "In Progress", AutoUpdateStatus = "Yes", CreatedBy = "Ann", CC = "" });
 
             Assert.Equal("Success", Data(Mvc(new TestRequest("http://localhost/Documents/Callback?documentKey=" + key + "&status=ABORTED")).Callback()));
 
@@ -377,6 +408,78 @@ namespace Cyvivik.eContracts365.Tests
 
             Mvc(new TestRequest("http://localhost/Documents/Callback?documentKey=" + account + "&status=SIGNED")).Callback();
             Assert.Equal(new[] { "<Message>Signed~" + account + "</Message>" }, Messages("signeddocument"));
+        }
+
+        [Fact]
+        public void RightSignatureCallbackQueuesTheSignedDocument()
+        {
+            Assert.Equal("Success", Data(Mvc(Body("<callback><guid>" + account + "</guid><status>signed</status></callback>")).CallbackRightSign()));
+            Assert.Equal(new[] { "<Message>Signed~" + account + "</Message>" }, Messages("signeddocument"));
+            // A call-back that is no XML is answered with the error.
+            Assert.NotEqual("Success", Data(Mvc(Body("signed")).CallbackRightSign()));
+        }
+
+        [Fact]
+        public void DocuSignCallbackOfACompletedEnvelopeNamesTheSigneesOnTheContract()
+        {
+            string contract = CreateContract();
+            string envelope = account;
+            manager.AddDocumentSendForSignature(account, new DocumentInSignature { PartitionKey = account, RowKey = envelope, ContractID = contract, Status = "In Progress" });
+            Func<string, string, string> recipient = (name, email) => "<RecipientStatus><Type>Signer</Type><Email>" + email + "</Email><UserName>" + name + "</UserName><Status>Completed</Status></RecipientStatus>";
+            string status = "<DocuSignEnvelopeInformation><EnvelopeStatus><RecipientStatuses>" + recipient("Ann", "ann@contoso.com") + recipient("Bob", bob)
+                          + "</RecipientStatuses><EnvelopeID>" + envelope + "</EnvelopeID><Status>Completed</Status></EnvelopeStatus></DocuSignEnvelopeInformation>";
+
+            Assert.Equal("Success", Data(Mvc(Body(status)).CallbackDocuSign()));
+
+            ContractsEntity stored = Contract(contract);
+            Assert.Equal(new[] { "Ann", "Bob" }, new[] { stored.SignedBy, stored.ExternalSignedBy });
+            Assert.Equal(new[] { "<Message>Signed~" + envelope + "</Message>" }, Messages("signeddocument"));
+        }
+
+        [Fact]
+        public void AdvancedDocuSignSendRecordsTheEnvelopeAndReturnsToTheContract()
+        {
+            string contract = CreateContract();
+            DocumentEntity doc = StoreDocument("lease.pdf", "%PDF lease", contract);
+            string envelope = Guid.NewGuid().ToString("N");
+            table.InsertItem("AdvancedDocuSignDetails", new AdvancedDocuSign { PartitionKey = account, RowKey = "k1", ContractID = contract, DocumentID = doc.RowKey, DocumentURL = doc.DocumentUrl,
+                                                                             UserName = "Ann", ExternalSignee = "Bob (" + bob + ")", SigneeEmail = bob, AutoUpdateStatus = "Yes", Subject = "Please sign" }, false);
+
+            var back = (RedirectToRouteResult)Mvc(new TestRequest("http://localhost/Documents/AdvancedDocusign?envelopeId=" + envelope + "&event=Send&key=k1&accountId=" + account + "&isContract=Yes")).AdvancedDocusign();
+
+            Assert.Equal(new object[] { "Contracts", "ContractDetails", contract }, new[] { back.RouteValues["controller"], back.RouteValues["action"], back.RouteValues["ContractID"] });
+            DocumentInSignature sent = manager.GetDocumentSendForSignature(account, envelope, "", "").Single();
+            Assert.Equal(new[] { "In Progress", "1~" + doc.RowKey, bob }, new[] { sent.Status, sent.DocumentID, sent.Signees });
+            Assert.Equal("Awaiting Signatures", manager.GetDocumentDetails(account, doc.RowKey).DocumentStatus);
+            Assert.Equal("Bob (" + bob + ")", Contract(contract).ExternalSignees);
+            Assert.Null(manager.GetAdvanceDocuSignDetails(account, "k1"));
+            // Without the key of the details kept for the send, the user goes back to the documents.
+            back = (RedirectToRouteResult)Mvc(new TestRequest("http://localhost/Documents/AdvancedDocusign?envelopeId=" + envelope + "&event=Send&accountId=" + account)).AdvancedDocusign();
+            Assert.Equal(new object[] { "Documents", "contracts" }, new[] { back.RouteValues["action"], back.RouteValues["isContract"] });
+        }
+
+        [Fact]
+        public void SignatureDetailsComeFromRightSignatureOnly()
+        {
+            DocumentEntity doc = StoreDocument("lease.pdf", "%PDF lease");
+            string guid = manager.SendDocumentForSignature("rs-key", account, doc.RowKey, doc.DocumentUrl, "Please sign", "lease", bob, "", "5")[1];
+            manager.AddDocumentSendForSignature(account, new DocumentInSignature { PartitionKey = account, RowKey = guid, DocumentID = doc.RowKey, Status = "In Progress" });
+            var feature = new FeaturesEntity { PartitionKey = account, RowKey = "1", FeatureName = "E-Signature", Status = "ON", Configuration = "<Config><Provider>Right Signature</Provider><Key>rs-key</Key></Config>" };
+            table.InsertItem("Features", feature, false);
+
+            // The request is named by the id the service gave it.
+            Assert.Equal("lease.pdf", (string)((XDocument)Data(Mvc().GetSignatureDocumentDetail(account, guid))).Root.Element("original-filename"));
+            Assert.Equal("Not Found", Data(Mvc().GetSignatureDocumentDetail(account, doc.RowKey)));
+            feature.Configuration = "<Config><Provider>Echo Sign</Provider><Key>echo-key</Key></Config>";
+            table.Replace("Features", feature, false);
+            Assert.Equal("Not Found", Data(Mvc().GetSignatureDocumentDetail(account, guid)));
+        }
+
+        [Fact]
+        public void ByteArrayIsAnsweredAsTextWithItsLineBreaksMarked()
+        {
+            Assert.Equal("line 1Z25lSorvline 2", Data(Mvc().PostByteArrayToString(Encoding.UTF8.GetBytes("line 1\nline 2"))));
+            Assert.NotEqual("", Data(Mvc().PostByteArrayToString(null)));
         }
     }
 }
