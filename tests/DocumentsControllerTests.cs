@@ -309,6 +309,25 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void NewVersionOfAContractsDocumentIsKeptWithTheCollaborationComment()
+        {
+            DocumentEntity doc = StoreDocument("msa.txt", "msa");
+            table.InsertItem("ContractCollaboration", new ContractCollaboration { PartitionKey = account, RowKey = "cc1", ContractID = "c1", Title = "MSA review" }, false);
+            var request = Post("POST", "UserName", "Bob", "Comment", "see 2.1", "UserEmailID", bob, "DocCode", "cc1");
+            ((PostedFiles)request.Request.Files).Add("file", "msa-v2.docx", Encoding.UTF8.GetBytes("msa v2"));
+
+            Assert.Equal("Send for Signature", Data(Mvc(request).UploadNewVersionDocumentForContract(account, "cc1", doc.RowKey)));
+
+            DocumentEntity stored = manager.GetDocumentDetails(account, doc.RowKey);
+            Assert.Equal("msa-v2_" + account + "_" + doc.RowKey + ".docx", stored.DocumentName);
+            Assert.Equal("msa v2", Text(new BlobStorageHandler().GetDocumentFromPath(stored.CollaborationURL)));
+            Assert.Equal(new[] { "see 2.1" }, new ContractManager.ContractManager().GetContractCollaborationComment(account, "cc1").Select(c => c.Comment));
+            Assert.Contains(Messages("documentautomation"), m => m.Contains("<Document>NewSharedVersionContract</Document>") && m.Contains("<DocumentID>" + doc.RowKey + "</DocumentID>"));
+            // No file posted: nothing is uploaded.
+            Assert.Equal("Sending Document for Signature Failed", Data(Mvc(Post("POST")).UploadNewVersionDocumentForContract(account, "cc1", doc.RowKey)));
+        }
+
+        [Fact]
         public void CommentOnASharedDocumentIsKeptAndSentToTheInitiatorAndTheCollaborator()
         {
             AddAlert("New Comment to Task by External User", "{Item Title}", "<p>{User} wrote {Comment}</p>");
