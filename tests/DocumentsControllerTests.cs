@@ -77,9 +77,10 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         /// <summary>
-        /// This account's messages on the queue, taken off it. The queue is gone through once (a message read stays hidden
-        /// for the pass, which ends when the queue is empty or shows a message again); as in ContractManagerTests, messages
-        /// left there over ten minutes ago are taken off too, since nothing but the tests reads these queues here.
+        /// This account's messages on the queue (documentupload, documentautomation, signeddocument: no other test reads
+        /// these), taken off it. The queue is gone through once (a message read stays hidden for the pass, which ends when
+        /// the queue is empty or shows a message again); as in ContractManagerTests, messages left there over ten minutes
+        /// ago are taken off too, since nothing but the tests reads these queues here.
         /// </summary>
         private List<string> Messages(string queueName)
         {
@@ -231,10 +232,10 @@ namespace Cyvivik.eContracts365.Tests
 
             DocumentEntity existing = StoreDocument("nda.docx", "v1");
             string folder = existing.DocumentUrl.Substring(host.Length, existing.DocumentUrl.Length - host.Length - "nda.docx".Length);
-            metadata = Post("POST", "AccountID", account, "ContractID", "c1", "ParentFoldertoPass", "", "CreatedBy", "Bea", "ModifiedBy", "Bea",
+            string folderID = manager.UploadContractDocument(account, new DocumentEntity { ContractID = "c1", DocumentName = Library, IsFolder = "True", FolderUrl = folder });
+            metadata = Post("POST", "AccountID", account, "ContractID", "c1", "ParentFoldertoPass", folderID, "CreatedBy", "Bea", "ModifiedBy", "Bea",
                             "DocumentType", "NDA", "DocumentStatus", "Reviewed", "RefreshToken", "r", "IsDocumentExist", "Yes");
             Mvc(metadata).SetMetadata(1, "nda.docx", 2, 0);
-            ((FileUploadBlob)metadata.Session["CurrentFile0"]).ParentFolderPath = folder;
             request = new TestRequest("http://localhost/", "POST", session: metadata.Session);
             ((PostedFiles)request.Request.Files).Add("Slice", "blob", Encoding.UTF8.GetBytes("v2"));
             Mvc(request).UploadChunk(1, 0);
@@ -423,7 +424,6 @@ namespace Cyvivik.eContracts365.Tests
             DocumentEntity stored = manager.GetDocumentDetails(account, doc.RowKey);
             Assert.Equal(new[] { "Draft", "" }, new[] { stored.DocumentStatus, stored.SentForSign });
             Assert.NotNull(Mail("ann." + account + "@contoso.test", bob + " has declined to sign", "Office lease"));
-            Assert.Contains(Messages("contracts"), m => m.Contains("<ItemID>" + key + "</ItemID>") && m.Contains("<ItemStatus>Declined</ItemStatus>"));
 
             Mvc(new TestRequest("http://localhost/Documents/Callback?documentKey=" + account + "&status=SIGNED")).Callback();
             Assert.Equal(new[] { "<Message>Signed~" + account + "</Message>" }, Messages("signeddocument"));
