@@ -19,7 +19,6 @@ using Cyvivik.eContracts365.DocumentManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Cyvivik.eContracts365.General;
 using Cyvivik.eContracts365.oAuthManager;
-using Cyvivik.eContracts365.SPWeb.HelperClasses;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.UtilityManager;
@@ -758,6 +757,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         userActivityEntity.Activity = "New version has been uploaded by " + UserName + ". Comment: " + PostComment;
                         UserActivityManager userActivityManager = new UserActivityManager();
                         userActivityManager.CreateUserActivity(AccountID, userActivityEntity);
+                        result = true;
                     }
                 }
             }
@@ -1270,7 +1270,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     DocumentCollaborationCommentEntity.PostBy = documentUser.SendTo;
 
                     DocumentCollaborationCommentEntity.DocumentCollaborationID = documentCollaboration.RowKey;
-                    documentManager.CreateDocumentCollaborationComment(accountid, DocumentCollaborationCommentEntity);
+                    result = documentManager.CreateDocumentCollaborationComment(accountid, DocumentCollaborationCommentEntity);
 
                 }
             }
@@ -2616,8 +2616,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                 DocumentEntityString += "<ContractID>" + ContractID + "</ContractID>";
                                 DocumentEntityString += "<RelationalData>ContractLabelAutoUpdate</RelationalData>";
                                 DocumentEntityString += "</Message>";
-                                QueueStorageHandler qHandler = new QueueStorageHandler("relationaldata");
-                                qHandler.InsertMessage(DocumentEntityString);
+                                QueueStorageHandler qHandlerRelational = new QueueStorageHandler("relationaldata");
+                                qHandlerRelational.InsertMessage(DocumentEntityString);
                             }
 
                         }
