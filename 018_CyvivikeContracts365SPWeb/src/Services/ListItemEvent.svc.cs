@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.EventReceivers;
+using Cyvivik.eContracts365.oAuthManager;
 
 namespace Cyvivik.eContracts365.SPWeb.Services
 {
