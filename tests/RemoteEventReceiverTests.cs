@@ -147,18 +147,24 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Contains(new UserActivityManager().GetActivities(account), a => a.Activity == "'Old.docx' deleted by Ann" && a.ObjectID == doc.RowKey);
         }
 
-        [Fact]
-        public void ARenamedFileGivesItsRecordTheNewNameAndTheVersionOfTheLibrary()
+        /// <summary>The library with the file of the record, its item carrying the record's DocumentId (as the add-in sets it).</summary>
+        private void LibraryFile(string name, DocumentEntity doc)
         {
-            DocumentEntity doc = Document(host + "/" + Library + "/Old.docx");
             using (var context = new ClientContext(host))
             {
                 context.Web.Lists.Add(new ListCreationInformation { Title = Library, TemplateType = (int)ListTemplateType.DocumentLibrary });
-                File file = context.Web.GetFolderByServerRelativeUrl(Library).Files.Add(new FileCreationInformation { Url = "New.docx", Content = new byte[2048] });
+                File file = context.Web.GetFolderByServerRelativeUrl(Library).Files.Add(new FileCreationInformation { Url = name, Content = new byte[2048] });
                 file.ListItemAllFields["DocumentId"] = doc.RowKey;
                 file.ListItemAllFields.Update();
                 context.ExecuteQuery();
             }
+        }
+
+        [Fact]
+        public void ARenamedFileGivesItsRecordTheNewNameAndTheVersionOfTheLibrary()
+        {
+            DocumentEntity doc = Document(host + "/" + Library + "/Old.docx");
+            LibraryFile("New.docx", doc);
             // SharePoint sends the item's publishing level (vti_level, 1: published) before and after.
             var before = new Dictionary<string, object> { { "vti_level", 1 } };
             var after = new Dictionary<string, object> { { "DocumentId", doc.RowKey }, { "vti_level", 1 } };
@@ -168,6 +174,20 @@ namespace Cyvivik.eContracts365.Tests
             DocumentEntity renamed = new Docs().GetDocumentDetails(account, doc.RowKey);
             Assert.Equal(new[] { "New.docx", host + "/" + Library + "/New.docx", "Yes", "1.0", "2KB", "docx" },
                 new[] { renamed.DocumentName, renamed.DocumentUrl, renamed.EditedOnline, renamed.VersionNo, renamed.FileSize, renamed.DocumentFormat });
+        }
+
+        [Fact]
+        public void AnUpdatedFileWhoseRecordHasAnotherUrlIsFoundByItsDocumentIdAndLogged()
+        {
+            DocumentEntity doc = Document(host + "/" + Library + "/Draft.docx");
+            LibraryFile("Final.docx", doc);
+
+            new LibraryEvent().ProcessOneWayEvent(Event(SPRemoteEventType.ItemUpdated, host, Library + "/Final.docx", Library + "/Final.docx",
+                after: new Dictionary<string, object> { { "DocumentId", doc.RowKey } }));
+
+            DocumentEntity updated = new Docs().GetDocumentDetails(account, doc.RowKey);
+            Assert.Equal(new[] { "Final.docx", host + "/" + Library + "/Final.docx", "Ann" }, new[] { updated.DocumentName, updated.DocumentUrl, updated.ModifiedBy });
+            Assert.Contains(new UserActivityManager().GetActivities(account), a => a.Activity == "'Final.docx' updated by: Ann" && a.ObjectID == doc.RowKey);
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for SharePoint Online's client object model (Microsoft.SharePointOnline.CSOM, not served here): a list's
-// remote event receiver registrations (kept, never called: this stand-in fires no events) and the WCF contract and
+// remote event receiver registrations (kept; RemoteEventHostStandIn, an example, calls the ItemAdded ones) and the WCF contract and
 // data types of Microsoft.SharePoint.Client.EventReceivers that a remote event receiver service implements.
 using System;
 using System.Collections.Generic;
