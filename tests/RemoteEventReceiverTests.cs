@@ -134,7 +134,7 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
-        public void ADeletedFileLeavesTheRecordsAndItsFolderCountsOneLess()
+        public void ADeletedFileLosesItsRecordAndItsFolderCountsOneLess()
         {
             var folder = new DocumentEntity { DocumentName = "Supply", DocumentUrl = host + "/" + Library + "/Supply", IsFolder = "True", NoOfChildDocs = "1" };
             new Docs().UploadContractDocument(account, folder);
