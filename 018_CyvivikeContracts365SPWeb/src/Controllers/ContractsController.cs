@@ -11,6 +11,7 @@ using Newtonsoft.Json.Serialization;
 using ClientContext = Microsoft.SharePoint.Client.ClientContext;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.oAuthManager;
 
 namespace Cyvivik.eContracts365.SPWeb.Controllers
 {
@@ -331,7 +332,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(JsonConvert.SerializeObject(contractCollaborationComment), JsonRequestBehavior.DenyGet);
+            return Json(JsonConvert.SerializeObject(contractCollaborationComment), JsonRequestBehavior.AllowGet);
         }
 
         /// <summary>
@@ -379,7 +380,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(url, JsonRequestBehavior.DenyGet);
+            return Json(url, JsonRequestBehavior.AllowGet);
         }
 
 
@@ -415,7 +416,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(contractCollaborationUser, JsonRequestBehavior.DenyGet);
+            return Json(contractCollaborationUser, JsonRequestBehavior.AllowGet);
         }
 
 
@@ -555,7 +556,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
-            return Json(JsonConvert.SerializeObject(contractCollaboration), JsonRequestBehavior.DenyGet);
+            return Json(JsonConvert.SerializeObject(contractCollaboration), JsonRequestBehavior.AllowGet);
         }
 
 
@@ -582,7 +583,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 if (objCollaboraionUser != null)
                 {
                     objCollaboraionUser.Status = "Complete";
-                    cm.CompleteContractCollaborationUser(accountid, objCollaboraionUser);
+                    blnStatus = cm.CompleteContractCollaborationUser(accountid, objCollaboraionUser);
                     IEnumerable<ContractCollaborationUser> objUsers = null;
                     objUsers = cm.GetContractCollaborationUserStatus(accountid,
                         objCollaboraionUser.ContractCollaborationID, "In Progress");
