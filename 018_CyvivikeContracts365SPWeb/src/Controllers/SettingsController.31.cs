@@ -319,6 +319,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     {
                         objSettingEntity = new SettingsEntity();
                     }
+                    objSettingEntity.PartitionKey = Convert.ToString(Session["AccountID"]);
+                    objSettingEntity.RowKey = Convert.ToString(Session["AccountID"]);
                     objSettingEntity.DefaultAmendment = collection["DefaultAmendment"];
                     objSettingEntity.ContractRelationshipScope = collection["ContractRelationshipScope"];
                     objSettingEntity.CounterpartyRelationshipScope = collection["CounterpartyRelationshipScope"];

@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Cyvivik.eContracts365.SPWeb.Controllers;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Xunit;
+
+namespace Cyvivik.eContracts365.Tests
+{
+    /// <summary>The settings pages and JSON actions of SettingsController pieces .18-.35, called as MVC calls them.</summary>
+    public class SettingsPagesTests
+    {
+        readonly string account = Guid.NewGuid().ToString("N");
+
+        /// <summary>A controller in a request whose session holds the account and its user (no account when null).</summary>
+        SettingsController Settings(string accountID = "", string url = "http://localhost/")
+        {
+            var controller = new SettingsController();
+            var http = new TestRequest(url);
+            if (accountID != null) http.Session["AccountID"] = accountID == "" ? account : accountID;
+            http.Session["UserName"] = "Ann";
+            http.Session["CurrentUserId"] = 7;
+            controller.ControllerContext = new ControllerContext(http, new RouteData(), controller);
+            return controller;
+        }
+
+        static FormCollection Form(params string[] pairs)
+        {
+            var form = new FormCollection();
+            for (int i = 0; i < pairs.Length; i += 2) form[pairs[i]] = pairs[i + 1];
+            return form;
+        }
+
+        static object Data(ActionResult result) { return ((JsonResult)result).Data; }
+
+        static object Field(ActionResult result, string name)
+        {
+            object data = Data(result);
+            return data.GetType().GetProperty(name).GetValue(data);
+        }
+
+        static T Model<T>(ActionResult result) { return (T)((ViewResultBase)result).Model; }
+
+        [Fact]
+        public void CustomLookupsAreCreatedListedAndGetFields()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookup(Form("LookupName", "Regions"))));
+            Assert.Equal("Regions", Model<IEnumerable<CustomLookUpEntity>>(Settings().LookUp()).Single().LookupName);
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Regions", " North ", "", "Add")));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Regions", "East", "", "Add")));
+            var page = (ViewResult)Settings().CustomLookupValues("Regions");
+            Assert.Equal(new[] { "East", "North" }, ((IEnumerable<string>)page.ViewBag.LookupFields).ToArray());
+            Assert.Equal("Account ID Not Available", Data(Settings(null).SaveCustomLookup(Form("LookupName", "X"))));
+        }
+
+        [Fact]
+        public void RequestTypesAreSavedListedSwitchedAndDeleted()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveRequestType(Form("RowKey", "", "RequestType", "NDA request", "Description", "d", "IsRelatedToContract", "No", "ContractArea", "Legal", "DocumentType", "", "DocumentTemplate", ""))));
+            var type = Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).Single();
+            Assert.Equal("NDA request", type.RequestType);
+            Assert.Equal("Saved", Data(Settings().SaveRequestTypeActiveStatus(Form("RowKey", type.RowKey, "Active", "false"))));
+            Assert.False(Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).Single().Active);
+            Assert.Equal("", Data(Settings().DeleteRequestType("no-such-type")));
+            Assert.Equal("Request Type Deleted", Data(Settings().DeleteRequestType(type.RowKey)));
+            Assert.Empty(Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()));
+        }
+
+        [Fact]
+        public void RequestFieldsAreNamedFromTheirDisplayNameAndListedByGroup()
+        {
+            Assert.Equal("StartDateUTC", ((RequestFieldsEntity)Data(Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Start Date (UTC)", "FieldType", "Date", "FieldGroup", "", "Order", "1", "RequestTypes", "")))).FieldName);
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "R&amp;D budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));
+            Assert.Equal("StartDateUTC", Model<IEnumerable<RequestFieldsEntity>>(Settings().RequestFields()).Single().FieldName);
+            var group = (PartialViewResult)Settings().RequestFieldsinGroup("Primary Fields", "0");
+            Assert.Equal("RequestFieldsByGroup_Partial", group.ViewName);
+            Assert.Equal("R&D budget", Model<IEnumerable<RequestFieldsEntity>>(group).Single().FieldDisplayName);
+        }
+
+        [Fact]
+        public void CounterpartyFieldsAreSavedAndListedOutsideThePrimaryGroup()
+        {
+            Assert.Equal("TaxID", ((CounterpartyFieldsEntity)Data(Settings().SaveCounterpartyField(Form("RowKey", "", "FieldDisplayName", "Tax-ID", "FieldType", "Single Line Text", "FieldGroup", "Other", "Order", "1")))).FieldName);
+            Settings().SaveCounterpartyField(Form("RowKey", "", "FieldDisplayName", "Name", "FieldType", "Single Line Text", "FieldGroup", "Primary Fields", "Order", "1"));
+            Assert.Equal("TaxID", Model<IEnumerable<CounterpartyFieldsEntity>>(Settings().CounterpartyFields()).Single().FieldName);
+            Assert.Equal("Name", Model<IEnumerable<CounterpartyFieldsEntity>>(Settings().CounterpartysFieldsinGroup("Primary Fields", "1")).Single().FieldName);
+        }
+
+        [Fact]
+        public void BackupsAreQueuedAndAConfigurationBackupIsDownloadedFromItsAddress()
+        {
+            Assert.Equal("Backup request is submitted successfully. You will receive a notification once Backup is ready.", Data(Settings().PostBackupCreate(Form("CreatedBy", "Ann", "BackupType", "ConfigurationData", "Backup", "Now"))));
+            new TableStorageHandler().InsertItem("BackupHistory", new BackupHistoryEntity { PartitionKey = account, RowKey = "b1", BackupType = "ConfigurationData", ConfigurationURI = "http://blob.test/backups/config.zip" }, false);
+            Assert.Equal("https://blob.test/backups/config.zip", Data(Settings().DownloadBackup("b1")));
+            Assert.Equal("Internal Server Error.", Data(Settings().DownloadBackup("none")));
+        }
+
+        [Fact]
+        public void ProjectsAndTheirTasksAreSavedAndShown()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveProject(Form("RowKey", "", "ProjectID", "P-1", "ProjectName", "Harbour", "StartDate", "", "EndDate", "", "RelatedContractNumber", ""))));
+            var project = Model<IEnumerable<ProjectEntity>>(Settings().Project()).Single();
+            Assert.Equal("P-1", project.ProjectID);
+            Assert.Equal("Saved", Data(Settings().SaveProjectTask(Form("RowKey", "", "TaskID", "T-1", "ProjectRowKey", project.RowKey, "TaskDescription", "Survey", "Manager", "Bea", "StartDate", "2026-01-02", "EndDate", ""))));
+            var page = (ViewResult)Settings().ProjectTasks("Harbour");
+            Assert.Equal("Survey", ((IEnumerable<ProjectTaskEntity>)page.ViewBag.ProjectTasks).Single().TaskDescription);
+            Assert.Null(((ViewResult)Settings().ProjectTasks("No such project")).ViewBag.ProjectTasks);
+        }
+
+        [Fact]
+        public void LabelsAreAddedOnceByTitleAndDeletedAfterConfirmation()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveCategory(Form("RowKey", "", "LabelCategory", "Priority", "Restrict", "No"))));
+            Assert.Equal("Saved", Data(Settings().SaveLabel(Form("RowKey", "", "LableTitle", " Urgent ", "LabelColor", "red", "LabelCategory", "Priority"))));
+            Assert.Equal("'urgent' Label Exist", Data(Settings().SaveLabel(Form("RowKey", "", "LableTitle", "urgent", "LabelColor", "blue", "LabelCategory", "Priority"))));
+            var label = Model<IEnumerable<LabelEntity>>(Settings().Labels()).Single();
+            Assert.Equal("red", label.LabelColor);
+            Assert.Contains("Urgent", (string)Data(Settings().SearchLabels("PRIOR")));
+            Assert.Equal("[]", Data(Settings().SearchLabels("none")));
+            Settings().DeleteLabel(label.RowKey, true);
+            Assert.Empty(Model<IEnumerable<LabelEntity>>(Settings().Labels()));
+        }
+
+        [Fact]
+        public void ApprovalSheetsAreSavedAndListed()
+        {
+            string sheet = (string)Data(Settings().SaveContractApprovalSheet(Form("RowKey", "", "ContractType", "NDA", "ContractApprovalSheet", "NDA sheet", "ApprovalSheetType", "Contract", "IsDefaultApprovalSheet", "No")));
+            Assert.Equal("NDA sheet", Model<IEnumerable<ContractApprovalSheetsEntity>>(Settings().ContractApprovalSheets()).Single(s => s.RowKey == sheet).ContractApprovalSheet);
+            // The account's contract and counterparty fields, as its set-up gives it.
+            new TableStorageHandler().InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "RiskLevel", FieldDisplayName = "Risk level", FieldType = "Choice" }, false);
+            new TableStorageHandler().InsertItem("CounterpartyFields", new CounterpartyFieldsEntity { PartitionKey = account, RowKey = "f2", FieldName = "TaxID", FieldDisplayName = "Tax ID", FieldType = "Single Line Text", FieldGroup = "Other" }, false);
+            var page = (ViewResult)Settings(url: "http://localhost/Settings/ContractApprovalSheetMetadata?approvalsheetid=" + sheet).ContractApprovalSheetMetadata();
+            Assert.Equal(new[] { "Counterparty Information", "Amendment Information" }, (List<string>)page.ViewBag.GroupNames);
+            var offered = Model<IEnumerable<ApprovalSheetField>>(page).ToList();
+            Assert.Equal("Contract", offered.Single(f => f.FieldName == "RiskLevel").FieldRelatedTo);
+            Assert.Equal("Counterparty", offered.Single(f => f.FieldName == "TaxID").FieldRelatedTo);
+        }
+
+        [Fact]
+        public void PermissionSetsAreSavedReadAndDeleted()
+        {
+            var table = new TableStorageHandler();
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "root", ParentBusinessAreaID = "root", BusinessAreaName = "Acme" }, false);
+            Assert.Equal(true, Field(Settings().AddUpdatePermissionSet(Form("RowKey", "", "PermissionSetTitle", "Readers", "PermInContracts", "Read")), "Success"));
+            var set = Model<IEnumerable<PermissionSet>>(Settings().PermissionSet()).Single();
+            Assert.Equal("Read", set.PermInContracts);
+            Assert.Equal("Readers", ((PermissionSet)Data(Settings().GetPermissionSetDetails(set.RowKey))).PermissionSetTitle);
+            Assert.Equal("Deleted", Data(Settings().DeletePermissionSet(set.RowKey)));
+            Assert.Equal(false, Field(Settings(null).AddUpdatePermissionSet(Form()), "Success"));
+        }
+
+        [Fact]
+        public void StandardLookupValuesAreAddedOnceAndRead()
+        {
+            new TableStorageHandler().InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account }, false);
+            Assert.Equal(true, Field(Settings().SaveStandardLookupValue(Form("NewStandardLookupValue", "Penalty", "OldStandardLookupValue", "", "oLookupType", "Remedies / Damages")), "success"));
+            Assert.Equal("'Penalty' Remedies / Damages Exist", Field(Settings().SaveStandardLookupValue(Form("NewStandardLookupValue", "Penalty", "OldStandardLookupValue", "", "oLookupType", "Remedies / Damages")), "Message"));
+            string values = (string)Field(Settings().GetStandardLookupValues("Remedies / Damages"), "LookupValues");
+            Assert.Contains("Penalty", values);
+        }
+
+        [Fact]
+        public void LicenceTypesAreAddedOnceRenamedAndDeleted()
+        {
+            new TableStorageHandler().InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account }, false);
+            Assert.Equal(true, Field(Settings().SaveLicenceType(Form("NewLicenceType", " Perpetual ", "OldLicenceType", "")), "success"));
+            Assert.Equal("'perpetual' Licence Type Exist", Field(Settings().SaveLicenceType(Form("NewLicenceType", "perpetual", "OldLicenceType", "")), "responseText"));
+            Assert.Equal(true, Field(Settings().SaveLicenceType(Form("NewLicenceType", "Term", "OldLicenceType", "Perpetual")), "success"));
+            Assert.Equal("[\"Term\"]", Newtonsoft.Json.JsonConvert.SerializeObject(((IEnumerable<LookupType>)new General.LookupValuesManager().GetLicenceTypes(account)).Select(t => t.TypeName)));
+            Assert.Equal("Deleted", Data(Settings().DeleteLicenceType("Term")));
+            Assert.Empty(new General.LookupValuesManager().GetLicenceTypes(account) ?? new List<LookupType>());
+        }
+
+        [Fact]
+        public void IntegrationSettingsAreSavedReadAndDeleted()
+        {
+            Assert.Equal("Integration Settings is Saved", Data(Settings().SaveIntegrationSettings(Form("IntegrationID", "", "IntegrationType", "Contracts", "RecurrenceType", "Daily", "RecurrenceStartOption", "Today", "FTPUserName", "ftp"))));
+            var saved = ((IEnumerable<IntegrationSettingsEntity>)Data(Settings().GetAllIntegrationSetting())).Single();
+            Assert.Equal("ftp", ((IntegrationSettingsEntity)Data(Settings().GetAllIntegrationSettingWithID(saved.RowKey))).FTPUserName);
+            Assert.Equal("Task Deleted", Data(Settings().DeleteIntegrationSettings(saved.RowKey)));
+            Assert.Equal("Account ID Not Available", Data(Settings(null).SaveIntegrationSettings(Form())));
+        }
+        [Fact]
+        public void RolePermissionsAreSavedPerAccountAndShown()
+        {
+            Assert.Equal(true, Field(Settings().UpdateRolePermission(Form("RowKey", account, "RecordsCAAll", "Full", "DocumentsGuest", "Read")), "IsSuccess"));
+            var roles = Model<RolesAndPermission>(Settings().RolesPermissions());
+            Assert.Contains("<Records>Full</Records>", roles.Administartors);
+            Assert.Equal("<Guest><Share><Documents>Read</Documents></Share></Guest>", roles.Guest);
+        }
+
+        [Fact]
+        public void GeneralSettingsAreSaved()
+        {
+            Assert.Equal("General Settings is Saved", Data(Settings().SaveGeneralSettings(Form("DefaultAmendment", "Addendum", "EnableMilestonesPipeline", "Yes"))));
+            Assert.Equal("Addendum", new General.LookupValuesManager().GetSettings(account).DefaultAmendment);
+            Assert.Equal("Account ID Not Available", Data(Settings(null).SaveGeneralSettings(Form())));
+        }
+
+        [Fact]
+        public void ContractRolesAreNamedFromTheFormAndFound()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveContractRole(Form("isEdit", "false", "isContractFieldEdit", "false", "ContractRoleName", "Legal reviewer!", "ContractRoleNameDisplay", "Legal reviewer", "ContractTypes", "NDA", "PermissionLabel", "Read", "isAllTypes", "false"))));
+            var role = ((IEnumerable<ContractRoleEntity>)Data(Settings().SearchContractRole("LEGAL"))).Single();
+            Assert.Equal("Legalreviewer", role.ContractRoleName);
+            Assert.Empty((IEnumerable<ContractRoleEntity>)Data(Settings().SearchContractRole("sales")));
+        }
+    }
+}
