@@ -183,6 +183,7 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Task Deleted", Data(Settings().DeleteIntegrationSettings(saved.RowKey)));
             Assert.Equal("Account ID Not Available", Data(Settings(null).SaveIntegrationSettings(Form())));
         }
+
         [Fact]
         public void RolePermissionsAreSavedPerAccountAndShown()
         {
