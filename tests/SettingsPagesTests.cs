@@ -209,5 +209,43 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Legalreviewer", role.ContractRoleName);
             Assert.Empty((IEnumerable<ContractRoleEntity>)Data(Settings().SearchContractRole("sales")));
         }
+
+        [Fact]
+        public void TermSheetFieldsAreSavedAndShownOnTheirSheet()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveTermSheet(Form("RowKey", "", "TermSheet", "Lease", "Description", "d"))));
+            Assert.Equal("Saved", Data(Settings().SaveTermSheetDetailsField(Form("RowKey", "", "TermSheetId", "sheet-1", "TermTitle", "Rent", "FieldType", "Number", "Order", "1", "Required", "Yes"))));
+            Assert.Equal("Saved", Data(Settings().SaveTermSheetDetailsField(Form("RowKey", "", "TermSheetId", "sheet-2", "TermTitle", "Deposit", "FieldType", "Number", "Order", "1"))));
+            Assert.Equal("Rent", Model<IEnumerable<TermFieldsEntity>>(Settings().TermSheetMetadata(null, "sheet-1")).Single().TermTitle);
+        }
+
+        [Fact]
+        public void UsersAreSwitchedAndGivenPermissionSetsInBulk()
+        {
+            var users = new AccountManager.AccountManager();
+            users.AddUser(account, new UsersEntity { UserName = "Bea", O365EmailID = "bea@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", PermissionSet = "Readers", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            users.AddUser(account, new UsersEntity { UserName = "Cy", O365EmailID = "cy@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string keys = string.Join("; ", users.GetUsers(account).Select(u => u.RowKey));
+            Assert.Equal(true, Field(Settings().UpdateMultipleUserStatus(Form("RowKey", keys, "IsEnabled", "No")), "Success"));
+            Assert.Equal(true, Field(Settings().UpdateMultipleUserPermissionSet(Form("RowKey", keys.Replace(" ", ""), "PermissionSet", "Editors")), "Success"));
+            var after = users.GetUsers(account).ToDictionary(u => u.UserName);
+            Assert.Equal(new[] { "No", "No" }, new[] { after["Bea"].IsEnabled, after["Cy"].IsEnabled });
+            Assert.Equal(new[] { "Editors; Readers", "Editors" }, new[] { after["Bea"].PermissionSet, after["Cy"].PermissionSet });
+        }
+
+        [Fact]
+        public void ARequestTypeOffersTheFieldsItDoesNotUseYet()
+        {
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));
+            Settings().SaveRequestType(Form("RowKey", "", "RequestType", "Purchase", "IsRelatedToContract", "Yes", "ContractArea", "Legal", "DocumentType", "", "DocumentTemplate", ""));
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Region", "FieldType", "Text", "FieldGroup", "Other", "Order", "2", "RequestTypes", ""));
+            string type = Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).Single().RowKey;
+            string url = "http://localhost/Settings/RequestTypesMetadata?requesttypeid=" + type;
+            // A new type takes the primary group's fields.
+            Assert.Equal("Region", Model<IEnumerable<RequestFieldsEntity>>(Settings(url: url).RequestTypesMetadata()).Single().FieldName);
+            Assert.Equal("Budget", Model<IEnumerable<RequestFieldsEntity>>(Settings(url: url).RequestFieldsinGroupMetadata("Primary Fields", "0", "1")).Single().FieldName);
+            Assert.Equal("Number", ((RequestFieldsEntity)Data(Settings().GetRequestFieldDetailsFromRequestType("Budget", type))).FieldType);
+            Assert.Equal("Sequence contains no elements", Data(Settings().GetRequestFieldDetailsFromRequestType("Region", type)));
+        }
     }
 }
