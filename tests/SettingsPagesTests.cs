@@ -137,6 +137,14 @@ namespace Cyvivik.eContracts365.Tests
             var offered = Model<IEnumerable<ApprovalSheetField>>(page).ToList();
             Assert.Equal("Contract", offered.Single(f => f.FieldName == "RiskLevel").FieldRelatedTo);
             Assert.Equal("Counterparty", offered.Single(f => f.FieldName == "TaxID").FieldRelatedTo);
+
+            // A field put on the sheet is no longer offered, and is shown in its group.
+            Settings().SaveApprovalFieldAndMetadataToApprovalSheet(Form("FieldName", "RiskLevel", "FieldDisplayName", "Risk level", "FieldType", "Choice", "FieldGroup", "Contract Information", "FieldRelatedTo", "Contract", "ContractTypeID", sheet));
+            string url = "http://localhost/Settings/ContractApprovalSheetMetadata?approvalsheetid=" + sheet;
+            Assert.DoesNotContain(Model<IEnumerable<ApprovalSheetField>>(Settings(url: url).ContractApprovalSheetMetadata()), f => f.FieldName == "RiskLevel");
+            Assert.Equal("Choice", ((ApprovalSheetField)Data(Settings().GetApprovalFieldDetailsFromApprovalSheet("RiskLevel", "Contract", sheet))).FieldType);
+            var group = (PartialViewResult)Settings(url: url).ApprovalFieldsinGroupMetadata("Contract Information", "0", "1", sheet);
+            Assert.Equal("Risk level", Model<List<ApprovalSheetField>>(group).Single().FieldDisplayName);
         }
 
         [Fact]
@@ -246,6 +254,21 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Budget", Model<IEnumerable<RequestFieldsEntity>>(Settings(url: url).RequestFieldsinGroupMetadata("Primary Fields", "0", "1")).Single().FieldName);
             Assert.Equal("Number", ((RequestFieldsEntity)Data(Settings().GetRequestFieldDetailsFromRequestType("Budget", type))).FieldType);
             Assert.Equal("Sequence contains no elements", Data(Settings().GetRequestFieldDetailsFromRequestType("Region", type)));
+        }
+
+        [Fact]
+        public void ContractFieldsAreNumberedInThePostedOrder()
+        {
+            var table = new TableStorageHandler();
+            table.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "a", FieldName = "Alpha", FieldDisplayName = "Alpha", FieldGroup = "Other", Order = "1" }, false);
+            table.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "b", FieldName = "Beta", FieldDisplayName = "Beta", FieldGroup = "Other", Order = "2" }, false);
+            string columns = "<FieldType/><ChoiceValues/><Description/><FieldHelp/><FeaturedMetadata/><FinancialField/><HelpText/><Newform/><Finalizingfrom/><Closeoutform/><DefaultURL/><CustomFieldsGroupName/><Country/><CommentYes/><CommentNo/><CommentRequired/>";
+            string metadata = "<Fields><Field><ContractFieldId>b</ContractFieldId><FieldDisplayName>Beta</FieldDisplayName><FieldGroup>Other</FieldGroup>" + columns + "</Field>"
+                + "<Field><ContractFieldId>a</ContractFieldId><FieldDisplayName>Alpha</FieldDisplayName><FieldGroup>Other</FieldGroup>" + columns + "</Field></Fields>";
+            Assert.Equal("Field Order Saved", Data(Settings().SaveContractFieldOrder(Form("Metadata", System.Web.HttpUtility.HtmlEncode(metadata)))));
+            var fields = new General.LookupValuesManager().GetContractFields(account).ToDictionary(f => f.RowKey);
+            Assert.Equal(new[] { "2", "1", "Show" }, new[] { fields["a"].Order, fields["b"].Order, fields["a"].Newform });
+            Assert.NotEqual("Field Order Saved", Data(Settings().SaveContractFieldOrder(Form("Metadata", ""))));
         }
     }
 }
