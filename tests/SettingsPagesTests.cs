@@ -239,6 +239,8 @@ namespace Cyvivik.eContracts365.Tests
             var after = users.GetUsers(account).ToDictionary(u => u.UserName);
             Assert.Equal(new[] { "No", "No" }, new[] { after["Bea"].IsEnabled, after["Cy"].IsEnabled });
             Assert.Equal(new[] { "Editors; Readers", "Editors" }, new[] { after["Bea"].PermissionSet, after["Cy"].PermissionSet });
+            Assert.Equal("Deleted", Data(Settings().DeleteUser(after["Cy"].RowKey + ";")));
+            Assert.Equal("Bea", users.GetUsers(account).Single().UserName);
         }
 
         [Fact]
@@ -269,6 +271,15 @@ namespace Cyvivik.eContracts365.Tests
             var fields = new General.LookupValuesManager().GetContractFields(account).ToDictionary(f => f.RowKey);
             Assert.Equal(new[] { "2", "1", "Show" }, new[] { fields["a"].Order, fields["b"].Order, fields["a"].Newform });
             Assert.NotEqual("Field Order Saved", Data(Settings().SaveContractFieldOrder(Form("Metadata", ""))));
+        }
+
+        [Fact]
+        public void GlobalSettingsChangeOnlyThePostedValues()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveGlobalSettings(Form("BackupsLimit", "5", "RenewalReminders", "30%3B60"))));
+            Assert.Equal("Saved", Data(Settings().SaveGlobalSettings(Form("LogsBackup", "Weekly"))));
+            var saved = new General.General().GetGlobalSettings(account);
+            Assert.Equal(new[] { "5", "30;60", "Weekly" }, new[] { saved.BackupsLimit, saved.RenewalReminders, saved.LogsBackup });
         }
     }
 }
