@@ -53,6 +53,8 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Regions", "East", "", "Add")));
             var page = (ViewResult)Settings().CustomLookupValues("Regions");
             Assert.Equal(new[] { "East", "North" }, ((IEnumerable<string>)page.ViewBag.LookupFields).ToArray());
+            Assert.Contains("North", (string)Data(Settings().SearchCustomLookupValues("NOR", "Regions")));
+            Assert.DoesNotContain("East", (string)Data(Settings().SearchCustomLookupValues("NOR", "Regions")));
             Assert.Equal("Account ID Not Available", Data(Settings(null).SaveCustomLookup(Form("LookupName", "X"))));
         }
 
@@ -168,6 +170,8 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("'Penalty' Remedies / Damages Exist", Field(Settings().SaveStandardLookupValue(Form("NewStandardLookupValue", "Penalty", "OldStandardLookupValue", "", "oLookupType", "Remedies / Damages")), "Message"));
             string values = (string)Field(Settings().GetStandardLookupValues("Remedies / Damages"), "LookupValues");
             Assert.Contains("Penalty", values);
+            Assert.Contains("Penalty", (string)Field(Settings().SearchStandardLookupValues("Remedies / Damages", "pen"), "responseText"));
+            Assert.Equal("[]", Field(Settings().SearchStandardLookupValues("Remedies / Damages", "fee"), "responseText"));
         }
 
         [Fact]
