@@ -285,5 +285,19 @@ namespace Cyvivik.eContracts365.Tests
             var saved = new General.General().GetGlobalSettings(account);
             Assert.Equal(new[] { "5", "30;60", "Weekly" }, new[] { saved.BackupsLimit, saved.RenewalReminders, saved.LogsBackup });
         }
+
+        [Fact]
+        public void ContractTermTypesAreSwitchedAndRenamed()
+        {
+            new TableStorageHandler().InsertItem("ContractTermTypes", new ContractTermTypeEntity { PartitionKey = account, RowKey = "t1", ContractTermName = "Initial", ContractTermDisplayName = "Initial term", isEnabled = true }, false);
+            var terms = new General.LookupValuesManager();
+            Assert.Equal("Setting Saved", Data(Settings().SaveContractTermTypeActiveStatus(Form("RowKey", "t1", "Username", "Ann", "isEnabled", "false"))));
+            Assert.False(terms.GetContractTermTypeDetails(account, "t1").isEnabled);
+            Assert.Equal("Saved", Data(Settings().SaveContractTermType(Form("RowKey", "t1", "ContractTermType", "Initial", "ContractTermTypeDisplay", "First term", "Enabled", "true"))));
+            var term = terms.GetContractTermTypeDetails(account, "t1");
+            Assert.Equal("First term", term.ContractTermDisplayName);
+            Assert.True(term.isEnabled);
+            Assert.NotEqual("Saved", Data(Settings().SaveContractTermType(Form("RowKey", "none", "Enabled", "true"))));
+        }
     }
 }
