@@ -299,5 +299,17 @@ namespace Cyvivik.eContracts365.Tests
             Assert.True(term.isEnabled);
             Assert.NotEqual("Saved", Data(Settings().SaveContractTermType(Form("RowKey", "none", "Enabled", "true"))));
         }
+
+        [Fact]
+        public void CustomReportsTakeTheirColumnsFromTheContractFields()
+        {
+            var table = new TableStorageHandler();
+            table.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "Status", FieldDisplayName = "Status", FieldType = "Choice" }, false);
+            table.InsertItem("ReportSettings", new ReportsEntity { PartitionKey = account, RowKey = "r1", ReportTitle = "Old" }, false);
+            Assert.Equal("Saved", Data(Settings().UpdateReport(Form("RowKey", "r1", "ReportTitle", "Open contracts", "ReportColumns", "Status", "Audience", "All"))));
+            var report = (ReportsEntity)Data(Settings().GetReportDetails("r1"));
+            Assert.Equal("Open contracts", report.ReportTitle);
+            Assert.Equal("<ReportColumns><Metadata><FieldName>Status</FieldName><FieldType>Choice</FieldType><FieldDisplayName>Status</FieldDisplayName><ChoiceValues></ChoiceValues></Metadata></ReportColumns>", report.ReportColumns);
+        }
     }
 }
