@@ -15,12 +15,12 @@ namespace Cyvivik.eContracts365.Tests
     {
         readonly string account = Guid.NewGuid().ToString("N");
 
-        /// <summary>A controller in a request whose session holds the account and its user (no account when null).</summary>
-        SettingsController Settings(string accountID = "", string url = "http://localhost/")
+        /// <summary>A controller in a request whose session holds the account (unless withAccount is false) and its launched user.</summary>
+        SettingsController Settings(bool withAccount = true, string url = "http://localhost/")
         {
             var controller = new SettingsController();
             var http = new TestRequest(url);
-            if (accountID != null) http.Session["AccountID"] = accountID == "" ? account : accountID;
+            if (withAccount) http.Session["AccountID"] = account;
             http.Session["UserName"] = "Ann";
             http.Session["CurrentUserId"] = 7;
             controller.ControllerContext = new ControllerContext(http, new RouteData(), controller);
@@ -55,7 +55,7 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(new[] { "East", "North" }, ((IEnumerable<string>)page.ViewBag.LookupFields).ToArray());
             Assert.Contains("North", (string)Data(Settings().SearchCustomLookupValues("NOR", "Regions")));
             Assert.DoesNotContain("East", (string)Data(Settings().SearchCustomLookupValues("NOR", "Regions")));
-            Assert.Equal("Account ID Not Available", Data(Settings(null).SaveCustomLookup(Form("LookupName", "X"))));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveCustomLookup(Form("LookupName", "X"))));
         }
 
         [Fact]
@@ -159,7 +159,7 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Read", set.PermInContracts);
             Assert.Equal("Readers", ((PermissionSet)Data(Settings().GetPermissionSetDetails(set.RowKey))).PermissionSetTitle);
             Assert.Equal("Deleted", Data(Settings().DeletePermissionSet(set.RowKey)));
-            Assert.Equal(false, Field(Settings(null).AddUpdatePermissionSet(Form()), "Success"));
+            Assert.Equal(false, Field(Settings(false).AddUpdatePermissionSet(Form()), "Success"));
         }
 
         [Fact]
@@ -193,7 +193,7 @@ namespace Cyvivik.eContracts365.Tests
             var saved = ((IEnumerable<IntegrationSettingsEntity>)Data(Settings().GetAllIntegrationSetting())).Single();
             Assert.Equal("ftp", ((IntegrationSettingsEntity)Data(Settings().GetAllIntegrationSettingWithID(saved.RowKey))).FTPUserName);
             Assert.Equal("Task Deleted", Data(Settings().DeleteIntegrationSettings(saved.RowKey)));
-            Assert.Equal("Account ID Not Available", Data(Settings(null).SaveIntegrationSettings(Form())));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveIntegrationSettings(Form())));
         }
 
         [Fact]
@@ -210,7 +210,7 @@ namespace Cyvivik.eContracts365.Tests
         {
             Assert.Equal("General Settings is Saved", Data(Settings().SaveGeneralSettings(Form("DefaultAmendment", "Addendum", "EnableMilestonesPipeline", "Yes"))));
             Assert.Equal("Addendum", new General.LookupValuesManager().GetSettings(account).DefaultAmendment);
-            Assert.Equal("Account ID Not Available", Data(Settings(null).SaveGeneralSettings(Form())));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveGeneralSettings(Form())));
         }
 
         [Fact]
