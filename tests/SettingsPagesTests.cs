@@ -1,0 +1,315 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Cyvivik.eContracts365.SPWeb.Controllers;
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Xunit;
+
+namespace Cyvivik.eContracts365.Tests
+{
+    /// <summary>The settings pages and JSON actions of SettingsController pieces .18-.35, called as MVC calls them.</summary>
+    public class SettingsPagesTests
+    {
+        readonly string account = Guid.NewGuid().ToString("N");
+
+        /// <summary>A controller in a request whose session holds the account (unless withAccount is false) and its launched user.</summary>
+        SettingsController Settings(bool withAccount = true, string url = "http://localhost/")
+        {
+            var controller = new SettingsController();
+            var http = new TestRequest(url);
+            if (withAccount) http.Session["AccountID"] = account;
+            http.Session["UserName"] = "Ann";
+            http.Session["CurrentUserId"] = 7;
+            controller.ControllerContext = new ControllerContext(http, new RouteData(), controller);
+            return controller;
+        }
+
+        static FormCollection Form(params string[] pairs)
+        {
+            var form = new FormCollection();
+            for (int i = 0; i < pairs.Length; i += 2) form[pairs[i]] = pairs[i + 1];
+            return form;
+        }
+
+        static object Data(ActionResult result) { return ((JsonResult)result).Data; }
+
+        static object Field(ActionResult result, string name)
+        {
+            object data = Data(result);
+            return data.GetType().GetProperty(name).GetValue(data);
+        }
+
+        static T Model<T>(ActionResult result) { return (T)((ViewResultBase)result).Model; }
+
+        [Fact]
+        public void CustomLookupsAreCreatedListedAndGetFields()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookup(Form("LookupName", "Regions"))));
+            Assert.Equal("Regions", Model<IEnumerable<CustomLookUpEntity>>(Settings().LookUp()).Single().LookupName);
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Regions", " North ", "", "Add")));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Regions", "East", "", "Add")));
+            var page = (ViewResult)Settings().CustomLookupValues("Regions");
+            Assert.Equal(new[] { "East", "North" }, ((IEnumerable<string>)page.ViewBag.LookupFields).ToArray());
+            Assert.Contains("North", (string)Data(Settings().SearchCustomLookupValues("NOR", "Regions")));
+            Assert.DoesNotContain("East", (string)Data(Settings().SearchCustomLookupValues("NOR", "Regions")));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveCustomLookup(Form("LookupName", "X"))));
+        }
+
+        [Fact]
+        public void RequestTypesAreSavedListedSwitchedAndDeleted()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveRequestType(Form("RowKey", "", "RequestType", "NDA request", "Description", "d", "IsRelatedToContract", "No", "ContractArea", "Legal", "DocumentType", "", "DocumentTemplate", ""))));
+            var type = Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).Single();
+            Assert.Equal("NDA request", type.RequestType);
+            Assert.Equal("Saved", Data(Settings().SaveRequestTypeActiveStatus(Form("RowKey", type.RowKey, "Active", "false"))));
+            Assert.False(Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).Single().Active);
+            Assert.Equal("", Data(Settings().DeleteRequestType("no-such-type")));
+            Assert.Equal("Request Type Deleted", Data(Settings().DeleteRequestType(type.RowKey)));
+            Assert.Empty(Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()));
+        }
+
+        [Fact]
+        public void RequestFieldsAreNamedFromTheirDisplayNameAndListedByGroup()
+        {
+            Assert.Equal("StartDateUTC", ((RequestFieldsEntity)Data(Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Start Date (UTC)", "FieldType", "Date", "FieldGroup", "", "Order", "1", "RequestTypes", "")))).FieldName);
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "R&amp;D budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));
+            Assert.Equal("StartDateUTC", Model<IEnumerable<RequestFieldsEntity>>(Settings().RequestFields()).Single().FieldName);
+            var group = (PartialViewResult)Settings().RequestFieldsinGroup("Primary Fields", "0");
+            Assert.Equal("RequestFieldsByGroup_Partial", group.ViewName);
+            Assert.Equal("R&D budget", Model<IEnumerable<RequestFieldsEntity>>(group).Single().FieldDisplayName);
+        }
+
+        [Fact]
+        public void CounterpartyFieldsAreSavedAndListedOutsideThePrimaryGroup()
+        {
+            Assert.Equal("TaxID", ((CounterpartyFieldsEntity)Data(Settings().SaveCounterpartyField(Form("RowKey", "", "FieldDisplayName", "Tax-ID", "FieldType", "Single Line Text", "FieldGroup", "Other", "Order", "1")))).FieldName);
+            Settings().SaveCounterpartyField(Form("RowKey", "", "FieldDisplayName", "Name", "FieldType", "Single Line Text", "FieldGroup", "Primary Fields", "Order", "1"));
+            Assert.Equal("TaxID", Model<IEnumerable<CounterpartyFieldsEntity>>(Settings().CounterpartyFields()).Single().FieldName);
+            Assert.Equal("Name", Model<IEnumerable<CounterpartyFieldsEntity>>(Settings().CounterpartysFieldsinGroup("Primary Fields", "1")).Single().FieldName);
+        }
+
+        [Fact]
+        public void BackupsAreQueuedAndAConfigurationBackupIsDownloadedFromItsAddress()
+        {
+            Assert.Equal("Backup request is submitted successfully. You will receive a notification once Backup is ready.", Data(Settings().PostBackupCreate(Form("CreatedBy", "Ann", "BackupType", "ConfigurationData", "Backup", "Now"))));
+            new TableStorageHandler().InsertItem("BackupHistory", new BackupHistoryEntity { PartitionKey = account, RowKey = "b1", BackupType = "ConfigurationData", ConfigurationURI = "http://blob.test/backups/config.zip" }, false);
+            Assert.Equal("https://blob.test/backups/config.zip", Data(Settings().DownloadBackup("b1")));
+            Assert.Equal("Internal Server Error.", Data(Settings().DownloadBackup("none")));
+        }
+
+        [Fact]
+        public void ProjectsAndTheirTasksAreSavedAndShown()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveProject(Form("RowKey", "", "ProjectID", "P-1", "ProjectName", "Harbour", "StartDate", "", "EndDate", "", "RelatedContractNumber", ""))));
+            var project = Model<IEnumerable<ProjectEntity>>(Settings().Project()).Single();
+            Assert.Equal("P-1", project.ProjectID);
+            Assert.Equal("Saved", Data(Settings().SaveProjectTask(Form("RowKey", "", "TaskID", "T-1", "ProjectRowKey", project.RowKey, "TaskDescription", "Survey", "Manager", "Bea", "StartDate", "2026-01-02", "EndDate", ""))));
+            var page = (ViewResult)Settings().ProjectTasks("Harbour");
+            Assert.Equal("Survey", ((IEnumerable<ProjectTaskEntity>)page.ViewBag.ProjectTasks).Single().TaskDescription);
+            Assert.Null(((ViewResult)Settings().ProjectTasks("No such project")).ViewBag.ProjectTasks);
+        }
+
+        [Fact]
+        public void LabelsAreAddedOnceByTitleAndDeletedAfterConfirmation()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveCategory(Form("RowKey", "", "LabelCategory", "Priority", "Restrict", "No"))));
+            Assert.Equal("Saved", Data(Settings().SaveLabel(Form("RowKey", "", "LableTitle", " Urgent ", "LabelColor", "red", "LabelCategory", "Priority"))));
+            Assert.Equal("'urgent' Label Exist", Data(Settings().SaveLabel(Form("RowKey", "", "LableTitle", "urgent", "LabelColor", "blue", "LabelCategory", "Priority"))));
+            var label = Model<IEnumerable<LabelEntity>>(Settings().Labels()).Single();
+            Assert.Equal("red", label.LabelColor);
+            Assert.Contains("Urgent", (string)Data(Settings().SearchLabels("PRIOR")));
+            Assert.Equal("[]", Data(Settings().SearchLabels("none")));
+            Settings().DeleteLabel(label.RowKey, true);
+            Assert.Empty(Model<IEnumerable<LabelEntity>>(Settings().Labels()));
+        }
+
+        [Fact]
+        public void ApprovalSheetsAreSavedAndListed()
+        {
+            string sheet = (string)Data(Settings().SaveContractApprovalSheet(Form("RowKey", "", "ContractType", "NDA", "ContractApprovalSheet", "NDA sheet", "ApprovalSheetType", "Contract", "IsDefaultApprovalSheet", "No")));
+            Assert.Equal("NDA sheet", Model<IEnumerable<ContractApprovalSheetsEntity>>(Settings().ContractApprovalSheets()).Single(s => s.RowKey == sheet).ContractApprovalSheet);
+            // The account's contract and counterparty fields, as its set-up gives it.
+            new TableStorageHandler().InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "RiskLevel", FieldDisplayName = "Risk level", FieldType = "Choice" }, false);
+            new TableStorageHandler().InsertItem("CounterpartyFields", new CounterpartyFieldsEntity { PartitionKey = account, RowKey = "f2", FieldName = "TaxID", FieldDisplayName = "Tax ID", FieldType = "Single Line Text", FieldGroup = "Other" }, false);
+            var page = (ViewResult)Settings(url: "http://localhost/Settings/ContractApprovalSheetMetadata?approvalsheetid=" + sheet).ContractApprovalSheetMetadata();
+            Assert.Equal(new[] { "Counterparty Information", "Amendment Information" }, (List<string>)page.ViewBag.GroupNames);
+            var offered = Model<IEnumerable<ApprovalSheetField>>(page).ToList();
+            Assert.Equal("Contract", offered.Single(f => f.FieldName == "RiskLevel").FieldRelatedTo);
+            Assert.Equal("Counterparty", offered.Single(f => f.FieldName == "TaxID").FieldRelatedTo);
+
+            // A field put on the sheet is no longer offered, and is shown in its group.
+            Settings().SaveApprovalFieldAndMetadataToApprovalSheet(Form("FieldName", "RiskLevel", "FieldDisplayName", "Risk level", "FieldType", "Choice", "FieldGroup", "Contract Information", "FieldRelatedTo", "Contract", "ContractTypeID", sheet));
+            string url = "http://localhost/Settings/ContractApprovalSheetMetadata?approvalsheetid=" + sheet;
+            Assert.DoesNotContain(Model<IEnumerable<ApprovalSheetField>>(Settings(url: url).ContractApprovalSheetMetadata()), f => f.FieldName == "RiskLevel");
+            Assert.Equal("Choice", ((ApprovalSheetField)Data(Settings().GetApprovalFieldDetailsFromApprovalSheet("RiskLevel", "Contract", sheet))).FieldType);
+            var group = (PartialViewResult)Settings(url: url).ApprovalFieldsinGroupMetadata("Contract Information", "0", "1", sheet);
+            Assert.Equal("Risk level", Model<List<ApprovalSheetField>>(group).Single().FieldDisplayName);
+        }
+
+        [Fact]
+        public void PermissionSetsAreSavedReadAndDeleted()
+        {
+            var table = new TableStorageHandler();
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "root", ParentBusinessAreaID = "root", BusinessAreaName = "Acme" }, false);
+            Assert.Equal(true, Field(Settings().AddUpdatePermissionSet(Form("RowKey", "", "PermissionSetTitle", "Readers", "PermInContracts", "Read")), "Success"));
+            var set = Model<IEnumerable<PermissionSet>>(Settings().PermissionSet()).Single();
+            Assert.Equal("Read", set.PermInContracts);
+            Assert.Equal("Readers", ((PermissionSet)Data(Settings().GetPermissionSetDetails(set.RowKey))).PermissionSetTitle);
+            Assert.Equal("Deleted", Data(Settings().DeletePermissionSet(set.RowKey)));
+            Assert.Equal(false, Field(Settings(false).AddUpdatePermissionSet(Form()), "Success"));
+        }
+
+        [Fact]
+        public void StandardLookupValuesAreAddedOnceAndRead()
+        {
+            new TableStorageHandler().InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account }, false);
+            Assert.Equal(true, Field(Settings().SaveStandardLookupValue(Form("NewStandardLookupValue", "Penalty", "OldStandardLookupValue", "", "oLookupType", "Remedies / Damages")), "success"));
+            Assert.Equal("'Penalty' Remedies / Damages Exist", Field(Settings().SaveStandardLookupValue(Form("NewStandardLookupValue", "Penalty", "OldStandardLookupValue", "", "oLookupType", "Remedies / Damages")), "Message"));
+            string values = (string)Field(Settings().GetStandardLookupValues("Remedies / Damages"), "LookupValues");
+            Assert.Contains("Penalty", values);
+            Assert.Contains("Penalty", (string)Field(Settings().SearchStandardLookupValues("Remedies / Damages", "pen"), "responseText"));
+            Assert.Equal("[]", Field(Settings().SearchStandardLookupValues("Remedies / Damages", "fee"), "responseText"));
+        }
+
+        [Fact]
+        public void LicenceTypesAreAddedOnceRenamedAndDeleted()
+        {
+            new TableStorageHandler().InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account }, false);
+            Assert.Equal(true, Field(Settings().SaveLicenceType(Form("NewLicenceType", " Perpetual ", "OldLicenceType", "")), "success"));
+            Assert.Equal("'perpetual' Licence Type Exist", Field(Settings().SaveLicenceType(Form("NewLicenceType", "perpetual", "OldLicenceType", "")), "responseText"));
+            Assert.Equal(true, Field(Settings().SaveLicenceType(Form("NewLicenceType", "Term", "OldLicenceType", "Perpetual")), "success"));
+            Assert.Equal("[\"Term\"]", Newtonsoft.Json.JsonConvert.SerializeObject(((IEnumerable<LookupType>)new General.LookupValuesManager().GetLicenceTypes(account)).Select(t => t.TypeName)));
+            Assert.Equal("Deleted", Data(Settings().DeleteLicenceType("Term")));
+            Assert.Empty(new General.LookupValuesManager().GetLicenceTypes(account) ?? new List<LookupType>());
+        }
+
+        [Fact]
+        public void IntegrationSettingsAreSavedReadAndDeleted()
+        {
+            Assert.Equal("Integration Settings is Saved", Data(Settings().SaveIntegrationSettings(Form("IntegrationID", "", "IntegrationType", "Contracts", "RecurrenceType", "Daily", "RecurrenceStartOption", "Today", "FTPUserName", "ftp"))));
+            var saved = ((IEnumerable<IntegrationSettingsEntity>)Data(Settings().GetAllIntegrationSetting())).Single();
+            Assert.Equal("ftp", ((IntegrationSettingsEntity)Data(Settings().GetAllIntegrationSettingWithID(saved.RowKey))).FTPUserName);
+            Assert.Equal("Task Deleted", Data(Settings().DeleteIntegrationSettings(saved.RowKey)));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveIntegrationSettings(Form())));
+        }
+
+        [Fact]
+        public void RolePermissionsAreSavedPerAccountAndShown()
+        {
+            Assert.Equal(true, Field(Settings().UpdateRolePermission(Form("RowKey", account, "RecordsCAAll", "Full", "DocumentsGuest", "Read")), "IsSuccess"));
+            var roles = Model<RolesAndPermission>(Settings().RolesPermissions());
+            Assert.Contains("<Records>Full</Records>", roles.Administartors);
+            Assert.Equal("<Guest><Share><Documents>Read</Documents></Share></Guest>", roles.Guest);
+        }
+
+        [Fact]
+        public void GeneralSettingsAreSaved()
+        {
+            Assert.Equal("General Settings is Saved", Data(Settings().SaveGeneralSettings(Form("DefaultAmendment", "Addendum", "EnableMilestonesPipeline", "Yes"))));
+            Assert.Equal("Addendum", new General.LookupValuesManager().GetSettings(account).DefaultAmendment);
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveGeneralSettings(Form())));
+        }
+
+        [Fact]
+        public void ContractRolesAreNamedFromTheFormAndFound()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveContractRole(Form("isEdit", "false", "isContractFieldEdit", "false", "ContractRoleName", "Legal reviewer!", "ContractRoleNameDisplay", "Legal reviewer", "ContractTypes", "NDA", "PermissionLabel", "Read", "isAllTypes", "false"))));
+            var role = ((IEnumerable<ContractRoleEntity>)Data(Settings().SearchContractRole("LEGAL"))).Single();
+            Assert.Equal("Legalreviewer", role.ContractRoleName);
+            Assert.Empty((IEnumerable<ContractRoleEntity>)Data(Settings().SearchContractRole("sales")));
+        }
+
+        [Fact]
+        public void TermSheetFieldsAreSavedAndShownOnTheirSheet()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveTermSheet(Form("RowKey", "", "TermSheet", "Lease", "Description", "d"))));
+            Assert.Equal("Saved", Data(Settings().SaveTermSheetDetailsField(Form("RowKey", "", "TermSheetId", "sheet-1", "TermTitle", "Rent", "FieldType", "Number", "Order", "1", "Required", "Yes"))));
+            Assert.Equal("Saved", Data(Settings().SaveTermSheetDetailsField(Form("RowKey", "", "TermSheetId", "sheet-2", "TermTitle", "Deposit", "FieldType", "Number", "Order", "1"))));
+            Assert.Equal("Rent", Model<IEnumerable<TermFieldsEntity>>(Settings().TermSheetMetadata(null, "sheet-1")).Single().TermTitle);
+        }
+
+        [Fact]
+        public void UsersAreSwitchedAndGivenPermissionSetsInBulk()
+        {
+            var users = new AccountManager.AccountManager();
+            users.AddUser(account, new UsersEntity { UserName = "Bea", O365EmailID = "bea@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", PermissionSet = "Readers", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            users.AddUser(account, new UsersEntity { UserName = "Cy", O365EmailID = "cy@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string keys = string.Join("; ", users.GetUsers(account).Select(u => u.RowKey));
+            Assert.Equal(true, Field(Settings().UpdateMultipleUserStatus(Form("RowKey", keys, "IsEnabled", "No")), "Success"));
+            Assert.Equal(true, Field(Settings().UpdateMultipleUserPermissionSet(Form("RowKey", keys.Replace(" ", ""), "PermissionSet", "Editors")), "Success"));
+            var after = users.GetUsers(account).ToDictionary(u => u.UserName);
+            Assert.Equal(new[] { "No", "No" }, new[] { after["Bea"].IsEnabled, after["Cy"].IsEnabled });
+            Assert.Equal(new[] { "Editors; Readers", "Editors" }, new[] { after["Bea"].PermissionSet, after["Cy"].PermissionSet });
+            Assert.Equal("Deleted", Data(Settings().DeleteUser(after["Cy"].RowKey + ";")));
+            Assert.Equal("Bea", users.GetUsers(account).Single().UserName);
+        }
+
+        [Fact]
+        public void ARequestTypeOffersTheFieldsItDoesNotUseYet()
+        {
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));
+            Settings().SaveRequestType(Form("RowKey", "", "RequestType", "Purchase", "IsRelatedToContract", "Yes", "ContractArea", "Legal", "DocumentType", "", "DocumentTemplate", ""));
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Region", "FieldType", "Text", "FieldGroup", "Other", "Order", "2", "RequestTypes", ""));
+            string type = Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).Single().RowKey;
+            string url = "http://localhost/Settings/RequestTypesMetadata?requesttypeid=" + type;
+            // A new type takes the primary group's fields.
+            Assert.Equal("Region", Model<IEnumerable<RequestFieldsEntity>>(Settings(url: url).RequestTypesMetadata()).Single().FieldName);
+            Assert.Equal("Budget", Model<IEnumerable<RequestFieldsEntity>>(Settings(url: url).RequestFieldsinGroupMetadata("Primary Fields", "0", "1")).Single().FieldName);
+            Assert.Equal("Number", ((RequestFieldsEntity)Data(Settings().GetRequestFieldDetailsFromRequestType("Budget", type))).FieldType);
+            Assert.Equal("Sequence contains no elements", Data(Settings().GetRequestFieldDetailsFromRequestType("Region", type)));
+        }
+
+        [Fact]
+        public void ContractFieldsAreNumberedInThePostedOrder()
+        {
+            var table = new TableStorageHandler();
+            table.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "a", FieldName = "Alpha", FieldDisplayName = "Alpha", FieldGroup = "Other", Order = "1" }, false);
+            table.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "b", FieldName = "Beta", FieldDisplayName = "Beta", FieldGroup = "Other", Order = "2" }, false);
+            string columns = "<FieldType/><ChoiceValues/><Description/><FieldHelp/><FeaturedMetadata/><FinancialField/><HelpText/><Newform/><Finalizingfrom/><Closeoutform/><DefaultURL/><CustomFieldsGroupName/><Country/><CommentYes/><CommentNo/><CommentRequired/>";
+            string metadata = "<Fields><Field><ContractFieldId>b</ContractFieldId><FieldDisplayName>Beta</FieldDisplayName><FieldGroup>Other</FieldGroup>" + columns + "</Field>"
+                + "<Field><ContractFieldId>a</ContractFieldId><FieldDisplayName>Alpha</FieldDisplayName><FieldGroup>Other</FieldGroup>" + columns + "</Field></Fields>";
+            Assert.Equal("Field Order Saved", Data(Settings().SaveContractFieldOrder(Form("Metadata", System.Web.HttpUtility.HtmlEncode(metadata)))));
+            var fields = new General.LookupValuesManager().GetContractFields(account).ToDictionary(f => f.RowKey);
+            Assert.Equal(new[] { "2", "1", "Show" }, new[] { fields["a"].Order, fields["b"].Order, fields["a"].Newform });
+            Assert.NotEqual("Field Order Saved", Data(Settings().SaveContractFieldOrder(Form("Metadata", ""))));
+        }
+
+        [Fact]
+        public void GlobalSettingsChangeOnlyThePostedValues()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveGlobalSettings(Form("BackupsLimit", "5", "RenewalReminders", "30%3B60"))));
+            Assert.Equal("Saved", Data(Settings().SaveGlobalSettings(Form("LogsBackup", "Weekly"))));
+            var saved = new General.General().GetGlobalSettings(account);
+            Assert.Equal(new[] { "5", "30;60", "Weekly" }, new[] { saved.BackupsLimit, saved.RenewalReminders, saved.LogsBackup });
+        }
+
+        [Fact]
+        public void ContractTermTypesAreSwitchedAndRenamed()
+        {
+            new TableStorageHandler().InsertItem("ContractTermTypes", new ContractTermTypeEntity { PartitionKey = account, RowKey = "t1", ContractTermName = "Initial", ContractTermDisplayName = "Initial term", isEnabled = true }, false);
+            var terms = new General.LookupValuesManager();
+            Assert.Equal("Setting Saved", Data(Settings().SaveContractTermTypeActiveStatus(Form("RowKey", "t1", "Username", "Ann", "isEnabled", "false"))));
+            Assert.False(terms.GetContractTermTypeDetails(account, "t1").isEnabled);
+            Assert.Equal("Saved", Data(Settings().SaveContractTermType(Form("RowKey", "t1", "ContractTermType", "Initial", "ContractTermTypeDisplay", "First term", "Enabled", "true"))));
+            var term = terms.GetContractTermTypeDetails(account, "t1");
+            Assert.Equal("First term", term.ContractTermDisplayName);
+            Assert.True(term.isEnabled);
+            Assert.NotEqual("Saved", Data(Settings().SaveContractTermType(Form("RowKey", "none", "Enabled", "true"))));
+        }
+
+        [Fact]
+        public void CustomReportsTakeTheirColumnsFromTheContractFields()
+        {
+            var table = new TableStorageHandler();
+            table.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "Status", FieldDisplayName = "Status", FieldType = "Choice" }, false);
+            table.InsertItem("ReportSettings", new ReportsEntity { PartitionKey = account, RowKey = "r1", ReportTitle = "Old" }, false);
+            Assert.Equal("Saved", Data(Settings().UpdateReport(Form("RowKey", "r1", "ReportTitle", "Open contracts", "ReportColumns", "Status", "Audience", "All"))));
+            var report = (ReportsEntity)Data(Settings().GetReportDetails("r1"));
+            Assert.Equal("Open contracts", report.ReportTitle);
+            Assert.Equal("<ReportColumns><Metadata><FieldName>Status</FieldName><FieldType>Choice</FieldType><FieldDisplayName>Status</FieldDisplayName><ChoiceValues></ChoiceValues></Metadata></ReportColumns>", report.ReportColumns);
+        }
+    }
+}
