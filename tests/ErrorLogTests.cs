@@ -25,6 +25,13 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AnErrorThatCannotBeStoredEndsTheChain()
+        {
+            // No tenant: every write of the chain fails; the call returns instead of going round.
+            new eContracts365ErrorLog().LogError(new Exception("lost"), "Tests", null, LogPriority.Error.ToString(), ModuleType.Contracts.ToString(), LogType.Application.ToString());
+        }
+
+        [Fact]
         public void UnknownNamesAreStoredEmptyAndFiltersMatchNumbers()
         {
             string tenant = Guid.NewGuid().ToString("N");

@@ -332,9 +332,9 @@ namespace Cyvivik.eContracts365.ErrorLogManager
         /// </summary>
         ErrorLogsEntity errorLogsEntity123 = new ErrorLogsEntity();
         /// <summary>
-        /// Minimal record holding only the key and message. Its failure re-enters the long
-        /// LogError, which can come back here, so a table that keeps failing can recurse without
-        /// end.
+        /// Minimal record holding only the key and message: the last step of the chain, so its own
+        /// failure is dropped (re-entering the long LogError came back here without end, e.g. for a
+        /// null tenant, and the request never answered).
         /// </summary>
         public void LogError123( string location, string tenantID, string Erormsg)
         {
@@ -352,9 +352,8 @@ namespace Cyvivik.eContracts365.ErrorLogManager
                 TableOperation insertOperation = TableOperation.InsertOrReplace(errorLogsEntity123);
                 errorLogTable.Execute(insertOperation);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                LogError(ex, "eContracts365ErrorLog : LogError", tenantID, LogPriority.Error.ToString(), ModuleType.Contracts.ToString(), LogType.Application.ToString(), location, Erormsg);
             }
         }
 
