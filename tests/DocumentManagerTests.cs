@@ -43,15 +43,7 @@ namespace Cyvivik.eContracts365.Tests
 
         public DocumentManagerTests()
         {
-            string host = "https://t" + account + ".sharepoint.com/sites/contracts";
-            string login = "i:0#.f|membership|ann@contoso.com";
-            new TableStorageHandler().InsertItem("Accounts", new AccountsEntity
-            {
-                PartitionKey = account, RowKey = account, HostURL = host, ApiKey = "key",
-                ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret,
-                RefreshToken = TokenServiceStandIn.IssueRefreshToken(host, login)
-            }, false);
-            SharePointStandIn.SetCurrentUser(host, login, "ann@contoso.com", "Ann");
+            string host = TestSite.Provision(account);
         }
 
         /// <summary>The file goes to the site's library, its record to the account's documents.</summary>

@@ -44,16 +44,8 @@ namespace Cyvivik.eContracts365.Tests
 
         public DocumentsControllerTests()
         {
-            host = "https://t" + account + ".sharepoint.com/sites/contracts";
+            host = TestSite.Provision(account);
             bob = "bob." + account + "@partner.test";
-            string login = "i:0#.f|membership|ann@contoso.com";
-            table.InsertItem("Accounts", new AccountsEntity
-            {
-                PartitionKey = account, RowKey = account, HostURL = host, ApiKey = "key",
-                ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret,
-                RefreshToken = TokenServiceStandIn.IssueRefreshToken(host, login)
-            }, false);
-            SharePointStandIn.SetCurrentUser(host, login, "ann@contoso.com", "Ann");
             new AccountManager.AccountManager().AddUser(account, new UsersEntity { UserName = "Ann", EmailID = "ann." + account + "@contoso.test", O365EmailID = "ann@contoso.com", UserType = "Global Contract Owner", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
         }
 

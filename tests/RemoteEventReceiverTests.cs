@@ -31,15 +31,7 @@ namespace Cyvivik.eContracts365.Tests
 
         public RemoteEventReceiverTests()
         {
-            host = "https://t" + account + ".sharepoint.com/sites/contracts";
-            string login = "i:0#.f|membership|ann@contoso.com";
-            new TableStorageHandler().InsertItem("Accounts", new AccountsEntity
-            {
-                PartitionKey = account, RowKey = account, HostURL = host, ApiKey = "key",
-                ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret,
-                RefreshToken = TokenServiceStandIn.IssueRefreshToken(host, login)
-            }, false);
-            SharePointStandIn.SetCurrentUser(host, login, "ann@contoso.com", "Ann");
+            host = TestSite.Provision(account);
         }
 
         private static SPRemoteEventProperties Event(SPRemoteEventType type, string web, string beforeUrl, string afterUrl, Dictionary<string, object> before = null, Dictionary<string, object> after = null)

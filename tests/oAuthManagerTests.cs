@@ -28,15 +28,7 @@ namespace Cyvivik.eContracts365.Tests
 
         public oAuthManagerTests()
         {
-            host = "https://t" + account + ".sharepoint.com/sites/contracts";
-            string login = "i:0#.f|membership|ann@contoso.com";
-            new TableStorageHandler().InsertItem("Accounts", new AccountsEntity
-            {
-                PartitionKey = account, RowKey = account, HostURL = host, ApiKey = "key",
-                ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret,
-                RefreshToken = TokenServiceStandIn.IssueRefreshToken(host, login)
-            }, false);
-            SharePointStandIn.SetCurrentUser(host, login, "ann@contoso.com", "Ann");
+            host = TestSite.Provision(account);
         }
 
         private List SiteList(ClientContext context, string title)

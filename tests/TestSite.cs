@@ -1,0 +1,27 @@
+using Cyvivik.eContracts365.StorageHandler;
+using Cyvivik.eContracts365.TableEntities;
+using Cyvivik.eContracts365.oAuthManager;
+using Microsoft.SharePoint.Client;
+using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
+
+namespace Cyvivik.eContracts365.Tests
+{
+    /// <summary>An account whose Accounts row points at a site of its own in the SharePoint stand-in, Ann being its user.</summary>
+    internal static class TestSite
+    {
+        /// <summary>Stores the account's row (add-in registration and Ann's refresh token) and returns its site's address.</summary>
+        public static string Provision(string account)
+        {
+            string host = "https://t" + account + ".sharepoint.com/sites/contracts";
+            string login = "i:0#.f|membership|ann@contoso.com";
+            new TableStorageHandler().InsertItem("Accounts", new AccountsEntity
+            {
+                PartitionKey = account, RowKey = account, HostURL = host, ApiKey = "key",
+                ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret,
+                RefreshToken = TokenServiceStandIn.IssueRefreshToken(host, login)
+            }, false);
+            SharePointStandIn.SetCurrentUser(host, login, "ann@contoso.com", "Ann");
+            return host;
+        }
+    }
+}
