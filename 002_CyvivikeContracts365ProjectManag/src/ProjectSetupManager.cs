@@ -18,10 +18,7 @@ namespace Cyvivik.eContracts365.ProjectManager
         /// <summary>The submit conditions of the form, at the given status (any status for 0).</summary>
         public List<StatusFormEntity> GetSubmitCondition(int contractStatusId, int formId)
         {
-            CloudTable table = objTableStorage.GetTableReference("StatusForms");
-            table.CreateIfNotExists();
-            TableQuery<StatusFormEntity> query = new TableQuery<StatusFormEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, Convert.ToString(GeneralHandler.SessionGet("AccountID"))));
-            return table.ExecuteQuery(query).Where(f => f.FormId == formId && (contractStatusId == 0 || f.StatusId == contractStatusId) && !string.IsNullOrWhiteSpace(f.SubmitCondition)).ToList();
+            return GeneralHandler.SessionAccountRows<StatusFormEntity>(objTableStorage, "StatusForms").Where(f => f.FormId == formId && (contractStatusId == 0 || f.StatusId == contractStatusId) && !string.IsNullOrWhiteSpace(f.SubmitCondition)).ToList();
         }
     }
 }

@@ -24,9 +24,7 @@ namespace Cyvivik.eContracts365.ContractManager
 
         private List<T> Rows<T>(string tableName) where T : ITableEntity, new()
         {
-            CloudTable table = objTableStorage.GetTableReference(tableName);
-            table.CreateIfNotExists();
-            return table.ExecuteQuery(new TableQuery<T>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, AccountID))).ToList();
+            return GeneralHandler.SessionAccountRows<T>(objTableStorage, tableName);
         }
 
         public MappingInformationEntity getMappingInformation()

@@ -1,4 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Web;
+using Cyvivik.eContracts365.StorageHandler;
+using Microsoft.WindowsAzure.Storage.Table;
 
 namespace Cyvivik.eContracts365.General
 {
@@ -19,6 +24,17 @@ namespace Cyvivik.eContracts365.General
                 return null;
             }
             return HttpContext.Current.Session[key];
+        }
+
+        /// <summary>
+        /// The rows of the table whose PartitionKey is the account of the session (the table is made if missing).
+        /// </summary>
+        public static List<T> SessionAccountRows<T>(TableStorageHandler storage, string tableName) where T : ITableEntity, new()
+        {
+            CloudTable table = storage.GetTableReference(tableName);
+            table.CreateIfNotExists();
+            TableQuery<T> query = new TableQuery<T>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, Convert.ToString(SessionGet("AccountID"))));
+            return table.ExecuteQuery(query).ToList();
         }
     }
 }

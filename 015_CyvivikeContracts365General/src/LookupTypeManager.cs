@@ -17,10 +17,7 @@ namespace Cyvivik.eContracts365.General
         /// <summary>The account's lookup types by name, as Id and Name for a dropdown.</summary>
         public object GetLookupDropdown()
         {
-            CloudTable table = objTableStorage.GetTableReference("LookupTypes");
-            table.CreateIfNotExists();
-            TableQuery<LookupTypeEntity> query = new TableQuery<LookupTypeEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, Convert.ToString(GeneralHandler.SessionGet("AccountID"))));
-            return table.ExecuteQuery(query).OrderBy(l => l.Name).Select(l => new { l.Id, l.Name }).ToList();
+            return GeneralHandler.SessionAccountRows<LookupTypeEntity>(objTableStorage, "LookupTypes").OrderBy(l => l.Name).Select(l => new { l.Id, l.Name }).ToList();
         }
     }
 }

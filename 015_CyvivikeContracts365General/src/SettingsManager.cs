@@ -24,10 +24,7 @@ namespace Cyvivik.eContracts365.General
 
         private List<T> Rows<T>(string tableName) where T : ITableEntity, new()
         {
-            CloudTable table = objTableStorage.GetTableReference(tableName);
-            table.CreateIfNotExists();
-            TableQuery<T> query = new TableQuery<T>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, AccountID));
-            return table.ExecuteQuery(query).ToList();
+            return GeneralHandler.SessionAccountRows<T>(objTableStorage, tableName);
         }
 
         private T Row<T>(string tableName, string id) where T : ITableEntity, new()
