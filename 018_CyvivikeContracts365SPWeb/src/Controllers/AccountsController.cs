@@ -411,7 +411,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 objErrorLog.LogError(ex, "AccountsController : GetAccountDetails", accountid, LogPriority.Medium.ToString(), ModuleType.SPWEB.ToString(), LogType.Exception.ToString());
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
-            return Json(objAccound, JsonRequestBehavior.DenyGet);
+            return Json(objAccound, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult GetAccountSetting(string accountid)
@@ -433,7 +433,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 objErrorLog.LogError(ex, "AccountsController : GetAccountSetting", accountid, LogPriority.Medium.ToString(), ModuleType.SPWEB.ToString(), LogType.Exception.ToString());
                 return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
-            return Json(objAccoundSetting, JsonRequestBehavior.DenyGet);
+            return Json(objAccoundSetting, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult GetMaxRequestLength(string accountid)
@@ -444,7 +444,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 if (section != null)
                 {
                     int maxRequestLength = section.MaxRequestLength;
-                    return Json(maxRequestLength, JsonRequestBehavior.DenyGet);
+                    return Json(maxRequestLength, JsonRequestBehavior.AllowGet);
                 }
                 else
                 {

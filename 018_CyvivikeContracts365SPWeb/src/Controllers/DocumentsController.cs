@@ -476,7 +476,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             catch (Exception ex)
             {
                 new eContracts365ErrorLog().LogError(ex, "DocumentsController : GetDocumentDetail", "", LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { siteURL, strListID, strItemID });
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
             return Json(contractID, JsonRequestBehavior.AllowGet);
@@ -495,7 +495,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             DocumentCollaboration documentCollaboration = null;
             if (accountid == "{accountid}")
             {
-                return Json("Invalid account id", JsonRequestBehavior.DenyGet);
+                return Json("Invalid account id", JsonRequestBehavior.AllowGet);
             }
             try
             {
@@ -503,13 +503,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 documentCollaboration = documentManager.GetDocumentCollaborationDetail(accountid, collaborationid);
                 if (documentCollaboration == null)
                 {
-                    return Json("No document found", JsonRequestBehavior.DenyGet);
+                    return Json("No document found", JsonRequestBehavior.AllowGet);
                 }
             }
             catch (Exception ex)
             {
                 new eContracts365ErrorLog().LogError(ex, "DocumentsController : GetDocumentCollaboration", accountid, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { collaborationid });
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
             return Json(JsonConvert.SerializeObject(documentCollaboration), JsonRequestBehavior.AllowGet);
@@ -527,14 +527,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                 if (documentCollaborationUser == null)
                 {
-                    return Json("No document found", JsonRequestBehavior.DenyGet);
+                    return Json("No document found", JsonRequestBehavior.AllowGet);
                 }
 
             }
             catch (Exception ex)
             {
                 new eContracts365ErrorLog().LogError(ex, "DocumentsController : GetDocumentCollaborationUser", accountid, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { username, code });
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
             return Json(documentCollaborationUser, JsonRequestBehavior.AllowGet);
@@ -556,7 +556,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                 if (documentCollaborationComments == null)
                 {
-                    return Json("No document found", JsonRequestBehavior.DenyGet);
+                    return Json("No document found", JsonRequestBehavior.AllowGet);
                 }
 
                 List<DocumentCollaborationComment> docComList = documentCollaborationComments.ToList(); // This list contains the list comming form document collaboration
@@ -575,7 +575,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             catch (Exception ex)
             {
                 new eContracts365ErrorLog().LogError(ex, "DocumentsController : GetDocumentCollaborationUser", accountid, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { collaborationid });
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
             return Json(JsonConvert.SerializeObject(documentCollaborationComments), JsonRequestBehavior.AllowGet);
@@ -597,11 +597,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                 if (documentCollaboration == null)
                 {
-                    return Json("No contract found", JsonRequestBehavior.DenyGet);
+                    return Json("No contract found", JsonRequestBehavior.AllowGet);
                 }
                 if (documentCollaborationUser == null)
                 {
-                    return Json("No Users found", JsonRequestBehavior.DenyGet);
+                    return Json("No Users found", JsonRequestBehavior.AllowGet);
                 }
                 DocumentCollaborationUser ccu = documentCollaborationUser.FirstOrDefault(x => x.SendTo == UserName);
                 if (ccu != null)
@@ -612,7 +612,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             catch (Exception ex)
             {
                 new eContracts365ErrorLog().LogError(ex, "DocumentsController : GetDocumentCollaborationLink", accountid, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { collaborationid });
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
 
             return Json(link, JsonRequestBehavior.AllowGet);
@@ -1646,7 +1646,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             {
 
                 new eContracts365ErrorLog().LogError(Ex, "DocumentsController : Callback", "", LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { documentKey, status });
-                return Json(Ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(Ex.Message, JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -1678,7 +1678,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             catch (Exception Ex)
             {
                 new eContracts365ErrorLog().LogError(Ex, "DocumentsController : CallbackRightSign", "", LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] {  });
-                return Json(Ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(Ex.Message, JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -2413,7 +2413,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             catch (Exception Ex)
             {
                 new eContracts365ErrorLog().LogError(Ex, "DocumentsController : CallbackDocuSign", "", LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] {  });
-                return Json(Ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(Ex.Message, JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -2491,7 +2491,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             catch (Exception Ex)
             {
                 new eContracts365ErrorLog().LogError(Ex, "DocumentsController : AdvancedDocusign", "", LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { envelopeId, eventName, contractId });
-                return Json(Ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(Ex.Message, JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -2787,12 +2787,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         return Json(document, JsonRequestBehavior.AllowGet);
                     }
                 }
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
             catch (Exception ex)
             {
                 new eContracts365ErrorLog().LogError(ex, "DocumentsController : GetSignatureDocumentDetail", accountid, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { documentid });
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -2845,13 +2845,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                 if (documentCollaborationUserEntities == null)
                 {
-                    return Json("No document found", JsonRequestBehavior.DenyGet);
+                    return Json("No document found", JsonRequestBehavior.AllowGet);
                 }
             }
             catch (Exception ex)
             {
                 new eContracts365ErrorLog().LogError(ex, "DocumentsController : GetDocumentCollaborationUsers", accountid, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Code.ToString(), new string[] { collaborationid });
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
             return Json(documentCollaborationUserEntities, JsonRequestBehavior.AllowGet);
         }

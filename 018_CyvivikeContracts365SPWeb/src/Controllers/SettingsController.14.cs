@@ -300,13 +300,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog objeContractsErrorLog = new eContracts365ErrorLog();
                     objeContractsErrorLog.LogError(exc, "SettingsController : GetTermDetails", Convert.ToString(Session["AccountID"]), LogPriority.High.ToString(), ModuleType.Terms.ToString(), LogType.AppLogType.ToString());
-                    return Json(exc.Message, JsonRequestBehavior.DenyGet);
+                    return Json(exc.Message, JsonRequestBehavior.AllowGet);
                 }
                 return Json(terms, JsonRequestBehavior.AllowGet);
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 

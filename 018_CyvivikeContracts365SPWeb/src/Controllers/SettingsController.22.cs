@@ -508,17 +508,15 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog _logEntity = new eContracts365ErrorLog();
                     _logEntity.LogError(ex, "SettingsController : GetRequestFieldDetails", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.Request.ToString(), LogType.Portal.ToString());
 
-                    // Errors return the exception message. DenyGet makes MVC refuse to serialize
-                    // it for this GET request.
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    // Errors return the exception message.
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
 
             }
             else
             {
-                // Without a session the caller gets "Not Found", not a redirect. DenyGet likewise
-                // blocks this JSON on GET.
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                // Without a session the caller gets "Not Found", not a redirect.
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -543,12 +541,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog _logEntity = new eContracts365ErrorLog();
                     _logEntity.LogError(ex, "SettingsController : GetRequestFieldGroupDetails", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.Request.ToString(), LogType.Portal.ToString());
 
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
 
         }

@@ -93,7 +93,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 TermSheetDetailsEntity termSheetDetailsEntity = lookupValuesManager.GetTermSheetDetailsForField(Convert.ToString(Session["AccountID"]), termShtDtlFieldId);
                 return Json(termSheetDetailsEntity, JsonRequestBehavior.AllowGet);
             }
-            return Json("Not Found", JsonRequestBehavior.DenyGet);
+            return Json("Not Found", JsonRequestBehavior.AllowGet);
 
         }
         #endregion

@@ -374,7 +374,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         ModuleType.Contract.ToString(),
                         LogType.Exception.ToString(),
                         new string[0]);
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
                 return Json(responseMessage, JsonRequestBehavior.AllowGet);
             }
@@ -449,12 +449,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     log.LogError(ex, "SettingsController : GetMilestonetypes", Session["AccountID"].ToString(),
                         LogPriority.Critical.ToString(), ModuleType.Milestone.ToString(),
                         LogType.Exception.ToString().ToString(), new string[0]);
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -574,7 +574,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         LogPriority.Critical.ToString(), ModuleType.Settings.ToString(),
                         LogType.Exception.ToString().ToString(), new string[0]);
 
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
@@ -603,12 +603,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         LogPriority.Critical.ToString(), ModuleType.Settings.ToString(),
                         LogType.Exception.ToString().ToString(), new string[0]);
 
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
     }

@@ -288,11 +288,10 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 LookupValuesManager oLookupValuesManager = new LookupValuesManager();
                 OrganisationsEntity organisation = oLookupValuesManager.GetOrganisationDetail(Convert.ToString(Session["AccountID"]), id);
                 // Returns whatever the lookup manager gives for this id, which may be null.
-                // Without a session, the "Not Found" reply is sent with DenyGet on a GET request.
                 return Json(organisation, JsonRequestBehavior.AllowGet);
             }
             else
-                return Json("Not Found", JsonRequestBehavior.DenyGet);                       
+                return Json("Not Found", JsonRequestBehavior.AllowGet);                       
         }
         [HttpPost]
         [AntiForgeryToken]
@@ -459,7 +458,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 return Json(LegalEntity, JsonRequestBehavior.AllowGet);
             }
             else
-                return Json("Not Found", JsonRequestBehavior.DenyGet);            
+                return Json("Not Found", JsonRequestBehavior.AllowGet);            
         }
     }
 }

@@ -45,12 +45,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     // The catch reads Session["AccountID"] again. This is safe only because the
                     // outer check already confirmed it is not null.
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchForRequestRecycleBin", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.RequestManager.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -76,12 +76,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchRequestTypes", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.RequestManager.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -107,12 +107,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchDocumentTypes", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.ContractManager.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -140,7 +140,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchLegalEntities", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.LegalEntity.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
@@ -175,7 +175,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchContractValues", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.LegalEntity.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
@@ -207,7 +207,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchContractTypes", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.ContractTypes.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
@@ -242,12 +242,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchLabels", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.LegalEntity.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -274,12 +274,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SearchCustomLookupValues", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.LegalEntity.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -326,7 +326,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         oLog = new eContracts365ErrorLog();
 
                     oLog.LogError(ex, "SettingsController : GetContractByContractTypeForFieldValidate", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.ContractTypes.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
                 // Reached only when no exception occurred. The reply carries the message text, or
                 // an empty string when the type was not found.
@@ -371,7 +371,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         oLog = new eContracts365ErrorLog();
 
                     oLog.LogError(ex, "SettingsController : GetContractTypesAllByFieldName", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.ContractTypes.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
                 return Json(returnval, JsonRequestBehavior.AllowGet);
             }
@@ -414,7 +414,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         oLog = new eContracts365ErrorLog();
 
                     oLog.LogError(ex, "SettingsController : GetRequestTypesAllByFieldName", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.ContractTypes.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
                 return Json(returnval, JsonRequestBehavior.AllowGet);
             }
@@ -495,7 +495,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 catch (Exception ex)
                 {
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : GetStandardLookupValues", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.LegalEntity.ToString(), LogType.DBLog.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else

@@ -192,12 +192,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog objLog = new eContracts365ErrorLog();
                     objLog.LogError(ex, "SettingsController : GetStandardLookupValuesFieldName", Session["AccountID"].ToString(), LogPriority.Immediate.ToString(), ModuleType.RequestIntake.ToString(), LogType.Error.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
         public ActionResult ClauseCategory()
@@ -210,7 +210,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     List<LookupType> LookupType = objLookupValuesHelper.GetStandardLookupValues(Convert.ToString(Session["AccountID"]), "ClauseCategory");
                     if (LookupType == null)
                     {
-                        return Json("Not Found", JsonRequestBehavior.DenyGet);
+                        return Json("Not Found", JsonRequestBehavior.AllowGet);
                     }
                     else
                     {
@@ -221,12 +221,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog objLog = new eContracts365ErrorLog();
                     objLog.LogError(ex, "SettingsController : ClauseCategory", Session["AccountID"].ToString(), LogPriority.Immediate.ToString(), ModuleType.ClauseLibrary.ToString(), LogType.Error.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
         #endregion
@@ -565,12 +565,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog objLog = new eContracts365ErrorLog();
                     objLog.LogError(ex, "SettingsController : SearchContractRole", Session["AccountID"].ToString(), LogPriority.Immediate.ToString(), ModuleType.RequestIntake.ToString(), LogType.Error.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
         #endregion // AJAX Action Methods
@@ -603,12 +603,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog objLog = new eContracts365ErrorLog();
                     objLog.LogError(ex, "SettingsController : SearchContractRelationship", Session["AccountID"].ToString(), LogPriority.Immediate.ToString(), ModuleType.RequestIntake.ToString(), LogType.Error.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
 

@@ -57,7 +57,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog _errorPortal = new eContracts365ErrorLog();
                     _errorPortal.LogError(ex, "SettingsController : SearchContractApprovalSheets", Session["AccountID"].ToString(), LogPriority.Three.ToString(), ModuleType.CommandCenter.ToString(), LogType.Portal.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             return Json(new { success = false, message = "Account ID not available" }, JsonRequestBehavior.AllowGet);

@@ -149,10 +149,10 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog objeContracts365ErrorLog = new eContracts365ErrorLog();
                     objeContracts365ErrorLog.LogError(ex, "SettingsController : GetApprovalFieldDetailsFromApprovalSheet", Session["AccountID"].ToString(), LogPriority.Medium.ToString(), ModuleType.Settings.ToString(), LogType.Exception.ToString(), fieldName, fieldRelated, contracttypeid);
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
-            return Json("Not Found", JsonRequestBehavior.DenyGet);
+            return Json("Not Found", JsonRequestBehavior.AllowGet);
         }
 
         //
@@ -335,7 +335,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             {
                 eContracts365ErrorLog objeContracts365ErrorLog = new eContracts365ErrorLog();
                 objeContracts365ErrorLog.LogError(ex, "SettingsController : generateExcelFile", Convert.ToString(Session["AccountID"]), LogPriority.Medium.ToString(), ModuleType.RFx.ToString(), LogType.Exception.ToString(), Columnname);
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
         }
         [HttpGet]
@@ -374,7 +374,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             {
                 eContracts365ErrorLog objeContracts365ErrorLog = new eContracts365ErrorLog();
                 objeContracts365ErrorLog.LogError(ex, "SettingsController : generateXMLFile", Convert.ToString(Session["AccountID"]), LogPriority.Medium.ToString(), ModuleType.RFx.ToString(), LogType.Exception.ToString(), Columnname);
-                return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                return Json(ex.Message, JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -537,12 +537,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     eContracts365ErrorLog objeContracts365ErrorLog = new eContracts365ErrorLog();
                     objeContracts365ErrorLog.LogError(ex, "SettingsController : GetAllIntegrationSetting", Session["AccountID"].ToString(), LogPriority.Medium.ToString(), ModuleType.Settings.ToString(), LogType.Exception.ToString());
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
             {
-                return Json("Not Found", JsonRequestBehavior.DenyGet);
+                return Json("Not Found", JsonRequestBehavior.AllowGet);
             }
         }
     }

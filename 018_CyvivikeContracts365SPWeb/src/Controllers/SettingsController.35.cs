@@ -45,17 +45,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog eContracts365ErrorLogObj = new eContracts365ErrorLog();
                     eContracts365ErrorLogObj.LogError(e, "SettingsController : GetAllIntegrationSettingWithID", Session["AccountID"].ToString(), LogPriority.High.ToString(), ModuleType.SecurityManager.ToString(), LogType.Portal.ToString());
 
-                    // The client receives the exception text as the JSON body. DenyGet on this GET
-                    // action makes MVC refuse to send it and throw instead.
-                    re = this.Json(e.Message, JsonRequestBehavior.DenyGet);
+                    // The client receives the exception text as the JSON body.
+                    re = this.Json(e.Message, JsonRequestBehavior.AllowGet);
                 }
 
             }
             else
             {
-                // A request with no AccountID in session is answered through the same DenyGet path
-                // on a GET.
-                re = this.Json("Not Found", JsonRequestBehavior.DenyGet);
+                re = this.Json("Not Found", JsonRequestBehavior.AllowGet);
             }
             return re;
         }

@@ -395,9 +395,7 @@ new UserActivityManager().CreateUserActivity(Convert.ToString(Session["AccountID
                 do { contractFieldDetails.FieldDisplayName = contractFieldDetails.FieldDisplayName.Replace("&amp;", "&"); } while (contractFieldDetails.FieldDisplayName.IndexOf("&amp;") > -1);
                 do { contractFieldDetails.FieldName = contractFieldDetails.FieldName.Replace("&amp;", "&"); } while (contractFieldDetails.FieldName.IndexOf("&amp;") > -1);
 
-                // DenyGet on a GET action makes MVC reject the request, so only the no-session
-                // path returns a result for a GET.
-                return Json(contractFieldDetails, JsonRequestBehavior.DenyGet);
+                return Json(contractFieldDetails, JsonRequestBehavior.AllowGet);
             }
             return Json("Not Found", JsonRequestBehavior.AllowGet);
             
@@ -414,7 +412,7 @@ new UserActivityManager().CreateUserActivity(Convert.ToString(Session["AccountID
                 // exception is not caught here.
                 ContractFieldsEntity contractFieldDetails = _LookupValuesManager.GetIEnumContractTypeMetadata(Convert.ToString(Session["AccountID"]),contracttypeid).Where(u=>u.FieldName==fieldName).First();
 
-                return Json(contractFieldDetails , JsonRequestBehavior.DenyGet);
+                return Json(contractFieldDetails , JsonRequestBehavior.AllowGet);
             }
             return Json("Not Found", JsonRequestBehavior.AllowGet);
 
@@ -430,7 +428,7 @@ new UserActivityManager().CreateUserActivity(Convert.ToString(Session["AccountID
                 LookupValuesManager _LookupValuesManager = new LookupValuesManager();
                 ContractFieldGroupsEntity contractFieldDetails = _LookupValuesManager.GetContractFieldGroupDetails(Convert.ToString(Session["AccountID"]), groupId);
 
-                return Json(contractFieldDetails, JsonRequestBehavior.DenyGet);
+                return Json(contractFieldDetails, JsonRequestBehavior.AllowGet);
             }
             return Json("Not Found", JsonRequestBehavior.AllowGet);
             
