@@ -404,7 +404,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 try
                 {
                     reports = _report.GetReportDetails(Convert.ToString(Session["AccountID"]), reportID);
-                    return Json(reports, JsonRequestBehavior.DenyGet);
+                    return Json(reports, JsonRequestBehavior.AllowGet);
                 }
                 catch (Exception e)
                 {

@@ -213,7 +213,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog errorLoghandler = new eContracts365ErrorLog();
                     errorLoghandler.LogError(ex, "SettingsController : Project", Convert.ToString(Session["AccountID"]), LogPriority.Critical.ToString(), ModuleType.ProjectSettings.ToString(), LogType.Exception.ToString());
                     // On a failure the page action returns a JSON message instead of a view.
-                    return Json(ex.Message, JsonRequestBehavior.DenyGet);
+                    return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
             else
