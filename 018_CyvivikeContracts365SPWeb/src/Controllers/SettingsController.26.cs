@@ -467,7 +467,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         {
             if (Session["AccountID"] != null)
             {
-                TermFieldsEntity objTermFieldEntity = new LookupValuesManager().GetTermFieldDetails(System.Convert.ToString(Session["AccountID"]), termSheetId);
+                TermSheetEntity objTermFieldEntity = new LookupValuesManager().GetTermSheetDetails(System.Convert.ToString(Session["AccountID"]), termSheetId);
                 return Json(objTermFieldEntity, JsonRequestBehavior.AllowGet);
             }
             else
