@@ -53,6 +53,17 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AccountDetailsAreWrittenToAGetRequest()
+        {
+            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            var controller = Mvc(new AccountsController(), account);
+            var body = new System.IO.StringWriter();
+            var get = new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/Accounts/GetAccountDetails", "accountid=" + account), new HttpResponse(body)));
+            controller.GetAccountDetails(account).ExecuteResult(new ControllerContext(get, new RouteData(), controller)); // MVC throws for a DenyGet answer to a GET
+            Assert.Contains("\"AccountName\":\"Acme\"", body.ToString());
+        }
+
+        [Fact]
         public void AccountResourcesCountTheUsersAgainstTheLicence()
         {
             manager.AddUser(account, new UsersEntity { UserName = "Bea", O365EmailID = "bea@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });

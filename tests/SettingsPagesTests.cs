@@ -232,6 +232,14 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ATermSheetsDetailsAreTheSheet()
+        {
+            Assert.Equal("Saved", Data(Settings().SaveTermSheet(Form("RowKey", "", "TermSheet", "Lease", "Description", "Office leases"))));
+            string id = new General.LookupValuesManager().GetTermSheetDetailsByTypeName(account, "Lease").RowKey;
+            Assert.Equal("Office leases", ((TermSheetEntity)Data(Settings().GetTermSheetDetails(id))).Description);
+        }
+
+        [Fact]
         public void UsersAreSwitchedAndGivenPermissionSetsInBulk()
         {
             var users = new AccountManager.AccountManager();
