@@ -380,7 +380,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             }
             else
             {
-                return Json("Account ID Not Available");
+                return Json("Account ID Not Available", JsonRequestBehavior.AllowGet);
             }
         }
 

@@ -334,7 +334,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             }
             else
             {
-                return Json("Account ID Not Available");
+                return Json("Account ID Not Available", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -377,7 +377,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             }
             else
             {
-                return Json("Account ID Not Available");
+                return Json("Account ID Not Available", JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -420,7 +420,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             }
             else
             {
-                return Json("Account ID Not Available");
+                return Json("Account ID Not Available", JsonRequestBehavior.AllowGet);
             }
         }
 
