@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Web;
+using System.Web.Configuration;
 using System.Web.Mvc;
 using System.Web.Routing;
 using System.Web.SessionState;
@@ -76,6 +79,20 @@ namespace Cyvivik.eContracts365.Tests
             feature.ETag = "*";
             new TableStorageHandler().Replace("Features", feature, false);
             Assert.Null(Run(filter, request));
+        }
+
+        [Fact]
+        public void UnknownAddressesAreAnsweredByThePageNotFoundPage()
+        {
+            var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(PipelineCounterpartyControllerTests.Site(), "Web.config") };
+            var web = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
+            var errors = (CustomErrorsSection)web.GetSection("system.web/customErrors");
+            Assert.Equal(CustomErrorsMode.On, errors.Mode);
+            Assert.Equal(CustomErrorsRedirectMode.ResponseRewrite, errors.RedirectMode);
+            Assert.Equal("~/Error/PageNotFound", errors.Errors["404"].Redirect);
+            // Mono rewrites to the page through the handler its path maps to: MVC's, which routes it to ErrorController.PageNotFound.
+            var handlers = ((HttpHandlersSection)web.GetSection("system.web/httpHandlers")).Handlers.Cast<HttpHandlerAction>();
+            Assert.Equal(typeof(MvcHttpHandler).FullName, handlers.Single(h => h.Path == "/Error/PageNotFound").Type);
         }
 
         /// <summary>
