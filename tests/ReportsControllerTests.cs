@@ -137,6 +137,15 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ReportPagesExportFormPostsTheTableAsJsonWithTheTokenInTheHeader()
+        {
+            // As the export actions read it (AntiForgeryTokenAttribute's header); a plain form post of a table is refused by request validation.
+            string view = File.ReadAllText(Path.Combine(PipelineCounterpartyControllerTests.Site(), "Views", "Reports", "_Export.cshtml"));
+            Assert.Contains("\"Content-Type\": \"application/json\"", view);
+            Assert.Contains("\"RequestVerificationToken\": form.elements[\"__RequestVerificationToken\"].value", view);
+        }
+
+        [Fact]
         public void SavedSnapshotIsStoredAndListedAsManual()
         {
             string url = (string)((JsonResult)Mvc().SaveReport(account, "Ann Lee", Image, "ContractSummary")).Data;
