@@ -244,7 +244,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             }
             else
             {
-                return RedirectToAction("Unauthorized", "Home");
+                return RedirectToAction("UnauthorizedAccess", "Error");
             }
         }
 
@@ -264,7 +264,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             }
             else
             {
-                return RedirectToAction("Unauthorized", "Home");
+                return RedirectToAction("UnauthorizedAccess", "Error");
             }
         }
 
