@@ -11,6 +11,7 @@ using Cyvivik.eContracts365.SPWeb.Models;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using Microsoft.WindowsAzure.Storage.Table;
+using SignInService;
 using Xunit;
 
 namespace Cyvivik.eContracts365.Tests
@@ -186,14 +187,28 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("", Post().CheckSubmitCondition(6));
         }
 
-        [Fact]
-        public void ThePagesOpenForTheRolesTheyNameOnly()
+        /// <summary>A controller in a request of the launched session's user, signed in as the site does it (Global.asax: the sign-in stand-in).</summary>
+        SettingsController SignedIn(string userName)
         {
-            Assert.Equal(new[] { "Contract", "Request", "Legal Entity" }, (List<string>)((ViewResult)Post().Settings()).Model);
-            Assert.IsType<ViewResult>(Post().MasterData());
-            var outsider = Post();
-            ((TestRequest)outsider.HttpContext).User = new GenericPrincipal(new GenericIdentity("eve"), new string[0]);
-            Assert.Equal("Unauthorized", ((RedirectToRouteResult)outsider.MasterData()).RouteValues["action"]);
+            var controller = Post();
+            controller.HttpContext.User = null;
+            controller.Session["UserName"] = userName;
+            SignInStandIn.SignIn(controller.HttpContext);
+            return controller;
+        }
+
+        [Fact]
+        public void ThePagesOpenForTheInstalledUserWithTheRolesOfTheInstallData()
+        {
+            Assert.Equal(new[] { "Contract", "Request", "Legal Entity" }, (List<string>)((ViewResult)SignedIn("Ann Lee").Settings()).Model);
+            Assert.IsType<ViewResult>(SignedIn("Ann Lee").MasterData());
+        }
+
+        [Fact]
+        public void AUserWithoutSuchARoleGetsTheUnauthorizedAccessPage()
+        {
+            var refused = (RedirectToRouteResult)SignedIn("Eve").MasterData();
+            Assert.Equal(new object[] { "UnauthorizedAccess", "Error" }, new[] { refused.RouteValues["action"], refused.RouteValues["controller"] });
         }
     }
 }
