@@ -3,6 +3,7 @@ using System.Linq;
 using Cyvivik.eContracts365.AccountManager;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
+using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
 using Xunit;
 
 namespace Cyvivik.eContracts365.Tests
@@ -21,7 +22,7 @@ namespace Cyvivik.eContracts365.Tests
         public void LaunchFindsTheAccountByHostUrlAndTheUserByO365Email()
         {
             string host = "https://" + account + ".sharepoint.test/sites/Contracts";
-            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", HostURL = host, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", HostURL = host, ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
             manager.AddUser(account, User("Bea"));
 
             Assert.Equal(account, manager.GetAccountByHostURL(host.ToUpper()).PartitionKey);
@@ -99,7 +100,7 @@ namespace Cyvivik.eContracts365.Tests
         public void ApiKeyIsCheckedAsTheApiHandlerDoes()
         {
             string key = manager.Encrypt(account + "~" + Guid.NewGuid().ToString("N"));
-            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, ApiKey = key, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, HostURL = "https://t" + account + ".sharepoint.com/sites/contracts", ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret, ApiKey = key, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
 
             string[] parts = manager.Decrypt(key).Split('~');
             Assert.Equal(account, parts[0]);

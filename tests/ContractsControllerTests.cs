@@ -84,7 +84,7 @@ namespace Cyvivik.eContracts365.Tests
         public void LinkPageHandsTheAccountOfTheEncryptedLinkAndItsApiKey()
         {
             var accounts = new AccountManager.AccountManager();
-            accounts.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", HostURL = "https://acme.sharepoint.com", ApiKey = "key-" + account, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            accounts.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", HostURL = "https://t" + account + ".sharepoint.com/sites/contracts", ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret, ApiKey = "key-" + account, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
             string id = accounts.Encrypt("contract-1~" + account);
             var view = (ViewResult)Mvc().Link(id);
             Assert.Equal(new object[] { id, account, "key-" + account }, new[] { view.ViewBag.LinkID, view.ViewBag.AccountID, view.ViewBag.APIKey });

@@ -5,6 +5,7 @@ using System.Text;
 using System.Web.Http;
 using Cyvivik.eContracts365.SPWeb;
 using Cyvivik.eContracts365.TableEntities;
+using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
 using Xunit;
 
 namespace Cyvivik.eContracts365.Tests
@@ -20,7 +21,7 @@ namespace Cyvivik.eContracts365.Tests
         {
             var manager = new AccountManager.AccountManager();
             key = manager.Encrypt(account + "~" + Guid.NewGuid().ToString("N"));
-            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, ApiKey = key, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, HostURL = "https://t" + account + ".sharepoint.com/sites/contracts", ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret, ApiKey = key, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
             var config = new HttpConfiguration();
             WebApiConfig.Register(config);
             config.EnsureInitialized();
