@@ -41,6 +41,17 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AnEmptyCachedListTakesTheFirstCounterparty()
+        {
+            var cache = new CounterpartyCache();
+            Assert.Empty(cache.GetCounterpartyCache(account));
+
+            tsh.InsertItem("Counterparty", Counterparty("1", "Acme"), false);
+            cache.UpdateCounterpartyCache(account, "1");
+            Assert.Equal(new[] { "Acme" }, cache.GetCounterpartyCache(account).Select(c => c.CounterpartyName));
+        }
+
+        [Fact]
         public void StagedRowsOverlayTheCacheUntilTheUpdateTakesThem()
         {
             tsh.InsertItem("Counterparty", Counterparty("1", "Acme"), false);

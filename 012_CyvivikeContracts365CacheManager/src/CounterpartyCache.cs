@@ -64,9 +64,9 @@ namespace Cyvivik.eContracts365.CacheManager
                 if (OCache != null)
                     lstCounterpartyEntity = (IEnumerable<CounterpartyEntity>)OCache["Counterparty_" + accountID + "_" + strLatestTimestamp];
 
-                // The in-place update only runs when a cached version already exists. Otherwise
-                // the whole account is rebuilt from storage further down.
-                if (lstCounterpartyEntity != null && lstCounterpartyEntity.Count() > 0)
+                // The in-place update runs whenever a cached version exists, an empty one included.
+                // Otherwise the whole account is rebuilt from storage further down.
+                if (lstCounterpartyEntity != null)
                 {
                     IEnumerable<ICounterpartyEntity> lstICounterpartyEntity = null;
 
