@@ -67,8 +67,8 @@ namespace Cyvivik.eContracts365.Tests
             using (new WebRequestScope())
             {
                 Assert.Equal(new[] { "Bea" }, manager.GetUsers(account).Select(u => u.UserName));
-                manager.AddUser(account, User("Al"));
-                Assert.Equal(new[] { "Bea" }, manager.GetUsers(account).Select(u => u.UserName));
+                manager.AddUser(account, User("Al")); // the write's cache-update request drops the cached rows
+                Assert.Equal(new[] { "Al", "Bea" }, manager.GetUsers(account).Select(u => u.UserName));
             }
             Assert.Equal(new[] { "Al", "Bea" }, manager.GetUsers(account).Select(u => u.UserName));
         }

@@ -248,6 +248,21 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AnAddedGroupIsRenamedAndDeleted()
+        {
+            using (new WebRequestScope()) // inside a request, as on the site, the account's users are read from the cache
+            {
+                Settings().AddUserGroups(new[] { new O365UserGroupsEntity { GroupName = "Legal" } });
+                var users = new AccountManager.AccountManager();
+                string id = users.GetUserDetails(account, "", "", "Legal").RowKey;
+                Settings().UpdateUserGroup(Form("RowKey", id, "UserName", "Legal team", "UserType", "Business User", "IsEnabled", "Yes"));
+                Assert.Equal("Legal team", users.GetUserDetails(account, id, "", "").UserName);
+                Settings().DeleteUserGroup(id);
+                Assert.Null(users.GetUserDetails(account, id, "", ""));
+            }
+        }
+
+        [Fact]
         public void ARequestTypeOffersTheFieldsItDoesNotUseYet()
         {
             Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));

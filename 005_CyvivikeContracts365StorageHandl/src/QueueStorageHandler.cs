@@ -1,8 +1,10 @@
+using Cyvivik.eContracts365.CacheManager;
 using Cyvivik.eContracts365.ErrorLogManager;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Queue;
 using System;
 using System.Diagnostics;
+using System.Xml.Linq;
 namespace Cyvivik.eContracts365.StorageHandler
 {
     /// <summary>
@@ -29,6 +31,9 @@ namespace Cyvivik.eContracts365.StorageHandler
         {
             try
             {
+                // A cache-update request (<TenantID>, <Cache>UpdateCache</Cache>) reaches the tenant's cached tables here.
+                if (queueName == "cache")
+                    CacheHelper.ClearTableCaches(XElement.Parse(message).Element("TenantID").Value);
                 CloudQueue queue = CloudQueueClient.GetQueueReference(queueName);
                 queue.CreateIfNotExists();
                 queue.AddMessage(new CloudQueueMessage(message));

@@ -1,5 +1,6 @@
 using Cyvivik.eContracts365.ErrorLogManager;
 using System;
+using System.Linq;
 using System.Runtime.Caching;
 
 namespace Cyvivik.eContracts365.CacheManager
@@ -31,6 +32,28 @@ namespace Cyvivik.eContracts365.CacheManager
             }
 
             return value;
+        }
+
+        /// <summary>
+        /// Drops an account's cached tables (ContractCache, DocCache, UsersCache), so that their next read
+        /// reloads them: what a cache-update request ("cache" queue message) of the account asks for. Not only
+        /// inside a web request, since the remote event receivers write too.
+        /// </summary>
+        public static void ClearTableCaches(string accountID)
+        {
+            try
+            {
+                ObjectCache OCache = MemoryCache.Default;
+                string[] keyPrefixes = { "Contract_", "IContract_", "Doc_", "Users_" };
+
+                foreach (string key in (from ck in OCache where keyPrefixes.Any(p => ck.Key.StartsWith(p + accountID + "_")) select ck.Key).ToList())
+                    OCache.Remove(key);
+            }
+            catch (Exception ex)
+            {
+                new eContracts365ErrorLog().LogError(ex, "CacheManager : ClearTableCaches", accountID, LogPriority.Low.ToString(),
+                ModuleType.API.ToString(), LogType.User.ToString());
+            }
         }
     }
 }
