@@ -33,7 +33,7 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         /// <summary>The site folder (the web project's), found above the test's output folder.</summary>
-        static string Site()
+        internal static string Site()
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(folder.FullName, "018_CyvivikeContracts365SPWeb")))

@@ -1,8 +1,14 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Web;
 using System.Web.Mvc;
+using System.Web.Mvc.Razor;
+using System.Web.Razor;
 using System.Web.Routing;
+using Cyvivik.eContracts365.SPWeb;
 using Cyvivik.eContracts365.SPWeb.Controllers;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
@@ -43,6 +49,61 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         static T Model<T>(ActionResult result) { return (T)((ViewResultBase)result).Model; }
+
+        /// <summary>
+        /// The page that the site's view Views/Settings/name.cshtml renders for the action's result (compiled as the site's Razor
+        /// engine compiles it, in a web request), without its anti-forgery field (made with the machine key of a site's configuration).
+        /// </summary>
+        static string Render(ActionResult result, string name)
+        {
+            var view = (ViewResultBase)result;
+            string path = Path.Combine(PipelineCounterpartyControllerTests.Site(), "Views", "Settings", name + ".cshtml");
+            var host = new MvcWebPageRazorHost("~/Views/Settings/" + name + ".cshtml", path);
+            foreach (string space in new[] { "System.Linq", "System.Collections.Generic", "System.Web.Mvc", "System.Web.Mvc.Html" }) host.NamespaceImports.Add(space);
+            using (var reader = new StringReader(File.ReadAllText(path).Replace("@Html.AntiForgeryToken()", "")))
+            using (new WebRequestScope())
+            {
+                var code = new RazorTemplateEngine(host).GenerateCode(reader).GeneratedCode;
+                var assemblies = new[] { typeof(Uri), typeof(Enumerable), typeof(HttpContext), typeof(WebViewPage), typeof(System.Web.WebPages.WebPageBase), typeof(Microsoft.CSharp.RuntimeBinder.Binder), typeof(LegalEntity), typeof(Microsoft.WindowsAzure.Storage.Table.TableEntity) };
+                var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromDom(new CompilerParameters(assemblies.Select(t => t.Assembly.Location).ToArray()), code);
+                var page = (WebViewPage)compiled.CompiledAssembly.CreateInstance(host.DefaultNamespace + "." + host.DefaultClassName);
+                var http = new PageRequest(HttpContext.Current);
+                var routes = new RouteCollection();
+                RouteConfig.RegisterRoutes(routes);
+                var route = new RouteData();
+                route.Values["controller"] = "Settings";
+                var writer = new StringWriter();
+                var context = new ControllerContext(http, route, new SettingsController());
+                page.ViewContext = new ViewContext(context, new RazorView(context, path, null, false, null), view.ViewData, view.TempData, writer);
+                page.ViewData = view.ViewData;
+                page.InitHelpers();
+                page.Url = new UrlHelper(page.ViewContext.RequestContext, routes);
+                page.ExecutePageHierarchy(new System.Web.WebPages.WebPageContext(http, null, null), writer, null);
+                return writer.ToString();
+            }
+        }
+
+        /// <summary>A request for a page, whose addresses are left as routing makes them (Mono's HttpResponse would look for the site's configuration).</summary>
+        class PageRequest : HttpContextWrapper
+        {
+            readonly HttpResponseBase response;
+            readonly HttpRequestBase request;
+            public PageRequest(HttpContext context) : base(context) { response = new PageResponse(context.Response); request = new PageRequestData(context.Request); }
+            public override HttpResponseBase Response { get { return response; } }
+            public override HttpRequestBase Request { get { return request; } }
+        }
+
+        class PageRequestData : HttpRequestWrapper
+        {
+            public PageRequestData(HttpRequest request) : base(request) { }
+            public override bool IsLocal { get { return false; } }
+        }
+
+        class PageResponse : HttpResponseWrapper
+        {
+            public PageResponse(HttpResponse response) : base(response) { }
+            public override string ApplyAppPathModifier(string virtualPath) { return virtualPath; }
+        }
 
         [Fact]
         public void CustomLookupsAreCreatedListedAndGetFields()
@@ -110,6 +171,17 @@ namespace Cyvivik.eContracts365.Tests
             var page = (ViewResult)Settings().ProjectTasks("Harbour");
             Assert.Equal("Survey", ((IEnumerable<ProjectTaskEntity>)page.ViewBag.ProjectTasks).Single().TaskDescription);
             Assert.Null(((ViewResult)Settings().ProjectTasks("No such project")).ViewBag.ProjectTasks);
+        }
+
+        [Fact]
+        public void ListPagesShowAnItemWithAnEmptyName()
+        {
+            Settings().SaveProject(Form("RowKey", "", "ProjectID", "P-2", "ProjectName", "", "StartDate", "", "EndDate", "", "RelatedContractNumber", ""));
+            Settings().SaveCustomLookup(Form("LookupName", ""));
+            Settings().SaveContractApprovalSheet(Form("RowKey", "", "ContractType", "NDA", "ContractApprovalSheet", "", "ApprovalSheetType", "Contract", "IsDefaultApprovalSheet", "No"));
+            Assert.Contains("<td>P-2</td>", Render(Settings().Project(), "Project"));
+            Assert.Contains("<a href=\"/Settings/CustomLookupValues\"></a>", Render(Settings().LookUp(), "LookUp"));
+            Assert.Contains("<td>NDA</td>", Render(Settings().ContractApprovalSheets(), "ContractApprovalSheets"));
         }
 
         [Fact]
