@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Mvc.Razor;
@@ -105,6 +106,18 @@ namespace Cyvivik.eContracts365.Tests
             public override string ApplyAppPathModifier(string virtualPath) { return virtualPath; }
         }
 
+        /// <summary>The fields that the page's form for the action posts, as a browser posts them (inputs with their values, selects with their first option).</summary>
+        static FormCollection Posted(string page, string action)
+        {
+            string form = Regex.Match(page, "<form[^>]*action=\"[^\"]*/" + action + "\"[^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
+            var fields = new FormCollection();
+            foreach (Match input in Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*>"))
+                fields[input.Groups[1].Value] = Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value;
+            foreach (Match select in Regex.Matches(form, "<select[^>]*name=\"([^\"]+)\"[^>]*>\\s*<option[^>]*>([^<]*)"))
+                fields[select.Groups[1].Value] = select.Groups[2].Value;
+            return fields;
+        }
+
         [Fact]
         public void CustomLookupsAreCreatedListedAndGetFields()
         {
@@ -182,6 +195,25 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Contains("<td>P-2</td>", Render(Settings().Project(), "Project"));
             Assert.Contains("<a href=\"/Settings/CustomLookupValues\"></a>", Render(Settings().LookUp(), "LookUp"));
             Assert.Contains("<td>NDA</td>", Render(Settings().ContractApprovalSheets(), "ContractApprovalSheets"));
+        }
+
+        [Fact]
+        public void FormsPostTheFieldsAndTheVerbTheirActionsRead()
+        {
+            // A legal entity saved from the company profile's form is listed there.
+            FormCollection entity = Posted(Render(Settings().CompanyProfile(), "CompanyProfile"), "SaveProfile");
+            entity["ComapnyName"] = "Acme Ltd";
+            Assert.Equal("Saved", Data(Settings().SaveProfile(entity)));
+            Assert.Equal("Acme Ltd", Model<IEnumerable<LegalEntity>>(Settings().CompanyProfile()).Single().LegalEntityName);
+
+            // The contract number's forms reach their PUT actions.
+            string page = Render(Settings().ContractNumber(), "ContractNumber");
+            foreach (string action in new[] { "SaveContractNumber", "SaveContractTitle" })
+            {
+                var request = new TestRequest("http://localhost/Settings/" + action, "POST");
+                request.Request.Form.Add(Posted(page, action));
+                Assert.NotNull(new ReflectedControllerDescriptor(typeof(SettingsController)).FindAction(new ControllerContext(request, new RouteData(), new SettingsController()), action));
+            }
         }
 
         [Fact]
