@@ -7,6 +7,7 @@ using System.Web.SessionState;
 using Cyvivik.eContracts365.SPWeb.Controllers;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
+using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
 using Xunit;
 
 namespace Cyvivik.eContracts365.Tests
@@ -55,7 +56,7 @@ namespace Cyvivik.eContracts365.Tests
         [Fact]
         public void AccountDetailsAreWrittenToAGetRequest()
         {
-            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            manager.AddAccount(new AccountsEntity { PartitionKey = account, RowKey = account, AccountName = "Acme", HostURL = "https://t" + account + ".sharepoint.com/sites/contracts", ClientID = TokenServiceStandIn.ClientId, ClientSecret = TokenServiceStandIn.ClientSecret, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
             var controller = Mvc(new AccountsController(), account);
             var body = new System.IO.StringWriter();
             var get = new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/Accounts/GetAccountDetails", "accountid=" + account), new HttpResponse(body)));
