@@ -43,7 +43,6 @@ namespace Cyvivik.eContracts365.Example
                 "Counterparty:" + acme.CounterpartyName, "CreatedBy:Bea", "ModifiedBy:Bea", "ContractNumber:" + string.Concat(number.Values.Cast<string>()),
                 "AutoIncrmentNumber:" + number.Cast<DictionaryEntry>().Where(e => ((string)e.Key).Contains("Auto Increment Number")).Select(e => e.Value).Single() })
                 contract.Add(column.Substring(0, column.IndexOf(':')), column.Substring(column.IndexOf(':') + 1));
-            contract.Add("Created", now); // CreateContract reads it without checking (a record without it is not stored)
             contracts.CreateContract(account, contract);
             ContractsEntity stored = contracts.GetContractByNumber(account, contract["ContractNumber"].StringValue);
             Console.WriteLine("Contract:     '{0}' number {1}, status {2}, counterparty {3}", stored.ContractTitle, stored.ContractNumber, stored.Status, stored.Counterparty);

@@ -93,6 +93,17 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ARecordWithoutCreatedIsStoredWithTheCurrentTime()
+        {
+            var record = Contract("Office lease");
+            record.Remove("Created");
+            record.Add("ContractNumber", "NDA-0007");
+            Create(record);
+            ContractsEntity stored = manager.GetContractByNumber(account, "NDA-0007");
+            Assert.InRange(stored.Created.Value, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(1));
+        }
+
+        [Fact]
         public void CreateTakesTheStatusFromTheDatesAndTheTermTypeFromTheContractType()
         {
             storage.InsertItem("ContractTypes", new ContractTypesEntity { PartitionKey = account, RowKey = "t", ContractType = "NDA", ContractTermType = "Fixed Term" }, false);

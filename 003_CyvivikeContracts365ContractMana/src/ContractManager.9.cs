@@ -315,7 +315,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     }
                 }
                 if (!contractRecord.ContainsKey("Created"))
-                    contractRecord["Created"].DateTimeOffsetValue = DateTime.UtcNow;
+                    contractRecord.Add("Created", DateTime.UtcNow);
                 // Status precedence is caller value first, then "Expired" when EndDate is today or
                 // earlier, then "Active" when StartDate is today or earlier, then "New". Each step
                 // is skipped once Status exists, so a contract whose end and start dates have both
