@@ -112,6 +112,18 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ReMappingTheDraftLibraryQueuesEveryRemovedField()
+        {
+            foreach (string name in new[] { "F1", "F2", "F3" })
+                Mvc(account).SaveContractField(Form("FieldDisplayName", name, "FieldType", "Single Line Text", "FieldGroup", "Other", "RowKey", ""));
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveDraftLibrarySettings(Form("DraftLibraryFieldMapping", "F1,F2,F3"))).Data);
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveDraftLibrarySettings(Form("DraftLibraryFieldMapping", "F1"))).Data);
+            var queue = table.GetCloudStorageAccount().CreateCloudQueueClient().GetQueueReference("relationaldata");
+            var messages = Enumerable.Range(0, 20).SelectMany(i => queue.GetMessages(32, TimeSpan.FromSeconds(2))).Select(m => m.AsString);
+            Assert.Contains(messages, m => m.Contains(account) && m.Contains("<RemovedFields>F2;F3;</RemovedFields>"));
+        }
+
+        [Fact]
         public void NumberingAndAlertSenderAreKeptInTheAccountSettingsAndDocumentTypesInTheirList()
         {
             Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractNumber(Form("NumberAssignment", "Automatic", "NumberFormat", "CT-{0000}"))).Data);

@@ -185,7 +185,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (!string.IsNullOrEmpty(removedViewField))
                     {
 
-                        var reader = new StringReader(removedViewField);
+                        var reader = new StringReader("<draftlibrarysettings>" + removedViewField + "</draftlibrarysettings>");
                         var dataSet = new DataSet();
                         dataSet.ReadXml(reader);
                         var dataTable = dataSet.Tables[0];
@@ -284,7 +284,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     removedViewField = removedViewField.Replace("</finalizedlibrarysettings>", "");
                     if (!string.IsNullOrEmpty(removedViewField))
                     {
-                        var reader = new StringReader(removedViewField);
+                        var reader = new StringReader("<finalizedlibrarysettings>" + removedViewField + "</finalizedlibrarysettings>");
                         var dataSet = new DataSet();
                         dataSet.ReadXml(reader);
                         var dataTable = dataSet.Tables[0];
