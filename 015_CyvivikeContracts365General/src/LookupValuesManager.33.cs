@@ -19,8 +19,8 @@ namespace Cyvivik.eContracts365.General
         /// <summary>
         /// Returns the account's counterparty custom fields together with built-in
         /// CounterpartyEntity properties, with storage system fields removed, one entry per field
-        /// name, sorted by display name. Returns null on error or when the account has no custom
-        /// fields.
+        /// name, sorted by display name. Returns null on error, and an empty sequence when the
+        /// account has no custom fields.
         /// </summary>
         public IEnumerable<ApprovalSheetField> GetCounterpartyFieldsforApprovalSheet(string accountID)
         {
@@ -40,8 +40,8 @@ namespace Cyvivik.eContracts365.General
                 // Count() below and the Select after it each enumerate this sorted sequence, so
                 // the storage query runs twice.
                 iFields = objCloudBlobContainer.ExecuteQuery(query).OrderBy(a => a.FieldDisplayName);
-                // When the account has no counterparty fields, the method returns null rather than
-                // an empty sequence, and reflection-based fields are not added either.
+                // When the account has no counterparty fields, the method returns an empty
+                // sequence, and reflection-based fields are not added either.
                 if (iFields.Count() > 0)
                 {
                     iappv = iFields.Select(r => new ApprovalSheetField {FieldName = r.FieldName, FieldType = r.FieldType, FieldDisplayName = r.FieldDisplayName, FieldRelatedTo="Counterparty", ChoiceValues = r.ChoiceValues, Description = r.FieldName, FieldGroup = "Counterparty Information", FieldHelp = r.FieldName, HelpText = r.FieldName }).ToList();
@@ -83,6 +83,8 @@ namespace Cyvivik.eContracts365.General
                     iappv = iappv.GroupBy(x => x.FieldName).Select(g => g.First()).ToList();
                     iappv = iappv.OrderBy(x => x.FieldDisplayName);
                 }
+                else
+                    iappv = new List<ApprovalSheetField>();
             }
             catch (Exception ex)
             {
