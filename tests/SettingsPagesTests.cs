@@ -254,9 +254,10 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
-        public void AnApprovalSheetOffersTheContractFieldsOfAnAccountWithoutCounterpartyFields()
+        public void AnApprovalSheetOffersTheFieldsOfAnAccountWithoutCustomFields()
         {
             string sheet = (string)Data(Settings().SaveContractApprovalSheet(Form("RowKey", "", "ContractType", "NDA", "ContractApprovalSheet", "NDA sheet", "ApprovalSheetType", "Contract", "IsDefaultApprovalSheet", "No")));
+            Assert.NotEmpty(Model<IEnumerable<ApprovalSheetField>>(Settings(url: "http://localhost/Settings/ContractApprovalSheetMetadata?approvalsheetid=" + sheet).ContractApprovalSheetMetadata()));
             new TableStorageHandler().InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "RiskLevel", FieldDisplayName = "Risk level", FieldType = "Choice" }, false);
             var page = Settings(url: "http://localhost/Settings/ContractApprovalSheetMetadata?approvalsheetid=" + sheet).ContractApprovalSheetMetadata();
             Assert.Contains(Model<IEnumerable<ApprovalSheetField>>(page), f => f.FieldName == "RiskLevel");

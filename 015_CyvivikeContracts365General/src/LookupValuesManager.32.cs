@@ -43,8 +43,8 @@ namespace Cyvivik.eContracts365.General
                 TableQuery<ContractFieldsEntity> getContractFieldsQuery = new TableQuery<ContractFieldsEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID));
                 contractFields = contractFieldsTable.ExecuteQuery(getContractFieldsQuery).OrderBy(a => a.FieldDisplayName);
                #endregion
-               // With no custom fields for the account, the method returns null, not an empty
-               // list, and it adds neither the reflected properties nor the counterparty fields.
+               // With no custom fields for the account, the method returns an empty list, and it
+               // adds neither the reflected properties nor the counterparty fields.
                if(contractFields.Count()>0)
                 {
 
@@ -316,6 +316,8 @@ namespace Cyvivik.eContracts365.General
 
                 #endregion
               }
+               else
+                    allfields = new List<ApprovalSheetField>();
             }
             catch (Exception ex)
             {
