@@ -95,6 +95,19 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(typeof(MvcHttpHandler).FullName, handlers.Single(h => h.Path == "/Error/PageNotFound").Type);
         }
 
+        [Fact]
+        public void TheInstallStepGivesTheAccountItsRootBusinessArea()
+        {
+            Environment.SetEnvironmentVariable("APP_URL", "http://localhost/");
+            Microsoft.SharePoint.Client.HostInstallStandIn.Run();
+            var settings = new SettingsController();
+            var request = new TestRequest("http://localhost/Settings/PermissionSet");
+            request.Session["AccountID"] = new AccountManager.AccountManager().GetAccountByHostURL("https://contoso.sharepoint.com/sites/contracts").PartitionKey;
+            settings.ControllerContext = new ControllerContext(request, new RouteData(), settings);
+            var root = Newtonsoft.Json.Linq.JObject.Parse((string)((ViewResult)settings.PermissionSet()).ViewBag.Source);
+            Assert.Equal(new[] { "0", "0", "Contoso" }, new[] { (string)root["rowKey"], (string)root["parentBusinessAreaID"], (string)root["businessAreaName"] });
+        }
+
         /// <summary>
         /// Opens the add-in as SharePoint does (SPHostUrl and the launch token on the query) for an account and its user
         /// added through AccountManager: the launch check runs, then the action as MVC calls it, in a request with a session.

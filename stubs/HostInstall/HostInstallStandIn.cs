@@ -3,13 +3,16 @@
 // provisions through the add-in's own AccountManager, and run once at the web application's start (Global.asax) when
 // the HostInstallFile setting names a data file (account.json beside this file: the account, its SharePoint site and
 // the first user). It adds the account (the add-in's registration: ClientId, ClientSecret and a refresh token of the
-// token service stand-in) and the first user unless the site's account and that user are there already, makes the
-// user the stand-in site's current user, gives the account its public API key (printed), and prints the launch URL: the add-in's start page (APP_URL, set by
+// token service stand-in), the first user and the account's root business area (RowKey "0", parent "0", the account's
+// name) unless the site's account, that user and a root area are there already, makes the user the stand-in site's
+// current user, gives the account its public API key (printed), and prints the launch URL: the add-in's start page (APP_URL, set by
 // scripts/start.sh) with SPHostUrl and the launch token SPAppToken, as SharePoint opens it.
 using System;
 using System.IO;
+using System.Linq;
 using System.Web.Configuration;
 using Cyvivik.eContracts365.AccountManager;
+using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
 using Newtonsoft.Json.Linq;
@@ -57,6 +60,15 @@ namespace Microsoft.SharePoint.Client
                 {
                     UserName = userName, EmailID = email, O365EmailID = email, UserType = (string)data["UserType"], IsEnabled = "Yes",
                     CreatedBy = userName, Created = now, ModifiedBy = userName, Modified = now
+                });
+            }
+            if (!new Cyvivik.eContracts365.General.General().GetBusinessAreas(account.PartitionKey).Any(area => area.ParentBusinessAreaID == area.RowKey))
+            {
+                // The account's root business area (the tree's root: its own parent), under which the top-level areas
+                // hang (parent "0"). No manager inserts business areas, so it goes in through the storage handler.
+                new TableStorageHandler().InsertItem("BusinessAreas", new BusinessAreasEntity
+                {
+                    PartitionKey = account.PartitionKey, RowKey = "0", ParentBusinessAreaID = "0", BusinessAreaName = account.AccountName
                 });
             }
 
