@@ -35,7 +35,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (Convert.ToString(Session["AccountID"]) != "undefined")
                     {
                         AccountSettingEntity aSettings = new AccountManager.AccountManager().GetAccountSettingDetails(Convert.ToString(Session["AccountID"]));
-                        ViewBag.DateFormat = string.IsNullOrEmpty(aSettings.DateFormat) ? "MM/dd/yyyy" : aSettings.DateFormat.Replace("DD", "dd").Replace("YYYY", "yyyy");
+                        ViewBag.DateFormat = aSettings == null || string.IsNullOrEmpty(aSettings.DateFormat) ? "MM/dd/yyyy" : aSettings.DateFormat.Replace("DD", "dd").Replace("YYYY", "yyyy");
                         IEnumerable<DocumentTemplateEntity> documentTemplates = lvManager.GetTemplateDocuments(Convert.ToString(Session["AccountID"]));
                         List<DocumentTemplateEntity> lstDocumentTemplate = new List<DocumentTemplateEntity>();
                         if (documentTemplates.Where(q => q.IsBlankDocument == "Yes").ToList().FirstOrDefault() != null)
