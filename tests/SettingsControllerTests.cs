@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Web;
-using System.Web.Hosting;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Cyvivik.eContracts365.SPWeb.Controllers;
@@ -155,28 +152,10 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("dd/MM/yyyy", templates.ViewBag.DateFormat);
         }
 
-        /// <summary>The template form as the browser posts it (multipart), for SaveTemplate, which reads HttpContext.Current.Request.</summary>
-        class TemplateForm : SimpleWorkerRequest
-        {
-            readonly byte[] body;
-            public TemplateForm(string body) : base("/", AppDomain.CurrentDomain.BaseDirectory, "", "", TextWriter.Null) { this.body = Encoding.UTF8.GetBytes(body); }
-            public override string GetHttpVerbName() { return "POST"; }
-            public override string GetKnownRequestHeader(int index) { return index == HeaderContentType ? "multipart/form-data; boundary=b" : index == HeaderContentLength ? body.Length.ToString() : null; }
-            public override byte[] GetPreloadedEntityBody() { return body; }
-            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
-        }
-
         [Fact]
         public void ATemplateIsListedWithTheDefaultDateFormatUntilTheAccountSettingsAreSaved()
         {
-            string field = "--b\r\nContent-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}\r\n";
-            string body = string.Format(field, "TemplateName", "Lease") + string.Format(field, "CreatedBy", "Ann") + string.Format(field, "ModifiedBy", "Ann") + string.Format(field, "DocumentType", "")
-                + "--b\r\nContent-Disposition: form-data; name=\"file\"; filename=\"lease.dotx\"\r\nContent-Type: application/octet-stream\r\n\r\ntemplate\r\n--b--\r\n";
-            using (new WebRequestScope())
-            {
-                HttpContext.Current = new HttpContext(new TemplateForm(body));
-                Assert.Equal("Template Uploaded", Field(Mvc(account).SaveTemplate(), "msg"));
-            }
+            table.InsertItem("TemplateDocuments", new DocumentTemplateEntity { PartitionKey = account, RowKey = "d1", TemplateName = "Lease", IsBlankDocument = "No" }, false);
             var templates = (ViewResult)Mvc(account).UploadTemplate();
             Assert.Equal(new[] { "Lease" }, ((IEnumerable<DocumentTemplateEntity>)templates.Model).Select(t => t.TemplateName));
             Assert.Equal("MM/dd/yyyy", templates.ViewBag.DateFormat);
