@@ -153,6 +153,15 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ATemplateIsListedWithTheDefaultDateFormatUntilTheAccountSettingsAreSaved()
+        {
+            table.InsertItem("TemplateDocuments", new DocumentTemplateEntity { PartitionKey = account, RowKey = "d1", TemplateName = "Lease", IsBlankDocument = "No" }, false);
+            var templates = (ViewResult)Mvc(account).UploadTemplate();
+            Assert.Equal(new[] { "Lease" }, ((IEnumerable<DocumentTemplateEntity>)templates.Model).Select(t => t.TemplateName));
+            Assert.Equal("MM/dd/yyyy", templates.ViewBag.DateFormat);
+        }
+
+        [Fact]
         public void RecycleBinShowsTheDeletedRequestsAndAUsersDetailIsGiven()
         {
             table.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = "r1", RequestTitle = "Old lease", InRecycleBin = "Yes" }, false);
