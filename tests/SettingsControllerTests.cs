@@ -18,7 +18,7 @@ namespace Cyvivik.eContracts365.Tests
         readonly TableStorageHandler table = new TableStorageHandler();
 
         /// <summary>The controller in a request whose session holds the account (none when null) and a user name.</summary>
-        static SettingsController Mvc(string accountID)
+        internal static SettingsController Mvc(string accountID)
         {
             var controller = new SettingsController();
             var http = new TestRequest("http://localhost/");
@@ -29,13 +29,13 @@ namespace Cyvivik.eContracts365.Tests
             return controller;
         }
 
-        static object Field(ActionResult result, string name)
+        internal static object Field(ActionResult result, string name)
         {
             object data = ((JsonResult)result).Data;
             return data.GetType().GetProperty(name).GetValue(data);
         }
 
-        static FormCollection Form(params string[] pairs)
+        internal static FormCollection Form(params string[] pairs)
         {
             var form = new FormCollection();
             for (int i = 0; i < pairs.Length; i += 2) form[pairs[i]] = pairs[i + 1];

@@ -108,6 +108,19 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(new[] { "0", "0", "Contoso" }, new[] { (string)root["rowKey"], (string)root["parentBusinessAreaID"], (string)root["businessAreaName"] });
         }
 
+        [Fact]
+        public void TheInstallStepGivesTheAccountItsSettingsRowThatKeepsTheLookups()
+        {
+            Environment.SetEnvironmentVariable("APP_URL", "http://localhost/");
+            Microsoft.SharePoint.Client.HostInstallStandIn.Run();
+            string account = new AccountManager.AccountManager().GetAccountByHostURL("https://contoso.sharepoint.com/sites/contracts").PartitionKey;
+            string docType = "Doc " + Guid.NewGuid().ToString("N");
+            var form = SettingsControllerTests.Form("NewDocType", docType, "OldDocType", "", "ContractArea", "A");
+            Assert.Equal("Saved", SettingsControllerTests.Field(SettingsControllerTests.Mvc(account).SaveDocumentType(form), "message"));
+            Assert.Equal("'" + docType + "' Document Type already exists", SettingsControllerTests.Field(SettingsControllerTests.Mvc(account).SaveDocumentType(form), "message"));
+            Assert.Contains(docType, ((IEnumerable<LookupType>)((ViewResult)SettingsControllerTests.Mvc(account).DocumentTypes()).ViewBag.DocumentTypes).Select(t => t.TypeName));
+        }
+
         /// <summary>
         /// Opens the add-in as SharePoint does (SPHostUrl and the launch token on the query) for an account and its user
         /// added through AccountManager: the launch check runs, then the action as MVC calls it, in a request with a session.

@@ -3,9 +3,9 @@
 // provisions through the add-in's own AccountManager, and run once at the web application's start (Global.asax) when
 // the HostInstallFile setting names a data file (account.json beside this file: the account, its SharePoint site and
 // the first user). It adds the account (the add-in's registration: ClientId, ClientSecret and a refresh token of the
-// token service stand-in), the first user and the account's root business area (RowKey "0", parent "0", the account's
-// name) unless the site's account, that user and a root area are there already, makes the user the stand-in site's
-// current user, gives the account its public API key (printed), and prints the launch URL: the add-in's start page (APP_URL, set by
+// token service stand-in), the first user, the account's root business area (RowKey "0", parent "0", the account's
+// name) and its settings row (Settings, keys the account id) unless they are there already, makes the user the stand-in
+// site's current user, gives the account its public API key (printed), and prints the launch URL: the add-in's start page (APP_URL, set by
 // scripts/start.sh) with SPHostUrl and the launch token SPAppToken, as SharePoint opens it.
 using System;
 using System.IO;
@@ -69,6 +69,15 @@ namespace Microsoft.SharePoint.Client
                 new TableStorageHandler().InsertItem("BusinessAreas", new BusinessAreasEntity
                 {
                     PartitionKey = account.PartitionKey, RowKey = "0", ParentBusinessAreaID = "0", BusinessAreaName = account.AccountName
+                });
+            }
+            var lookupValues = new Cyvivik.eContracts365.General.LookupValuesManager();
+            if (lookupValues.GetSettings(account.PartitionKey) == null)
+            {
+                // The account's settings row, in which LookupValuesManager keeps the lookups (document types ...).
+                lookupValues.UpdateSettings(account.PartitionKey, new SettingsEntity
+                {
+                    PartitionKey = account.PartitionKey, RowKey = account.PartitionKey, CreatedBy = userName, Created = now, ModifiedBy = userName, Modified = now
                 });
             }
 
