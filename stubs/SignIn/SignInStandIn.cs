@@ -16,13 +16,16 @@ namespace SignInService
 {
     public static class SignInStandIn
     {
+        // The install data, read once: it does not change while the site runs.
+        static JObject installData;
+
         public static void SignIn(HttpContextBase context)
         {
             if (context.Session == null || context.Session["UserName"] == null)
                 return;
             string userName = HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(context.Session["UserName"])));
             string dataFile = WebConfigurationManager.AppSettings["HostInstallFile"];
-            JObject data = string.IsNullOrEmpty(dataFile) ? new JObject() : JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dataFile)));
+            JObject data = installData = installData ?? (string.IsNullOrEmpty(dataFile) ? new JObject() : JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dataFile))));
             string[] roles = (string)data["UserName"] == userName && data["Roles"] != null ? data["Roles"].ToObject<string[]>() : new string[0];
             context.User = Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(userName), roles);
         }
