@@ -160,6 +160,10 @@ namespace Cyvivik.eContracts365.ReportManager
                                     iContractsEntities = iContractsEntities.Where(x => x.ContainsKey("ContractManagerIDs") && x["ContractManagerIDs"] != null && valueArr.Contains(x["ContractManagerIDs"].StringValue != null ? x["ContractManagerIDs"].StringValue.Trim() : "") && x.ContainsKey("EndDate") && x["EndDate"].DateTime > DateTime.Now).ToList<IContractsEntity>();
                                     break;
                                 }
+                                else if ((columnName == "Status" || columnName == "Counterparty" || columnName == "CompanyProfile" || columnName == "Approvers" || columnName == "Reviewers" || columnName == "Signees" || columnName == "ContractManagers") && (f == "All" || f == "0"))
+                                {
+                                    break;
+                                }
                                 else
                                 {
                                     valueArr = s.Split(':').Last().Split('~');
