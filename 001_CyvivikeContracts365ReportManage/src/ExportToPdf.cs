@@ -20,10 +20,12 @@ namespace Cyvivik.eContracts365.ReportManager
         {
             // Rotating A4 gives landscape pages, which leaves more room for wide report tables.
             Document document = new Document(PageSize.A4.Rotate());  
+            FileStream fs = null;
             try
             {
                 // FileMode.Create replaces any existing file with the same name.
-                PdfWriter.GetInstance(document, new FileStream(pdfFileName, FileMode.Create));
+                fs = new FileStream(pdfFileName, FileMode.Create);
+                PdfWriter.GetInstance(document, fs);
                 document.Open();
 
                 iTextSharp.text.Font headerFont = FontFactory.GetFont("Courier", 10);
@@ -105,6 +107,13 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
 
                 objErrorLog.LogError(ex, "ContractManager : ExportFileToPdf", "", LogPriority.Critical.ToString(), ModuleType.UTILITYMANAGER.ToString(), LogType.ERROR.ToString(), pdfFileName);
+            }
+            finally
+            {
+                if (fs != null)
+                {
+                    fs.Dispose();
+                }
             }        
         }
     }
