@@ -954,15 +954,18 @@ namespace Cyvivik.eContracts365.ReportManager
                     int intervalDays = 0;
                     // An empty SnapshotInterval means "7". A value that does not parse leaves
                     // intervalDays at 0. intervalDays is only passed along to the XML step.
-                    string intervalSetting = string.IsNullOrEmpty(metricsSummary.SnapshotInterval) ? "7" : metricsSummary.SnapshotInterval;
+                    string intervalSetting = (metricsSummary == null || string.IsNullOrEmpty(metricsSummary.SnapshotInterval)) ? "7" : metricsSummary.SnapshotInterval;
                     int.TryParse(intervalSetting, out intervalDays);
                     var isGenerated = GenerateXMLSaveAuto(accountid, FilteredGraphDicList, intervalDays, UserName);
 
                     // The summary is read again after the snapshot is saved, and only
                     // LastSnapshotDate is changed before the merge.
                     var savedSummaryDetail = objMetrics.GetMetricsSummary(accountid).FirstOrDefault();
-                    savedSummaryDetail.LastSnapshotDate = DateTime.UtcNow;
-                    objMetrics.SaveMetricsSummary(accountid, savedSummaryDetail);
+                    if (savedSummaryDetail != null)
+                    {
+                        savedSummaryDetail.LastSnapshotDate = DateTime.UtcNow;
+                        objMetrics.SaveMetricsSummary(accountid, savedSummaryDetail);
+                    }
                 }
                 catch (Exception ex)
                 {
