@@ -54,17 +54,16 @@ namespace Cyvivik.eContracts365.ReportManager
                         string[] bac = ue.BusinessAreaContribute.Split(';').Select(x => x.Trim()).ToArray();
                         string[] bar = ue.BusinessAreaRead.Split(';').Select(x => x.Trim()).ToArray();
 
-                        // Permission lists are tested with string Contains, so a user name that is
-                        // a substring of another listed name also matches. A contract is kept if
-                        // the user is in any list or the contract is public.
-                        contracts = contracts.Where(d => d.ContractAreaAdministrators.Contains(userName) || d.BusinessAreaOwners.Contains(userName) || d.FullControlPermissions.Contains(userName) || d.ReadWritePermissions.Contains(userName) || d.ReadOnlyPermissions.Contains(userName) || d.IsPublic == "Yes").ToList();
+                        // Permission lists are split on ';' and matched by whole name. A contract
+                        // is kept if the user is in any list or the contract is public.
+                        contracts = contracts.Where(d => IsUserListed(d.ContractAreaAdministrators, userName) || IsUserListed(d.BusinessAreaOwners, userName) || IsUserListed(d.FullControlPermissions, userName) || IsUserListed(d.ReadWritePermissions, userName) || IsUserListed(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
 
                         List<ContractsEntity> cl = new List<ContractsEntity>();
 
                         // Owner and full-control entries take precedence: these are assigned
                         // before the lower tiers so a contract listed in several permission fields
                         // ends up with the highest tier only.
-                        cl = contracts.Where(d => d.BusinessAreaOwners.Contains(userName) || d.FullControlPermissions.Contains(userName)).ToList();
+                        cl = contracts.Where(d => IsUserListed(d.BusinessAreaOwners, userName) || IsUserListed(d.FullControlPermissions, userName)).ToList();
                         cl.ForEach(d => d.Permission = "Manage");
 
                         if (cl.Count > 0)
@@ -82,7 +81,7 @@ namespace Cyvivik.eContracts365.ReportManager
                             // ContractAreaAdministrators passes the first filter but is not
                             // checked in any tier, so a contract matched only through that list is
                             // returned in no tier unless it is also public.
-                            cl = contracts.Where(d => d.ReadWritePermissions.Contains(userName)).ToList();
+                            cl = contracts.Where(d => IsUserListed(d.ReadWritePermissions, userName)).ToList();
                             cl.ForEach(d => d.Permission = "Contribute");
 
                             if (cl.Count > 0)
@@ -96,7 +95,7 @@ namespace Cyvivik.eContracts365.ReportManager
                         {
                             // Public contracts the user has no explicit right to fall into View
                             // here, after the higher tiers have taken theirs.
-                            cl = contracts.Where(d => d.ReadOnlyPermissions.Contains(userName) || d.IsPublic == "Yes").ToList();
+                            cl = contracts.Where(d => IsUserListed(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
                             cl.ForEach(d => d.Permission = "View");
 
                             if (cl.Count > 0)
@@ -117,6 +116,11 @@ namespace Cyvivik.eContracts365.ReportManager
                 obj.LogError(ex, "ReportManager : GetContractsByPermission", accountID, LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Code.ToString(), userID);
             }
             return contractsAll;
+        }
+
+        private static bool IsUserListed(string list, string userName)
+        {
+            return list.Split(';').Select(x => x.Trim()).Contains(userName);
         }
 
         /// <summary>
