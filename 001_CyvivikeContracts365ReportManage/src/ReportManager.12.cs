@@ -134,6 +134,10 @@ namespace Cyvivik.eContracts365.ReportManager
                                         tableEntityCollection = tableEntityCollection.Where(m => valueArr.Contains(m[columnName].StringValue)).ToList();
                                         break;
                                     }
+                                    else if ((columnName == "Status" || columnName == "CompanyProfile" || columnName == "Approvers" || columnName == "Reviewers" || columnName == "Signees") && (value == "All" || value == "0"))
+                                    {
+                                        break;
+                                    }
                                     else
                                     {
                                         valueArr = paramstr.Split(':').Last().Split('~');
