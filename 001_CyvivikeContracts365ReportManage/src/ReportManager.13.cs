@@ -311,6 +311,7 @@ namespace Cyvivik.eContracts365.ReportManager
               }
               obj.LogError(ex, "ReportManager : GetUntendedPipelineContracts", accountID, LogPriority.AddReportPriority.ToString(), ModuleType.Report.ToString(), LogType.AddReport.ToString(),
                   new string[] { businessAreaPath, userID, filterBy });
+              return new List<IContractsEntity>();
           }
            // The results are mapped back by RowKey to the original cache entities, so callers get
            // IContractsEntity objects in the cache's order. Each cache entity appears once for
