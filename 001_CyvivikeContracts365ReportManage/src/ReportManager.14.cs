@@ -63,7 +63,8 @@ namespace Cyvivik.eContracts365.ReportManager
                                     DateTime toDate;
                                     DateTime.TryParseExact(arr[0], "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out fromDate);
                                     DateTime.TryParseExact(arr[1], "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out toDate);
-                                    retVals = retVals.Where(x => x.ContainsKey(columnName) && Convert.ToDateTime(x[columnName].StringValue, System.Globalization.CultureInfo.InvariantCulture).Date >= fromDate.Date && Convert.ToDateTime(x[columnName].StringValue, System.Globalization.CultureInfo.InvariantCulture).Date <= toDate.Date).ToList();
+                                    DateTime rowDate;
+                                    retVals = retVals.Where(x => x.ContainsKey(columnName) && DateTime.TryParse(x[columnName].StringValue, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out rowDate) && rowDate.Date >= fromDate.Date && rowDate.Date <= toDate.Date).ToList();
                                     // One range per column; any further values after "~" are
                                     // ignored.
                                     break;
@@ -159,6 +160,10 @@ namespace Cyvivik.eContracts365.ReportManager
                                     retVals = retVals.Where(x => x.ContainsKey("Signees") && Convert.ToString(valueArr.Intersect(x["Signees"].StringValue.Split(',')).Count()) != "0").ToList();
                                     break;
                                 }
+                                else if ((columnName == "Status" || columnName == "CompanyProfile" || columnName == "Approvers" || columnName == "Reviewers" || columnName == "Signees") && (val == "All" || val == "0"))
+                                {
+                                    break;
+                                }
                                 else
                                 {
                                     // Any other column is an exact match against any of the given
@@ -245,8 +250,8 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                // On any failure the error is logged and retVals is returned as it stood at the
-                // failing step. That can be null, or a list that is only partly filtered.
+                // On any failure the error is logged and an empty list is returned.
+                retVals = new List<IContractsEntity>();
                 if (obj == null)
                 {
                     obj = new eContracts365ErrorLog();
