@@ -286,8 +286,8 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                // On any failure the error is logged and the method returns whatever request holds
-                // at that point. This is null if the failure came before the query ran.
+                // On any failure the error is logged and the method returns null.
+                request = null;
                 if (obj == null)
                 {
                     obj = new eContracts365ErrorLog();
