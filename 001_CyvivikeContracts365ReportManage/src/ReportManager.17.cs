@@ -519,6 +519,7 @@ namespace Cyvivik.eContracts365.ReportManager
                     obj = new eContracts365ErrorLog();
                 }
                 obj.LogError(ex, "ReportManager : CreateReport", accountID, "");
+                return false;
             }
             finally
             {
@@ -547,6 +548,7 @@ namespace Cyvivik.eContracts365.ReportManager
                     obj = new eContracts365ErrorLog();
                 }
                 obj.LogError(ex, "ReportManager : UpdateReport", accountID, "");
+                return false;
             }
             finally
             {
