@@ -392,9 +392,13 @@ namespace Cyvivik.eContracts365.ReportManager
                                                 valueArr = value.Split(':').Last().Split('~');
                                                 // Keeps contracts whose Status is any of the group's
                                                 // values, e.g. "Status:New~Approved" keeps both.
-                                                // "All" or "0" as the first value skips this branch
-                                                // and falls to the else branch below.
+                                                // "All" or "0" as the first value means no Status
+                                                // filter.
                                                 resultReport = resultReport.Where(x => x.ContainsKey(columnName) && valueArr.Contains(x[columnName].StringValue)).ToList();
+                                                break;
+                                            }
+                                            else if (columnName == "Status")
+                                            {
                                                 break;
                                             }
                                             else
