@@ -124,7 +124,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                             }
                                             if (key == "Status")
                                             {
-                                                if (value != "All" || value != "0")
+                                                if (value != "All" && value != "0")
                                                 {
                                                     filterItem = TableQuery.GenerateFilterCondition(key, QueryComparisons.Equal, value);
                                                 }
@@ -147,7 +147,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                                 }
                                                 else
                                                 {
-                                                    if (value != "All" || value != "0")
+                                                    if (value != "All" && value != "0")
                                                     {
                                                         // This is the "not delayed" side: the date is now or
                                                         // later, or the milestone is completed.
@@ -280,15 +280,14 @@ namespace Cyvivik.eContracts365.ReportManager
 
                 // When contracts remain, only milestones whose ContractID equals a contract RowKey
                 // are kept. Join emits one row per matching pair, so each milestone appears once
-                // for each matching contract. When the list is empty, the milestones are returned
-                // without contract filtering.
+                // for each matching contract. When the list is empty, no milestones are returned.
                 if (contractList != null && contractList.Count() > 0)
                 {
                     filteredMilestone = getMilestoneLog.Join(contractList, m => m.ContractID, c => c.RowKey, (m, c) => m).ToList();
                 }
                 else
                 {
-                    filteredMilestone = getMilestoneLog.ToList();
+                    filteredMilestone = new List<MilestonesEntity>();
                 }
 
             }
