@@ -159,10 +159,9 @@ namespace Cyvivik.eContracts365.ReportManager
                                     }
                                     else if (columnName == "Status")
                                     {
-                                        // The test is always true, since no single value equals
-                                        // both "All" and "0"; a non-empty Status value other than
-                                        // "All" therefore always becomes an equality filter.
-                                        if (filterValue != "All" || filterValue != "0")
+                                        // A non-empty Status value other than "All" or "0"
+                                        // becomes an equality filter.
+                                        if (filterValue != "All" && filterValue != "0")
                                         {
                                             qryCombinedResult = TableQuery.GenerateFilterCondition(columnName, QueryComparisons.Equal,
                                                                                                 filterValue);
@@ -179,7 +178,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                             string qryDelayed = TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("DueDate", QueryComparisons.LessThan, DateTime.Now), TableOperators.And, TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("ObligationStatus", QueryComparisons.NotEqual, "Complete"), TableOperators.And, TableQuery.GenerateFilterCondition("ObligationStatus", QueryComparisons.NotEqual, "Cancelled")));
                                             qryCombinedResult = TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("ObligationStatus", QueryComparisons.Equal, "Delayed"), TableOperators.Or, qryDelayed);
                                         }
-                                        else if (filterValue != "All" || filterValue != "0")
+                                        else if (filterValue != "All" && filterValue != "0")
                                         {
                                             // The not-delayed branch is the rough complement:
                                             // either not yet due, or completed.
@@ -403,9 +402,9 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
                 else
                 {
-                    // With no cached contracts left after filtering, obligations pass through
-                    // without the contract restriction instead of producing an empty report.
-                    oblAccountResultBA = oblResultBA.ToList();
+                    // With no cached contracts left after filtering, no obligation belongs to a
+                    // live contract in the chosen area, so the report is empty.
+                    oblAccountResultBA = new List<ObligationsEntity>();
                 }
 
 
