@@ -63,9 +63,10 @@ namespace Cyvivik.eContracts365.ReportManager
                     Contract = Contract.ToList().Where(contract => contract.BusinessAreaPath == businessAreaPath);
                 }
 
-                // Seeded with the partition key, so every PerformedBy value is AND-ed onto the
-                // account and the Obligations query never spans other accounts.
+                // Seeded with the partition key; the PerformedBy values, OR-ed together, are
+                // AND-ed onto the account, so the Obligations query never spans other accounts.
                 string ObligationOwnerCond = PartitionKeyCondition;
+                string PerformedByCond = string.Empty;
 
                 bool blnIsOwner = false;
                 string TransactionCondition = string.Empty;
@@ -149,16 +150,19 @@ namespace Cyvivik.eContracts365.ReportManager
                                                 TableQuery.GenerateFilterConditionForDouble(pramname, QueryComparisons.LessThanOrEqual, Convert.ToDouble(ContractFilter2[1])));
                                         }
                                     }
-                                    else if (pramname == "Status" && (item1 != "All" || item1 != "0"))
+                                    else if (pramname == "Status")
                                     {
-                                        if (string.IsNullOrEmpty(FinalFilterCondition)) FinalFilterCondition = TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1);
-                                        else FinalFilterCondition = TableQuery.CombineFilters(FinalFilterCondition, TableOperators.Or, TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1));
+                                        if (item1 != "0")
+                                        {
+                                            if (string.IsNullOrEmpty(FinalFilterCondition)) FinalFilterCondition = TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1);
+                                            else FinalFilterCondition = TableQuery.CombineFilters(FinalFilterCondition, TableOperators.Or, TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1));
+                                        }
                                     }
                                     else if (pramname == "PerformedBy")
                                     {
                                         blnIsOwner = true;
-                                        if (string.IsNullOrEmpty(ObligationOwnerCond)) ObligationOwnerCond = TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, item1);
-                                        else ObligationOwnerCond = TableQuery.CombineFilters(ObligationOwnerCond, TableOperators.And, TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, item1));
+                                        if (string.IsNullOrEmpty(PerformedByCond)) PerformedByCond = TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, item1);
+                                        else PerformedByCond = TableQuery.CombineFilters(PerformedByCond, TableOperators.Or, TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, item1));
                                     }
                                     else if (pramname == "FinancialAvailable")
                                     {
@@ -212,6 +216,8 @@ namespace Cyvivik.eContracts365.ReportManager
                     }
                 }
 
+                if (!string.IsNullOrEmpty(PerformedByCond)) ObligationOwnerCond = TableQuery.CombineFilters(ObligationOwnerCond, TableOperators.And, PerformedByCond);
+
                 // Always at least the partition-key condition, so the query is limited to this
                 // account.
                 TableQuery<ObligationCatalogEntity> finalQuery = new TableQuery<ObligationCatalogEntity>().Where(FilterFinalCondition);
@@ -223,11 +229,11 @@ namespace Cyvivik.eContracts365.ReportManager
                 // Step... 2
                 // Check and intersect to fetch all enterprise or with contract obligation as Final Output
 
-                if (Contract != null && Contract.Count() > 0)
+                if (Contract != null)
                 {
                     // Keeps only catalog entries whose ContractID is the RowKey of an active
-                    // contract in the business area. When no contracts remain, every queried entry
-                    // is kept unfiltered.
+                    // contract in the business area. When no contracts remain, no entry is
+                    // kept.
                     Result = ResultObligationResult.Join(Contract,
                 m => m.ContractID,
                 c => c.RowKey,
@@ -358,8 +364,8 @@ namespace Cyvivik.eContracts365.ReportManager
 
                         if (intIsProduct == 1)
                         {
-                            // Here "available" means the quantity is not the empty string.
-                            ResultObligationFinal = ResultObligationFinal.Where(obligationca => obligationca.ObligationQuantity != "").ToList();
+                            // Here "available" means the quantity is not empty, null or the literal text "null".
+                            ResultObligationFinal = ResultObligationFinal.Where(obligationca => obligationca.ObligationQuantity != "" && obligationca.ObligationQuantity != null && obligationca.ObligationQuantity != "null").ToList();
                         }
                         else
                         {
