@@ -402,9 +402,9 @@ namespace Cyvivik.eContracts365.ReportManager
                 var query = new TableQuery<ObligationsEntity>().Where(finalFilter);
                 obligationList = oTable.ExecuteQuery(query);
 
-                // When no active contract is left, all queried obligations are kept without the
-                // contract check. The product report returns nothing in this case.
-                if (contracts != null && contracts.Count() > 0)
+                // When no active contract is left, the join keeps no obligations, so nothing is
+                // reported, as in the product report.
+                if (contracts != null)
                 {
                     contractsWithObligations = obligationList.Join(contracts, m => m.ContractID, c => c.RowKey, (m, c) => m).ToList();
                 }
