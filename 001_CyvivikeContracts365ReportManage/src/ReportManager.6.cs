@@ -134,7 +134,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                                     string strDelayedFilter = TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("MilestoneDate", QueryComparisons.LessThan, DateTime.Now), "and", TableQuery.GenerateFilterCondition("MilestoneCompleted", QueryComparisons.Equal, "No"));
                                                     strFilterCondition = TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("MilestoneStatus", QueryComparisons.Equal, "Delayed"), TableOperators.Or, strDelayedFilter);
                                                 }
-                                                else if (values != "All" || values != "0") //On track
+                                                else if (values != "All" && values != "0") //On track
                                                 {
                                                     strFilterCondition = TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("MilestoneDate", QueryComparisons.GreaterThanOrEqual, DateTime.Now), TableOperators.Or, TableQuery.GenerateFilterCondition("MilestoneCompleted", QueryComparisons.Equal, "Yes"));
                                                 }
@@ -177,7 +177,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                                     strDelayedFilter = TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("MilestoneStatus", QueryComparisons.Equal, "Delayed"), TableOperators.Or, strDelayedFilter);
                                                     strFilterCondition = TableQuery.CombineFilters(strFilterCondition, TableOperators.Or, strDelayedFilter);
                                                 }
-                                                else if (values != "All" || values != "0") //On track
+                                                else if (values != "All" && values != "0") //On track
                                                 {
                                                     strFilterCondition = TableQuery.CombineFilters(strFilterCondition, TableOperators.Or, TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("MilestoneDate", QueryComparisons.GreaterThanOrEqual, DateTime.Now), TableOperators.Or, TableQuery.GenerateFilterCondition("MilestoneCompleted", QueryComparisons.Equal, "Yes")));
                                                 }
@@ -252,8 +252,8 @@ namespace Cyvivik.eContracts365.ReportManager
                                 {
                                     // Contracts matching later participants are appended, so the
                                     // result is the union over all participants. A contract that
-                                    // matches several participants appears once per match.
-                                    contractCached = contractCached.Concat(myContractCache.Where(u => (u.ContractAreaAdministrators.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.BusinessOwners.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.CreatedBy.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.Approvers.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.Reviewers.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.Signees.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.BusinessAreaOwners.ToLower().Trim().Split(';').Any(y => y.Contains(strparticipants))) || (u.ContractManagers.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.ContractRoleUsers.ToLower().Trim().Replace("; ", ";").Split(';').Any(x => x.Contains(strparticipants)))));
+                                    // matches several participants appears only once.
+                                    contractCached = contractCached.Union(myContractCache.Where(u => (u.ContractAreaAdministrators.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.BusinessOwners.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.CreatedBy.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.Approvers.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.Reviewers.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.Signees.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.BusinessAreaOwners.ToLower().Trim().Split(';').Any(y => y.Contains(strparticipants))) || (u.ContractManagers.ToLower().Trim().Split(';').Any(x => x.Contains(strparticipants))) || (u.ContractRoleUsers.ToLower().Trim().Replace("; ", ";").Split(';').Any(x => x.Contains(strparticipants)))));
                                 }
                             }
                                   
