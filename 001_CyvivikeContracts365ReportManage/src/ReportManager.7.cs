@@ -238,7 +238,7 @@ namespace Cyvivik.eContracts365.ReportManager
                     List<string> ltPart = new List<string>();
                     ltPart = participant.Split(';').Where(x => !string.IsNullOrEmpty(x)).Select(x => x.Trim()).ToList();
                     if(ltPart.Count()  > 0 )
-                       result = result.Where(x => x.Participants.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.Trim()).ToList().Any(y=>ltPart.Contains(y)));            
+                       result = result.Where(x => x.Participants != null && x.Participants.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.Trim()).ToList().Any(y=>ltPart.Contains(y)));            
                }
                 if (contractsEntity != null)
                 {
