@@ -308,9 +308,9 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
                 
 
-                // When the cache yields no usable contracts, no join is done and every queried row
-                // is returned unfiltered by recycle bin, draft or business area.
-                if (_entities!=null && _entities.Count() > 0)
+                // The join is always done, so when the cache yields no usable contracts no rows
+                // are returned.
+                if (_entities!=null)
                 {
                     // Only rows whose ContractID matches the RowKey of a kept cached contract
                     // remain. ToList runs the query here, inside the try.
@@ -448,7 +448,7 @@ namespace Cyvivik.eContracts365.ReportManager
                         EnsurePropertyName(ColumnName);
                         foreach (string split in split2.Split(':').Last().Split('~'))
                         {
-                            if (!string.IsNullOrEmpty(split))
+                            if (!string.IsNullOrEmpty(split) && split != "All")
                             {
                                 DateTime dtFrom = new DateTime();
                                 DateTime dtTo = new DateTime();
