@@ -22,8 +22,8 @@ namespace Cyvivik.eContracts365.ReportManager
 
         /// <summary>
         /// Returns the account's cached contracts narrowed by stage, business area, the filterBy
-        /// string and the user's permissions; on any exception the error is logged and whatever
-        /// lmContract held at that moment is returned, which may be only partly filtered.
+        /// string and the user's permissions; on any exception the error is logged and an empty
+        /// list is returned.
         /// </summary>
         public IEnumerable<IContractsEntity> GetContractSummary(string accountID, string businessAreaPath, string userID, string filterBy, string stage)
         {
@@ -182,12 +182,16 @@ namespace Cyvivik.eContracts365.ReportManager
                                     lmContract = lmContract.Where(x =>   valueArr.Contains(x["Signees"].StringValue)).ToList();
                                     break;
                                 }
+                                else if ((columnName == "Status" || columnName == "CompanyProfile" || columnName == "Approvers" || columnName == "Reviewers" || columnName == "Signees") && (Datess == "All" || Datess == "0"))
+                                {
+                                    break;
+                                }
                                 else
                                 {
                                     // Any other column is matched on its exact string value,
                                     // untrimmed, against every item in the list.
                                     valueArr = filter.Split(':').Last().Split('~');
-                                    lmContract = lmContract.Where(x => valueArr.Contains(x[columnName].StringValue)).ToList();
+                                    lmContract = lmContract.Where(x => x.ContainsKey(columnName) && valueArr.Contains(x[columnName].StringValue)).ToList();
                                     break;
                                 }
 
@@ -285,6 +289,7 @@ namespace Cyvivik.eContracts365.ReportManager
                     obj = new eContracts365ErrorLog();
                 obj.LogError(ex, "ReportManager : GetContractSummary", accountID, LogPriority.FatalCode.ToString(), ModuleType.ReportManagerCode.ToString(),
                   LogType.DatabaseCode.ToString(), new[] { businessAreaPath, userID, filterBy, stage });
+                lmContract = new List<IContractsEntity>();
             }
             return lmContract;
         }
