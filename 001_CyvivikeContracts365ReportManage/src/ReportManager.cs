@@ -113,13 +113,13 @@ namespace Cyvivik.eContracts365.ReportManager
                             // For example, "A;B" matches "B" but not "A/B". These Where filters
                             // are deferred, so they run, and any exception from them surfaces,
                             // when the caller enumerates.
-                            result = result.Where(u => u.BusinessArea.Split(';').Contains(businessAreaPath));
+                            result = result.Where(u => (u.BusinessArea ?? string.Empty).Split(';').Contains(businessAreaPath));
                             break;
                         case "Contribute":
-                            result = result.Where(u => u.BusinessAreaContribute.Split(';').Contains(businessAreaPath));
+                            result = result.Where(u => (u.BusinessAreaContribute ?? string.Empty).Split(';').Contains(businessAreaPath));
                             break;
                         case "Read":
-                            result = result.Where(u => u.BusinessAreaRead.Split(';').Contains(businessAreaPath));
+                            result = result.Where(u => (u.BusinessAreaRead ?? string.Empty).Split(';').Contains(businessAreaPath));
                             break;
                     }
                 }
@@ -220,7 +220,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                     {
                                         if (filter == "Status")
                                         {
-                                            if (value != "All" || value != "0")
+                                            if (value != "All" && value != "0")
                                             {
                                                 totalfilter = TableQuery.GenerateFilterCondition(filter, QueryComparisons.Equal, value);
                                             }
@@ -251,7 +251,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                     {
                                         if (filter == "Status")
                                         {
-                                            if (value != "All" || value != "0")
+                                            if (value != "All" && value != "0")
                                             {
                                                 totalfilter = TableQuery.CombineFilters(totalfilter, TableOperators.Or, TableQuery.GenerateFilterCondition(filter, QueryComparisons.Equal, value));
                                             }
@@ -458,8 +458,8 @@ namespace Cyvivik.eContracts365.ReportManager
 
                         foreach (string value in filterStatus)
                         {
-                            // Unlike the workflow summary, "0" is not skipped here and becomes an
-                            // ordinary equality value.
+                            // Unlike the workflow summary, "0" is not skipped here and, except for
+                            // Status, becomes an ordinary equality value.
                             if (!string.IsNullOrEmpty(value))
                             {
                                 EnsureValidPropertyName(filter);
@@ -489,11 +489,11 @@ namespace Cyvivik.eContracts365.ReportManager
                                     }
                                     else
                                     {
-                                        if (filter == "Status" && (value != "All" || value != "0"))
+                                        if (filter == "Status" && (value != "All" && value != "0"))
                                         {
                                             totalfilter = TableQuery.GenerateFilterCondition(filter, QueryComparisons.Equal, value);
                                         }
-                                        else if(filter != "Participants")
+                                        else if(filter != "Participants" && filter != "Status")
                                         {
                                             // Participants values add no condition here either.
                                             totalfilter = TableQuery.GenerateFilterCondition(filter, QueryComparisons.Equal, value);
@@ -513,11 +513,11 @@ namespace Cyvivik.eContracts365.ReportManager
                                     }
                                     else
                                     {
-                                        if (filter == "Status" && (value != "All" || value != "0"))
+                                        if (filter == "Status" && (value != "All" && value != "0"))
                                         {
                                             totalfilter = TableQuery.CombineFilters(totalfilter, TableOperators.Or, TableQuery.GenerateFilterCondition(filter, QueryComparisons.Equal, value));
                                         }
-                                        else if (filter != "Participants")
+                                        else if (filter != "Participants" && filter != "Status")
                                         {
                                             totalfilter = TableQuery.CombineFilters(totalfilter, TableOperators.Or, TableQuery.GenerateFilterCondition(filter, QueryComparisons.Equal, value));
                                         }
