@@ -147,8 +147,8 @@ namespace Cyvivik.eContracts365.ReportManager
                               }
                               else
                               {
-                                  // A value of "All" or "0" does not filter. The loop then goes on
-                                  // to the column's next value.
+                                  // "All" or "0" as the first value means no filter on that
+                                  // column.
                                   if (columnName == "Status" && item != "All" && item != "0")
                                   {
                                       valueArr = currentColumns.Split(':').Last().Split('~');
@@ -189,6 +189,10 @@ namespace Cyvivik.eContracts365.ReportManager
                                       valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray();
 
                                       iContractsEntity = iContractsEntity.Where(x => x.ContainsKey(columnName) && valueArr.Contains(x[columnName].StringValue.Trim())).ToList();
+                                      break;
+                                  }
+                                  else if ((columnName == "Status" || columnName == "CompanyProfile" || columnName == "Approvers" || columnName == "Reviewers" || columnName == "Signees") && (item == "All" || item == "0"))
+                                  {
                                       break;
                                   }
                                   else
