@@ -215,7 +215,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                                 }
                                                 else
                                                 {
-                                                    if (value != "All" || value != "0")
+                                                    if (value != "All" && value != "0")
                                                     {
                                                         filterItem = TableQuery.CombineFilters(filterItem,
                                                         "or",
