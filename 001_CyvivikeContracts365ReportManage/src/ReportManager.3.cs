@@ -278,7 +278,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                             // match.
                                             qryCombinedResult = TableQuery.CombineFilters(qryCombinedResult, TableOperators.Or, qryDelayed);
                                         }
-                                        else if (filterValue != "All" || filterValue != "0")
+                                        else if (filterValue != "All" && filterValue != "0")
                                         {
                                             qryCombinedResult = TableQuery.CombineFilters(qryCombinedResult, TableOperators.Or, TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("DueDate", QueryComparisons.GreaterThanOrEqual, DateTime.Now), TableOperators.Or, TableQuery.GenerateFilterCondition("ObligationStatus", QueryComparisons.Equal, "Complete")));
                                         }
