@@ -117,7 +117,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                         }
                                         else if (reportFilterName == "Status")
                                         {
-                                            if (filterValue != "All" || filterValue != "0")
+                                            if (filterValue != "All" && filterValue != "0")
                                             {
                                                 filter = TableQuery.GenerateFilterCondition(reportFilterName, QueryComparisons.Equal, filterValue);
                                             }
@@ -322,7 +322,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                         }
                                         else if (reportFilterName == "Status")
                                         {
-                                            if (filterValue != "All" || filterValue != "0")
+                                            if (filterValue != "All" && filterValue != "0")
                                             {
                                                 filter = TableQuery.GenerateFilterCondition(reportFilterName, QueryComparisons.Equal, filterValue);
                                             }
