@@ -121,7 +121,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                                 var f3 = TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("MilestoneDate", QueryComparisons.LessThan, DateTime.Now), "and", TableQuery.GenerateFilterCondition("MilestoneCompleted", QueryComparisons.Equal, "No"));
                                                 fl = TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("MilestoneStatus", QueryComparisons.Equal, "Delayed"), "or", f3);
                                             }
-                                            else if (st != "All" || st != "0")
+                                            else if (st != "All" && st != "0")
                                             {
                                                 fl = TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("MilestoneDate", QueryComparisons.GreaterThanOrEqual, DateTime.Now), "or", TableQuery.GenerateFilterCondition("MilestoneCompleted", QueryComparisons.Equal, "Yes"));
                                             }
@@ -130,7 +130,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                         {
                                             if (v == "Status" )
                                             {
-                                                if (st != "All" || st != "0")
+                                                if (st != "All" && st != "0")
                                                 {
                                                     fl = TableQuery.GenerateFilterCondition(v, QueryComparisons.Equal, st);
                                                 }
@@ -183,7 +183,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                                     f3 = TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("MilestoneStatus", QueryComparisons.Equal, "Delayed"), "or", f3);
                                                     fl = TableQuery.CombineFilters(fl, "or", f3);
                                                 }
-                                                else if (st != "All" || st != "0")
+                                                else if (st != "All" && st != "0")
                                                 {
                                                     fl = TableQuery.CombineFilters(fl, "or",
                                                     TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("MilestoneDate", QueryComparisons.GreaterThanOrEqual, DateTime.Now), "or", TableQuery.GenerateFilterCondition("MilestoneCompleted", QueryComparisons.Equal, "Yes")));
