@@ -304,7 +304,7 @@ namespace Cyvivik.eContracts365.ReportManager
                     // Names are trimmed and empty entries dropped, so "a; b;" gives a and b.
                     ltPart = participants.Split(';').Where(x => !string.IsNullOrEmpty(x)).Select(x => x.Trim()).ToList();
                     if (ltPart.Count() > 0)
-                        contractsCollabList = contractsCollabList.Where(x => x.Participants.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.Trim()).ToList().Any(y => ltPart.Contains(y)));
+                        contractsCollabList = contractsCollabList.Where(x => x.Participants != null && x.Participants.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.Trim()).ToList().Any(y => ltPart.Contains(y)));
                 }
                 
 
