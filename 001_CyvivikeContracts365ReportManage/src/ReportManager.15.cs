@@ -330,8 +330,8 @@ namespace Cyvivik.eContracts365.ReportManager
                         // Keeps only requests the user has some link to: as creator, assignee,
                         // administrator, owner, approver or reviewer, or through a listed business
                         // area.
-                        requests = requests.Where(d => d.CreatedBy.Contains(userName) || d.AssignedTo.Contains(userName) || d.ContractAreaAdministrators.Contains(userName) || d.BusinessAreaOwners.Contains(userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)) || d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
-                        var requestsGlobalbackup = requests.Where(d => d.CreatedBy.Contains(userName) || d.AssignedTo.Contains(userName) || d.ContractAreaAdministrators.Contains(userName) || d.BusinessAreaOwners.Contains(userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                        requests = requests.Where(d => IsUserListed(d.CreatedBy, userName) || IsUserListed(d.AssignedTo, userName) || IsUserListed(d.ContractAreaAdministrators, userName) || IsUserListed(d.BusinessAreaOwners, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)) || IsUserListed(d.Approvers, userName) || IsUserListed(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                        var requestsGlobalbackup = requests.Where(d => IsUserListed(d.CreatedBy, userName) || IsUserListed(d.AssignedTo, userName) || IsUserListed(d.ContractAreaAdministrators, userName) || IsUserListed(d.BusinessAreaOwners, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
                         if (requestsGlobalbackup.Count > 0)
                         {
                             requestsGlobalbackup.ForEach(d => d.Permission = "Manage");
@@ -345,7 +345,7 @@ namespace Cyvivik.eContracts365.ReportManager
                         }
                         if (requests.Count() > 0)
                         {
-                            var Contribution = requests.Where(d => d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                            var Contribution = requests.Where(d => IsUserListed(d.Approvers, userName) || IsUserListed(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
                             if (Contribution.Count > 0)
                             {
                                 Contribution.ForEach(d => d.Permission = "Contribute");
