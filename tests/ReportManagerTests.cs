@@ -46,6 +46,7 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(new[] { "approved", "draft", "hidden" }, reports.GetContractSummary(account, "Sales", "", "", "Contracts").Select(c => c.RowKey).OrderBy(k => k));
             Assert.Equal(new[] { "potential" }, reports.GetContractSummary(account, "All", "", "", "Pipelines").Select(c => c.RowKey));
             Assert.Equal(new[] { "approved", "hidden" }, reports.GetContractSummary(account, "", "", "Status:Approved~Active", "Contracts").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "approved", "draft", "hidden" }, reports.GetContractSummary(account, "Sales", "", "Status:All", "Contracts").Select(c => c.RowKey).OrderBy(k => k));
             Assert.Equal(new[] { "approved" }, reports.GetContractSummary(account, "", "", "Labels:renewal", "").Select(c => c.RowKey));
             Assert.Empty(reports.GetContractSummary(account, "Legal", "", "", "Contracts"));
 
@@ -53,6 +54,18 @@ namespace Cyvivik.eContracts365.Tests
             var mine = reports.GetContractSummary(account, "", bea, "", "Contracts").OrderBy(c => c.RowKey).ToList();
             Assert.Equal(new[] { "approved", "draft" }, mine.Select(c => c.RowKey));
             Assert.Equal(3, reports.GetContractSummary(account, "", User("Cy", "Global Contract Owner"), "", "Contracts").Count());
+
+            // Permission lists hold whole names: Bea is not Beatrice. A custom column that older contracts lack leaves them out.
+            Contract("beatrice", "Approved", c => c.FullControlPermissions = "Beatrice");
+            var north = new IContractsEntity { PartitionKey = account, RowKey = "north" };
+            north.Add("Status", "Approved");
+            north.Add("BusinessAreaPath", "Sales");
+            north.Add("ReadOnlyPermissions", "Al; Bea");
+            north.Add("Region", "North");
+            tsh.InsertItem("Contracts", north, false);
+            Assert.Equal(new[] { "approved", "draft", "north" }, reports.GetContractSummary(account, "", bea, "", "Contracts").Select(c => c.RowKey).OrderBy(k => k));
+            Assert.Equal(new[] { "north" }, reports.GetContractSummary(account, "", bea, "Region:North", "Contracts").Select(c => c.RowKey));
+            Assert.DoesNotContain("hidden", reports.GetContractSummary(account, "", bea, "ContractValue:1000~", "Contracts").Select(c => c.RowKey));
         }
 
         [Fact]
@@ -236,6 +249,8 @@ namespace Cyvivik.eContracts365.Tests
 
             string al = User("Al");
             Assert.Equal(new[] { "r2" }, reports.GetRequestSummary(account, "", al, "", "").Select(r => r.RowKey));
+            request("r4", "New", "Alan", "No");
+            Assert.Equal(new[] { "r2" }, reports.GetRequestSummary(account, "", al, "", "").Select(r => r.RowKey));
         }
 
         [Fact]
@@ -251,6 +266,7 @@ namespace Cyvivik.eContracts365.Tests
 
             Func<string, string[]> pipeline = filter => reports.GetPipelineContractSummary(account, "Sales", "", filter).Select(c => c.RowKey).OrderBy(k => k).ToArray();
             Assert.Equal(new[] { "approving", "idle", "reviewing", "signing" }, pipeline(""));
+            Assert.Equal(new[] { "approving", "idle", "reviewing", "signing" }, pipeline("Status:0"));
             Assert.Equal(new[] { "approving", "reviewing", "signing" }, pipeline("PendingActivity:Any"));
             Assert.Equal(new[] { "reviewing" }, pipeline("PendingActivity:ReviewWorkflow"));
             Assert.Equal(new[] { "signing" }, pipeline("PendingActivity:SignatureWorkflow"));
@@ -372,6 +388,12 @@ namespace Cyvivik.eContracts365.Tests
 
             Assert.True(metrics.DeleteSnapshotsDetail(account, snapshot.RowKey));
             Assert.Null(metrics.GetSnapshotsDetail(account, snapshot.RowKey));
+
+            // A tenant with settings but no summary row yet gets its snapshot too.
+            string fresh = Guid.NewGuid().ToString("N");
+            Assert.True(metrics.SaveMetricsSetting(fresh, new MetricsSettingEntity { MetricsType = "Status Metrics", SnapshotReportingperiod = "This Year", Components = "<Components />" }));
+            metrics.AutomaticSnapShot(fresh, "Bea Smith");
+            Assert.Equal("Automatic", metrics.GetMetricsSnapshots(fresh).Single().ManualAutomatic);
         }
 
         [Fact]
