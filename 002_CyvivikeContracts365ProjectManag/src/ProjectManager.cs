@@ -291,13 +291,13 @@ namespace Cyvivik.eContracts365.ProjectManager
                         }
                         if (string.IsNullOrEmpty(outerQuery))
                             outerQuery = innerQuery;
-                        else
+                        else if (!string.IsNullOrEmpty(innerQuery))
                             outerQuery = TableQuery.CombineFilters(outerQuery, TableOperators.And, innerQuery);
                         // innerQuery is reset so that the next column's values start a fresh OR
                         // group instead of joining this one.
                         innerQuery = string.Empty;
                     }
-                    outerQuery = TableQuery.CombineFilters(tableQueryFilter, TableOperators.And, outerQuery);
+                    outerQuery = string.IsNullOrEmpty(outerQuery) ? tableQueryFilter : TableQuery.CombineFilters(tableQueryFilter, TableOperators.And, outerQuery);
                 }
                 else
                 {
