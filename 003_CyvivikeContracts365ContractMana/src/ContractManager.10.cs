@@ -391,7 +391,6 @@ namespace Cyvivik.eContracts365.ContractManager
                 contractResult.LastActivityOn = DateTime.UtcNow;
                 contractResult.LastActivityBy = username;
                 contractResult.LastActivity = "Contract Created";
-                objTableStorage.Insert("Contracts", contractResult, true);
 
 
 
