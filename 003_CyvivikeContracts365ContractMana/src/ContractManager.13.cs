@@ -240,7 +240,7 @@ namespace Cyvivik.eContracts365.ContractManager
 
                 accDetails = objUtilityManager.GetSingleEntityByAccountID<AccountsEntity>(tenantID, "Accounts");
 
-                string sharedUsers = sendTo.Cast<DictionaryEntry>().Select(a => a.Value.ToString() + "(" + a.Key.ToString() + ")").Reverse().Aggregate((i, j) => i + "; " + j);
+                string sharedUsers = sendTo.Cast<DictionaryEntry>().Select(a => a.Value.ToString() + "(" + a.Key.ToString() + ")").Reverse().DefaultIfEmpty("").Aggregate((i, j) => i + "; " + j);
 
                 string sharedUsersInternal = "";
                 if (sendToInternal.Count > 0)
@@ -275,14 +275,14 @@ namespace Cyvivik.eContracts365.ContractManager
 
                 string strCollabXML = string.Empty;
                 strCollabXML += "<Message>";
-                strCollabXML += "<TenantID>" + tenantID + "</TenantID>";
-                strCollabXML += "<ItemTitle>" + objCollab.Title + "</ItemTitle>";
+                strCollabXML += "<TenantID>" + System.Security.SecurityElement.Escape(tenantID) + "</TenantID>";
+                strCollabXML += "<ItemTitle>" + System.Security.SecurityElement.Escape(objCollab.Title) + "</ItemTitle>";
                 strCollabXML += "<ItemID>" + objCollab.RowKey + "</ItemID>";
                 strCollabXML += "<ParentItemID></ParentItemID>";
                 strCollabXML += "<ParentItemName></ParentItemName>";
-                strCollabXML += "<ContractID>" + contractID + "</ContractID>";
+                strCollabXML += "<ContractID>" + System.Security.SecurityElement.Escape(contractID) + "</ContractID>";
                 strCollabXML += "<Action>ContractShare</Action>";
-                strCollabXML += "<User>" + sendBy + "</User>";
+                strCollabXML += "<User>" + System.Security.SecurityElement.Escape(sendBy) + "</User>";
                 strCollabXML += "<ItemStatus>" + objCollab.Status + "</ItemStatus>";
                 strCollabXML += "<ItemCategory>ContractCollaboration</ItemCategory>";
                 strCollabXML += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -319,7 +319,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     objCollabUser.ExpIn = expireIn;
                     objCollabUser.Status = "In Progress";
 
-                    string emailToAddress = sendTo.Cast<DictionaryEntry>().Select(a => a.Value).Aggregate((i, j) => string.Concat(i, "; ", j)).ToString();
+                    string emailToAddress = sendTo.Cast<DictionaryEntry>().Select(a => a.Value).DefaultIfEmpty("").Aggregate((i, j) => string.Concat(i, "; ", j)).ToString();
 
                     if (sendToInternal.Count > 0)
                     {
@@ -342,14 +342,14 @@ namespace Cyvivik.eContracts365.ContractManager
 
                         strCollabXML = string.Empty;
                         strCollabXML += "<Message>";
-                        strCollabXML += "<TenantID>" + tenantID + "</TenantID>";
-                        strCollabXML += "<ItemTitle>" + objCollab.Title + "</ItemTitle>";
+                        strCollabXML += "<TenantID>" + System.Security.SecurityElement.Escape(tenantID) + "</TenantID>";
+                        strCollabXML += "<ItemTitle>" + System.Security.SecurityElement.Escape(objCollab.Title) + "</ItemTitle>";
                         strCollabXML += "<ItemID>" + objCollabUser.RowKey + "</ItemID>";
                         strCollabXML += "<ParentItemID>" + objCollab.RowKey + "</ParentItemID>";
-                        strCollabXML += "<ParentItemName>" + objCollab.Title + "</ParentItemName>";
-                        strCollabXML += "<ContractID>" + contractID + "</ContractID>";
+                        strCollabXML += "<ParentItemName>" + System.Security.SecurityElement.Escape(objCollab.Title) + "</ParentItemName>";
+                        strCollabXML += "<ContractID>" + System.Security.SecurityElement.Escape(contractID) + "</ContractID>";
                         strCollabXML += "<Action>ContractShare</Action>";
-                        strCollabXML += "<User>" + Convert.ToString(item.Value) + "</User>";
+                        strCollabXML += "<User>" + System.Security.SecurityElement.Escape(Convert.ToString(item.Value)) + "</User>";
                         strCollabXML += "<ItemStatus>" + objCollabUser.Status + "</ItemStatus>";
                         strCollabXML += "<ItemCategory>ContractCollaborationUser</ItemCategory>";
                         strCollabXML += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -413,14 +413,14 @@ namespace Cyvivik.eContracts365.ContractManager
 
                             strCollabXML = string.Empty;
                             strCollabXML += "<Message>";
-                            strCollabXML += "<TenantID>" + tenantID + "</TenantID>";
-                            strCollabXML += "<ItemTitle>" + objCollab.Title + "</ItemTitle>";
+                            strCollabXML += "<TenantID>" + System.Security.SecurityElement.Escape(tenantID) + "</TenantID>";
+                            strCollabXML += "<ItemTitle>" + System.Security.SecurityElement.Escape(objCollab.Title) + "</ItemTitle>";
                             strCollabXML += "<ItemID>" + objCollabUser.RowKey + "</ItemID>";
                             strCollabXML += "<ParentItemID>" + objCollab.RowKey + "</ParentItemID>";
-                            strCollabXML += "<ParentItemName>" + objCollab.Title + "</ParentItemName>";
-                            strCollabXML += "<ContractID>" + contractID + "</ContractID>";
+                            strCollabXML += "<ParentItemName>" + System.Security.SecurityElement.Escape(objCollab.Title) + "</ParentItemName>";
+                            strCollabXML += "<ContractID>" + System.Security.SecurityElement.Escape(contractID) + "</ContractID>";
                             strCollabXML += "<Action>ContractShare</Action>";
-                            strCollabXML += "<User>" + Convert.ToString(item.Value) + "</User>";
+                            strCollabXML += "<User>" + System.Security.SecurityElement.Escape(Convert.ToString(item.Value)) + "</User>";
                             strCollabXML += "<ItemStatus>" + objCollabUser.Status + "</ItemStatus>";
                             strCollabXML += "<ItemCategory>ContractCollaborationUser</ItemCategory>";
                             strCollabXML += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -476,8 +476,10 @@ namespace Cyvivik.eContracts365.ContractManager
                     if (objFile != null)
                     {
                         var storageStream = new System.IO.MemoryStream(objFile);
-                        string[] fileName = objDocItem.DocumentUrl.Split('/').Last().Split('.');
-                        string strBlobURL = objBSH.SaveFile(storageStream, "documents-collaboration/" + fileName[0] + "_" + tenantID + "_" + item.RowKey + "." + fileName[1]);
+                        string docName = objDocItem.DocumentUrl.Split('/').Last();
+                        int dotIndex = docName.LastIndexOf('.');
+                        string[] fileName = dotIndex > 0 ? new[] { docName.Substring(0, dotIndex), docName.Substring(dotIndex) } : new[] { docName, "" };
+                        string strBlobURL = objBSH.SaveFile(storageStream, "documents-collaboration/" + fileName[0] + "_" + tenantID + "_" + item.RowKey + fileName[1]);
                         item.CollaborationURL = strBlobURL;
                         objDocumentManager.UpdateDocument(tenantID, item.RowKey, item);
                     }
