@@ -93,8 +93,8 @@ namespace Cyvivik.eContracts365.ContractManager
                             ltContract.BaseContractValue = ltContract.ContractValue * contractCurrecncy.TranslationRate;
 
                             // Financial custom fields are processed only while feature row "19" is
-                            // ON. In this overload they are only copied into "CustomBase" fields,
-                            // without the rate. They are written back to storage by row key.
+                            // ON. In this overload they are converted with the rate into "CustomBase"
+                            // fields. They are written back to storage by row key.
                             List<ContractTypeMetadata> lstTypeFields = new List<ContractTypeMetadata>();
                             IEnumerable<FeaturesEntity> lstFeature = objUtilityManager.GetEntitiesByAccountID<FeaturesEntity>(TenantID, "Features").OrderBy(f => f.FeatureName);
                             if (lstFeature.Count() > 0)
@@ -116,22 +116,22 @@ namespace Cyvivik.eContracts365.ContractManager
                                             {
                                                 if (customFieldsDetails[typeCstFeild.FieldName].PropertyType == EdmType.Double)
                                                 {
-                                                    customFieldsDetails["CustomBase" + typeCstFeild.FieldName].DoubleValue = Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].DoubleValue);
+                                                    customFieldsDetails["CustomBase" + typeCstFeild.FieldName].DoubleValue = Convert.ToDouble(Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].DoubleValue) * contractCurrecncy.TranslationRate);
                                                 }
                                                 else
                                                 {
-                                                    customFieldsDetails["CustomBase" + typeCstFeild.FieldName].DoubleValue = Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].StringValue);
+                                                    customFieldsDetails["CustomBase" + typeCstFeild.FieldName].DoubleValue = Convert.ToDouble(Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].StringValue) * contractCurrecncy.TranslationRate);
                                                 }
                                             }
                                             else if (customFieldsDetails.ContainsKey(typeCstFeild.FieldName))
                                             {
                                                 if (customFieldsDetails[typeCstFeild.FieldName].PropertyType == EdmType.Double)
                                                 {
-                                                    customFieldsDetails.Add("CustomBase" + typeCstFeild.FieldName, Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].DoubleValue));
+                                                    customFieldsDetails.Add("CustomBase" + typeCstFeild.FieldName, Convert.ToDouble(Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].DoubleValue) * contractCurrecncy.TranslationRate));
                                                 }
                                                 else
                                                 {
-                                                    customFieldsDetails.Add("CustomBase" + typeCstFeild.FieldName, Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].StringValue));
+                                                    customFieldsDetails.Add("CustomBase" + typeCstFeild.FieldName, Convert.ToDouble(Convert.ToDouble(customFieldsDetails[typeCstFeild.FieldName].StringValue) * contractCurrecncy.TranslationRate));
                                                 }
                                             }
                                         }
