@@ -70,8 +70,8 @@ namespace Cyvivik.eContracts365.ContractManager
             }
             catch (Exception exc)
             {
-                // On failure the error is logged and the value assigned so far is returned. This
-                // is null if the failure came before the first assignment.
+                // On failure the error is logged and null is returned.
+                ContractList = null;
                 if (objErrorLog == null)
                 { objErrorLog = new eContracts365ErrorLog(); }
                 objErrorLog.LogError(exc, "ContractManager : GetRecentActiveContracts", accountID, LogPriority.Low.ToString(), ModuleType.ContractManager.ToString(), LogType.Functionality.ToString(), userID);
@@ -454,6 +454,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 { objErrorLog = new eContracts365ErrorLog(); }
 
                 objErrorLog.LogError(exc, "ContractManager : GetContractsByBusinessAreaPathOrUser", accountID, LogPriority.Low.ToString(), ModuleType.ContractManager.ToString(), LogType.Functionality.ToString(), businessAreaPath, userID, userName);
+                ContractList = null;
                 
             }
             return ContractList;
