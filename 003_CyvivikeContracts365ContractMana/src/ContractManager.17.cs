@@ -102,7 +102,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     userNameSelArr = userNameFull.Split(';');
                     // The Contribute tier is taken from the read/write permissions and the project
                     // manager.
-                    userNameArr = (contract.ReadWritePermissions + contract.ProjectManager).Split(';');
+                    userNameArr = (contract.ReadWritePermissions + ";" + contract.ProjectManager).Split(';');
                     userNameArr = userNameArr.Where(n => n.Trim() != "" && n.Trim() != "Not Assigned" && !userNameSelArr.Contains(n.Trim())).Select(n => n.Trim()).Distinct().ToArray();
                     Contribute = Contribute + ";" + string.Join(";", listOnlyUsers.Where(u => userNameArr.Contains(u.UserName)).Select(u => u.O365EmailID).ToArray());
                     userNameFull = userNameFull + ";" + string.Join(";", listOnlyUsers.Where(u => userNameArr.Contains(u.UserName)).Select(u => u.UserName).ToArray());
