@@ -35,7 +35,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 // excluded by the IsNullOrEmpty check. Project holds ';'-separated names, matched
                 // whole and case-insensitively after trimming, so "Alpha; Beta" matches "beta" but
                 // not "bet".
-                objContractEnumerable = objContractEnumerable.Where(c => c.InRecycleBin != "Yes" && ((c.IsDraft == "No" || c.IsDraft == "") && (!string.IsNullOrEmpty(c.IsDraft))) && (c.Project.ToLower().Trim().Split(';').Select(XT => XT.Trim()).ToList().Contains(projectName.ToLower().Trim())));
+                objContractEnumerable = objContractEnumerable.Where(c => c.InRecycleBin != "Yes" && ((c.IsDraft == "No" || c.IsDraft == "") && (!string.IsNullOrEmpty(c.IsDraft))) && ((c.Project ?? "").ToLower().Trim().Split(';').Select(XT => XT.Trim()).ToList().Contains(projectName.ToLower().Trim())));
 
             }
             catch (Exception ex)
