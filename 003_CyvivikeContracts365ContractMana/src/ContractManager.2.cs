@@ -61,7 +61,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     RenewalHistoryEntity renewalupdateobj = new RenewalHistoryEntity();
                     // Only the first incoming term with a given name is used, so duplicate names
                     // in RenewalTerms collapse to one update.
-                    renewalobj = (isExpire == false ? RenewalTerms.Where(x => x.RenewableTermName == renewhis.RenewableTermName && x.TermStatus!="Expired").Select(x => x).FirstOrDefault() : RenewalTerms.Where(x => x.RenewableTermName == renewhis.RenewableTermName).Select(x => x).FirstOrDefault());
+                    renewalobj = (isExpire == false ? RenewalTerms.Where(x => x.RenewableTermName == renewhis.RenewableTermName).Select(x => x).FirstOrDefault() : RenewalTerms.Where(x => x.RenewableTermName == renewhis.RenewableTermName).Select(x => x).FirstOrDefault());
                     
                     if (renewalobj != null)
                     {
