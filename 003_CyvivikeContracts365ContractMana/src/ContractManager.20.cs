@@ -225,6 +225,7 @@ namespace Cyvivik.eContracts365.ContractManager
                                     }
                                     else
                                         missingData.Add("StartApproval", pendingReview);
+                                    pendingReview = "";
                                 }
                             }
                         }
@@ -473,7 +474,7 @@ namespace Cyvivik.eContracts365.ContractManager
                         #region "MissingMetaData"
                         //Missing MetaData Check
                         contractTypeDet.Metadata = contractTypeDet.MetadataInBytes != null ? System.Text.Encoding.UTF8.GetString(contractTypeDet.MetadataInBytes) : "";
-                        if (contractTypeDet.Metadata != null)
+                        if (!string.IsNullOrEmpty(contractTypeDet.Metadata))
                         {
                             XDocument metadataXMLDoc = new XDocument();
                             // Bare ampersands in field values are escaped so the XML can parse.
