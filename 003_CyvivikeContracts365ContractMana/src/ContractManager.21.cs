@@ -139,8 +139,8 @@ namespace Cyvivik.eContracts365.ContractManager
                 {
                     // A user matches when one of the semicolon-separated entries in their
                     // business-area column equals the contract's BusinessAreaPath exactly. Partial
-                    // paths do not match, and a null column throws.
-                    BusinessArea = UserData.Where(a => a.BusinessArea.Split(';').Contains(ltContract.BusinessAreaPath));
+                    // paths do not match, and a null column matches nothing.
+                    BusinessArea = UserData.Where(a => (a.BusinessArea ?? "").Split(';').Contains(ltContract.BusinessAreaPath));
                     UsersName = BusinessArea.Select(n => n.UserName).Distinct().ToArray();
                 }
 
@@ -156,7 +156,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 //Reviewers, Approvers, Signees (Display only) and users include in the respective Business area Contribute                
                 if (!string.IsNullOrEmpty(ltContract.BusinessAreaPath))
                 {
-                    BusinessArea = UserData.Where(a => a.BusinessAreaContribute.Split(';').Contains(ltContract.BusinessAreaPath));
+                    BusinessArea = UserData.Where(a => (a.BusinessAreaContribute ?? "").Split(';').Contains(ltContract.BusinessAreaPath));
                     UsersName = BusinessArea.Select(n => n.UserName).Distinct().ToArray();
                 }
                 else
@@ -177,7 +177,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 //Requestors, CC and users included in the respective Business area Read                
                 if (!string.IsNullOrEmpty(ltContract.BusinessAreaPath))
                 {
-                    BusinessArea = UserData.Where(a => a.BusinessAreaRead.Split(';').Contains(ltContract.BusinessAreaPath));
+                    BusinessArea = UserData.Where(a => (a.BusinessAreaRead ?? "").Split(';').Contains(ltContract.BusinessAreaPath));
                     UsersName = BusinessArea.Select(n => n.UserName).Distinct().ToArray();
                 }
                 else
@@ -290,31 +290,31 @@ namespace Cyvivik.eContracts365.ContractManager
                 // Each field list is stored as UTF-8 bytes, and its string copy is then cleared so
                 // that only the byte form is written. GetGlobalFields rebuilds the strings from
                 // these bytes, so the two methods must stay in step, field by field.
-                GlobalFieldConfigRecord.WorkFlowContractFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.WorkFlowContractFields == "" ? "" : GlobalFieldConfigRecord.WorkFlowContractFields));
+                GlobalFieldConfigRecord.WorkFlowContractFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.WorkFlowContractFields) ? "" : GlobalFieldConfigRecord.WorkFlowContractFields));
                 GlobalFieldConfigRecord.WorkFlowContractFields = "";
 
-                GlobalFieldConfigRecord.WorkFlowRequestFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.WorkFlowRequestFields == "" ? "" : GlobalFieldConfigRecord.WorkFlowRequestFields));
+                GlobalFieldConfigRecord.WorkFlowRequestFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.WorkFlowRequestFields) ? "" : GlobalFieldConfigRecord.WorkFlowRequestFields));
                 GlobalFieldConfigRecord.WorkFlowRequestFields = "";
 
-                GlobalFieldConfigRecord.ReportFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.ReportFields == "" ? "" : GlobalFieldConfigRecord.ReportFields));
+                GlobalFieldConfigRecord.ReportFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.ReportFields) ? "" : GlobalFieldConfigRecord.ReportFields));
                 GlobalFieldConfigRecord.ReportFields = "";
 
-                GlobalFieldConfigRecord.SearchFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.SearchFields == "" ? "" : GlobalFieldConfigRecord.SearchFields));
+                GlobalFieldConfigRecord.SearchFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.SearchFields) ? "" : GlobalFieldConfigRecord.SearchFields));
                 GlobalFieldConfigRecord.SearchFields = "";
 
-                GlobalFieldConfigRecord.DefaultSearchFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.DefaultSearchFields == "" ? "" : GlobalFieldConfigRecord.DefaultSearchFields));
+                GlobalFieldConfigRecord.DefaultSearchFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.DefaultSearchFields) ? "" : GlobalFieldConfigRecord.DefaultSearchFields));
                 GlobalFieldConfigRecord.DefaultSearchFields = "";
 
-                GlobalFieldConfigRecord.SearchCounterPartyFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.SearchCounterPartyFields == "" ? "" : GlobalFieldConfigRecord.SearchCounterPartyFields));
+                GlobalFieldConfigRecord.SearchCounterPartyFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.SearchCounterPartyFields) ? "" : GlobalFieldConfigRecord.SearchCounterPartyFields));
                 GlobalFieldConfigRecord.SearchCounterPartyFields = "";
 
-                GlobalFieldConfigRecord.ReportContractFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.ReportContractFields == "" ? "" : GlobalFieldConfigRecord.ReportContractFields));
+                GlobalFieldConfigRecord.ReportContractFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.ReportContractFields) ? "" : GlobalFieldConfigRecord.ReportContractFields));
                 GlobalFieldConfigRecord.ReportContractFields = "";
 
-                GlobalFieldConfigRecord.ReportCounterPartyFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.ReportCounterPartyFields == "" ? "" : GlobalFieldConfigRecord.ReportCounterPartyFields));
+                GlobalFieldConfigRecord.ReportCounterPartyFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.ReportCounterPartyFields) ? "" : GlobalFieldConfigRecord.ReportCounterPartyFields));
                 GlobalFieldConfigRecord.ReportCounterPartyFields = "";
 
-                GlobalFieldConfigRecord.ReportRequestFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(GlobalFieldConfigRecord.ReportRequestFields == "" ? "" : GlobalFieldConfigRecord.ReportRequestFields));
+                GlobalFieldConfigRecord.ReportRequestFieldsInBytes = Encoding.UTF8.GetBytes(Convert.ToString(string.IsNullOrEmpty(GlobalFieldConfigRecord.ReportRequestFields) ? "" : GlobalFieldConfigRecord.ReportRequestFields));
                 GlobalFieldConfigRecord.ReportRequestFields = "";
 
                 // The true flag is passed through to MergeOrInsert.
