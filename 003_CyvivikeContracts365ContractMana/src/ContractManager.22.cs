@@ -21,8 +21,7 @@ namespace Cyvivik.eContracts365.ContractManager
         public IEnumerable<ContractsEntity> GetFilteredRecords(string accountID, string businessAreaPath, string stage, string userID, string userName,
             string searchKeyword, string customQuery, string sortBy, string orderBy, string viewname)
         {
-            // Stays null only if reading the cache throws. Otherwise the caller gets whatever
-            // filter chain had been built when an error was caught.
+            // Any error caught below leaves an empty result for the caller.
             IEnumerable<ContractsEntity> res = null;
             try
             {
@@ -101,6 +100,8 @@ namespace Cyvivik.eContracts365.ContractManager
                                 if (columnName == "RenewalDate" || columnName == "ExpiryDate")
                                 {
                                     DateTime dt = new DateTime();
+                                    string previousFilter = singleFilterString;
+                                    singleFilterString = string.Empty;
                                     // ">90 days" keeps dates on or after the day that is 90 days
                                     // from now. Each date bound is cut to its .Date, so the
                                     // comparison works on whole days.
@@ -146,6 +147,10 @@ namespace Cyvivik.eContracts365.ContractManager
 											singleFilterString = "(" + e1  + " AND " + e2 + ")";
 										}
 									}
+                                    if (string.IsNullOrEmpty(singleFilterString))
+                                        singleFilterString = previousFilter;
+                                    else if (!string.IsNullOrEmpty(previousFilter))
+                                        singleFilterString = previousFilter + " OR " + singleFilterString;
                                 }
 								else if (IsContractColumn(columnName))
 								{
@@ -508,6 +513,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 // string.
                 objErrorLog.LogError(ex, "ContractManager : GetFilteredContracts", accountID, LogPriority.Warning.ToString(), ModuleType.Contract.ToString(), LogType.Application.ToString(),
                     new string[] { businessAreaPath, stage, userID, searchKeyword, customQuery, sortBy, orderBy });
+                res = Enumerable.Empty<ContractsEntity>();
             }
             return res;
         }
