@@ -261,7 +261,7 @@ namespace Cyvivik.eContracts365.ContractManager
                     // Get all contracts
                     TableQuery<ContractsEntity> tableQuery = new TableQuery<ContractsEntity>
                     {
-                        SelectColumns = new List<string> { "RowKey", "ContractTitle", "Status" }
+                        SelectColumns = new List<string> { "RowKey", "ContractTitle", "Status", "IsDraft", "CreatedBy" }
                     }.Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID));
 
                     TableContinuationToken tableContinuationToken = null;
@@ -525,10 +525,10 @@ namespace Cyvivik.eContracts365.ContractManager
                 // Log Error
                 objErrorLog.LogError(ex, "ContractManager : GetFilteredContractsCA", accountID, LogPriority.Medium.ToString(), ModuleType.BusinessCore.ToString(),
                     LogType.Application.ToString(), new string[] { businessAreaPath, stage, userID, searchKeyword, customQuery, sortBy, orderBy });
+                contractList = new List<ContractsEntity>();
             }
 
-            // After an exception this may hold the partly filtered deferred query or null,
-            // depending on where the failure happened.
+            // After an exception this holds an empty list.
             return contractList;
         }
 
