@@ -310,9 +310,9 @@ namespace Cyvivik.eContracts365.ContractManager
 
                 // CompanyProfile holds ';'-separated names that are trimmed and compared
                 // case-sensitively. For example, "Alpha; Beta" matches "Beta" but not "beta". The
-                // filter is deferred, so a contract with a null CompanyProfile throws when the
-                // caller enumerates, outside this try block.
-                result = result.Where(c => c.CompanyProfile.Split(';')
+                // filter is deferred and runs when the caller enumerates. A contract with a null
+                // CompanyProfile does not match.
+                result = result.Where(c => c.CompanyProfile != null && c.CompanyProfile.Split(';')
                     .Where(x => !string.IsNullOrEmpty(x))
                     .Select(x => x).Any(x => x.Trim().Equals(companyprofile)));
 
@@ -348,7 +348,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 var allUsers = objUtilityManager.GetEntitiesByAccountID<UsersEntity>(TenantID, "Users").OrderBy(a => a.UserName);
                 // A user counts as a member only when one of their ';'-separated business areas
                 // exactly equals the contract's BusinessAreaPath.
-                var ltbusinessAreaMembers = allUsers.Where(a => a.BusinessArea.Split(';').Contains(ltContract.BusinessAreaPath));
+                var ltbusinessAreaMembers = allUsers.Where(a => a.BusinessArea != null && a.BusinessArea.Split(';').Contains(ltContract.BusinessAreaPath));
                 string[] loFull = ltbusinessAreaMembers.Select(n => n.UserName).Distinct().ToArray();
                 // Each field may itself hold several ';'-separated names. Joining the fields with
                 // ';' lets one Split break up both the fields and the names inside them.
