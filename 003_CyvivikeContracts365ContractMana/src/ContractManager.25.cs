@@ -176,9 +176,9 @@ namespace Cyvivik.eContracts365.ContractManager
 
                 else if (MatchExact == "All Keyword")
                 {
-                    // Split on commas only. Word splitting, trimming and lower-casing happen only
+                    // Split on commas, then trimmed and lower-cased. Word splitting happens only
                     // when a single term results.
-                    searchKeyArr = searchKeyArr.Last().Split(',').ToList();
+                    searchKeyArr = searchKeyArr.Last().Split(',').Select(n => n.Trim().ToLower()).ToList();
                     if (searchKeyArr.Count() == 1)
                     {
                         searchKeyArr = searchKeyArr.Last().Split(' ').ToList();
