@@ -201,9 +201,9 @@ namespace Cyvivik.eContracts365.ContractManager
                 }
                 objErrorLog.LogError(ex, "ContractManager : UpdateContractTermActivity", accountid,
                     LogPriority.Normal.ToString(), ModuleType.BL.ToString(), LogType.Exception.ToString(), contractid);
+                return false;
             }
-            // Returns true even when the update failed and was logged; callers cannot detect
-            // failure from the result.
+            // Reached only when no exception was thrown; a failure is logged and returns false.
             return true;
         }
 
