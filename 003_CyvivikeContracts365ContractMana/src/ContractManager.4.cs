@@ -92,6 +92,10 @@ namespace Cyvivik.eContracts365.ContractManager
                 string userName = string.Empty;             
                 General.General objGeneral = new General.General();
                 var objUsers = objUtilityManager.GetSingleEntity<UsersEntity>(accountID, "Users", "RowKey", userID);
+                if (objUsers == null)
+                {
+                    contracts = null;
+                }
                 if (objUsers != null)
                 {
                     if (objUsers.UserType.Contains("Global Contract Owner"))
@@ -145,6 +149,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 xs.Serialize(sw, contracts);
                 string json = sw.ToString();
                 objErrorLog.LogError(ex, "ContractManager : GetContractsByPermission", accountID, Convert.ToString(LogPriority.Medium), Convert.ToString(ModuleType.Contract), Convert.ToString(LogType.Error), userID, json);
+                contracts = null;
             }
             return contracts;
         }
