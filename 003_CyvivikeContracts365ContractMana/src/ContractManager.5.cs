@@ -374,6 +374,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 }
 
                 objErrorLog.LogError(exc, "ContractManager : GetRecentContracts", accountID, LogPriority.Moderate.ToString(), ModuleType.Managers.ToString(), LogType.Exception.ToString(), new string[] { userID, noOfItem.ToString(), businessAreaLocation });
+                data = null;
             }
             return data;
         }
@@ -407,6 +408,14 @@ namespace Cyvivik.eContracts365.ContractManager
                 if (!string.IsNullOrEmpty(businessAreaPath) && businessAreaPath != "All")
                 {
                     data = data.Where(c => c.BusinessAreaPath == businessAreaPath);
+                }
+
+                if (!string.IsNullOrEmpty(stage))
+                {
+                    if (stage.ToLower() == "pipeline")
+                        data = data.Where(c => (c.Status == "New" || c.Status == "Drafting" || c.Status == "Awaiting Review" || c.Status == "Reviewed" || c.Status == "Awaiting Approval" || c.Status == "Approved" || c.Status == "In Negotiation" || c.Status == "Negotiation Complete" || c.Status == "Awaiting Signatures" || c.Status == "Ready for Signature"));
+                    else if (stage.ToLower() == "active")
+                        data = data.Where(c => (c.Status == "Signed" || c.Status == "Active" || c.Status == "Up for Renewal" || c.Status == "Renewed" || c.Status == "Extended" || c.Status == "About to Expire" || c.Status == "On Hold" || c.Status == "Replaced" || c.Status == "Expired" || c.Status == "Cancelled" || c.Status == "Terminated" || c.Status == "Archived"));
                 }
 
                 string query = string.Empty;
@@ -501,6 +510,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 }
 
                 objErrorLog.LogError(exc, "ContractManager : GetFilteredContracts", accountID, LogPriority.Moderate.ToString(), ModuleType.Managers.ToString(), LogType.Exception.ToString(), new string[] { businessAreaPath, stage, userID, searchKeyword, customQuery, sortBy, orderBy });
+                data = null;
             }
             return data;
         }
@@ -631,8 +641,7 @@ namespace Cyvivik.eContracts365.ContractManager
         /// Maps a field name from the custom query to a declared public instance property of
         /// ContractsEntity, ignoring case and surrounding spaces, and returns the name with its
         /// declared casing. Only names that match a real property can reach the dynamic query text.
-        /// An unknown name throws ArgumentException. The caller's catch logs it and returns data as
-        /// it was assigned before the throw.
+        /// An unknown name throws ArgumentException, which the caller's catch logs.
         /// </summary>
         private static string GetCustomQueryPropertyName(string fieldName)
         {
