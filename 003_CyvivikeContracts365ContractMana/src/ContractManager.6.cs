@@ -20,7 +20,7 @@ namespace Cyvivik.eContracts365.ContractManager {
         /// Filters the account's cached contracts in memory, hides drafts and recycled items,
         /// optionally adds amendment matches, limits results to what the user may see, and ranks
         /// them by keyword position and then recency. Returns null if anything fails before the
-        /// cached list is copied.
+        /// cached list is copied, or while the user's permissions are applied.
         /// </summary>
         public IEnumerable<ContractsEntity> GlobalContractSearch(string accountID, string businessAreaPath, string userID, string userName, string customQuery, string searchKeyword, string MatchExact) {
             IEnumerable<ContractsEntity> ContractSearch = null;
@@ -67,27 +67,29 @@ namespace Cyvivik.eContracts365.ContractManager {
                                         DateTime DateVal = DateTime.Now;
                                         if (!string.IsNullOrEmpty(arr[0].Trim())) {
                                             DateTime temp;
-                                            DateTime.TryParseExact(arr[0].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out temp);
-                                            QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.GreaterThanOrEqual, (Convert.ToDateTime(arr[0].Trim())));
-                                            fromDate = Convert.ToDateTime(arr[0].Trim());
+                                            if (!DateTime.TryParseExact(arr[0].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out temp))
+                                                temp = Convert.ToDateTime(arr[0].Trim());
+                                            QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.GreaterThanOrEqual, temp);
+                                            fromDate = temp;
                                         }
                                         if (arr.Length == 2) {
                                             if (!string.IsNullOrEmpty(arr[1].Trim())) {
                                                 DateTime temp;
-                                                DateTime.TryParseExact(arr[1].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out temp);
+                                                if (!DateTime.TryParseExact(arr[1].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out temp))
+                                                    temp = Convert.ToDateTime(arr[1].Trim());
                                                 if (string.IsNullOrEmpty(QueryStr))
-                                                    QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, (Convert.ToDateTime(arr[1].Trim()).AddDays(1)));
+                                                    QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, temp.AddDays(1));
                                                 else
-                                                    QueryStr = TableQuery.CombineFilters(QueryStr, TableOperators.And, TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, (Convert.ToDateTime(arr[1].Trim()).AddDays(1))));
-                                                toDate = Convert.ToDateTime(arr[1].Trim());
+                                                    QueryStr = TableQuery.CombineFilters(QueryStr, TableOperators.And, TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, temp.AddDays(1)));
+                                                toDate = temp.AddDays(1);
                                             }
                                         }
                                         if (fromDate != null && toDate != null)
-                                            tempsearch = tempsearch.Where(x => x.ContainsKey(columnName) ? DateTime.TryParse(x[columnName].PropertyAsObject.ToString(), out DateVal) ? DateVal >= fromDate && DateVal <= toDate : false : false);
+                                            tempsearch = tempsearch.Where(x => x.ContainsKey(columnName) ? DateTime.TryParse(x[columnName].PropertyAsObject.ToString(), out DateVal) ? DateVal >= fromDate && DateVal < toDate : false : false);
                                         else if (fromDate != null && toDate == null)
                                             tempsearch = tempsearch.Where(x => x.ContainsKey(columnName) ? DateTime.TryParse(x[columnName].PropertyAsObject.ToString(), out DateVal) ? DateVal >= fromDate : false : false);
                                         else if (fromDate == null && toDate != null)
-                                            tempsearch = tempsearch.Where(x => x.ContainsKey(columnName) ? DateTime.TryParse(x[columnName].PropertyAsObject.ToString(), out DateVal) ? DateVal <= toDate : false : false);
+                                            tempsearch = tempsearch.Where(x => x.ContainsKey(columnName) ? DateTime.TryParse(x[columnName].PropertyAsObject.ToString(), out DateVal) ? DateVal < toDate : false : false);
                                         break;
                                     case "Number":
                                     case "Number-D":
@@ -222,7 +224,9 @@ namespace Cyvivik.eContracts365.ContractManager {
                 if (!string.IsNullOrEmpty(userID)) {
                     // The permission filter runs after the amendment merge, so amendment results
                     // are also limited to what the user may see.
-                    IEnumerable<ContractsEntity> ContractSearchPerm = GetContractsByPermission(accountID, userID, ContractSearch);
+                    IEnumerable<ContractsEntity> ContractSearchAll = ContractSearch;
+                    ContractSearch = null;
+                    IEnumerable<ContractsEntity> ContractSearchPerm = GetContractsByPermission(accountID, userID, ContractSearchAll);
                     ContractSearch = ContractSearchPerm;
                 }
 
@@ -235,7 +239,7 @@ namespace Cyvivik.eContracts365.ContractManager {
                     // rank is 0. Rows without a match sort last, and ties go to the newest
                     // Timestamp first.
                     int sortOrder = ((c.ContractTitle + c.ContractNumber + c.Counterparty + c.CompanyProfile + c.OriginatingParty + c.Status).ToLower()
-                                .IndexOf(searchKeyword.Split(':').Last().ToLower()));
+                                .IndexOf((searchKeyword ?? "").Split(':').Last().ToLower()));
                     return (sortOrder == -1) ? int.MaxValue : sortOrder;
                 })
                 .ThenByDescending(c => c.Timestamp)
@@ -249,7 +253,7 @@ namespace Cyvivik.eContracts365.ContractManager {
                    , LogType.Error.ToString(), businessAreaPath, userID, userName, customQuery, searchKeyword);
             }
             // Returns null when an exception is caught before the cached list has been copied into
-            // ContractSearch.
+            // ContractSearch, or while the user's permissions are applied.
             return ContractSearch;
         }
     }
