@@ -101,7 +101,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 p.ContractType.ToLower().Contains(s) || p.ContractValue.ToString().ToLower().Contains(s) || p.Role.ToLower().Contains(s) || p.Region.ToLower().Contains(s) ||
                 p.Sowref.ToLower().Contains(s) || p.OSow.ToLower().Contains(s) || p.VendorCode.ToLower().Contains(s) || p.Sector.ToLower().Contains(s) ||
                 p.Parent.ToLower().Contains(s) || p.VersionNo.ToLower().Contains(s) || p.AmendmentIds.ToLower().Contains(s) || p.Zone.ToLower().Contains(s) ||
-                p.Renewal.ToLower().Contains(s) || p.ValueUnits.ToLower().Contains(s)));
+                p.Renewal.ToLower().Contains(s) || p.ValueUnits.ToLower().Contains(s))).ToList();
                     }
                     else if (MatchExact == "Exact Keyword")
                     {
@@ -112,7 +112,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 p.ContractType.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ContractValue.ToString().ToLower().Contains(searchKeyArr.First().ToLower()) || p.Role.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Region.ToLower().Contains(searchKeyArr.First().ToLower()) ||
                 p.Sowref.ToLower().Contains(searchKeyArr.First().ToLower()) || p.OSow.ToLower().Contains(searchKeyArr.First().ToLower()) || p.VendorCode.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Sector.ToLower().Contains(searchKeyArr.First().ToLower()) ||
                 p.Parent.ToLower().Contains(searchKeyArr.First().ToLower()) || p.VersionNo.ToLower().Contains(searchKeyArr.First().ToLower()) || p.AmendmentIds.ToLower().Contains(searchKeyArr.First().ToLower()) || p.Zone.ToLower().Contains(searchKeyArr.First().ToLower()) ||
-                p.Renewal.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ValueUnits.ToLower().Contains(searchKeyArr.First().ToLower()));
+                p.Renewal.ToLower().Contains(searchKeyArr.First().ToLower()) || p.ValueUnits.ToLower().Contains(searchKeyArr.First().ToLower())).ToList();
                     }
                     else if (MatchExact == "All Keyword")
                     {
@@ -124,7 +124,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 p.ContractType.ToLower().Contains(s) || p.ContractValue.ToString().ToLower().Contains(s) || p.Role.ToLower().Contains(s) || p.Region.ToLower().Contains(s) ||
                 p.Sowref.ToLower().Contains(s) || p.OSow.ToLower().Contains(s) || p.VendorCode.ToLower().Contains(s) || p.Sector.ToLower().Contains(s) ||
                 p.Parent.ToLower().Contains(s) || p.VersionNo.ToLower().Contains(s) || p.AmendmentIds.ToLower().Contains(s) || p.Zone.ToLower().Contains(s) ||
-                p.Renewal.ToLower().Contains(s) || p.ValueUnits.ToLower().Contains(s)));
+                p.Renewal.ToLower().Contains(s) || p.ValueUnits.ToLower().Contains(s))).ToList();
                     }
                 }
             }
