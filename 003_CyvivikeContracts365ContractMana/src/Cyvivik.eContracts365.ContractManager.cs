@@ -162,7 +162,7 @@ namespace Cyvivik.eContracts365.ContractManager
                                                                 // then holds this contract's counter. If every
                                                                 // candidate's successor is taken, the loop ends
                                                                 // holding the last value it parsed.
-                                                                if (objContracts.Where(c => c.AutoIncrmentNumber == autoIncrementPartFinal.ToString()).ToList().Count == 0)
+                                                                if (objContracts.Where(c => { long storedNumber; return long.TryParse(c.AutoIncrmentNumber, out storedNumber) && storedNumber == autoIncrementPartFinal; }).ToList().Count == 0)
                                                                 {
                                                                     break;
                                                                 }
@@ -367,9 +367,8 @@ namespace Cyvivik.eContracts365.ContractManager
 
                                                 if (objBusinessArea != null)
                                                 {
-                                                    // A null LegalEntity would throw on Contains below.
-                                                    // Only an empty string takes the else branch.
-                                                    if (objBusinessArea.LegalEntity != "")
+                                                    // A null or empty LegalEntity takes the else branch.
+                                                    if (!string.IsNullOrEmpty(objBusinessArea.LegalEntity))
                                                     {
                                                         LegalEntity objLegalEntityDetails = null;
                                                         // A ';' list of legal entities is joined by their
