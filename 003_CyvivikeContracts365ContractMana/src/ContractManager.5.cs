@@ -633,6 +633,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 }
 
                 objErrorLog.LogError(exc, "ContractManager : GetFilteredContracts", accountID, LogPriority.Moderate.ToString(), ModuleType.Managers.ToString(), LogType.Exception.ToString(), new string[] { businessAreaPath, userID, userName, searchKeyword, customQuery, sortBy, orderBy, viewName });
+                data = null;
             }
             return data;
         }
