@@ -520,9 +520,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 strQueueMessage += "<Message>";
                 strQueueMessage += "<TenantID>" + accountID + "</TenantID>";
                 strQueueMessage += "<ContractID>" + contractID + "</ContractID>";
-                // Values are concatenated without XML escaping. A user name containing "<" or "&"
-                // produces malformed message XML.
-                strQueueMessage += "<UserName>" + userName + "</UserName>";
+                strQueueMessage += "<UserName>" + System.Security.SecurityElement.Escape(userName) + "</UserName>";
                 strQueueMessage += "<Contract>" + updateType + "</Contract>";
                 strQueueMessage += "</Message>";
                 objQueueStorage.InsertMessage(strQueueMessage);
