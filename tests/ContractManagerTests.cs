@@ -271,6 +271,19 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ATermMarkedExpiredIsKeptAsExpired()
+        {
+            string id = Create(Contract("Office lease"));
+            ContractsEntity contract = Read(id);
+            Func<string, List<RenewalHistoryEntity>> term = status => new List<RenewalHistoryEntity> {
+                new RenewalHistoryEntity { ContractID = id, RenewableTermName = "Initial Term", TermStatus = status, RenewedDate = new DateTime(2024, 1, 1), TermEndDate = new DateTime(2024, 12, 31) } };
+            manager.UpdateOrAddRenewalHistory(account, id, term("Current"), ref contract, new List<string>(), false);
+
+            Assert.Empty(manager.UpdateOrAddRenewalHistory(account, id, term("Expired"), ref contract, new List<string>(), false));
+            Assert.Equal("Expired", manager.GetContractRenewalHistory(account, id).Single().TermStatus);
+        }
+
+        [Fact]
         public void RelatedContractsAreLinkedBothWaysAndUnlinkedTogether()
         {
             string master = Create(Contract("Master agreement"));
@@ -311,6 +324,20 @@ namespace Cyvivik.eContracts365.Tests
 
             Func<string, string> access = userID => manager.GetContractsByPermission(account, userID, new[] { Read(id) }).Select(c => c.Permission).SingleOrDefault();
             Assert.Equal(new[] { "Manage", "Manage", "Contribute", "View", "Manage", null }, new[] { olga, cy, alan, rita, gus, al }.Select(access));
+        }
+
+        [Fact]
+        public void ReadWriteUsersAndTheProjectManagerGetContributeAccess()
+        {
+            foreach (string name in new[] { "Alan", "Pam" })
+                storage.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = storage.GenerateRowKey(), UserName = name, O365EmailID = name.ToLower() + "@contoso.test", UserType = "Business User" }, false);
+            var record = Contract("Office lease");
+            record.Add("BusinessAreaPath", "Sales");
+            record.Add("ReadWritePermissions", "Alan");
+            record.Add("ProjectManager", "Pam");
+            string id = Create(record);
+
+            Assert.Equal(new[] { "alan@contoso.test", "pam@contoso.test" }, manager.GetUserEmail(account, id).Contribute.Split(';').OrderBy(e => e));
         }
 
         [Fact]
