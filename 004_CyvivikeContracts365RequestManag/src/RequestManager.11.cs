@@ -160,7 +160,7 @@ namespace Cyvivik.eContracts365.RequestManager
                             // whitespace or attributes, with children in the order FieldName,
                             // FieldDisplayName, FieldType. The FieldName in the pattern is
                             // HTML-encoded to match the escaped text built above.
-                            WorkFlowReq = WorkFlowReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestField.FieldName) + "</FieldName><FieldDisplayName>" + FieldDisplayName + "</FieldDisplayName><FieldType>" + FieldType + "</FieldType></Field>",
+                            WorkFlowReq = WorkFlowReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestField.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(FieldType) + "</FieldType></Field>",
                                    "<Field><FieldName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldType) + "</FieldType></Field>");
                             // Reverses the HtmlEncode applied before parsing, so the stored
                             // configuration goes back to its unescaped form.
@@ -191,7 +191,7 @@ namespace Cyvivik.eContracts365.RequestManager
                         if (ReportFieldElement != null && ReportFieldElement.Count() > 0)
                         {
 
-                            ReportReq = ReportReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestField.FieldName) + "</FieldName><FieldDisplayName>" + FieldDisplayName + "</FieldDisplayName><FieldType>" + FieldType + "</FieldType></Field>",
+                            ReportReq = ReportReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestField.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(FieldType) + "</FieldType></Field>",
                                     "<Field><FieldName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldType) + "</FieldType></Field>");
                             ReportReq = HttpUtility.HtmlDecode(ReportReq);
                             GlobalFields.ReportRequestFields = ReportReq;
@@ -252,8 +252,10 @@ namespace Cyvivik.eContracts365.RequestManager
                         WorkFlowReqDoc = XDocument.Parse(WorkFlowReq);
                         IEnumerable<XElement> WorkFlowFieldElement = WorkFlowReqDoc.Descendants("Field").Where(x =>
                             x.Element("FieldName").Value.Trim().ToLower() == requestFieldsEntity.FieldName.Trim().ToLower());
+                        string StoredFieldName = requestFieldsEntity.FieldName;
                         foreach (XElement item in WorkFlowFieldElement)
                         {
+                            StoredFieldName = item.Element("FieldName").Value;
                             FieldDisplayName = item.Element("FieldDisplayName").Value;
                             FieldType = item.Element("FieldType").Value;
                         }
@@ -262,7 +264,7 @@ namespace Cyvivik.eContracts365.RequestManager
 
                             // The matching Field is replaced by an empty string, which drops it
                             // from the workflow configuration.
-                            WorkFlowReq = WorkFlowReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + FieldDisplayName + "</FieldDisplayName><FieldType>" + FieldType + "</FieldType></Field>",
+                            WorkFlowReq = WorkFlowReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(StoredFieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(FieldType) + "</FieldType></Field>",
                                    "");
                             WorkFlowReq = HttpUtility.HtmlDecode(WorkFlowReq);
                             GlobalFields.WorkFlowRequestFields = WorkFlowReq;
@@ -292,7 +294,7 @@ namespace Cyvivik.eContracts365.RequestManager
                         {
                             // The matching Field is likewise removed from the report
                             // configuration.
-                            ReportReq = ReportReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + FieldDisplayName + "</FieldDisplayName><FieldType>" + FieldType + "</FieldType></Field>",
+                            ReportReq = ReportReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(FieldType) + "</FieldType></Field>",
                                     "");
                             ReportReq = HttpUtility.HtmlDecode(ReportReq);
                             GlobalFields.ReportRequestFields = ReportReq;
@@ -469,6 +471,13 @@ namespace Cyvivik.eContracts365.RequestManager
                     System.IO.StringReader sr = new StringReader(requestTypeDetails.Metadata);
                     DataSet dsRequestTypeMetadata = new DataSet();
                     dsRequestTypeMetadata.ReadXml(sr);
+                    if (dsRequestTypeMetadata.Tables.Count == 0)
+                    {
+                        dsRequestTypeMetadata.DataSetName = "RequestTypeMetadata";
+                        DataTable dtEmptyMetadata = dsRequestTypeMetadata.Tables.Add("Metadata");
+                        foreach (string columnName in new string[] { "FieldName", "FieldType", "ChoiceValues", "Description", "FieldGroup", "FieldHelp", "HelpText", "Required", "FieldDisplayName" })
+                            dtEmptyMetadata.Columns.Add(columnName, typeof(string));
+                    }
                     // The first table holds the Metadata rows. Each child element becomes a
                     // column.
                     DataTable dtRetentionMeatdata = dsRequestTypeMetadata.Tables[0];
@@ -512,7 +521,7 @@ namespace Cyvivik.eContracts365.RequestManager
                     {
                         dtRetentionMeatdata.Columns.Add("ShowInCreateForm", typeof(string));
                     }
-                    else if (!dtRetentionMeatdata.Columns.Contains("ShowInEditForm"))
+                    if (!dtRetentionMeatdata.Columns.Contains("ShowInEditForm"))
                     {
                         dtRetentionMeatdata.Columns.Add("ShowInEditForm", typeof(string));
                     }
