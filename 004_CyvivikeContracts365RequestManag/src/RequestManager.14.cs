@@ -43,7 +43,7 @@ namespace Cyvivik.eContracts365.RequestManager
                 // dictionary is returned.
                 if (rq != null)
                 {
-                    string[] ReqDocArr = rq.DocumentTemplate.Split(';');
+                    string[] ReqDocArr = rq.DocumentTemplate.TrimStart(';').TrimEnd(';').Replace("; ", ";").Split(';').Where(RDA => (!string.IsNullOrEmpty(RDA))).Distinct().ToArray();
                     string[] ReqDocArrStg = requestDocList.Select(d => d.TemplateName).ToArray();
                     // Leading and trailing ';' are removed and "; " is normalised to ";" so "A;
                     // B;" yields {"A","B"}. Empty entries are dropped below, so ";;" adds nothing.
@@ -54,9 +54,8 @@ namespace Cyvivik.eContracts365.RequestManager
                     // Set difference: configured types not present on any uploaded document. For
                     // configured {"NDA","SOW"} and uploaded {"NDA"}, this leaves {"SOW"}.
                     requestDocTypeList = ReqDocTypeArr.Except(requestDocTypeList).ToArray();
-                    // Unlike document types, templates are split without trimming, so an empty
-                    // configured template string yields {""}, and "" only drops out if some
-                    // document has an empty TemplateName.
+                    // Templates are split and cleaned like document types, so an empty
+                    // configured template string yields no entries.
                     ReqDocArrStg = ReqDocArr.Except(ReqDocArrStg).ToArray();
                     if (ReqDocArrStg.Length != 0)
                     {
@@ -74,8 +73,8 @@ namespace Cyvivik.eContracts365.RequestManager
                         }
                         else
                         {
-                            // Reached when the configured template list is empty but the
-                            // difference still holds an empty entry.
+                            // Kept for a configured template list that is empty; empty entries
+                            // are already dropped from the configured list above.
                             test = "No item found.";
                         }
 
