@@ -290,7 +290,7 @@ namespace Cyvivik.eContracts365.RequestManager
             {
                 companyprofile = companyprofile.Trim();
                 objRequests = GetRequests(accountID);
-                objRequests = objRequests.Where(c =>  c.CompanyProfile.Split(';').Where(x => !String.IsNullOrEmpty(x)).Select(x =>  x).Any(x => x.Trim().Equals(companyprofile)));
+                objRequests = objRequests.Where(c => c.CompanyProfile != null && c.CompanyProfile.Split(';').Where(x => !String.IsNullOrEmpty(x)).Select(x =>  x).Any(x => x.Trim().Equals(companyprofile)));
                 
             }
             catch (Exception ex)
