@@ -58,6 +58,8 @@ namespace Cyvivik.eContracts365.RequestManager
                         // An entry with no colon yields the same text for the column and the
                         // value.
                         string strTableColumn = temp.Split(':').First();
+                        if (!strTableColumn.All(c => char.IsLetterOrDigit(c) || c == '_'))
+                            continue;
                         var arrCustomQueryValues = temp.Split(':').Last().Split(',');
                         foreach (var tmpValue in arrCustomQueryValues)
                         {
@@ -74,12 +76,12 @@ namespace Cyvivik.eContracts365.RequestManager
                             }
                         }
                         // If every value in an entry is empty, tempFilter stays empty and that
-                        // empty string is still combined into the filter.
+                        // entry is left out of the filter.
                         if (string.IsNullOrEmpty(combinedFilter))
                         {
                             combinedFilter = tempFilter;
                         }
-                        else
+                        else if (!string.IsNullOrEmpty(tempFilter))
                         {
                             combinedFilter = TableQuery.CombineFilters(combinedFilter, TableOperators.And, tempFilter);
                         }
@@ -89,7 +91,7 @@ namespace Cyvivik.eContracts365.RequestManager
                     }
                     // The partition, recycle-bin and business-area conditions are always ANDed in
                     // front of the custom groups.
-                    combinedFilter = TableQuery.CombineFilters(accountIDFilter, TableOperators.And, combinedFilter);
+                    combinedFilter = string.IsNullOrEmpty(combinedFilter) ? accountIDFilter : TableQuery.CombineFilters(accountIDFilter, TableOperators.And, combinedFilter);
                 }
                 else
                 {
@@ -107,14 +109,14 @@ namespace Cyvivik.eContracts365.RequestManager
                 if (!string.IsNullOrEmpty(searchKeyword))
                 {
                     // The keyword match ignores case and is done in memory after the fetch. A null
-                    // in any of the searched fields throws when the sequence is enumerated.
+                    // in any of the searched fields is treated as empty text.
                     obj = from u in obj
-                          where u.RequestTitle.ToLower().Contains(searchKeyword.ToLower()) ||
-                          u.Description.ToLower().Contains(searchKeyword.ToLower()) ||
-                          u.RequestType.ToLower().Contains(searchKeyword.ToLower()) ||
-                          u.ContractArea.ToLower().Contains(searchKeyword.ToLower()) ||
-                          u.Status.ToLower().Contains(searchKeyword.ToLower()) ||
-                          u.ContractArea.ToLower().Contains(searchKeyword.ToLower()) 
+                          where (u.RequestTitle ?? string.Empty).ToLower().Contains(searchKeyword.ToLower()) ||
+                          (u.Description ?? string.Empty).ToLower().Contains(searchKeyword.ToLower()) ||
+                          (u.RequestType ?? string.Empty).ToLower().Contains(searchKeyword.ToLower()) ||
+                          (u.ContractArea ?? string.Empty).ToLower().Contains(searchKeyword.ToLower()) ||
+                          (u.Status ?? string.Empty).ToLower().Contains(searchKeyword.ToLower()) ||
+                          (u.ContractArea ?? string.Empty).ToLower().Contains(searchKeyword.ToLower()) 
                           select u;
                 }
                 #endregion
