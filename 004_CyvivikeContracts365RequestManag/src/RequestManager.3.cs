@@ -165,10 +165,10 @@ namespace Cyvivik.eContracts365.RequestManager
                                     else if (value == "Overdue / Expired")
                                     {
 
-                                        // As in the first-value branch, this replaces the
-                                        // conditions already OR'ed for this key instead of adding
-                                        // to them.
-                                        query = TableQuery.GenerateFilterCondition("Status", QueryComparisons.Equal, "Expired");
+                                        // The expired status condition is OR'ed onto the
+                                        // conditions already built for this key.
+                                        query = TableQuery.CombineFilters(query, TableOperators.Or,
+                                            TableQuery.GenerateFilterCondition("Status", QueryComparisons.Equal, "Expired"));
                                     }
                                     else
                                     {
@@ -224,9 +224,8 @@ namespace Cyvivik.eContracts365.RequestManager
                 // Apply the filter based on selected tabs on request page.
                 if (viewName == "In Recycle Bin")
                 {
-                    // The recycle bin view keeps both binned and live non-draft requests here; its
-                    // participation filter below does not check InRecycleBin either.
-                    Tablerequest = Tablerequest.Where(request => request.IsDraft != "Yes");
+                    // The recycle bin view keeps only binned non-draft requests here.
+                    Tablerequest = Tablerequest.Where(request => request.InRecycleBin == "Yes" && request.IsDraft != "Yes");
                 }
                 else if (viewName != "Draft")
                 {
@@ -562,6 +561,8 @@ namespace Cyvivik.eContracts365.RequestManager
                     // example "RequestTitle DESC".
                     Tablerequest = OrderByHelper.OrderBy(Tablerequest.ToList(), sortbyfield + " " + orderby.ToUpper());
                 }
+
+                Tablerequest = Tablerequest.ToList();
             }
             catch (Exception ex)
             {
