@@ -184,9 +184,10 @@ namespace Cyvivik.eContracts365.RequestManager
                     else
                     {
                         // Without a ContractCurrency key, both currency fields default to the base
-                        // currency, but BaseContractValue is not set on this path.
+                        // currency, and the value is copied unconverted as BaseContractValue.
                         if (requestRecord.ContainsKey("ContractCurrency")) requestRecord["ContractCurrency"].StringValue = baseCurrency.Abbreviation; else requestRecord.Add("ContractCurrency", baseCurrency.Abbreviation);
                         if (requestRecord.ContainsKey("BaseContractValueCurrency")) requestRecord["BaseContractValueCurrency"].StringValue = baseCurrency.Abbreviation; else requestRecord.Add("BaseContractValueCurrency", baseCurrency.Abbreviation);
+                        if (requestRecord.ContainsKey("BaseContractValue")) requestRecord["BaseContractValue"].DoubleValue = Convert.ToDouble(requestRecord["ContractValue"].DoubleValue); else requestRecord.Add("BaseContractValue", Convert.ToDouble(requestRecord["ContractValue"].DoubleValue));
                     }
                 }
 
@@ -404,7 +405,7 @@ namespace Cyvivik.eContracts365.RequestManager
         }
 
         /// <summary>
-        /// Dynamic-record version of the update. It returns true even when an exception was caught
+        /// Dynamic-record version of the update. It returns false when an exception was caught
         /// and logged.
         /// </summary>
         public bool UpdateRequest(string accountID, string requestID, IRequestEntity requestRecord)
@@ -493,6 +494,7 @@ namespace Cyvivik.eContracts365.RequestManager
                     this.objErrorLog = new eContracts365ErrorLog();
                 }
                 this.objErrorLog.LogError(ex, "RequestManager : UpdateRequest", accountID, LogPriority.HIGH.ToString(), ModuleType.RequestManager.ToString(), LogType.TEXT.ToString(), requestID);
+                Result = false;
             }
 
 
