@@ -208,10 +208,9 @@ namespace Cyvivik.eContracts365.RequestManager
                 requestEntity = table.ExecuteQuery(query1).ToList().OrderByDescending(a => a.Timestamp).Where(request => request.InRecycleBin != "Yes" && request.IsDraft != "Yes");
                 // Matching is a case-insensitive substring test on the user name, so a short name
                 // also matches longer names that contain it. A null AssignedTo, CreatedBy,
-                // Approvers or Reviewers throws and ends in the catch, which returns the partial
-                // sequence unevaluated.
-                requestEntity = requestEntity.Where(u => u.AssignedTo.ToLower().Contains(userName.ToLower()) || u.CreatedBy.ToLower().Contains(userName.ToLower()) ||
-                    u.Approvers.ToLower().Contains(userName.ToLower()) || u.Reviewers.ToLower().Contains(userName.ToLower()));
+                // Approvers or Reviewers is treated as empty.
+                requestEntity = requestEntity.Where(u => (u.AssignedTo ?? "").ToLower().Contains(userName.ToLower()) || (u.CreatedBy ?? "").ToLower().Contains(userName.ToLower()) ||
+                    (u.Approvers ?? "").ToLower().Contains(userName.ToLower()) || (u.Reviewers ?? "").ToLower().Contains(userName.ToLower()));
                 // Zero means no limit. The limit applies before the permission filter, so fewer
                 // than noOfItem requests can come back.
                 if (noOfItem != 0)
@@ -230,6 +229,7 @@ namespace Cyvivik.eContracts365.RequestManager
                 }
                 objErrorLog.LogError(ex, "RequestManager : GetMyRequests", accountID,
                     LogPriority.P2.ToString(), ModuleType.Requests.ToString(), LogType.Exception.ToString(), businessAreaPath, userID, userName, Convert.ToString(noOfItem));
+                requestEntity = null;
             }
 
             return requestEntity;
@@ -280,6 +280,7 @@ namespace Cyvivik.eContracts365.RequestManager
                 }
                 objErrorLog.LogError(ex, "RequestManager : GetMyRequestsByBusinessArea", accountID,
                     LogPriority.P2.ToString(), ModuleType.Requests.ToString(), LogType.Exception.ToString(), businessArea);
+                entity = null;
             }
 
             return entity;
