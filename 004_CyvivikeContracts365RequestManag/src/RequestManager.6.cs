@@ -207,13 +207,12 @@ namespace Cyvivik.eContracts365.RequestManager
                                       && request.IsDraft != "Yes");
                 // The user check is a case-insensitive substring match, so a short name also
                 // matches longer names that contain it; for example, "ann" matches "joanne". A
-                // null AssignedTo, CreatedBy, Approvers or Reviewers throws when the sequence is
-                // enumerated, and that is usually after this method has returned, so the catch
-                // block does not log it.
-                RequestList = RequestList.Where(u => u.AssignedTo.ToLower().Contains(userName.ToLower())
-                                                        || u.CreatedBy.ToLower().Contains(userName.ToLower())
-                                                        || u.Approvers.ToLower().Contains(userName.ToLower())
-                                                        || u.Reviewers.ToLower().Contains(userName.ToLower()));
+                // null AssignedTo, CreatedBy, Approvers or Reviewers counts as no match, and a
+                // null userName matches nothing.
+                RequestList = RequestList.Where(u => userName != null && ((u.AssignedTo ?? "").ToLower().Contains(userName.ToLower())
+                                                        || (u.CreatedBy ?? "").ToLower().Contains(userName.ToLower())
+                                                        || (u.Approvers ?? "").ToLower().Contains(userName.ToLower())
+                                                        || (u.Reviewers ?? "").ToLower().Contains(userName.ToLower())));
 
                 // A permission filter is applied only when a userID is given; otherwise the name
                 // match alone decides what is returned.
