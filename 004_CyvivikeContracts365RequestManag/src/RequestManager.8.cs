@@ -417,11 +417,11 @@ namespace Cyvivik.eContracts365.RequestManager
                 // The query only narrows by account. The recycle bin, draft and counterparty
                 // conditions below run in memory over every request of the account.
                 lstReqEntity = requestTable.ExecuteQuery(queryStatus);
-                // These filters run lazily, when the caller enumerates the result, so a row with a
-                // null Counterparty throws there, outside this try. Counterparty is matched as a
-                // substring and is case sensitive.
+                // These filters run lazily, when the caller enumerates the result. A row with a
+                // null Counterparty, or a null counterparty argument, matches nothing.
+                // Counterparty is matched as a substring and is case sensitive.
                 lstReqEntity = lstReqEntity.Where(req => req.InRecycleBin != "Yes" && req.IsDraft != "Yes"
-                    && req.Counterparty.Contains(counterparty));
+                    && req.Counterparty != null && counterparty != null && req.Counterparty.Contains(counterparty));
 
                 //Get Requests that are accessible to the user and create a list
                 if (!String.IsNullOrEmpty(userID))
