@@ -243,11 +243,11 @@ namespace Cyvivik.eContracts365.RequestManager
 				// Add the Message to Q
 				string strMsg = string.Empty;
 				strMsg += "<Message>";
-				strMsg += "<TenantID>" + accountID + "</TenantID>";
+				strMsg += "<TenantID>" + System.Security.SecurityElement.Escape(accountID) + "</TenantID>";
 				// The old name comes from the row fetched before the merge, which lets consumers
 				// of the message match records that still carry the previous name.
-				strMsg += "<OldRequestType>" + objRequestType.RequestType + "</OldRequestType>";
-				strMsg += "<NewRequestType>" + requestType.RequestType + "</NewRequestType>";
+				strMsg += "<OldRequestType>" + System.Security.SecurityElement.Escape(objRequestType.RequestType) + "</OldRequestType>";
+				strMsg += "<NewRequestType>" + System.Security.SecurityElement.Escape(requestType.RequestType) + "</NewRequestType>";
 				strMsg += "<RelationalData>RequestType</RelationalData>";
 				strMsg += "<Operation>Update</Operation>";
 				strMsg += "</Message>";
