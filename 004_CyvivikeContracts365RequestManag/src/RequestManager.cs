@@ -190,28 +190,28 @@ namespace Cyvivik.eContracts365.RequestManager
                     {
                         
                         userName = user.UserName;
-                        // Splitting a field with no ';' gives one item. An empty field gives [""],
-                        // which only matches a request whose BusinessAreaPath is also empty. A
+                        // Splitting a field with no ';' gives one item. Empty items are dropped,
+                        // so an empty field gives no items. A
                         // null field throws.
-                        var businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).ToArray(); //All users have Manage permission in business area
-                        var businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).ToArray();
-                        var businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).ToArray();
+                        var businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray(); //All users have Manage permission in business area
+                        var businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+                        var businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
 
-                        // Narrow to requests this user has any link to. Contains is a substring
-                        // test on the name fields, so the name "Ann" also matches "Anna". Business
+                        // Narrow to requests this user has any link to. Name fields are split on
+                        // ';' and each name is matched exactly. Business
                         // areas use an exact Equals against BusinessAreaPath. Any null field here
                         // throws and ends up in the catch below.
-                        requests = requests.Where(d => d.CreatedBy.Contains(userName) ||
-                                                d.AssignedTo.Contains(userName) ||
-                                                d.RequestCollaborators.Contains(userName)
-                                                || d.Requestor.Contains(userName)
-                                                || d.ContractAreaAdministrators.Contains(userName)
-                                                || d.BusinessAreaOwners.Contains(userName)
+                        requests = requests.Where(d => IsUserListed(d.CreatedBy, userName) ||
+                                                IsUserListed(d.AssignedTo, userName) ||
+                                                IsUserListed(d.RequestCollaborators, userName)
+                                                || IsUserListed(d.Requestor, userName)
+                                                || IsUserListed(d.ContractAreaAdministrators, userName)
+                                                || IsUserListed(d.BusinessAreaOwners, userName)
                                                 || businessArea.Any(val => d.BusinessAreaPath.Equals(val))
                                                 //Approvers
-                                                || d.Approvers.Contains(userName)
+                                                || IsUserListed(d.Approvers, userName)
                                                 //Reviewers
-                                                || d.Reviewers.Contains(userName)
+                                                || IsUserListed(d.Reviewers, userName)
                                                 || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val))
                                                 || businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val))
                                                 ).ToList();
@@ -219,9 +219,9 @@ namespace Cyvivik.eContracts365.RequestManager
                         // View rules keeps Manage. Changing the order of these three steps changes
                         // which permission a request ends up with.
                         var requestManage = requests
-                                                .Where(d => d.CreatedBy.Contains(userName) ||
-                                                d.AssignedTo.Contains(userName)
-                                                || d.ContractAreaAdministrators.Contains(userName)
+                                                .Where(d => IsUserListed(d.CreatedBy, userName) ||
+                                                IsUserListed(d.AssignedTo, userName)
+                                                || IsUserListed(d.ContractAreaAdministrators, userName)
                                                 || businessArea.Any(val => d.BusinessAreaPath.Equals(val))
                                                 ).ToList();
                         requestManage.ForEach(d => d.Permission = "Manage");
@@ -242,12 +242,12 @@ namespace Cyvivik.eContracts365.RequestManager
                             
                             // Requestor and RequestCollaborators count as Contribute here.
                             // Business area owners also get Contribute, not Manage.
-                            var requestContribute = requests.Where(d => d.Approvers.Contains(userName) ||
-                                                    d.Reviewers.Contains(userName) ||
-                                                    d.RequestCollaborators.Contains(userName) ||
-                                                    d.Requestor.Contains(userName) ||
+                            var requestContribute = requests.Where(d => IsUserListed(d.Approvers, userName) ||
+                                                    IsUserListed(d.Reviewers, userName) ||
+                                                    IsUserListed(d.RequestCollaborators, userName) ||
+                                                    IsUserListed(d.Requestor, userName) ||
                                                     businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) //Same as Contribtue
-                                                    || d.BusinessAreaOwners.Contains(userName)
+                                                    || IsUserListed(d.BusinessAreaOwners, userName)
                                                     ).ToList();
                             requestContribute.ForEach(d => d.Permission = "Contribute");
                             if (requestContribute.Count > 0)
@@ -388,6 +388,11 @@ namespace Cyvivik.eContracts365.RequestManager
                 objErrorLog.LogError(ex, "RequestManager : GetRequestsByPermission", accountID, LogPriority.High.ToString(), ModuleType.RequestManager.ToString(), LogType.Exception.ToString(), userID, "");
             }
             return requests;
+        }
+
+        private static bool IsUserListed(string names, string userName)
+        {
+            return names.Split(';').Select(x => x.Trim()).Contains(userName);
         }
     }
 }
