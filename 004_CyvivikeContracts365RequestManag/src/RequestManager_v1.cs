@@ -19,16 +19,16 @@ namespace Cyvivik.eContracts365.RequestManager
         /// <summary>
         /// Filters a tenant's requests in this order: business area, saved filters, keyword, view,
         /// user permissions, then sort. Each step narrows the result of the one before. Any
-        /// exception is logged and swallowed. The caller then gets the list as far as it had been
-        /// narrowed, or null if GetRequests itself failed, never an exception.
+        /// exception is logged and swallowed. The caller then gets an empty list, never a partly
+        /// narrowed one and never an exception; a failing sort leaves the narrowed list unsorted.
         /// </summary>
         public IEnumerable<RequestEntity> GetFilteredRecords(string accountID, string businessAreaPath, string userID, string userName, string searchKeyword, string customQuery, string sortBy, string orderBy, string viewname)
         {
 
-            // Most steps only build deferred LINQ queries. An exception raised while they run can
-            // therefore surface in the caller's enumeration, outside this catch. The sort step
-            // materialises with ToList, so errors up to that point are caught here.
+            // Most steps only build deferred LINQ queries. The list is materialised with ToList
+            // before the sort step, so errors up to that point are caught here.
             IEnumerable<RequestEntity> objRequestList = null;
+            IEnumerable<RequestEntity> objFilteredList = Enumerable.Empty<RequestEntity>();
             try
             {
                 objRequestList = GetRequests(accountID);
@@ -314,6 +314,7 @@ namespace Cyvivik.eContracts365.RequestManager
                 #endregion
 
                 #region Column Sorting
+                objFilteredList = objRequestList = objRequestList.ToList();
                 if (!string.IsNullOrEmpty(sortBy))
                 {
                     // Direction defaults to ascending. Only ASC, DESC, ASCENDING or DESCENDING, in
@@ -341,6 +342,7 @@ namespace Cyvivik.eContracts365.RequestManager
                     objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "RequestManager : GetFilteredRecords", accountID, LogPriority.High.ToString(), ModuleType.RequestManager.ToString(), LogType.Trace.ToString(), new[] { businessAreaPath, userID, searchKeyword, customQuery, sortBy, orderBy });
+                objRequestList = objFilteredList;
             }
             return objRequestList;
         }
