@@ -264,7 +264,7 @@ namespace Cyvivik.eContracts365.StorageHandler
                         {
                             System.IO.File.Create(filepath).Dispose();
                         }
-                    blockBlob.DownloadToFile(filepath, System.IO.FileMode.OpenOrCreate);
+                    blockBlob.DownloadToFile(filepath, System.IO.FileMode.Create);
                 }
             }
             catch (StorageException ex)
