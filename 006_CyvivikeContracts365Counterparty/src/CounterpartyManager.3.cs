@@ -90,9 +90,16 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                 // for the second record, primary key and related primary keys will be swapped.
                 string thisRowKey = relatedCounterpartyEntity.RowKey;
                 // The caller's entity is modified in place: after this call it holds the mirrored
-                // row's keys and relationship type, not the values that were passed in.
+                // row's keys, IDs, titles and relationship types, not the values that were passed in.
                 relatedCounterpartyEntity.RowKey = relatedCounterpartyEntity.RelatedRowKey;
                 relatedCounterpartyEntity.RelatedRowKey = thisRowKey;
+                string thisCounterpartyID = relatedCounterpartyEntity.CounterpartyID;
+                string thisCounterpartyTitle = relatedCounterpartyEntity.CounterpartyTitle;
+                string thisRelationshipType = relatedCounterpartyEntity.RelationshipType;
+                relatedCounterpartyEntity.CounterpartyID = relatedCounterpartyEntity.RelatedCounterpartyID;
+                relatedCounterpartyEntity.CounterpartyTitle = relatedCounterpartyEntity.RelatedCounterpartyTitle;
+                relatedCounterpartyEntity.RelatedCounterpartyID = thisCounterpartyID;
+                relatedCounterpartyEntity.RelatedCounterpartyTitle = thisCounterpartyTitle;
 
                 // Each known type maps to its counterpart (for example Parent on one row becomes
                 // Subsidiary on the other). Any type not listed here passes through unchanged, so
@@ -125,6 +132,8 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                         break;                    
                 }
                 
+                relatedCounterpartyEntity.RelatedRelationshipType = thisRelationshipType;
+
                 // This second merge runs only after the first has succeeded. If it throws, the
                 // first row keeps its new values while its mirror keeps the old ones, and false is
                 // returned.
