@@ -198,9 +198,10 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                     objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "CounterpartyManager : CreateCounterparty", accountID, LogPriority.Critical.ToString(), ModuleType.Admin.ToString(), LogType.Error.ToString(), new string[] { });
+                counterpartyId = "";
             }
-            // Stays an empty string when the record cannot be prepared, so callers can test for an
-            // empty identifier.
+            // Stays an empty string when the record cannot be prepared or stored, so callers can
+            // test for an empty identifier.
             return counterpartyId;
         }
 
