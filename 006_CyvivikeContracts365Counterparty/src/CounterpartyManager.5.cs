@@ -140,7 +140,8 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                 }
                 // Rules are OR-ed together, so a record is kept if it satisfies any one applied
                 // filter.
-                counterparty = counterparty.AsQueryable().Where(predicate);
+                if (predicate.IsStarted)
+                    counterparty = counterparty.AsQueryable().Where(predicate);
                 newResult = counterparty.Select(c => new CounterpartyEntity
                 {
                     RowKey = c.RowKey,
