@@ -238,9 +238,9 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                     // and status. The Where is deferred and runs only when the caller enumerates
                     // the result, which is outside this try block.
                     counterpartyList = counterpartyList.Where(u => (u.CounterpartyName.ToLower().Contains(searchKeyword.ToLower())
-                        || u.CounterpartyType.ToLower().Contains(searchKeyword.ToLower())
-                        || u.Country.ToLower().Contains(searchKeyword.ToLower())
-                        || u.Status.ToLower().Contains(searchKeyword.ToLower())));
+                        || (u.CounterpartyType ?? string.Empty).ToLower().Contains(searchKeyword.ToLower())
+                        || (u.Country ?? string.Empty).ToLower().Contains(searchKeyword.ToLower())
+                        || (u.Status ?? string.Empty).ToLower().Contains(searchKeyword.ToLower())));
                 }
 
                 // Checking if Sorting is present
