@@ -813,6 +813,7 @@ namespace Cyvivik.eContracts365.AccountManager
                     objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(ex, "AccountManager : ValidateMailAppUser", "", LogPriority.Critical.ToString(), ModuleType.Account.ToString(), LogType.ExceptionLog.ToString(), o365EmailID);
+                user = null;
             }
             return user;
         }
