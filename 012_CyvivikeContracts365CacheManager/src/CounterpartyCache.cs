@@ -18,12 +18,14 @@ namespace Cyvivik.eContracts365.CacheManager
     {
         private TableStorageHandler objTableStorage = new TableStorageHandler();
         private eContracts365ErrorLog objErrorLog = new eContracts365ErrorLog();
+        private static readonly object objUpdateLock = new object();
 
         public bool UpdateCounterpartyCache(string accountID, string conid)
         {
             bool blUpdateCache = false;
             IEnumerable<CounterpartyEntity> lstCounterpartyEntity = null;
             
+            lock (objUpdateLock)
             try
             {
                 ObjectCache OCache = null;
@@ -310,13 +312,13 @@ namespace Cyvivik.eContracts365.CacheManager
                 if (HttpContext.Current != null)
                     OCache = MemoryCache.Default;
 
-                // These keys have no timestamp suffix, while the other methods store keys as
-                // "Counterparty_{accountID}_{stamp}". Removal happens only when both keys are
-                // present.
-                if (OCache != null && OCache["Counterparty_" + accountID] != null && OCache["ICounterparty_" + accountID] != null)
+                // Keys are stored as "Counterparty_{accountID}_{stamp}" and
+                // "ICounterparty_{accountID}_{stamp}". Every stamped version of both is removed.
+                if (OCache != null)
                 {
-                    OCache.Remove("Counterparty_" + accountID);
-                    OCache.Remove("ICounterparty_" + accountID);
+                    List<string> lstKeys = (from ck in OCache where ck.Key.StartsWith("Counterparty_" + accountID + "_") || ck.Key.StartsWith("ICounterparty_" + accountID + "_") select ck.Key).ToList();
+                    foreach (string strKey in lstKeys)
+                        OCache.Remove(strKey);
                 }
             }
             catch (Exception ex)
