@@ -284,8 +284,10 @@ namespace Cyvivik.eContracts365.RequestManager
                         ReportReqDoc = XDocument.Parse(ReportReq);
                         IEnumerable<XElement> ReportFieldElement = ReportReqDoc.Descendants("Field").Where(x =>
                             x.Element("FieldName").Value.Trim().ToLower() == requestFieldsEntity.FieldName.Trim().ToLower());
+                        string StoredFieldName = requestFieldsEntity.FieldName;
                         foreach (XElement item in ReportFieldElement)
                         {
+                            StoredFieldName = item.Element("FieldName").Value;
                             FieldDisplayName = item.Element("FieldDisplayName").Value;
                             FieldType = item.Element("FieldType").Value;
 
@@ -294,7 +296,7 @@ namespace Cyvivik.eContracts365.RequestManager
                         {
                             // The matching Field is likewise removed from the report
                             // configuration.
-                            ReportReq = ReportReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(requestFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(FieldType) + "</FieldType></Field>",
+                            ReportReq = ReportReq.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(StoredFieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(FieldType) + "</FieldType></Field>",
                                     "");
                             ReportReq = HttpUtility.HtmlDecode(ReportReq);
                             GlobalFields.ReportRequestFields = ReportReq;
