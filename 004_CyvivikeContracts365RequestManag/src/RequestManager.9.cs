@@ -300,7 +300,7 @@ namespace Cyvivik.eContracts365.RequestManager
 				strMsg += "<TenantID>" + accountID + "</TenantID>";
 				// The message carries the name rather than the id, because consumers relate other
 				// data to the type by its name.
-				strMsg += "<RequestType>" + objRequestType.RequestType + "</RequestType>";
+				strMsg += "<RequestType>" + System.Security.SecurityElement.Escape(objRequestType.RequestType) + "</RequestType>";
 				strMsg += "<RelationalData>RequestType</RelationalData>";
 				strMsg += "<Operation>Delete</Operation>";
 				strMsg += "</Message>";
