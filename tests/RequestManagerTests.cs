@@ -113,8 +113,9 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(new[] { "Beta lease", "Alpha lease" }, manager.GetFilteredRecords(account, "", "", "bea", "LEASE", "Status:New,On Hold", "RequestTitle", "desc", "All").Select(r => r.RequestTitle));
             Assert.Equal(new[] { "Delta lease" }, manager.GetFilteredRecords(account, "", "", "bea", "", "", "", "", "In Recycle Bin").Select(r => r.RequestTitle));
             Assert.Equal(new[] { "Epsilon lease" }, manager.GetFilteredRecords(account, "", "", "cy", "", "", "", "", "Draft").Select(r => r.RequestTitle));
-            // A filter or sort on a column the request does not have is refused, not run.
-            Assert.Equal(4, manager.GetFilteredRecords(account, "", "", "bea", "", "Nope:1", "", "", "").Count());
+            // A filter or sort on a column the request does not have is refused, not run: a refused filter
+            // gives no requests rather than the list narrowed so far; a refused sort leaves the list unsorted.
+            Assert.Empty(manager.GetFilteredRecords(account, "", "", "bea", "", "Nope:1", "", "", ""));
             Assert.Equal(2, manager.GetFilteredRecords(account, "", "", "bea", "", "Status:New,On Hold", "Nope", "", "All").Count());
         }
 
@@ -129,6 +130,9 @@ namespace Cyvivik.eContracts365.Tests
             Create(approver);
             Create(Request("Read", areaPath: "Legal"));
             Create(Request("Unrelated", areaPath: "Other"));
+            // Names are matched whole ("Cy" is not "Cyd"), and the user's empty business area matches no request's empty area.
+            Create(Request("Cyd's", createdBy: "Cyd", areaPath: "Other"));
+            Create(Request("No area", areaPath: ""));
             IRequestEntity draft = Request("Draft", draft: "Yes", areaPath: "Other");
             draft.Add("AssignedTo", "Cy");
             Create(draft);
