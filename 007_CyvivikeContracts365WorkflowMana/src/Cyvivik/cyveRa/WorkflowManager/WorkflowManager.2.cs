@@ -370,12 +370,16 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 // One entity is reused for all rules. Each pass overwrites RowKey, RuleID and the
                 // rule fields before the insert.
                 WorkflowRulesEntity objRulesEntity = new WorkflowRulesEntity();
+                WorkflowRulesEntity blankRule = new WorkflowRulesEntity();
                 objRulesEntity.PartitionKey = tenantID;
                 objRulesEntity.WorkflowID = wfrowkey;
                 foreach (WorkflowRule rule in workflowConfiguration.WorkflowRule)
                 {
                     objRulesEntity.RowKey = "Rule" + (rules + 1) + "-" + objTableStorage.GenerateRowKey();
                     objRulesEntity.RuleID = rules + 1;
+                    objRulesEntity.Operator = blankRule.Operator;
+                    objRulesEntity.ConditionInXML = blankRule.ConditionInXML;
+                    objRulesEntity.ConditionInQuery = blankRule.ConditionInQuery;
                     StringWriter SW = new StringWriter();
                     XmlSerializer XS = new XmlSerializer(workflowConfiguration.GetType());
                     if (rule.WorkflowCondition != null)
