@@ -437,7 +437,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
             // these spellings to be filled.
             if (alertText.Contains("{Intiator}"))
             {
-                if (wfEntity.Initiator!=null && wfEntity.Initiator!="")
+                if (wfEntity != null && wfEntity.Initiator!=null && wfEntity.Initiator!="")
                 alertText = alertText.Replace("{Intiator}", EncodePlaceholderValue(wfEntity.Initiator, blIsTitle));
                 else
                     alertText = alertText.Replace("{Intiator}", "[Not Available]");
@@ -451,7 +451,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
             }
             if (alertText.Contains("{WorkflowTitle}"))
             {
-                if (wfEntity.WorkflowTitle != null && wfEntity.WorkflowTitle != "")
+                if (wfEntity != null && wfEntity.WorkflowTitle != null && wfEntity.WorkflowTitle != "")
                     alertText = alertText.Replace("{WorkflowTitle}", EncodePlaceholderValue(wfEntity.WorkflowTitle, blIsTitle));
                 else
                     alertText = alertText.Replace("{WorkflowTitle}", "[Not Available]");
@@ -465,7 +465,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
             }
             if (alertText.Contains("{Reviewers}"))
             {
-                if (wfEntity.Participants!=null && wfEntity.Participants!="")
+                if (wfEntity != null && wfEntity.Participants!=null && wfEntity.Participants!="")
                     alertText = alertText.Replace("{Reviewers}", EncodePlaceholderValue(wfEntity.Participants, blIsTitle));
                 else
                     alertText = alertText.Replace("{Reviewers}", "[Not Available]");
@@ -489,7 +489,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
             }
             if (alertText.Contains("{Approvers}"))
             {
-                if (wfEntity.Participants != null && wfEntity.Participants != "")
+                if (wfEntity != null && wfEntity.Participants != null && wfEntity.Participants != "")
                     alertText = alertText.Replace("{Approvers}", EncodePlaceholderValue(wfEntity.Participants, blIsTitle));
                 else
                     alertText = alertText.Replace("{Approvers}", "[Not Available]");
@@ -537,7 +537,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 // {User} prefers the previous assignee and falls back to the workflow initiator.
                 if (prevAssignTo != "" && prevAssignTo != null)
                     alertText = alertText.Replace("{User}", EncodePlaceholderValue(prevAssignTo, blIsTitle));
-                else if (wfEntity.Initiator != null && wfEntity.Initiator != "")
+                else if (wfEntity != null && wfEntity.Initiator != null && wfEntity.Initiator != "")
                     alertText = alertText.Replace("{User}", EncodePlaceholderValue(wfEntity.Initiator, blIsTitle));
                 else
                     alertText = alertText.Replace("{User}", "[Not Available]");
@@ -565,7 +565,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
             if (blIsTitle)
             {
                 alertText = alertText.Replace("{Task URL}", task.TaskTitle);
-                alertText = alertText.Replace("{Workflow URL}", wfEntity.WorkflowTitle);
+                alertText = alertText.Replace("{Workflow URL}", wfEntity != null ? wfEntity.WorkflowTitle : "[Not Available]");
             }
             else
             {
@@ -574,7 +574,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 // into an href attribute.
                 alertText = alertText.Replace("{Task URL}", HttpUtility.HtmlEncode(spHosturl + "/Activity/TaskDetails?TaskID=" + task.RowKey + "&WorkflowID=" + task.WorkflowID + "&SPHostUrl=" + SPHostUrl));
                 // The workflow link uses the same task page with an empty TaskID.
-                alertText = alertText.Replace("{Workflow URL}", HttpUtility.HtmlEncode(spHosturl + "/Activity/TaskDetails?TaskID=&WorkflowID=" + wfEntity.RowKey + "&SPHostUrl=" + SPHostUrl));
+                alertText = alertText.Replace("{Workflow URL}", HttpUtility.HtmlEncode(spHosturl + "/Activity/TaskDetails?TaskID=&WorkflowID=" + (wfEntity != null ? wfEntity.RowKey : task.WorkflowID) + "&SPHostUrl=" + SPHostUrl));
             }
 
             // Runs last, so newlines in both the template and the substituted values become line
