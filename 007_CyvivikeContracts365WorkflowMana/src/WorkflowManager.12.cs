@@ -592,6 +592,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                     workflowTask.ReassignTaskID = "";
                                     workflowTask.ReassignTaskBy = "";
                                     workflowTask.Comment = "";
+                                    workflowTask.CompletedDate = null; // Reset Complete Date from previous one
                                     workflowTask.TaskType = "General";
                                     workflowTask.UserViewed = "No";
                                     // post + 1 is within range here because the stage-complete
@@ -680,11 +681,12 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                             }
                                             string toEmail = string.Join(";", array.Distinct());
                                             // The person who completed the task is named from the
-                                            // stage list at the finished position.
-                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, toEmail, "", taskUsersArray[post].Trim());
+                                            // stage list at the finished position, or as the
+                                            // history actor when the name was not found there.
+                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, toEmail, "", post >= 0 ? taskUsersArray[post].Trim() : orderUpdatedBy);
                                         }
                                         else if (workflowTask.GetAlertAfterReassign != "No" || workflowTask.Initiator != workflow.Initiator)
-                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, workflow.Initiator, "", taskUsersArray[post].Trim());
+                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, workflow.Initiator, "", post >= 0 ? taskUsersArray[post].Trim() : orderUpdatedBy);
                                     }
                                     workflowTask.DelegatedTaskID = "";
 
