@@ -106,11 +106,10 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     }
                     bool updateContract = false;
                     // Status is changed only when auto update is on and the contract is not
-                    // finalized. PreviousStatus is set to "Approved" whenever that holds, even
-                    // when Status is not "Awaiting Approval" and nothing else changes.
+                    // finalized. PreviousStatus records the old status whenever Status is
+                    // changed.
                     if (workflow.AutoUpdateStatus == "Yes" && contractsEntityCA.IsFinalized != "Yes")
                     {
-                        contractsEntityCA.PreviousStatus = "Approved";
                         if (contractsEntityCA.Status == "Awaiting Approval")
                         {
                             if (resultSet.Count() == 0)
@@ -120,6 +119,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                 // before Status is overwritten on the next line. The status string
                                 // is placed into the onclick handler unescaped.
                                 contractsEntityCA.StatusChangedAlert = "The status of this contract was automatically updated to 'Approved'. [<span class='right-float'><a href='javascript:void(0)' onclick='UndoStatus(\"" + contractsEntityCA.Status + "\")'>Undo</a></span>] [<span class='right-float'><a href='javascript:void(0)' onclick='ManageStatus()'>Manage Status</a></span>] [<span class='right-float'><a href='javascript:void(0)' onclick='CloseStatusChangedAlert()'>Close</a></span>]";
+                                contractsEntityCA.PreviousStatus = contractsEntityCA.Status;
                                 contractsEntityCA.Status = "Approved";
                                 updateContract = true;
                             }
@@ -130,6 +130,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                     // Rejections were tolerated, so the final status comes from
                                     // GetContractStatus using the workflow's ObjectStatus rather
                                     // than a fixed "Approved".
+                                    contractsEntityCA.PreviousStatus = contractsEntityCA.Status;
                                     contractsEntityCA.Status = GetContractStatus(workflow.PartitionKey, contractsEntityCA, workflow.ObjectStatus);
                                     contractsEntityCA.ApprovalWorkflow = "Completed";
                                     updateContract = true;
@@ -196,8 +197,8 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     string previousContractStatus = contractsEntityCA.Status; 
                     IEnumerable<WorkflowTaskEntity> resultSet = GetWorkflowTasks(workflow.PartitionKey, workflow.RowKey, "", "Rejected");
                     // A renewal changes Status only when no task was rejected and the contract is
-                    // not finalized. RenewWorkflow, the renewal dates, the history row and the
-                    // queue message are written regardless of rejections.
+                    // not finalized. RenewWorkflow and the queue message are written regardless
+                    // of rejections; the renewal dates and the history row only without them.
                     if (resultSet.Count() == 0 && contractsEntityCA.IsFinalized != "Yes")
                     {
                         contractsEntityCA.StatusChangedAlert = "The status of this contract was automatically updated to 'Renewed'. [<span class='right-float'><a href='javascript:void(0)' onclick='UndoStatus(\"" + contractsEntityCA.Status + "\")'>Undo</a></span>] [<span class='right-float'><a href='javascript:void(0)' onclick='ManageStatus()'>Manage Status</a></span>] [<span class='right-float'><a href='javascript:void(0)' onclick='CloseStatusChangedAlert()'>Close</a></span>]";
@@ -223,30 +224,36 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         // NextRenewalDate two statements later.
                         RenewedFor = contractsEntityCA.RenewalDate.Value.Date.ToShortDateString() + "-" + contractRenewalEntity.NextRenewalDate.Value.Date.ToShortDateString();
                     }
-                    contractsEntityCA.LastRenewedDate = DateTime.UtcNow;
-                    contractsEntityCA.RenewalDate = contractRenewalEntity.NextRenewalDate;
-                    contractsEntityCA.IsRenewed = "Yes";
-                    contractsEntityCA.Renewable = "Yes";
-                    // The remaining renewal count is decremented only while positive, so it never
-                    // goes below zero. For example, 2 becomes 1, then 0, then stays 0.
-                    if(contractsEntityCA.RenewalRemaining >0) contractsEntityCA.RenewalRemaining = contractsEntityCA.RenewalRemaining -1;
-                    contractsEntityCA.TermEndDate = contractRenewalEntity.EndDate;
+                    if (resultSet.Count() == 0)
+                    {
+                        contractsEntityCA.LastRenewedDate = DateTime.UtcNow;
+                        contractsEntityCA.RenewalDate = contractRenewalEntity.NextRenewalDate;
+                        contractsEntityCA.IsRenewed = "Yes";
+                        contractsEntityCA.Renewable = "Yes";
+                        // The remaining renewal count is decremented only while positive, so it never
+                        // goes below zero. For example, 2 becomes 1, then 0, then stays 0.
+                        if(contractsEntityCA.RenewalRemaining >0) contractsEntityCA.RenewalRemaining = contractsEntityCA.RenewalRemaining -1;
+                        contractsEntityCA.TermEndDate = contractRenewalEntity.EndDate;
+                    }
                     contractsEntityCA.Modified = DateTime.UtcNow;
                     objContractManager.UpdateContract(workflow.PartitionKey, workflow.ObjectID, contractsEntityCA, true);
 
-                    RenewalHistoryEntity objRenewalHistoryEntity = new RenewalHistoryEntity();
-                    objRenewalHistoryEntity.ContractID = contractRenewalEntity.ContractID;
-                    objRenewalHistoryEntity.RenewalType = contractRenewalEntity.RenewalType;
-                    objRenewalHistoryEntity.RenewedFor = RenewedFor;
-                    objRenewalHistoryEntity.RenewedBy = contractRenewalEntity.ModifiedBy;
-                    // ApprovedBy and Notified are left empty. RenewedBy and CreatedBy take whoever
-                    // last modified the renewal settings, not a workflow participant.
-                    objRenewalHistoryEntity.ApprovedBy =  "";
-                    objRenewalHistoryEntity.Status = "Renewed";
-                    objRenewalHistoryEntity.Notified = "";
-                    objRenewalHistoryEntity.CreatedBy = contractRenewalEntity.ModifiedBy;
-                    objRenewalHistoryEntity.ModifiedBy = contractRenewalEntity.ModifiedBy;
-                    objContractManager.UpdateorInsertRenewalHistory(workflow.PartitionKey, objRenewalHistoryEntity);
+                    if (resultSet.Count() == 0)
+                    {
+                        RenewalHistoryEntity objRenewalHistoryEntity = new RenewalHistoryEntity();
+                        objRenewalHistoryEntity.ContractID = contractRenewalEntity.ContractID;
+                        objRenewalHistoryEntity.RenewalType = contractRenewalEntity.RenewalType;
+                        objRenewalHistoryEntity.RenewedFor = RenewedFor;
+                        objRenewalHistoryEntity.RenewedBy = contractRenewalEntity.ModifiedBy;
+                        // ApprovedBy and Notified are left empty. RenewedBy and CreatedBy take whoever
+                        // last modified the renewal settings, not a workflow participant.
+                        objRenewalHistoryEntity.ApprovedBy =  "";
+                        objRenewalHistoryEntity.Status = "Renewed";
+                        objRenewalHistoryEntity.Notified = "";
+                        objRenewalHistoryEntity.CreatedBy = contractRenewalEntity.ModifiedBy;
+                        objRenewalHistoryEntity.ModifiedBy = contractRenewalEntity.ModifiedBy;
+                        objContractManager.UpdateorInsertRenewalHistory(workflow.PartitionKey, objRenewalHistoryEntity);
+                    }
 
                     QueueStorageHandler contractQueueStorageHandler = new QueueStorageHandler("contracts");
                     string contractRenewalObject = "";
