@@ -77,7 +77,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     // and lowercased for case-insensitive matching.
                     arrRelatedContract = objContractsEntity.RelatedContracts.Split(';').Where(x => !string.IsNullOrEmpty(x)).Select(x => x.Trim().ToLower()).ToArray();
 
-                    string[] arrCounterpaerty = objContractsEntity.Counterparty.Split(';');
+                    string[] arrCounterpaerty = (objContractsEntity.Counterparty ?? "").Split(';');
                     // Counterparty names are trimmed, lowercased and de-duplicated, so "Acme;
                     // acme;" yields one lookup.
                     arrCounterpaerty = arrCounterpaerty.Where(n => n.Trim() != "").Select(n => n.Trim().ToLower()).Distinct().ToArray();
