@@ -208,6 +208,8 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                     {
                                                         if (strRuleValue.Contains(valueOfRule))
                                                         { booConditionPassed = true; if (booAndOperator) break; }
+                                                        else if (!booAndOperator)
+                                                        { booConditionPassed = false; break; }
                                                     }
 
                                                     else if (FieldInternalName == "Counterparty")
@@ -218,16 +220,22 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                         // list {"acme","beta"} but "acm" does not.
                                                         if (strCounterparty.Contains(valueOfRule))
                                                         { booConditionPassed = true; if (booAndOperator) break; }
+                                                        else if (!booAndOperator)
+                                                        { booConditionPassed = false; break; }
                                                     }
                                                     else if (FieldInternalName == "RelatedContract")
                                                     {
                                                         if (relatedContracts.Contains(valueOfRule))
                                                         { booConditionPassed = true; if (booAndOperator) break; }
+                                                        else if (!booAndOperator)
+                                                        { booConditionPassed = false; break; }
                                                     }
                                                     else if (FieldInternalName == "CounterpartyType")
                                                     {
                                                         if (objCounterpartyType.Contains(valueOfRule))
                                                         { booConditionPassed = true; if (booAndOperator) break; }
+                                                        else if (!booAndOperator)
+                                                        { booConditionPassed = false; break; }
                                                     }
                                                     else if (strRuleValue == valueOfRule)
                                                     { booConditionPassed = true; if (booAndOperator) break; }
@@ -240,9 +248,9 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                         { booConditionPassed = false; break; }
                                                     }
 
-                                                    // This point is reached when a membership test above
-                                                    // found nothing. The any mode keeps scanning and the
-                                                    // all mode keeps going without marking a failure.
+                                                    // This point is reached after a pass in the all mode,
+                                                    // or when a membership test above found nothing in the
+                                                    // any mode, which keeps scanning.
                                                     if (booConditionPassed && booAndOperator) break;
                                                 }
                                                 else if (rule == "Contains" && strRuleValue.ToLower().Contains(valueOfRule.ToLower()))
@@ -338,13 +346,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                             { booConditionPassed = false; break; }
                                         }
                                     }
-                                    // Also covers a missing contract entity. booConditionPassed
-                                    // stays as it was, so in the all-conditions mode a condition
+                                    // Also covers a missing contract entity, which counts as a
+                                    // miss, so in the all-conditions mode a condition
                                     // that could not be read ends evaluation.
-                                    if (!booConditionPassed)
+                                    if (objContractEntity == null || !booConditionPassed)
                                     {
                                         if (!booAndOperator)
-                                            break;
+                                        { booConditionPassed = false; break; }
                                     }
                                 }
                                 else
@@ -425,6 +433,11 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                             if (!booAndOperator)
                                             { booConditionPassed = false; break; }
                                         }
+                                    }
+                                    else if (FieldType == "Number" && objContractEntity == null)
+                                    {
+                                        if (!booAndOperator)
+                                        { booConditionPassed = false; break; }
                                     }
                                     else if (FieldType == "Number" && objContractEntity != null)
                                     {
