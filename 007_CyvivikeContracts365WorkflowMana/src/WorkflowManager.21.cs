@@ -47,7 +47,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     string[] varCounterpartyTypes = new string[] { };
                     // Names are split on ';', blanks are dropped, and the rest are trimmed,
                     // lower-cased and de-duplicated. For example, " A;a;;B " becomes ["a","b"].
-                    string[] varCounterparties = request.Counterparty.Split(';');
+                    string[] varCounterparties = (request.Counterparty ?? "").Split(';');
                     varCounterparties = varCounterparties.Where(n => n.Trim() != "").Select(n => n.Trim().ToLower()).Distinct().ToArray();
                     // Type lookup is skipped for an empty counterparty, which leaves the type list
                     // empty.
@@ -147,6 +147,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                     isRuleok = true;
                                                     if (isAnd) { break; };
                                                 }
+                                                else if (!isAnd) { isRuleok = false; break; }
                                             }
                                             else if (FieldInternalName == "Counterparty")
                                             {
@@ -159,6 +160,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                     isRuleok = true;
                                                     if (isAnd) { break; };
                                                 }
+                                                else if (!isAnd) { isRuleok = false; break; }
                                             }
                                             else if (FieldInternalName == "CounterpartyType")
                                             {
@@ -167,6 +169,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                     isRuleok = true;
                                                     if (isAnd) { break; };
                                                 }
+                                                else if (!isAnd) { isRuleok = false; break; }
                                             }
                                             else if (totalRequestValue == CompareValue)
                                             {
