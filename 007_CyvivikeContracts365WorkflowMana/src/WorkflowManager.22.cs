@@ -167,7 +167,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                      if (node.ChildNodes.Item(4) != null)
                                          expectedValue = node.ChildNodes.Item(4).InnerText;
                                      object contractvalue = null;
-                                     if (contract.Keys.Contains(FieldInternalName))
+                                     if (contract != null && contract.Keys.Contains(FieldInternalName))
                                          contractvalue = contract.FirstOrDefault(xx => xx.Key == FieldInternalName).Value.PropertyAsObject;
 
                                      if (contractvalue != null)
@@ -189,6 +189,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
 
                                              if (condition == "Equal To")
                                              {
+                                                 if (!breakOut) breakin = false;
                                                  // For user, multi-select lookup and multi-choice
                                                  // fields, the stored value can hold several entries.
                                                  // "Equal To" is therefore a substring test. For
