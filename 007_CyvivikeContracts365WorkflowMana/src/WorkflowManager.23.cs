@@ -36,8 +36,9 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 lstWorkflow = objWorkflowTable.ExecuteQuery(objWorkflowQuery);
                 // The filter is applied lazily on the query result, so the storage query runs when
                 // the caller enumerates. Storage errors then surface in the caller and are not
-                // logged here. ObjectID is matched by substring, so "12" also matches "112".
-                lstWorkflow = lstWorkflow.Where(a => a.Object.Trim() == strObject.Trim() && a.ObjectID.Trim().Contains(objectID));
+                // logged here. ObjectID, or one of its ';'-separated IDs, must match exactly,
+                // ignoring surrounding whitespace.
+                lstWorkflow = lstWorkflow.Where(a => a.Object.Trim() == strObject.Trim() && (a.ObjectID.Trim() == objectID.Trim() || a.ObjectID.Split(';').Any(id => id.Trim() == objectID.Trim())));
             }
             catch (Exception objException)
             {
