@@ -56,11 +56,11 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 // Participant Rejects" ending, the matching flag stays false, so a rejection in a
                 // stage of that kind does not complete the item's approval below.
                 var workflowSettings = GetWorkflowSettings(tenantID);
-                if (!workflowSettings.WorkflowEnd.Contains("Serial-When a Participant Rejects"))
+                if (workflowSettings == null || !workflowSettings.WorkflowEnd.Contains("Serial-When a Participant Rejects"))
                 {
                     allowTasks = true;
                 }
-                if (!workflowSettings.WorkflowEnd.Contains("Parallel-When a Participant Rejects"))
+                if (workflowSettings == null || !workflowSettings.WorkflowEnd.Contains("Parallel-When a Participant Rejects"))
                 {
                     allowStages = true;
                 }
@@ -333,13 +333,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
 
                                 strSBXml += "<Message>";
                                 strSBXml += "<TenantID>" + tenantID + "</TenantID>";
-                                strSBXml += "<ItemTitle>" + objContract.ContractTitle + "</ItemTitle>";
+                                strSBXml += "<ItemTitle>" + System.Security.SecurityElement.Escape(objContract.ContractTitle) + "</ItemTitle>";
                                 strSBXml += "<ItemID>" + objContract.RowKey + "</ItemID>";
                                 strSBXml += "<ParentItemID></ParentItemID>";
                                 strSBXml += "<ParentItemName></ParentItemName>";
                                 strSBXml += "<ContractID>" + objContract.RowKey + "</ContractID>";
                                 strSBXml += "<Action>ContractCreation</Action>";
-                                strSBXml += "<User>" + stopBy + "</User>";
+                                strSBXml += "<User>" + System.Security.SecurityElement.Escape(stopBy) + "</User>";
                                 strSBXml += "<ItemStatus>" + objContract.Status + "</ItemStatus>";
                                 // A finalized contract never reaches the status change, so in
                                 // practice the category here is always PipelineStatus.
@@ -419,7 +419,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                         if (objWorkflow.AutoUpdateStatus == "Yes" && objContracts.IsFinalized != "Yes" && objContracts.Status == "Awaiting Review" && !string.IsNullOrEmpty(objWorkflow.ParObjectStatus))
                                         {
                                             objContracts.Modified = DateTime.Now;
-                                            UpdateContract(tenantID, objWorkflow.ObjectID, objContracts);
+                                            UpdateContract(tenantID, objDocument.ContractID, objContracts);
                                         }
                                     }
                                     objUserActivityMng.CreateUserActivity(objWorkflow.PartitionKey, objUserActivity);
@@ -506,13 +506,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                     strSBXml += "<TenantID>" + objWorkflow.PartitionKey + "</TenantID>";
                                     // The trailing space inside ItemTitle is part of the message
                                     // as sent.
-                                    strSBXml += "<ItemTitle>" + objReq.RequestTitle + " </ItemTitle>";
+                                    strSBXml += "<ItemTitle>" + System.Security.SecurityElement.Escape(objReq.RequestTitle) + " </ItemTitle>";
                                     strSBXml += "<ItemID>" + objReq.RowKey + "</ItemID>";
                                     strSBXml += "<ParentItemID></ParentItemID>";
                                     strSBXml += "<ParentItemName></ParentItemName>";
                                     strSBXml += "<ContractID>" + objReq.RowKey + "</ContractID>";
                                     strSBXml += "<Action>ContractCreation</Action>";
-                                    strSBXml += "<User>" + stopBy + "</User>";
+                                    strSBXml += "<User>" + System.Security.SecurityElement.Escape(stopBy) + "</User>";
                                     strSBXml += "<ItemStatus>" + objReq.Status + "</ItemStatus>";
                                     strSBXml += "<ItemCategory>RequestStatus</ItemCategory>";
                                     strSBXml += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
