@@ -62,7 +62,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         // Dereferences the document lookup result directly. If the document cannot
                         // be found, the exception is caught below and the restart returns false
                         // before any task is touched.
-                        objectID = objDoc.GetDocumentDetails(tenantID, objWorkflowEntity.ObjectID).ContractID;
+                        objectID = objDoc.GetDocumentDetails(tenantID, objWorkflowEntity.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim()).ContractID;
                         actionType = "DocumentReview";
                     }
                     else if (objWorkflowEntity.Object == "Requests")
