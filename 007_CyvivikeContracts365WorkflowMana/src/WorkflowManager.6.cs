@@ -175,7 +175,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     WorkflowItemMessage = string.Empty;
                     WorkflowItemMessage += "<Message>";
                     WorkflowItemMessage += "<TenantID>" + tenantID + "</TenantID>";
-                    WorkflowItemMessage += "<ItemTitle>" + objWorkflow.WorkflowTitle + "</ItemTitle>";
+                    WorkflowItemMessage += "<ItemTitle>" + System.Security.SecurityElement.Escape(objWorkflow.WorkflowTitle) + "</ItemTitle>";
                     WorkflowItemMessage += "<ItemID>" + objWorkflow.RowKey + "</ItemID>";
                     WorkflowItemMessage += "<ParentItemID></ParentItemID>";
                     WorkflowItemMessage += "<ParentItemName></ParentItemName>";
@@ -255,10 +255,10 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             WorkflowItemMessage = string.Empty;
                             WorkflowItemMessage += "<Message>";
                             WorkflowItemMessage += "<TenantID>" + tenantID + "</TenantID>";
-                            WorkflowItemMessage += "<ItemTitle>" + objWorkflowStage.StageTitle + "</ItemTitle>";
+                            WorkflowItemMessage += "<ItemTitle>" + System.Security.SecurityElement.Escape(objWorkflowStage.StageTitle) + "</ItemTitle>";
                             WorkflowItemMessage += "<ItemID>" + objWorkflowStage.RowKey + "</ItemID>";
                             WorkflowItemMessage += "<ParentItemID>" + objWorkflow.RowKey + "</ParentItemID>";
-                            WorkflowItemMessage += "<ParentItemName>" + objWorkflow.WorkflowTitle + "</ParentItemName>";
+                            WorkflowItemMessage += "<ParentItemName>" + System.Security.SecurityElement.Escape(objWorkflow.WorkflowTitle) + "</ParentItemName>";
                             WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                             WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
                             WorkflowItemMessage += "<User>" + objWorkflow.Initiator + "</User>";
@@ -366,10 +366,10 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                 WorkflowItemMessage = string.Empty;
                                 WorkflowItemMessage += "<Message>";
                                 WorkflowItemMessage += "<TenantID>" + tenantID + "</TenantID>";
-                                WorkflowItemMessage += "<ItemTitle>" + objNewTask.TaskTitle + "</ItemTitle>";
+                                WorkflowItemMessage += "<ItemTitle>" + System.Security.SecurityElement.Escape(objNewTask.TaskTitle) + "</ItemTitle>";
                                 WorkflowItemMessage += "<ItemID>" + objNewTask.RowKey + "</ItemID>";
                                 WorkflowItemMessage += "<ParentItemID>" + strWorkflowStageRowKey + "</ParentItemID>";
-                                WorkflowItemMessage += "<ParentItemName>" + strWorkflowStageTitle + "</ParentItemName>";
+                                WorkflowItemMessage += "<ParentItemName>" + System.Security.SecurityElement.Escape(strWorkflowStageTitle) + "</ParentItemName>";
                                 WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                                 WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
                                 WorkflowItemMessage += "<User>" + objNewTask.AssignTo + "</User>";
