@@ -178,7 +178,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     }
 
                     notificationTitle = string.Format(notificationTitle, documentsName);
-                    notificationDescription = string.Format(notificationDescription, HttpUtility.HtmlEncode(documentsName), documentsUrl);
+                    notificationDescription = notificationDescription.Replace("{0}", HttpUtility.HtmlEncode(documentsName)).Replace("{1}", documentsUrl);
                 }
                 else if (workflowEntity.Object == EntityType.Requests.ToString())
                 {
