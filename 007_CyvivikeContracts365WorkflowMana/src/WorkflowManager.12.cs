@@ -139,11 +139,11 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     // The account setting may name serial stages, parallel stages, both or
                     // neither. A rejection stops the workflow only when the setting names the
                     // order of the current stage.
-                    if (objWorkflowSettings.WorkflowEnd.Contains("Serial-When a Participant Rejects") == true)
+                    if (objWorkflowSettings != null && objWorkflowSettings.WorkflowEnd.Contains("Serial-When a Participant Rejects") == true)
                     {
                         isPreventFurtherApprovalsOrReviewOnSerialWorkflowRejection = true;
                     }
-                    if (objWorkflowSettings.WorkflowEnd.Contains("Parallel-When a Participant Rejects") == true)
+                    if (objWorkflowSettings != null && objWorkflowSettings.WorkflowEnd.Contains("Parallel-When a Participant Rejects") == true)
                     {
                         isPreventFurtherApprovalsOrReviewOnParallelWorkflowRejection = true;
                     }
