@@ -38,11 +38,11 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 // The flags are inverted relative to the setting text: allowDecline becomes true
                 // when WorkflowEnd does NOT contain the serial rejection rule. A null WorkflowEnd
                 // throws here and the whole method falls through to the catch.
-                if (!(settingsEntity.WorkflowEnd.Contains("Serial-When a Participant Rejects")))
+                if (settingsEntity == null || !(settingsEntity.WorkflowEnd.Contains("Serial-When a Participant Rejects")))
                 {
                     allowDecline = true;
                 }
-                if (!(settingsEntity.WorkflowEnd.Contains("Parallel-When a Participant Rejects")))
+                if (settingsEntity == null || !(settingsEntity.WorkflowEnd.Contains("Parallel-When a Participant Rejects")))
                 {
                     allowDeclineParallel = true;
                 }
