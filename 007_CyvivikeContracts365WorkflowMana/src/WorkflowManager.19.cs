@@ -459,7 +459,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             if (IsConditionTrue)
                             {
                                 //Multiple Workflow
-                                if (arrLstReturn.Count == 1 && objWorkflowSettings.WorkflowConflict
+                                if (arrLstReturn.Count == 1 && objWorkflowSettings != null && objWorkflowSettings.WorkflowConflict
                                     == "Start Default Routing & Task Assignment")
                                 {
                                     arrLstReturn = new List<WorkflowRulesEntity>();
