@@ -507,7 +507,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             if (booConditionPassed == true)
                             {
                                 //checking workflow setting if there is a conflict
-                                if (lstEvaluatedRulesAPICall.Count == 1 && objWorkflowSetings.WorkflowConflict == "Start Default Routing & Task Assignment")
+                                if (lstEvaluatedRulesAPICall.Count == 1 && objWorkflowSetings != null && objWorkflowSetings.WorkflowConflict == "Start Default Routing & Task Assignment")
                                 {
                                     // Starts a new list, so the rules that matched earlier are
                                     // dropped from the result.
