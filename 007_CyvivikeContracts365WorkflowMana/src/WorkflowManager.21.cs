@@ -501,7 +501,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                 // kept, and the conflict setting asks for the default. The list is
                                 // then rebuilt to hold only the first configured rule. With three
                                 // or more matches, the later ones are appended after that default.
-                                if (lstWorkflowRules.Count == 1 && objSettings.WorkflowConflict == "Start Default Routing & Task Assignment")
+                                if (lstWorkflowRules.Count == 1 && objSettings != null && objSettings.WorkflowConflict == "Start Default Routing & Task Assignment")
                                 {
                                     lstWorkflowRules = new List<Cyvivik.eContracts365.TableEntities.WorkflowRulesEntity>();
                                     // The first rule returned for the workflow serves as the
