@@ -629,7 +629,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                  // list is reset to just the first configured rule, which acts as
                                  // the default. Later matches then fall into the else branch and
                                  // are added after it.
-                                 if (lstWorkflowRules.Count == 1 && settings.WorkflowConflict == "Start Default Routing & Task Assignment")
+                                 if (lstWorkflowRules.Count == 1 && settings != null && settings.WorkflowConflict == "Start Default Routing & Task Assignment")
                                  {
                                      lstWorkflowRules = new List<WorkflowRulesEntity>();
                                      WorkflowRulesEntity newRuleInfo = lstRuleInfo.First();
