@@ -526,6 +526,14 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                              }
                                          }
                                      }
+                                     else if (ctype == "Number" && contract == null)
+                                     {
+                                         if (!breakOut)
+                                         {
+                                             breakin = false;
+                                             break;
+                                         }
+                                     }
                                      else if (ctype == "Number" && contract != null)
                                      {
                                          double contractValue = 0;
