@@ -54,9 +54,9 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     else if (objWorkflow.Object == "Documents")
                     {
                         DocumentManager.DocumentManager objDocMgr = new DocumentManager.DocumentManager();
-                        // Here ObjectID is looked up as one document ID. If the lookup returns
-                        // null, ContractID stays empty in the queue messages.
-                        DocumentEntity objDocument = objDocMgr.GetDocumentDetails(tenantID, objWorkflow.ObjectID);
+                        // Here the first document ID of ObjectID is looked up. If the lookup
+                        // returns null, ContractID stays empty in the queue messages.
+                        DocumentEntity objDocument = objDocMgr.GetDocumentDetails(tenantID, objWorkflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim());
                         if (objDocument!=null)
                             strContractID = objDocument.ContractID;
                         strAction = "DocumentReview";
