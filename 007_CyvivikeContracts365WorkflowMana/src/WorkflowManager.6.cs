@@ -181,7 +181,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     WorkflowItemMessage += "<ParentItemName></ParentItemName>";
                     WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                     WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
-                    WorkflowItemMessage += "<User>" + objWorkflow.Initiator + "</User>";
+                    WorkflowItemMessage += "<User>" + System.Security.SecurityElement.Escape(objWorkflow.Initiator) + "</User>";
                     WorkflowItemMessage += "<ItemStatus>" + objWorkflow.Status + "</ItemStatus>";
                     WorkflowItemMessage += "<ItemCategory>Workflow</ItemCategory>";
                     // ActionStartDate uses local time here, while the entity dates above use
@@ -261,7 +261,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             WorkflowItemMessage += "<ParentItemName>" + System.Security.SecurityElement.Escape(objWorkflow.WorkflowTitle) + "</ParentItemName>";
                             WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                             WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
-                            WorkflowItemMessage += "<User>" + objWorkflow.Initiator + "</User>";
+                            WorkflowItemMessage += "<User>" + System.Security.SecurityElement.Escape(objWorkflow.Initiator) + "</User>";
                             WorkflowItemMessage += "<ItemStatus>" + objWorkflowStage.Status + "</ItemStatus>";
                             WorkflowItemMessage += "<ItemCategory>WorkflowStage</ItemCategory>";
                             WorkflowItemMessage += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -372,7 +372,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                 WorkflowItemMessage += "<ParentItemName>" + System.Security.SecurityElement.Escape(strWorkflowStageTitle) + "</ParentItemName>";
                                 WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                                 WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
-                                WorkflowItemMessage += "<User>" + objNewTask.AssignTo + "</User>";
+                                WorkflowItemMessage += "<User>" + System.Security.SecurityElement.Escape(objNewTask.AssignTo) + "</User>";
                                 WorkflowItemMessage += "<ItemStatus>" + objNewTask.Status + "</ItemStatus>";
                                 WorkflowItemMessage += "<ItemCategory>WorkflowTask</ItemCategory>";
                                 WorkflowItemMessage += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -435,7 +435,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         strApprovalSheetMessage += "<TenantID>" + objWorkflow.PartitionKey + "</TenantID>";
                         strApprovalSheetMessage += "<ContractID>" + objWorkflow.ObjectID + "</ContractID>";
                         strApprovalSheetMessage += "<WorkflowID>" + objWorkflow.RowKey + "</WorkflowID>";
-                        strApprovalSheetMessage += "<User>" + objWorkflow.Initiator + "</User>";
+                        strApprovalSheetMessage += "<User>" + System.Security.SecurityElement.Escape(objWorkflow.Initiator) + "</User>";
                         strApprovalSheetMessage += "<ContractApprovalSheet>" + objWorkflow.ContractApprovalSheetName + "</ContractApprovalSheet>";
                         // The document name is the sheet name and the new run key joined by '_',
                         // so each restart produces a separately named document.
