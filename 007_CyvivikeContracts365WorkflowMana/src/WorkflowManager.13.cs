@@ -219,7 +219,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             // queue expects for a status activity entry, despite the "Creation"
                             // wording.
                             cntMessage += "<Action>ContractCreation</Action>";
-                            cntMessage += "<User>" + workflow.Initiator + "</User>";
+                            cntMessage += "<User>" + System.Security.SecurityElement.Escape(workflow.Initiator) + "</User>";
                             cntMessage += "<ItemStatus>" + System.Security.SecurityElement.Escape(objCM.Status) + "</ItemStatus>";
                             if (objCM.IsFinalized != "Yes")
                                 cntMessage += "<ItemCategory>PipelineStatus</ItemCategory>";
@@ -645,7 +645,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         // queue message format has no request field.
                         cntMessage += "<ContractID>" + objReq.RowKey + "</ContractID>";
                         cntMessage += "<Action>ContractCreation</Action>";
-                        cntMessage += "<User>" + workflow.Initiator + "</User>";
+                        cntMessage += "<User>" + System.Security.SecurityElement.Escape(workflow.Initiator) + "</User>";
                         cntMessage += "<ItemStatus>" + System.Security.SecurityElement.Escape(objReq.Status) + "</ItemStatus>";
                         cntMessage += "<ItemCategory>RequestStatus</ItemCategory>";
 
