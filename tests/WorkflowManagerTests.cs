@@ -284,5 +284,55 @@ namespace Cyvivik.eContracts365.Tests
             Act(workflow, "Dan", "Approved");
             Assert.Equal(new[] { "Bob" }, Open(workflow).Select(t => t.AssignTo));
         }
+
+        [Fact]
+        public void ApprovalsGoOnWhenTheAccountHasNoWorkflowSettings()
+        {
+            tables.Delete("WorkflowSettings", manager.GetWorkflowSettings(account));
+            string contract = Contract("Deed " + tag);
+            WorkflowEntity workflow = Start("Contracts", contract, "Contract Approval", Stage(1, "Ann; Bob"));
+
+            Act(workflow, "Ann", "Approved");
+            Assert.Equal(new[] { "Bob" }, Open(workflow).Select(t => t.AssignTo));
+            Act(workflow, "Bob", "Approved");
+            Assert.Equal("Completed", manager.GetWorkflowDetail(account, workflow.RowKey).Status);
+            Assert.Equal("Approved", manager.GetContractDetails(account, contract).Status);
+        }
+
+        [Fact]
+        public void RenewalApprovalWithARejectionDoesNotRenewTheContract()
+        {
+            string contract = Contract("Hosting " + tag);
+            var contracts = new ContractManager.ContractManager();
+            contracts.UpdateorInsertRenewalSettings(account, new ContractRenewalEntity { ContractID = contract, RenewalType = "Manual", EndDate = DateTime.UtcNow.AddYears(1), NextRenewalDate = DateTime.UtcNow.AddYears(1), ModifiedBy = "Ini" });
+            WorkflowEntity workflow = Start("Contracts", contract, "Renewal Approval", Stage(1, "Ann; Bob"));
+
+            Act(workflow, "Ann", "Rejected");
+            Act(workflow, "Bob", "Approved");
+
+            ContractsEntity stored = manager.GetContractDetails(account, contract);
+            Assert.Equal("Renewed", stored.RenewWorkflow);
+            Assert.NotEqual("Yes", stored.IsRenewed);
+            Assert.Null(stored.RenewalDate);
+            Assert.Empty(contracts.GetContractRenewalHistory(account, contract));
+        }
+
+        [Fact]
+        public void ReviewOfTwoDocumentsOfAContractStartsAndStops()
+        {
+            string contract = Contract("Lease " + tag);
+            string[] documents = { Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N") };
+            foreach (string document in documents)
+                tables.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = document, ContractID = contract, IsPrimary = "Yes", DocumentName = document + ".pdf", DocumentUrl = "https://host.test/Contract Documents/" + document + ".pdf", DocumentStatus = "Draft" }, false);
+
+            WorkflowEntity workflow = Start("Documents", string.Join(";", documents), "Document Review", Stage(1, "Cat"));
+            Assert.Equal(new[] { "Cat" }, Open(workflow).Select(t => t.AssignTo));
+            Assert.Equal("Awaiting Review", manager.GetContractDetails(account, contract).Status);
+
+            Assert.True(manager.StopWorkflow(account, workflow.RowKey, "Not needed", "Ini"));
+            Assert.Equal("Stopped", manager.GetWorkflowDetail(account, workflow.RowKey).Status);
+            // The contract is saved under its own ID, not under the reviewed documents' IDs.
+            Assert.Null(manager.GetContractDetails(account, workflow.ObjectID));
+        }
     }
 }
