@@ -177,7 +177,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     RoleAssignment ra = roles.GetByPrincipalId(user.Id);
                                                     ctx.Load(ra, r => r.Member, r => r.RoleDefinitionBindings);
                                                     ctx.ExecuteQuery();
-                                                    foreach (var rd in ra.RoleDefinitionBindings)
+                                                    foreach (var rd in ra.RoleDefinitionBindings.ToList())
                                                     {
                                                         ctx.Load(rd);
                                                         // Every binding the user currently holds on the list
@@ -486,7 +486,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                             RoleAssignment ra = roles.GetByPrincipalId(user.Id);
                                                             ctx.Load(ra, r => r.Member, r => r.RoleDefinitionBindings);
                                                             ctx.ExecuteQuery();
-                                                            foreach (var rd in ra.RoleDefinitionBindings)
+                                                            foreach (var rd in ra.RoleDefinitionBindings.ToList())
                                                             {
                                                                 ctx.Load(rd);
                                                                 // Existing bindings are cleared before the new one
