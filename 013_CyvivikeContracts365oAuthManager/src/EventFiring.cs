@@ -8,6 +8,8 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public class EventFiring : Microsoft.SharePoint.Client.EventReceivers.IRemoteEventService
     {
+        private bool eventFiringEnabled = true;
+
         public SPRemoteEventResult ProcessEvent(SPRemoteEventProperties properties)
         {
             // A new result is returned with no fields set.
@@ -22,12 +24,12 @@ namespace Cyvivik.eContracts365.oAuthManager
 
         public void DisableHandleEventFiring()
         {
-            this.DisableHandleEventFiring();
+            this.eventFiringEnabled = false;
         }
 
         public void EnableHandleEventFiring()
         {
-            this.EnableHandleEventFiring();
+            this.eventFiringEnabled = true;
         }
     }  
 }
