@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Cyvivik.eContracts365.ErrorLogManager;
@@ -43,14 +44,14 @@ namespace Cyvivik.eContracts365.oAuthManager
                             // gets no comma.
                             if (counter == 0)
                             {
-                                // Names and URLs are concatenated unescaped, so a folder name
-                                // containing a quote breaks the generated text.
-                                tempData += "{'Folder': '" + validFolder.Name + "','FolderURL': '" + validFolder.ServerRelativeUrl + "',";
+                                // Names and URLs have quotes and backslashes escaped before
+                                // they are concatenated into the generated text.
+                                tempData += "{'Folder': '" + EscapeTreeText(validFolder.Name) + "','FolderURL': '" + EscapeTreeText(validFolder.ServerRelativeUrl) + "',";
                                 counter++;
                             }
                             else
                             {
-                                tempData += ",{'Folder': '" + validFolder.Name + "','FolderURL': '" + validFolder.ServerRelativeUrl + "',";
+                                tempData += ",{'Folder': '" + EscapeTreeText(validFolder.Name) + "','FolderURL': '" + EscapeTreeText(validFolder.ServerRelativeUrl) + "',";
                             }
 
                             tempData += "'childrenData': [";
@@ -100,12 +101,12 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                             if (counter == 0)
                             {
-                                tempData += "{'name': '" + validFolder.Name + "','id': '" + validFolder.ServerRelativeUrl + "',";
+                                tempData += "{'name': '" + EscapeTreeText(validFolder.Name) + "','id': '" + EscapeTreeText(validFolder.ServerRelativeUrl) + "',";
                                 counter++;
                             }
                             else
                             {
-                                tempData += ",{'name': '" + validFolder.Name + "','id': '" + validFolder.ServerRelativeUrl + "',";
+                                tempData += ",{'name': '" + EscapeTreeText(validFolder.Name) + "','id': '" + EscapeTreeText(validFolder.ServerRelativeUrl) + "',";
                             }
 
                             tempData += "'children': [";
@@ -128,6 +129,15 @@ namespace Cyvivik.eContracts365.oAuthManager
             }
 
             return tempData;
+        }
+
+        private static string EscapeTreeText(string value)
+        {
+            if (value == null)
+            {
+                return string.Empty;
+            }
+            return value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
         /// <summary>
         /// Adds a single-line Text column for each mapping row in the account's
@@ -212,7 +222,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                             {
                                                 string fieldName = Convert.ToString(row["name"]);
                                                 string strdisplayName = Convert.ToString(row["displayname"]);
-                                                strdisplayName = strdisplayName.Replace("&", "&amp;");
+                                                strdisplayName = SecurityElement.Escape(strdisplayName);
                                                 string strdescription = Convert.ToString(row["description"]);
 
                                                 Field fileNames = fields.FirstOrDefault(field => field.InternalName == fieldName);
@@ -223,7 +233,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 if (fileNames == null)
                                                 {
                                                     Field contractId = docLibrary.Fields.AddFieldAsXml
-                                                        ("<Field Type='Text' Name='" + fieldName + "' DisplayName='" + strdisplayName + "' Description='" + strdescription + "' ShowInDisplayForm='TRUE' ShowInEditForm='FALSE' ShowInNewForm='FALSE' />",
+                                                        ("<Field Type='Text' Name='" + SecurityElement.Escape(fieldName) + "' DisplayName='" + strdisplayName + "' Description='" + SecurityElement.Escape(strdescription) + "' ShowInDisplayForm='TRUE' ShowInEditForm='FALSE' ShowInNewForm='FALSE' />",
                                                             true, AddFieldOptions.AddFieldInternalNameHint);
 
                                                     // The field collection is reloaded after each add so
@@ -396,11 +406,11 @@ namespace Cyvivik.eContracts365.oAuthManager
                             string[] emailIDs = Office365Email.Split(';');
                             foreach (string emailId in emailIDs)
                             {
-                                // The loop body shares one clientContext across threads, each
-                                // queuing requests and calling ExecuteQuery; an exception thrown
-                                // inside any iteration surfaces here as an AggregateException and
-                                // is caught below.
-                                Parallel.ForEach(resultLib, (SinglecontractListExist) =>
+                                // The loop body runs one library at a time on the shared
+                                // clientContext, queuing requests and calling ExecuteQuery; an
+                                // exception thrown inside any iteration surfaces here as an
+                                // AggregateException and is caught below.
+                                Parallel.ForEach(resultLib, new ParallelOptions { MaxDegreeOfParallelism = 1 }, (SinglecontractListExist) =>
                                 {
 
                                     if (SinglecontractListExist != null && libraryName.Contains(SinglecontractListExist.Title))
@@ -561,6 +571,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                             objErrorLog.LogError(ex, "oAuthManager : AddUserPermissionToDocLibrary", ex.Message, LogPriority.Medium.ToString(), ModuleType.Dashboard.ToString(), LogType.Application.ToString(), new string[] { "", Office365Email, message });
                             blnError = true;
                         }
+                        result = !blnError;
                     }
                 }
             }
@@ -577,8 +588,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 objErrorLog.LogError(ex, "oAuthManager : AddUserPermissionToDocLibrary", accountID, LogPriority.Medium.ToString(), ModuleType.Dashboard.ToString(), LogType.Application.ToString(), new string[] { "", Office365Email, message });
             }
 
-            // result is never set to true in this method, so callers always receive false whether
-            // or not permissions were applied.
+            // result is true only when the library loop finished without an exception reaching
+            // its outer catch.
             GC.Collect();
             return result;
         }
