@@ -70,11 +70,10 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                             foreach (var emailId in a_emailId)
                             {
-                                // Each pass of the outer loop runs every matching library in
-                                // parallel, and all of them share one clientContext, so their Load
-                                // and ExecuteQuery calls can interleave on the same pending
-                                // request batch.
-                                Parallel.ForEach(targetContractLists, SinglecontractListExist =>
+                                // Each pass of the outer loop visits every matching library in
+                                // turn on the one shared clientContext, so each Load and
+                                // ExecuteQuery runs on its own request batch.
+                                foreach (var SinglecontractListExist in targetContractLists)
                                 {
                                     // A library is touched only when its exact title appears in
                                     // libraryName; the match is case-sensitive because
@@ -109,7 +108,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         {
                                         }
                                     }
-                                });
+                                }
                             }
 
 
