@@ -23,6 +23,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 {
     public partial class oAuthManager
     {
+        private static readonly object tokenHelperCredentialsLock = new object();
         /// <summary>
         /// used to upload document in o365 library
         /// </summary>
@@ -46,14 +47,17 @@ namespace Cyvivik.eContracts365.oAuthManager
                 }
                 // TokenHelper takes its client credentials from static members, so they must be
                 // set to this tenant's app before any token request below.
-                TokenHelper.ClientId = account.ClientID;
-                TokenHelper.ClientSecret = account.ClientSecret;
-
                 Uri targetSite = new Uri(sharePointSiteBase);
                 string targetPrincipalName = "00000003-0000-0ff1-ce00-000000000000"; // PrincipalId and AppId of the SharePoint Office 365 tenant
                 string targetHost = targetSite.Authority;
                 string targetRealm = TokenHelper.GetRealmFromTargetUrl(targetSite);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, targetPrincipalName, targetHost, targetRealm).AccessToken;
+                string accessToken;
+                lock (tokenHelperCredentialsLock)
+                {
+                    TokenHelper.ClientId = account.ClientID;
+                    TokenHelper.ClientSecret = account.ClientSecret;
+                    accessToken = TokenHelper.GetAccessToken(refreshToken, targetPrincipalName, targetHost, targetRealm).AccessToken;
+                }
 
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(targetSite.ToString(), accessToken))
                 {
@@ -269,7 +273,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         // Throws ArgumentException when the document name contains
                                         // path parts. That exception falls into the catch below,
                                         // which retries the edit in memory.
-                                        string localFilePath = GetLocalStorageFilePath(localStore.RootPath, DocumentName);
+                                        string localFilePath = GetLocalStorageFilePath(localStore.RootPath, Guid.NewGuid().ToString("N") + "_" + DocumentName);
                                         // Write stream to disk and close the fileStream
                                         using (FileStream writefileStream = new FileStream(localFilePath, FileMode.Create, FileAccess.ReadWrite))
                                         {
@@ -311,6 +315,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                             readfileStream.Close();
                                             // Read the saved file back in as a memory stream
                                             Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
+                                            System.IO.File.Delete(localFilePath);
                                             var newFileStream = new MemoryStream(bytes);
                                             newFile.ContentStream = newFileStream;
                                         }
@@ -353,6 +358,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 fixedfileStream.Close();
                                                 // Read the saved file back in as a memory stream
                                                 Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
+                                                System.IO.File.Delete(localFilePath);
                                                 var newFileStream = new MemoryStream(bytes);
                                                 newFile.ContentStream = newFileStream;
                                             }
@@ -443,7 +449,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         // Last resort: upload from the stream built from the
                                         // copied bytes, and log the first error at P3 with the
                                         // contract, location, folder and name.
-                                        newFile.ContentStream = fileStream;
+                                        newFile.ContentStream = new MemoryStream(fileContent, true);
                                         if (objErrorLog == null)
                                         {
                                             objErrorLog = new eContracts365ErrorLog();
