@@ -318,7 +318,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     {
                                         // Last resort: the bytes are uploaded unchanged, without
                                         // tracking turned on, so the upload still goes ahead.
-                                        newFile.ContentStream = memstream;
+                                        newFile.ContentStream = new MemoryStream(byteFile);
                                         if (objErrorLog == null)
                                         {
                                             objErrorLog = new eContracts365ErrorLog();
