@@ -61,23 +61,27 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 // A refresh token already set on this instance takes precedence over the tenant's
                 // stored one. Only the client credentials are replaced on every call, and they are
-                // static on TokenHelper, so concurrent calls for different tenants share them.
+                // static on TokenHelper, so they are set and used for the token under a lock.
                 if (string.IsNullOrEmpty(refreshToken))
                 {
                     refreshToken = ltTenant.RefreshToken;
                 }
 
 
-                // pass the import's SharePoint Client id
-                TokenHelper.ClientId = ltTenant.ClientID;
+                var targetUri = new Uri(SPOHostUrl);
+                string accessToken;
+                lock (tokenHelperCredentialsLock)
+                {
+                    // pass the import's SharePoint Client id
+                    TokenHelper.ClientId = ltTenant.ClientID;
 
-                // pass the import's SharePoint Client Access Key
-                TokenHelper.ClientSecret = ltTenant.ClientSecret;
+                    // pass the import's SharePoint Client Access Key
+                    TokenHelper.ClientSecret = ltTenant.ClientSecret;
+
+                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetUri.Authority, TokenHelper.GetRealmFromTargetUrl(targetUri)).AccessToken;
+                }
 
                 #endregion
-
-                var targetUri = new Uri(SPOHostUrl);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetUri.Authority, TokenHelper.GetRealmFromTargetUrl(targetUri)).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(targetUri.ToString(), accessToken))
                 {
@@ -289,10 +293,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         // combined with it, so the result relies on RootPath
                                         // ending in a separator. Because RootPath is an absolute
                                         // path, Path.Combine returns it unchanged and ignores
-                                        // CurrentDirectory. Two uploads with the same document
-                                        // name share this file.
+                                        // CurrentDirectory. Each upload uses its own file.
                                         string localFilePath = Path.Combine(Environment.CurrentDirectory,
-                                        localResource.RootPath + Path.GetFileName(DocumentName));
+                                        localResource.RootPath + Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(DocumentName));
 
                                         var fileStream = new FileStream(localFilePath, FileMode.Create, FileAccess.Write);
                                         mstream.WriteTo(fileStream);
@@ -325,6 +328,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         // been disposed, so the uploaded bytes include the saved
                                         // settings change.
                                         byte[] tempFileInBytes = System.IO.File.ReadAllBytes(localFilePath);
+                                        System.IO.File.Delete(localFilePath);
 
                                         Stream strUpload = new MemoryStream(tempFileInBytes);
                                         newFile.ContentStream = strUpload;
