@@ -138,6 +138,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     string csvalue = objFolder.ServerRelativeUrl;
                                     csvalue = csvalue.Split('/').Last().Split('.').First();
                                     objFolder.ListItemAllFields["FileLeafRef"] = DocumentName;
+                                    objFolder.ListItemAllFields.Update();
                                     clientContext.ExecuteQuery();
 
 
