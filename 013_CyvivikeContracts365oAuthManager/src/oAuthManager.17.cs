@@ -65,7 +65,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     if (clientcontext != null)
                     {
-                        if (IsFolder != "True")
+                        if (IsFolder == "True")
                         {
                             Folder folder = null;
                             if (!string.IsNullOrEmpty(docEntity.DocumentUrl))
@@ -79,6 +79,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     string docLibName = folder.ServerRelativeUrl;
                                     docLibName = docLibName.Split('/').Last().Split('.').First();
                                     folder.ListItemAllFields["FileLeafRef"] = DocumentName;
+                                    folder.ListItemAllFields.Update();
                                     clientcontext.ExecuteQuery();
                                 }
                             }
