@@ -64,7 +64,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                     {
                         // The flag is compared as the exact string "True", so "true" or "TRUE"
                         // take the file branch below, not this folder branch.
-                        if (IsFolder != "True")
+                        if (IsFolder == "True")
                         {
                             Folder folder = null;
                             if (!string.IsNullOrEmpty(docEntity.DocumentUrl))
@@ -78,6 +78,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     string fis = folder.ServerRelativeUrl;
                                     fis = fis.Split('/').Last().Split('.').First();
                                     folder.ListItemAllFields["FileLeafRef"] = DocumentName;
+                                    folder.ListItemAllFields.Update();
                                     clientContext.ExecuteQuery();
                                 }
                             }
@@ -583,10 +584,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                         clientContext.Load(folder);
                         clientContext.ExecuteQuery();
                         // The output is built by hand with single quotes, which makes it JSON-like
-                        // text rather than strict JSON. Names and URLs are not escaped, so a quote
-                        // inside a folder name breaks the structure. On failure the method returns
+                        // text rather than strict JSON. Folder names and URLs have single quotes
+                        // escaped with a backslash. On failure the method returns
                         // an empty string or a partly built string.
-                        AddFolder = "{'Folder': '" + docLibraryName + "','FolderURL': '" + folder.ServerRelativeUrl + "',";
+                        AddFolder = "{'Folder': '" + docLibraryName.Replace("'", "\\'") + "','FolderURL': '" + folder.ServerRelativeUrl.Replace("'", "\\'") + "',";
                         AddFolder += "'childrenData': [";
 
                         // The root's folder URL is docLibraryName exactly as given, and child
@@ -641,12 +642,12 @@ namespace Cyvivik.eContracts365.oAuthManager
                             // produce stray commas.
                             if (loop == 0)
                             {
-                                AddFolder = AddFolder + "{'Folder': '" + childFolder.Name + "','FolderURL': '" + childFolder.ServerRelativeUrl + "',";
+                                AddFolder = AddFolder + "{'Folder': '" + childFolder.Name.Replace("'", "\\'") + "','FolderURL': '" + childFolder.ServerRelativeUrl.Replace("'", "\\'") + "',";
                                 loop++;
                             }
                             else
                             {
-                                AddFolder = AddFolder + ",{'Folder': '" + childFolder.Name + "','FolderURL': '" + childFolder.ServerRelativeUrl + "',";
+                                AddFolder = AddFolder + ",{'Folder': '" + childFolder.Name.Replace("'", "\\'") + "','FolderURL': '" + childFolder.ServerRelativeUrl.Replace("'", "\\'") + "',";
                             }
                             AddFolder += "'childrenData': [";
                             // Recursion makes one round trip for each child folder and goes as
