@@ -142,8 +142,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     // true, so unique permissions on child items are
                                                     // cleared. The folder ends with only this
                                                     // Contributor assignment.
-                                                    var metaDataItem = itemFolder.BreakRoleInheritance(false, true);
-                                                    metaDataItem.RoleAssignments.Add(oPrinc, RoleDefinitionBindingColl);
+                                                    itemFolder.BreakRoleInheritance(false, true);
+                                                    itemFolder.RoleAssignments.Add(oPrinc, RoleDefinitionBindingColl);
                                                     // The break and the role assignment go to the server
                                                     // together in this one request.
                                                     context.ExecuteQuery();
