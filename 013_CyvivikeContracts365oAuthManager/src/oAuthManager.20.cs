@@ -285,9 +285,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                                 }
                                 else if (businessAreaEntity.DocVersion == "All")
                                 {
-                                    // "All" turns on minor versions but does not set
-                                    // EnableVersioning itself, so it depends on the library's
-                                    // current versioning state.
+                                    // "All" turns on versioning together with minor versions.
+                                    doclist.EnableVersioning = true;
                                     doclist.EnableMinorVersions = true;
                                 }
 
