@@ -35,16 +35,19 @@ namespace Cyvivik.eContracts365.oAuthManager
                     refreshToken = objAccount.RefreshToken;
                 }
 
-                // TokenHelper keeps the client credentials in static members, so they must be set
-                // for this tenant before the token request below.
-                TokenHelper.ClientId = objAccount.ClientID;
-                TokenHelper.ClientSecret = objAccount.ClientSecret;
-
                 Uri webUri = new Uri(hostURL);
+                string accessToken;
+                lock (tokenHelperCredentialsLock)
+                {
+                    // TokenHelper keeps the client credentials in static members, so they must be set
+                    // for this tenant before the token request below.
+                    TokenHelper.ClientId = objAccount.ClientID;
+                    TokenHelper.ClientSecret = objAccount.ClientSecret;
 
-                // Exchanges the refresh token for an access token scoped to the host's authority
-                // and realm. Any failure here skips all updates and returns an empty string.
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", webUri.Authority, TokenHelper.GetRealmFromTargetUrl(webUri)).AccessToken;
+                    // Exchanges the refresh token for an access token scoped to the host's authority
+                    // and realm. Any failure here skips all updates and returns an empty string.
+                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", webUri.Authority, TokenHelper.GetRealmFromTargetUrl(webUri)).AccessToken;
+                }
                 // Get the client context
 
                 using (ClientContext ctx = TokenHelper.GetClientContextWithAccessToken(webUri.ToString(), accessToken))
@@ -229,13 +232,12 @@ namespace Cyvivik.eContracts365.oAuthManager
                             ctx.ExecuteQuery();
 
                             #region  Sharepoint User
-                            // The lists are separated by ";". Empty entries, such as the one left
-                            // by a trailing semicolon, are skipped, but whitespace-only entries
-                            // are not.
+                            // The lists are separated by ";". Empty and whitespace-only entries,
+                            // such as the one left by a trailing semicolon, are skipped.
                             string[] strEmailFull = UserEmailFull.Split(';');
                             foreach (string emailIDFull in strEmailFull)
                             {
-                                if (!string.IsNullOrEmpty(emailIDFull))
+                                if (!string.IsNullOrWhiteSpace(emailIDFull))
                                 {
                                     Microsoft.SharePoint.Client.Principal user_full = null;
                                     try
@@ -287,7 +289,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                             string[] strEmailContribute = UserEmailContribute.Split(';');
                             foreach (string emailIDFull in strEmailContribute)
                             {
-                                if (!string.IsNullOrEmpty(emailIDFull))
+                                if (!string.IsNullOrWhiteSpace(emailIDFull))
                                 {
                                     Microsoft.SharePoint.Client.Principal user_contribute = null;
                                     try
@@ -328,7 +330,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                             string[] strEmailRead = UserEmailRead.Split(';');
                             foreach (string emailIDRead in strEmailRead)
                             {
-                                if (!string.IsNullOrEmpty(emailIDRead))
+                                if (!string.IsNullOrWhiteSpace(emailIDRead))
                                 {
                                     Microsoft.SharePoint.Client.Principal user_read = null;
                                     try
@@ -403,12 +405,15 @@ namespace Cyvivik.eContracts365.oAuthManager
                     refreshToken = objAccount.RefreshToken;
                 }
 
-                TokenHelper.ClientId = objAccount.ClientID;
-                TokenHelper.ClientSecret = objAccount.ClientSecret;
-
                 Uri webUri = new Uri(hostURL);
 
-                accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", webUri.Authority, TokenHelper.GetRealmFromTargetUrl(webUri)).AccessToken;
+                lock (tokenHelperCredentialsLock)
+                {
+                    TokenHelper.ClientId = objAccount.ClientID;
+                    TokenHelper.ClientSecret = objAccount.ClientSecret;
+
+                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", webUri.Authority, TokenHelper.GetRealmFromTargetUrl(webUri)).AccessToken;
+                }
             }
             catch (Exception ex)
             {
