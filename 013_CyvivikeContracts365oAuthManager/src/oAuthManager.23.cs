@@ -179,12 +179,14 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         // before they were moved.
                                         FileCollection fileRootCollection = clientContext.Web.GetFolderByServerRelativeUrl(ConDocRootFolder.DocumentURL).Files;
                                         clientContext.Load(fileRootCollection);
+                                        FolderCollection folderRootCollection = clientContext.Web.GetFolderByServerRelativeUrl(ConDocRootFolder.DocumentURL).Folders;
+                                        clientContext.Load(folderRootCollection);
                                         clientContext.ExecuteQuery();
 
-                                        // The folder is deleted only when no files are left at its
-                                        // top level. Subfolders are not counted, so a subfolder
-                                        // whose move failed is deleted together with its parent.
-                                        if (fileRootCollection.Count() == 0)
+                                        // The folder is deleted only when no files and no
+                                        // subfolders are left in it, so a subfolder whose move
+                                        // failed keeps its parent in place.
+                                        if (fileRootCollection.Count() == 0 && folderRootCollection.Count() == 0)
                                         {
                                             Folder rootfolder = clientContext.Web.GetFolderByServerRelativeUrl(ConDocRootFolder.DocumentURL);
                                             clientContext.Load(rootfolder);
@@ -238,8 +240,8 @@ namespace Cyvivik.eContracts365.oAuthManager
 
         /// <summary>
         /// Moves one folder level and calls itself for every child folder, each call with a new
-        /// token and context. Files are moved after the children, then the folder is removed if its
-        /// top level has no files left.
+        /// token and context. Files are moved after the children, then the folder is removed if it
+        /// has no files or subfolders left.
         /// </summary>
         public string MovetheSubFolderDocuemntinO365(string TenantID, string OldSubFolder, string newSubFolder)
         {
@@ -309,9 +311,11 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                             FileCollection fileRootCollection = clientContext.Web.GetFolderByServerRelativeUrl(OldSubFolder).Files;
                             clientContext.Load(fileRootCollection);
+                            FolderCollection folderRootCollection = clientContext.Web.GetFolderByServerRelativeUrl(OldSubFolder).Folders;
+                            clientContext.Load(folderRootCollection);
                             clientContext.ExecuteQuery();
 
-                            if (fileRootCollection.Count() == 0)
+                            if (fileRootCollection.Count() == 0 && folderRootCollection.Count() == 0)
                             {
                                 Folder rootfolder = clientContext.Web.GetFolderByServerRelativeUrl(OldSubFolder);
                                 clientContext.Load(rootfolder);
