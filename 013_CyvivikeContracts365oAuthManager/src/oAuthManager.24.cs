@@ -35,10 +35,14 @@ namespace Cyvivik.eContracts365.oAuthManager
                 }
                 // ClientId and ClientSecret are set on TokenHelper itself, so they stay in effect
                 // for any later token request made through it.
-                TokenHelper.ClientId = objAccount.ClientID;
-                TokenHelper.ClientSecret = objAccount.ClientSecret;
                 Uri siteUri = new Uri(_hostURL);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
+                string accessToken;
+                lock (tokenHelperCredentialsLock)
+                {
+                    TokenHelper.ClientId = objAccount.ClientID;
+                    TokenHelper.ClientSecret = objAccount.ClientSecret;
+                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
+                }
 
                 #endregion
 
@@ -87,7 +91,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     #region"Create Folder Structure"
 
                                     //Split folder into array
-                                    string[] arrFolderPath = (folderURL.TrimStart('/').TrimEnd('/').Split('/')).Where(LF => !string.IsNullOrEmpty(LF)).Select(LF => LF.Trim()).ToArray();
+                                    string[] arrFolderPath = (folderURL.TrimStart('/').TrimEnd('/').Split('/')).Where(LF => !string.IsNullOrEmpty(LF)).Select(LF => Uri.UnescapeDataString(LF).Trim()).ToArray();
                                     //Get First Part
                                     string rootFolderFirstPart = arrFolderPath.FirstOrDefault();
                                     //Get folder array remaining after taking first part
@@ -160,7 +164,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     // The owner is looked up by user name only, inside the
                                     // tenant's partition. If no user matches, Author and Editor
                                     // are left as the server set them.
-                                    var objUser = this.GetUserDetails(TenantID, "", "", oUsers);
+                                    var objUser = string.IsNullOrEmpty(oUsers) ? null : this.GetUserDetails(TenantID, "", "", oUsers);
 
                                     if (objUser != null)
                                     {
