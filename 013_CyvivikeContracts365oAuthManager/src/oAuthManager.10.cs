@@ -515,7 +515,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                                         // First Roll back the existing Roles.
                                                         foreach (RoleDefinition role in roleAssignment
-                                                            .RoleDefinitionBindings)
+                                                            .RoleDefinitionBindings.ToList())
                                                         {
 
                                                             clientContext.Load(role);
