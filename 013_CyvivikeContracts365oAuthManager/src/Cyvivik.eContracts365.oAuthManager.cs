@@ -238,6 +238,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 LogType.Exception.ToString(), new string[] { "", string.Join(";", Office365Email), xmldata });
                             isErrorLogged = true;
                         }
+                        result = !isErrorLogged;
                     }
 
                 };
@@ -542,6 +543,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 LogType.Exception.ToString(), new string[] { "", Office365Email, xmldata });
                             isErrorLogged = true;
                         }
+                        result = !isErrorLogged;
                     }
 
                 };
