@@ -294,8 +294,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 }
             }
             GC.Collect();
-            // result is never set to true, so callers always get false; success or failure is
-            // visible only in the log.
+            // result is true only when neither outer catch ran.
+            result = !errorOccurred;
             return result;
         }
         /// <summary>
@@ -514,6 +514,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                     objErrorLog.LogFinally("oAuthManager : AddRemoveUserPermissionToDocLib", accountID, message, LogPriority.INFO.ToString(), ModuleType.CONTRACT.ToString(), LogType.EXCEPTION.ToString());
                 }
             }
+            result = !errorOccurred;
             return result;
         }
 
