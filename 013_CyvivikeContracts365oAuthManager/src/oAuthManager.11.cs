@@ -111,7 +111,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                 }
                             }
 
-
+                            objRetrunResult = true;
                         }
                         catch (Exception ex)
                         {
@@ -136,8 +136,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 objErrorLog.LogError(ex, "oAuthManager : RemoveUserPermissionFromDocLibrary", accountID, LogPriority.High.ToString(), ModuleType.oAuthManager.ToString(),
                     LogType.Error.ToString(), "", Office365Email);
             }
-            // The method reports false on every path, whether or not any assignment was removed,
-            // so callers cannot use the result to tell success from failure.
+            // The result is true when the library loop ran to its end; failures on single users
+            // are still ignored.
             GC.Collect();
             return objRetrunResult;
         }
