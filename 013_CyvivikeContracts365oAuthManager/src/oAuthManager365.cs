@@ -208,7 +208,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                         // exactly usersetperLib. Each Update is only queued
                                                         // and reaches the server with the ExecuteQuery
                                                         // below.
-                                                        foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings)
+                                                        foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings.ToList())
                                                         {
                                                             clientContext.Load(roleDef);
 
@@ -438,7 +438,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                             RoleAssignment accountPermissionInDoc = roleAssegnment.GetByPrincipalId(user.Id);
                                             clientContext.Load(accountPermissionInDoc, r => r.Member, r => r.RoleDefinitionBindings);
                                             clientContext.ExecuteQuery();
-                                            foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings)
+                                            foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings.ToList())
                                             {
                                                 clientContext.Load(roleDef);
 
