@@ -68,15 +68,15 @@ namespace Cyvivik.eContracts365.oAuthManager
                             // the loop.
                             string[] emailIdtype = Office365Email.Split(';');
 
-                            // executes operation in parallel     
+                            // executes operation one library at a time
 
                             foreach (string emailId in emailIdtype)
                             {
 
-                                // The libraries of one address are handled in parallel while the
-                                // addresses themselves run one after another. All tasks share one
-                                // ClientContext, and each one calls ExecuteQuery on it.
-                                System.Threading.Tasks.Parallel.ForEach(results, SinglecontractListExist =>
+                                // The libraries of one address are handled one at a time, as are
+                                // the addresses, because they all share one ClientContext and
+                                // each one calls ExecuteQuery on it.
+                                System.Threading.Tasks.Parallel.ForEach(results, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 1 }, SinglecontractListExist =>
                                 {
                                     // For each library the first request whose DocumentURL equals
                                     // the library title applies; later duplicates for the same
