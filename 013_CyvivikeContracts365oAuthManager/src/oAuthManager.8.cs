@@ -67,10 +67,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     // fileName is computed here but never read.
                                     var fileName = fullUrl.Split('/').Last().Split('.').First();
 
-                                    // Renaming a folder is done by setting FileLeafRef. No Update
-                                    // call is made before ExecuteQuery, so the shown code does not
-                                    // prove that the change is sent.
+                                    // Renaming a folder is done by setting FileLeafRef and
+                                    // updating the folder's item.
                                     folder.ListItemAllFields["FileLeafRef"] = DocumentName;
+                                    folder.ListItemAllFields.Update();
                                     clientContext.ExecuteQuery();
                                 }
                             }
