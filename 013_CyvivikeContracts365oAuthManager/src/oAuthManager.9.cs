@@ -599,9 +599,8 @@ namespace Cyvivik.eContracts365.oAuthManager
         }
 
         /// <summary>
-        /// Builds a JSON-like tree for the library, using single-quoted keys and values. Names are
-        /// put in without escaping, so a quote in a folder name breaks the output. Returns "" on
-        /// any failure.
+        /// Builds a JSON-like tree for the library, using single-quoted keys and values. Quotes and
+        /// backslashes in names and URLs are escaped. Returns "" on any failure.
         /// </summary>
         public string GetFolderStructure(string TenantID, string docLibraryName)
         {
@@ -631,7 +630,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                         
                         // docLibraryName is passed both as the server-relative folder path and as
                         // the shown name. Only FolderURL takes the path the server resolved.
-                        folderStructure = "{'Folder': '" + docLibraryName + "','FolderURL': '" + assignedLibrary.ServerRelativeUrl + "',";
+                        folderStructure = "{'Folder': '" + EscapeTreeText(docLibraryName) + "','FolderURL': '" + EscapeTreeText(assignedLibrary.ServerRelativeUrl) + "',";
                         folderStructure += "'childrenData': [";
 
                         folderStructure += GetSubFolderStructure(ctx, docLibraryName);
@@ -683,7 +682,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                         ctx.Load(assignedLibrary);
                         ctx.ExecuteQuery();
 
-                        folderStructure = "{'name': '" + docLibraryName + "','id': '" + assignedLibrary.ServerRelativeUrl + "',";
+                        folderStructure = "{'name': '" + EscapeTreeText(docLibraryName) + "','id': '" + EscapeTreeText(assignedLibrary.ServerRelativeUrl) + "',";
                         folderStructure += "'children': [";
 
                         folderStructure += GetSubFolderStructureJqTree(ctx, docLibraryName);
