@@ -361,7 +361,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                             string[] full = UserEmailFull.Split(';');
                             foreach (string userLogin in full)
                             {
-                                if (!string.IsNullOrEmpty(userLogin))
+                                if (!string.IsNullOrWhiteSpace(userLogin))
                                 {
                                     Principal oPrincCon = null;
                                     try
@@ -418,7 +418,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                             string[] contribute = UserEmailContribute.Split(';');
                             foreach (string userLogin in contribute)
                             {
-                                if (!string.IsNullOrEmpty(userLogin))
+                                if (!string.IsNullOrWhiteSpace(userLogin))
                                 {
                                     Principal CoOwner = null;
                                     try
@@ -466,7 +466,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                             string[] read = UserEmailRead.Split(';');
                             foreach (string userLogin in read)
                             {
-                                if (!string.IsNullOrEmpty(userLogin))
+                                if (!string.IsNullOrWhiteSpace(userLogin))
                                 {
                                     Principal ReadOnly = null;
 
