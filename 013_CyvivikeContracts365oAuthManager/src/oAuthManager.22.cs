@@ -155,15 +155,15 @@ namespace Cyvivik.eContracts365.oAuthManager
                                 ctx.Web.Context.ExecuteQuery();
 
                                 // UserEmailRead, UserEmailContribute and UserEmailFull are
-                                // ';'-separated lists; empty entries such as the one after a
-                                // trailing ';' are skipped, and a null list throws and ends the
-                                // method through the outer catch.
+                                // ';'-separated lists; empty and whitespace-only entries such as
+                                // the one after a trailing ';' are skipped, and a null list throws
+                                // and ends the method through the outer catch.
                                 string[] arrReadUserCollectionString = UserEmailRead.Split(';');
 
 
                                 foreach (string useremail in arrReadUserCollectionString)
                                 {
-                                    if (!string.IsNullOrEmpty(useremail.ToString()))
+                                    if (!string.IsNullOrWhiteSpace(useremail.ToString()))
                                     {
                                         #region Find User in the Collection
                                         Principal p = null;
@@ -223,7 +223,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                 foreach (string useremail in arrContributeUserCollectionString)
                                 {
-                                    if (!string.IsNullOrEmpty(useremail.ToString()))
+                                    if (!string.IsNullOrWhiteSpace(useremail.ToString()))
                                     {
                                         #region Find User in the Collection
                                         Principal p = null;
@@ -283,7 +283,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     {
                                         foreach (string useremail in arrFullControlUserCollectionString)
                                         {
-                                            if (!string.IsNullOrEmpty(useremail.ToString()))
+                                            if (!string.IsNullOrWhiteSpace(useremail.ToString()))
                                             {
                                                 #region Find User in the Collection
                                                 Principal p = null;
