@@ -498,13 +498,15 @@ namespace Cyvivik.eContracts365.oAuthManager
                             }
                             #endregion
                             #region
-                            // The file list is read again after the moves; the folder is deleted
-                            // only when no files remain, and only files are counted, not
-                            // subfolders.
+                            // The file and folder lists are read again after the moves; the
+                            // folder is deleted only when no files and no subfolders remain, so a
+                            // subfolder whose move failed keeps its parent in place.
                             FileCollection filecollfileexist = ctx.Web.GetFolderByServerRelativeUrl(OldRootFolder).Files;
                             ctx.Load(filecollfileexist);
+                            FolderCollection foldercollexist = ctx.Web.GetFolderByServerRelativeUrl(OldRootFolder).Folders;
+                            ctx.Load(foldercollexist);
                             ctx.ExecuteQuery();
-                            if (filecollfileexist.Count() == 0)
+                            if (filecollfileexist.Count() == 0 && foldercollexist.Count() == 0)
                             {
                                 Folder fld = ctx.Web.GetFolderByServerRelativeUrl(OldRootFolder);
                                 ctx.Load(fld);
