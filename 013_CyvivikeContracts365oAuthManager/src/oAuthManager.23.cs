@@ -360,7 +360,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = account.RefreshToken;
                 }
-                UsersEntity usersChecking = GetUserDetails(TenantID, "", "", oUsers);
+                UsersEntity usersChecking = string.IsNullOrEmpty(oUsers) ? null : GetUserDetails(TenantID, "", "", oUsers);
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
 
