@@ -230,7 +230,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         // The name is resolved to a full path and checked against
                                         // the storage root so a name with ".." or a rooted path
                                         // cannot write outside that folder.
-                                        string localFilePath = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, localResource.RootPath + DocumentName));
+                                        string localFilePath = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, localResource.RootPath + Guid.NewGuid().ToString("N") + "_" + DocumentName));
                                         if (!localFilePath.StartsWith(localRootPath, StringComparison.OrdinalIgnoreCase))
                                             throw new UnauthorizedAccessException("Document name resolves outside the local storage folder.");
                                         FileStream writeStream = new FileStream(localFilePath, FileMode.Create, FileAccess.Write);
@@ -259,6 +259,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         }
                                         strm.Close();
                                         byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
+                                        System.IO.File.Delete(localFilePath);
                                         Stream objstrm = new MemoryStream(bytes);
                                         newFile.ContentStream = objstrm;
                                     }
