@@ -210,7 +210,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         var localStorage = RoleEnvironment.GetLocalResource("CyvivikLocalStorage");
                                         // Throws if DocumentName resolves outside the storage
                                         // root, which sends control to the fallback catch below.
-                                        string localFilePath = GetLocalStoragePath(localStorage.RootPath, DocumentName);
+                                        string localFilePath = GetLocalStoragePath(localStorage.RootPath, Guid.NewGuid().ToString("N") + "_" + DocumentName);
 
                                         // The buffer is flushed to disk and closed before
                                         // reopening the file, because the package is opened on a
@@ -246,6 +246,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                             dataStream.Close();
 
                                             Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
+                                            System.IO.File.Delete(localFilePath);
                                             Stream srmm12 = new MemoryStream(bytes);
                                             FileCreationInfo.ContentStream = srmm12;
                                         }
@@ -287,6 +288,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 dataStream2.Close();
 
                                                 Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
+                                                System.IO.File.Delete(localFilePath);
                                                 Stream srmm12 = new MemoryStream(bytes);
                                                 FileCreationInfo.ContentStream = srmm12;
                                             }
