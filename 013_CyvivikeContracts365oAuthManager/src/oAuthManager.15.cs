@@ -364,8 +364,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                                 catch (Exception ex)
                                 {
                                     // Fallback when the local-storage path fails: it repeats the
-                                    // in-memory edit. If that also fails, the untouched copy in
-                                    // mstream is uploaded with no revision tracking. In both cases
+                                    // in-memory edit. If that also fails, the untouched bytes are
+                                    // uploaded with no revision tracking. In both cases
                                     // the first exception is logged and the upload goes ahead.
                                     try
                                     {
@@ -401,10 +401,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     }
                                     catch
                                     {
-                                        // mstream is closed in the role branch after it has been
-                                        // written to disk. If the failure happened after that
-                                        // point, this stream is no longer usable for the upload.
-                                        newFile.ContentStream = mstream;
+                                        // The untouched bytes are uploaded from a new stream, as
+                                        // mstream may have been closed in the role branch.
+                                        newFile.ContentStream = new MemoryStream(fileInbytes);
                                         if (objErrorLog == null)
                                         {
                                             objErrorLog = new eContracts365ErrorLog();
