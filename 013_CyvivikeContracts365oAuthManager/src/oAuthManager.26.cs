@@ -196,8 +196,8 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                 }
 
-                                // The writable copy is kept as the last fallback content if every
-                                // Open XML attempt fails.
+                                // The writable copy is what the role branch writes to local
+                                // storage.
                                 MemoryStream documentReady2 = new MemoryStream(fileContent, true);
 
 
@@ -378,10 +378,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     }
                                     catch
                                     {
-                                        // Last resort: the original bytes held in documentReady2
-                                        // are uploaded and the error is logged, but the method
+                                        // Last resort: the original bytes are uploaded from a new
+                                        // stream and the error is logged, but the method
                                         // continues and still returns the URL.
-                                        FileCreationInfo.ContentStream = documentReady2;
+                                        FileCreationInfo.ContentStream = new MemoryStream(fileContent, true);
                                         if (objErrorLog == null)
                                         {
                                             objErrorLog = new eContracts365ErrorLog();
