@@ -98,6 +98,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                 }
                                 else if (businessAreaEntity.DocVersion == "All")
                                 {
+                                    docLibrary.EnableVersioning = true;
                                     docLibrary.EnableMinorVersions = true;
                                 }
 
