@@ -46,7 +46,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                     filteredDocs = objDocCache.GetDocCache(accountID);
                     // This LinqKit starter begins empty. The first And or Or added becomes the
                     // whole predicate, and later calls fold onto it left to right. If no filter
-                    // adds a condition, the starter's default expression decides the result.
+                    // adds a condition, the documents are not filtered.
                     var predicate = PredicateBuilder.New<DocumentEntity>();
                     XmlDocument xmlFilters = new XmlDocument();
                     xmlFilters.LoadXml(filterXml);
@@ -473,7 +473,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                     var query = filteredDocs.AsQueryable();
                     // The result is deferred until enumerated or until a sort branch below calls
                     // ToList.
-                    filteredDocs = query.Where(predicate);
+                    if (predicate.IsStarted)
+                        filteredDocs = query.Where(predicate);
                     if (!string.IsNullOrEmpty(sortBy))
                     {
                         // A missing direction defaults to ascending. Any value other than exactly
