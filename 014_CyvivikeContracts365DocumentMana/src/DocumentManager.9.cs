@@ -49,12 +49,12 @@ namespace Cyvivik.eContracts365.DocumentManager
                         // Every business area string must be non-null, or Split throws and the
                         // catch block below logs the documents. The user then gets back whatever
                         // list was built before the exception.
-                        businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).ToArray();
-                        businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).ToArray();
-                        businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).ToArray();
+                        businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+                        businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+                        businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
 
                         // For Manage Start
-                        var managePemissionList = documents.Where(d => d.CreatedBy.Contains(userName) || d.ContractAreaAdministrators.Contains(userName)
+                        var managePemissionList = documents.Where(d => IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName)
                                                           || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
                         // Permission is set on the caller's document objects. A later tier that
                         // matches the same document overwrites this value on that shared object.
@@ -74,10 +74,10 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // A document belongs to a contributed contract when its ContractID
                             // exactly matches a RowKey of a contract where the user is an approver
                             // or reviewer.
-                            var arrContributecontractIDs = contractLst.Where(c => c.Approvers.Contains(userName) || c.Reviewers.Contains(userName)).Select(CR => CR.RowKey.Trim()).Distinct().ToArray();
+                            var arrContributecontractIDs = contractLst.Where(c => IsInUserList(c.Approvers, userName) || IsInUserList(c.Reviewers, userName)).Select(CR => CR.RowKey.Trim()).Distinct().ToArray();
 
-                            var contributePemissionList = documents.Where(d => d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) ||
-                                                              d.Signee.Contains(userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) ||
+                            var contributePemissionList = documents.Where(d => IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) ||
+                                                              IsInUserList(d.Signee, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) ||
                                                               arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
 
                             // A document that also matched Manage now reads Contribute, because it
@@ -153,6 +153,11 @@ namespace Cyvivik.eContracts365.DocumentManager
             // An unknown user, or a failure before any tier finished, returns an empty list or the
             // partial list built so far.
             return FinalPemissionList;
+        }
+
+        private static bool IsInUserList(string userList, string userName)
+        {
+            return userList.Split(';').Select(x => x.Trim()).Contains(userName);
         }
     }
 }
