@@ -131,7 +131,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         //Manage
                         //used to separate owners and approve/Review
                         var DocumentsByManage = documents.Where(d => ManagecontractIDs.Contains(d.ContractID) || CusManagecontractIDs.Contains(d.ContractID) ||
-                        d.CreatedBy.Contains(userName) || d.ContractAreaAdministrators.Contains(userName)
+                        IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName)
                         || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
                             
 
@@ -162,11 +162,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // Being an approver, reviewer or sharee on a contract gives Contribute
                             // on every document of that contract, not only on documents naming the
                             // user.
-                            var arrContributecontractIDs = lstbyPermission.Where(c => c.Approvers.Contains(userName) || c.Reviewers.Contains(userName) || c.SharedWith.Contains(userName))
+                            var arrContributecontractIDs = lstbyPermission.Where(c => IsInUserList(c.Approvers, userName) || IsInUserList(c.Reviewers, userName) || IsInUserList(c.SharedWith, userName))
                                 .Select(CR => CR.RowKey.Trim()).Distinct().ToArray();//Used to Share the Document where loggedInuser is Approver[Review Mode]/Reviewer[Approval Mode]/SharedWith
                             //Used to share the document with business area "Contribute"
                             var DocumentsByContribute = documents.Where(d =>
-                            ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) ||
+                            ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) ||
                             businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
 
                             // A Contribute match is dropped when its contract carries a custom
