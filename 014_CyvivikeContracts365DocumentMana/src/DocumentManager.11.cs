@@ -117,7 +117,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         #region Manage Permission Documents List
                         // Manage can come from contract sharing, authorship, being a contract area
                         // administrator, or an exact business area path match.
-                        List<DocumentEntity> documentManagePermission = documents.Where(d => ManagecontractIDs.Contains(d.ContractID) || CusManagecontractIDs.Contains(d.ContractID) || d.CreatedBy.Contains(userName) || d.ContractAreaAdministrators.Contains(userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                        List<DocumentEntity> documentManagePermission = documents.Where(d => ManagecontractIDs.Contains(d.ContractID) || CusManagecontractIDs.Contains(d.ContractID) || IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
                         // A custom Contribute or View on the document's contract takes precedence
                         // over every Manage source. Documents with no ContractID are kept.
                         documentManagePermission = documentManagePermission.Where(d => !String.IsNullOrEmpty(d.ContractID)? !CusContributecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
@@ -139,8 +139,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                         {
                             // Being an approver, reviewer or shared-with user on the contract
                             // gives Contribute on every document of that contract.
-                            string[] arrContributecontractIDs = contracts.Where(c => c.Approvers.Contains(userName) || c.Reviewers.Contains(userName) || c.SharedWith.Contains(userName)).Select(CR => CR.RowKey.Trim()).Distinct().ToArray();
-                            documentManagePermission = documents.Where(d => ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
+                            string[] arrContributecontractIDs = contracts.Where(c => IsInUserList(c.Approvers, userName) || IsInUserList(c.Reviewers, userName) || IsInUserList(c.SharedWith, userName)).Select(CR => CR.RowKey.Trim()).Distinct().ToArray();
+                            documentManagePermission = documents.Where(d => ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
                             // Custom Manage or View on the contract suppresses Contribute. As in
                             // the Manage pass, documents without a ContractID are not filtered.
                             documentManagePermission = documentManagePermission.Where(d => !String.IsNullOrEmpty(d.ContractID) ? !CusManagecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
