@@ -57,21 +57,21 @@ namespace Cyvivik.eContracts365.DocumentManager
                         userName = user.UserName;
                         // Each business area field is a semicolon-separated list matched exactly
                         // against BusinessAreaPath. For example "Legal; Sales" gives
-                        // {"Legal","Sales"}. An empty field gives {""}, which matches documents
-                        // whose path is empty.
-                        var businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).ToArray<string>();
-                        var businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).ToArray<string>();
-                        var businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).ToArray<string>();
+                        // {"Legal","Sales"}. Empty entries are dropped, so an empty field matches no
+                        // document.
+                        var businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray<string>();
+                        var businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray<string>();
+                        var businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray<string>();
 
-                        // User names are matched by substring, so a name that appears inside a
-                        // longer name in CreatedBy, Reviewers and similar fields also matches.
-                        documents = documents.Where(d => (d.CreatedBy.Contains(userName) || d.ContractAreaAdministrators.Contains(userName) || d.Reviewers.Contains(userName) ||
-                                                  d.Approvers.Contains(userName) || d.Signee.Contains(userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)) ||
+                        // User names are matched as whole entries of the ';'-separated fields, so a
+                        // name that appears inside a longer name does not match.
+                        documents = documents.Where(d => (IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName) || IsInUserList(d.Reviewers, userName) ||
+                                                  IsInUserList(d.Approvers, userName) || IsInUserList(d.Signee, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)) ||
                                                   businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val)) ||
                                                    contractIDs.Any(val => d.ContractID.Equals(val)))).ToList<DocumentEntity>();
 
 
-                        var docs = documents.Where(d => (d.CreatedBy.Contains(userName) || d.ContractAreaAdministrators.Contains(userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)))).ToList<DocumentEntity>();
+                        var docs = documents.Where(d => (IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)))).ToList<DocumentEntity>();
                         docs.ForEach(d => d.Permission = "Manage");
 
                         if (docs.Count > 0)
@@ -87,7 +87,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         {
                             // Contribute is only reached by documents that did not already qualify
                             // for Manage, so a manager who is also a reviewer keeps Manage.
-                            docs = documents.Where(d => (d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)))).ToList();
+                            docs = documents.Where(d => (IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)))).ToList();
                             docs.ForEach(d => d.Permission = "Contribute");
                             if (docs.Count > 0)
                             {
