@@ -324,9 +324,9 @@ namespace Cyvivik.eContracts365.ReportManager
                     else
                     {
                         userName = user.UserName;
-                        businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).ToArray();
-                        businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).ToArray();
-                        businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).ToArray();
+                        businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+                        businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+                        businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
                         // Keeps only requests the user has some link to: as creator, assignee,
                         // administrator, owner, approver or reviewer, or through a listed business
                         // area.
