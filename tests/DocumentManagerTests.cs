@@ -370,5 +370,23 @@ namespace Cyvivik.eContracts365.Tests
             Assert.True(manager.UpdateDocumentSendForSignature(account, update));
             Assert.Empty(manager.GetDocumentSendForSignature(account, "", "d1", "In Progress"));
         }
+
+        [Fact]
+        public void DocumentsAreGivenToTheUsersNamedInThemOrInTheirBusinessAreas()
+        {
+            var user = new UsersEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), UserName = "Al", UserType = "Business User", BusinessAreaRead = "Legal" };
+            new TableStorageHandler().InsertItem("Users", user, false);
+            var docs = new[]
+            {
+                new DocumentEntity { RowKey = "own", CreatedBy = "Al", BusinessAreaPath = "Sales" },
+                new DocumentEntity { RowKey = "legal", CreatedBy = "Bea", BusinessAreaPath = "Legal" },
+                // Names are whole entries of the lists, and no business area of the user is empty.
+                new DocumentEntity { RowKey = "alan", CreatedBy = "Alan", Reviewers = "Alana; Bea", BusinessAreaPath = "Sales" },
+                new DocumentEntity { RowKey = "noarea", CreatedBy = "Bea" },
+            };
+
+            var granted = manager.GetDocumentsByPermission(account, user.RowKey, docs);
+            Assert.Equal(new[] { "legal:View", "own:Manage" }, granted.Select(d => d.RowKey + ":" + d.Permission).OrderBy(s => s));
+        }
     }
 }
