@@ -286,8 +286,8 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                // On any failure the error is logged and the method returns whatever request holds
-                // at that point. This is null if the failure came before the query ran.
+                // On any failure the error is logged and the method returns null.
+                request = null;
                 if (obj == null)
                 {
                     obj = new eContracts365ErrorLog();
@@ -324,14 +324,14 @@ namespace Cyvivik.eContracts365.ReportManager
                     else
                     {
                         userName = user.UserName;
-                        businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).ToArray();
-                        businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).ToArray();
-                        businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).ToArray();
+                        businessArea = user.BusinessArea.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+                        businessAreaContribute = user.BusinessAreaContribute.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+                        businessAreaRead = user.BusinessAreaRead.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
                         // Keeps only requests the user has some link to: as creator, assignee,
                         // administrator, owner, approver or reviewer, or through a listed business
                         // area.
-                        requests = requests.Where(d => d.CreatedBy.Contains(userName) || d.AssignedTo.Contains(userName) || d.ContractAreaAdministrators.Contains(userName) || d.BusinessAreaOwners.Contains(userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)) || d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
-                        var requestsGlobalbackup = requests.Where(d => d.CreatedBy.Contains(userName) || d.AssignedTo.Contains(userName) || d.ContractAreaAdministrators.Contains(userName) || d.BusinessAreaOwners.Contains(userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                        requests = requests.Where(d => IsUserListed(d.CreatedBy, userName) || IsUserListed(d.AssignedTo, userName) || IsUserListed(d.ContractAreaAdministrators, userName) || IsUserListed(d.BusinessAreaOwners, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)) || IsUserListed(d.Approvers, userName) || IsUserListed(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                        var requestsGlobalbackup = requests.Where(d => IsUserListed(d.CreatedBy, userName) || IsUserListed(d.AssignedTo, userName) || IsUserListed(d.ContractAreaAdministrators, userName) || IsUserListed(d.BusinessAreaOwners, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
                         if (requestsGlobalbackup.Count > 0)
                         {
                             requestsGlobalbackup.ForEach(d => d.Permission = "Manage");
@@ -345,7 +345,7 @@ namespace Cyvivik.eContracts365.ReportManager
                         }
                         if (requests.Count() > 0)
                         {
-                            var Contribution = requests.Where(d => d.Approvers.Contains(userName) || d.Reviewers.Contains(userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                            var Contribution = requests.Where(d => IsUserListed(d.Approvers, userName) || IsUserListed(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
                             if (Contribution.Count > 0)
                             {
                                 Contribution.ForEach(d => d.Permission = "Contribute");

@@ -304,13 +304,13 @@ namespace Cyvivik.eContracts365.ReportManager
                     // Names are trimmed and empty entries dropped, so "a; b;" gives a and b.
                     ltPart = participants.Split(';').Where(x => !string.IsNullOrEmpty(x)).Select(x => x.Trim()).ToList();
                     if (ltPart.Count() > 0)
-                        contractsCollabList = contractsCollabList.Where(x => x.Participants.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.Trim()).ToList().Any(y => ltPart.Contains(y)));
+                        contractsCollabList = contractsCollabList.Where(x => x.Participants != null && x.Participants.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.Trim()).ToList().Any(y => ltPart.Contains(y)));
                 }
                 
 
-                // When the cache yields no usable contracts, no join is done and every queried row
-                // is returned unfiltered by recycle bin, draft or business area.
-                if (_entities!=null && _entities.Count() > 0)
+                // The join is always done, so when the cache yields no usable contracts no rows
+                // are returned.
+                if (_entities!=null)
                 {
                     // Only rows whose ContractID matches the RowKey of a kept cached contract
                     // remain. ToList runs the query here, inside the try.
@@ -448,7 +448,7 @@ namespace Cyvivik.eContracts365.ReportManager
                         EnsurePropertyName(ColumnName);
                         foreach (string split in split2.Split(':').Last().Split('~'))
                         {
-                            if (!string.IsNullOrEmpty(split))
+                            if (!string.IsNullOrEmpty(split) && split != "All")
                             {
                                 DateTime dtFrom = new DateTime();
                                 DateTime dtTo = new DateTime();

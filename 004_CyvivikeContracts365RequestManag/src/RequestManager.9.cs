@@ -243,11 +243,11 @@ namespace Cyvivik.eContracts365.RequestManager
 				// Add the Message to Q
 				string strMsg = string.Empty;
 				strMsg += "<Message>";
-				strMsg += "<TenantID>" + accountID + "</TenantID>";
+				strMsg += "<TenantID>" + System.Security.SecurityElement.Escape(accountID) + "</TenantID>";
 				// The old name comes from the row fetched before the merge, which lets consumers
 				// of the message match records that still carry the previous name.
-				strMsg += "<OldRequestType>" + objRequestType.RequestType + "</OldRequestType>";
-				strMsg += "<NewRequestType>" + requestType.RequestType + "</NewRequestType>";
+				strMsg += "<OldRequestType>" + System.Security.SecurityElement.Escape(objRequestType.RequestType) + "</OldRequestType>";
+				strMsg += "<NewRequestType>" + System.Security.SecurityElement.Escape(requestType.RequestType) + "</NewRequestType>";
 				strMsg += "<RelationalData>RequestType</RelationalData>";
 				strMsg += "<Operation>Update</Operation>";
 				strMsg += "</Message>";
@@ -300,7 +300,7 @@ namespace Cyvivik.eContracts365.RequestManager
 				strMsg += "<TenantID>" + accountID + "</TenantID>";
 				// The message carries the name rather than the id, because consumers relate other
 				// data to the type by its name.
-				strMsg += "<RequestType>" + objRequestType.RequestType + "</RequestType>";
+				strMsg += "<RequestType>" + System.Security.SecurityElement.Escape(objRequestType.RequestType) + "</RequestType>";
 				strMsg += "<RelationalData>RequestType</RelationalData>";
 				strMsg += "<Operation>Delete</Operation>";
 				strMsg += "</Message>";

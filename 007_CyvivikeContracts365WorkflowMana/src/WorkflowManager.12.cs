@@ -89,7 +89,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     else if (workflow.Object == "Documents")
                     {
                         DocumentManager.DocumentManager docsMgr = new DocumentManager.DocumentManager();
-                        DocumentEntity document = docsMgr.GetDocumentDetails(accountID, workflow.ObjectID);
+                        DocumentEntity document = docsMgr.GetDocumentDetails(accountID, workflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim());
                         if (document != null)
                             itemID = document.ContractID;
                         applicationName = "DocumentReview";
@@ -139,11 +139,11 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     // The account setting may name serial stages, parallel stages, both or
                     // neither. A rejection stops the workflow only when the setting names the
                     // order of the current stage.
-                    if (objWorkflowSettings.WorkflowEnd.Contains("Serial-When a Participant Rejects") == true)
+                    if (objWorkflowSettings != null && objWorkflowSettings.WorkflowEnd.Contains("Serial-When a Participant Rejects") == true)
                     {
                         isPreventFurtherApprovalsOrReviewOnSerialWorkflowRejection = true;
                     }
-                    if (objWorkflowSettings.WorkflowEnd.Contains("Parallel-When a Participant Rejects") == true)
+                    if (objWorkflowSettings != null && objWorkflowSettings.WorkflowEnd.Contains("Parallel-When a Participant Rejects") == true)
                     {
                         isPreventFurtherApprovalsOrReviewOnParallelWorkflowRejection = true;
                     }
@@ -220,7 +220,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                             messageDetails += "<TenantID>" + workflow.PartitionKey + "</TenantID>";
                                             messageDetails += "<ContractID>" + workflow.ObjectID + "</ContractID>";
                                             messageDetails += "<WorkflowID>" + workflow.RowKey + "</WorkflowID>";
-                                            messageDetails += "<User>" + orderUpdatedBy + "</User>";
+                                            messageDetails += "<User>" + System.Security.SecurityElement.Escape(orderUpdatedBy) + "</User>";
                                             messageDetails += "<DocumentID>" + metaDataRows.FirstOrDefault().DocumentID + "</DocumentID>";
                                             messageDetails += "<DocumentName>" + metaDataRows.FirstOrDefault().DocumentName + "</DocumentName>";
                                             messageDetails += "<DocumentURl>" + metaDataRows.FirstOrDefault().DocumentURl + "</DocumentURl>";
@@ -519,13 +519,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                     messageDetails = string.Empty;
                                                     messageDetails += "<Message>";
                                                     messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                                                    messageDetails += "<ItemTitle>" + workflowTaskNew.TaskTitle + "</ItemTitle>";
+                                                    messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTaskNew.TaskTitle) + "</ItemTitle>";
                                                     messageDetails += "<ItemID>" + workflowTaskNew.RowKey + "</ItemID>";
                                                     messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                                                    messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                                                    messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                                                     messageDetails += "<ContractID>" + itemID + "</ContractID>";
                                                     messageDetails += "<Action>" + applicationName + "</Action>";
-                                                    messageDetails += "<User>" + workflowTaskNew.AssignTo + "</User>";
+                                                    messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTaskNew.AssignTo) + "</User>";
                                                     messageDetails += "<ItemStatus>" + workflowTaskNew.Status + "</ItemStatus>";
                                                     messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                                                     messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -592,6 +592,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                     workflowTask.ReassignTaskID = "";
                                     workflowTask.ReassignTaskBy = "";
                                     workflowTask.Comment = "";
+                                    workflowTask.CompletedDate = null; // Reset Complete Date from previous one
                                     workflowTask.TaskType = "General";
                                     workflowTask.UserViewed = "No";
                                     // post + 1 is within range here because the stage-complete
@@ -625,13 +626,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                         messageDetails = string.Empty;
                                         messageDetails += "<Message>";
                                         messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                                        messageDetails += "<ItemTitle>" + workflowTask.TaskTitle + "</ItemTitle>";
+                                        messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTask.TaskTitle) + "</ItemTitle>";
                                         messageDetails += "<ItemID>" + workflowTask.RowKey + "</ItemID>";
                                         messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                                        messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                                        messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                                         messageDetails += "<ContractID>" + itemID + "</ContractID>";
                                         messageDetails += "<Action>" + applicationName + "</Action>";
-                                        messageDetails += "<User>" + workflowTask.AssignTo + "</User>";
+                                        messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTask.AssignTo) + "</User>";
                                         messageDetails += "<ItemStatus>" + workflowTask.Status + "</ItemStatus>";
                                         messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                                         messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -680,11 +681,12 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                             }
                                             string toEmail = string.Join(";", array.Distinct());
                                             // The person who completed the task is named from the
-                                            // stage list at the finished position.
-                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, toEmail, "", taskUsersArray[post].Trim());
+                                            // stage list at the finished position, or as the
+                                            // history actor when the name was not found there.
+                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, toEmail, "", post >= 0 ? taskUsersArray[post].Trim() : orderUpdatedBy);
                                         }
                                         else if (workflowTask.GetAlertAfterReassign != "No" || workflowTask.Initiator != workflow.Initiator)
-                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, workflow.Initiator, "", taskUsersArray[post].Trim());
+                                            SendTaskCompletionNotification(workflow.Object, workflow.ObjectID, currentTask, workflow.SendSummary, status, workflow.Initiator, "", post >= 0 ? taskUsersArray[post].Trim() : orderUpdatedBy);
                                     }
                                     workflowTask.DelegatedTaskID = "";
 
@@ -867,13 +869,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                     messageDetails = string.Empty;
                                                     messageDetails += "<Message>";
                                                     messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                                                    messageDetails += "<ItemTitle>" + workflowTaskNew.TaskTitle + "</ItemTitle>";
+                                                    messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTaskNew.TaskTitle) + "</ItemTitle>";
                                                     messageDetails += "<ItemID>" + workflowTaskNew.RowKey + "</ItemID>";
                                                     messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                                                    messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                                                    messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                                                     messageDetails += "<ContractID>" + itemID + "</ContractID>";
                                                     messageDetails += "<Action>" + applicationName + "</Action>";
-                                                    messageDetails += "<User>" + workflowTaskNew.AssignTo + "</User>";
+                                                    messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTaskNew.AssignTo) + "</User>";
                                                     messageDetails += "<ItemStatus>" + workflowTaskNew.Status + "</ItemStatus>";
                                                     messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                                                     messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -1013,13 +1015,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                     messageDetails = string.Empty;
                                     messageDetails += "<Message>";
                                     messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                                    messageDetails += "<ItemTitle>" + workflowTask.TaskTitle + "</ItemTitle>";
+                                    messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTask.TaskTitle) + "</ItemTitle>";
                                     messageDetails += "<ItemID>" + workflowTask.RowKey + "</ItemID>";
                                     messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                                    messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                                    messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                                     messageDetails += "<ContractID>" + itemID + "</ContractID>";
                                     messageDetails += "<Action>" + applicationName + "</Action>";
-                                    messageDetails += "<User>" + workflowTask.AssignTo + "</User>";
+                                    messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTask.AssignTo) + "</User>";
                                     messageDetails += "<ItemStatus>" + workflowTask.Status + "</ItemStatus>";
                                     messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                                     messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -1060,13 +1062,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             messageDetails = string.Empty;
                             messageDetails += "<Message>";
                             messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                            messageDetails += "<ItemTitle>" + workflowTask.TaskTitle + "</ItemTitle>";
+                            messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTask.TaskTitle) + "</ItemTitle>";
                             messageDetails += "<ItemID>" + workflowTask.RowKey + "</ItemID>";
                             messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                            messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                            messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                             messageDetails += "<ContractID>" + itemID + "</ContractID>";
                             messageDetails += "<Action>" + applicationName + "</Action>";
-                            messageDetails += "<User>" + workflowTask.AssignTo + "</User>";
+                            messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTask.AssignTo) + "</User>";
                             messageDetails += "<ItemStatus>" + workflowTask.Status + "</ItemStatus>";
                             messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                             messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -1218,13 +1220,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                     messageDetails = string.Empty;
                                     messageDetails += "<Message>";
                                     messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                                    messageDetails += "<ItemTitle>" + workflowTask.TaskTitle + "</ItemTitle>";
+                                    messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTask.TaskTitle) + "</ItemTitle>";
                                     messageDetails += "<ItemID>" + workflowTask.RowKey + "</ItemID>";
                                     messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                                    messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                                    messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                                     messageDetails += "<ContractID>" + itemID + "</ContractID>";
                                     messageDetails += "<Action>" + applicationName + "</Action>";
-                                    messageDetails += "<User>" + workflowTask.AssignTo + "</User>";
+                                    messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTask.AssignTo) + "</User>";
                                     messageDetails += "<ItemStatus>" + workflowTask.Status + "</ItemStatus>";
                                     messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                                     messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -1258,13 +1260,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             messageDetails = string.Empty;
                             messageDetails += "<Message>";
                             messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                            messageDetails += "<ItemTitle>" + workflowTask.TaskTitle + "</ItemTitle>";
+                            messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTask.TaskTitle) + "</ItemTitle>";
                             messageDetails += "<ItemID>" + workflowTask.RowKey + "</ItemID>";
                             messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                            messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                            messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                             messageDetails += "<ContractID>" + itemID + "</ContractID>";
                             messageDetails += "<Action>" + applicationName + "</Action>";
-                            messageDetails += "<User>" + workflowTask.AssignTo + "</User>";
+                            messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTask.AssignTo) + "</User>";
                             messageDetails += "<ItemStatus>" + workflowTask.Status + "</ItemStatus>";
                             messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                             messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -1395,13 +1397,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                     messageDetails = string.Empty;
                                     messageDetails += "<Message>";
                                     messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                                    messageDetails += "<ItemTitle>" + workflowTask.TaskTitle + "</ItemTitle>";
+                                    messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTask.TaskTitle) + "</ItemTitle>";
                                     messageDetails += "<ItemID>" + workflowTask.RowKey + "</ItemID>";
                                     messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                                    messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                                    messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                                     messageDetails += "<ContractID>" + itemID + "</ContractID>";
                                     messageDetails += "<Action>" + applicationName + "</Action>";
-                                    messageDetails += "<User>" + workflowTask.AssignTo + "</User>";
+                                    messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTask.AssignTo) + "</User>";
                                     messageDetails += "<ItemStatus>" + workflowTask.Status + "</ItemStatus>";
                                     messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                                     messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -1426,13 +1428,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             messageDetails = string.Empty;
                             messageDetails += "<Message>";
                             messageDetails += "<TenantID>" + accountID + "</TenantID>";
-                            messageDetails += "<ItemTitle>" + workflowTask.TaskTitle + "</ItemTitle>";
+                            messageDetails += "<ItemTitle>" + System.Security.SecurityElement.Escape(workflowTask.TaskTitle) + "</ItemTitle>";
                             messageDetails += "<ItemID>" + workflowTask.RowKey + "</ItemID>";
                             messageDetails += "<ParentItemID>" + workflowStage.RowKey + "</ParentItemID>";
-                            messageDetails += "<ParentItemName>" + workflowStage.StageTitle + "</ParentItemName>";
+                            messageDetails += "<ParentItemName>" + System.Security.SecurityElement.Escape(workflowStage.StageTitle) + "</ParentItemName>";
                             messageDetails += "<ContractID>" + itemID + "</ContractID>";
                             messageDetails += "<Action>" + applicationName + "</Action>";
-                            messageDetails += "<User>" + workflowTask.AssignTo + "</User>";
+                            messageDetails += "<User>" + System.Security.SecurityElement.Escape(workflowTask.AssignTo) + "</User>";
                             messageDetails += "<ItemStatus>" + workflowTask.Status + "</ItemStatus>";
                             messageDetails += "<ItemCategory>WorkflowTask</ItemCategory>";
                             messageDetails += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";

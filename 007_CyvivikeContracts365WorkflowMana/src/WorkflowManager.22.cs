@@ -167,7 +167,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                      if (node.ChildNodes.Item(4) != null)
                                          expectedValue = node.ChildNodes.Item(4).InnerText;
                                      object contractvalue = null;
-                                     if (contract.Keys.Contains(FieldInternalName))
+                                     if (contract != null && contract.Keys.Contains(FieldInternalName))
                                          contractvalue = contract.FirstOrDefault(xx => xx.Key == FieldInternalName).Value.PropertyAsObject;
 
                                      if (contractvalue != null)
@@ -189,6 +189,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
 
                                              if (condition == "Equal To")
                                              {
+                                                 if (!breakOut) breakin = false;
                                                  // For user, multi-select lookup and multi-choice
                                                  // fields, the stored value can hold several entries.
                                                  // "Equal To" is therefore a substring test. For
@@ -525,6 +526,14 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                              }
                                          }
                                      }
+                                     else if (ctype == "Number" && contract == null)
+                                     {
+                                         if (!breakOut)
+                                         {
+                                             breakin = false;
+                                             break;
+                                         }
+                                     }
                                      else if (ctype == "Number" && contract != null)
                                      {
                                          double contractValue = 0;
@@ -628,7 +637,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                  // list is reset to just the first configured rule, which acts as
                                  // the default. Later matches then fall into the else branch and
                                  // are added after it.
-                                 if (lstWorkflowRules.Count == 1 && settings.WorkflowConflict == "Start Default Routing & Task Assignment")
+                                 if (lstWorkflowRules.Count == 1 && settings != null && settings.WorkflowConflict == "Start Default Routing & Task Assignment")
                                  {
                                      lstWorkflowRules = new List<WorkflowRulesEntity>();
                                      WorkflowRulesEntity newRuleInfo = lstRuleInfo.First();

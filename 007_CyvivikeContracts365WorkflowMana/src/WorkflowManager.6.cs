@@ -54,7 +54,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         DocumentManager.DocumentManager objDocumentManager = new DocumentManager.DocumentManager();
                         // A document whose details come back null throws here, before anything is
                         // saved. The catch block then returns false.
-                        strContractID = objDocumentManager.GetDocumentDetails(tenantID, objWorkflow.ObjectID).ContractID;
+                        strContractID = objDocumentManager.GetDocumentDetails(tenantID, objWorkflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim()).ContractID;
                         strActionName = "DocumentReview";
                     }
                     else if (objWorkflow.Object == "Requests")
@@ -175,13 +175,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     WorkflowItemMessage = string.Empty;
                     WorkflowItemMessage += "<Message>";
                     WorkflowItemMessage += "<TenantID>" + tenantID + "</TenantID>";
-                    WorkflowItemMessage += "<ItemTitle>" + objWorkflow.WorkflowTitle + "</ItemTitle>";
+                    WorkflowItemMessage += "<ItemTitle>" + System.Security.SecurityElement.Escape(objWorkflow.WorkflowTitle) + "</ItemTitle>";
                     WorkflowItemMessage += "<ItemID>" + objWorkflow.RowKey + "</ItemID>";
                     WorkflowItemMessage += "<ParentItemID></ParentItemID>";
                     WorkflowItemMessage += "<ParentItemName></ParentItemName>";
                     WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                     WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
-                    WorkflowItemMessage += "<User>" + objWorkflow.Initiator + "</User>";
+                    WorkflowItemMessage += "<User>" + System.Security.SecurityElement.Escape(objWorkflow.Initiator) + "</User>";
                     WorkflowItemMessage += "<ItemStatus>" + objWorkflow.Status + "</ItemStatus>";
                     WorkflowItemMessage += "<ItemCategory>Workflow</ItemCategory>";
                     // ActionStartDate uses local time here, while the entity dates above use
@@ -255,13 +255,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                             WorkflowItemMessage = string.Empty;
                             WorkflowItemMessage += "<Message>";
                             WorkflowItemMessage += "<TenantID>" + tenantID + "</TenantID>";
-                            WorkflowItemMessage += "<ItemTitle>" + objWorkflowStage.StageTitle + "</ItemTitle>";
+                            WorkflowItemMessage += "<ItemTitle>" + System.Security.SecurityElement.Escape(objWorkflowStage.StageTitle) + "</ItemTitle>";
                             WorkflowItemMessage += "<ItemID>" + objWorkflowStage.RowKey + "</ItemID>";
                             WorkflowItemMessage += "<ParentItemID>" + objWorkflow.RowKey + "</ParentItemID>";
-                            WorkflowItemMessage += "<ParentItemName>" + objWorkflow.WorkflowTitle + "</ParentItemName>";
+                            WorkflowItemMessage += "<ParentItemName>" + System.Security.SecurityElement.Escape(objWorkflow.WorkflowTitle) + "</ParentItemName>";
                             WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                             WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
-                            WorkflowItemMessage += "<User>" + objWorkflow.Initiator + "</User>";
+                            WorkflowItemMessage += "<User>" + System.Security.SecurityElement.Escape(objWorkflow.Initiator) + "</User>";
                             WorkflowItemMessage += "<ItemStatus>" + objWorkflowStage.Status + "</ItemStatus>";
                             WorkflowItemMessage += "<ItemCategory>WorkflowStage</ItemCategory>";
                             WorkflowItemMessage += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -366,13 +366,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                 WorkflowItemMessage = string.Empty;
                                 WorkflowItemMessage += "<Message>";
                                 WorkflowItemMessage += "<TenantID>" + tenantID + "</TenantID>";
-                                WorkflowItemMessage += "<ItemTitle>" + objNewTask.TaskTitle + "</ItemTitle>";
+                                WorkflowItemMessage += "<ItemTitle>" + System.Security.SecurityElement.Escape(objNewTask.TaskTitle) + "</ItemTitle>";
                                 WorkflowItemMessage += "<ItemID>" + objNewTask.RowKey + "</ItemID>";
                                 WorkflowItemMessage += "<ParentItemID>" + strWorkflowStageRowKey + "</ParentItemID>";
-                                WorkflowItemMessage += "<ParentItemName>" + strWorkflowStageTitle + "</ParentItemName>";
+                                WorkflowItemMessage += "<ParentItemName>" + System.Security.SecurityElement.Escape(strWorkflowStageTitle) + "</ParentItemName>";
                                 WorkflowItemMessage += "<ContractID>" + strContractID + "</ContractID>";
                                 WorkflowItemMessage += "<Action>" + strActionName + "</Action>";
-                                WorkflowItemMessage += "<User>" + objNewTask.AssignTo + "</User>";
+                                WorkflowItemMessage += "<User>" + System.Security.SecurityElement.Escape(objNewTask.AssignTo) + "</User>";
                                 WorkflowItemMessage += "<ItemStatus>" + objNewTask.Status + "</ItemStatus>";
                                 WorkflowItemMessage += "<ItemCategory>WorkflowTask</ItemCategory>";
                                 WorkflowItemMessage += "<ActionStartDate>" + DateTime.Now + "</ActionStartDate>";
@@ -435,7 +435,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         strApprovalSheetMessage += "<TenantID>" + objWorkflow.PartitionKey + "</TenantID>";
                         strApprovalSheetMessage += "<ContractID>" + objWorkflow.ObjectID + "</ContractID>";
                         strApprovalSheetMessage += "<WorkflowID>" + objWorkflow.RowKey + "</WorkflowID>";
-                        strApprovalSheetMessage += "<User>" + objWorkflow.Initiator + "</User>";
+                        strApprovalSheetMessage += "<User>" + System.Security.SecurityElement.Escape(objWorkflow.Initiator) + "</User>";
                         strApprovalSheetMessage += "<ContractApprovalSheet>" + objWorkflow.ContractApprovalSheetName + "</ContractApprovalSheet>";
                         // The document name is the sheet name and the new run key joined by '_',
                         // so each restart produces a separately named document.

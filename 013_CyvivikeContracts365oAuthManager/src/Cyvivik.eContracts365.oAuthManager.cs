@@ -177,7 +177,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     RoleAssignment ra = roles.GetByPrincipalId(user.Id);
                                                     ctx.Load(ra, r => r.Member, r => r.RoleDefinitionBindings);
                                                     ctx.ExecuteQuery();
-                                                    foreach (var rd in ra.RoleDefinitionBindings)
+                                                    foreach (var rd in ra.RoleDefinitionBindings.ToList())
                                                     {
                                                         ctx.Load(rd);
                                                         // Every binding the user currently holds on the list
@@ -238,6 +238,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 LogType.Exception.ToString(), new string[] { "", string.Join(";", Office365Email), xmldata });
                             isErrorLogged = true;
                         }
+                        result = !isErrorLogged;
                     }
 
                 };
@@ -486,7 +487,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                             RoleAssignment ra = roles.GetByPrincipalId(user.Id);
                                                             ctx.Load(ra, r => r.Member, r => r.RoleDefinitionBindings);
                                                             ctx.ExecuteQuery();
-                                                            foreach (var rd in ra.RoleDefinitionBindings)
+                                                            foreach (var rd in ra.RoleDefinitionBindings.ToList())
                                                             {
                                                                 ctx.Load(rd);
                                                                 // Existing bindings are cleared before the new one
@@ -542,6 +543,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 LogType.Exception.ToString(), new string[] { "", Office365Email, xmldata });
                             isErrorLogged = true;
                         }
+                        result = !isErrorLogged;
                     }
 
                 };

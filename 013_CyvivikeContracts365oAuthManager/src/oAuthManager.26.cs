@@ -196,8 +196,8 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                 }
 
-                                // The writable copy is kept as the last fallback content if every
-                                // Open XML attempt fails.
+                                // The writable copy is what the role branch writes to local
+                                // storage.
                                 MemoryStream documentReady2 = new MemoryStream(fileContent, true);
 
 
@@ -210,7 +210,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         var localStorage = RoleEnvironment.GetLocalResource("CyvivikLocalStorage");
                                         // Throws if DocumentName resolves outside the storage
                                         // root, which sends control to the fallback catch below.
-                                        string localFilePath = GetLocalStoragePath(localStorage.RootPath, DocumentName);
+                                        string localFilePath = GetLocalStoragePath(localStorage.RootPath, Guid.NewGuid().ToString("N") + "_" + DocumentName);
 
                                         // The buffer is flushed to disk and closed before
                                         // reopening the file, because the package is opened on a
@@ -246,6 +246,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                             dataStream.Close();
 
                                             Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
+                                            System.IO.File.Delete(localFilePath);
                                             Stream srmm12 = new MemoryStream(bytes);
                                             FileCreationInfo.ContentStream = srmm12;
                                         }
@@ -287,6 +288,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                 dataStream2.Close();
 
                                                 Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
+                                                System.IO.File.Delete(localFilePath);
                                                 Stream srmm12 = new MemoryStream(bytes);
                                                 FileCreationInfo.ContentStream = srmm12;
                                             }
@@ -376,10 +378,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     }
                                     catch
                                     {
-                                        // Last resort: the original bytes held in documentReady2
-                                        // are uploaded and the error is logged, but the method
+                                        // Last resort: the original bytes are uploaded from a new
+                                        // stream and the error is logged, but the method
                                         // continues and still returns the URL.
-                                        FileCreationInfo.ContentStream = documentReady2;
+                                        FileCreationInfo.ContentStream = new MemoryStream(fileContent, true);
                                         if (objErrorLog == null)
                                         {
                                             objErrorLog = new eContracts365ErrorLog();

@@ -68,15 +68,15 @@ namespace Cyvivik.eContracts365.oAuthManager
                             // the loop.
                             string[] emailIdtype = Office365Email.Split(';');
 
-                            // executes operation in parallel     
+                            // executes operation one library at a time
 
                             foreach (string emailId in emailIdtype)
                             {
 
-                                // The libraries of one address are handled in parallel while the
-                                // addresses themselves run one after another. All tasks share one
-                                // ClientContext, and each one calls ExecuteQuery on it.
-                                System.Threading.Tasks.Parallel.ForEach(results, SinglecontractListExist =>
+                                // The libraries of one address are handled one at a time, as are
+                                // the addresses, because they all share one ClientContext and
+                                // each one calls ExecuteQuery on it.
+                                System.Threading.Tasks.Parallel.ForEach(results, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 1 }, SinglecontractListExist =>
                                 {
                                     // For each library the first request whose DocumentURL equals
                                     // the library title applies; later duplicates for the same
@@ -208,7 +208,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                         // exactly usersetperLib. Each Update is only queued
                                                         // and reaches the server with the ExecuteQuery
                                                         // below.
-                                                        foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings)
+                                                        foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings.ToList())
                                                         {
                                                             clientContext.Load(roleDef);
 
@@ -294,8 +294,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 }
             }
             GC.Collect();
-            // result is never set to true, so callers always get false; success or failure is
-            // visible only in the log.
+            // result is true only when neither outer catch ran.
+            result = !errorOccurred;
             return result;
         }
         /// <summary>
@@ -438,7 +438,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                             RoleAssignment accountPermissionInDoc = roleAssegnment.GetByPrincipalId(user.Id);
                                             clientContext.Load(accountPermissionInDoc, r => r.Member, r => r.RoleDefinitionBindings);
                                             clientContext.ExecuteQuery();
-                                            foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings)
+                                            foreach (RoleDefinition roleDef in accountPermissionInDoc.RoleDefinitionBindings.ToList())
                                             {
                                                 clientContext.Load(roleDef);
 
@@ -514,6 +514,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                     objErrorLog.LogFinally("oAuthManager : AddRemoveUserPermissionToDocLib", accountID, message, LogPriority.INFO.ToString(), ModuleType.CONTRACT.ToString(), LogType.EXCEPTION.ToString());
                 }
             }
+            result = !errorOccurred;
             return result;
         }
 
