@@ -24,6 +24,21 @@ namespace Cyvivik.eContracts365.oAuthManager
     public partial class oAuthManager
     {
         private static readonly object tokenHelperCredentialsLock = new object();
+
+        /// <summary>
+        /// TokenHelper takes its client credentials from static members, so this tenant's app
+        /// credentials are set and used for the access token under one lock.
+        /// </summary>
+        private static string GetAccessTokenWithCredentials(AccountsEntity account, string refreshToken, Uri site)
+        {
+            lock (tokenHelperCredentialsLock)
+            {
+                TokenHelper.ClientId = account.ClientID;
+                TokenHelper.ClientSecret = account.ClientSecret;
+                return TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", site.Authority, TokenHelper.GetRealmFromTargetUrl(site)).AccessToken;
+            }
+        }
+
         /// <summary>
         /// used to upload document in o365 library
         /// </summary>
@@ -45,19 +60,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = account.RefreshToken;
                 }
-                // TokenHelper takes its client credentials from static members, so they must be
-                // set to this tenant's app before any token request below.
                 Uri targetSite = new Uri(sharePointSiteBase);
-                string targetPrincipalName = "00000003-0000-0ff1-ce00-000000000000"; // PrincipalId and AppId of the SharePoint Office 365 tenant
-                string targetHost = targetSite.Authority;
-                string targetRealm = TokenHelper.GetRealmFromTargetUrl(targetSite);
-                string accessToken;
-                lock (tokenHelperCredentialsLock)
-                {
-                    TokenHelper.ClientId = account.ClientID;
-                    TokenHelper.ClientSecret = account.ClientSecret;
-                    accessToken = TokenHelper.GetAccessToken(refreshToken, targetPrincipalName, targetHost, targetRealm).AccessToken;
-                }
+                string accessToken = GetAccessTokenWithCredentials(account, refreshToken, targetSite);
 
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(targetSite.ToString(), accessToken))
                 {

@@ -68,18 +68,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 }
 
 
+                // pass the import's SharePoint Client id and Access Key
                 var targetUri = new Uri(SPOHostUrl);
-                string accessToken;
-                lock (tokenHelperCredentialsLock)
-                {
-                    // pass the import's SharePoint Client id
-                    TokenHelper.ClientId = ltTenant.ClientID;
-
-                    // pass the import's SharePoint Client Access Key
-                    TokenHelper.ClientSecret = ltTenant.ClientSecret;
-
-                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetUri.Authority, TokenHelper.GetRealmFromTargetUrl(targetUri)).AccessToken;
-                }
+                string accessToken = GetAccessTokenWithCredentials(ltTenant, refreshToken, targetUri);
 
                 #endregion
 

@@ -36,18 +36,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                 }
 
                 Uri webUri = new Uri(hostURL);
-                string accessToken;
-                lock (tokenHelperCredentialsLock)
-                {
-                    // TokenHelper keeps the client credentials in static members, so they must be set
-                    // for this tenant before the token request below.
-                    TokenHelper.ClientId = objAccount.ClientID;
-                    TokenHelper.ClientSecret = objAccount.ClientSecret;
 
-                    // Exchanges the refresh token for an access token scoped to the host's authority
-                    // and realm. Any failure here skips all updates and returns an empty string.
-                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", webUri.Authority, TokenHelper.GetRealmFromTargetUrl(webUri)).AccessToken;
-                }
+                // Exchanges the refresh token for an access token scoped to the host's authority
+                // and realm. Any failure here skips all updates and returns an empty string.
+                string accessToken = GetAccessTokenWithCredentials(objAccount, refreshToken, webUri);
                 // Get the client context
 
                 using (ClientContext ctx = TokenHelper.GetClientContextWithAccessToken(webUri.ToString(), accessToken))
@@ -407,13 +399,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 Uri webUri = new Uri(hostURL);
 
-                lock (tokenHelperCredentialsLock)
-                {
-                    TokenHelper.ClientId = objAccount.ClientID;
-                    TokenHelper.ClientSecret = objAccount.ClientSecret;
-
-                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", webUri.Authority, TokenHelper.GetRealmFromTargetUrl(webUri)).AccessToken;
-                }
+                accessToken = GetAccessTokenWithCredentials(objAccount, refreshToken, webUri);
             }
             catch (Exception ex)
             {

@@ -36,13 +36,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 // ClientId and ClientSecret are set on TokenHelper itself, so they stay in effect
                 // for any later token request made through it.
                 Uri siteUri = new Uri(_hostURL);
-                string accessToken;
-                lock (tokenHelperCredentialsLock)
-                {
-                    TokenHelper.ClientId = objAccount.ClientID;
-                    TokenHelper.ClientSecret = objAccount.ClientSecret;
-                    accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
-                }
+                string accessToken = GetAccessTokenWithCredentials(objAccount, refreshToken, siteUri);
 
                 #endregion
 
