@@ -380,7 +380,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 else if (workflow.Object == "Documents")
                 {
                     DocumentManager.DocumentManager objDocumentManager = new DocumentManager.DocumentManager();
-                    documentEntity = objDocumentManager.GetDocumentDetails(workflow.PartitionKey, workflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim());
+                    documentEntity = objDocumentManager.GetDocumentDetails(workflow.PartitionKey, FirstDocumentID(workflow.ObjectID));
                     notificationTitle = notificationTitle.Replace("{Item Title}", documentEntity.DocumentName);
                     body = body.Replace("{Item Title}", WebUtility.HtmlEncode(documentEntity.DocumentName));
                     notificationTitle = notificationTitle.Replace("{Item URL}", documentEntity.DocumentName);

@@ -89,7 +89,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     else if (workflow.Object == "Documents")
                     {
                         DocumentManager.DocumentManager docsMgr = new DocumentManager.DocumentManager();
-                        DocumentEntity document = docsMgr.GetDocumentDetails(accountID, workflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim());
+                        DocumentEntity document = docsMgr.GetDocumentDetails(accountID, FirstDocumentID(workflow.ObjectID));
                         if (document != null)
                             itemID = document.ContractID;
                         applicationName = "DocumentReview";

@@ -125,7 +125,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 else if (workflow.Object == "Documents")
                 {
                     DocumentManager.DocumentManager objDocMgr = new DocumentManager.DocumentManager();
-                    contractIDForWorkflow = objDocMgr.GetDocumentDetails(tenantID, workflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim()).ContractID;
+                    contractIDForWorkflow = objDocMgr.GetDocumentDetails(tenantID, FirstDocumentID(workflow.ObjectID)).ContractID;
                     actionForWorkflow = "DocumentReview";
                 }
                 else if (workflow.Object == "Requests")

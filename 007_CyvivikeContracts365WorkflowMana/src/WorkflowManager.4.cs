@@ -90,7 +90,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     else if (objWorkflow.Object == "Documents")
                     {
                         DocumentManager.DocumentManager objDocMng = new DocumentManager.DocumentManager();
-                        var docDetails = objDocMng.GetDocumentDetails(tenantID, objWorkflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim());
+                        var docDetails = objDocMng.GetDocumentDetails(tenantID, FirstDocumentID(objWorkflow.ObjectID));
                         if (docDetails != null)
                             itemID = docDetails.ContractID;
                         actionID = "DocumentReview";

@@ -62,7 +62,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         // Dereferences the document lookup result directly. If the document cannot
                         // be found, the exception is caught below and the restart returns false
                         // before any task is touched.
-                        objectID = objDoc.GetDocumentDetails(tenantID, objWorkflowEntity.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim()).ContractID;
+                        objectID = objDoc.GetDocumentDetails(tenantID, FirstDocumentID(objWorkflowEntity.ObjectID)).ContractID;
                         actionType = "DocumentReview";
                     }
                     else if (objWorkflowEntity.Object == "Requests")
@@ -533,5 +533,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
         }
         #endregion
 
+        /// <summary>
+        /// A document review's ObjectID lists its document IDs separated by ';'; the first one
+        /// stands for the review when its document or contract is looked up.
+        /// </summary>
+        private static string FirstDocumentID(string objectID)
+        {
+            return objectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim();
+        }
     }
 }

@@ -54,7 +54,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         DocumentManager.DocumentManager objDocumentManager = new DocumentManager.DocumentManager();
                         // A document whose details come back null throws here, before anything is
                         // saved. The catch block then returns false.
-                        strContractID = objDocumentManager.GetDocumentDetails(tenantID, objWorkflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim()).ContractID;
+                        strContractID = objDocumentManager.GetDocumentDetails(tenantID, FirstDocumentID(objWorkflow.ObjectID)).ContractID;
                         strActionName = "DocumentReview";
                     }
                     else if (objWorkflow.Object == "Requests")

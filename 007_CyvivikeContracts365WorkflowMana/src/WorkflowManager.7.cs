@@ -56,7 +56,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         DocumentManager.DocumentManager objDocMgr = new DocumentManager.DocumentManager();
                         // Here the first document ID of ObjectID is looked up. If the lookup
                         // returns null, ContractID stays empty in the queue messages.
-                        DocumentEntity objDocument = objDocMgr.GetDocumentDetails(tenantID, objWorkflow.ObjectID.Split(';').First(s => !string.IsNullOrEmpty(s.Trim())).Trim());
+                        DocumentEntity objDocument = objDocMgr.GetDocumentDetails(tenantID, FirstDocumentID(objWorkflow.ObjectID));
                         if (objDocument!=null)
                             strContractID = objDocument.ContractID;
                         strAction = "DocumentReview";
