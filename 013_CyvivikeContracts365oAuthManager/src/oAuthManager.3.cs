@@ -103,11 +103,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     if (ltO365User == null)
                                                     {
                                                         // Comparison is exact and case-sensitive against the
-                                                        // raw directory value, while a null or empty title
-                                                        // is stored as "". A stored "" against a null
-                                                        // jobTitle therefore still counts as a change on
-                                                        // every run.
-                                                        if (ltUser.JobDescription != parsedObject["jobTitle"].Value<string>())
+                                                        // directory value, with a null title compared as "",
+                                                        // since a null or empty title is stored as "".
+                                                        if (ltUser.JobDescription != (parsedObject["jobTitle"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["jobTitle"].Value<string>()))
                                                                 ltUser.JobDescription = "";
@@ -128,7 +126,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                             isUpdate = true;
                                                         }
 
-                                                        if (ltUser.Department != parsedObject["department"].Value<string>())
+                                                        if (ltUser.Department != (parsedObject["department"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["department"].Value<string>()))
                                                                 ltUser.Department = "";
@@ -184,7 +182,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     ltO365User = liUsers.FirstOrDefault(u => u.O365EmailID.ToLower() == parsedObject["userPrincipalName"].Value<string>().ToLower().Split('|').Last());
                                                     if (ltO365User == null)
                                                     {
-                                                        if (ltUser.JobDescription != parsedObject["jobTitle"].Value<string>())
+                                                        if (ltUser.JobDescription != (parsedObject["jobTitle"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["jobTitle"].Value<string>()))
                                                                 ltUser.JobDescription = "";
@@ -198,7 +196,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                             isUpdate = true;
                                                         }
 
-                                                        if (ltUser.Department != parsedObject["department"].Value<string>())
+                                                        if (ltUser.Department != (parsedObject["department"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["department"].Value<string>()))
                                                                 ltUser.Department = "";
@@ -227,10 +225,11 @@ namespace Cyvivik.eContracts365.oAuthManager
                                 else
                                 {
                                     // Later pages use the continuation link from the previous
-                                    // response in data. If a page request fails, data keeps the
-                                    // old link, and the loop requests the same page again on the
-                                    // next pass.
+                                    // response in data. If a page request fails, the loop stops
+                                    // and the users gathered so far are returned.
                                     response = await httpClient.GetAsync((data["@odata.nextLink"]).ToString());
+                                    if (!response.IsSuccessStatusCode)
+                                        break;
                                     if (response.IsSuccessStatusCode)
                                     {
                                         string users = await response.Content.ReadAsStringAsync();
@@ -251,7 +250,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     ltO365User = liUsers.FirstOrDefault(u => u.O365EmailID.ToLower() == parsedObject["userPrincipalName"].Value<string>().ToLower().Split('|').Last());
                                                     if (ltO365User == null)
                                                     {
-                                                        if (ltUser.JobDescription != parsedObject["jobTitle"].Value<string>())
+                                                        if (ltUser.JobDescription != (parsedObject["jobTitle"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["jobTitle"].Value<string>()))
                                                                 ltUser.JobDescription = "";
@@ -268,7 +267,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                             isUpdate = true;
                                                         }
 
-                                                        if (ltUser.Department != parsedObject["department"].Value<string>())
+                                                        if (ltUser.Department != (parsedObject["department"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["department"].Value<string>()))
                                                                 ltUser.Department = "";
@@ -308,7 +307,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                     ltO365User = liUsers.FirstOrDefault(u => u.O365EmailID.ToLower() == parsedObject["userPrincipalName"].Value<string>().ToLower().Split('|').Last());
                                                     if (ltO365User == null)
                                                     {
-                                                        if (ltUser.JobDescription != parsedObject["jobTitle"].Value<string>())
+                                                        if (ltUser.JobDescription != (parsedObject["jobTitle"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["jobTitle"].Value<string>()))
                                                                 ltUser.JobDescription = "";
@@ -322,7 +321,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                                             isUpdate = true;
                                                         }
 
-                                                        if (ltUser.Department != parsedObject["department"].Value<string>())
+                                                        if (ltUser.Department != (parsedObject["department"].Value<string>() ?? ""))
                                                         {
                                                             if (string.IsNullOrEmpty(parsedObject["department"].Value<string>()))
                                                                 ltUser.Department = "";
