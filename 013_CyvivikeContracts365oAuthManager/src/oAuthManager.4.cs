@@ -24,13 +24,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity ltTenant = GetAccountDetail(accountID);     
                 
                 string hostWeb = ltTenant.HostURL;
-                // The refresh token is stored on the instance and is only filled from the account
-                // when it is empty. After that it is reused for every later account on this
-                // instance.
-                if(string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = ltTenant.RefreshToken;
-                }
+                // A token given to the constructor is used; otherwise the account's own, held in a
+                // local so that it is not reused for a later account on this instance.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? ltTenant.RefreshToken : this.refreshToken;
                 // TokenHelper holds the client id and secret in static fields, so these
                 // assignments affect every other caller that uses TokenHelper at the same time.
                 TokenHelper.ClientId = ltTenant.ClientID;
@@ -198,10 +194,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity ltTenant = GetAccountDetail(accountID);
 
                 string hostWeb = ltTenant.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = ltTenant.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? ltTenant.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = ltTenant.ClientID;
                 TokenHelper.ClientSecret = ltTenant.ClientSecret;
                 Uri sharePointSiteUrl = new Uri(hostWeb);
