@@ -285,7 +285,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     if (!string.IsNullOrEmpty(CloudConfigurationManager.GetSetting("SiteUrl"))) siteURL = CloudConfigurationManager.GetSetting("SiteUrl");
                                     else if (!string.IsNullOrEmpty(System.Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl")))) siteURL = System.Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl"));
                                     // Any failure for this document, including a null permission
-                                    // list, ends work on this document only. It is not logged, and
+                                    // list, ends work on this document only. It is logged, and
                                     // the rest of the batch continues.
                                     try
                                     {
@@ -425,8 +425,12 @@ namespace Cyvivik.eContracts365.oAuthManager
                                             }
                                         });
                                     }
-                                    catch
+                                    catch (Exception ex)
                                     {
+                                        eContracts365ErrorLog docErrorLog = new eContracts365ErrorLog();
+                                        docErrorLog.LogError(ex, "oAuthManager : UpdateDocumentPermission", TenantID, LogPriority.High.ToString(), ModuleType.oAuthManager.ToString(), LogType.APP.ToString()
+                                            , new string[] { "FileURL:" + Doc.DocumentURL, "UserEmailFull:" + Doc.FullControllPermission, "UserEmailContribute :" + Doc.ContributePermission, "UserEmailRead:" + Doc.ReadOnlyPermission }
+                                            );
                                     }
 
                                 }
