@@ -91,11 +91,16 @@ namespace Cyvivik.eContracts365.oAuthManager
                                         clientContext.Load(oFile);
                                         clientContext.ExecuteQuery();
                                         ListItem li = oFile.ListItemAllFields;
-                                        // HasUniqueRoleAssignments is loaded but inheritance is
-                                        // never broken here. Adding an assignment to an item that
-                                        // still inherits is left to the server.
+                                        // HasUniqueRoleAssignments is loaded so that an item that
+                                        // still inherits has its inheritance broken, with the
+                                        // parent's assignments copied, before any assignment is added.
                                         clientContext.Load(li, k => k.HasUniqueRoleAssignments, k => k.RoleAssignments);
                                         clientContext.ExecuteQuery();
+                                        if (!li.HasUniqueRoleAssignments)
+                                        {
+                                            li.BreakRoleInheritance(true, false);
+                                            clientContext.ExecuteQuery();
+                                        }
                                         // oPrinc lives inside this per-document lambda, so
                                         // parallel documents do not overwrite each other's
                                         // principal.
@@ -257,8 +262,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                             {
 
                                 con = GetContractDetailsAll(TenantID, ContractID);
-                                // Field values set on li are not sent by a separate update call.
-                                // They travel only with the ExecuteQuery calls below.
+                                // Field values set on li are saved by the item update call made
+                                // after the field mapping, with the ExecuteQuery calls below.
                                 li["ContractId"] = ContractID;
                                 FieldUrlValue value = new FieldUrlValue();
                                 value.Description = "";
@@ -340,6 +345,8 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                             #endregion Update Draft Document Meta Data
 
+                            li.Update();
+
                             // Inheritance is broken with parent assignments copied and child
                             // scopes cleared. Every assignment is then deleted, so only the users
                             // added below keep access.
@@ -383,14 +390,21 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     // If User Doesn't Exists then Ensure the User and Again Check the User Exists
                                     if (oPrincCon == null)
                                     {
-                                        // This EnsureUser is not wrapped. An unknown login aborts
-                                        // the method here, after the permissions were already
-                                        // stripped. The item keeps only the users added before the
-                                        // failing one.
-                                        oPrincCon = clientContext.Web.EnsureUser(userLogin);
-                                        clientContext.Load(oPrincCon);
-                                        clientContext.ExecuteQuery();
+                                        // A login that EnsureUser cannot resolve is skipped, so the
+                                        // remaining users still receive their permissions.
+                                        try
+                                        {
+                                            oPrincCon = clientContext.Web.EnsureUser(userLogin);
+                                            clientContext.Load(oPrincCon);
+                                            clientContext.ExecuteQuery();
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            oPrincCon = null;
+                                        }
                                     }
+                                    if (oPrincCon == null)
+                                        continue;
 
                                     // Remove File Permission and Add Full Control to User
                                     try
@@ -437,10 +451,19 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     // If User Doesn't Exists then Ensure the User and Again Check the User Exists
                                     if (CoOwner == null)
                                     {
-                                        CoOwner = clientContext.Web.EnsureUser(userLogin);
-                                        clientContext.Load(CoOwner);
-                                        clientContext.ExecuteQuery();
+                                        try
+                                        {
+                                            CoOwner = clientContext.Web.EnsureUser(userLogin);
+                                            clientContext.Load(CoOwner);
+                                            clientContext.ExecuteQuery();
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            CoOwner = null;
+                                        }
                                     }
+                                    if (CoOwner == null)
+                                        continue;
 
                                     // Remove File Permission and Add Contribute to User
                                     try
@@ -488,10 +511,19 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     // If User Doesn't Exists then Ensure the User and Again Check the User Exists
                                     if (ReadOnly == null)
                                     {
-                                        ReadOnly = clientContext.Web.EnsureUser(userLogin);
-                                        clientContext.Load(ReadOnly);
-                                        clientContext.ExecuteQuery();
+                                        try
+                                        {
+                                            ReadOnly = clientContext.Web.EnsureUser(userLogin);
+                                            clientContext.Load(ReadOnly);
+                                            clientContext.ExecuteQuery();
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            ReadOnly = null;
+                                        }
                                     }
+                                    if (ReadOnly == null)
+                                        continue;
 
                                     // Remove File Permission and Add Read to User
                                     try
