@@ -166,8 +166,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                              
                              FileSaveBinaryInformation fileInfo = new FileSaveBinaryInformation();
                              // With the same URL, the content is overwritten where the file is.
-                             // Otherwise the move and the save are queued together and sent in one
-                             // ExecuteQuery, in that order.
+                             // Otherwise the move is sent first, and the content is then saved to
+                             // the file at its new URL.
                              if (newFileUrl == oldFileUrl)
                              {
                                  fileInfo.ContentStream = tplStream;
@@ -181,7 +181,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                                  ctx.ExecuteQuery();
 
                                  docFile.MoveTo(newFileUrl, MoveOperations.Overwrite);
+                                 ctx.ExecuteQuery();
 
+                                 docFile = ctx.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(new Uri(newFileUrl).AbsolutePath));
                                  docFile.SaveBinary(fileInfo);
                                  ctx.ExecuteQuery();
                              }
@@ -301,16 +303,17 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                         // Assumes FullControllPermission begins with hostWeb +
                                         // "/". The first part is the library. The parts between
-                                        // the library and the file name are the folders to make.
+                                        // the library and the file name are the folders to make,
+                                        // on paths relative to the site as CreateFolderNotExist takes them.
                                         string target = UnTaggedDoc.FullControllPermission.Replace(hostWeb + "/", "");
                                         string[] folders = target.Split('/');
-                                        target = hostWeb + "/" + folders.First();
+                                        target = folders.First();
                                         for (int i = 1; i < folders.Length - 1; i++)
                                         {
-                                            // Target is never extended with each part. Every call
-                                            // therefore receives the library followed by one
-                                            // single part, not the growing nested path.
-                                            CreateFolderNotExist(ctx, target + "/" + folders[i]);
+                                            // Target is extended with each part, so every call
+                                            // receives the growing nested path.
+                                            target += "/" + folders[i];
+                                            CreateFolderNotExist(ctx, target);
                                         }
 
                                         ctx.Load(docFile);
@@ -544,11 +547,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     }
                                     else
                                     {
-                                        // Each deeper folder is added straight under the library,
-                                        // not under the folder made before it. For example, for
-                                        // "Docs/A/B/C", "B" and "C" both become children of
-                                        // "Docs".
-                                        newFolder = ctx.Web.GetFolderByServerRelativeUrl(folders.First());
+                                        // Each deeper folder is added under the folder made before
+                                        // it. For example, for "Docs/A/B/C", "B" goes under "A" and
+                                        // "C" under "B".
                                         ctx.Load(newFolder);
                                         ctx.ExecuteQuery();
                                         newFolder = newFolder.Folders.Add(folder);
