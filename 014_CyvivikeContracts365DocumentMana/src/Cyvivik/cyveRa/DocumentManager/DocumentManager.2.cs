@@ -100,7 +100,8 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                             #region  create initiator end notificationmessage
 
-                            Subject = alert.EventName + ": " + GenerateNotificationDescriptionRejectedVersion(accountid, documentCollaboration.CreatedBy, objDocumentEntity, objcollaborationuser, documentCollaboration, alert.AlertTitle, true, strDisclose, ""); ;
+                            // The subject is plain text, so the HTML encoding of the values is undone.
+                            Subject = alert.EventName + ": " + HttpUtility.HtmlDecode(GenerateNotificationDescriptionRejectedVersion(accountid, documentCollaboration.CreatedBy, objDocumentEntity, objcollaborationuser, documentCollaboration, alert.AlertTitle, true, strDisclose, "")); ;
                             NotificationsEntity notificationitem = new NotificationsEntity();
                             notificationitem.ContractID = documentCollaboration.ContractID;
                             notificationitem.Category = "Comment";
@@ -184,8 +185,8 @@ namespace Cyvivik.eContracts365.DocumentManager
             try
             {
                 ContractManager.ContractManager objContractManager = new ContractManager.ContractManager();
-                alertText = alertText.Replace("{User}", User);
-                alertText = alertText.Replace("{Item Title}", document.DocumentName);
+                alertText = alertText.Replace("{User}", HttpUtility.HtmlEncode(User));
+                alertText = alertText.Replace("{Item Title}", HttpUtility.HtmlEncode(document.DocumentName));
                 if (IsUploader)
                 {
 
@@ -201,24 +202,24 @@ namespace Cyvivik.eContracts365.DocumentManager
                         alertText = alertText.Replace("{Cover Sheet URL}", "[Not Available]");
 
                     if (!string.IsNullOrEmpty(objContractsEntity.CompanyProfile))
-                        alertText = alertText.Replace("{Legal Entity}", objContractsEntity.CompanyProfile);
+                        alertText = alertText.Replace("{Legal Entity}", HttpUtility.HtmlEncode(objContractsEntity.CompanyProfile));
                     else
                         alertText = alertText.Replace("{Legal Entity}", "[Not Available]");
 
                 }
 
                 if (!string.IsNullOrEmpty(document.Counterparty))
-                    alertText = alertText.Replace("{Counterparty Name}", document.Counterparty);
+                    alertText = alertText.Replace("{Counterparty Name}", HttpUtility.HtmlEncode(document.Counterparty));
                 else
                     alertText = alertText.Replace("{Counterparty Name}", "[Not Available]");
 
                 if (!string.IsNullOrEmpty(document.BusinessArea))
-                    alertText = alertText.Replace("{Business Area}", document.BusinessArea);
+                    alertText = alertText.Replace("{Business Area}", HttpUtility.HtmlEncode(document.BusinessArea));
                 else
                     alertText = alertText.Replace("{Business Area}", "[Not Available]");
 
                 if (!string.IsNullOrEmpty(document.ContractTitle))
-                    alertText = alertText.Replace("{Contract Title}", document.ContractTitle);
+                    alertText = alertText.Replace("{Contract Title}", HttpUtility.HtmlEncode(document.ContractTitle));
                 else
                     alertText = alertText.Replace("{Contract Title}", "[Not Available]");
 
