@@ -675,6 +675,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 						}
 					}
 				}
+				result = true;
 			}
 			catch (Exception ex)
 			{
