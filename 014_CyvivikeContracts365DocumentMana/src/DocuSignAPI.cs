@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Azure;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Net;
 using System.Web.Configuration;
@@ -854,10 +855,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         // The audit events node's inner XML is copied under DocEvents without
                         // changes.
                         strDetails = strDetails + "</Recipients><DocEvents>" + xmlnodeAudits.InnerXml + "</DocEvents>" + "</DocumentInfo>";
-                        strDetails = strDetails.Replace("&", "&amp;");
-                        strDetails = strDetails.Replace("&", "&amp;");
-                        strDetails = strDetails.Replace("&", "&amp;");
-                        strDetails = strDetails.Replace("&", "&amp;");
+                        strDetails = Regex.Replace(strDetails, "&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;");
                         xmlDocRet.LoadXml(strDetails);
 
                     }
