@@ -78,7 +78,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                     var lstFilUserByBa = lstUsers.Where(u => u.BusinessArea.Trim().Split(new Char[] { ';' }).Where(ue => !string.IsNullOrEmpty(ue)).Select(ut => ut.Trim()).ToArray().Contains(document.BusinessAreaPath)).ToList();
                     if (lstFilUserByBa.Count() > 0)
                     {
-                        lstFilUserByBa = lstFilUserByBa.Where(usr => userSelected.Any(val => !usr.UserName.Equals(val))).ToList();
+                        lstFilUserByBa = lstFilUserByBa.Where(usr => !userSelected.Contains(usr.UserName)).ToList();
                         if (lstFilUserByBa.Count() > 0)
                         {
                             ufullControl.AddRange(lstFilUserByBa.Select(usr => usr.O365EmailID).ToList());
@@ -103,7 +103,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                     lstFilUserByBa = lstUsers.Where(u => u.BusinessAreaContribute.Trim().Split(new Char[] { ';' }).Where(ue => !string.IsNullOrEmpty(ue)).Select(ut => ut.Trim()).ToArray().Contains(document.BusinessAreaPath)).ToList();
                     if (lstFilUserByBa.Count() > 0)
                     {
-                        lstFilUserByBa = lstFilUserByBa.Where(usr => userSelected.Any(val => !usr.UserName.Equals(val))).ToList();
+                        lstFilUserByBa = lstFilUserByBa.Where(usr => !userSelected.Contains(usr.UserName)).ToList();
                         if (lstFilUserByBa.Count() > 0)
                         {
                             ucontribute.AddRange(lstFilUserByBa.Select(usr => usr.O365EmailID).ToList());
@@ -317,7 +317,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             string[] extensionArr = url.Split("/".ToArray()).Last().Split('.');
 
                             //Save file into Blob.
-                            var status1 = objBlobStorageHandler.SaveFileWithBlocks(data, "tempdocuments/" + tenantID + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + extensionArr.Last().Trim());
+                            var status1 = objBlobStorageHandler.SaveFileWithBlocks(data, "tempdocuments/" + tenantID + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + Guid.NewGuid().ToString("N") + "." + extensionArr.Last().Trim());
                             // Only the first result is written without a leading separator, so the
                             // output never starts with "~".
                             if (string.IsNullOrEmpty(output))
