@@ -215,15 +215,12 @@ namespace Cyvivik.eContracts365.DocumentManager
                     else
                     {
                         // With no contract the document can be stored with ContractID either
-                        // missing or empty, so both are matched with Or, the same as the
-                        // IsNullOrEmpty test on the cached path.
-                        filterContractID = TableQuery.GenerateFilterCondition("ContractID", QueryComparisons.Equal, null);
-                        string filterPartition = TableQuery.GenerateFilterCondition("ContractID", QueryComparisons.Equal, "");
-                        string filter = TableQuery.CombineFilters(filterContractID, TableOperators.Or, filterPartition);
-                        strFilter = TableQuery.CombineFilters(FilterAccountID, TableOperators.And, filter);
+                        // missing or empty, so only the account is filtered here and both are
+                        // matched in memory, the same as the IsNullOrEmpty test on the cached path.
+                        strFilter = FilterAccountID;
                     }
                     TableQuery<DocumentEntity> query = new TableQuery<DocumentEntity>().Where(strFilter);
-                    lstContractDocuments = objTableReference.ExecuteQuery(query);
+                    lstContractDocuments = objTableReference.ExecuteQuery(query).Where(d => !string.IsNullOrEmpty(contractID) || string.IsNullOrEmpty(d.ContractID));
                 }
                 // Applied on both paths; on the table path this is the only NotoDisplay filter.
                 // The sequence is lazy on the table path, so Count and each FirstOrDefault below
