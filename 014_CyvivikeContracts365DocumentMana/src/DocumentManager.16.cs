@@ -52,7 +52,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                     // Get the document stream object from Azure Blob using PartitionKey and DocumentURL
                     oAuthManager.oAuthManager objOAuthManager = new oAuthManager.oAuthManager("");
-                    FileStream finalDoc = objOAuthManager.GetDocumentInFileStream(docEntity.PartitionKey, docEntity.DocumentUrl);
+                    using (FileStream finalDoc = objOAuthManager.GetDocumentInFileStream(docEntity.PartitionKey, docEntity.DocumentUrl))
 
                     // A mismatch check only applies to .docx files created in "Template" mode. The
                     // extension test takes the text after the last dot of the URL, ignoring case.
@@ -60,7 +60,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                     {
                         // The stream is opened for editing, although this method only reads the
                         // content controls.
-                        WordprocessingDocument wdDoc = WordprocessingDocument.Open(finalDoc, true);
+                        using (WordprocessingDocument wdDoc = WordprocessingDocument.Open(finalDoc, true))
+                        {
 
                         IEnumerable<OpenXmlElement> sdts = wdDoc.MainDocumentPart.RootElement.Descendants().Where(
                         e => e is SdtBlock || e is SdtRun);
@@ -210,7 +211,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                                 docValue = Regex.Replace(docValue, @"\t|\n|\r", "");
 
                                 // Here we prepare a temporary xml which will hold the metadata key-values in contract and in documents.
-                                distinctXML += "<contentcontrol><metadata>" + alias + "</metadata><contractvalue>" + contValue + "</contractvalue><documentvalue>" + docValue + "</documentvalue>";
+                                distinctXML += "<contentcontrol><metadata>" + System.Security.SecurityElement.Escape(alias) + "</metadata><contractvalue>" + System.Security.SecurityElement.Escape(contValue) + "</contractvalue><documentvalue>" + System.Security.SecurityElement.Escape(docValue) + "</documentvalue>";
                                 // Compare metadata in contract and in documents. If found mismatch then flag mismatch entry.
                                 if (contValue.Trim() == docValue.Trim())
                                     distinctXML += "<isidentical>yes</isidentical>";
@@ -221,6 +222,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                                 }
                                 distinctXML += "</contentcontrol>";
                             }
+                        }
                         }
                         // The closing tag is added only when the document was opened. If it was
                         // not, distinctXML stays as the bare opening tag.
@@ -234,7 +236,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                     // This runs even when the document was missing, was not a .docx, or was not
                     // created from a template. In that case the flag is set to "No" and the XML
                     // holds only the opening tag.
-                    docEntity.ContractAndDocumentMetadata = Encoding.ASCII.GetBytes(distinctXML);
+                    docEntity.ContractAndDocumentMetadata = Encoding.UTF8.GetBytes(distinctXML);
                     DocumentManager objDocumentManager = new DocumentManager();
                     objDocumentManager.UpdateDocumentOnly(TenantID, docEntity.RowKey, docEntity);
                 }
