@@ -69,15 +69,15 @@ namespace Cyvivik.eContracts365.DocumentManager
                     if (FolderPermission.Count() > 0) { objAuthMng.UpdateFolderPermission(accountID, FolderPermission.ToArray()); }
 
                 }
-                string[] usersPermArr = null;
-                string[] usersPermAllArr = null;
-                UserPermission UserPermission = new UserPermission();
                 var arrdocs = GetContractDocumentsNotTagged(accountID, "");
                 // Untagged documents are resynchronised up to 10 at a time. usersPermArr,
-                // usersPermAllArr and UserPermission are declared outside the loop, so every
-                // parallel iteration writes into the same variables.
+                // usersPermAllArr and UserPermission are declared inside the loop, so each
+                // parallel iteration works on its own variables.
                 Parallel.ForEach(arrdocs, new ParallelOptions { MaxDegreeOfParallelism = 10 }, (doc) =>
                 {
+                    string[] usersPermArr = null;
+                    string[] usersPermAllArr = null;
+                    UserPermission UserPermission = new UserPermission();
                     var arr = GetUserEmail(accountID, doc.RowKey);
                     // Each list is split on ";", with empty entries dropped, values trimmed and
                     // duplicates removed before it is joined again.
@@ -183,8 +183,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                             {
                                 Contract.ShareMailIDs = Conmail;
                                 // ltUpdateContract is a List, and it is added to from parallel
-                                // iterations without a lock.
-                                ltUpdateContract.Add(Contract);
+                                // iterations under a lock.
+                                lock (ltUpdateContract)
+                                {
+                                    ltUpdateContract.Add(Contract);
+                                }
                             }
                         });
                         if (ltUpdateContract.Count() > 0)
@@ -225,6 +228,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             DocumentEntity Documents = new DocumentEntity();
                             Documents.FolderID = doc.FolderID;
                             Documents.RowKey = doc.RowKey;
+                            Documents.DocumentUrl = doc.DocumentUrl;
 
                             Documents.ShareMailIDs = string.Join(";", FullControl);
                             if (FullControl.Equals(doc.ShareMailIDs))
@@ -249,14 +253,17 @@ namespace Cyvivik.eContracts365.DocumentManager
                             }
 
                             // ltUpdateUntagDocument is also added to from parallel iterations
-                            // without a lock.
-                            ltUpdateUntagDocument.Add(Documents);
+                            // under a lock.
+                            lock (ltUpdateUntagDocument)
+                            {
+                                ltUpdateUntagDocument.Add(Documents);
+                            }
                         }
                     });
                     if (ltUpdateUntagDocument.Count() > 0)
                     {
-                        // The DocumentUrl of these entities is never set above, so the URLs are
-                        // whatever a new DocumentEntity holds by default.
+                        // The DocumentUrl of these entities is copied from the source document
+                        // above.
                         string[] uerldoc = ltUpdateUntagDocument.Select(Docurl => Docurl.DocumentUrl).ToArray();
                         string[] usersMail = UserMailID.Split(';').Where(UE => !String.IsNullOrEmpty(UE)).Select(UT => UT.Trim()).Distinct().ToArray();
                         oAuthManger.UpdateUntaggedDocumentPermission(accountID, uerldoc, usersMail);
