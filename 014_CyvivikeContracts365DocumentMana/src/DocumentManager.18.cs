@@ -56,10 +56,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                     {
                         MemoryStream ms = new MemoryStream(byteData);
                         // The bytes are written to a file under ~/ExportedFiles so the package can
-                        // be reopened read-write by the Open XML SDK. Files with the same name
-                        // overwrite each other there, and the file stays on disk after the method
-                        // returns.
-                        var file = new FileStream(System.Web.HttpContext.Current.Server.MapPath("~/ExportedFiles/") + filename, FileMode.Create, FileAccess.Write);
+                        // be reopened read-write by the Open XML SDK. A unique prefix keeps files
+                        // with the same name apart there, and the file stays on disk after the
+                        // method returns.
+                        var tempPath = System.Web.HttpContext.Current.Server.MapPath("~/ExportedFiles/") + Guid.NewGuid().ToString("N") + "_" + filename;
+                        var file = new FileStream(tempPath, FileMode.Create, FileAccess.Write);
                         ms.WriteTo(file);
                         file.Close();
                         ms.Close();
@@ -67,7 +68,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         // The file is opened again as a separate stream because the first stream
                         // has already been closed. The settings edit below is saved into this
                         // file, not into byteData.
-                        Stream document = new FileStream(System.Web.HttpContext.Current.Server.MapPath("~/ExportedFiles/") + filename, FileMode.Open);
+                        Stream document = new FileStream(tempPath, FileMode.Open);
                         using (WordprocessingDocument myDoc = WordprocessingDocument.Open(document, true))
                         {
                             TrackRevisions trackRevisions = new TrackRevisions() { Val = new OnOffValue(true) };
@@ -91,7 +92,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                         // The edited document is read back from disk, since the only copy that
                         // holds the tracking change is the file written above.
-                        var bytes = System.IO.File.ReadAllBytes(System.Web.HttpContext.Current.Server.MapPath("~/ExportedFiles/") + filename);
+                        var bytes = System.IO.File.ReadAllBytes(tempPath);
                         Stream modifiedfile = new MemoryStream(bytes);
                         // Blob name is the original base name with "_<tenantID>_<RowKey>" inserted
                         // before the extension, so "Lease.v2.docx" for tenant "t1" and row "r9"
@@ -136,10 +137,9 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                 CloudTable documentsTable = objTableStorage.GetTableReference("ContractDocuments");
                 documentsTable.CreateIfNotExists();
-                // Only RowKey is requested, so the other properties of the returned entity are not
-                // populated. NotoDisplay, which the filter below reads, is therefore not fetched
-                // by this query.
-                TableQuery<DocumentEntity> documentQuery = new TableQuery<DocumentEntity>() { SelectColumns = new List<string>() { "RowKey" } }.Where(TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID), TableOperators.And, TableQuery.GenerateFilterCondition("FolderUrl", QueryComparisons.Equal, folderUrl)));
+                // Only RowKey and NotoDisplay are requested, so the other properties of the
+                // returned entity are not populated. NotoDisplay is fetched for the filter below.
+                TableQuery<DocumentEntity> documentQuery = new TableQuery<DocumentEntity>() { SelectColumns = new List<string>() { "RowKey", "NotoDisplay" } }.Where(TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID), TableOperators.And, TableQuery.GenerateFilterCondition("FolderUrl", QueryComparisons.Equal, folderUrl)));
                 // The hidden-document filter runs in memory after the query, and the first match
                 // is returned, or null if nothing matches.
                 objDocument = documentsTable.ExecuteQuery(documentQuery).Where(d => d.NotoDisplay != "True").FirstOrDefault();
@@ -172,7 +172,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                 CloudTable documentsTable = objTableStorage.GetTableReference("ContractDocuments");
                 documentsTable.CreateIfNotExists();
-                TableQuery<DocumentEntity> documentQuery = new TableQuery<DocumentEntity>() { SelectColumns = new List<string>() { "RowKey" } }.Where(TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID), TableOperators.And, TableQuery.GenerateFilterCondition("DocumentUrl", QueryComparisons.Equal, documentUrl)));
+                TableQuery<DocumentEntity> documentQuery = new TableQuery<DocumentEntity>() { SelectColumns = new List<string>() { "RowKey", "NotoDisplay" } }.Where(TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID), TableOperators.And, TableQuery.GenerateFilterCondition("DocumentUrl", QueryComparisons.Equal, documentUrl)));
                 objDocument = documentsTable.ExecuteQuery(documentQuery).Where(d => d.NotoDisplay != "True").FirstOrDefault();
                 return objDocument;
             }
@@ -238,9 +238,9 @@ namespace Cyvivik.eContracts365.DocumentManager
                     objErrorLog = new eContracts365ErrorLog();
                 }
                 MemoryStream memoryStream = fileStream as MemoryStream;
-                // When the upload stream is a MemoryStream, its whole content is decoded as UTF-8
-                // and added to the log entry. Any other stream type logs empty data.
-                string data = memoryStream != null ? Encoding.UTF8.GetString(memoryStream.ToArray()) : string.Empty;
+                // When the upload stream is a MemoryStream, its byte count is added to the log
+                // entry. Any other stream type logs empty data.
+                string data = memoryStream != null ? "Length: " + memoryStream.ToArray().Length : string.Empty;
                 objErrorLog.LogError(exc, "DocumentManager : UploadContractDocumentAsStream", accountID, LogPriority.High.ToString(), ModuleType.Document.ToString(), LogType.Exception.ToString(), contractID, data, filename);
                 return strURI;
             }
