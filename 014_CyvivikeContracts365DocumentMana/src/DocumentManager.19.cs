@@ -181,9 +181,9 @@ namespace Cyvivik.eContracts365.DocumentManager
                 if (!string.IsNullOrEmpty(searchKeyword))
                 {
                     // The match ignores case and covers only name and description. A null
-                    // DocumentName or Description throws here and is caught below, which makes the
-                    // method return null.
-                    objEntityList = objEntityList.Where(u => u.DocumentName.ToLower().Contains(searchKeyword.ToLower()) || u.Description.ToLower().Contains(searchKeyword.ToLower()));
+                    // DocumentName or Description is treated as empty text.
+                    List<DocumentEntity> lstFilteredEntity = objEntityList.ToList();
+                    objEntityList = lstFilteredEntity.Where(u => (u.DocumentName ?? "").ToLower().Contains(searchKeyword.ToLower()) || (u.Description ?? "").ToLower().Contains(searchKeyword.ToLower()));
                     //Search Help Documents by Keyword
                     oAuthManager.oAuthManager objOAuthManager = new oAuthManager.oAuthManager("");
                     List<DocumentEntity> lstM365SearchResult = objOAuthManager.SearchHelpDocument(accountID, searchKeyword, "");
@@ -206,10 +206,9 @@ namespace Cyvivik.eContracts365.DocumentManager
                             DocumentEntity obj = null;
                             foreach (var doc in lstUniqueResult)
                             {
-                                // Hits are looked up in the full list, not the filtered list. A
-                                // hit can therefore bring back a row that customQuery excluded, or
-                                // one that is in the recycle bin.
-                                obj = getArrayListEntity.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
+                                // Hits are looked up in the list already filtered by recycle bin
+                                // and customQuery, before the keyword match.
+                                obj = lstFilteredEntity.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
                                 if (obj != null)
                                 {
                                     lstOtherResult.Add(obj);
@@ -233,7 +232,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             foreach (var doc in lstM365SearchResult)
                             {
 
-                                obj = getArrayListEntity.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
+                                obj = lstFilteredEntity.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
                                 if (obj != null)
                                 {
                                     lstOtherResult.Add(obj);
