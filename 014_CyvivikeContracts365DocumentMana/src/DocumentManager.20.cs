@@ -93,11 +93,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                                                     // lease}, and value "lease, SOW" gives {lease, sow}.
                                                     // The intersection has one item, so the document
                                                     // matches.
-                                                    predicate = predicate.Or(p => (from s in p.DocumentType.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
+                                                    predicate = predicate.Or(p => (from s in (p.DocumentType ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
                                                 }
                                                 else if (defCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.Or(p => (from s in p.CreationMode.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
+                                                    predicate = predicate.Or(p => (from s in (p.CreationMode ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
                                                 }
                                             }
                                             break;
@@ -112,11 +112,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                                                     // document is excluded if any one of its values
                                                     // appears in the list. For example, "NDA; Lease"
                                                     // against "lease" does not pass.
-                                                    predicate = predicate.Or(p => !((from s in p.DocumentType.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
+                                                    predicate = predicate.Or(p => !((from s in (p.DocumentType ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
                                                 }
                                                 else if (defCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.Or(p => !((from s in p.CreationMode.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
+                                                    predicate = predicate.Or(p => !((from s in (p.CreationMode ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
                                                 }
                                             }
                                             break;
@@ -163,11 +163,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                                             {
                                                 if (defCol == "DocumentType")
                                                 {
-                                                    predicate = predicate.Or(p => columnValueArr.Any(val => p.DocumentType.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => columnValueArr.Any(val => (p.DocumentType ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                                 if (defCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.Or(p => columnValueArr.Any(val => p.CreationMode.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => columnValueArr.Any(val => (p.CreationMode ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                             }
                                             else
@@ -196,11 +196,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                                             {
                                                 if (defCol == "DocumentType")
                                                 {
-                                                    predicate = predicate.Or(p => !columnValueArr1.Any(val => p.DocumentType.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => !columnValueArr1.Any(val => (p.DocumentType ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                                 if (defCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.Or(p => !columnValueArr1.Any(val => p.CreationMode.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => !columnValueArr1.Any(val => (p.CreationMode ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                             }
                                             else
@@ -251,11 +251,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                                                 {
                                                     if (advCol == "DocumentType")
                                                     {
-                                                        predicate = predicate.And(p => (from s in p.DocumentType.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
+                                                        predicate = predicate.And(p => (from s in (p.DocumentType ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
                                                     }
                                                     else if (advCol == "CreationMode")
                                                     {
-                                                        predicate = predicate.And(p => (from s in p.CreationMode.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
+                                                        predicate = predicate.And(p => (from s in (p.CreationMode ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
                                                     }
 
                                                 }
@@ -263,11 +263,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                                                 {
                                                     if (advCol == "DocumentType")
                                                     {
-                                                        predicate = predicate.And(p => !((from s in p.DocumentType.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
+                                                        predicate = predicate.And(p => !((from s in (p.DocumentType ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
                                                     }
                                                     else if (advCol == "CreationMode")
                                                     {
-                                                        predicate = predicate.And(p => !((from s in p.CreationMode.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
+                                                        predicate = predicate.And(p => !((from s in (p.CreationMode ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
                                                     }
                                                 }
                                             }
@@ -277,22 +277,22 @@ namespace Cyvivik.eContracts365.DocumentManager
                                                 {
                                                     if (advCol == "DocumentType")
                                                     {
-                                                        predicate = predicate.Or(p => (from s in p.DocumentType.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
+                                                        predicate = predicate.Or(p => (from s in (p.DocumentType ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
                                                     }
                                                     else if (advCol == "CreationMode")
                                                     {
-                                                        predicate = predicate.Or(p => (from s in p.CreationMode.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
+                                                        predicate = predicate.Or(p => (from s in (p.CreationMode ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0);
                                                     }
                                                 }
                                                 else if (advCondtion == "ne")
                                                 {
                                                     if (advCol == "DocumentType")
                                                     {
-                                                        predicate = predicate.Or(p => !((from s in p.DocumentType.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
+                                                        predicate = predicate.Or(p => !((from s in (p.DocumentType ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
                                                     }
                                                     else if (advCol == "CreationMode")
                                                     {
-                                                        predicate = predicate.Or(p => !((from s in p.CreationMode.Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
+                                                        predicate = predicate.Or(p => !((from s in (p.CreationMode ?? "").Split(';') select s.Trim().ToLower()).Intersect(from r in columnValue.Split(',') select r.Trim().ToLower()).Count() > 0));
                                                     }
                                                 }
                                             }
@@ -363,22 +363,22 @@ namespace Cyvivik.eContracts365.DocumentManager
                                             {
                                                 if (advCol == "DocumentType")
                                                 {
-                                                    predicate = predicate.And(p => columnValueArr.Any(val => p.DocumentType.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.And(p => columnValueArr.Any(val => (p.DocumentType ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                                 else if (advCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.And(p => columnValueArr.Any(val => p.CreationMode.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.And(p => columnValueArr.Any(val => (p.CreationMode ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                             }
                                             else if (advOprtr == "or")
                                             {
                                                 if (advCol == "DocumentType")
                                                 {
-                                                    predicate = predicate.Or(p => columnValueArr.Any(val => p.DocumentType.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => columnValueArr.Any(val => (p.DocumentType ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                                 else if (advCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.Or(p => columnValueArr.Any(val => p.CreationMode.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => columnValueArr.Any(val => (p.CreationMode ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                             }
                                         }
@@ -417,22 +417,22 @@ namespace Cyvivik.eContracts365.DocumentManager
                                             {
                                                 if (advCol == "DocumentType")
                                                 {
-                                                    predicate = predicate.And(p => !columnValueArr.Any(val => p.DocumentType.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.And(p => !columnValueArr.Any(val => (p.DocumentType ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                                 else if (advCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.And(p => !columnValueArr.Any(val => p.CreationMode.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.And(p => !columnValueArr.Any(val => (p.CreationMode ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                             }
                                             else if (advOprtr == "or")
                                             {
                                                 if (advCol == "DocumentType")
                                                 {
-                                                    predicate = predicate.Or(p => !columnValueArr.Any(val => p.DocumentType.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => !columnValueArr.Any(val => (p.DocumentType ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                                 else if (advCol == "CreationMode")
                                                 {
-                                                    predicate = predicate.Or(p => !columnValueArr.Any(val => p.CreationMode.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                                    predicate = predicate.Or(p => !columnValueArr.Any(val => (p.CreationMode ?? "").Trim().ToLower().Contains(val.Trim().ToLower())));
                                                 }
                                             }
                                         }
