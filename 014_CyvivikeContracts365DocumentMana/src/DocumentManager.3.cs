@@ -152,7 +152,7 @@ namespace Cyvivik.eContracts365.DocumentManager{
                 // by semicolons, and "; " is normalised first. For example, "Acme; Beta;Gamma"
                 // splits into Acme, Beta and Gamma, and each must equal counterparty exactly. This
                 // reads Counterparty on every document.
-                documents = documents.Where(d => d.IsFolder != "True" && d.InRecycleBin != "Yes" && d.Counterparty.Replace("; ", ";").Split(';').Contains(counterparty)).ToList().OrderByDescending(a => a.Timestamp);
+                documents = documents.Where(d => d.IsFolder != "True" && d.InRecycleBin != "Yes" && d.Counterparty != null && d.Counterparty.Replace("; ", ";").Split(';').Contains(counterparty)).ToList().OrderByDescending(a => a.Timestamp);
                 // With no userID, the counterparty matches are returned without a permission
                 // check.
                 if(!string.IsNullOrEmpty(userID)){
@@ -187,18 +187,18 @@ namespace Cyvivik.eContracts365.DocumentManager{
                     // The keyword is a case-insensitive substring match against any of the listed
                     // fields. For example, "lease" matches a ContractTitle of "Office Lease 2".
                     // Each field is lowercased, so each is read on every document.
-                    documents = documents.Where(u =>    ((u.DocumentName.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.ContractID.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.ContractTitle.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.Description.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.DocumentAuthor.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.DocumentLanguage.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.DocumentLibraryName.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.DocumentLocation.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.DocumentType.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.DocumentUrl.ToLower().Contains(searchKeyword.ToLower())) ||
-                                            (u.Keywords.ToLower().Contains(searchKeyword.ToLower()))) 
-                                            || (u.TemplateName.ToLower().Contains(searchKeyword.ToLower()))
+                    documents = documents.Where(u =>    (((u.DocumentName ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.ContractID ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.ContractTitle ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.Description ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.DocumentAuthor ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.DocumentLanguage ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.DocumentLibraryName ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.DocumentLocation ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.DocumentType ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.DocumentUrl ?? "").ToLower().Contains(searchKeyword.ToLower())) ||
+                                            ((u.Keywords ?? "").ToLower().Contains(searchKeyword.ToLower()))) 
+                                            || ((u.TemplateName ?? "").ToLower().Contains(searchKeyword.ToLower()))
                                             );
 
                     // The keyword is also passed to the oAuthManager search for the same account.
@@ -216,10 +216,11 @@ namespace Cyvivik.eContracts365.DocumentManager{
 
                         foreach(Cyvivik.eContracts365.TableEntities.DocumentEntity doc in lstDocuments){
                             newDoc = GetDocumentsByDocumentUrl(accountID, doc.DocumentUrl);
-                            if(newDoc != null){
+                            if(newDoc != null && newDoc.InRecycleBin != "Yes"){
                                 docList.Add(newDoc);
                             }
                         }
+                        documents = documents.Concat(docList);
                     }
                     
                     // Materialises the keyword matches once and orders them newest first before
