@@ -91,6 +91,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                     lstDoc = lstDoc.AsQueryable<DocumentEntity>().Where(whereCondition);
                 if (!string.IsNullOrEmpty(searchKeyword))
                 {
+                    List<DocumentEntity> lstFilteredDoc = lstDoc.ToList();
                     lstDoc = lstDoc.Where(u => u.DocumentName.ToLower().Contains(searchKeyword.ToLower()) ||
                                                   u.ContractID.ToLower().Contains(searchKeyword.ToLower()) ||
                                                   u.ContractTitle.ToLower().Contains(searchKeyword.ToLower()) ||
@@ -123,7 +124,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             DocumentEntity dd = null;
                             foreach (DocumentEntity doc in grpResult)
                             {
-                                dd = lstdocCache.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
+                                dd = lstFilteredDoc.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
                                 if (dd != null)
                                 {
                                     searchDocuments.Add(dd);
@@ -146,7 +147,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             DocumentEntity dd = null;
                             foreach (DocumentEntity doc in grpResult2)
                             {
-                                dd = lstdocCache.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
+                                dd = lstFilteredDoc.FirstOrDefault(x => x.DocumentUrl == doc.DocumentUrl);
                                 if (dd != null)
                                 {
                                     searchDocuments.Add(dd);
@@ -193,6 +194,7 @@ namespace Cyvivik.eContracts365.DocumentManager
             }
             catch (Exception ex)
             {
+                lstDoc = new List<DocumentEntity>();
                 if (objErrorLog == null)
                 {
                     objErrorLog = new eContracts365ErrorLog();
