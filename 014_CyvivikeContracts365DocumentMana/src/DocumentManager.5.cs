@@ -26,9 +26,8 @@ namespace Cyvivik.eContracts365.DocumentManager
         /// Searches the account's cached documents and returns the non-folder, non-recycled ones
         /// that match, newest first. searchKeyword has the form "Field1~Field2:keywords".
         /// MatchExact is "Any Keyword", "Exact Keyword" or "All Keyword". customQuery has the form
-        /// "Column:v1,v2;Column:Date:start,end". On any exception the error is logged and whatever
-        /// DocumentList held at that point is returned, which is null if the failure came before
-        /// the recycle-bin filter.
+        /// "Column:v1,v2;Column:Date:start,end". On any exception the error is logged and null is
+        /// returned.
         /// </summary>
         public IEnumerable<DocumentEntity> GlobalDocumentSearch(string accountID, string businessAreaPath, string userID, string customQuery, string searchKeyword, string MatchExact)
         {
@@ -305,7 +304,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                                 // Content hits are resolved against CachedDocList, so the
                                 // business-area filter still applies to them. A hit whose URL is
                                 // not in the cache is dropped.
-                                List<DocumentEntity> crList = CachedDocList.Where(x => DocumentUrlArr.Contains(x.DocumentUrl)).ToList();
+                                List<DocumentEntity> crList = CachedDocList.Where(x => x.InRecycleBin != "Yes" && DocumentUrlArr.Contains(x.DocumentUrl)).ToList();
 
                                 if (newDocCacheLst.Count() > 0)
                                 {
@@ -337,7 +336,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                                 // With no cached match, the result consists only of cached
                                 // entities resolved from the content-search URLs.
                                 string[] DocumentUrlArr = newDocList.Select(p => p.DocumentUrl).Distinct().ToArray();
-                                List<DocumentEntity> crList = CachedDocList.Where(x => DocumentUrlArr.Contains(x.DocumentUrl)).ToList();
+                                List<DocumentEntity> crList = CachedDocList.Where(x => x.InRecycleBin != "Yes" && DocumentUrlArr.Contains(x.DocumentUrl)).ToList();
 
                                 if (newDocCacheLst.Count() > 0)
                                 {
@@ -479,6 +478,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                     objErrorLog = new eContracts365ErrorLog();
                 }
                 objErrorLog.LogError(Ex, "DocumentManager : GlobalDocumentSearch", accountID, LogPriority.High.ToString(), ModuleType.DocumentManager.ToString(), LogType.Background.ToString(), new string[] { businessAreaPath, userID, customQuery, searchKeyword });
+                DocumentList = null;
             }
 
             return DocumentList;
