@@ -235,9 +235,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                     string strDocName = documentURL.Split('/').Last();
                     strDocName = HttpUtility.UrlEncode(strDocName); // encode document name to support space 
 
-                    // The last URL segment is passed without encoding, so the encoded strDocName
-                    // above is not what reaches the service.
-                    XDocument xmlReport = apiSign.SendDocument(strByteDoc, documentURL.Split('/').Last(), subject, description, htSignees, htCC, expireIn);
+                    // The encoded strDocName above is what reaches the service as the file name.
+                    XDocument xmlReport = apiSign.SendDocument(strByteDoc, strDocName, subject, description, htSignees, htCC, expireIn);
                     // FirstOrDefault yields null when the response has no guid element, and
                     // reading Value then throws, which lands in the catch and reports "Fail".
                     var guidElement = xmlReport.Descendants().FirstOrDefault(n => n.Name == "guid");
