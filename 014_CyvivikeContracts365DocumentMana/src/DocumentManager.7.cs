@@ -84,12 +84,13 @@ namespace Cyvivik.eContracts365.DocumentManager
                     if (DocumentPath.Last().Trim().ToLower() == "docx")
                     {
                         MemoryStream ms = new MemoryStream(fileBytes);
-                        FileStream file = new FileStream(HttpContext.Current.Server.MapPath("~/ExportedFiles/") + documentName, FileMode.Create, FileAccess.Write);
+                        string tempFilePath = HttpContext.Current.Server.MapPath("~/ExportedFiles/") + Guid.NewGuid().ToString("N") + "_" + documentName;
+                        FileStream file = new FileStream(tempFilePath, FileMode.Create, FileAccess.Write);
                         ms.WriteTo(file);
                         file.Close();
                         ms.Close();
 
-                        Stream objStream = new FileStream(HttpContext.Current.Server.MapPath("~/ExportedFiles/") + documentName, FileMode.Open);
+                        Stream objStream = new FileStream(tempFilePath, FileMode.Open);
                         using (WordprocessingDocument wordDoc =
                                      WordprocessingDocument.Open(objStream, true))
                         {
@@ -107,7 +108,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                         }
                         objStream.Close();
 
-                        Byte[] objByte = System.IO.File.ReadAllBytes(HttpContext.Current.Server.MapPath("~/ExportedFiles/") + documentName);
+                        Byte[] objByte = System.IO.File.ReadAllBytes(tempFilePath);
+                        System.IO.File.Delete(tempFilePath);
                         Stream objDocument = new MemoryStream(objByte);
                         strFileName = objBlob.SaveFile(objDocument, "documents-collaboration/" + string.Join(".", DocumentPath.Take(DocumentPath.Count() - 1).ToArray()) + "_" + tenantID + "_" + objDocumentDetails.RowKey + "." + DocumentPath.Last().Trim());
                     }
@@ -117,7 +119,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         strFileName = objBlob.SaveFile(ms, "documents-collaboration/" + string.Join(".", DocumentPath.Take(DocumentPath.Count() - 1).ToArray()) + "_" + tenantID + "_" + objDocumentDetails.RowKey + "." + DocumentPath.Last().Trim());
                     }
 
-                    string strsendToEmail = (sendTo.Cast<DictionaryEntry>().Select(a => a.Value + "(" + a.Key + ")")).Reverse().Aggregate((i, j) => i + "; " + j);
+                    string strsendToEmail = string.Join("; ", (sendTo.Cast<DictionaryEntry>().Select(a => a.Value + "(" + a.Key + ")")).Reverse());
 
 
                     string strInternalsendToEmail = "";
@@ -219,7 +221,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         strAlertText = GenerateNotificationDescriptionShare(tenantID, documentName, sendBy, description, objEntity.AlertText, false, objDocumentDetails.ContractID);
                         strAlertTitle = GenerateNotificationDescriptionShare(tenantID, documentName, sendBy, description, objEntity.AlertTitle, true, objDocumentDetails.ContractID);
 
-                        string strsendToEmailDetails = (sendTo.Cast<DictionaryEntry>().Select(a => a.Value)).Aggregate((i, j) => i + "; " + j).ToString();
+                        string strsendToEmailDetails = string.Join("; ", sendTo.Cast<DictionaryEntry>().Select(a => a.Value));
                         if (sendToInternal.Count > 0)
                         {
                             string strInternalsendToEmails = (sendToInternal.Cast<DictionaryEntry>().Select(a => a.Value)).Aggregate((i, j) => i + "; " + j).ToString();
