@@ -71,11 +71,11 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                 // The partition key is forced to the caller's account so the replace targets that
                 // tenant's partition. The passed RowKey decides which row is overwritten, and
-                // Modified is stamped in UTC just before the write.
+                // Modified is stamped in UTC just before the write. The storage handler logs a
+                // failed replace and gives no result, so the result is false then.
                 documentCollaborationUser.PartitionKey = accountId;
                 documentCollaborationUser.Modified = DateTime.UtcNow;
-                objTableStorage.Replace("DocumentCollaborationUser", documentCollaborationUser, true);
-                return true;
+                return objTableStorage.Replace("DocumentCollaborationUser", documentCollaborationUser, true) != null;
             }
             catch (Exception exception)
             {
@@ -93,8 +93,8 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                 objErrorLog.LogError(exception, @"DocumentManager : CompleteDocumentCollaborationUser", accountId, LogPriority.Notice.ToString(),
                    (ModuleType.Storage).ToString(), LogType.Warning.ToString(), z);
-                // The result is true whether or not the replace succeeded.
-                return true;
+                // The result is false when the replace did not succeed.
+                return false;
             }
         }
         #endregion
