@@ -213,22 +213,21 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                     if (!string.IsNullOrEmpty(searchKeyword))
                     {
-                        // Case-insensitive substring match across twelve text fields. ToLower is
-                        // called on each field, so a null in any field that is reached before a
-                        // match throws and the whole call returns null. For example, keyword "NDA"
-                        // matches a DocumentName of "Mutual nda v2".
-                        ObjList = ObjList.Where((u) => u.DocumentName.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.ContractID.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.ContractTitle.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.Description.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.DocumentAuthor.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.DocumentLanguage.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.DocumentLibraryName.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.DocumentLocation.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.DocumentType.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.DocumentUrl.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.Keywords.ToLower().Contains(searchKeyword.ToLower()) ||
-                                                           u.TemplateName.ToLower().Contains(searchKeyword.ToLower()));
+                        // Case-insensitive substring match across twelve text fields; a null
+                        // field is read as empty text. For example, keyword "NDA" matches a
+                        // DocumentName of "Mutual nda v2".
+                        ObjList = ObjList.Where((u) => (u.DocumentName ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.ContractID ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.ContractTitle ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.Description ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.DocumentAuthor ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.DocumentLanguage ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.DocumentLibraryName ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.DocumentLocation ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.DocumentType ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.DocumentUrl ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.Keywords ?? "").ToLower().Contains(searchKeyword.ToLower()) ||
+                                                           (u.TemplateName ?? "").ToLower().Contains(searchKeyword.ToLower())).ToList();
 
                     }
                 }
@@ -656,14 +655,12 @@ namespace Cyvivik.eContracts365.DocumentManager
                     // enumerates it again.
                     if(dataSource.Count() > 0)
                     {
-                        // IDs are separated by semicolons. Empty pieces are dropped before
-                        // trimming, so a piece made only of spaces survives as the empty string.
-                        // An empty ID is contained in every RowKey, so it would match every
-                        // document.
-                        var documentIDArr = documentIDs.Split(';').Where(u => !string.IsNullOrEmpty(u)).Select(ut => ut.Trim()).ToArray();
-                        // This is a substring match, not an equality test. For example, an ID of
-                        // "12" also selects RowKeys "112" and "A12B".
-                        dataSource = dataSource.Where((u) => documentIDArr.Any(val => u.RowKey.Contains(val)));
+                        // IDs are separated by semicolons. Pieces are trimmed before empty pieces
+                        // are dropped, so a piece made only of spaces is ignored.
+                        var documentIDArr = documentIDs.Split(';').Select(ut => ut.Trim()).Where(u => !string.IsNullOrEmpty(u)).ToArray();
+                        // This is an equality test. For example, an ID of "12" selects only
+                        // RowKey "12".
+                        dataSource = dataSource.Where((u) => documentIDArr.Any(val => u.RowKey == val));
                     }
 
                 }
