@@ -221,16 +221,15 @@ namespace Cyvivik.eContracts365.General
                 {
                     // The new entry is inserted by replacing the closing root tag, so it always
                     // lands last. This assumes exactly one "</Setting>" in the stored text. The
-                    // Modified value is DateTime.UtcNow in the current culture's default format,
-                    // so reading it back with the DateTime cast depends on that format parsing as
-                    // XML date text.
-                    PaymentTypes = PaymentTypes.Replace("</Setting>", "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow +
+                    // Modified value is DateTime.UtcNow written in XML date format, so the
+                    // DateTime cast can read it back regardless of the current culture.
+                    PaymentTypes = PaymentTypes.Replace("</Setting>", "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) +
                                                                         "</Modified></PaymentTypes></Setting>");
                 }
                 else
                 {
                     // With no stored payment types a new single-entry Setting root is built.
-                    PaymentTypes = "<Setting>" + "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow +
+                    PaymentTypes = "<Setting>" + "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) +
                                                                         "</Modified></PaymentTypes></Setting>";
                 }
                 setting.PaymentTypes = PaymentTypes;
@@ -291,7 +290,7 @@ namespace Cyvivik.eContracts365.General
                     + modified + "</Modified></PaymentTypes>", "<PaymentTypes><PaymentType>"
                     + HttpUtility.HtmlEncode(EscapeAngleBrackets(newpaymentType)) + "</PaymentType><CreatedBy>"
                     + createdBy + "</CreatedBy><Modified>"
-                    + DateTime.UtcNow + "</Modified></PaymentTypes>");
+                    + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) + "</Modified></PaymentTypes>");
 
                 // Restores the encoded ampersands and quotes so the stored text keeps its original
                 // escaping.
