@@ -56,13 +56,13 @@ namespace Cyvivik.eContracts365.General
 
                 //Add Sync Message
                 string syncMessage = string.Empty;
-                // The names are inserted as they are, so the receiver sees exactly the stored
+                // The names are XML-escaped, so the receiver parses back exactly the stored
                 // names. For example, a rename from A to B gives
                 // <NewLegalEntity>B</NewLegalEntity><OldLegalEntity>A</OldLegalEntity>.
                 syncMessage += "<Message>";
                 syncMessage += "<TenantID>" + accountID + "</TenantID>";
-                syncMessage += "<NewLegalEntity>" + legalEntity.LegalEntityName + "</NewLegalEntity>";
-                syncMessage += "<OldLegalEntity>" + object1.LegalEntityName + "</OldLegalEntity>";
+                syncMessage += "<NewLegalEntity>" + System.Security.SecurityElement.Escape(legalEntity.LegalEntityName) + "</NewLegalEntity>";
+                syncMessage += "<OldLegalEntity>" + System.Security.SecurityElement.Escape(object1.LegalEntityName) + "</OldLegalEntity>";
                 syncMessage += "<RelationalData>LegalEntity</RelationalData>";
                 syncMessage += "<Operation>Update</Operation>";
                 syncMessage += "</Message>";
@@ -110,7 +110,7 @@ namespace Cyvivik.eContracts365.General
                 string syncMessage = string.Empty;
                 syncMessage += "<Message>";
                 syncMessage += "<TenantID>" + accountID + "</TenantID>";
-                syncMessage += "<LegalEntity>" + object1.LegalEntityName + "</LegalEntity>";
+                syncMessage += "<LegalEntity>" + System.Security.SecurityElement.Escape(object1.LegalEntityName) + "</LegalEntity>";
                 syncMessage += "<RelationalData>LegalEntity</RelationalData>";
                 syncMessage += "<Operation>Delete</Operation>";
                 syncMessage += "</Message>";
