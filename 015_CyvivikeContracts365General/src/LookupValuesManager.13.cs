@@ -389,7 +389,8 @@ namespace Cyvivik.eContracts365.General
                 CurrenciesEntity objCurrenciesEntity = null;
                 // A missing currency is ignored silently. Deleting the base currency leaves the
                 // account with none, and no message is queued.
-                objCurrenciesEntity = GetCurrencyDetail(accountID, currencyID, "", "");
+                if (!string.IsNullOrEmpty(currencyID))
+                    objCurrenciesEntity = GetCurrencyDetail(accountID, currencyID, "", "");
 
                 if (objCurrenciesEntity != null)
                 {
