@@ -269,10 +269,10 @@ namespace Cyvivik.eContracts365.General
                         {
                             strMetaData = strMetaData + "<Metadata>" + "<FieldName>" + objApprovalSheetMetadata.FieldName + "</FieldName>" +
                           "<FieldType>" + objApprovalSheetMetadata.FieldType + "</FieldType>" +
-                          "<Description>" + objApprovalSheetMetadata.Description + "</Description>" + "<FieldGroup>" + objApprovalSheetMetadata.FieldGroup +
+                          "<Description>" + XmlText(objApprovalSheetMetadata.Description) + "</Description>" + "<FieldGroup>" + objApprovalSheetMetadata.FieldGroup +
                           "</FieldGroup>" + "<FieldHelp>" + objApprovalSheetMetadata.FieldHelp + "</FieldHelp>" + "<FieldRelatedTo>" + objApprovalSheetMetadata.FieldRelatedTo +
-                          "</FieldRelatedTo>" + "<ChoiceValues>" + objApprovalSheetMetadata.ChoiceValues + "</ChoiceValues>" +
-                          "<HelpText>" + objApprovalSheetMetadata.HelpText + "</HelpText>" +
+                          "</FieldRelatedTo>" + "<ChoiceValues>" + XmlText(objApprovalSheetMetadata.ChoiceValues) + "</ChoiceValues>" +
+                          "<HelpText>" + XmlText(objApprovalSheetMetadata.HelpText) + "</HelpText>" +
                           "<FieldDisplayName>" + objApprovalSheetMetadata.FieldDisplayName + "</FieldDisplayName>";
                             // This closes the Metadata entry opened above, after the last field
                             // element for this field.
