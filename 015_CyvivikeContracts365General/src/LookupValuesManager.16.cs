@@ -324,9 +324,9 @@ namespace Cyvivik.eContracts365.General
                     + "<FieldDisplayName>" + XmlText(item.FieldDisplayName) + "</FieldDisplayName>";
                     if (string.IsNullOrEmpty(item.ShowInCreateForm)) xml += "<ShowInCreateForm>false</ShowInCreateForm>"; else xml += "<ShowInCreateForm>" + XmlText(item.ShowInCreateForm) + "</ShowInCreateForm>";
                     if (string.IsNullOrEmpty(item.ShowInEditForm)) xml += "<ShowInEditForm>false</ShowInEditForm>"; else xml += "<ShowInEditForm>" + XmlText(item.ShowInEditForm) + "</ShowInEditForm>";
-                    xml += "<Newform>" + XmlText(item.Newform) + "</Newform>";
-                    xml += "<Finalizingfrom>" + XmlText(item.Finalizingfrom) + "</Finalizingfrom>";
-                    xml += "<Closeoutform>" + XmlText(item.Closeoutform) + "</Closeoutform>";
+                    xml += "<Newform>" + XmlText(Newform) + "</Newform>";
+                    xml += "<Finalizingfrom>" + XmlText(Finalizingfrom) + "</Finalizingfrom>";
+                    xml += "<Closeoutform>" + XmlText(Closeoutform) + "</Closeoutform>";
                     xml += "<CustomFieldsGroupName>" + XmlText(item.CustomFieldsGroupName) + "</CustomFieldsGroupName>";
                     xml += "<DefaultURL>" + XmlText(item.DefaultURL) + "</DefaultURL>";
                     xml += "</Metadata>";
