@@ -96,7 +96,7 @@ namespace Cyvivik.eContracts365.General
         /// </summary>
         public int factR(int n)
         {
-            if (n == 1) return 1; else { int result = factR(n - 1) * n; return result; }
+            if (n <= 1) return 1; else { int result = factR(n - 1) * n; return result; }
         }
 
         /// <summary>
