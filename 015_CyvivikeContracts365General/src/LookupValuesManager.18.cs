@@ -335,11 +335,11 @@ namespace Cyvivik.eContracts365.General
                         // Each listed field costs one lookup, so the number of storage reads grows
                         // with the number of columns.
                         ContractFieldsEntity contractFieldsEntity = GetContractFieldbyFieldName(accountID, strField);
-                        // Field values are concatenated into the XML as they are, without
-                        // escaping.
+                        // Field values are concatenated into the XML. Only "<" in the display name
+                        // and choice values is escaped: readers escape every "&" before parsing.
                         strReportFieldsMetadata += "<Metadata><FieldName>" + contractFieldsEntity.FieldName + "</FieldName><FieldType>" + contractFieldsEntity.FieldType +
-                                                   "</FieldType><FieldDisplayName>" + contractFieldsEntity.FieldDisplayName + "</FieldDisplayName><ChoiceValues>"
-                                                   + contractFieldsEntity.ChoiceValues + "</ChoiceValues></Metadata>";
+                                                   "</FieldType><FieldDisplayName>" + (contractFieldsEntity.FieldDisplayName ?? "").Replace("<", "&lt;") + "</FieldDisplayName><ChoiceValues>"
+                                                   + (contractFieldsEntity.ChoiceValues ?? "").Replace("<", "&lt;") + "</ChoiceValues></Metadata>";
                     }
                     strReportFieldsMetadata += "</ReportColumns>";
                     reportEntity.ReportColumns = strReportFieldsMetadata;
@@ -354,8 +354,8 @@ namespace Cyvivik.eContracts365.General
                     {
                         ContractFieldsEntity contractFieldsEntity = GetContractFieldbyFieldName(accountID, strField);
                         strReportFieldsMetadata += "<Metadata><FieldName>" + contractFieldsEntity.FieldName + "</FieldName><FieldType>" + contractFieldsEntity.FieldType +
-                                                   "</FieldType><FieldDisplayName>" + contractFieldsEntity.FieldDisplayName + "</FieldDisplayName><ChoiceValues>"
-                                                   + contractFieldsEntity.ChoiceValues + "</ChoiceValues></Metadata>";
+                                                   "</FieldType><FieldDisplayName>" + (contractFieldsEntity.FieldDisplayName ?? "").Replace("<", "&lt;") + "</FieldDisplayName><ChoiceValues>"
+                                                   + (contractFieldsEntity.ChoiceValues ?? "").Replace("<", "&lt;") + "</ChoiceValues></Metadata>";
                     }
                     strReportFieldsMetadata += "</ReportFilters>";
                     reportEntity.ReportFilters = strReportFieldsMetadata;
