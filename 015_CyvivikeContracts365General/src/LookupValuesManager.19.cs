@@ -113,6 +113,8 @@ namespace Cyvivik.eContracts365.General
 
                         // Gets Business Area By Name
                         finalbusinessArea = GetBusinessAreaByName(accountID, businessArea).FirstOrDefault();
+                        if (finalbusinessArea == null)
+                            continue;
 
                         // An area with no ContractType yet only gets empty columns filled. An area
                         // that already has one goes to the replace-old-with-new branch below.
@@ -200,6 +202,8 @@ namespace Cyvivik.eContracts365.General
                                 // This replaces oldValue with newValue in the request types. It
                                 // then merges the document types and templates that were set aside
                                 // before the loop.
+                                if (finalbusinessArea.RequestType == null)
+                                    finalbusinessArea.RequestType = "";
                                 List<string> valsRequestTypes = finalbusinessArea.RequestType.Split(';').ToList(); //RequestTypes                            
                                 valsRequestTypes.Remove(oldValue);
                                 finalbusinessArea.RequestType = string.Join(";", valsRequestTypes.ToArray());
@@ -348,7 +352,7 @@ namespace Cyvivik.eContracts365.General
                             // The value is normalised before splitting: outer ';' are trimmed and
                             // "; " becomes ";". For example, ";A; B;" gives ["A","B"], so the
                             // exact-match Remove below can find the name.
-                            List<string> lstDocs = businessArea.DocumentTemplates.TrimStart(';').TrimEnd(';').Replace("; ", ";").Split(';').ToList();
+                            List<string> lstDocs = (businessArea.DocumentTemplates ?? "").TrimStart(';').TrimEnd(';').Replace("; ", ";").Split(';').ToList();
 
                             // This removes one exact, case-sensitive occurrence of the template
                             // name.
@@ -396,8 +400,11 @@ namespace Cyvivik.eContracts365.General
                 System.IO.StringWriter sw1 = new System.IO.StringWriter();
                 // The serialiser is built from the runtime type of businessAreas, which is null if
                 // the fetch itself failed.
-                System.Xml.Serialization.XmlSerializer xs1 = new System.Xml.Serialization.XmlSerializer(businessAreas.GetType());
-                xs1.Serialize(sw1, businessAreas);
+                if (businessAreas != null)
+                {
+                    System.Xml.Serialization.XmlSerializer xs1 = new System.Xml.Serialization.XmlSerializer(businessAreas.GetType());
+                    xs1.Serialize(sw1, businessAreas);
+                }
 
                 objErrorLog.LogError(ex, "LookupValuesManager : UpdateContractAreaByDocumentTemplate",
                                 accountID,
@@ -459,7 +466,7 @@ namespace Cyvivik.eContracts365.General
                     // only an element that equals the value exactly, with the same case. When the
                     // check passes without an exact element, the row is still merged with its list
                     // unchanged.
-                    if (item.RequestType.ToLower().Contains(businessArea.RequestType.ToLower()))
+                    if (item.RequestType != null && item.RequestType.ToLower().Contains(businessArea.RequestType.ToLower()))
                     {
                         List<string> vals = item.RequestType.Split(';').ToList();
 
@@ -539,7 +546,7 @@ namespace Cyvivik.eContracts365.General
                     // This is a case-insensitive substring test, while the Remove below needs an
                     // exact, case-sensitive element. When they differ, the row is rewritten
                     // without change.
-                    if (item.ContractType.ToLower().Contains(businessArea.ContractType.ToLower()))
+                    if (item.ContractType != null && item.ContractType.ToLower().Contains(businessArea.ContractType.ToLower()))
                     {
                         List<string> vals = item.ContractType.Split(';').ToList();
 
