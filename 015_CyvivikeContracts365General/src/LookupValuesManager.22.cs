@@ -212,13 +212,13 @@ namespace Cyvivik.eContracts365.General
                     objTableStorage.Delete("LabelCategory", entity, true);
                     string strMessage = "";
                     strMessage += "<Message>";
-                    // The account ID and titles are concatenated without XML escaping, so a title
-                    // containing "<" or "&" yields a malformed message.
-                    strMessage += "<TenantID>" + accountID + "</TenantID>";
+                    // The account ID and titles are XML-escaped before being concatenated into the
+                    // message.
+                    strMessage += "<TenantID>" + System.Security.SecurityElement.Escape(accountID) + "</TenantID>";
                     // Titles, not IDs, go into LabelID, joined by ";" for the MultiDelete
                     // operation; labels with an empty title are deleted but left out of the list,
                     // and the list is empty when the category had no labels.
-                    strMessage += "<LabelID>" + string.Join(";", lblNames) + "</LabelID>";
+                    strMessage += "<LabelID>" + System.Security.SecurityElement.Escape(string.Join(";", lblNames)) + "</LabelID>";
                     strMessage += "<Operation>MultiDelete</Operation>";
                     strMessage += "<RelationalData>LabelAutoUpdateAllContracts</RelationalData>";
                     strMessage += "</Message>";
@@ -343,8 +343,8 @@ namespace Cyvivik.eContracts365.General
                         {
                             // The same entity instance is reused for every rule, so RowKey,
                             // RuleID, Operator and ConditionInXML are overwritten each pass; a
-                            // rule whose condition list is empty keeps the ConditionInXML of the
-                            // previous rule. RowKey starts with "Rule" and the 1-based position,
+                            // rule whose condition list is empty gets no ConditionInXML.
+                            // RowKey starts with "Rule" and the 1-based position,
                             // e.g. the third inserted rule gets "Rule3-" plus a generated key.
                             objLabelRulesEnt.RowKey = "Rule" + (ruleID + 1) + "-" + objTableStorage.GenerateRowKey();
                             objLabelRulesEnt.RuleID = ruleID + 1;
@@ -353,6 +353,7 @@ namespace Cyvivik.eContracts365.General
                             if (_objLabelRules.LabelRuleCondition != null)
                             {
                                 objLabelRulesEnt.Operator = _objLabelRules.Operator;
+                                objLabelRulesEnt.ConditionInXML = null;
                                 if (_objLabelRules.LabelRuleCondition.Count() > 0)
                                 {
                                     XmlSerializer xmlSerializer = new XmlSerializer(_objLabelRules.LabelRuleCondition.GetType());
