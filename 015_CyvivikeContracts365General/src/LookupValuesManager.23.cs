@@ -147,7 +147,7 @@ namespace Cyvivik.eContracts365.General
                                  objContract.PartitionKey = irec.PartitionKey;
                                  objContract.Timestamp = irec.Timestamp;
                                  objContract.ETag = irec.ETag;
-                                 string strAutoLabels = objContract.AutoLabels;
+                                 string strAutoLabels = objContract.AutoLabels ?? "";
                                  var AutoLabelslt = strAutoLabels.Split(';')
                                                                 .Where(xx => !string.IsNullOrEmpty(xx))
                                                                 .Select(x => x.Trim()).ToList();
@@ -190,7 +190,7 @@ namespace Cyvivik.eContracts365.General
                                  {
                                      if ((AutoLabelslt.Where(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim()).Count() > 0))
                                      {
-                                         AutoLabelslt.Remove(LabelRuleLabelName);
+                                         AutoLabelslt.RemoveAll(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim());
                                          string NewAutoLabels = string.Join(";", AutoLabelslt);
                                          objContract.AutoLabels = NewAutoLabels;
                                          IsPerformAction = true;
@@ -203,7 +203,7 @@ namespace Cyvivik.eContracts365.General
 
                                      if ((Labelslt.Where(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim()).Count() > 0))
                                      {
-                                         Labelslt.Remove(LabelRuleLabelName);
+                                         Labelslt.RemoveAll(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim());
                                          string NewLabels = string.Join(";", Labelslt);
                                          objContract.Labels = NewLabels;
                                          IsPerformAction = true;
@@ -315,14 +315,14 @@ namespace Cyvivik.eContracts365.General
                              objContract.PartitionKey = item.PartitionKey;
                              objContract.Timestamp = item.Timestamp;
                              objContract.ETag = item.ETag;
-                             string strAutoLabels = objContract.AutoLabels;
+                             string strAutoLabels = objContract.AutoLabels ?? "";
                              var AutoLabelslt = strAutoLabels.Split(';')
                                                             .Where(xx => !string.IsNullOrEmpty(xx))
                                                             .Select(x => x.Trim()).ToList();
 
                              if (AutoLabelslt.Where(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim()).Count() > 0)
                              {
-                                 AutoLabelslt.Remove(LabelRuleLabelName);
+                                 AutoLabelslt.RemoveAll(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim());
                                  string NewAutoLabels = string.Join(";", AutoLabelslt);
                                  objContract.AutoLabels = NewAutoLabels;
                                  IsPerformAction = true;
@@ -335,7 +335,7 @@ namespace Cyvivik.eContracts365.General
 
                              if (Labelslt.Where(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim()).Count() > 0)
                              {
-                                 Labelslt.Remove(LabelRuleLabelName);
+                                 Labelslt.RemoveAll(x => x.ToLower().Trim() == LabelRuleLabelName.ToLower().Trim());
                                  string NewLabels = string.Join(";", Labelslt);
                                  objContract.Labels = NewLabels;
                                  IsPerformAction = true;
@@ -439,7 +439,7 @@ namespace Cyvivik.eContracts365.General
                             objContract.PartitionKey = irec.PartitionKey;
                             objContract.Timestamp = irec.Timestamp;
                             objContract.ETag = irec.ETag;
-                            string strAutoLabels = objContract.AutoLabels;
+                            string strAutoLabels = objContract.AutoLabels ?? "";
                             // The old auto labels are lowercased and trimmed so the comparison
                             // against the visible labels ignores case and padding.
                             List<string> oldAutoLablesarr = new List<string>();
