@@ -380,7 +380,7 @@ namespace Cyvivik.eContracts365.General
                         {
 
                             string OldAutoLables = rec.AutoLabels;
-                            List<string> oldAutoLablesarr = OldAutoLables.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(x => x.Trim()).ToList();
+                            List<string> oldAutoLablesarr = string.IsNullOrEmpty(OldAutoLables) ? new List<string>() : OldAutoLables.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(x => x.Trim()).ToList();
                             // Removes the deleted names from AutoLabels as well, so the next rule
                             // recompute does not treat them as previous auto labels.
                             oldAutoLablesarr = oldAutoLablesarr.Where(x => !ltLabelNames.Contains(x)).ToList();
