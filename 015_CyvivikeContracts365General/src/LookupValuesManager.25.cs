@@ -112,9 +112,9 @@ namespace Cyvivik.eContracts365.General
 
                                 // If the contract has no property named FieldInternalName,
                                 // FirstOrDefault yields a default pair whose Value is null, so
-                                // this access throws; the catch below then ends evaluation and the
-                                // labels fitted so far are returned.
-                                var ContractValue = icontracts.FirstOrDefault(xy => xy.Key == FieldInternalName).Value.PropertyAsObject;
+                                // ContractValue is null and the condition is handled as a null
+                                // contract value below.
+                                var ContractValue = icontracts.FirstOrDefault(xy => xy.Key == FieldInternalName).Value?.PropertyAsObject;
                                 if (ContractValue != null)
                                 {
                                     if (dataType == "String")
@@ -163,7 +163,7 @@ namespace Cyvivik.eContracts365.General
                                                 // Matches one whole counterparty name from the split
                                                 // list, not a substring of the raw field, so "Acme"
                                                 // does not match "Acme Ltd".
-                                                if (cpeties.Contains(Value))
+                                                if (cpeties.Any(c => c.ToLower() == Value))
                                                 {
                                                     IsTrueCondition = true;
                                                     if (IsSame) break;
@@ -181,7 +181,7 @@ namespace Cyvivik.eContracts365.General
                                             {
                                                 // Matches one whole resolved type against the
                                                 // lower-cased rule value.
-                                                if (CounterpartyTypes.Contains(Value))
+                                                if (CounterpartyTypes.Any(t => t.ToLower() == Value))
                                                 {
                                                     IsTrueCondition = true;
                                                     if (IsSame) break;
@@ -491,9 +491,9 @@ namespace Cyvivik.eContracts365.General
 
                                 // If the entity has no property named FieldInternalName,
                                 // FirstOrDefault yields a default pair whose Value is null, so
-                                // this access throws; the catch below then ends evaluation and the
-                                // labels fitted so far are returned.
-                                var ContractValue = icontracts.FirstOrDefault(xy => xy.Key == FieldInternalName).Value.PropertyAsObject;
+                                // ContractValue is null and the condition is handled as a null
+                                // contract value below.
+                                var ContractValue = icontracts.FirstOrDefault(xy => xy.Key == FieldInternalName).Value?.PropertyAsObject;
                                 if (ContractValue != null)
                                 {
                                     if (dataType == "String")
