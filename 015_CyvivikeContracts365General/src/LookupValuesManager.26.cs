@@ -61,9 +61,8 @@ namespace Cyvivik.eContracts365.General
                         {
                             // Uses the list passed in when there is one, and calls the storage
                             // lookup per name only when counterpartylt is null. The name compare
-                            // here is case-sensitive against an already lower-cased name, so
-                            // stored names with capitals are not found.
-                            objCounterEntity = counterpartylt == null ? objCounterpartyManager.GetCounterpartyDetailByName(accountID, cp): counterpartylt.FirstOrDefault(x => x.CounterpartyName == cp);
+                            // here ignores case, because the name was already lower-cased.
+                            objCounterEntity = counterpartylt == null ? objCounterpartyManager.GetCounterpartyDetailByName(accountID, cp): counterpartylt.FirstOrDefault(x => string.Equals(x.CounterpartyName, cp, StringComparison.OrdinalIgnoreCase));
                             if (objCounterEntity != null)
                                 strCounterType += objCounterEntity.CounterpartyType + ";";
                         }
@@ -115,10 +114,10 @@ namespace Cyvivik.eContracts365.General
 
                                 // Looks up the property by the rule's field name on the original
                                 // contract, not on the copy. When no property has that name,
-                                // FirstOrDefault returns a default pair whose Value is null, so
-                                // reading PropertyAsObject throws. The catch then logs the error
-                                // and the method returns false for every rule.
-                                var FieldInternalvalue = icontracts.FirstOrDefault(xy => xy.Key == FieldInternalName).Value.PropertyAsObject;
+                                // FirstOrDefault returns a default pair whose Value is null, and
+                                // the field value is then treated as null.
+                                var FieldProperty = icontracts.FirstOrDefault(xy => xy.Key == FieldInternalName).Value;
+                                var FieldInternalvalue = FieldProperty != null ? FieldProperty.PropertyAsObject : null;
                                 double numValue = 0;
                                 DateTime startDate, endDate;
                                 if (FieldInternalvalue != null)
@@ -684,7 +683,7 @@ namespace Cyvivik.eContracts365.General
                 businessAreaEntities = cloudTable.ExecuteQuery(rangeQueryCA);
 
                 // filter data which contain contract templates
-                List<BusinessAreasEntity> bussAreasEntity = businessAreaEntities.Where(p => p.DocumentTemplates.Contains((DocumentTempName.Trim()))).ToList();
+                List<BusinessAreasEntity> bussAreasEntity = businessAreaEntities.Where(p => p.DocumentTemplates != null && p.DocumentTemplates.Contains((DocumentTempName.Trim()))).ToList();
 
                 // check if any record with given contract template: if yes then update with deleted record else return empty
                 if (bussAreasEntity.Count() > 0)
