@@ -185,16 +185,16 @@ namespace Cyvivik.eContracts365.General
 
                 string strQueueMessage = string.Empty;
 
-                // The message is built by plain string concatenation, so values go in unescaped. A
-                // name containing '<' or '&' would produce malformed XML for the consumer.
+                // The message is built by plain string concatenation. The sheet name and contract
+                // type values are XML-escaped so the consumer receives well-formed XML.
                 strQueueMessage = strQueueMessage + "<Message>";
                 strQueueMessage = strQueueMessage + "<TenantID>" + accountID + "</TenantID>";
                 strQueueMessage = strQueueMessage + "<ApprovalSheetID>" + approvalSheetID + "</ApprovalSheetID>";
                 // Both the old name and the old and new contract types are sent, so the consumer
                 // can find records under the previous values and move them to the new ones.
-                strQueueMessage = strQueueMessage + "<OldApprovalSheetName>" + objSubmissionForSource.ContractApprovalSheet + "</OldApprovalSheetName>";
-                strQueueMessage = strQueueMessage + "<OldContractTypes>" + objSubmissionForSource.ContractType + "</OldContractTypes>";
-                strQueueMessage = strQueueMessage + "<NewContractTypes>" + approvalSheet.ContractType + "</NewContractTypes>";
+                strQueueMessage = strQueueMessage + "<OldApprovalSheetName>" + System.Security.SecurityElement.Escape(objSubmissionForSource.ContractApprovalSheet) + "</OldApprovalSheetName>";
+                strQueueMessage = strQueueMessage + "<OldContractTypes>" + System.Security.SecurityElement.Escape(objSubmissionForSource.ContractType) + "</OldContractTypes>";
+                strQueueMessage = strQueueMessage + "<NewContractTypes>" + System.Security.SecurityElement.Escape(approvalSheet.ContractType) + "</NewContractTypes>";
                 strQueueMessage = strQueueMessage + "<IsDefaultApprovalSheet>" + approvalSheet.IsDefaultApprovalSheet + "</IsDefaultApprovalSheet>";
                 strQueueMessage = strQueueMessage + "<RelationalData>ContractApprovalSheet</RelationalData>";
                 strQueueMessage = strQueueMessage + "<Operation>Update</Operation>";
