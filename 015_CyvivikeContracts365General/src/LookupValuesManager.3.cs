@@ -354,10 +354,10 @@ namespace Cyvivik.eContracts365.General
                             // These core elements are expected to exist in every Metadata entry;
                             // SetValue is called on them without a presence check.
                             attri.Element("FieldType").SetValue(contractFieldsEntity.FieldType);
-                            attri.Element("ChoiceValues").SetValue(contractFieldsEntity.ChoiceValues);
-                            attri.Element("Description").SetValue(contractFieldsEntity.Description);
-                            attri.Element("FieldHelp").SetValue(contractFieldsEntity.FieldHelp);
-                            attri.Element("HelpText").SetValue(contractFieldsEntity.HelpText);
+                            attri.Element("ChoiceValues").SetValue(contractFieldsEntity.ChoiceValues ?? string.Empty);
+                            attri.Element("Description").SetValue(contractFieldsEntity.Description ?? string.Empty);
+                            attri.Element("FieldHelp").SetValue(contractFieldsEntity.FieldHelp ?? string.Empty);
+                            attri.Element("HelpText").SetValue(contractFieldsEntity.HelpText ?? string.Empty);
                             attri.Element("FieldDisplayName").SetValue(contractFieldsEntity.FieldDisplayName);
 
                             // Elements that older metadata lacks are appended instead of set, so
