@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml.Linq;
 using Cyvivik.eContracts365.ErrorLogManager;
@@ -91,18 +92,18 @@ namespace Cyvivik.eContracts365.General
                 foreach (ContractFieldsEntity objItem in objContractFields)
                 {
                     // Every entry gets the fixed FieldGroup "Contract Information" and
-                    // FieldRelatedTo "Contract". Property values are concatenated into the markup
-                    // as they are.
+                    // FieldRelatedTo "Contract". Angle brackets in property values are escaped
+                    // and "&" is left bare, the stored form that the readers expect.
                     strContractFields = strContractFields + "<Metadata>"
-                               + "<FieldName>" + objItem.FieldName + "</FieldName>"
-                               + "<FieldType>" + objItem.FieldType + "</FieldType>"
-                               + "<Description>" + objItem.Description + "</Description>"
+                               + "<FieldName>" + EscapeApprovalMetadataText(objItem.FieldName) + "</FieldName>"
+                               + "<FieldType>" + EscapeApprovalMetadataText(objItem.FieldType) + "</FieldType>"
+                               + "<Description>" + EscapeApprovalMetadataText(objItem.Description) + "</Description>"
                                + "<FieldGroup>Contract Information</FieldGroup>"
-                               + "<FieldHelp>" + objItem.FieldHelp + "</FieldHelp>"
+                               + "<FieldHelp>" + EscapeApprovalMetadataText(objItem.FieldHelp) + "</FieldHelp>"
                                + "<FieldRelatedTo>Contract</FieldRelatedTo>"
-                               + "<ChoiceValues>" + objItem.ChoiceValues + "</ChoiceValues>"
-                               + "<HelpText>" + objItem.HelpText + "</HelpText>"
-                               + "<FieldDisplayName>" + objItem.FieldDisplayName + "</FieldDisplayName>";
+                               + "<ChoiceValues>" + EscapeApprovalMetadataText(objItem.ChoiceValues) + "</ChoiceValues>"
+                               + "<HelpText>" + EscapeApprovalMetadataText(objItem.HelpText) + "</HelpText>"
+                               + "<FieldDisplayName>" + EscapeApprovalMetadataText(objItem.FieldDisplayName) + "</FieldDisplayName>";
                     strContractFields = strContractFields + "</Metadata>";
                 }
                 strContractFields = strContractFields + "</ContractApprovalSheetMetadata>";
@@ -145,9 +146,9 @@ namespace Cyvivik.eContracts365.General
 
                 if (!string.IsNullOrEmpty(strMetadata))
                 {
-                    // Every '&' is escaped before parsing, so stored text containing bare
-                    // ampersands does not make XDocument.Parse throw.
-                    strMetadata = strMetadata.Replace(@"&", @"&amp;");
+                    // Every '&' that does not begin an entity reference is escaped before parsing,
+                    // so stored text containing bare ampersands does not make XDocument.Parse throw.
+                    strMetadata = Regex.Replace(strMetadata, @"&(?!(?:amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;");
                     XDocument xmlMetadata = XDocument.Parse(strMetadata);
                     if (xmlMetadata.Root != null)
                     {
@@ -204,7 +205,7 @@ namespace Cyvivik.eContracts365.General
 
                 if (!string.IsNullOrEmpty(strMetadata))
                 {
-                    strMetadata = strMetadata.Replace(@"&", @"&amp;");
+                    strMetadata = Regex.Replace(strMetadata, @"&(?!(?:amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;");
                     XDocument xmlMetadata = XDocument.Parse(strMetadata);
                     if (xmlMetadata.Root != null)
                     {
@@ -259,7 +260,7 @@ namespace Cyvivik.eContracts365.General
 
                 if (!string.IsNullOrEmpty(strMetadata))
                 {
-                    strMetadata = strMetadata.Replace(@"&", @"&amp;");
+                    strMetadata = Regex.Replace(strMetadata, @"&(?!(?:amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;");
                     XDocument xmlMetadata = XDocument.Parse(strMetadata);
                     if (xmlMetadata.Root != null)
                     {
