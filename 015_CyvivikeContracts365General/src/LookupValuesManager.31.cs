@@ -123,7 +123,7 @@ namespace Cyvivik.eContracts365.General
                     // &amp;amp; B" becomes "A & B" and then "A &amp; B".
                     do
                     {
-                        approvalSheetsEntity.Metadata = approvalSheetsEntity.Metadata.Replace("&amp;", "&");
+                        approvalSheetsEntity.Metadata = (approvalSheetsEntity.Metadata ?? "").Replace("&amp;", "&");
                     } while (approvalSheetsEntity.Metadata.Contains("&amp;"));
                     approvalSheetsEntity.Metadata = approvalSheetsEntity.Metadata.Replace("&", "&amp;");
 
