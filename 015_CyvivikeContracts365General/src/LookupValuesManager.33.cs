@@ -128,17 +128,18 @@ namespace Cyvivik.eContracts365.General
                 xml = "<ContractApprovalSheetMetadata>";
                 foreach (ApprovalSheetField a in Final)
                 {
-                    // Field values are concatenated without XML escaping, so a value containing
-                    // '<' or '&' produces markup that is not well-formed.
-                    xml = xml + "<Metadata><FieldName>" + a.FieldName + "</FieldName>";
-                    xml = xml + "<FieldType>" + a.FieldType + "</FieldType>";
-                    xml = xml + "<Description>" + a.Description + "</Description>";
-                    xml = xml + "<FieldGroup>" + a.FieldGroup + "</FieldGroup>";
-                    xml = xml + "<FieldHelp>" + a.FieldHelp + "</FieldHelp>";
-                    xml = xml + "<FieldRelatedTo>" + a.FieldRelatedTo + "</FieldRelatedTo>";
-                    xml = xml + "<ChoiceValues>" + a.ChoiceValues + "</ChoiceValues>";
-                    xml = xml + "<HelpText>" + a.HelpText + "</HelpText>";
-                    xml = xml + "<FieldDisplayName>" + a.FieldDisplayName + "</FieldDisplayName>";
+                    // Angle brackets in field values are escaped, so a value containing '<'
+                    // cannot break the markup; "&" is left bare, the stored form that the
+                    // readers escape before parsing.
+                    xml = xml + "<Metadata><FieldName>" + EscapeApprovalMetadataText(a.FieldName) + "</FieldName>";
+                    xml = xml + "<FieldType>" + EscapeApprovalMetadataText(a.FieldType) + "</FieldType>";
+                    xml = xml + "<Description>" + EscapeApprovalMetadataText(a.Description) + "</Description>";
+                    xml = xml + "<FieldGroup>" + EscapeApprovalMetadataText(a.FieldGroup) + "</FieldGroup>";
+                    xml = xml + "<FieldHelp>" + EscapeApprovalMetadataText(a.FieldHelp) + "</FieldHelp>";
+                    xml = xml + "<FieldRelatedTo>" + EscapeApprovalMetadataText(a.FieldRelatedTo) + "</FieldRelatedTo>";
+                    xml = xml + "<ChoiceValues>" + EscapeApprovalMetadataText(a.ChoiceValues) + "</ChoiceValues>";
+                    xml = xml + "<HelpText>" + EscapeApprovalMetadataText(a.HelpText) + "</HelpText>";
+                    xml = xml + "<FieldDisplayName>" + EscapeApprovalMetadataText(a.FieldDisplayName) + "</FieldDisplayName>";
                     xml = xml + "</Metadata>";
                 }
                 xml = xml + "</ContractApprovalSheetMetadata>";
