@@ -159,19 +159,16 @@ namespace Cyvivik.eContracts365.General
             try
             {
                 ContractStatusEntity ContractStatusEntityTemp = new ContractStatusEntity();
-                // The lookup is filtered by both the row key and the incoming status name. If
-                // nothing matches, the result is null and the next line throws. The exception is
-                // logged and nothing is written.
-                ContractStatusEntityTemp = GetContractStatusDetails(accountID, statusID, contractStatus.ContractStatus);
+                // The lookup is filtered by the row key only. If nothing matches, the result is
+                // null and the next line throws. The exception is logged and nothing is written.
+                ContractStatusEntityTemp = GetContractStatusDetails(accountID, statusID, null);
 
-                // These fields are taken from the stored row, so the merge writes back the values
-                // already stored for them. Only the other properties of the passed entity change.
+                // The creation fields are taken from the stored row, so the merge writes back the
+                // values already stored for them. An empty status name keeps the stored name.
                 contractStatus.Created = ContractStatusEntityTemp.Created;
                 contractStatus.CreatedBy = ContractStatusEntityTemp.CreatedBy;
-                contractStatus.Modified = ContractStatusEntityTemp.Modified;
-                contractStatus.ModifiedBy = ContractStatusEntityTemp.ModifiedBy;
-                contractStatus.Active = ContractStatusEntityTemp.Active;
-                contractStatus.ContractStatus = ContractStatusEntityTemp.ContractStatus;
+                if (string.IsNullOrEmpty(contractStatus.ContractStatus))
+                    contractStatus.ContractStatus = ContractStatusEntityTemp.ContractStatus;
                 
                 if (objTableStorage == null)
                 {
