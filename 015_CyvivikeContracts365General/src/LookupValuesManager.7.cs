@@ -68,9 +68,9 @@ namespace Cyvivik.eContracts365.General
                 string xmlrec = Convert.ToString(objRecord.MilestoneTypes);
 
                 if (!string.IsNullOrEmpty(xmlrec))
-                    xmlrec = xmlrec.Replace("</Setting>", "<MilestoneTypes><MilestoneType>" + milestoneType + "</MilestoneType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></MilestoneTypes></Setting>");
+                    xmlrec = xmlrec.Replace("</Setting>", "<MilestoneTypes><MilestoneType>" + milestoneType + "</MilestoneType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></MilestoneTypes></Setting>");
                 else
-                    xmlrec = "<Setting><MilestoneTypes><MilestoneType>" + milestoneType + "</MilestoneType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></MilestoneTypes></Setting>";
+                    xmlrec = "<Setting><MilestoneTypes><MilestoneType>" + milestoneType + "</MilestoneType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></MilestoneTypes></Setting>";
 
                 objRecord.MilestoneTypes = xmlrec;
                 objRecord.ModifiedBy = userName;
