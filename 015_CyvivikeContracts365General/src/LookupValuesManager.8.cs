@@ -679,10 +679,10 @@ namespace Cyvivik.eContracts365.General
 
                 //Update product units
                 objProductList = objGeneral.GetProducts(accountID).OrderBy(x => x.ProductName);
-                // Contains is an ordinal, case-sensitive substring test. A product whose Units
-                // merely includes the old name, such as "Box" within "Boxes", is also selected.
+                // Only products whose whole Units value equals the old name are selected, using
+                // an ordinal, case-sensitive comparison.
                 // ToList fixes the set before any product is updated.
-                objProductList = objProductList.Where(x => x.Units.Contains(oldUnitType)).ToList();
+                objProductList = objProductList.Where(x => string.Equals(x.Units, oldUnitType, StringComparison.Ordinal)).ToList();
                 foreach (var productItem in objProductList)
                 {
                     string productID = productItem.RowKey;
