@@ -273,14 +273,14 @@ namespace Cyvivik.eContracts365.General
                     // text is assumed to end with a single "</Setting>". Every occurrence is
                     // replaced, and if the tag is absent nothing is added.
                     strAmendmentTypes = strAmendmentTypes.Replace("</Setting>", "<AmendmentTypes>" + "<AmendmentType>" + amendmentTypeText +
-                                "</AmendmentType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow +
+                                "</AmendmentType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow.ToString("o") +
                                 "</Modified>" + "</AmendmentTypes>" + "</Setting>");
                 }
 
 
                 else
                     strAmendmentTypes = "<Setting>" + "<AmendmentTypes>" + "<AmendmentType>" + amendmentTypeText +
-                                "</AmendmentType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow +
+                                "</AmendmentType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow.ToString("o") +
                                 "</Modified>" + "</AmendmentTypes>" + "</Setting>";
 
                 //Update AmendmentType in Settings entity
@@ -595,12 +595,12 @@ namespace Cyvivik.eContracts365.General
                     // This uses the same append-by-replacing-the-root-close technique as
                     // AddAmendmentType, and relies on the same single "</Setting>".
                     strCounterpartyTypes = strCounterpartyTypes.Replace("</Setting>", "<CounterpartyTypes>" + "<CounterpartyType>" + counterpartyTypeText +
-                                "</CounterpartyType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow +
+                                "</CounterpartyType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow.ToString("o") +
                                 "</Modified>" + "</CounterpartyTypes>" + "</Setting>");
                 }
                 else
                     strCounterpartyTypes = "<Setting>" + "<CounterpartyTypes>" + "<CounterpartyType>" + counterpartyTypeText +
-                               "</CounterpartyType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow +
+                               "</CounterpartyType>" + "<CreatedBy>" + userNameText + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow.ToString("o") +
                                "</Modified>" + "</CounterpartyTypes>" + "</Setting>";
 
                 //Update CounterpartyType in Settings entity
