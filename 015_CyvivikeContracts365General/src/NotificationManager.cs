@@ -966,7 +966,7 @@ namespace Cyvivik.eContracts365.General
                         {
                             filterConditions = tempFilterConditions;
                         }
-                        else
+                        else if (!string.IsNullOrEmpty(tempFilterConditions))
                         {
                             filterConditions = TableQuery.CombineFilters(filterConditions, TableOperators.And, tempFilterConditions);
                         }
@@ -977,7 +977,7 @@ namespace Cyvivik.eContracts365.General
 
                     // The partition and user filter is always ANDed in front of the combined field
                     // filters, so a custom query cannot leave the account.
-                    filterConditions = TableQuery.CombineFilters(mainFilterConditions, TableOperators.And, filterConditions);
+                    filterConditions = string.IsNullOrEmpty(filterConditions) ? mainFilterConditions : TableQuery.CombineFilters(mainFilterConditions, TableOperators.And, filterConditions);
                 }
                 else
                 {
@@ -989,8 +989,8 @@ namespace Cyvivik.eContracts365.General
                 {
                     // Keyword search runs in memory and is case-insensitive. It matches
                     // ContractID, title, description or UserDismissed. A null in any of those
-                    // fields on a row makes ToLower() throw during enumeration.
-                    lstNotifications = lstNotifications.Where(u => (u.ContractID.ToLower().Contains(searchKeyword.ToLower()) || u.NotificationTitle.ToLower().Contains(searchKeyword.ToLower()) || u.NotificationDescription.ToLower().Contains(searchKeyword.ToLower())) || u.UserDismissed.ToLower().Contains(searchKeyword.ToLower()));
+                    // fields on a row is treated as empty text.
+                    lstNotifications = lstNotifications.Where(u => ((u.ContractID ?? "").ToLower().Contains(searchKeyword.ToLower()) || (u.NotificationTitle ?? "").ToLower().Contains(searchKeyword.ToLower()) || (u.NotificationDescription ?? "").ToLower().Contains(searchKeyword.ToLower())) || (u.UserDismissed ?? "").ToLower().Contains(searchKeyword.ToLower()));
                 }
                 if (!string.IsNullOrEmpty(sortBy))
                 {
@@ -1243,7 +1243,7 @@ namespace Cyvivik.eContracts365.General
                         if (pageSize != 0 && startIndex != 0)
                         {
                             int startindex = (Convert.ToInt32(startIndex) - 1) * Convert.ToInt32(pageSize);
-                            lstNotifications = lstNotifications.Skip(startindex).Take(Convert.ToInt32(pageSize)).OrderByDescending(a => a.NotificationDate);
+                            lstNotifications = lstNotifications.Skip(startindex).Take(Convert.ToInt32(pageSize)).OrderBy(a => a.UserViewed).ThenByDescending(a => a.NotificationDate);
                         }
                     }
 
@@ -1356,7 +1356,7 @@ namespace Cyvivik.eContracts365.General
                 XmlSerializer SerializerObj = new XmlSerializer(notificationRecord.GetType());
                 SerializerObj.Serialize(writer, notificationRecord);
                 objErrorLog.LogError(ex, "NotificationManager : CreateNotification", accountID, LogPriority.Medium.ToString(), ModuleType.Notifications.ToString(), LogType.Service.ToString(), writer.ToString());
-                Result = true;
+                Result = false;
             }
             return Result;
         }
