@@ -420,9 +420,9 @@ namespace Cyvivik.eContracts365.General
                 objCloudTableUserActivity.CreateIfNotExists();
                 var objTableQuery = new TableQuery<UserActivityEntity>();
                 string filterAccountID = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID);
-                // Equal on Timestamp matches only entries written at exactly this instant, not
-                // over the whole calendar day.
-                string filterDate = TableQuery.GenerateFilterConditionForDate("Timestamp", QueryComparisons.Equal, date);
+                // The Timestamp must fall within the calendar day of date, from its midnight up to
+                // the next midnight.
+                string filterDate = TableQuery.CombineFilters(TableQuery.GenerateFilterConditionForDate("Timestamp", QueryComparisons.GreaterThanOrEqual, date.Date), TableOperators.And, TableQuery.GenerateFilterConditionForDate("Timestamp", QueryComparisons.LessThan, date.Date.AddDays(1)));
                 string filterUser = TableQuery.GenerateFilterCondition("UserID", QueryComparisons.Equal, userID);
                 string filter = TableQuery.CombineFilters(filterAccountID, TableOperators.And, TableQuery.CombineFilters(filterUser, TableOperators.And, filterDate));
                 if (!string.IsNullOrEmpty(objectType))
