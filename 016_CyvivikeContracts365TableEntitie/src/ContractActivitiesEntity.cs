@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Table;
 
 
@@ -42,6 +44,26 @@ namespace Cyvivik.eContracts365.TableEntities
         public string ItemStatus { get; set; }
         public string ItemCategory { get; set; }
         public TimeSpan? TimeTaken { get; set; }
+
+        public override void ReadEntity(IDictionary<string, EntityProperty> properties, OperationContext operationContext)
+        {
+            base.ReadEntity(properties, operationContext);
+            EntityProperty timeTaken;
+            if (properties.TryGetValue("TimeTaken", out timeTaken) && timeTaken.PropertyType == EdmType.Int64 && timeTaken.Int64Value.HasValue)
+            {
+                TimeTaken = TimeSpan.FromTicks(timeTaken.Int64Value.Value);
+            }
+        }
+
+        public override IDictionary<string, EntityProperty> WriteEntity(OperationContext operationContext)
+        {
+            IDictionary<string, EntityProperty> properties = base.WriteEntity(operationContext);
+            if (TimeTaken.HasValue)
+            {
+                properties["TimeTaken"] = new EntityProperty((long?)TimeTaken.Value.Ticks);
+            }
+            return properties;
+        }
 
     }
 }
