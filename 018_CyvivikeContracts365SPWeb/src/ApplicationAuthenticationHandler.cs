@@ -145,7 +145,7 @@ namespace Cyvivik.eContracts365.SPWeb
                     System.Web.HttpContext.Current.User = principal;
                 }
             }
-            else if (request.RequestUri.AbsoluteUri.Contains("api/mailservice/Callback"))
+            else if (request.RequestUri.AbsolutePath.Contains("api/mailservice/Callback"))
             {
                 string callerAgentName = "RS";
                 Claim nameClaim = new Claim(ClaimTypes.Name, callerAgentName);
@@ -156,7 +156,7 @@ namespace Cyvivik.eContracts365.SPWeb
                     System.Web.HttpContext.Current.User = principal;
                 }
             }
-            else if (request.RequestUri.AbsoluteUri.Contains("swagger/docs") || request.RequestUri.AbsoluteUri.Contains("swagger/ui"))
+            else if (request.RequestUri.AbsolutePath.Contains("swagger/docs") || request.RequestUri.AbsolutePath.Contains("swagger/ui"))
             {
                 // auto login for swagger  API service
                 string swaggerUser = "SAH";
@@ -177,14 +177,11 @@ namespace Cyvivik.eContracts365.SPWeb
         }
         private Task<HttpResponseMessage> requestCancel(HttpRequestMessage request, CancellationToken cancellationToken, string message)
         {
-            var cts = new CancellationTokenSource();
-            cancellationToken = cts.Token; cts.Cancel();
             var response = new HttpResponseMessage();
             response = request.CreateResponse(System.Net.HttpStatusCode.BadRequest);
 
             response.Content = new System.Net.Http.StringContent(message);
-            return base.SendAsync(request, cancellationToken)
-            .ContinueWith(task => response);
+            return Task.FromResult(response);
 
         }
         private Dictionary<string, string> GetQueryStrings(HttpRequestMessage request)
