@@ -639,6 +639,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         [AntiForgeryToken]
         public ActionResult SaveReport(string AccountId, string Username, string ImageName, string MetricsName)
         {
+            AccountId = Convert.ToString(Session["AccountID"]);
+            if (string.IsNullOrEmpty(AccountId))
+            {
+                return Json("Unauthorized.");
+            }
             string snapshotUrl = "";
             try
             {
@@ -740,6 +745,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         [AntiForgeryToken]
         public ActionResult SaveReportWithDate(string AccountId, string ImageName, string MetricsName, string Username, string DateReq)
         {
+            AccountId = Convert.ToString(Session["AccountID"]);
+            if (string.IsNullOrEmpty(AccountId))
+            {
+                return Json("Unauthorized.", JsonRequestBehavior.DenyGet);
+            }
             string snapshotUrl = "";
             try
             {
