@@ -21,6 +21,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         {
             HttpRequest Request = System.Web.HttpContext.Current.Request;
             string Id = Convert.ToString(Request.Form.GetValues("AccountID")[0]);
+            if (Session["AccountID"] == null || Id != Convert.ToString(Session["AccountID"]))
+            {
+                return Json(new
+                {
+                    success = false,
+                    message = "Invalid account id"
+                });
+            }
 
             LookupValuesManager lookupManager = new LookupValuesManager();
             DocumentTemplateEntity _templates = lookupManager.GetTemplate(Id, Convert.ToString(Request.Form.GetValues("TemplateID")[0]));
@@ -38,7 +46,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             {
 
                 string fileName = "";
-                string TemplateDocName = "";
+                string TemplateDocName = Convert.ToString(Request.Form.GetValues("TemplateName")[0]);
                 if (Request.Files.Count > 0)
                 {
                     HttpPostedFile f = Request.Files[0];
