@@ -80,8 +80,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                     string msgBody = "";
                                     msgBody += "<Message>";
                                     msgBody += "<TenantID>" + accountID + "</TenantID>";
-                                    msgBody += "<NewCounterpartyType>" + newCounterpartyType + "</NewCounterpartyType>";
-                                    msgBody += "<OldCounterpartyType>" + oldCounterpartyType + "</OldCounterpartyType>";
+                                    msgBody += "<NewCounterpartyType>" + System.Security.SecurityElement.Escape(newCounterpartyType) + "</NewCounterpartyType>";
+                                    msgBody += "<OldCounterpartyType>" + System.Security.SecurityElement.Escape(oldCounterpartyType) + "</OldCounterpartyType>";
                                     msgBody += "<RelationalData>CounterpartyType</RelationalData>";
                                     msgBody += "<Operation>Update</Operation>";
                                     msgBody += "</Message>";
@@ -352,7 +352,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             try
             {
                 oAuthManager.oAuthManager objOAuthManager = new oAuthManager.oAuthManager("");
-                li = await objOAuthManager.GetUsersFromO365(accountID);
+                if (Session["AccountID"] == null)
+                {
+                    return Json(li, JsonRequestBehavior.AllowGet);
+                }
+                li = await objOAuthManager.GetUsersFromO365(Convert.ToString(Session["AccountID"]));
             }
             catch (Exception)
             {
@@ -367,7 +371,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             try
             {
                 oAuthManager.oAuthManager objOAuthManager = new oAuthManager.oAuthManager("");
-                li = await objOAuthManager.GetUserGroupsFromO365(accountID);
+                if (Session["AccountID"] == null)
+                {
+                    return Json(li, JsonRequestBehavior.AllowGet);
+                }
+                li = await objOAuthManager.GetUserGroupsFromO365(Convert.ToString(Session["AccountID"]));
             }
             catch (Exception)
             {
