@@ -21,6 +21,7 @@ using System.Web;
 using Cyvivik.eContracts365.StorageHandler;
 using System.Text;
 using Cyvivik.eContracts365.ErrorLogManager;
+using System.Security;
 
 #endregion vNext using
 
@@ -140,6 +141,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                             existingUsers.Add(existingUser);
                                         }
                                     }
+                                    else if (notExistingUsers.Where(u => u.O365EmailID == oUser.EmailID).FirstOrDefault() != null)
+                                    {
+                                        UsersEntity pendingUser = notExistingUsers.Where(u => u.O365EmailID == oUser.EmailID).FirstOrDefault();
+                                        List<string> groupNames = (pendingUser.GroupNames + ";" + group.UserName).Split(';').ToList<string>();
+                                        pendingUser.GroupNames = string.Join(";", groupNames.Distinct().ToArray());
+                                    }
                                 }
                             }
                         }
@@ -251,6 +258,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         prevReadBA = user.BusinessAreaRead;
                     }
 
+                    string prevUserType = Convert.ToString(user.UserType);
                     UsersEntity updatedUser = new UsersEntity();
                     updatedUser = user;
                     updatedUser.UserName = Convert.ToString(collection["UserName"]);
@@ -282,11 +290,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     accountManager.UpdateUser(Convert.ToString(Session["AccountID"]), userID, updatedUser);
 
                     string globalContractOwnerChanged = "None";
-                    if (user.UserType.Contains("Global Contract Owner") && !updatedUser.UserType.Contains("Global Contract Owner"))
+                    if (prevUserType.Contains("Global Contract Owner") && !updatedUser.UserType.Contains("Global Contract Owner"))
                     {
                         globalContractOwnerChanged = "Removed";
                     }
-                    else if (!user.UserType.Contains("Global Contract Owner") && updatedUser.UserType.Contains("Global Contract Owner"))
+                    else if (!prevUserType.Contains("Global Contract Owner") && updatedUser.UserType.Contains("Global Contract Owner"))
                     {
                         globalContractOwnerChanged = "Added";
                     }
@@ -311,15 +319,15 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     string xmldata1 = "";
                     xmldata1 += "<Message>";
                     xmldata1 += "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
-                    xmldata1 += "<UserName>" + updatedUser.UserName + "</UserName>";
-                    xmldata1 += "<PrevBAOwner>" + prevOwnerOfBA + "</PrevBAOwner>";
-                    xmldata1 += "<CurBAOwner>" + updatedUser.OwnerOfBusinessAreas +"</CurBAOwner>";
-                    xmldata1 += "<PrevBAFull>" + prevFullControlBA + "</PrevBAFull>";
-                    xmldata1 += "<CurBAFull>" + updatedUser.BusinessArea + "</CurBAFull>";
-                    xmldata1 += "<PrevBACont>" + prevContributeBA + "</PrevBACont>";
-                    xmldata1 += "<CurBACont>" + updatedUser.BusinessAreaContribute + "</CurBACont>";
-                    xmldata1 += "<PrevBARead>" + prevReadBA + "</PrevBARead>";
-                    xmldata1 += "<CurBARead>" + updatedUser.BusinessAreaRead + "</CurBARead>";
+                    xmldata1 += "<UserName>" + SecurityElement.Escape(updatedUser.UserName) + "</UserName>";
+                    xmldata1 += "<PrevBAOwner>" + SecurityElement.Escape(prevOwnerOfBA) + "</PrevBAOwner>";
+                    xmldata1 += "<CurBAOwner>" + SecurityElement.Escape(updatedUser.OwnerOfBusinessAreas) +"</CurBAOwner>";
+                    xmldata1 += "<PrevBAFull>" + SecurityElement.Escape(prevFullControlBA) + "</PrevBAFull>";
+                    xmldata1 += "<CurBAFull>" + SecurityElement.Escape(updatedUser.BusinessArea) + "</CurBAFull>";
+                    xmldata1 += "<PrevBACont>" + SecurityElement.Escape(prevContributeBA) + "</PrevBACont>";
+                    xmldata1 += "<CurBACont>" + SecurityElement.Escape(updatedUser.BusinessAreaContribute) + "</CurBACont>";
+                    xmldata1 += "<PrevBARead>" + SecurityElement.Escape(prevReadBA) + "</PrevBARead>";
+                    xmldata1 += "<CurBARead>" + SecurityElement.Escape(updatedUser.BusinessAreaRead) + "</CurBARead>";
                     xmldata1 += "<RelationalData>UserAreaAccessUpdated</RelationalData>";
                     xmldata1 += "</Message>";
                     qSHandler1.InsertMessage(xmldata1);
