@@ -518,15 +518,15 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                             string tp0 = "";
                                             tp0 = tp0 + "<Message>";
                                             tp0 = tp0 + "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
-                                            tp0 = tp0 + "<UserName>" + userTmp.UserName + "</UserName>";
-                                            tp0 = tp0 + "<PrevBAOwner>" + userTmp.OwnerOfBusinessAreas + "</PrevBAOwner>";
-                                            tp0 = tp0 + "<CurBAOwner>" + towner + "</CurBAOwner>";
-                                            tp0 = tp0 + "<PrevBAFull>" + userTmp.BusinessArea + "</PrevBAFull>";
-                                            tp0 = tp0 + "<CurBAFull>" + tbusinessArea + "</CurBAFull>";
-                                            tp0 = tp0 + "<PrevBACont>" + userTmp.BusinessAreaContribute + "</PrevBACont>";
-                                            tp0 = tp0 + "<CurBACont>" + tbusinessAreaContribute + "</CurBACont>";
-                                            tp0 = tp0 + "<PrevBARead>" + userTmp.BusinessAreaRead + "</PrevBARead>";
-                                            tp0 = tp0 + "<CurBARead>" + tbusinessAreaRead + "</CurBARead>";
+                                            tp0 = tp0 + "<UserName>" + System.Security.SecurityElement.Escape(userTmp.UserName) + "</UserName>";
+                                            tp0 = tp0 + "<PrevBAOwner>" + System.Security.SecurityElement.Escape(userTmp.OwnerOfBusinessAreas) + "</PrevBAOwner>";
+                                            tp0 = tp0 + "<CurBAOwner>" + System.Security.SecurityElement.Escape(towner) + "</CurBAOwner>";
+                                            tp0 = tp0 + "<PrevBAFull>" + System.Security.SecurityElement.Escape(userTmp.BusinessArea) + "</PrevBAFull>";
+                                            tp0 = tp0 + "<CurBAFull>" + System.Security.SecurityElement.Escape(tbusinessArea) + "</CurBAFull>";
+                                            tp0 = tp0 + "<PrevBACont>" + System.Security.SecurityElement.Escape(userTmp.BusinessAreaContribute) + "</PrevBACont>";
+                                            tp0 = tp0 + "<CurBACont>" + System.Security.SecurityElement.Escape(tbusinessAreaContribute) + "</CurBACont>";
+                                            tp0 = tp0 + "<PrevBARead>" + System.Security.SecurityElement.Escape(userTmp.BusinessAreaRead) + "</PrevBARead>";
+                                            tp0 = tp0 + "<CurBARead>" + System.Security.SecurityElement.Escape(tbusinessAreaRead) + "</CurBARead>";
                                             tp0 = tp0 + "<RelationalData>UserAreaAccessUpdated</RelationalData>";
                                             tp0 = tp0 + "</Message>";
 
