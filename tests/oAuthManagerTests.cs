@@ -45,6 +45,19 @@ namespace Cyvivik.eContracts365.Tests
                 return new OAuth("").UploadDocumentInO365(account, "", "/" + Library + "/", folder, name, stream, doc);
         }
 
+        private string[] RolesOn(string fileUrl, string email)
+        {
+            using (var context = new ClientContext(host))
+            {
+                User user = context.Web.SiteUsers.GetByLoginName("i:0#.f|membership|" + email);
+                var bindings = context.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(new Uri(fileUrl).AbsolutePath)).ListItemAllFields.RoleAssignments.GetByPrincipal(user).RoleDefinitionBindings;
+                context.Load(bindings);
+                try { context.ExecuteQuery(); }
+                catch (ServerException) { return new string[0]; }
+                return bindings.Select(b => b.Name).ToArray();
+            }
+        }
+
         [Fact]
         public void CreateDocLibraryProvisionsTheLibraryOnce()
         {
@@ -159,6 +172,51 @@ namespace Cyvivik.eContracts365.Tests
 
             oauth.AddUserPermissionToDocLibrary(account, new List<string> { Library }, "bob@contoso.com", PermissionType.FullControl);
             Assert.Equal(new[] { "Full Control" }, rolesOfBob(Library));
+        }
+
+        [Fact]
+        public void DocumentRolesAreGivenOnAnInheritingFileAndPastAnUnknownLogin()
+        {
+            var oauth = new OAuth("");
+            oauth.CreateDocLibrary(account, Library, "", null);
+            string first = Upload("Acme", "a.txt", new byte[] { 1 }, new DocumentEntity { RowKey = "d1" });
+            string second = Upload("Acme", "b.txt", new byte[] { 2 }, new DocumentEntity { RowKey = "d2" });
+
+            // The file still inherits its roles from the library.
+            oauth.UpdateUntaggedDocumentPermission(account, new[] { first }, new[] { "bob@contoso.com" });
+            Assert.Equal(new[] { "Full Control" }, RolesOn(first, "bob@contoso.com"));
+
+            // The site knows no "contoso\ghost": the users after it still get their roles.
+            oauth.UpdateDocumentPermissionAndMetadata(account, "", second, "contoso\\ghost;bob@contoso.com", "", "carol@contoso.com");
+            Assert.Equal(new[] { "Full Control" }, RolesOn(second, "bob@contoso.com"));
+            Assert.Equal(new[] { "Read" }, RolesOn(second, "carol@contoso.com"));
+        }
+
+        [Fact]
+        public void DocumentMovesIntoNestedFolders()
+        {
+            var oauth = new OAuth("");
+            oauth.CreateDocLibrary(account, Library, "", null);
+            string url = Upload("Acme", "a.txt", new byte[] { 1 }, new DocumentEntity { RowKey = "d1" });
+            string target = host + "/" + Library + "/Acme/East/2024/a.txt";
+            oauth.MoveDocumentOnContractAreaChange(account, new List<DocPermissionUpdate> { new DocPermissionUpdate { DocumentURL = url, FullControllPermission = target } });
+            Assert.Equal(new byte[] { 1 }, oauth.GetDocumentInByte(account, target));
+        }
+
+        [Fact]
+        public void SiteUsersOfASecondAccountComeFromItsOwnSite()
+        {
+            string other = Guid.NewGuid().ToString("N");
+            string otherHost = TestSite.Provision(other);
+            using (var context = new ClientContext(otherHost))
+            {
+                context.Load(context.Web.EnsureUser("bob@contoso.com"));
+                context.ExecuteQuery();
+            }
+
+            var oauth = new OAuth("");
+            Assert.DoesNotContain("bob@contoso.com", oauth.GetAllSiteUsersFromO365(account).Result.Select(u => u.EmailID));
+            Assert.Contains("bob@contoso.com", oauth.GetAllSiteUsersFromO365(other).Result.Select(u => u.EmailID));
         }
 
         [Fact]
