@@ -56,8 +56,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                         // For Manage Start
                         var managePemissionList = documents.Where(d => IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName)
                                                           || businessArea.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
-                        // Permission is set on the caller's document objects. A later tier that
-                        // matches the same document overwrites this value on that shared object.
+                        // Permission is set on the caller's document objects. Later tiers leave
+                        // out documents already listed, so this value stays on that shared object.
                         managePemissionList.ForEach(d => d.Permission = "Manage");
                         if (managePemissionList.Count > 0)
                         {
@@ -76,12 +76,13 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // or reviewer.
                             var arrContributecontractIDs = contractLst.Where(c => IsInUserList(c.Approvers, userName) || IsInUserList(c.Reviewers, userName)).Select(CR => CR.RowKey.Trim()).Distinct().ToArray();
 
-                            var contributePemissionList = documents.Where(d => IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) ||
+                            var contributePemissionList = documents.Where(d => (IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) ||
                                                               IsInUserList(d.Signee, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) ||
-                                                              arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
+                                                              arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR)))
+                                                              && !managePemissionList.Any(m => m.RowKey == d.RowKey)).ToList();
 
-                            // A document that also matched Manage now reads Contribute, because it
-                            // is the same object.
+                            // A document that already matched Manage is left out here, so it keeps
+                            // Manage.
                             contributePemissionList.ForEach(d => d.Permission = "Contribute");
                             if (contributePemissionList.Count > 0)
                             {
@@ -102,10 +103,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                         // For View Access Start
                         if (documents.Count() > 0)
                         {
-                            var readPemissionList = documents.Where(d => businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val))).ToList();
+                            var readPemissionList = documents.Where(d => businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val))
+                                                              && !FinalPemissionList.Any(f => f.RowKey == d.RowKey)).ToList();
 
-                            // A document that also matched Manage or Contribute now reads View,
-                            // because it is the same object.
+                            // A document that already matched Manage or Contribute is left out
+                            // here, so it keeps that permission.
                             readPemissionList.ForEach(d => d.Permission = "View");
                             if (readPemissionList.Count > 0)
                             {
