@@ -407,12 +407,12 @@ namespace Cyvivik.eContracts365.DocumentManager
                 if (ObjContractEntity != null)
                 {
                     if (!string.IsNullOrEmpty(ObjContractEntity.CompanyProfile))
-                        alertText = alertText.Replace("{Legal Entity}", ObjContractEntity.CompanyProfile);
+                        alertText = alertText.Replace("{Legal Entity}", IsSubject ? ObjContractEntity.CompanyProfile : HttpUtility.HtmlEncode(ObjContractEntity.CompanyProfile));
                     else
                         alertText = alertText.Replace("{Legal Entity}", "[Not Available]");
 
                     if (!string.IsNullOrEmpty(ObjContractEntity.BusinessArea))
-                        alertText = alertText.Replace("{Business Area}", ObjContractEntity.BusinessArea);
+                        alertText = alertText.Replace("{Business Area}", IsSubject ? ObjContractEntity.BusinessArea : HttpUtility.HtmlEncode(ObjContractEntity.BusinessArea));
                     else
                         alertText = alertText.Replace("{Business Area}", "[Not Available]");
 
@@ -422,7 +422,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         alertText = alertText.Replace("{Cover Sheet URL}", "[Not Available]");
 
                     if (!string.IsNullOrEmpty(ObjContractEntity.Counterparty))
-                        alertText = alertText.Replace("{Counterparty Name}", ObjContractEntity.Counterparty);
+                        alertText = alertText.Replace("{Counterparty Name}", IsSubject ? ObjContractEntity.Counterparty : HttpUtility.HtmlEncode(ObjContractEntity.Counterparty));
                     else
                         alertText = alertText.Replace("{Counterparty Name}", "[Not Available]");
 
