@@ -97,6 +97,63 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ADocumentKeepsTheHighestPermissionThatTheUserHasOnIt()
+        {
+            var user = new UsersEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), UserName = "Al", UserType = "Business User", BusinessAreaRead = "Legal" };
+            new TableStorageHandler().InsertItem("Users", user, false);
+            var docs = new[]
+            {
+                new DocumentEntity { RowKey = "own", CreatedBy = "Al", Reviewers = "Al", BusinessAreaPath = "Sales" },
+                new DocumentEntity { RowKey = "ownlegal", CreatedBy = "Al", BusinessAreaPath = "Legal" },
+                new DocumentEntity { RowKey = "reviewlegal", CreatedBy = "Bea", Approvers = "Al", BusinessAreaPath = "Legal" },
+            };
+
+            var granted = manager.GetDocumentsByPermission(account, user.RowKey, docs);
+            Assert.Equal(new[] { "own:Manage", "ownlegal:Manage", "reviewlegal:Contribute" }, granted.Select(d => d.RowKey + ":" + d.Permission).OrderBy(s => s));
+        }
+
+        [Fact]
+        public void DocumentSharedOnlyWithInternalUsersIsMailedToThem()
+        {
+            AddAlert("External Share", "{Item Title} shared by {Shared By}", "<p>Dear {User Name}, see {Task URL}. {Counterparty Name}</p>");
+            new TableStorageHandler().InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = "c1", Counterparty = "Smith & <b>Sons</b>" }, false);
+            DocumentEntity doc = StoreDocument("plan.txt", Encoding.UTF8.GetBytes("plan"));
+            string carl = "carl." + account + "@example.test";
+
+            Assert.True(manager.SendDocumentForCollaboration(account, doc.RowKey, "Ann", "", new Hashtable(), new Hashtable { { carl, "Carl" } }, "7", true, true, true, "No", true));
+            Assert.Contains("Dear Carl, see http://127.0.0.1:8080/Documents/SharedDocument?AccountID=" + account, Mail(carl, "plan.txt shared by Ann"));
+            Assert.Contains("Smith &amp; &lt;b&gt;Sons&lt;/b&gt;</p>", Mail(carl, "plan.txt shared by Ann"));
+        }
+
+        [Fact]
+        public void RejectedVersionMailEncodesTheDocumentNameInTheBodyOnly()
+        {
+            AddAlert("External Share", "Shared", "<p>{Task URL}</p>");
+            AddAlert("Document New Version Rejected by Initiator", "Version of {Item Title} rejected", "<p>{Item Title} of {Counterparty Name}</p>");
+            DocumentEntity doc = StoreDocument("r&d.txt", Encoding.UTF8.GetBytes("r&d"));
+            doc.Counterparty = "<i>Acme</i>";
+            manager.UpdateDocument(account, doc.RowKey, doc);
+            string bob = "bob." + account + "@partner.test";
+            manager.SendDocumentForCollaboration(account, doc.RowKey, "Ann", "", new Hashtable { { bob, "Bob" } }, new Hashtable(), "7", true, true, true, "No", true);
+            DocumentCollaboration share = manager.GetAllDocumentCollaborationByDocumentID(account, doc.RowKey).Single();
+            DocumentCollaborationUser uploader = manager.GetDocumentCollaborationUsers(account, share.RowKey).Single();
+
+            Assert.True(manager.RejectionDocumentEmail(account, share, "Yes", bob, uploader.Code, ""));
+            Assert.Contains("<p>r&amp;d.txt of &lt;i&gt;Acme&lt;/i&gt;</p>", Mail(bob, "Version of r&d.txt rejected"));
+        }
+
+        [Fact]
+        public void DocuSignDetailsKeepAnAmpersandOfTheSubject()
+        {
+            DocumentEntity doc = StoreDocument("loan.pdf", Encoding.UTF8.GetBytes("%PDF loan"));
+            var signees = new List<DocumentSignee> { new DocumentSignee { Name = "Bob", Email = "bob@partner.test", Order = "1" } };
+            string[] sent = manager.SendDocumentForSignatureDocuV2(signees, "ds-account", "No", "key", "ann", "secret", account, doc.RowKey + ";", doc.DocumentUrl + "|", "Loan & lease", "loan", "7");
+
+            var details = new DocuSignAPI("ds-account", "key", "ann", "secret", "No").GetDocumentDetails(sent[1]);
+            Assert.Equal("Loan & lease", details.SelectSingleNode("/DocumentInfo/Subject").InnerText);
+        }
+
+        [Fact]
         public void UploadedDocumentIsStoredAndReadBackWithItsMetadata()
         {
             var doc = new DocumentEntity { ContractID = "c1", ContractTitle = "Lease", DocumentName = "lease.pdf", DocumentType = "Agreement" };
