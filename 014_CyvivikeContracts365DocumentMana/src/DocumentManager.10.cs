@@ -106,13 +106,13 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                        
                         userName = objUser.UserName;
-                        // Only the empty segments between semicolons are removed. For example,
+                        // Empty or blank segments between semicolons are removed. For example,
                         // "Legal; Sales;;" gives "Legal" and "Sales". Business area paths must
                         // then match a segment exactly.
                         var businessArea =
                    objUser.BusinessArea.Split(';')
-                       .Where(XE => !string.IsNullOrEmpty(XE))
                        .Select(x => x.Trim())
+                       .Where(XE => !string.IsNullOrEmpty(XE))
                        .ToArray();
                         //Business Area to Contribute Contract
                         var businessAreaContribute =
@@ -143,7 +143,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                         DocumentsByManage = DocumentsByManage.Where(d=> !string.IsNullOrEmpty(d.ContractID) ? !CusContributecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
                         // Permission is written onto the same instances the caller passed in. A
                         // document matched by more than one group ends up with the value written
-                        // last, in this order: Manage, then Contribute, then View.
+                        // last, in this order: Manage, then Contribute. View is written only on
+                        // documents not already in the result.
                         DocumentsByManage.ForEach(d => d.Permission = "Manage");
                         // Adding document group to the final list.
                         if (DocumentsByManage.Count > 0)
@@ -167,7 +168,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             //Used to share the document with business area "Contribute"
                             var DocumentsByContribute = documents.Where(d =>
                             ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) ||
-                            businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
+                            businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => CR.Equals(d.ContractID))).ToList();
 
                             // A Contribute match is dropped when its contract carries a custom
                             // Manage or View permission. Documents with an empty ContractID are
@@ -191,6 +192,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // Used to share the document with business area "View"
                             DocumentsByManage = documents.Where(d => (businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val)) || CusViewcontractIDs.Contains(d.ContractID) || ViewcontractIDs.Contains(d.ContractID)) && (!CusManagecontractIDs.Contains(d.ContractID) && !CusContributecontractIDs.Contains(d.ContractID))).ToList();
 
+                            DocumentsByManage = DocumentsByManage.Where(d => !lstResultingDocuments.Any(r => r.RowKey == d.RowKey)).ToList();
                             DocumentsByManage.ForEach(d => d.Permission = "View");
                             // Adding document group to the final list.
                             if (DocumentsByManage.Count > 0)
