@@ -140,7 +140,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // Being an approver, reviewer or shared-with user on the contract
                             // gives Contribute on every document of that contract.
                             string[] arrContributecontractIDs = contracts.Where(c => IsInUserList(c.Approvers, userName) || IsInUserList(c.Reviewers, userName) || IsInUserList(c.SharedWith, userName)).Select(CR => CR.RowKey.Trim()).Distinct().ToArray();
-                            documentManagePermission = documents.Where(d => ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
+                            documentManagePermission = documents.Where(d => ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => CR.Equals(d.ContractID))).ToList();
                             // Custom Manage or View on the contract suppresses Contribute. As in
                             // the Manage pass, documents without a ContractID are not filtered.
                             documentManagePermission = documentManagePermission.Where(d => !String.IsNullOrEmpty(d.ContractID) ? !CusManagecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
