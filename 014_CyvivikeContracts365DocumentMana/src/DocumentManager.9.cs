@@ -159,7 +159,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 
         private static bool IsInUserList(string userList, string userName)
         {
-            return userList.Split(';').Select(x => x.Trim()).Contains(userName);
+            return !string.IsNullOrEmpty(userName) && userList.Split(';').Select(x => x.Trim()).Contains(userName);
         }
     }
 }
