@@ -117,14 +117,14 @@ namespace Cyvivik.eContracts365.DocumentManager
                         //Business Area to Contribute Contract
                         var businessAreaContribute =
                    objUser.BusinessAreaContribute.Split(';')
-                       .Where(XE => !string.IsNullOrEmpty(XE))
                        .Select(x => x.Trim())
+                       .Where(XE => !string.IsNullOrEmpty(XE))
                        .ToArray();
                         //Business Area to Read Contract
                         var businessAreaRead =
                    objUser.BusinessAreaRead.Split(';')
-                       .Where(XE => !string.IsNullOrEmpty(XE))
                        .Select(x => x.Trim())
+                       .Where(XE => !string.IsNullOrEmpty(XE))
                        .ToArray();
 
                       
