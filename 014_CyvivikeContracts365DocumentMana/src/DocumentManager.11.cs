@@ -107,11 +107,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                         #endregion
 
                         userName = objUser.UserName;
-                        // Business area lists are stored as ';'-separated text. Empty segments are
-                        // dropped before trimming.
-                        businessArea = objUser.BusinessArea.Split(';').Where(XE => !string.IsNullOrEmpty(XE)).Select(x => x.Trim()).ToArray();
-                        businessAreaContribute = objUser.BusinessAreaContribute.Split(';').Where(XE => !string.IsNullOrEmpty(XE)).Select(x => x.Trim()).ToArray();
-                        businessAreaRead = objUser.BusinessAreaRead.Split(';').Where(XE => !string.IsNullOrEmpty(XE)).Select(x => x.Trim()).ToArray();
+                        // Business area lists are stored as ';'-separated text. Empty or blank
+                        // segments are dropped.
+                        businessArea = objUser.BusinessArea.Split(';').Select(x => x.Trim()).Where(XE => !string.IsNullOrEmpty(XE)).ToArray();
+                        businessAreaContribute = objUser.BusinessAreaContribute.Split(';').Select(x => x.Trim()).Where(XE => !string.IsNullOrEmpty(XE)).ToArray();
+                        businessAreaRead = objUser.BusinessAreaRead.Split(';').Select(x => x.Trim()).Where(XE => !string.IsNullOrEmpty(XE)).ToArray();
 
 
                         #region Manage Permission Documents List
