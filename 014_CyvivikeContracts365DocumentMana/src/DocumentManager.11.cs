@@ -162,13 +162,14 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                         #region View Permission Documents List
 
-                        // The View pass runs last, so a document it selects that already carries a
-                        // higher level is reassigned to "View".
+                        // The View pass runs last and skips documents already in the result, so
+                        // they keep their higher level.
                         if (documents.Count() > 0)
                         {
                             // View comes from read-only business areas or View sharing, but never
                             // where the contract has custom Manage or Contribute.
                             documentManagePermission = documents.Where(d => ((businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val)) || CusViewcontractIDs.Contains(d.ContractID) || ViewcontractIDs.Contains(d.ContractID)) && (!CusManagecontractIDs.Contains(d.ContractID) && !CusContributecontractIDs.Contains(d.ContractID))) ).ToList();
+                            documentManagePermission = documentManagePermission.Where(d => !documentsWithPermission.Any(e => e.RowKey == d.RowKey)).ToList();
                             documentManagePermission.ForEach(d => d.Permission = "View");
                             if (documentManagePermission.Count > 0)
                             {
