@@ -68,7 +68,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         documents = documents.Where(d => (IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName) || IsInUserList(d.Reviewers, userName) ||
                                                   IsInUserList(d.Approvers, userName) || IsInUserList(d.Signee, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)) ||
                                                   businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val)) ||
-                                                   contractIDs.Any(val => d.ContractID.Equals(val)))).ToList<DocumentEntity>();
+                                                   contractIDs.Any(val => val.Equals(d.ContractID)))).ToList<DocumentEntity>();
 
 
                         var docs = documents.Where(d => (IsInUserList(d.CreatedBy, userName) || IsInUserList(d.ContractAreaAdministrators, userName) || businessArea.Any(val => d.BusinessAreaPath.Equals(val)))).ToList<DocumentEntity>();
@@ -110,7 +110,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                         {
                             //Get Contract Specific access
 
-                            docs = documents.Where(d => (contractIDs.Any(val => d.ContractID.Equals(val)))).ToList();
+                            docs = documents.Where(d => (contractIDs.Any(val => val.Equals(d.ContractID)))).ToList();
                             // The join copies each contract's Permission onto the document. A
                             // contract key that occurs more than once adds the document again.
                             docs = (from d in docs
