@@ -445,5 +445,57 @@ namespace Cyvivik.eContracts365.Tests
             var granted = manager.GetDocumentsByPermission(account, user.RowKey, docs);
             Assert.Equal(new[] { "legal:View", "own:Manage" }, granted.Select(d => d.RowKey + ":" + d.Permission).OrderBy(s => s));
         }
+
+        [Fact]
+        public void BusinessAreaUsersGetFullControlWhenNoOneElseWasChosenAndCopiesDoNotCollide()
+        {
+            new TableStorageHandler().InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "bob", UserName = "Bob", UserType = "Business User", O365EmailID = "bob@contoso.com", BusinessArea = "Legal" }, false);
+            string id = manager.UploadContractDocument(account, new DocumentEntity { ContractID = "c1", BusinessAreaPath = "Legal" });
+            Assert.Equal("bob@contoso.com", manager.GetUserEmail(account, id).FullControl);
+
+            DocumentEntity doc = StoreDocument("memo.txt", Encoding.UTF8.GetBytes("memo"));
+            Assert.Equal(2, manager.SendDocumentsToBlob(account, doc.DocumentUrl + "~" + doc.DocumentUrl).Split('~').Distinct().Count());
+        }
+
+        [Fact]
+        public void ADocumentStoredWithoutAContractIsFoundAsADuplicateOutsideARequest()
+        {
+            string id = manager.UploadContractDocument(account, new DocumentEntity { ContractID = null, DocumentName = "Scope.txt", ParentFolderID = "f1" });
+            Assert.Equal(id, manager.GetDuplicateDocumentByContractID(account, "", "scope.TXT", id)?.RowKey);
+        }
+
+        [Fact]
+        public void TemplateFieldsWithAmpersandsAndAccentsAreStoredAsReadableXml()
+        {
+            string name = "Caf\u00e9 & Co";
+            new TableStorageHandler().InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = "c1", Counterparty = name }, false);
+            DocumentEntity doc = StoreDocument(account + ".docx", WordDocument(Field("Counterparty", "Contracts", name)), "Template");
+
+            manager.MismatchedMetadata(account, doc);
+
+            XElement field = XElement.Parse(Encoding.UTF8.GetString(manager.GetDocumentDetails(account, doc.RowKey).ContractAndDocumentMetadata)).Element("contentcontrol");
+            Assert.Equal(new[] { name, name, "yes" }, new[] { (string)field.Element("contractvalue"), (string)field.Element("documentvalue"), (string)field.Element("isidentical") });
+        }
+
+        [Fact]
+        public void HelpSearchLeavesOutOnlineHitsInTheRecycleBin()
+        {
+            DocumentEntity old = StoreDocument("policy.txt", Encoding.UTF8.GetBytes("old"));
+            string kept = manager.CreateHelpDocument(account, new DocumentEntity { DocumentName = "Leave policy" });
+            manager.CreateHelpDocument(account, new DocumentEntity { DocumentName = "Old rules", DocumentUrl = old.DocumentUrl, InRecycleBin = "Yes" });
+
+            Assert.Equal(new[] { kept }, manager.GetFilteredHelpDocumentsUser(account, "", "policy", "", "", "").Select(d => d.RowKey));
+        }
+
+        [Fact]
+        public void ReadOnlyBusinessAreasDoNotLowerAManagedDocumentAndBlankAreasMatchNothing()
+        {
+            var user = new UsersEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), UserName = "Al", UserType = "Business User", BusinessArea = " ", BusinessAreaRead = "Legal" };
+            new TableStorageHandler().InsertItem("Users", user, false);
+            Func<DocumentEntity[]> docs = () => new[] { new DocumentEntity { RowKey = "own", CreatedBy = "Al", BusinessAreaPath = "Legal" }, new DocumentEntity { RowKey = "other", CreatedBy = "Bea" } };
+
+            Assert.Equal(new[] { "own:Manage" }, manager.EnumGetDocumentsByPermission(account, user.RowKey, docs()).Select(d => d.RowKey + ":" + d.Permission));
+            Assert.Equal(new[] { "own:Manage" }, manager.EnumGetDocumentsByPermissionbyContract(account, user.RowKey, docs(), "").Select(d => d.RowKey + ":" + d.Permission));
+        }
     }
 }
