@@ -119,7 +119,7 @@ namespace Cyvivik.eContracts365.General
                     strCreatedBy = objMilestonetype.Element("CreatedBy").Value;
                     strModifiedDate = objMilestonetype.Element("Modified").Value;
                 }
-                xmlrec = xmlrec.Replace("<MilestoneTypes><MilestoneType>" + HttpUtility.HtmlEncode(oldMilestoneType) + "</MilestoneType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></MilestoneTypes>", "<MilestoneTypes><MilestoneType>" + HttpUtility.HtmlEncode(newMilestoneType) + "</MilestoneType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></MilestoneTypes>");
+                xmlrec = xmlrec.Replace("<MilestoneTypes><MilestoneType>" + HttpUtility.HtmlEncode(oldMilestoneType) + "</MilestoneType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></MilestoneTypes>", "<MilestoneTypes><MilestoneType>" + HttpUtility.HtmlEncode(newMilestoneType) + "</MilestoneType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></MilestoneTypes>");
                 xmlrec = HttpUtility.HtmlDecode(xmlrec);
 
                 objRecord.MilestoneTypes = xmlrec;
@@ -287,9 +287,9 @@ namespace Cyvivik.eContracts365.General
                 string xmlrec = Convert.ToString(objRecord.ObligationTypes);
 
                 if (!string.IsNullOrEmpty(xmlrec))
-                    xmlrec = xmlrec.Replace("</Setting>", "<ObligationTypes><ObligationType>" + obligationType + "</ObligationType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ObligationTypes></Setting>");
+                    xmlrec = xmlrec.Replace("</Setting>", "<ObligationTypes><ObligationType>" + obligationType + "</ObligationType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ObligationTypes></Setting>");
                 else
-                    xmlrec = "<Setting><ObligationTypes><ObligationType>" + obligationType + "</ObligationType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ObligationTypes></Setting>";
+                    xmlrec = "<Setting><ObligationTypes><ObligationType>" + obligationType + "</ObligationType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ObligationTypes></Setting>";
 
                 objRecord.ObligationTypes = xmlrec;
                 objRecord.ModifiedBy = userName;
@@ -338,7 +338,7 @@ namespace Cyvivik.eContracts365.General
                     strCreatedBy = objObligationtype.Element("CreatedBy").Value;
                     strModifiedDate = objObligationtype.Element("Modified").Value;
                 }
-                xmlrec = xmlrec.Replace("<ObligationTypes><ObligationType>" + HttpUtility.HtmlEncode(oldObligationType) + "</ObligationType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></ObligationTypes>", "<ObligationTypes><ObligationType>" + HttpUtility.HtmlEncode(newObligationType) + "</ObligationType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ObligationTypes>");
+                xmlrec = xmlrec.Replace("<ObligationTypes><ObligationType>" + HttpUtility.HtmlEncode(oldObligationType) + "</ObligationType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></ObligationTypes>", "<ObligationTypes><ObligationType>" + HttpUtility.HtmlEncode(newObligationType) + "</ObligationType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ObligationTypes>");
                 xmlrec = HttpUtility.HtmlDecode(xmlrec);
 
                 objRecord.ObligationTypes = xmlrec;
@@ -540,9 +540,9 @@ namespace Cyvivik.eContracts365.General
                     case "AreasofModification":
                         strStandardLookupValue = Convert.ToString(objRecord.AreasofModification);
                         if (!string.IsNullOrEmpty(strStandardLookupValue))
-                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<AreasofModifications><AreasofModification>" + standardlookupvalue + "</AreasofModification><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></AreasofModifications></Setting>");
+                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<AreasofModifications><AreasofModification>" + standardlookupvalue + "</AreasofModification><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></AreasofModifications></Setting>");
                         else
-                            strStandardLookupValue = "<Setting><AreasofModifications><AreasofModification>" + standardlookupvalue + "</AreasofModification><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></AreasofModifications></Setting>";
+                            strStandardLookupValue = "<Setting><AreasofModifications><AreasofModification>" + standardlookupvalue + "</AreasofModification><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></AreasofModifications></Setting>";
 
                         objRecord.AreasofModification = strStandardLookupValue;
 
@@ -551,36 +551,36 @@ namespace Cyvivik.eContracts365.General
                     case "SendNoticesfor":
                         strStandardLookupValue = Convert.ToString(objRecord.SendNoticesfor);
                         if (!string.IsNullOrEmpty(strStandardLookupValue))
-                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<SendNotices><SendNotice>" + standardlookupvalue + "</SendNotice><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></SendNotices></Setting>");
+                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<SendNotices><SendNotice>" + standardlookupvalue + "</SendNotice><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></SendNotices></Setting>");
                         else
-                            strStandardLookupValue = "<Setting><SendNotices><SendNotice>" + standardlookupvalue + "</SendNotice><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></SendNotices></Setting>";
+                            strStandardLookupValue = "<Setting><SendNotices><SendNotice>" + standardlookupvalue + "</SendNotice><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></SendNotices></Setting>";
 
                         objRecord.SendNoticesfor = strStandardLookupValue;
                         break;
                     case "ProcurementCategory":
                         strStandardLookupValue = Convert.ToString(objRecord.ProcurementCategory);
                         if (!string.IsNullOrEmpty(strStandardLookupValue))
-                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<ProcurementCategories><ProcurementCategory>" + standardlookupvalue + "</ProcurementCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ProcurementCategories></Setting>");
+                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<ProcurementCategories><ProcurementCategory>" + standardlookupvalue + "</ProcurementCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ProcurementCategories></Setting>");
                         else
-                            strStandardLookupValue = "<Setting><ProcurementCategories><ProcurementCategory>" + standardlookupvalue + "</ProcurementCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ProcurementCategories></Setting>";
+                            strStandardLookupValue = "<Setting><ProcurementCategories><ProcurementCategory>" + standardlookupvalue + "</ProcurementCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ProcurementCategories></Setting>";
 
                         objRecord.ProcurementCategory = strStandardLookupValue;
                         break;
                     case "RemediesorDamages":
                         strStandardLookupValue = Convert.ToString(objRecord.RemediesorDamages);
                         if (!string.IsNullOrEmpty(strStandardLookupValue))
-                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<Remedies><Remedy>" + standardlookupvalue + "</Remedy><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></Remedies></Setting>");
+                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<Remedies><Remedy>" + standardlookupvalue + "</Remedy><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></Remedies></Setting>");
                         else
-                            strStandardLookupValue = "<Setting><Remedies><Remedy>" + standardlookupvalue + "</Remedy><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></Remedies></Setting>";
+                            strStandardLookupValue = "<Setting><Remedies><Remedy>" + standardlookupvalue + "</Remedy><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></Remedies></Setting>";
 
                         objRecord.RemediesorDamages = strStandardLookupValue;
                         break;
                     case "ClauseCategory":
                         strStandardLookupValue = Convert.ToString(objRecord.ClauseCategory);
                         if (!string.IsNullOrEmpty(strStandardLookupValue))
-                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<ClauseCategories><ClauseCategory>" + standardlookupvalue + "</ClauseCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ClauseCategories></Setting>");
+                            strStandardLookupValue = strStandardLookupValue.Replace("</Setting>", "<ClauseCategories><ClauseCategory>" + standardlookupvalue + "</ClauseCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ClauseCategories></Setting>");
                         else
-                            strStandardLookupValue = "<Setting><ClauseCategories><ClauseCategory>" + standardlookupvalue + "</ClauseCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ClauseCategories></Setting>";
+                            strStandardLookupValue = "<Setting><ClauseCategories><ClauseCategory>" + standardlookupvalue + "</ClauseCategory><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ClauseCategories></Setting>";
 
                         objRecord.ClauseCategory = strStandardLookupValue;
                         break;
