@@ -71,7 +71,7 @@ namespace Cyvivik.eContracts365.General
                             // and Modified is set to now.
                             AreasofModification = AreasofModification.Replace("<AreasofModifications><AreasofModification>" + HttpUtility.HtmlEncode(oldstandardlookupvalue) + "</AreasofModification><CreatedBy>" + createdby + "</CreatedBy><Modified>" + Modified +
                                 "</Modified></AreasofModifications>", "<AreasofModifications><AreasofModification>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newstandardlookupvalue)) + "</AreasofModification><CreatedBy>" + createdby +
-                                "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></AreasofModifications>");
+                                "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></AreasofModifications>");
 
                             // This reverses the encoding applied before parsing, so the stored
                             // string returns to its original escaping.
@@ -101,7 +101,7 @@ namespace Cyvivik.eContracts365.General
                             // areas-of-modification branch, using SendNotices and SendNotice tags.
                             SendNoticesfor = SendNoticesfor.Replace("<SendNotices><SendNotice>" + HttpUtility.HtmlEncode(oldstandardlookupvalue) + "</SendNotice><CreatedBy>" + createdby + "</CreatedBy><Modified>" + Modified +
                                 "</Modified></SendNotices>", "<SendNotices><SendNotice>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newstandardlookupvalue)) + "</SendNotice><CreatedBy>" + createdby +
-                                "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></SendNotices>");
+                                "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></SendNotices>");
 
                             SendNoticesfor = HttpUtility.HtmlDecode(SendNoticesfor);
 
@@ -128,7 +128,7 @@ namespace Cyvivik.eContracts365.General
                             // value leaves the list unchanged.
                             ProcurementCategory = ProcurementCategory.Replace("<ProcurementCategories><ProcurementCategory>" + HttpUtility.HtmlEncode(oldstandardlookupvalue) + "</ProcurementCategory><CreatedBy>" + createdby + "</CreatedBy><Modified>" + Modified +
                                 "</Modified></ProcurementCategories>", "<ProcurementCategories><ProcurementCategory>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newstandardlookupvalue)) + "</ProcurementCategory><CreatedBy>" + createdby +
-                                "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ProcurementCategories>");
+                                "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ProcurementCategories>");
                             ProcurementCategory = HttpUtility.HtmlDecode(ProcurementCategory);
                             objSettings.ProcurementCategory = ProcurementCategory;
                             break;
@@ -153,7 +153,7 @@ namespace Cyvivik.eContracts365.General
                             // lookup type name.
                             RemediesorDamages = RemediesorDamages.Replace(
                                 "<Remedies><Remedy>" + HttpUtility.HtmlEncode(oldstandardlookupvalue) + "</Remedy><CreatedBy>" + createdby + "</CreatedBy><Modified>" + Modified + "</Modified></Remedies>",
-                                 "<Remedies><Remedy>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newstandardlookupvalue)) + "</Remedy><CreatedBy>" + createdby + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></Remedies>");
+                                 "<Remedies><Remedy>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newstandardlookupvalue)) + "</Remedy><CreatedBy>" + createdby + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></Remedies>");
                             RemediesorDamages = HttpUtility.HtmlDecode(RemediesorDamages);
 
                             objSettings.RemediesorDamages = RemediesorDamages;
@@ -180,7 +180,7 @@ namespace Cyvivik.eContracts365.General
                             // over unchanged.
                             ClauseCategory = ClauseCategory.Replace("<ClauseCategories><ClauseCategory>" + HttpUtility.HtmlEncode(oldstandardlookupvalue) + "</ClauseCategory><CreatedBy>" + createdby + "</CreatedBy><Modified>" + Modified +
                                 "</Modified></ClauseCategories>", "<ClauseCategories><ClauseCategory>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newstandardlookupvalue)) + "</ClauseCategory><CreatedBy>" + createdby +
-                                "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ClauseCategories>");
+                                "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ClauseCategories>");
                             ClauseCategory = HttpUtility.HtmlDecode(ClauseCategory);
                             objSettings.ClauseCategory = ClauseCategory;
                             break;
@@ -591,15 +591,14 @@ namespace Cyvivik.eContracts365.General
                 // exist.
                 if (!string.IsNullOrEmpty(UnitTypes))
                 {
-                    // Modified is written with DateTime.ToString under the current culture, and
-                    // GetUnitTypes must be able to parse it back.
-                    UnitTypes = UnitTypes.Replace("</Setting>", "<UnitTypes><UnitType>" + EscapeAngleBrackets(UnitType) + "</UnitType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></UnitTypes></Setting>");
+                    // Modified is written in XML date form, so GetUnitTypes can parse it back.
+                    UnitTypes = UnitTypes.Replace("</Setting>", "<UnitTypes><UnitType>" + EscapeAngleBrackets(UnitType) + "</UnitType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></UnitTypes></Setting>");
                 }
                 else
                 {
                     // An empty list starts a new document with the Setting root that the append
                     // branch and GetUnitTypes rely on.
-                    UnitTypes = "<Setting><UnitTypes><UnitType>" + EscapeAngleBrackets(UnitType) + "</UnitType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></UnitTypes></Setting>";
+                    UnitTypes = "<Setting><UnitTypes><UnitType>" + EscapeAngleBrackets(UnitType) + "</UnitType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></UnitTypes></Setting>";
                 }
 
                 objSettings.UnitTypes = UnitTypes;
@@ -664,7 +663,7 @@ namespace Cyvivik.eContracts365.General
                 // If the stored value differs in case or spacing, the list is left unchanged, but
                 // products are still updated below.
                 UnitTypes = UnitTypes.Replace("<UnitTypes><UnitType>" + HttpUtility.HtmlEncode(oldUnitType) + "</UnitType><CreatedBy>" + createdby + "</CreatedBy><Modified>" + Modified + "</Modified></UnitTypes>",
-                                "<UnitTypes><UnitType>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newUnitType)) + "</UnitType><CreatedBy>" + createdby + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></UnitTypes>");
+                                "<UnitTypes><UnitType>" + HttpUtility.HtmlEncode(EscapeAngleBrackets(newUnitType)) + "</UnitType><CreatedBy>" + createdby + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></UnitTypes>");
 
                 // Restores the stored escaping. An escaped "<" in the new name stays as "&lt;".
                 UnitTypes = HttpUtility.HtmlDecode(UnitTypes);
