@@ -356,7 +356,7 @@ namespace Cyvivik.eContracts365.General
                     strAmendmentTypes.Replace(
                         "<AmendmentTypes>" + "<AmendmentType>" + HttpUtility.HtmlEncode(oldAmendmentType) + "</AmendmentType>" + "<CreatedBy>" +
                         amendmenttCreatedBy + "</CreatedBy>" + "<Modified>" + amendmentModified + "</Modified>" + "</AmendmentTypes>", "<AmendmentTypes>" + "<AmendmentType>" + HttpUtility.HtmlEncode(EscapeLookupText(newAmendmentType)) +
-                                                                                                                                               "</AmendmentType>" + "<CreatedBy>" + amendmenttCreatedBy + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow +
+                                                                                                                                               "</AmendmentType>" + "<CreatedBy>" + amendmenttCreatedBy + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow.ToString("o") +
                                                                                                                                                "</Modified>" + "</AmendmentTypes>");
 
                 // After decoding, values written by this method keep their angle-bracket escaping,
@@ -683,13 +683,12 @@ namespace Cyvivik.eContracts365.General
                 }
 
                 // The counterparty rename also matches by exact serialized text. CreatedBy is
-                // carried over and Modified is reset to the current time in the current culture's
-                // format.
+                // carried over and Modified is reset to the current time in XML date form.
                 strCounterpartyTypes =
                     strCounterpartyTypes.Replace(
                         "<CounterpartyTypes>" + "<CounterpartyType>" + HttpUtility.HtmlEncode(oldCounterpartyType) + "</CounterpartyType>" + "<CreatedBy>" +
                         counterpartyCreatedBy + "</CreatedBy>" + "<Modified>" + counterpartyModified + "</Modified>" + "</CounterpartyTypes>", "<CounterpartyTypes>" + "<CounterpartyType>" + HttpUtility.HtmlEncode(EscapeLookupText(newCounterpartyType)) +
-                                                                                                                                               "</CounterpartyType>" + "<CreatedBy>" + counterpartyCreatedBy + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow +
+                                                                                                                                               "</CounterpartyType>" + "<CreatedBy>" + counterpartyCreatedBy + "</CreatedBy>" + "<Modified>" + DateTime.UtcNow.ToString("o") +
                                                                                                                                                "</Modified>" + "</CounterpartyTypes>");
 
                 strCounterpartyTypes = HttpUtility.HtmlDecode(strCounterpartyTypes);
