@@ -129,12 +129,12 @@ namespace Cyvivik.eContracts365.General
                 if (!string.IsNullOrEmpty(strDocumentType))
                 {
                     strDocumentType = strDocumentType.Replace("</Setting>", "<DocumentTypes><DocumentType>" + documentType + "</DocumentType>" +
-                        "<Created>" + DateTime.UtcNow + "</Created></DocumentTypes></Setting>");
+                        "<Created>" + DateTime.UtcNow.ToString("o") + "</Created></DocumentTypes></Setting>");
                 }
                 else
                 {
                     strDocumentType = "<Setting><DocumentTypes><DocumentType>" + documentType +
-                       "</DocumentType><Created>" + DateTime.UtcNow + "</Created></DocumentTypes></Setting>";
+                       "</DocumentType><Created>" + DateTime.UtcNow.ToString("o") + "</Created></DocumentTypes></Setting>";
                 }
 
                 //Note : Set the new document types to the entity
@@ -359,12 +359,12 @@ namespace Cyvivik.eContracts365.General
                 if (!string.IsNullOrEmpty(strContractPricingType))
                 {
                     strContractPricingType = strContractPricingType.Replace("</Setting>", "<ContractPricingTypes><ContractPricingType>" + milestoneType +
-                        "</ContractPricingType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ContractPricingTypes></Setting>");
+                        "</ContractPricingType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ContractPricingTypes></Setting>");
                 }
                 else
                 {
                     strContractPricingType = "<Setting><ContractPricingTypes><ContractPricingType>" + milestoneType +
-                       "</ContractPricingType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ContractPricingTypes></Setting>";
+                       "</ContractPricingType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ContractPricingTypes></Setting>";
                 }
 
                 //Note : Set the new contract pricing types to the entity
@@ -421,7 +421,7 @@ namespace Cyvivik.eContracts365.General
                 strContractPricingTypeList = strContractPricingTypeList.Replace("<ContractPricingTypes><ContractPricingType>" + HttpUtility.HtmlEncode(oldContractPricingType) +
                 "</ContractPricingType><CreatedBy>" + strUserName + "</CreatedBy><Modified>" + strCreated + "</Modified></ContractPricingTypes>",
                  "<ContractPricingTypes><ContractPricingType>" + HttpUtility.HtmlEncode(newContractPricingType) +
-                 "</ContractPricingType><CreatedBy>" + strUserName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></ContractPricingTypes>");
+                 "</ContractPricingType><CreatedBy>" + strUserName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ContractPricingTypes>");
 
                 strContractPricingTypeList = HttpUtility.HtmlDecode(strContractPricingTypeList);
 
@@ -615,12 +615,12 @@ namespace Cyvivik.eContracts365.General
                 if (!string.IsNullOrEmpty(strBillingFrequency))
                 {
                     strBillingFrequency = strBillingFrequency.Replace("</Setting>", "<BillingFrequencys><BillingFrequency>" + billingFrequency +
-                        "</BillingFrequency><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></BillingFrequencys></Setting>");
+                        "</BillingFrequency><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></BillingFrequencys></Setting>");
                 }
                 else
                 {
                     strBillingFrequency = "<Setting><BillingFrequencys><BillingFrequency>" + billingFrequency +
-                       "</BillingFrequency><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></BillingFrequencys></Setting>";
+                       "</BillingFrequency><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></BillingFrequencys></Setting>";
                 }
 
                 //Note : Set the new billing frequencies to the entity
@@ -677,7 +677,7 @@ namespace Cyvivik.eContracts365.General
                 strBillingFrequencyList = strBillingFrequencyList.Replace("<BillingFrequencys><BillingFrequency>" + HttpUtility.HtmlEncode(oldBillingFrequency) +
                 "</BillingFrequency><CreatedBy>" + strUserName + "</CreatedBy><Modified>" + strCreated + "</Modified></BillingFrequencys>",
                  "<BillingFrequencys><BillingFrequency>" + HttpUtility.HtmlEncode(newBillingFrequency) +
-                 "</BillingFrequency><CreatedBy>" + strUserName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></BillingFrequencys>");
+                 "</BillingFrequency><CreatedBy>" + strUserName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></BillingFrequencys>");
 
                 strBillingFrequencyList = HttpUtility.HtmlDecode(strBillingFrequencyList);
 
