@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
 using Cyvivik.eContracts365.General;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
@@ -28,6 +31,94 @@ namespace Cyvivik.eContracts365.Tests
                 }
             }
             return null;
+        }
+
+        [Fact]
+        public void LookupTypesAddedAndRenamedOnAKoreanServerAreListed()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            var lookups = new LookupValuesManager();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ko-KR");
+            try
+            {
+                lookups.AddMilestoneType(account, "Payment", "bea");
+                lookups.UpdateMilestoneType(account, "Payment", "Invoice", "bea");
+                lookups.AddAmendmentType(account, "Extension", "bea");
+                lookups.AddPaymentType(account, "Cash", "bea");
+                lookups.AddUnitType(account, "Box", "bea");
+                lookups.AddDocumentType(account, "Letter", "bea");
+                Assert.Equal(new[] { "Invoice" }, lookups.GetMilestoneTypes(account).Select(t => t.TypeName));
+                Assert.Equal(new[] { "Extension" }, lookups.GetAmendmentTypes(account).Select(t => t.TypeName));
+                Assert.Equal(new[] { "Cash" }, lookups.GetPaymentTypes(account).Select(t => t.TypeName));
+                Assert.Equal(new[] { "Box" }, lookups.GetUnitTypes(account).Select(t => t.TypeName));
+                Assert.NotNull(lookups.GetDocumentTypes(account).Single().Created);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void AContractStatusIsDeactivatedAndRenamed()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var status = new ContractStatusEntity { ContractStatus = "Draft", Active = true, CreatedBy = "bea", Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
+            lookups.AddContractStatus(account, status);
+
+            ContractStatusEntity edit = lookups.GetContractStatusDetails(account, status.RowKey, "");
+            edit.Active = false;
+            edit.ModifiedBy = "al";
+            lookups.UpdateContractStatus(account, status.RowKey, edit);
+            Assert.False(lookups.GetContractStatusDetails(account, status.RowKey, "").Active);
+
+            edit.ContractStatus = "Drafting";
+            lookups.UpdateContractStatus(account, status.RowKey, edit);
+            ContractStatusEntity stored = lookups.GetContractStatusDetails(account, status.RowKey, "");
+            Assert.Equal("Drafting", stored.ContractStatus);
+            Assert.Equal("al", stored.ModifiedBy);
+            Assert.Equal("bea", stored.CreatedBy);
+        }
+
+        [Fact]
+        public void RenamingAUnitTypeLeavesProductsOfOtherUnitsAndAnEmptyCurrencyIDDeletesNothing()
+        {
+            string account = NewAccount();
+            var tsh = new TableStorageHandler();
+            tsh.InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            tsh.InsertItem("Products", new ProductsEntity { PartitionKey = account, RowKey = "p1", ProductName = "Crate", Units = "Box" }, false);
+            tsh.InsertItem("Products", new ProductsEntity { PartitionKey = account, RowKey = "p2", ProductName = "Pallet", Units = "Boxes" }, false);
+            tsh.InsertItem("Currencies", new CurrenciesEntity { PartitionKey = account, RowKey = "c1", Currency = "Euro", Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            var lookups = new LookupValuesManager();
+
+            lookups.AddUnitType(account, "Box", "bea");
+            lookups.UpdateUnitType(account, "Box", "Case", "al");
+            Assert.Equal(new[] { "Case", "Boxes" }, new General.General().GetProducts(account).OrderBy(p => p.RowKey).Select(p => p.Units));
+
+            lookups.DeleteCurrency(account, "");
+            Assert.Equal(new[] { "Euro" }, lookups.GetCurrencies(account).Select(c => c.Currency));
+        }
+
+        [Fact]
+        public void AFieldWithoutChoiceValuesIsEditedInItsContractTypesAndAReportTakesAFieldNamedWithALessThan()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var type = new ContractTypesEntity { PartitionKey = account, RowKey = "ct", ContractType = "NDA", Created = DateTime.UtcNow, Modified = DateTime.UtcNow,
+                Metadata = "<ContractTypeMetadata><Metadata><FieldName>Notes</FieldName><FieldType>Text</FieldType><ChoiceValues /><Description /><FieldHelp /><HelpText /><FieldDisplayName>Notes</FieldDisplayName></Metadata></ContractTypeMetadata>" };
+            Assert.True(lookups.UpdateContractTypeForEditFields(account, new ContractFieldsEntity { FieldName = "Notes", FieldType = "Note", FieldDisplayName = "Notes", ChoiceValues = null, Description = null, FieldHelp = null, HelpText = null }, new[] { type }));
+
+            var tsh = new TableStorageHandler();
+            tsh.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "Limit", FieldDisplayName = "Limit < 5k", FieldType = "Text" }, false);
+            tsh.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f2", FieldName = "Team", FieldDisplayName = "R&D > Ops", FieldType = "Text" }, false);
+            tsh.InsertItem("ReportSettings", new ReportsEntity { PartitionKey = account, RowKey = "r1", ReportTitle = "Limits" }, false);
+            lookups.UpdateReport(account, "r1", new ReportsEntity { ReportTitle = "Limits", ReportColumns = "Limit,Team", ReportFilters = null });
+            // Read as ReportsController reads the columns.
+            XDocument columns = XDocument.Parse(lookups.GetReportDetails(account, "r1").ReportColumns.Replace("&", "&amp;"));
+            Assert.Equal("R&D > Ops", columns.Descendants("FieldDisplayName").Last().Value);
         }
 
         [Fact]
