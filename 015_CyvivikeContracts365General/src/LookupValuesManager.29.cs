@@ -341,8 +341,8 @@ namespace Cyvivik.eContracts365.General
                 strQueueMessage = strQueueMessage + "<ApprovalSheetID>" + approvalSheetID + "</ApprovalSheetID>";
                 // The name and types were taken before the row was deleted. They are sent so
                 // consumers can clear records that point to this sheet.
-                strQueueMessage = strQueueMessage + "<ApprovalSheetName>" + approvalSheetName + "</ApprovalSheetName>";
-                strQueueMessage = strQueueMessage + "<ContractTypes>" + contractTypes + "</ContractTypes>";
+                strQueueMessage = strQueueMessage + "<ApprovalSheetName>" + System.Security.SecurityElement.Escape(approvalSheetName) + "</ApprovalSheetName>";
+                strQueueMessage = strQueueMessage + "<ContractTypes>" + System.Security.SecurityElement.Escape(contractTypes) + "</ContractTypes>";
                 strQueueMessage = strQueueMessage + "<IsDefaultApprovalSheet>" + isDefaultApprovalSheet + "</IsDefaultApprovalSheet>";
                 strQueueMessage = strQueueMessage + "<RelationalData>ContractApprovalSheet</RelationalData>";
                 strQueueMessage = strQueueMessage + "<Operation>Delete</Operation>";
