@@ -38,9 +38,8 @@ namespace Cyvivik.eContracts365.General
                 if (objRule != null && objRule.Status == "ON")
                 {
                     string OldAutoLables = ContractRec.AutoLabels;
-                    // A contract whose AutoLabels is null throws here; the catch logs it and the
-                    // method returns false without saving.
-                    List<string> oldAutoLablesarr = OldAutoLables.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
+                    // A null AutoLabels is read as no previous auto labels.
+                    List<string> oldAutoLablesarr = (OldAutoLables ?? "").Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
 
                     List<string> lstLabelRules = this.GetLabelsFittingRules(accountID, ContractRec, null, null);
 
@@ -121,7 +120,7 @@ namespace Cyvivik.eContracts365.General
                     objContractEntry.Timestamp = irec.Timestamp;
                     objContractEntry.ETag = irec.ETag;
                     string OldAutoLables = objContractEntry.AutoLabels;
-                    List<string> oldAutoLablesarr = OldAutoLables.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
+                    List<string> oldAutoLablesarr = (OldAutoLables ?? "").Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
                     
                     // Rules are evaluated against the dynamic record, so properties that exist
                     // only on it can still match a rule.
@@ -214,7 +213,7 @@ namespace Cyvivik.eContracts365.General
                         objContractEntry.Timestamp = irec.Timestamp;
                         objContractEntry.ETag = irec.ETag;
                         string OldAutoLables = objContractEntry.AutoLabels;
-                        List<string> oldAutoLablesarr = OldAutoLables.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
+                        List<string> oldAutoLablesarr = (OldAutoLables ?? "").Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
 
                         List<string> lstLabelRules = this.GetLabelsFittingRules(accountID, irec, null, null);
 
@@ -294,7 +293,7 @@ namespace Cyvivik.eContracts365.General
                     // update Labels
 
                     string OldAutoLables = ContractRec.AutoLabels;
-                    List<string> oldAutoLablesarr = OldAutoLables.Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
+                    List<string> oldAutoLablesarr = (OldAutoLables ?? "").Split(';').Where(xx => !string.IsNullOrEmpty(xx)).Select(xx => xx.ToLower().Trim()).ToList();
 
 
 
@@ -370,9 +369,9 @@ namespace Cyvivik.eContracts365.General
                 if (ltLabelNames.Count() != 0)
                 {
                     // Only contracts whose manual Labels hold a deleted name are picked. A name
-                    // that appears only in AutoLabels is not cleaned from that contract, and a
-                    // contract with null Labels throws here.
-                    var objResult = objContRecords.Where(x => x.Labels.Split(';').Where(xx => !string.IsNullOrEmpty(xx) && ltLabelNames.Contains(xx.Trim())).ToList().Count > 0).Select(x => x).ToList();
+                    // that appears only in AutoLabels is not cleaned from that contract. Null
+                    // Labels are read as none.
+                    var objResult = objContRecords.Where(x => (x.Labels ?? "").Split(';').Where(xx => !string.IsNullOrEmpty(xx) && ltLabelNames.Contains(xx.Trim())).ToList().Count > 0).Select(x => x).ToList();
 
                     if (objResult != null)
                     {
