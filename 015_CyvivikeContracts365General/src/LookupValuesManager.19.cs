@@ -185,7 +185,7 @@ namespace Cyvivik.eContracts365.General
                         {
                             if (columnName == "DocumentTemplate")
                             {                               
-                                List<string> valsDocumentTemplates = finalbusinessArea.DocumentTemplates.Split(';').ToList(); //Document Templates
+                                List<string> valsDocumentTemplates = (finalbusinessArea.DocumentTemplates ?? "").Split(';').ToList(); //Document Templates
                                 // List.Remove drops only the first exact match. If oldValue is
                                 // absent, nothing is removed, but newValue is still appended.
                                 valsDocumentTemplates.Remove(oldValue);
