@@ -84,14 +84,14 @@ namespace Cyvivik.eContracts365.General
 
                         // The type lists are normalised from " ; " to ";" and empty or repeated
                         // entries dropped, so "A ; B;;A" yields A and B.
-                        string strrequestTypeString = businessAreasEntity.RequestType.Replace(" ; ", ";");
+                        string strrequestTypeString = (businessAreasEntity.RequestType ?? "").Replace(" ; ", ";");
                         string[] AllrequestTypeArray = strrequestTypeString.Split(';');
                         AllrequestTypeArray = AllrequestTypeArray.Where(str => !string.IsNullOrEmpty(str)).Distinct().ToArray();
                         foreach (string requestTypeString in AllrequestTypeArray)
                         {
                             AllRequestTypeCollection.Add(requestTypeString);
                         }
-                        string strcontractTypeString = businessAreasEntity.ContractType.Replace(" ; ", ";");
+                        string strcontractTypeString = (businessAreasEntity.ContractType ?? "").Replace(" ; ", ";");
                         string[] AllcontractTypeArray = strcontractTypeString.Split(';');
                         AllcontractTypeArray = AllcontractTypeArray.Where(cstr => !string.IsNullOrEmpty(cstr)).Distinct().ToArray();
                         foreach (string contractTypeString in AllcontractTypeArray)
@@ -224,7 +224,7 @@ namespace Cyvivik.eContracts365.General
                 {
                     // Same substring-versus-exact mismatch as for document types: a match here
                     // does not guarantee the list changes.
-                    if (businessAreasEntity.DocumentTemplates.ToLower().Contains(businessArea.DocumentTemplates.ToLower()))
+                    if (businessAreasEntity.DocumentTemplates != null && businessAreasEntity.DocumentTemplates.ToLower().Contains(businessArea.DocumentTemplates.ToLower()))
                     {
                         List<string> updatedDocumentTypes = businessAreasEntity.DocumentTemplates.Split(';').ToList();
                         updatedDocumentTypes.Remove(businessArea.DocumentTemplates);
@@ -233,14 +233,14 @@ namespace Cyvivik.eContracts365.General
 
                         // Regex.Replace with a literal " ; " pattern acts the same as
                         // string.Replace here.
-                        string strrequestTypeString = Regex.Replace(businessAreasEntity.RequestType, @" ; ", ";");
+                        string strrequestTypeString = Regex.Replace(businessAreasEntity.RequestType ?? "", @" ; ", ";");
                         string[] AllrequestTypeArray = strrequestTypeString.Split(';');
                         AllrequestTypeArray = AllrequestTypeArray.Where(str => !string.IsNullOrEmpty(str)).Distinct().ToArray();
                         foreach (string requestTypeString in AllrequestTypeArray)
                         {
                             AllRequestTypeCollection.Add(requestTypeString);
                         }
-                        string strcontractTypeString = Regex.Replace(businessAreasEntity.ContractType, @" ; ", ";");
+                        string strcontractTypeString = Regex.Replace(businessAreasEntity.ContractType ?? "", @" ; ", ";");
                         string[] AllcontractTypeArray = strcontractTypeString.Split(';');
                         AllcontractTypeArray = AllcontractTypeArray.Where(cstr => !string.IsNullOrEmpty(cstr)).Distinct().ToArray();
                         foreach (string contractTypeString in AllcontractTypeArray)
