@@ -271,5 +271,77 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Null(issues.GetIssueDetails(account, issue.RowKey));
             Assert.False(issues.DeleteIssue(account, issue.RowKey));
         }
+
+        [Fact]
+        public void ABusinessAreaUpdateGoesOnPastANameThatIsNotStored()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "s", ParentBusinessAreaID = "0", BusinessAreaName = "Sales" }, false);
+            var lookups = new LookupValuesManager();
+            lookups.UpdateBusinessArea(account, new BusinessAreasEntity { BusinessAreaName = "Gone;Sales", ContractType = "NDA" }, "ContractTypes", "", "NDA");
+            Assert.Equal("NDA", lookups.GetBusinessAreaByName(account, new BusinessAreasEntity { BusinessAreaName = "Sales" }).Single().ContractType);
+        }
+
+        [Fact]
+        public void AnApprovalSheetFieldKeepsAnAngleBracketWhenAnotherFieldIsRemoved()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var sheet = new ContractApprovalSheetsEntity { ContractApprovalSheet = "Sheet" };
+            lookups.AddContractApprovalSheet(account, sheet);
+            lookups.AddApprovalFieldToApprovalSheet(account, sheet.RowKey, new ApprovalSheetField { FieldName = "Value", FieldGroup = "G", FieldRelatedTo = "Contract", HelpText = "Under <100" });
+            lookups.AddApprovalFieldToApprovalSheet(account, sheet.RowKey, new ApprovalSheetField { FieldName = "Title", FieldGroup = "G", FieldRelatedTo = "Contract" });
+            lookups.RemoveApprovalFieldFromApprovalSheet(account, sheet.RowKey, "Title");
+            Assert.Equal("Under <100", lookups.GetIEnumContractApprovalSheetMetadata(account, sheet.RowKey).Single().HelpText);
+        }
+
+        static LabelRulesEntity Rule(string label, string field, string value)
+        {
+            return new LabelRulesEntity { LabelName = label, ConditionInXML = "<ArrayOfWorkflowCondition><WorkflowCondition><FieldName>Contract</FieldName><FieldInternalName>" + field
+                + "</FieldInternalName><FieldType>String</FieldType><Operator>Equal To</Operator><FieldValue>" + value + "</FieldValue></WorkflowCondition></ArrayOfWorkflowCondition>" };
+        }
+
+        [Fact]
+        public void LabelRulesMatchCounterpartiesAndADeleteDropsTheLabelWhateverTheirCase()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var counterparties = new[] { new CounterpartyEntity { CounterpartyName = "Acme", CounterpartyType = "Supplier" } };
+            var contract = new ContractsEntity { PartitionKey = account, RowKey = "c1", Counterparty = "Acme", Labels = "urgent; Other" };
+            new TableStorageHandler().InsertItem("Contracts", contract, false);
+            Assert.Equal(new[] { "Acme deal" }, lookups.GetLabelsFittingRules(account, contract, new[] { Rule("Acme deal", "Counterparty", "Acme") }, counterparties));
+
+            var record = new IContractsEntity { PartitionKey = account, RowKey = "c1" };
+            record.Add("Counterparty", "Acme");
+            record.Add("CounterpartyType", "");
+            record.Add("Labels", "urgent; Other");
+            Assert.True(lookups.GetLabelFit(account, record, new[] { Rule("Supply", "CounterpartyType", "Supplier") }, counterparties));
+
+            Assert.True(lookups.UpdateContractsLabelBasedOnDeleteBulk(account, new[] { record }, "Urgent"));
+            Assert.Equal("Other", new Cyvivik.eContracts365.UtilityManager.UtilityManager().GetSingleEntity<ContractsEntity>(account, "Contracts", "RowKey", "c1").Labels);
+        }
+
+        [Fact]
+        public void NotificationsPageUnviewedFirstAndAnEmptyFilterValueIsIgnored()
+        {
+            string account = NewAccount();
+            var notifications = new NotificationManager();
+            notifications.CreateNotification(account, new NotificationsEntity { UserID = "bea", NotificationTitle = "Unviewed" });
+            var viewed = new NotificationsEntity { UserID = "bea", NotificationTitle = "Viewed" };
+            notifications.CreateNotification(account, viewed);
+            notifications.UpdateNotificaionStatus(account, viewed.RowKey, "No");
+
+            Assert.Equal(new[] { "Unviewed", "Viewed" }, notifications.GetNotificationsByUsersStatus(account, "", "bea", "", "", 2, 1).Select(n => n.NotificationTitle));
+            Assert.Equal(2, notifications.GetFilteredNotifications(account, "bea", "", "Priority:", "", "").Count());
+        }
+
+        [Fact]
+        public void UserActivitiesOfADayAreFound()
+        {
+            string account = NewAccount();
+            var activity = new UserActivityManager();
+            activity.CreateUserActivity(account, new UserActivityEntity { ActionType = "Create", Object = "Contract", ObjectID = "c1", UserID = "bea", Activity = "Created contract" });
+            Assert.Single(activity.GetUserActivitiesOnDate(account, "bea", "", "all", DateTime.UtcNow));
+        }
     }
 }
