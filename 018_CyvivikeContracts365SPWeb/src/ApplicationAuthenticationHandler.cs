@@ -134,7 +134,7 @@ namespace Cyvivik.eContracts365.SPWeb
                     return requestCancel(request, cancellationToken, MissingToken);
                 }
             }
-            else if (request.RequestUri.AbsoluteUri.Contains("api/mailservice/userdetail"))
+            else if (request.RequestUri.AbsolutePath.Contains("api/mailservice/userdetail"))
             {
                 string eContractsuser = GetQueryString(request, "office365emailid");
                 Claim nameClaim = new Claim(ClaimTypes.Name, eContractsuser);
