@@ -165,7 +165,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     string msgBody = "";
                     msgBody += "<Message>";
                     msgBody += "<TenantID>" + accountID + "</TenantID>";
-                    msgBody += "<CounterpartyType>" + counterpartyType + "</CounterpartyType>";
+                    msgBody += "<CounterpartyType>" + System.Security.SecurityElement.Escape(counterpartyType) + "</CounterpartyType>";
                     msgBody += "<RelationalData>CounterpartyType</RelationalData>";
                     msgBody += "<Operation>Delete</Operation>";
                     msgBody += "</Message>";
