@@ -304,7 +304,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     string xmldata = "";
                     xmldata += "<Message>";
                     xmldata += "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
-                    xmldata += "<UserName>" + user.UserName + "</UserName>";
+                    xmldata += "<UserName>" + SecurityElement.Escape(user.UserName) + "</UserName>";
                     xmldata += "<EmailID>" + user.O365EmailID + "</EmailID>";
                     xmldata += "<IsEnabled>" + updatedUser.IsEnabled + "</IsEnabled>";
                     xmldata += "<UserID>" + updatedUser.RowKey + "</UserID>";
