@@ -548,13 +548,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                 userTmp.IsEnabled = "No";
                                             }
 
-                                            usersAssignedtoGroup = usersAssignedtoGroup + userTmp.UserName + "~" + userTmp.UserType + ";";
+                                            usersAssignedtoGroup = usersAssignedtoGroup + System.Security.SecurityElement.Escape(userTmp.UserName + "~" + userTmp.UserType) + ";";
 
                                             QueueStorageHandler usrqsh0 = new QueueStorageHandler("relationaldata");
                                             string up1 = "";
                                             up1 += "<Message>";
                                             up1 = up1 + "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
-                                            up1 = up1 + "<UserName>" + userTmp.UserName + "</UserName>";
+                                            up1 = up1 + "<UserName>" + System.Security.SecurityElement.Escape(userTmp.UserName) + "</UserName>";
                                             up1 = up1 + "<EmailID>" + userTmp.O365EmailID + "</EmailID>";
                                             up1 = up1 + "<IsEnabled>" + userTmp.IsEnabled + "</IsEnabled>";
                                             up1 = up1 + "<UserID>" + userTmp.RowKey + "</UserID>";
