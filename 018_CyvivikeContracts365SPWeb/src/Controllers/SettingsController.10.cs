@@ -71,7 +71,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 string messageDataTemplates = "";
                 messageDataTemplates += "<Message>";
                 messageDataTemplates += "<TenantID>" + Id + "</TenantID>";
-                messageDataTemplates += "<TemplateName>" + TemplateDocName + "</TemplateName>";
+                messageDataTemplates += "<TemplateName>" + System.Security.SecurityElement.Escape(TemplateDocName) + "</TemplateName>";
                 messageDataTemplates += "<RelationalData>Template</RelationalData>";
                 messageDataTemplates += "</Message>";
                 QueueStorageHandler queueHandler2 = new QueueStorageHandler("relationaldata");
@@ -110,7 +110,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     string messageData = "";
                     messageData += "<Message>";
                     messageData += "<TenantID>" + Session["AccountID"] + "</TenantID>";
-                    messageData += "<TemplateName>" + items.TemplateName + "</TemplateName>";
+                    messageData += "<TemplateName>" + System.Security.SecurityElement.Escape(items.TemplateName) + "</TemplateName>";
                     messageData += "<RelationalData>Deletetemplatename</RelationalData>";
                     messageData += "<Operation>Delete</Operation>";
                     messageData += "</Message>";
@@ -233,8 +233,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                     string messageData1 = "";
                                     messageData1 += "<Message>";
                                     messageData1 += "<TenantID>" + Id + "</TenantID>";
-                                    messageData1 += "<NewDocumentType>" + newDocType + "</NewDocumentType>";
-                                    messageData1 += "<OldDocumentType>" + oldDocType + "</OldDocumentType>";
+                                    messageData1 += "<NewDocumentType>" + System.Security.SecurityElement.Escape(newDocType) + "</NewDocumentType>";
+                                    messageData1 += "<OldDocumentType>" + System.Security.SecurityElement.Escape(oldDocType) + "</OldDocumentType>";
                                     messageData1 += "<RelationalData>DocumentType</RelationalData>";
                                     messageData1 += "<Operation>Update</Operation>";
                                     messageData1 += "</Message>";
@@ -312,7 +312,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         string messageData = "";
                         messageData += "<Message>";
                         messageData += "<TenantID>" + Id + "</TenantID>";
-                        messageData += "<DocumentType>" + docType + "</DocumentType>";
+                        messageData += "<DocumentType>" + System.Security.SecurityElement.Escape(docType) + "</DocumentType>";
                         messageData += "<RelationalData>DocumentType</RelationalData>";
                         messageData += "<Operation>Delete</Operation>";
                         messageData += "</Message>";
@@ -340,7 +340,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             string messageData = "";
                             messageData += "<Message>";
                             messageData += "<TenantID>" + Id + "</TenantID>";
-                            messageData += "<DocumentType>" + docType + "</DocumentType>";
+                            messageData += "<DocumentType>" + System.Security.SecurityElement.Escape(docType) + "</DocumentType>";
                             messageData += "<RelationalData>DocumentType</RelationalData>";
                             messageData += "<Operation>Delete</Operation>";
                             messageData += "</Message>";
