@@ -19,7 +19,7 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         /// <summary>The first message on the relationaldata queue that holds all the texts, or null.</summary>
-        static string RelationalMessage(params string[] texts)
+        internal static string RelationalMessage(params string[] texts)
         {
             CloudQueue queue = new TableStorageHandler().GetCloudStorageAccount().CreateCloudQueueClient().GetQueueReference("relationaldata");
             for (int i = 0; i < 20; i++)

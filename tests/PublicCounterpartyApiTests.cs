@@ -52,6 +52,10 @@ namespace Cyvivik.eContracts365.Tests
 
             HttpResponseMessage markup = Send(HttpMethod.Post, "", "{\"CounterpartyName\":\"<script>alert(1)</script>\"}");
             Assert.Equal("Invalid Input", Body(markup));
+
+            // A refused request never reaches the controller, so it stores nothing
+            Assert.Equal("Invalid Authorization-Token", Body(Send(HttpMethod.Post, "", "{\"CounterpartyName\":\"Acme\",\"Status\":\"Active\"}", new AccountManager.AccountManager().Encrypt(account + "~other"))));
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "?status=Active").StatusCode);
         }
 
         [Fact]

@@ -137,6 +137,16 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AUserMadeGlobalContractOwnerIsReportedAsAdded()
+        {
+            var users = new AccountManager.AccountManager();
+            users.AddUser(account, new UsersEntity { UserName = "Ann Lee", O365EmailID = "ann@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string id = users.GetUserDetails(account, "", "ann@" + account + ".test", "").RowKey;
+            Assert.Equal(true, Field(Mvc(account).UpdateUser(Form("RowKey", id, "UserName", "Ann Lee", "UserType", "Business User; Global Contract Owner", "IsEnabled", "Yes")), "Success"));
+            Assert.NotNull(GeneralTests.RelationalMessage("<UserID>" + id + "</UserID><GlobalContractOwner>Added</GlobalContractOwner>"));
+        }
+
+        [Fact]
         public void CompanyProfileTermsAndTemplatesPagesGetTheirRows()
         {
             table.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "le", LegalEntityName = "Acme BV", Country = "NL" }, false);
