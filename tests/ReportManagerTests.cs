@@ -285,6 +285,8 @@ namespace Cyvivik.eContracts365.Tests
             activity("3", "Approved", "Request");
             Assert.Equal(new[] { "1", "2" }, reports.GetCycleTimePipeline(account, "Created;Approved", "Contract").Select(a => a.RowKey));
             Assert.Equal(new[] { "3" }, reports.GetCycleTimePipeline(account, "", "Request").Select(a => a.RowKey));
+            tsh.InsertItem("ContractActivities", new ContractActivitiesEntity { PartitionKey = account, RowKey = "4", Action = "Signed", ItemCategory = "Task", TimeTaken = TimeSpan.FromHours(5) }, false);
+            Assert.Equal(TimeSpan.FromHours(5), reports.GetCycleTimePipeline(account, "Signed", "Task").Single().TimeTaken);
 
             Contract("small", "Active", c => c.ContractValue = 1000);
             Contract("large", "Active", c => c.ContractValue = 9000);
