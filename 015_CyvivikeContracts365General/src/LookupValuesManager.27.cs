@@ -124,11 +124,11 @@ namespace Cyvivik.eContracts365.General
                 string ctList = Convert.ToString(objSettings.LicenceTypes);
                 if (!string.IsNullOrEmpty(ctList))
                 {
-                    ctList = ctList.Replace("</Setting>", "<LicenceTypes><LicenceType>" + LicenceType + "</LicenceType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></LicenceTypes></Setting>");
+                    ctList = ctList.Replace("</Setting>", "<LicenceTypes><LicenceType>" + LicenceType + "</LicenceType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></LicenceTypes></Setting>");
                 }
                 else
                 {
-                    ctList = "<Setting><LicenceTypes><LicenceType>" + LicenceType + "</LicenceType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></LicenceTypes></Setting>";
+                    ctList = "<Setting><LicenceTypes><LicenceType>" + LicenceType + "</LicenceType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></LicenceTypes></Setting>";
                 }
                 objSettings.LicenceTypes = ctList;
                 objSettings.ModifiedBy = userName;
@@ -163,7 +163,7 @@ namespace Cyvivik.eContracts365.General
                     createdBy = el.Element("CreatedBy").Value;
                     modified = el.Element("Modified").Value;
                 }
-                ctList = ctList.Replace("<LicenceTypes><LicenceType>" + oldLicenceType + "</LicenceType><CreatedBy>" + createdBy + "</CreatedBy><Modified>" + modified + "</Modified></LicenceTypes>", "<LicenceTypes><LicenceType>" + newLicenceType + "</LicenceType><CreatedBy>" + createdBy + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></LicenceTypes>");
+                ctList = ctList.Replace("<LicenceTypes><LicenceType>" + oldLicenceType + "</LicenceType><CreatedBy>" + createdBy + "</CreatedBy><Modified>" + modified + "</Modified></LicenceTypes>", "<LicenceTypes><LicenceType>" + newLicenceType + "</LicenceType><CreatedBy>" + createdBy + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></LicenceTypes>");
                 objSettings.LicenceTypes = ctList;
                 objSettings.ModifiedBy = userName;
                 objSettings.Modified = DateTime.UtcNow;
