@@ -169,12 +169,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                         if (!String.IsNullOrEmpty(strXML))
                         {
-                            strXML = strXML.Replace("</Lookups>", "<CustomLookups><CustomLookupsValue>" + FieldName + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></CustomLookups></Lookups>");
+                            strXML = strXML.Replace("</Lookups>", "<CustomLookups><CustomLookupsValue>" + FieldName + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups></Lookups>");
                             objCustomLookUpEntity.XMLLookupFields = strXML;
                         }
                         else
                         {
-                            strXML = "<Lookups><CustomLookups><CustomLookupsValue>" + FieldName + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></CustomLookups></Lookups>";
+                            strXML = "<Lookups><CustomLookups><CustomLookupsValue>" + FieldName + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups></Lookups>";
                             objCustomLookUpEntity.XMLLookupFields = strXML;
                         }
                         //Audit Logs-Coding Start
@@ -241,7 +241,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             strModifiedDate = rec.Element("Modified").Value;
                         }
 
-                        strXML = strXML.Replace("<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(OldFieldName) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></CustomLookups>", "<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(FieldName) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow + "</Modified></CustomLookups>");
+                        strXML = strXML.Replace("<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(OldFieldName) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></CustomLookups>", "<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(FieldName) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups>");
                         strXML = HttpUtility.HtmlDecode(strXML);
                         objCustomLookUpEntity.XMLLookupFields = strXML;
 
