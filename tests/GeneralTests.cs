@@ -49,11 +49,13 @@ namespace Cyvivik.eContracts365.Tests
                 lookups.AddPaymentType(account, "Cash", "bea");
                 lookups.AddUnitType(account, "Box", "bea");
                 lookups.AddDocumentType(account, "Letter", "bea");
+                lookups.AddLicenceType(account, "Term", "bea");
                 Assert.Equal(new[] { "Invoice" }, lookups.GetMilestoneTypes(account).Select(t => t.TypeName));
                 Assert.Equal(new[] { "Extension" }, lookups.GetAmendmentTypes(account).Select(t => t.TypeName));
                 Assert.Equal(new[] { "Cash" }, lookups.GetPaymentTypes(account).Select(t => t.TypeName));
                 Assert.Equal(new[] { "Box" }, lookups.GetUnitTypes(account).Select(t => t.TypeName));
                 Assert.NotNull(lookups.GetDocumentTypes(account).Single().Created);
+                Assert.Equal(new[] { "Term" }, lookups.GetLicenceTypes(account).Select(t => t.TypeName));
             }
             finally
             {
