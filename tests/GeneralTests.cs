@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
 using Cyvivik.eContracts365.General;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
@@ -16,7 +19,7 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         /// <summary>The first message on the relationaldata queue that holds all the texts, or null.</summary>
-        static string RelationalMessage(params string[] texts)
+        internal static string RelationalMessage(params string[] texts)
         {
             CloudQueue queue = new TableStorageHandler().GetCloudStorageAccount().CreateCloudQueueClient().GetQueueReference("relationaldata");
             for (int i = 0; i < 20; i++)
@@ -28,6 +31,96 @@ namespace Cyvivik.eContracts365.Tests
                 }
             }
             return null;
+        }
+
+        [Fact]
+        public void LookupTypesAddedAndRenamedOnAKoreanServerAreListed()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            var lookups = new LookupValuesManager();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ko-KR");
+            try
+            {
+                lookups.AddMilestoneType(account, "Payment", "bea");
+                lookups.UpdateMilestoneType(account, "Payment", "Invoice", "bea");
+                lookups.AddAmendmentType(account, "Extension", "bea");
+                lookups.AddPaymentType(account, "Cash", "bea");
+                lookups.AddUnitType(account, "Box", "bea");
+                lookups.AddDocumentType(account, "Letter", "bea");
+                lookups.AddLicenceType(account, "Term", "bea");
+                Assert.Equal(new[] { "Invoice" }, lookups.GetMilestoneTypes(account).Select(t => t.TypeName));
+                Assert.Equal(new[] { "Extension" }, lookups.GetAmendmentTypes(account).Select(t => t.TypeName));
+                Assert.Equal(new[] { "Cash" }, lookups.GetPaymentTypes(account).Select(t => t.TypeName));
+                Assert.Equal(new[] { "Box" }, lookups.GetUnitTypes(account).Select(t => t.TypeName));
+                Assert.NotNull(lookups.GetDocumentTypes(account).Single().Created);
+                Assert.Equal(new[] { "Term" }, lookups.GetLicenceTypes(account).Select(t => t.TypeName));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void AContractStatusIsDeactivatedAndRenamed()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var status = new ContractStatusEntity { ContractStatus = "Draft", Active = true, CreatedBy = "bea", Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
+            lookups.AddContractStatus(account, status);
+
+            ContractStatusEntity edit = lookups.GetContractStatusDetails(account, status.RowKey, "");
+            edit.Active = false;
+            edit.ModifiedBy = "al";
+            lookups.UpdateContractStatus(account, status.RowKey, edit);
+            Assert.False(lookups.GetContractStatusDetails(account, status.RowKey, "").Active);
+
+            edit.ContractStatus = "Drafting";
+            lookups.UpdateContractStatus(account, status.RowKey, edit);
+            ContractStatusEntity stored = lookups.GetContractStatusDetails(account, status.RowKey, "");
+            Assert.Equal("Drafting", stored.ContractStatus);
+            Assert.Equal("al", stored.ModifiedBy);
+            Assert.Equal("bea", stored.CreatedBy);
+        }
+
+        [Fact]
+        public void RenamingAUnitTypeLeavesProductsOfOtherUnitsAndAnEmptyCurrencyIDDeletesNothing()
+        {
+            string account = NewAccount();
+            var tsh = new TableStorageHandler();
+            tsh.InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            tsh.InsertItem("Products", new ProductsEntity { PartitionKey = account, RowKey = "p1", ProductName = "Crate", Units = "Box" }, false);
+            tsh.InsertItem("Products", new ProductsEntity { PartitionKey = account, RowKey = "p2", ProductName = "Pallet", Units = "Boxes" }, false);
+            tsh.InsertItem("Currencies", new CurrenciesEntity { PartitionKey = account, RowKey = "c1", Currency = "Euro", Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            var lookups = new LookupValuesManager();
+
+            lookups.AddUnitType(account, "Box", "bea");
+            lookups.UpdateUnitType(account, "Box", "Case", "al");
+            Assert.Equal(new[] { "Case", "Boxes" }, new General.General().GetProducts(account).OrderBy(p => p.RowKey).Select(p => p.Units));
+
+            lookups.DeleteCurrency(account, "");
+            Assert.Equal(new[] { "Euro" }, lookups.GetCurrencies(account).Select(c => c.Currency));
+        }
+
+        [Fact]
+        public void AFieldWithoutChoiceValuesIsEditedInItsContractTypesAndAReportTakesAFieldNamedWithALessThan()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var type = new ContractTypesEntity { PartitionKey = account, RowKey = "ct", ContractType = "NDA", Created = DateTime.UtcNow, Modified = DateTime.UtcNow,
+                Metadata = "<ContractTypeMetadata><Metadata><FieldName>Notes</FieldName><FieldType>Text</FieldType><ChoiceValues /><Description /><FieldHelp /><HelpText /><FieldDisplayName>Notes</FieldDisplayName></Metadata></ContractTypeMetadata>" };
+            Assert.True(lookups.UpdateContractTypeForEditFields(account, new ContractFieldsEntity { FieldName = "Notes", FieldType = "Note", FieldDisplayName = "Notes", ChoiceValues = null, Description = null, FieldHelp = null, HelpText = null }, new[] { type }));
+
+            var tsh = new TableStorageHandler();
+            tsh.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "Limit", FieldDisplayName = "Limit < 5k", FieldType = "Text" }, false);
+            tsh.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f2", FieldName = "Team", FieldDisplayName = "R&D > Ops", FieldType = "Text" }, false);
+            tsh.InsertItem("ReportSettings", new ReportsEntity { PartitionKey = account, RowKey = "r1", ReportTitle = "Limits" }, false);
+            lookups.UpdateReport(account, "r1", new ReportsEntity { ReportTitle = "Limits", ReportColumns = "Limit,Team", ReportFilters = null });
+            // Read as ReportsController reads the columns.
+            XDocument columns = XDocument.Parse(lookups.GetReportDetails(account, "r1").ReportColumns.Replace("&", "&amp;"));
+            Assert.Equal("R&D > Ops", columns.Descendants("FieldDisplayName").Last().Value);
         }
 
         [Fact]
@@ -179,6 +272,78 @@ namespace Cyvivik.eContracts365.Tests
             Assert.True(issues.DeleteIssue(account, issue.RowKey));
             Assert.Null(issues.GetIssueDetails(account, issue.RowKey));
             Assert.False(issues.DeleteIssue(account, issue.RowKey));
+        }
+
+        [Fact]
+        public void ABusinessAreaUpdateGoesOnPastANameThatIsNotStored()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "s", ParentBusinessAreaID = "0", BusinessAreaName = "Sales" }, false);
+            var lookups = new LookupValuesManager();
+            lookups.UpdateBusinessArea(account, new BusinessAreasEntity { BusinessAreaName = "Gone;Sales", ContractType = "NDA" }, "ContractTypes", "", "NDA");
+            Assert.Equal("NDA", lookups.GetBusinessAreaByName(account, new BusinessAreasEntity { BusinessAreaName = "Sales" }).Single().ContractType);
+        }
+
+        [Fact]
+        public void AnApprovalSheetFieldKeepsAnAngleBracketWhenAnotherFieldIsRemoved()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var sheet = new ContractApprovalSheetsEntity { ContractApprovalSheet = "Sheet" };
+            lookups.AddContractApprovalSheet(account, sheet);
+            lookups.AddApprovalFieldToApprovalSheet(account, sheet.RowKey, new ApprovalSheetField { FieldName = "Value", FieldGroup = "G", FieldRelatedTo = "Contract", HelpText = "Under <100" });
+            lookups.AddApprovalFieldToApprovalSheet(account, sheet.RowKey, new ApprovalSheetField { FieldName = "Title", FieldGroup = "G", FieldRelatedTo = "Contract" });
+            lookups.RemoveApprovalFieldFromApprovalSheet(account, sheet.RowKey, "Title");
+            Assert.Equal("Under <100", lookups.GetIEnumContractApprovalSheetMetadata(account, sheet.RowKey).Single().HelpText);
+        }
+
+        static LabelRulesEntity Rule(string label, string field, string value)
+        {
+            return new LabelRulesEntity { LabelName = label, ConditionInXML = "<ArrayOfWorkflowCondition><WorkflowCondition><FieldName>Contract</FieldName><FieldInternalName>" + field
+                + "</FieldInternalName><FieldType>String</FieldType><Operator>Equal To</Operator><FieldValue>" + value + "</FieldValue></WorkflowCondition></ArrayOfWorkflowCondition>" };
+        }
+
+        [Fact]
+        public void LabelRulesMatchCounterpartiesAndADeleteDropsTheLabelWhateverTheirCase()
+        {
+            string account = NewAccount();
+            var lookups = new LookupValuesManager();
+            var counterparties = new[] { new CounterpartyEntity { CounterpartyName = "Acme", CounterpartyType = "Supplier" } };
+            var contract = new ContractsEntity { PartitionKey = account, RowKey = "c1", Counterparty = "Acme", Labels = "urgent; Other" };
+            new TableStorageHandler().InsertItem("Contracts", contract, false);
+            Assert.Equal(new[] { "Acme deal" }, lookups.GetLabelsFittingRules(account, contract, new[] { Rule("Acme deal", "Counterparty", "Acme") }, counterparties));
+
+            var record = new IContractsEntity { PartitionKey = account, RowKey = "c1" };
+            record.Add("Counterparty", "Acme");
+            record.Add("CounterpartyType", "");
+            record.Add("Labels", "urgent; Other");
+            Assert.True(lookups.GetLabelFit(account, record, new[] { Rule("Supply", "CounterpartyType", "Supplier") }, counterparties));
+
+            Assert.True(lookups.UpdateContractsLabelBasedOnDeleteBulk(account, new[] { record }, "Urgent"));
+            Assert.Equal("Other", new Cyvivik.eContracts365.UtilityManager.UtilityManager().GetSingleEntity<ContractsEntity>(account, "Contracts", "RowKey", "c1").Labels);
+        }
+
+        [Fact]
+        public void NotificationsPageUnviewedFirstAndAnEmptyFilterValueIsIgnored()
+        {
+            string account = NewAccount();
+            var notifications = new NotificationManager();
+            notifications.CreateNotification(account, new NotificationsEntity { UserID = "bea", NotificationTitle = "Unviewed" });
+            var viewed = new NotificationsEntity { UserID = "bea", NotificationTitle = "Viewed" };
+            notifications.CreateNotification(account, viewed);
+            notifications.UpdateNotificaionStatus(account, viewed.RowKey, "No");
+
+            Assert.Equal(new[] { "Unviewed", "Viewed" }, notifications.GetNotificationsByUsersStatus(account, "", "bea", "", "", 2, 1).Select(n => n.NotificationTitle));
+            Assert.Equal(2, notifications.GetFilteredNotifications(account, "bea", "", "Priority:", "", "").Count());
+        }
+
+        [Fact]
+        public void UserActivitiesOfADayAreFound()
+        {
+            string account = NewAccount();
+            var activity = new UserActivityManager();
+            activity.CreateUserActivity(account, new UserActivityEntity { ActionType = "Create", Object = "Contract", ObjectID = "c1", UserID = "bea", Activity = "Created contract" });
+            Assert.Single(activity.GetUserActivitiesOnDate(account, "bea", "", "all", DateTime.UtcNow));
         }
     }
 }

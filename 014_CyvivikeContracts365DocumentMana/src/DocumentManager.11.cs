@@ -107,11 +107,11 @@ namespace Cyvivik.eContracts365.DocumentManager
                         #endregion
 
                         userName = objUser.UserName;
-                        // Business area lists are stored as ';'-separated text. Empty segments are
-                        // dropped before trimming.
-                        businessArea = objUser.BusinessArea.Split(';').Where(XE => !string.IsNullOrEmpty(XE)).Select(x => x.Trim()).ToArray();
-                        businessAreaContribute = objUser.BusinessAreaContribute.Split(';').Where(XE => !string.IsNullOrEmpty(XE)).Select(x => x.Trim()).ToArray();
-                        businessAreaRead = objUser.BusinessAreaRead.Split(';').Where(XE => !string.IsNullOrEmpty(XE)).Select(x => x.Trim()).ToArray();
+                        // Business area lists are stored as ';'-separated text. Empty or blank
+                        // segments are dropped.
+                        businessArea = objUser.BusinessArea.Split(';').Select(x => x.Trim()).Where(XE => !string.IsNullOrEmpty(XE)).ToArray();
+                        businessAreaContribute = objUser.BusinessAreaContribute.Split(';').Select(x => x.Trim()).Where(XE => !string.IsNullOrEmpty(XE)).ToArray();
+                        businessAreaRead = objUser.BusinessAreaRead.Split(';').Select(x => x.Trim()).Where(XE => !string.IsNullOrEmpty(XE)).ToArray();
 
 
                         #region Manage Permission Documents List
@@ -140,7 +140,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // Being an approver, reviewer or shared-with user on the contract
                             // gives Contribute on every document of that contract.
                             string[] arrContributecontractIDs = contracts.Where(c => IsInUserList(c.Approvers, userName) || IsInUserList(c.Reviewers, userName) || IsInUserList(c.SharedWith, userName)).Select(CR => CR.RowKey.Trim()).Distinct().ToArray();
-                            documentManagePermission = documents.Where(d => ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => d.ContractID.Equals(CR))).ToList();
+                            documentManagePermission = documents.Where(d => ContributecontractIDs.Contains(d.ContractID) || CusContributecontractIDs.Contains(d.ContractID) || IsInUserList(d.Approvers, userName) || IsInUserList(d.Reviewers, userName) || businessAreaContribute.Any(val => d.BusinessAreaPath.Equals(val)) || arrContributecontractIDs.Any(CR => CR.Equals(d.ContractID))).ToList();
                             // Custom Manage or View on the contract suppresses Contribute. As in
                             // the Manage pass, documents without a ContractID are not filtered.
                             documentManagePermission = documentManagePermission.Where(d => !String.IsNullOrEmpty(d.ContractID) ? !CusManagecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
@@ -162,13 +162,14 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                         #region View Permission Documents List
 
-                        // The View pass runs last, so a document it selects that already carries a
-                        // higher level is reassigned to "View".
+                        // The View pass runs last and skips documents already in the result, so
+                        // they keep their higher level.
                         if (documents.Count() > 0)
                         {
                             // View comes from read-only business areas or View sharing, but never
                             // where the contract has custom Manage or Contribute.
                             documentManagePermission = documents.Where(d => ((businessAreaRead.Any(val => d.BusinessAreaPath.Equals(val)) || CusViewcontractIDs.Contains(d.ContractID) || ViewcontractIDs.Contains(d.ContractID)) && (!CusManagecontractIDs.Contains(d.ContractID) && !CusContributecontractIDs.Contains(d.ContractID))) ).ToList();
+                            documentManagePermission = documentManagePermission.Where(d => !documentsWithPermission.Any(e => e.RowKey == d.RowKey)).ToList();
                             documentManagePermission.ForEach(d => d.Permission = "View");
                             if (documentManagePermission.Count > 0)
                             {

@@ -21,6 +21,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         {
             HttpRequest Request = System.Web.HttpContext.Current.Request;
             string Id = Convert.ToString(Request.Form.GetValues("AccountID")[0]);
+            if (Session["AccountID"] == null || Id != Convert.ToString(Session["AccountID"]))
+            {
+                return Json(new
+                {
+                    success = false,
+                    message = "Invalid account id"
+                });
+            }
 
             LookupValuesManager lookupManager = new LookupValuesManager();
             DocumentTemplateEntity _templates = lookupManager.GetTemplate(Id, Convert.ToString(Request.Form.GetValues("TemplateID")[0]));
@@ -38,7 +46,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             {
 
                 string fileName = "";
-                string TemplateDocName = "";
+                string TemplateDocName = Convert.ToString(Request.Form.GetValues("TemplateName")[0]);
                 if (Request.Files.Count > 0)
                 {
                     HttpPostedFile f = Request.Files[0];
@@ -63,7 +71,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 string messageDataTemplates = "";
                 messageDataTemplates += "<Message>";
                 messageDataTemplates += "<TenantID>" + Id + "</TenantID>";
-                messageDataTemplates += "<TemplateName>" + TemplateDocName + "</TemplateName>";
+                messageDataTemplates += "<TemplateName>" + System.Security.SecurityElement.Escape(TemplateDocName) + "</TemplateName>";
                 messageDataTemplates += "<RelationalData>Template</RelationalData>";
                 messageDataTemplates += "</Message>";
                 QueueStorageHandler queueHandler2 = new QueueStorageHandler("relationaldata");
@@ -102,7 +110,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     string messageData = "";
                     messageData += "<Message>";
                     messageData += "<TenantID>" + Session["AccountID"] + "</TenantID>";
-                    messageData += "<TemplateName>" + items.TemplateName + "</TemplateName>";
+                    messageData += "<TemplateName>" + System.Security.SecurityElement.Escape(items.TemplateName) + "</TemplateName>";
                     messageData += "<RelationalData>Deletetemplatename</RelationalData>";
                     messageData += "<Operation>Delete</Operation>";
                     messageData += "</Message>";
@@ -225,8 +233,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                     string messageData1 = "";
                                     messageData1 += "<Message>";
                                     messageData1 += "<TenantID>" + Id + "</TenantID>";
-                                    messageData1 += "<NewDocumentType>" + newDocType + "</NewDocumentType>";
-                                    messageData1 += "<OldDocumentType>" + oldDocType + "</OldDocumentType>";
+                                    messageData1 += "<NewDocumentType>" + System.Security.SecurityElement.Escape(newDocType) + "</NewDocumentType>";
+                                    messageData1 += "<OldDocumentType>" + System.Security.SecurityElement.Escape(oldDocType) + "</OldDocumentType>";
                                     messageData1 += "<RelationalData>DocumentType</RelationalData>";
                                     messageData1 += "<Operation>Update</Operation>";
                                     messageData1 += "</Message>";
@@ -304,7 +312,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         string messageData = "";
                         messageData += "<Message>";
                         messageData += "<TenantID>" + Id + "</TenantID>";
-                        messageData += "<DocumentType>" + docType + "</DocumentType>";
+                        messageData += "<DocumentType>" + System.Security.SecurityElement.Escape(docType) + "</DocumentType>";
                         messageData += "<RelationalData>DocumentType</RelationalData>";
                         messageData += "<Operation>Delete</Operation>";
                         messageData += "</Message>";
@@ -332,7 +340,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             string messageData = "";
                             messageData += "<Message>";
                             messageData += "<TenantID>" + Id + "</TenantID>";
-                            messageData += "<DocumentType>" + docType + "</DocumentType>";
+                            messageData += "<DocumentType>" + System.Security.SecurityElement.Escape(docType) + "</DocumentType>";
                             messageData += "<RelationalData>DocumentType</RelationalData>";
                             messageData += "<Operation>Delete</Operation>";
                             messageData += "</Message>";
