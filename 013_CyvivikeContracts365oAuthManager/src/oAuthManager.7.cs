@@ -389,20 +389,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     }
                                     // If User Doesn't Exists then Ensure the User and Again Check the User Exists
                                     if (oPrincCon == null)
-                                    {
-                                        // A login that EnsureUser cannot resolve is skipped, so the
-                                        // remaining users still receive their permissions.
-                                        try
-                                        {
-                                            oPrincCon = clientContext.Web.EnsureUser(userLogin);
-                                            clientContext.Load(oPrincCon);
-                                            clientContext.ExecuteQuery();
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            oPrincCon = null;
-                                        }
-                                    }
+                                        oPrincCon = EnsureUserOrNull(clientContext, userLogin);
                                     if (oPrincCon == null)
                                         continue;
 
@@ -450,18 +437,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     }
                                     // If User Doesn't Exists then Ensure the User and Again Check the User Exists
                                     if (CoOwner == null)
-                                    {
-                                        try
-                                        {
-                                            CoOwner = clientContext.Web.EnsureUser(userLogin);
-                                            clientContext.Load(CoOwner);
-                                            clientContext.ExecuteQuery();
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            CoOwner = null;
-                                        }
-                                    }
+                                        CoOwner = EnsureUserOrNull(clientContext, userLogin);
                                     if (CoOwner == null)
                                         continue;
 
@@ -510,18 +486,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                     // If User Doesn't Exists then Ensure the User and Again Check the User Exists
                                     if (ReadOnly == null)
-                                    {
-                                        try
-                                        {
-                                            ReadOnly = clientContext.Web.EnsureUser(userLogin);
-                                            clientContext.Load(ReadOnly);
-                                            clientContext.ExecuteQuery();
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            ReadOnly = null;
-                                        }
-                                    }
+                                        ReadOnly = EnsureUserOrNull(clientContext, userLogin);
                                     if (ReadOnly == null)
                                         continue;
 
@@ -561,6 +526,25 @@ namespace Cyvivik.eContracts365.oAuthManager
                 strResult = "";
             }
             return strResult;
+        }
+
+        /// <summary>
+        /// Ensures the user on the site. A login that EnsureUser cannot resolve gives null, so the
+        /// caller skips it and the remaining users still receive their permissions.
+        /// </summary>
+        private static Principal EnsureUserOrNull(ClientContext clientContext, string userLogin)
+        {
+            try
+            {
+                Principal user = clientContext.Web.EnsureUser(userLogin);
+                clientContext.Load(user);
+                clientContext.ExecuteQuery();
+                return user;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
     }
