@@ -223,13 +223,13 @@ namespace Cyvivik.eContracts365.General
                     // lands last. This assumes exactly one "</Setting>" in the stored text. The
                     // Modified value is DateTime.UtcNow written in XML date format, so the
                     // DateTime cast can read it back regardless of the current culture.
-                    PaymentTypes = PaymentTypes.Replace("</Setting>", "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) +
+                    PaymentTypes = PaymentTypes.Replace("</Setting>", "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") +
                                                                         "</Modified></PaymentTypes></Setting>");
                 }
                 else
                 {
                     // With no stored payment types a new single-entry Setting root is built.
-                    PaymentTypes = "<Setting>" + "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) +
+                    PaymentTypes = "<Setting>" + "<PaymentTypes><PaymentType>" + EscapeAngleBrackets(paymentType) + "</PaymentType><CreatedBy>" + EscapeAngleBrackets(userName) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") +
                                                                         "</Modified></PaymentTypes></Setting>";
                 }
                 setting.PaymentTypes = PaymentTypes;
@@ -290,7 +290,7 @@ namespace Cyvivik.eContracts365.General
                     + modified + "</Modified></PaymentTypes>", "<PaymentTypes><PaymentType>"
                     + HttpUtility.HtmlEncode(EscapeAngleBrackets(newpaymentType)) + "</PaymentType><CreatedBy>"
                     + createdBy + "</CreatedBy><Modified>"
-                    + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) + "</Modified></PaymentTypes>");
+                    + DateTime.UtcNow.ToString("o") + "</Modified></PaymentTypes>");
 
                 // Restores the encoded ampersands and quotes so the stored text keeps its original
                 // escaping.
