@@ -504,11 +504,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                 {
                                                     if (businessArea.Owner.Split(';').Select(x => x.Trim()).Any(x => oUsersRemoveinBA.Contains(x)))
                                                     {
-                                                        List<string> tempBAUU = oUsersRemoveinBA;
+                                                        List<string> tempBAUU = new List<string>(oUsersRemoveinBA);
                                                         BusinessAreasEntity objBusinessArea;
                                                         objBusinessArea = objGeneral.GetBusinessAreaDetails(Convert.ToString(Session["AccountID"]), businessArea.RowKey);
                                                         string strOldPath = objGeneral.GetBusinessAreaLocation(Convert.ToString(Session["AccountID"]), objBusinessArea.RowKey);
-                                                        var GroupList = groupList.Where(x => (x.UserName != Group.UserName && x.OwnerOfBusinessAreas.Split(';').Select(y => y.Trim()).Contains(strOldPath))).ToList();
+                                                        string strPrevOwner = objBusinessArea.Owner;
+                                                        var GroupList = groupList.Where(x => (x.UserName != Group.UserName && !string.IsNullOrEmpty(x.OwnerOfBusinessAreas) && x.OwnerOfBusinessAreas.Split(';').Select(y => y.Trim()).Contains(strOldPath))).ToList();
                                                         if (GroupList.Count() > 0)
                                                         {
                                                             foreach (UsersEntity groupObj in GroupList)
@@ -517,7 +518,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                                 if (!string.IsNullOrEmpty(((groupUserInBytes != null) ? System.Text.Encoding.UTF8.GetString(groupUserInBytes) : "")))
                                                                 {
 
-                                                                    foreach (string sUserID in userIDs.Split(';').Select(p => p.Trim()).ToList())
+                                                                    foreach (string sUserID in System.Text.Encoding.UTF8.GetString(groupUserInBytes).Split(';').Select(p => p.Trim()).ToList())
                                                                     {
                                                                         if (coreUserList.Where(u => u.UserName.Trim() == sUserID.Trim()).FirstOrDefault() != null && coreUserList.Where(u => u.UserName.Trim() == sUserID.Trim()).FirstOrDefault().IsPermissionCustomised != "Yes")
                                                                         {
@@ -567,7 +568,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<BusinessAreaID>" + objBusinessArea.RowKey + "</BusinessAreaID>";
                                                             relationalMsg1 += "<NewBusinessArea>" + strOldPath + "</NewBusinessArea>";
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
-                                                            relationalMsg1 += "<PrevOwner>" + objBusinessArea.Owner + "</PrevOwner>";
+                                                            relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
                                                             relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
                                                             relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
@@ -616,7 +617,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<BusinessAreaID>" + objBusinessArea.RowKey + "</BusinessAreaID>";
                                                             relationalMsg1 += "<NewBusinessArea>" + strOldPath + "</NewBusinessArea>";
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
-                                                            relationalMsg1 += "<PrevOwner>" + objBusinessArea.Owner + "</PrevOwner>";
+                                                            relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
                                                             relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
                                                             relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
@@ -634,12 +635,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                 {
                                                     if (contractarea.Owner.Split(';').Select(x => x.Trim()).Any(x => oUsersRemoveinBA.Contains(x)))
                                                     {
-                                                        List<string> tempBAUU = oUsersRemoveinBA;
+                                                        List<string> tempBAUU = new List<string>(oUsersRemoveinBA);
                                                         BusinessAreasEntity objBusinessArea;
                                                         objBusinessArea = objGeneral.GetBusinessAreaDetails(Convert.ToString(Session["AccountID"]), contractarea.RowKey);
                                                         string strOldPath = objGeneral.GetBusinessAreaLocation(Convert.ToString(Session["AccountID"]), objBusinessArea.RowKey);
+                                                        string strPrevOwner = objBusinessArea.Owner;
                                                         groupList = userList.Where(g => g.IsGroup == "Yes").ToList();
-                                                        var GroupList = groupList.Where(x => (x.UserName != Group.UserName && x.OwnerOfContractAreas.Split(';').Select(y => y.Trim()).Contains(strOldPath.Trim()))).ToList();
+                                                        var GroupList = groupList.Where(x => (x.UserName != Group.UserName && !string.IsNullOrEmpty(x.OwnerOfContractAreas) && x.OwnerOfContractAreas.Split(';').Select(y => y.Trim()).Contains(strOldPath.Trim()))).ToList();
                                                         if (GroupList.Count() > 0)
                                                         {
                                                             foreach (UsersEntity objOwnerGroup in GroupList)
@@ -648,7 +650,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                                 if (!string.IsNullOrEmpty(((groupUserInBytes != null) ? System.Text.Encoding.UTF8.GetString(groupUserInBytes) : "")))
                                                                 {
 
-                                                                    foreach (string intUserID in userIDs.Split(';').Select(p => p.Trim()).ToList())
+                                                                    foreach (string intUserID in System.Text.Encoding.UTF8.GetString(groupUserInBytes).Split(';').Select(p => p.Trim()).ToList())
                                                                     {
                                                                         if (coreUserList.Where(u => u.UserName.Trim() == intUserID.Trim()).FirstOrDefault() != null && coreUserList.Where(u => u.UserName.Trim() == intUserID.Trim()).FirstOrDefault().IsPermissionCustomised != "Yes")
                                                                         {
@@ -698,7 +700,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<BusinessAreaID>" + objBusinessArea.RowKey + "</BusinessAreaID>";
                                                             relationalMsg1 += "<NewBusinessArea>" + strOldPath + "</NewBusinessArea>";
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
-                                                            relationalMsg1 += "<PrevOwner>" + objBusinessArea.Owner + "</PrevOwner>";
+                                                            relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
                                                             relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
                                                             relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
@@ -747,7 +749,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<BusinessAreaID>" + objBusinessArea.RowKey + "</BusinessAreaID>";
                                                             relationalMsg1 += "<NewBusinessArea>" + strOldPath + "</NewBusinessArea>";
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
-                                                            relationalMsg1 += "<PrevOwner>" + objBusinessArea.Owner + "</PrevOwner>";
+                                                            relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
                                                             relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
                                                             relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
