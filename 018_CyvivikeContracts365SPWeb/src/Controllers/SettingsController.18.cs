@@ -76,7 +76,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         cmDetails = cMngr.GetContracts(tenantID);
                         IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractManagers.ToLower().Split(';').Contains(userName.ToLower()));
                         ownershipFlag = true;
-                        ownershipEntities = tempList.ToList();
+                        ownershipEntities = tempList.Select(p => { p.ContractManagers = p.ContractManagers.Replace(userName, newUserName); return p; }).ToList();
                         activityDescription = activityDescription + "Contract Ownership replaced from " + userName + " to " + newUserName + ";";
                     }
                     if (collection["ContractAreaAdmin"] == "Yes")
@@ -200,7 +200,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         }
                         IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.SendRenewReminderTo.ToLower().Split(';').Contains(userName.ToLower()));
                         renewalRemindersFlag = true;
-                        renewalRemindersEntities = tempList.ToList();
+                        renewalRemindersEntities = tempList.Select(p => { p.SendRenewReminderTo = p.SendRenewReminderTo.Replace(userName, newUserName); return p; }).ToList();
                         activityDescription = activityDescription + "Renewal Reminders replaced from " + userName + " to " + newUserName + ";";
                     }
                     // ** Replace Renewal Reminders Notifications
@@ -225,7 +225,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     {
                         IEnumerable<LegalEntity> legalList = lookupManager.GetLegalEntities(tenantID);
 
-                        legalList = legalList.Where(p => p.AuthorizedSignatory.ToLower().Split(';').Contains(userName.ToLower()));
+                        legalList = legalList.Where(p => p.AuthorizedSignatory.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                         string[] authSigneesArr = new string[] { };
                         foreach (LegalEntity obj in legalList)
                         {
