@@ -60,7 +60,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         objGlobalSettingsEntity.RenewalReminders = HttpUtility.UrlDecode(collection["RenewalReminders"]);
                     }
 
-                    if (collection.AllKeys.Contains("MileStoneReminders"))
+                    if (collection.AllKeys.Contains("MilestoneReminders", StringComparer.OrdinalIgnoreCase))
                     {
                         objGlobalSettingsEntity.MilestoneReminders = HttpUtility.UrlDecode(collection["MilestoneReminders"]);
                     }
@@ -554,9 +554,9 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 var newData = Convert.ToString(collection["PermissionSet"]);
 
-                                var otData = user.PermissionSet.Split(';');
+                                var otData = user.PermissionSet.Split(';').Select(p => p.Trim());
 
-                                var empArray = newData.Split(';');
+                                var empArray = newData.Split(';').Select(p => p.Trim()).ToArray();
 
                                 foreach (var localValue in otData)
                                 {
