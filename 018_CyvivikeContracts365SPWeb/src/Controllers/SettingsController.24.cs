@@ -190,7 +190,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                     string requestTypes = string.Join(";", requestTypeArr);
                                     if (requestTypes != "")
                                     {
-                                        rmManager.UpdateRequestTypeForNewFields(accountId, collection["RequestTypes"], requestField, rowKey);
+                                        rmManager.UpdateRequestTypeForNewFields(accountId, requestTypes, requestField, rowKey);
                                     }
                                 }
                                 #endregion
