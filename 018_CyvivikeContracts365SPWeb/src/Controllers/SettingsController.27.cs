@@ -71,10 +71,10 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     new eContracts365ErrorLog().LogError(ex, "SettingsController : SaveTermSheetDetailsField", Convert.ToString(Session["AccountID"]), LogPriority.High.ToString(), ModuleType.TermSheet.ToString(), LogType.Error.ToString());
                     return Json("Internal Server Error.");
                 }
+                return Json("Saved");
             }
-            // This is also the result when no AccountID is in the session, in which case nothing
-            // is stored.
-            return Json("Saved");
+            // Without an AccountID in the session nothing is stored.
+            return Json("Account ID Not Available");
         }
 
         /// <summary>
@@ -284,6 +284,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                 if (labelCategories != null)
                 {
+                    IEnumerable<LabelCategoryEntity> allLabelCategories = labelCategories;
                     // After this, labelCategories holds only categories with the same name
                     // ignoring case.
                     labelCategories = labelCategories.Where(s => s.LabelCategory.ToLower().Equals(HttpUtility.UrlDecode(collection["LabelCategory"].Trim()).ToLower()));
@@ -321,7 +322,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         if (labelCategories.FirstOrDefault(a => a.LabelCategory.ToLower() == labelCatergoryentity.LabelCategory.ToLower()
                         && a.RowKey != collection["RowKey"].Trim()) == null)
                         {
-                            var labelCatergory = labelCategories.FirstOrDefault(E => E.RowKey == collection["RowKey"].Trim());
+                            var labelCatergory = allLabelCategories.FirstOrDefault(E => E.RowKey == collection["RowKey"].Trim());
                             if (labelCatergory != null)
                             {
                                 // Keeps the original creator and creation time on edit; when the
