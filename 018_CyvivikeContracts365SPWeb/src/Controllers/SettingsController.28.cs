@@ -182,6 +182,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 var strValues = String.Join(",", collection);
                 eContracts365ErrorLog objError = new eContracts365ErrorLog();
                 objError.LogError(ex, "SettingsController : SaveCounterpartyField", Session["AccountID"].ToString(), LogPriority.Medium.ToString(), ModuleType.Settings.ToString(), LogType.Exception.ToString(), strValues);
+
+                return Json("Internal Server Error.");
             }
             return Json(counterpartyFields);
         }
@@ -313,6 +315,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     var strValues = String.Join(",", collection);
                     eContracts365ErrorLog objError = new eContracts365ErrorLog();
                     objError.LogError(ex, "SettingsController : SaveCounterpartyFieldOrder", Session["AccountID"].ToString(), LogPriority.Medium.ToString(), ModuleType.Settings.ToString(), LogType.Exception.ToString(), strValues);
+
+                    return Json("Internal Server Error.");
                 }
                 return Json("Field Order Saved");
             }
