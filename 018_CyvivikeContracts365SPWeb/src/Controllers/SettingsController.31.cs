@@ -89,8 +89,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             string xmlData = "";
                             xmlData += "<Message>";
                             xmlData += "<TenantID>" + TenantID + "</TenantID>";
-                            xmlData += "<NewStandardLookupValue>" + NewStandardLookupValue + "</NewStandardLookupValue>";
-                            xmlData += "<OldStandardLookupValue>" + OldStandardLookupValue + "</OldStandardLookupValue>";
+                            xmlData += "<NewStandardLookupValue>" + System.Security.SecurityElement.Escape(NewStandardLookupValue) + "</NewStandardLookupValue>";
+                            xmlData += "<OldStandardLookupValue>" + System.Security.SecurityElement.Escape(OldStandardLookupValue) + "</OldStandardLookupValue>";
                             xmlData += "<LookupType>" + LookupType + "</LookupType>";
                             xmlData += "<RelationalData>StandardLookupvalue</RelationalData>";
                             xmlData += "<Operation>Update</Operation>";
@@ -503,11 +503,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         {
                             xmlData += "<Message>";
                             xmlData += "<TenantID>" + Session["AccountID"] + "</TenantID>";
-                            xmlData += "<ContractRole>" + ContractRoleCollection["ContractRoleName"] + "</ContractRole>";
-                            xmlData += "<ContractTypes>" + ContractRoleCollection["ContractTypes"] + "</ContractTypes>";
-                            xmlData += "<PrevContractTypes>" + ContractRoleCollection["PrevContractTypes"] + "</PrevContractTypes>";
-                            xmlData += "<OldPermission>" + ContractRoleCollection["OldPermission"] + "</OldPermission>";
-                            xmlData += "<PermissionLabel>" + ContractRoleCollection["PermissionLabel"] + "</PermissionLabel>";
+                            xmlData += "<ContractRole>" + System.Security.SecurityElement.Escape(ContractRoleCollection["ContractRoleName"]) + "</ContractRole>";
+                            xmlData += "<ContractTypes>" + System.Security.SecurityElement.Escape(ContractRoleCollection["ContractTypes"]) + "</ContractTypes>";
+                            xmlData += "<PrevContractTypes>" + System.Security.SecurityElement.Escape(ContractRoleCollection["PrevContractTypes"]) + "</PrevContractTypes>";
+                            xmlData += "<OldPermission>" + System.Security.SecurityElement.Escape(ContractRoleCollection["OldPermission"]) + "</OldPermission>";
+                            xmlData += "<PermissionLabel>" + System.Security.SecurityElement.Escape(ContractRoleCollection["PermissionLabel"]) + "</PermissionLabel>";
                             xmlData += "<RelationalData>ContractRoles</RelationalData>";
                             xmlData += "<Operation>Update</Operation>";
                             xmlData += "</Message>";
