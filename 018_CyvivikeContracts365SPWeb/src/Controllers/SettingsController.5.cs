@@ -153,8 +153,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         strRelationalData = "";
                         strRelationalData += "<Message>";
                         strRelationalData += "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
-                        strRelationalData += "<ContractType>" + contractTypesEntity.ContractType + "</ContractType>";
-                        strRelationalData += "<RelatedApprovalSheetNames>" + contractTypesEntity.RelatedApprovalSheetNames + "</RelatedApprovalSheetNames>";
+                        strRelationalData += "<ContractType>" + System.Security.SecurityElement.Escape(contractTypesEntity.ContractType) + "</ContractType>";
+                        strRelationalData += "<RelatedApprovalSheetNames>" + System.Security.SecurityElement.Escape(contractTypesEntity.RelatedApprovalSheetNames) + "</RelatedApprovalSheetNames>";
                         strRelationalData += "<RelationalData>SummarySheetContractType</RelationalData>";
                         strRelationalData += "<Operation>Created</Operation>";
                         strRelationalData += "</Message>";
