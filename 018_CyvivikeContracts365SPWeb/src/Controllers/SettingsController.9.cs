@@ -87,7 +87,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     extraentity = new[] { myentity};
 
                    
-                    var res = (_contractFields.Union(extraentity)).GroupBy(x => x.FieldName).Select(y => y.First()).OrderBy(z=>z.FieldName);
+                    var res = (res1.Union(extraentity)).GroupBy(x => x.FieldName).Select(y => y.First()).OrderBy(z=>z.FieldName);
                     
 
                     return View(res);
@@ -524,7 +524,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     string strMsg = "";
                     strMsg += "<Message>";
                     strMsg += "<TenantID>" + AccountID + "</TenantID>";
-                    strMsg += "<TemplateName>" + OriginalTemplateName + "</TemplateName>";
+                    strMsg += "<TemplateName>" + System.Security.SecurityElement.Escape(OriginalTemplateName) + "</TemplateName>";
                     strMsg += "<RelationalData>" + DataOperations.Template.ToString() + "</RelationalData>";
                     strMsg += "</Message>";
 
