@@ -935,6 +935,7 @@ namespace Cyvivik.eContracts365.SPWeb.Services
                             {
                                 documentEntity = docMgr.GetDocumentDetails(accEntity.PartitionKey, intDocumentId);
                             }
+                        }
 
                             if (documentEntity != null)
                             {
@@ -1008,7 +1009,6 @@ namespace Cyvivik.eContracts365.SPWeb.Services
                                     docMgr.UpdateDocumentInEvent(accEntity.PartitionKey, documentEntity.RowKey, documentEntity);
                                 }
                             }
-                        }
                     }
                 }
             }
