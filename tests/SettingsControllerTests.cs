@@ -214,5 +214,22 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(last.AddDays(7), general.GetIntegrationValues(account, "Weekly", "Immediately", last).RecurrenceStartDate);
             Assert.Null(general.GetIntegrationValues(account, "Sometimes", "", last).RecurrenceStartDate);
         }
+
+        [Fact]
+        public void ADeletedGroupsMembersLoseItsAreasUnlessAnotherOwnerGroupHoldsThem()
+        {
+            foreach (string name in new[] { "Ann", "Bob" })
+                table.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = name, UserName = name, GroupNames = "Legal; Leasing", UserType = "Business User", Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            table.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "g1", UserName = "Legal", IsGroup = "Yes", UserType = "Business User", OwnerOfBusinessAreas = "Law > Leases;Law > Sales", GroupUsersInBytes = System.Text.Encoding.UTF8.GetBytes("Ann;Bob"), Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            table.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "g2", UserName = "Leasing", IsGroup = "Yes", UserType = "Business User", OwnerOfBusinessAreas = "Law > Leases", GroupUsersInBytes = System.Text.Encoding.UTF8.GetBytes("Bob"), Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "ca", ParentBusinessAreaID = "0", BusinessAreaName = "Law" }, false);
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "b1", ParentBusinessAreaID = "ca", BusinessAreaName = "Leases", Owner = "Ann;Bob" }, false);
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "b2", ParentBusinessAreaID = "ca", BusinessAreaName = "Sales", Owner = "Ann;Bob" }, false);
+
+            Mvc(account).DeleteUserGroup("g1");
+            var general = new General.General();
+            Assert.Equal(new[] { "Bob", "" }, new[] { general.GetBusinessAreaDetails(account, "b1").Owner, general.GetBusinessAreaDetails(account, "b2").Owner });
+            Assert.NotNull(GeneralTests.RelationalMessage("<BusinessAreaID>b1</BusinessAreaID>", "<PrevOwner>Ann;Bob</PrevOwner><CurOwner>Bob</CurOwner>"));
+        }
     }
 }
