@@ -74,7 +74,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (collection["ContractOwnership"] == "Yes")
                     {
                         cmDetails = cMngr.GetContracts(tenantID);
-                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractManagers.ToLower().Split(';').Contains(userName.ToLower()));
+                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractManagers.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                         ownershipFlag = true;
                         ownershipEntities = tempList.Select(p => { p.ContractManagers = p.ContractManagers.Replace(userName, newUserName); return p; }).ToList();
                         activityDescription = activityDescription + "Contract Ownership replaced from " + userName + " to " + newUserName + ";";
@@ -91,7 +91,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 newUserDetails.UserType = newUserDetails.UserType + "; Contract Area Administrator";
                             }
-                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.Owner.ToLower().Split(';').Contains(userName.ToLower()));
+                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.Owner.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                             if (areaList != null)
                             {
                                 areaList = areaList.Select(b => {
@@ -103,7 +103,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 cmDetails = cMngr.GetContracts(tenantID);
                             }
-                            IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractAreaAdministrators.ToLower().Split(';').Contains(userName.ToLower()));
+                            IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractAreaAdministrators.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                             contractAreaAdmin = true;
                             contractAreaAdminEntities = tempList.ToList();
                         }
@@ -133,7 +133,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                 baArrCur = baArrCur.Concat(baArrNew).ToArray();
                                 newUserDetails.OwnerOfBusinessAreas = string.Join(";", baArrCur);
                             }
-                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.Owner.ToLower().Split(';').Contains(userName.ToLower()));
+                            IEnumerable<BusinessAreasEntity> areaList = baList.Where(b => b.Owner.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                             if (areaList != null)
                             {
                                 areaList = areaList.Select(b => {
@@ -198,7 +198,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         {
                             cmDetails = cMngr.GetContracts(tenantID);
                         }
-                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.SendRenewReminderTo.ToLower().Split(';').Contains(userName.ToLower()));
+                        IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.SendRenewReminderTo.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                         renewalRemindersFlag = true;
                         renewalRemindersEntities = tempList.Select(p => { p.SendRenewReminderTo = p.SendRenewReminderTo.Replace(userName, newUserName); return p; }).ToList();
                         activityDescription = activityDescription + "Renewal Reminders replaced from " + userName + " to " + newUserName + ";";
@@ -313,7 +313,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (collection["RequestAssignedto"] == "Yes")
                     {
                         RequestManager.RequestManager requestManager = new RequestManager.RequestManager();
-                        IEnumerable<RequestEntity> tempRequestData = requestManager.GetRequests(tenantID).Where(p => p.AssignedTo.ToLower().Split(';').Contains(userName.ToLower()));
+                        IEnumerable<RequestEntity> tempRequestData = requestManager.GetRequests(tenantID).Where(p => p.AssignedTo.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                         string[] arr;
                         foreach (RequestEntity entityRequest in tempRequestData)
                         {
