@@ -448,5 +448,21 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Open contracts", report.ReportTitle);
             Assert.Equal("<ReportColumns><Metadata><FieldName>Status</FieldName><FieldType>Choice</FieldType><FieldDisplayName>Status</FieldDisplayName><ChoiceValues></ChoiceValues></Metadata></ReportColumns>", report.ReportColumns);
         }
+
+        [Fact]
+        public void AReplacedUserTakesOverContractOwnershipRemindersAndSigningWhereListedSecond()
+        {
+            var table = new TableStorageHandler();
+            var users = new AccountManager.AccountManager();
+            foreach (string name in new[] { "Bob", "Cy" })
+                users.AddUser(account, new UsersEntity { UserName = name, O365EmailID = name + "@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string bob = users.GetUserDetails(account, "", "Bob@" + account + ".test", "").RowKey, cy = users.GetUserDetails(account, "", "Cy@" + account + ".test", "").RowKey;
+            table.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = "c1", ContractTitle = "Lease", ContractManagers = "Ann; Bob", SendRenewReminderTo = "Ann; Bob" }, false);
+            table.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "le", LegalEntityName = "Acme BV", AuthorizedSignatory = "Ann; Bob" }, false);
+            Assert.Equal("Saved", Data(Settings().ReplaceUser(Form("UserID", bob, "UserName", "Bob", "NewUserID", cy, "NewUserName", "Cy", "ReplaceBy", "Ann", "ContractOwnership", "Yes", "RenewalReminders", "Yes", "AuthorizedSignatory", "Yes"))));
+            var contract = new ContractManager.ContractManager().GetContracts(account).Single();
+            string signatory = new General.LookupValuesManager().GetLegalEntities(account).Single().AuthorizedSignatory;
+            Assert.Equal(new[] { "Ann; Cy", "Ann; Cy", "Ann; Cy" }, new[] { contract.ContractManagers, contract.SendRenewReminderTo, signatory });
+        }
     }
 }
