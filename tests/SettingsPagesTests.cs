@@ -464,5 +464,17 @@ namespace Cyvivik.eContracts365.Tests
             string signatory = new General.LookupValuesManager().GetLegalEntities(account).Single().AuthorizedSignatory;
             Assert.Equal(new[] { "Ann; Cy", "Ann; Cy", "Ann; Cy" }, new[] { contract.ContractManagers, contract.SendRenewReminderTo, signatory });
         }
+
+        [Fact]
+        public void ANewFieldKeepsItsGroupInTheTypeItIsMadeForWhenOtherTypesTakeItToo()
+        {
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));
+            foreach (string name in new[] { "Purchase", "Sales" })
+                Settings().SaveRequestType(Form("RowKey", "", "RequestType", name, "IsRelatedToContract", "Yes", "ContractArea", "Legal", "DocumentType", "", "DocumentTemplate", ""));
+            var types = Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).ToDictionary(t => t.RequestType, t => t.RowKey);
+            Settings().SaveRequestFieldAndMetadata(Form("FieldDisplayName", "Region", "FieldType", "Text", "FieldGroup", "Other", "Required", "No", "ChoiceValues", "", "Description", "", "FieldHelp", "", "HelpText", "", "RequestTypeID", types["Purchase"], "RequestTypes", "Purchase;Sales"));
+            var requests = new RequestManager.RequestManager();
+            Assert.Equal(new[] { "Other", "Primary Fields" }, types.OrderBy(t => t.Key).Select(t => requests.GetIEnumRequestTypeMetadata(account, t.Value).Single(f => f.FieldName == "Region").FieldGroup));
+        }
     }
 }
