@@ -169,12 +169,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                         if (!String.IsNullOrEmpty(strXML))
                         {
-                            strXML = strXML.Replace("</Lookups>", "<CustomLookups><CustomLookupsValue>" + FieldName + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups></Lookups>");
+                            strXML = strXML.Replace("</Lookups>", "<CustomLookups><CustomLookupsValue>" + FieldName.Replace("<", "&lt;") + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups></Lookups>");
                             objCustomLookUpEntity.XMLLookupFields = strXML;
                         }
                         else
                         {
-                            strXML = "<Lookups><CustomLookups><CustomLookupsValue>" + FieldName + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups></Lookups>";
+                            strXML = "<Lookups><CustomLookups><CustomLookupsValue>" + FieldName.Replace("<", "&lt;") + "</CustomLookupsValue><CreatedBy>" + HttpUtility.UrlDecode(Uri.UnescapeDataString(Convert.ToString(Session["UserName"]))) + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups></Lookups>";
                             objCustomLookUpEntity.XMLLookupFields = strXML;
                         }
                         //Audit Logs-Coding Start
@@ -412,8 +412,9 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     objLookupValuesManager.UpdateTermField(strTenantID, collection["RowKey"], objTermFieldEntity);
                 }
+                return Json("Saved");
             }
-            return Json("Saved");
+            return Json("Account ID Not Available");
         }
 
         [HttpGet]
@@ -458,8 +459,9 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     objLookupValuesManager.UpdateTermSheet(strTenantID, collection["RowKey"], objTermSheetEntity);
                 }
+                return Json("Saved");
             }
-            return Json("Saved");
+            return Json("Account ID Not Available");
         }
 
         [HttpGet]
