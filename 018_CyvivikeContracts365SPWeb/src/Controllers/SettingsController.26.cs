@@ -241,7 +241,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             strModifiedDate = rec.Element("Modified").Value;
                         }
 
-                        strXML = strXML.Replace("<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(OldFieldName) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></CustomLookups>", "<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(FieldName) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups>");
+                        strXML = strXML.Replace("<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(OldFieldName) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></CustomLookups>", "<CustomLookups><CustomLookupsValue>" + HttpUtility.HtmlEncode(FieldName.Replace("<", "&lt;")) + "</CustomLookupsValue><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></CustomLookups>");
                         strXML = HttpUtility.HtmlDecode(strXML);
                         objCustomLookUpEntity.XMLLookupFields = strXML;
 
