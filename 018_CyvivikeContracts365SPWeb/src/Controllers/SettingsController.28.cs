@@ -174,6 +174,10 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         UserActivityManager.CreateUserActivity(Convert.ToString(Session["AccountID"]), ua);
                     }
                 }
+                else
+                {
+                    return Json("Account ID Not Available");
+                }
 
             }
             catch (Exception ex)
