@@ -476,5 +476,37 @@ namespace Cyvivik.eContracts365.Tests
             var requests = new RequestManager.RequestManager();
             Assert.Equal(new[] { "Other", "Primary Fields" }, types.OrderBy(t => t.Key).Select(t => requests.GetIEnumRequestTypeMetadata(account, t.Value).Single(f => f.FieldName == "Region").FieldGroup));
         }
+
+        [Fact]
+        public void ALookupFieldNamedWithMarkupLeavesTheOtherFieldsEditable()
+        {
+            Settings().SaveCustomLookup(Form("LookupName", "Teams"));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Teams", "R&D <Ops>", "", "Add")));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Teams", "Sales", "", "Add")));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Teams", "Sales & Legal", "Sales", "Edit")));
+            Assert.Contains("Sales & Legal", new General.LookupValuesManager().GetCustomLookupNew(account, "Teams").Select(t => t.TypeName));
+        }
+
+        [Fact]
+        public void ARenamedCategoryIsStoredUnderItsNewNameWithItsLabels()
+        {
+            Settings().SaveCategory(Form("RowKey", "", "LabelCategory", "Priority", "Restrict", "No"));
+            Settings().SaveLabel(Form("RowKey", "", "LableTitle", "Urgent", "LabelColor", "red", "LabelCategory", "Priority"));
+            string key = new General.LookupValuesManager().GetAllLabelCategories(account).Single().RowKey;
+            Assert.Equal("Edited", Data(Settings().SaveCategory(Form("RowKey", key, "LabelCategory", "Urgency", "LabelCategoryPrev", "Priority", "Restrict", "No"))));
+            Assert.Equal("Urgency", new General.LookupValuesManager().GetAllLabelCategories(account).Single().LabelCategory);
+            Assert.Equal("Urgency", Model<IEnumerable<LabelEntity>>(Settings().Labels()).Single().LabelCategory);
+        }
+
+        [Fact]
+        public void TermAndCounterpartyFieldSavesThatStoreNothingAreNotAnsweredAsSaved()
+        {
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveTermField(Form("TermTitle", "Rent"))));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveTermSheet(Form("TermSheet", "Lease"))));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveTermSheetDetailsField(Form("TermTitle", "Rent"))));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveCounterpartyField(Form("FieldDisplayName", "Tax-ID"))));
+            Assert.Equal("Internal Server Error.", Data(Settings().SaveCounterpartyField(Form("RowKey", "", "FieldType", "Single Line Text"))));
+            Assert.Equal("Internal Server Error.", Data(Settings().SaveCounterpartyFieldOrder(Form("Metadata", ""))));
+        }
     }
 }
