@@ -624,8 +624,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         string strMsg = "";
                         strMsg += "<Message>";
                         strMsg += "<TenantID>" + AccountID + "</TenantID>";
-                        strMsg += "<TemplateName>" + oldTemplateName + "</TemplateName>";
-                        strMsg += "<NewTemplateName>" + docTemplate.TemplateName + "</NewTemplateName>";
+                        strMsg += "<TemplateName>" + System.Security.SecurityElement.Escape(oldTemplateName) + "</TemplateName>";
+                        strMsg += "<NewTemplateName>" + System.Security.SecurityElement.Escape(docTemplate.TemplateName) + "</NewTemplateName>";
                         strMsg += "<RelationalData>" + DataOperations.TemplateRenamed.ToString() + "</RelationalData>";
                         strMsg += "</Message>";
 
