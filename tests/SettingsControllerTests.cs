@@ -231,5 +231,31 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(new[] { "Bob", "" }, new[] { general.GetBusinessAreaDetails(account, "b1").Owner, general.GetBusinessAreaDetails(account, "b2").Owner });
             Assert.NotNull(GeneralTests.RelationalMessage("<BusinessAreaID>b1</BusinessAreaID>", "<PrevOwner>Ann;Bob</PrevOwner><CurOwner>Bob</CurOwner>"));
         }
+
+        [Fact]
+        public void TemplateKeywordsListTheBaseContractValueAndTheContractCurrency()
+        {
+            var keywords = (IEnumerable<ContractFieldsEntity>)((ViewResult)Mvc(account).TemplateConfigurationKeywords()).Model;
+            Assert.Equal(new[] { "BaseContractValue", "ContractCurrency" }, keywords.Select(k => k.FieldName));
+        }
+
+        [Fact]
+        public void NamesWithMarkupReachTheRelationalQueueEscaped()
+        {
+            string tenant = "<TenantID>" + account + "</TenantID>";
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractType(Form("ContractType", "R&D <Ops>", "Active", "true", "RowKey", ""))).Data);
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<ContractType>R&amp;D &lt;Ops&gt;</ContractType>"));
+            string typeKey = new General.LookupValuesManager().GetContractTypesAll(account).Single(t => t.ContractType == "R&D <Ops>").RowKey;
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractType(Form("ContractType", "R&D <Legal>", "Active", "true", "RowKey", typeKey))).Data);
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<OldContractType>R&amp;D &lt;Ops&gt;</OldContractType><NewContractType>R&amp;D &lt;Legal&gt;</NewContractType>"));
+
+            table.InsertItem("ContractRole", new ContractRoleEntity { PartitionKey = account, RowKey = "r1", ContractRoleName = "Reviewer" }, false);
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractRole(Form("isEdit", "true", "isContractFieldEdit", "false", "ContractRoleName", "Reviewer", "ContractTypes", "R&D <Ops>", "isAllTypes", "false"))).Data);
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<ContractTypes>R&amp;D &lt;Ops&gt;</ContractTypes>"));
+
+            table.InsertItem("TemplateDocuments", new DocumentTemplateEntity { PartitionKey = account, RowKey = "d1", TemplateName = "Lease", IsBlankDocument = "No" }, false);
+            Assert.Equal(true, Field(Mvc(account).UpdateTemplate(Form("TemplateID", "d1", "NewTemplateName", "R&D <Ops>", "DocumentType", "", "ContractArea", "", "IsBlankDocument", "No", "Description", "")), "success"));
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<NewTemplateName>R&amp;D &lt;Ops&gt;</NewTemplateName>"));
+        }
     }
 }
