@@ -192,5 +192,19 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Item: 1", receiver.ProcessEvent(Event(SPRemoteEventType.ItemUpdating, host, "", "")).ChangedItemProperties["Title"]);
             Assert.Empty(receiver.ProcessEvent(Event(SPRemoteEventType.ItemDeleting, host, "", "")).ChangedItemProperties);
         }
+
+        [Fact]
+        public void AFileEditedInPlaceGetsTheLibrarysVersionOnItsRecordAndIsLogged()
+        {
+            DocumentEntity doc = Document(host + "/" + Library + "/Plan.docx");
+            LibraryFile("Plan.docx", doc);
+
+            new LibraryEvent().ProcessOneWayEvent(Event(SPRemoteEventType.ItemUpdated, host, Library + "/Plan.docx", Library + "/Plan.docx",
+                after: new Dictionary<string, object> { { "DocumentId", doc.RowKey } }));
+
+            DocumentEntity updated = new Docs().GetDocumentDetails(account, doc.RowKey);
+            Assert.Equal(new[] { "Yes", "1.0", "Ann" }, new[] { updated.EditedOnline, updated.VersionNo, updated.ModifiedBy });
+            Assert.Contains(new UserActivityManager().GetActivities(account), a => a.Activity == "'Plan.docx' updated by: Ann" && a.ObjectID == doc.RowKey);
+        }
     }
 }
