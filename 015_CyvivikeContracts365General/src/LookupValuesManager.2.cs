@@ -368,12 +368,11 @@ namespace Cyvivik.eContracts365.General
 				}
 
 				// Both messages are queued on every update, even when the name has not changed.
-				// The values are concatenated into the XML as they are, without escaping.
 				string Message = string.Empty;
 				Message += "<Message>";
 				Message += "<TenantID>" + accountID + "</TenantID>";
-				Message += "<OldContractType>" + objContractTypesEntity.ContractType + "</OldContractType>";
-				Message += "<NewContractType>" + contractType.ContractType + "</NewContractType>";
+				Message += "<OldContractType>" + System.Security.SecurityElement.Escape(objContractTypesEntity.ContractType) + "</OldContractType>";
+				Message += "<NewContractType>" + System.Security.SecurityElement.Escape(contractType.ContractType) + "</NewContractType>";
 				Message += "<RelationalData>ContractType</RelationalData>";
 				Message += "<Operation>Update</Operation>";
 				Message += "</Message>";
@@ -383,10 +382,10 @@ namespace Cyvivik.eContracts365.General
 				Message = "";
 				Message += "<Message>";
 				Message += "<TenantID>" + accountID + "</TenantID>";
-				Message += "<OldContractType>" + objContractTypesEntity.ContractType + "</OldContractType>";
-				Message += "<NewContractType>" + contractType.ContractType + "</NewContractType>";
-				Message += "<OldRelatedApprovalSheets>" + oldrelatedApprovals + "</OldRelatedApprovalSheets>";
-				Message += "<NewRelatedApprovalSheets>" + contractType.RelatedApprovalSheetNames + "</NewRelatedApprovalSheets>";
+				Message += "<OldContractType>" + System.Security.SecurityElement.Escape(objContractTypesEntity.ContractType) + "</OldContractType>";
+				Message += "<NewContractType>" + System.Security.SecurityElement.Escape(contractType.ContractType) + "</NewContractType>";
+				Message += "<OldRelatedApprovalSheets>" + System.Security.SecurityElement.Escape(oldrelatedApprovals) + "</OldRelatedApprovalSheets>";
+				Message += "<NewRelatedApprovalSheets>" + System.Security.SecurityElement.Escape(contractType.RelatedApprovalSheetNames) + "</NewRelatedApprovalSheets>";
 				Message += "<RelationalData>SummarySheetContractType</RelationalData>";
 				Message += "<Operation>Update</Operation>";
 				Message += "</Message>";
