@@ -570,8 +570,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
                                                             relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
-                                                            relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
-                                                            relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
+                                                            relationalMsg1 += "<PrevContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</PrevContractType>";
+                                                            relationalMsg1 += "<CurContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</CurContractType>";
                                                             relationalMsg1 += "<RelationalData>BusinessArea</RelationalData>";
                                                             relationalMsg1 += "<Operation>UpdateOwnership</Operation>";
                                                             relationalMsg1 += "</Message>";
@@ -619,8 +619,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
                                                             relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
-                                                            relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
-                                                            relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
+                                                            relationalMsg1 += "<PrevContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</PrevContractType>";
+                                                            relationalMsg1 += "<CurContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</CurContractType>";
                                                             relationalMsg1 += "<RelationalData>BusinessArea</RelationalData>";
                                                             relationalMsg1 += "<Operation>UpdateOwnership</Operation>";
                                                             relationalMsg1 += "</Message>";
@@ -702,8 +702,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
                                                             relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
-                                                            relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
-                                                            relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
+                                                            relationalMsg1 += "<PrevContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</PrevContractType>";
+                                                            relationalMsg1 += "<CurContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</CurContractType>";
                                                             relationalMsg1 += "<RelationalData>BusinessArea</RelationalData>";
                                                             relationalMsg1 += "<Operation>UpdateOwnership</Operation>";
                                                             relationalMsg1 += "</Message>";
@@ -751,8 +751,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                             relationalMsg1 += "<OldBusinessArea>" + strOldPath + "</OldBusinessArea>";
                                                             relationalMsg1 += "<PrevOwner>" + strPrevOwner + "</PrevOwner>";
                                                             relationalMsg1 += "<CurOwner>" + objBusinessArea.Owner + "</CurOwner>";
-                                                            relationalMsg1 += "<PrevContractType>" + objBusinessArea.ContractType + "</PrevContractType>";
-                                                            relationalMsg1 += "<CurContractType>" + objBusinessArea.ContractType + "</CurContractType>";
+                                                            relationalMsg1 += "<PrevContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</PrevContractType>";
+                                                            relationalMsg1 += "<CurContractType>" + System.Security.SecurityElement.Escape(objBusinessArea.ContractType) + "</CurContractType>";
                                                             relationalMsg1 += "<RelationalData>BusinessArea</RelationalData>";
                                                             relationalMsg1 += "<Operation>UpdateOwnership</Operation>";
                                                             relationalMsg1 += "</Message>";

@@ -154,8 +154,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                             messageSecond += "<OldBusinessArea>" + area.BusinessAreaName + "</OldBusinessArea>";
                                             messageSecond += "<PrevOwner>" + area.Owner + "</PrevOwner>";
                                             messageSecond += "<CurOwner>" + area.Owner + "</CurOwner>";
-                                            messageSecond += "<PrevContractType>" + area.ContractType + "</PrevContractType>";
-                                            messageSecond += "<CurContractType>" + area.ContractType + "</CurContractType>";
+                                            messageSecond += "<PrevContractType>" + System.Security.SecurityElement.Escape(area.ContractType) + "</PrevContractType>";
+                                            messageSecond += "<CurContractType>" + System.Security.SecurityElement.Escape(area.ContractType) + "</CurContractType>";
                                             messageSecond += "<RelationalData>BusinessArea</RelationalData>";
                                             messageSecond += "<Operation>UpdateOwnership</Operation>";
                                             messageSecond += "</Message>";
