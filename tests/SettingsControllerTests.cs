@@ -214,5 +214,48 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(last.AddDays(7), general.GetIntegrationValues(account, "Weekly", "Immediately", last).RecurrenceStartDate);
             Assert.Null(general.GetIntegrationValues(account, "Sometimes", "", last).RecurrenceStartDate);
         }
+
+        [Fact]
+        public void ADeletedGroupsMembersLoseItsAreasUnlessAnotherOwnerGroupHoldsThem()
+        {
+            foreach (string name in new[] { "Ann", "Bob" })
+                table.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = name, UserName = name, GroupNames = "Legal; Leasing", UserType = "Business User", Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            table.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "g1", UserName = "Legal", IsGroup = "Yes", UserType = "Business User", OwnerOfBusinessAreas = "Law > Leases;Law > Sales", GroupUsersInBytes = System.Text.Encoding.UTF8.GetBytes("Ann;Bob"), Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            table.InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = "g2", UserName = "Leasing", IsGroup = "Yes", UserType = "Business User", OwnerOfBusinessAreas = "Law > Leases", GroupUsersInBytes = System.Text.Encoding.UTF8.GetBytes("Bob"), Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "ca", ParentBusinessAreaID = "0", BusinessAreaName = "Law" }, false);
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "b1", ParentBusinessAreaID = "ca", BusinessAreaName = "Leases", Owner = "Ann;Bob" }, false);
+            table.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "b2", ParentBusinessAreaID = "ca", BusinessAreaName = "Sales", Owner = "Ann;Bob" }, false);
+
+            Mvc(account).DeleteUserGroup("g1");
+            var general = new General.General();
+            Assert.Equal(new[] { "Bob", "" }, new[] { general.GetBusinessAreaDetails(account, "b1").Owner, general.GetBusinessAreaDetails(account, "b2").Owner });
+            Assert.NotNull(GeneralTests.RelationalMessage("<BusinessAreaID>b1</BusinessAreaID>", "<PrevOwner>Ann;Bob</PrevOwner><CurOwner>Bob</CurOwner>"));
+        }
+
+        [Fact]
+        public void TemplateKeywordsListTheBaseContractValueAndTheContractCurrency()
+        {
+            var keywords = (IEnumerable<ContractFieldsEntity>)((ViewResult)Mvc(account).TemplateConfigurationKeywords()).Model;
+            Assert.Equal(new[] { "BaseContractValue", "ContractCurrency" }, keywords.Select(k => k.FieldName));
+        }
+
+        [Fact]
+        public void NamesWithMarkupReachTheRelationalQueueEscaped()
+        {
+            string tenant = "<TenantID>" + account + "</TenantID>";
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractType(Form("ContractType", "R&D <Ops>", "Active", "true", "RowKey", ""))).Data);
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<ContractType>R&amp;D &lt;Ops&gt;</ContractType>"));
+            string typeKey = new General.LookupValuesManager().GetContractTypesAll(account).Single(t => t.ContractType == "R&D <Ops>").RowKey;
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractType(Form("ContractType", "R&D <Legal>", "Active", "true", "RowKey", typeKey))).Data);
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<OldContractType>R&amp;D &lt;Ops&gt;</OldContractType><NewContractType>R&amp;D &lt;Legal&gt;</NewContractType>"));
+
+            table.InsertItem("ContractRole", new ContractRoleEntity { PartitionKey = account, RowKey = "r1", ContractRoleName = "Reviewer" }, false);
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractRole(Form("isEdit", "true", "isContractFieldEdit", "false", "ContractRoleName", "Reviewer", "ContractTypes", "R&D <Ops>", "isAllTypes", "false"))).Data);
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<ContractTypes>R&amp;D &lt;Ops&gt;</ContractTypes>"));
+
+            table.InsertItem("TemplateDocuments", new DocumentTemplateEntity { PartitionKey = account, RowKey = "d1", TemplateName = "Lease", IsBlankDocument = "No" }, false);
+            Assert.Equal(true, Field(Mvc(account).UpdateTemplate(Form("TemplateID", "d1", "NewTemplateName", "R&D <Ops>", "DocumentType", "", "ContractArea", "", "IsBlankDocument", "No", "Description", "")), "success"));
+            Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<NewTemplateName>R&amp;D &lt;Ops&gt;</NewTemplateName>"));
+        }
     }
 }

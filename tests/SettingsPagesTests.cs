@@ -448,5 +448,65 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Open contracts", report.ReportTitle);
             Assert.Equal("<ReportColumns><Metadata><FieldName>Status</FieldName><FieldType>Choice</FieldType><FieldDisplayName>Status</FieldDisplayName><ChoiceValues></ChoiceValues></Metadata></ReportColumns>", report.ReportColumns);
         }
+
+        [Fact]
+        public void AReplacedUserTakesOverContractOwnershipRemindersAndSigningWhereListedSecond()
+        {
+            var table = new TableStorageHandler();
+            var users = new AccountManager.AccountManager();
+            foreach (string name in new[] { "Bob", "Cy" })
+                users.AddUser(account, new UsersEntity { UserName = name, O365EmailID = name + "@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string bob = users.GetUserDetails(account, "", "Bob@" + account + ".test", "").RowKey, cy = users.GetUserDetails(account, "", "Cy@" + account + ".test", "").RowKey;
+            table.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = "c1", ContractTitle = "Lease", ContractManagers = "Ann; Bob", SendRenewReminderTo = "Ann; Bob" }, false);
+            table.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "le", LegalEntityName = "Acme BV", AuthorizedSignatory = "Ann; Bob" }, false);
+            Assert.Equal("Saved", Data(Settings().ReplaceUser(Form("UserID", bob, "UserName", "Bob", "NewUserID", cy, "NewUserName", "Cy", "ReplaceBy", "Ann", "ContractOwnership", "Yes", "RenewalReminders", "Yes", "AuthorizedSignatory", "Yes"))));
+            var contract = new ContractManager.ContractManager().GetContracts(account).Single();
+            string signatory = new General.LookupValuesManager().GetLegalEntities(account).Single().AuthorizedSignatory;
+            Assert.Equal(new[] { "Ann; Cy", "Ann; Cy", "Ann; Cy" }, new[] { contract.ContractManagers, contract.SendRenewReminderTo, signatory });
+        }
+
+        [Fact]
+        public void ANewFieldKeepsItsGroupInTheTypeItIsMadeForWhenOtherTypesTakeItToo()
+        {
+            Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));
+            foreach (string name in new[] { "Purchase", "Sales" })
+                Settings().SaveRequestType(Form("RowKey", "", "RequestType", name, "IsRelatedToContract", "Yes", "ContractArea", "Legal", "DocumentType", "", "DocumentTemplate", ""));
+            var types = Model<IEnumerable<RequestTypesEntity>>(Settings().RequestTypes()).ToDictionary(t => t.RequestType, t => t.RowKey);
+            Settings().SaveRequestFieldAndMetadata(Form("FieldDisplayName", "Region", "FieldType", "Text", "FieldGroup", "Other", "Required", "No", "ChoiceValues", "", "Description", "", "FieldHelp", "", "HelpText", "", "RequestTypeID", types["Purchase"], "RequestTypes", "Purchase;Sales"));
+            var requests = new RequestManager.RequestManager();
+            Assert.Equal(new[] { "Other", "Primary Fields" }, types.OrderBy(t => t.Key).Select(t => requests.GetIEnumRequestTypeMetadata(account, t.Value).Single(f => f.FieldName == "Region").FieldGroup));
+        }
+
+        [Fact]
+        public void ALookupFieldNamedWithMarkupLeavesTheOtherFieldsEditable()
+        {
+            Settings().SaveCustomLookup(Form("LookupName", "Teams"));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Teams", "R&D <Ops>", "", "Add")));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Teams", "Sales", "", "Add")));
+            Assert.Equal("Saved", Data(Settings().SaveCustomLookupField("Teams", "Sales & Legal", "Sales", "Edit")));
+            Assert.Contains("Sales & Legal", new General.LookupValuesManager().GetCustomLookupNew(account, "Teams").Select(t => t.TypeName));
+        }
+
+        [Fact]
+        public void ARenamedCategoryIsStoredUnderItsNewNameWithItsLabels()
+        {
+            Settings().SaveCategory(Form("RowKey", "", "LabelCategory", "Priority", "Restrict", "No"));
+            Settings().SaveLabel(Form("RowKey", "", "LableTitle", "Urgent", "LabelColor", "red", "LabelCategory", "Priority"));
+            string key = new General.LookupValuesManager().GetAllLabelCategories(account).Single().RowKey;
+            Assert.Equal("Edited", Data(Settings().SaveCategory(Form("RowKey", key, "LabelCategory", "Urgency", "LabelCategoryPrev", "Priority", "Restrict", "No"))));
+            Assert.Equal("Urgency", new General.LookupValuesManager().GetAllLabelCategories(account).Single().LabelCategory);
+            Assert.Equal("Urgency", Model<IEnumerable<LabelEntity>>(Settings().Labels()).Single().LabelCategory);
+        }
+
+        [Fact]
+        public void TermAndCounterpartyFieldSavesThatStoreNothingAreNotAnsweredAsSaved()
+        {
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveTermField(Form("TermTitle", "Rent"))));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveTermSheet(Form("TermSheet", "Lease"))));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveTermSheetDetailsField(Form("TermTitle", "Rent"))));
+            Assert.Equal("Account ID Not Available", Data(Settings(false).SaveCounterpartyField(Form("FieldDisplayName", "Tax-ID"))));
+            Assert.Equal("Internal Server Error.", Data(Settings().SaveCounterpartyField(Form("RowKey", "", "FieldType", "Single Line Text"))));
+            Assert.Equal("Internal Server Error.", Data(Settings().SaveCounterpartyFieldOrder(Form("Metadata", ""))));
+        }
     }
 }

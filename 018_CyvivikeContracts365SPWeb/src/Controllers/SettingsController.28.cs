@@ -174,6 +174,10 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         UserActivityManager.CreateUserActivity(Convert.ToString(Session["AccountID"]), ua);
                     }
                 }
+                else
+                {
+                    return Json("Account ID Not Available");
+                }
 
             }
             catch (Exception ex)
@@ -182,6 +186,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 var strValues = String.Join(",", collection);
                 eContracts365ErrorLog objError = new eContracts365ErrorLog();
                 objError.LogError(ex, "SettingsController : SaveCounterpartyField", Session["AccountID"].ToString(), LogPriority.Medium.ToString(), ModuleType.Settings.ToString(), LogType.Exception.ToString(), strValues);
+
+                return Json("Internal Server Error.");
             }
             return Json(counterpartyFields);
         }
@@ -313,6 +319,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     var strValues = String.Join(",", collection);
                     eContracts365ErrorLog objError = new eContracts365ErrorLog();
                     objError.LogError(ex, "SettingsController : SaveCounterpartyFieldOrder", Session["AccountID"].ToString(), LogPriority.Medium.ToString(), ModuleType.Settings.ToString(), LogType.Exception.ToString(), strValues);
+
+                    return Json("Internal Server Error.");
                 }
                 return Json("Field Order Saved");
             }
