@@ -6,7 +6,7 @@
 set -e
 cd "$(dirname "$0")/.."
 ROOT=$(pwd)
-SITE="$ROOT/018_CyvivikeContracts365SPWeb/src"
+SITE="$ROOT/Cyvivik.eContracts365.SPWeb"
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-9000}
 mkdir -p run/nginx

@@ -36,9 +36,9 @@ namespace Cyvivik.eContracts365.Tests
         internal static string Site()
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "018_CyvivikeContracts365SPWeb")))
+            while (!Directory.Exists(Path.Combine(folder.FullName, "Cyvivik.eContracts365.SPWeb")))
                 folder = folder.Parent;
-            return Path.Combine(folder.FullName, "018_CyvivikeContracts365SPWeb", "src");
+            return Path.Combine(folder.FullName, "Cyvivik.eContracts365.SPWeb");
         }
 
         [Fact]
