@@ -447,16 +447,16 @@ new UserActivityManager().CreateUserActivity(Convert.ToString(Session["AccountID
 
                     // Only the Primary group's fields are loaded, whatever fieldGroup is.
                     // fieldGroup is used only for the group details and the view.
-                    IEnumerable<ContractFieldsEntity> data2 = _LookupValuesManager.GetContractFieldsPrimaryGroup(Convert.ToString(Session["AccountID"]));
+                    IEnumerable<ContractFieldsEntity> primaryGroupFields = _LookupValuesManager.GetContractFieldsPrimaryGroup(Convert.ToString(Session["AccountID"]));
 
-                    List<ContractFieldsEntity> data3 = new List<ContractFieldsEntity>();
+                    List<ContractFieldsEntity> fields = new List<ContractFieldsEntity>();
 
-                    foreach (var item in data2)
+                    foreach (var item in primaryGroupFields)
                     {
                         do { item.FieldDisplayName = item.FieldDisplayName.Replace("&amp;", "&"); } while (item.FieldDisplayName.IndexOf("&amp;") > -1);
                         do { item.FieldName = item.FieldName.Replace("&amp;", "&"); } while (item.FieldName.IndexOf("&amp;") > -1);
 
-                        data3.Add(item);
+                        fields.Add(item);
 
                     }
 
@@ -467,8 +467,8 @@ new UserActivityManager().CreateUserActivity(Convert.ToString(Session["AccountID
 
 
 
-                    // data3 is never null here, so the group lookup always runs.
-                    if (data3 != null)
+                    // fields is never null here, so the group lookup always runs.
+                    if (fields != null)
                     {
                         var GroupList = _LookupValuesManager.GetContractFieldGroupDetailsByGroup(Convert.ToString(Session["AccountID"]), fieldGroup);
 
@@ -493,7 +493,7 @@ new UserActivityManager().CreateUserActivity(Convert.ToString(Session["AccountID
 
 
 
-                    return PartialView("ContractFieldsByGroup_Partial", data3);
+                    return PartialView("ContractFieldsByGroup_Partial", fields);
                 }
                 catch (Exception ex)
                 {

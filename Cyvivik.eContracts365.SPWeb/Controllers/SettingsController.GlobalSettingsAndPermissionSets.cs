@@ -554,13 +554,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 var newData = Convert.ToString(collection["PermissionSet"]);
 
-                                var otData = user.PermissionSet.Split(';').Select(p => p.Trim());
+                                var oldPermissionSets = user.PermissionSet.Split(';').Select(p => p.Trim());
 
-                                var empArray = newData.Split(';').Select(p => p.Trim()).ToArray();
+                                var newPermissionSets = newData.Split(';').Select(p => p.Trim()).ToArray();
 
-                                foreach (var localValue in otData)
+                                foreach (var localValue in oldPermissionSets)
                                 {
-                                    if (!empArray.Contains(localValue))
+                                    if (!newPermissionSets.Contains(localValue))
                                     {
                                         newData = newData + "; " + localValue;
                                     }

@@ -415,7 +415,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
             // Holds the label title for the confirmation text, with only '<' turned into "&lt;";
             // the activity log below uses the raw title.
-            string labelap = "";
+            string labelTitle = "";
             if (Session["AccountID"] != null)
             {
                 try
@@ -425,11 +425,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                     if (label != null && label.LabelTitle.Contains('<'))
                     {
-                        labelap = label.LabelTitle.Replace("<", "&lt;");
+                        labelTitle = label.LabelTitle.Replace("<", "&lt;");
                     }
                     else if (label != null)
                     {
-                        labelap = label.LabelTitle;
+                        labelTitle = label.LabelTitle;
                     }
                     if (label != null)
                     {
@@ -471,14 +471,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                 {
                                     return Json(new
                                     {
-                                        error = "Are you sure you want to delete '" + labelap + "'?"
+                                        error = "Are you sure you want to delete '" + labelTitle + "'?"
                                     });
                                 }
                                 else
                                 {
                                     return Json(new
                                     {
-                                        error = "Label you are trying to delete is tagged to Contract Record(s). Are you sure you want to delete '" + labelap + "'?"
+                                        error = "Label you are trying to delete is tagged to Contract Record(s). Are you sure you want to delete '" + labelTitle + "'?"
                                     });
                                 }
                             }
@@ -486,7 +486,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 return Json(new
                                 {
-                                    error = "Are you sure you want to delete '" + labelap + "'?"
+                                    error = "Are you sure you want to delete '" + labelTitle + "'?"
                                 });
                             }
                         }

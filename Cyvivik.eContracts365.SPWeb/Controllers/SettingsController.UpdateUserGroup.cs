@@ -70,8 +70,8 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                     bool isGCOCustomusertype = false;
 
                                     objusertype = "None";
-                                    string eitityOduserEmail = entitysTmp.Where(u => u.UserName.Trim() == groupuser.Trim()).FirstOrDefault().O365EmailID;
-                                    UsersEntity userTmp = entity.Where(u => u.O365EmailID == eitityOduserEmail).FirstOrDefault();
+                                    string userEmail = entitysTmp.Where(u => u.UserName.Trim() == groupuser.Trim()).FirstOrDefault().O365EmailID;
+                                    UsersEntity userTmp = entity.Where(u => u.O365EmailID == userEmail).FirstOrDefault();
 
                                     if (userTmp != null && userTmp.IsPermissionCustomised != "Yes" && userTmp.IsEnabled != "No")
                                     {
@@ -515,20 +515,20 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
 
                                             QueueStorageHandler bqsh0 = new QueueStorageHandler("relationaldata");
-                                            string tp0 = "";
-                                            tp0 = tp0 + "<Message>";
-                                            tp0 = tp0 + "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
-                                            tp0 = tp0 + "<UserName>" + System.Security.SecurityElement.Escape(userTmp.UserName) + "</UserName>";
-                                            tp0 = tp0 + "<PrevBAOwner>" + System.Security.SecurityElement.Escape(userTmp.OwnerOfBusinessAreas) + "</PrevBAOwner>";
-                                            tp0 = tp0 + "<CurBAOwner>" + System.Security.SecurityElement.Escape(towner) + "</CurBAOwner>";
-                                            tp0 = tp0 + "<PrevBAFull>" + System.Security.SecurityElement.Escape(userTmp.BusinessArea) + "</PrevBAFull>";
-                                            tp0 = tp0 + "<CurBAFull>" + System.Security.SecurityElement.Escape(tbusinessArea) + "</CurBAFull>";
-                                            tp0 = tp0 + "<PrevBACont>" + System.Security.SecurityElement.Escape(userTmp.BusinessAreaContribute) + "</PrevBACont>";
-                                            tp0 = tp0 + "<CurBACont>" + System.Security.SecurityElement.Escape(tbusinessAreaContribute) + "</CurBACont>";
-                                            tp0 = tp0 + "<PrevBARead>" + System.Security.SecurityElement.Escape(userTmp.BusinessAreaRead) + "</PrevBARead>";
-                                            tp0 = tp0 + "<CurBARead>" + System.Security.SecurityElement.Escape(tbusinessAreaRead) + "</CurBARead>";
-                                            tp0 = tp0 + "<RelationalData>UserAreaAccessUpdated</RelationalData>";
-                                            tp0 = tp0 + "</Message>";
+                                            string areaAccessMessage = "";
+                                            areaAccessMessage = areaAccessMessage + "<Message>";
+                                            areaAccessMessage = areaAccessMessage + "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
+                                            areaAccessMessage = areaAccessMessage + "<UserName>" + System.Security.SecurityElement.Escape(userTmp.UserName) + "</UserName>";
+                                            areaAccessMessage = areaAccessMessage + "<PrevBAOwner>" + System.Security.SecurityElement.Escape(userTmp.OwnerOfBusinessAreas) + "</PrevBAOwner>";
+                                            areaAccessMessage = areaAccessMessage + "<CurBAOwner>" + System.Security.SecurityElement.Escape(towner) + "</CurBAOwner>";
+                                            areaAccessMessage = areaAccessMessage + "<PrevBAFull>" + System.Security.SecurityElement.Escape(userTmp.BusinessArea) + "</PrevBAFull>";
+                                            areaAccessMessage = areaAccessMessage + "<CurBAFull>" + System.Security.SecurityElement.Escape(tbusinessArea) + "</CurBAFull>";
+                                            areaAccessMessage = areaAccessMessage + "<PrevBACont>" + System.Security.SecurityElement.Escape(userTmp.BusinessAreaContribute) + "</PrevBACont>";
+                                            areaAccessMessage = areaAccessMessage + "<CurBACont>" + System.Security.SecurityElement.Escape(tbusinessAreaContribute) + "</CurBACont>";
+                                            areaAccessMessage = areaAccessMessage + "<PrevBARead>" + System.Security.SecurityElement.Escape(userTmp.BusinessAreaRead) + "</PrevBARead>";
+                                            areaAccessMessage = areaAccessMessage + "<CurBARead>" + System.Security.SecurityElement.Escape(tbusinessAreaRead) + "</CurBARead>";
+                                            areaAccessMessage = areaAccessMessage + "<RelationalData>UserAreaAccessUpdated</RelationalData>";
+                                            areaAccessMessage = areaAccessMessage + "</Message>";
 
                                             userTmp.OwnerOfBusinessAreas = towner;
                                             userTmp.BusinessArea = tbusinessArea;
@@ -551,20 +551,20 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                             usersAssignedtoGroup = usersAssignedtoGroup + System.Security.SecurityElement.Escape(userTmp.UserName + "~" + userTmp.UserType) + ";";
 
                                             QueueStorageHandler usrqsh0 = new QueueStorageHandler("relationaldata");
-                                            string up1 = "";
-                                            up1 += "<Message>";
-                                            up1 = up1 + "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
-                                            up1 = up1 + "<UserName>" + System.Security.SecurityElement.Escape(userTmp.UserName) + "</UserName>";
-                                            up1 = up1 + "<EmailID>" + userTmp.O365EmailID + "</EmailID>";
-                                            up1 = up1 + "<IsEnabled>" + userTmp.IsEnabled + "</IsEnabled>";
-                                            up1 = up1 + "<UserID>" + userTmp.RowKey + "</UserID>";
-                                            up1 = up1 + "<GlobalContractOwner>" + objusertype + "</GlobalContractOwner>";
-                                            up1 += "<RelationalData>UpdateCoreUser</RelationalData>";
-                                            up1 += "</Message>";
+                                            string coreUserMessage = "";
+                                            coreUserMessage += "<Message>";
+                                            coreUserMessage = coreUserMessage + "<TenantID>" + Convert.ToString(Session["AccountID"]) + "</TenantID>";
+                                            coreUserMessage = coreUserMessage + "<UserName>" + System.Security.SecurityElement.Escape(userTmp.UserName) + "</UserName>";
+                                            coreUserMessage = coreUserMessage + "<EmailID>" + userTmp.O365EmailID + "</EmailID>";
+                                            coreUserMessage = coreUserMessage + "<IsEnabled>" + userTmp.IsEnabled + "</IsEnabled>";
+                                            coreUserMessage = coreUserMessage + "<UserID>" + userTmp.RowKey + "</UserID>";
+                                            coreUserMessage = coreUserMessage + "<GlobalContractOwner>" + objusertype + "</GlobalContractOwner>";
+                                            coreUserMessage += "<RelationalData>UpdateCoreUser</RelationalData>";
+                                            coreUserMessage += "</Message>";
 
                                             am.UpdateUser(Convert.ToString(Session["AccountID"]), userTmp.RowKey, userTmp);
-                                            usrqsh0.InsertMessage(up1);
-                                            bqsh0.InsertMessage(tp0);
+                                            usrqsh0.InsertMessage(coreUserMessage);
+                                            bqsh0.InsertMessage(areaAccessMessage);
 
                                             //log the activity for update user
                                             UserActivityEntity useractivity2 = new UserActivityEntity();
