@@ -263,7 +263,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (eLog == null)
                         eLog = new eContracts365ErrorLog();
 
-                    eLog.LogError(ex, "SettingsController : SaveContractType", (Session["AccountID"].ToString()), LogPriority.Level1001.ToString(), ModuleType.Level107.ToString(), LogType.Level201.ToString(), ErrorParameters);
+                    eLog.LogError(ex, "SettingsController : SaveContractType", (Session["AccountID"].ToString()), LogPriority.Critical.ToString(), ModuleType.ContractType.ToString(), LogType.Application.ToString(), ErrorParameters);
                     return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
@@ -311,7 +311,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (eLog == null)
                         eLog = new eContracts365ErrorLog();
 
-                    eLog.LogError(ex, "SettingsController : DeleteContractType", (Session["AccountID"].ToString()), LogPriority.Level1001.ToString(), ModuleType.Level107.ToString(), LogType.Level201.ToString());
+                    eLog.LogError(ex, "SettingsController : DeleteContractType", (Session["AccountID"].ToString()), LogPriority.Critical.ToString(), ModuleType.ContractType.ToString(), LogType.Application.ToString());
                     return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
                 return Json(strResult);
@@ -369,7 +369,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             catch (Exception ex)
             {
                 eContracts365ErrorLog eLog = new eContracts365ErrorLog();
-                eLog.LogError(ex, "SettingsController : ContractTypesMetadata", (strAccountID), LogPriority.Level1002.ToString(), ModuleType.Level107.ToString(), LogType.Level201.ToString());
+                eLog.LogError(ex, "SettingsController : ContractTypesMetadata", (strAccountID), LogPriority.Error.ToString(), ModuleType.ContractType.ToString(), LogType.Application.ToString());
             }
             return ContractFieldsMetadata(strAccountID, strTypeID);
         }
@@ -462,7 +462,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 }
                 catch (Exception ex)
                 {
-                    eLog.LogError(ex, "SettingsController : ContractFieldsMetadata", Convert.ToString(Session["AccountID"]), LogPriority.Level1002.ToString(), ModuleType.Level107.ToString(), LogType.Level201.ToString(), contractTypeID);
+                    eLog.LogError(ex, "SettingsController : ContractFieldsMetadata", Convert.ToString(Session["AccountID"]), LogPriority.Error.ToString(), ModuleType.ContractType.ToString(), LogType.Application.ToString(), contractTypeID);
                     return RedirectToAction("Index", "Error/Index", new { code = "Error code: 1001, this is an error!" });
                 }
             }
