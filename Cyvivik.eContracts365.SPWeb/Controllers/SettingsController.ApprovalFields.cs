@@ -234,7 +234,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     TableStorageHandler stgmgr = new TableStorageHandler();
                     // The text is saved as UTF-8 bytes in MetadataInBytes. Null metadata becomes
                     // an empty byte array.
-                    sheet.MetadataInBytes = Encoding.UTF8.GetBytes(sheet.Metadata == null ? "" : sheet.Metadata.ToString());
+                    sheet.MetadataInBytes = Encoding.UTF8.GetBytes(sheet.Metadata == null ? "" : sheet.Metadata);
                     // The string copy is blanked before the merge, so only the byte form carries
                     // the content.
                     sheet.Metadata = "";

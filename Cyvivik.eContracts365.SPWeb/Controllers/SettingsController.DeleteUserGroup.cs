@@ -62,7 +62,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                                 {
 
                                                     string bownss = string.Empty, bfulls = string.Empty, bcntrbs = string.Empty, breads = string.Empty;
-                                                    var groups = oUser2.GroupNames.ToString().Split(';').Select(x => x.Trim()).ToArray();
+                                                    var groups = oUser2.GroupNames.Split(';').Select(x => x.Trim()).ToArray();
                                                     string userType = "";
                                                     foreach (string oUserGroupName in groups)
                                                     {

@@ -126,7 +126,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         log.LogError(ex, "SettingsController : SaveLicenceType",
                             Convert.ToString(Session["AccountID"]),
                             LogPriority.Critical.ToString(), ModuleType.SQLDatabase.ToString(),
-                            LogType.Exception.ToString().ToString(),
+                            LogType.Exception.ToString(),
                             new string[0]);
                         return Json("Internal Server Error.");
                     }
@@ -178,7 +178,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             "SettingsController : DeleteLicenceType",
                             Convert.ToString(Session["AccountID"]),
                             LogPriority.Critical.ToString(), ModuleType.SQLDatabase.ToString(),
-                            LogType.Exception.ToString().ToString(),
+                            LogType.Exception.ToString(),
                             new[] { licenceType });
                         return Json("Internal Server Error.");
                     }
@@ -288,7 +288,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             eContracts365ErrorLog log = new eContracts365ErrorLog();
                             log.LogError(ex, "SettingsController : GetCurrentUser", Session["AccountID"].ToString(),
                                 LogPriority.Critical.ToString(), ModuleType.SQLDatabase.ToString(),
-                                LogType.Exception.ToString().ToString(), new string[0]);
+                                LogType.Exception.ToString(), new string[0]);
                         }
 
                         accessToken = TokenHelper.GetAccessToken(contextToken, hostUrl.Authority).AccessToken;
@@ -329,7 +329,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog log = new eContracts365ErrorLog();
                     log.LogError(ex, "SettingsController : GetCurrentUser", Session["AccountID"].ToString(),
                         LogPriority.Critical.ToString(), ModuleType.SQLDatabase.ToString(),
-                        LogType.Exception.ToString().ToString(), new string[0]);
+                        LogType.Exception.ToString(), new string[0]);
                 }
             }
         }
@@ -419,7 +419,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     }
                     log.LogError(ex, "SettingsController : GetRequestByeRequestType", Session["AccountID"].ToString(),
                         LogPriority.Critical.ToString(), ModuleType.Request.ToString(),
-                        LogType.Exception.ToString().ToString(), new[] { requestTypeID });
+                        LogType.Exception.ToString(), new[] { requestTypeID });
                     return Json(ex.Message, JsonRequestBehavior.DenyGet);
                 }
                 return Json(responseMessage, JsonRequestBehavior.AllowGet);
@@ -448,7 +448,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog log = new eContracts365ErrorLog();
                     log.LogError(ex, "SettingsController : GetMilestonetypes", Session["AccountID"].ToString(),
                         LogPriority.Critical.ToString(), ModuleType.Milestone.ToString(),
-                        LogType.Exception.ToString().ToString(), new string[0]);
+                        LogType.Exception.ToString(), new string[0]);
                     return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
             }
@@ -474,7 +474,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog log = new eContracts365ErrorLog();
                     log.LogError(ex, "SettingsController : CounterpartyTypes", Session["AccountID"].ToString(),
                         LogPriority.Critical.ToString(), ModuleType.Counterparty.ToString(),
-                        LogType.Exception.ToString().ToString(), new string[0]);
+                        LogType.Exception.ToString(), new string[0]);
                 }
             }
             return View();
@@ -572,7 +572,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog log = new eContracts365ErrorLog();
                     log.LogError(ex, "SettingsController : SearchStandardLookupValues", Session["AccountID"].ToString(),
                         LogPriority.Critical.ToString(), ModuleType.Settings.ToString(),
-                        LogType.Exception.ToString().ToString(), new string[0]);
+                        LogType.Exception.ToString(), new string[0]);
 
                     return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }
@@ -601,7 +601,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     eContracts365ErrorLog log = new eContracts365ErrorLog();
                     log.LogError(ex, "SettingsController : SearchForRecycleBin", Session["AccountID"].ToString(),
                         LogPriority.Critical.ToString(), ModuleType.Settings.ToString(),
-                        LogType.Exception.ToString().ToString(), new string[0]);
+                        LogType.Exception.ToString(), new string[0]);
 
                     return Json(ex.Message, JsonRequestBehavior.AllowGet);
                 }

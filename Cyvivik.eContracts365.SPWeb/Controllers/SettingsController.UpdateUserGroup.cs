@@ -82,7 +82,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                         string ownerOfBusinessArea = string.Empty;
                                         string businessAreaRead = string.Empty;
                                         string _updatedUserTypeList = "";
-                                        foreach (string oUserGroupName in userTmp.GroupNames.ToString().Split(';').Select(x => x.Trim()).ToArray())
+                                        foreach (string oUserGroupName in userTmp.GroupNames.Split(';').Select(x => x.Trim()).ToArray())
                                         {
                                             if (!string.IsNullOrEmpty(oUserGroupName) && oUserGroupName != Group.UserName)
                                             {
