@@ -871,11 +871,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                 var AddIncrementalIndex = 1;
 
-                contractEntity = contractEntity.Select(xki =>
+                contractEntity = contractEntity.Select(field =>
                 {
-                    xki.CustomTitle = "APM" + AddIncrementalIndex;
+                    field.CustomTitle = "APM" + AddIncrementalIndex;
                 AddIncrementalIndex = AddIncrementalIndex + 1;
-                    return xki;
+                    return field;
                 });
 
                 var CheckExistOrUpdate = objContractTypeManager.GetMappingValues(removeEmptyChild);
