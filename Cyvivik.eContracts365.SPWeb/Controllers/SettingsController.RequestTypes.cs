@@ -39,7 +39,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 ds.ReadXml(XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
                 // The first table of the DataSet holds one row per request field, in the order the
                 // user arranged them on screen.
-                DataTable objMetadataXML = ds.Tables[Convert.ToInt32("0")];
+                DataTable objMetadataXML = ds.Tables[0];
                 // Posted metadata may lack a DefaultURL element; adding the column keeps
                 // row["DefaultURL"] below from throwing and makes it read as an empty string.
                 if (!objMetadataXML.Columns.Contains("DefaultURL"))
@@ -143,11 +143,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     {
                         // currentorder now names the neighbour's slot. For example, group at 3
                         // moving UP looks for the group at 2.
-                        currentorder = currentorder - Convert.ToInt32("1");
+                        currentorder = currentorder - 1;
                     }
                     else
                     {
-                        currentorder = currentorder + Convert.ToInt32("1");
+                        currentorder = currentorder + 1;
                     }
 
                     RequestFieldGroupsEntity objRFGEntity0 = null;
@@ -171,11 +171,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         // old slot. In the example, the neighbour at 2 becomes 3.
                         if (type == "UP")
                         {
-                            currentorder = currentorder + Convert.ToInt32("1");
+                            currentorder = currentorder + 1;
                         }
                         else
                         {
-                            currentorder = currentorder - Convert.ToInt32("1");
+                            currentorder = currentorder - 1;
                         }
 
                         objRFGEntity1.Order = currentorder.ToString();

@@ -564,7 +564,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         [AntiForgeryToken]
         public ActionResult UpdateTemplate(FormCollection collection)
         {
-            string AccountID = Convert.ToString(Convert.ToString(Session["AccountID"]));
+            string AccountID = Convert.ToString(Session["AccountID"]);
             try
             {
                 LookupValuesManager lvm = new LookupValuesManager();
