@@ -120,8 +120,8 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 StringWriter writer = new StringWriter();
                 XmlSerializer serializer = new XmlSerializer(workflowEntity.GetType());
                 serializer.Serialize(writer, workflowEntity);
-                string xmlncapEntity = writer.ToString();
-                objErrorLog.LogError(ex, "WorkflowManager : GenerateNotificationDescriptionWorkflow", "", Cyvivik.eContracts365.ErrorLogManager.LogPriority.Medium.ToString(), Cyvivik.eContracts365.ErrorLogManager.ModuleType.UtilityManager.ToString(), Cyvivik.eContracts365.ErrorLogManager.LogType.ErrorLog.ToString(), new string[] { xmlncapEntity, alertText, blIsTitle.ToString() });
+                string serializedWorkflow = writer.ToString();
+                objErrorLog.LogError(ex, "WorkflowManager : GenerateNotificationDescriptionWorkflow", "", Cyvivik.eContracts365.ErrorLogManager.LogPriority.Medium.ToString(), Cyvivik.eContracts365.ErrorLogManager.ModuleType.UtilityManager.ToString(), Cyvivik.eContracts365.ErrorLogManager.LogType.ErrorLog.ToString(), new string[] { serializedWorkflow, alertText, blIsTitle.ToString() });
             }
             return alertText;
         }

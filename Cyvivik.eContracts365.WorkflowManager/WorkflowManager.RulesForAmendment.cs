@@ -342,40 +342,40 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                          {
 
                                              DateTime contractValue;
-                                             DateTime expectedValue1;
+                                             DateTime expectedDate;
 
-                                             bool istrue = DateTime.TryParse(Convert.ToString(contractvalue), out contractValue);
-                                             bool istrue1 = DateTime.TryParse(Convert.ToString(expectedValue), out expectedValue1);
+                                             bool isContractValueDate = DateTime.TryParse(Convert.ToString(contractvalue), out contractValue);
+                                             bool isExpectedValueDate = DateTime.TryParse(Convert.ToString(expectedValue), out expectedDate);
                                              // Both sides must parse as dates. Only the date part
                                              // is compared, so 2020-05-01 17:00 equals 2020-05-01
                                              // 09:00.
-                                             if (istrue && istrue1)
+                                             if (isContractValueDate && isExpectedValueDate)
                                              {
 
-                                                 if (condition == "Equal To" && contractValue.Date == expectedValue1.Date)
+                                                 if (condition == "Equal To" && contractValue.Date == expectedDate.Date)
                                                  {
                                                      breakin = true;
                                                      if (breakOut) break;
                                                  }
-                                                 else if (condition == "Greater Than" && contractValue.Date > expectedValue1.Date)
-                                                 {
-                                                     breakin = true;
-                                                     if (breakOut) break;
-                                                 }
-
-                                                 else if (condition == "Greater Than or Equal To" && contractValue.Date >= expectedValue1.Date)
+                                                 else if (condition == "Greater Than" && contractValue.Date > expectedDate.Date)
                                                  {
                                                      breakin = true;
                                                      if (breakOut) break;
                                                  }
 
-                                                 else if (condition == "Less Than" && contractValue.Date < expectedValue1.Date)
+                                                 else if (condition == "Greater Than or Equal To" && contractValue.Date >= expectedDate.Date)
                                                  {
                                                      breakin = true;
                                                      if (breakOut) break;
                                                  }
 
-                                                 else if (condition == "Less Than or Equal To" && contractValue.Date <= expectedValue1.Date)
+                                                 else if (condition == "Less Than" && contractValue.Date < expectedDate.Date)
+                                                 {
+                                                     breakin = true;
+                                                     if (breakOut) break;
+                                                 }
+
+                                                 else if (condition == "Less Than or Equal To" && contractValue.Date <= expectedDate.Date)
                                                  {
                                                      breakin = true;
                                                      if (breakOut) break;

@@ -306,10 +306,10 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                             else if (FieldType == "Date")
                                             {
                                                 DateTime dtmRuleValue;
-                                                bool istestA = DateTime.TryParse(Convert.ToString(objORuleValue), out dtmRuleValue);
+                                                bool isFieldValueDate = DateTime.TryParse(Convert.ToString(objORuleValue), out dtmRuleValue);
                                                 DateTime dtmValueOfRule;
-                                                bool istest = DateTime.TryParse(Convert.ToString(valueOfRule), out dtmValueOfRule);
-                                                if (istestA && istest)
+                                                bool isRuleValueDate = DateTime.TryParse(Convert.ToString(valueOfRule), out dtmValueOfRule);
+                                                if (isFieldValueDate && isRuleValueDate)
                                                 {
                                                     // Only the calendar dates are compared, so times of
                                                     // day are ignored. For example, 5 Mar 09:00 is equal

@@ -260,12 +260,12 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         objContract = GetContractDetails(tenantID, objWorkflow.ObjectID);
                         if (objContract != null)
                         {
-                            IEnumerable<WorkflowTaskEntity> tasks1 = GetWorkflowTasks(objWorkflow.PartitionKey, objWorkflow.RowKey, "", "");
+                            IEnumerable<WorkflowTaskEntity> rejectedTasks = GetWorkflowTasks(objWorkflow.PartitionKey, objWorkflow.RowKey, "", "");
                             // This reads every task again after the in-progress ones were stopped,
                             // so those tasks now count as "Stopped" and fall in RejectedStatus. A
                             // stop with any open task therefore reaches the else branch.
-                            tasks1 = tasks1.Where(x => RejectedStatus.Contains(x.Status));
-                            if (tasks1.Count() == 0)
+                            rejectedTasks = rejectedTasks.Where(x => RejectedStatus.Contains(x.Status));
+                            if (rejectedTasks.Count() == 0)
                             {
                                 objContract.ApprovalWorkflow = "Completed";
                             }
@@ -293,7 +293,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                 objContract.PreviousStatus = "Approved";
                                 if (objContract.Status == "Awaiting Approval")
                                 {
-                                    if (tasks1.Count() == 0)
+                                    if (rejectedTasks.Count() == 0)
                                     {
                                         // The alert holds HTML that is shown on the contract page.
                                         // Its Undo link passes the status from before the change,

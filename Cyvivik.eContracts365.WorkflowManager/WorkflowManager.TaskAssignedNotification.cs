@@ -422,9 +422,9 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     // They are filled only where the alert template contains {Approve} or
                     // {Reject}.
                     string TaskUrl = strSiteURL + "/General/EmailTask?Account=" + Account + "&Type=Workflow&TaskID=" + task.RowKey + "&Status=Approved"; //Contract Approval Workflow
-                    string TaskUrl1 = strSiteURL + "/General/EmailTask?Account=" + Account + "&Type=Workflow&TaskID=" + task.RowKey + "&Status=Rejected"; //Contract Approval Workflow
+                    string RejectTaskUrl = strSiteURL + "/General/EmailTask?Account=" + Account + "&Type=Workflow&TaskID=" + task.RowKey + "&Status=Rejected"; //Contract Approval Workflow
                     Description = Description.Replace("{Approve}", TaskUrl);
-                    Description = Description.Replace("{Reject}", TaskUrl1);
+                    Description = Description.Replace("{Reject}", RejectTaskUrl);
                 }
                 else if (Object == "Documents")
                 {
@@ -657,9 +657,9 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     Source_desp = Source_desp.Replace("{Item URL}", strSiteURL + "/Contracts/ContractDetails?ContractID=" + objContract.RowKey + "&SPHostUrl=" + strHostURL);
                     objNotification.ContractID = objAmendment.ContractID;
                     string TaskUrl = strSiteURL + "/General/EmailTask?Account=" + Account + "&Type=Workflow&TaskID=" + task.RowKey + "&Status=Approved"; //Contract Approval Workflow
-                    string TaskUrl1 = strSiteURL + "/General/EmailTask?Account=" + Account + "&Type=Workflow&TaskID=" + task.RowKey + "&Status=Rejected"; //Contract Approval Workflow
+                    string RejectTaskUrl = strSiteURL + "/General/EmailTask?Account=" + Account + "&Type=Workflow&TaskID=" + task.RowKey + "&Status=Rejected"; //Contract Approval Workflow
                     Description = Description.Replace("{Approve}", TaskUrl);
-                    Description = Description.Replace("{Reject}", TaskUrl1);
+                    Description = Description.Replace("{Reject}", RejectTaskUrl);
 
                 }
 

@@ -217,9 +217,9 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 receiversArray = receiversArray.Where(n => !String.IsNullOrEmpty(n.Trim())).Select(n => n.Trim()).Distinct().ToArray();
                 sendTo = String.Join("; ", receiversArray);
 
-                Hashtable htuageData = new Hashtable();
-                htuageData = GetUserFromGroupAndUser(workflowEntity.PartitionKey, sendTo);
-                foreach (DictionaryEntry item in htuageData)
+                Hashtable userEmails = new Hashtable();
+                userEmails = GetUserFromGroupAndUser(workflowEntity.PartitionKey, sendTo);
+                foreach (DictionaryEntry item in userEmails)
                 {
                     notificationEntity.NotificationDescription = notificationDescription.Replace("{Send To}", item.Key.ToString());
                     notificationEntity.UserID = item.Key.ToString();
@@ -502,9 +502,9 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 receiversArray = receiversArray.Where(n => !String.IsNullOrEmpty(n.Trim())).Select(n => n.Trim()).Distinct().ToArray();
                 sendTo = String.Join("; ", receiversArray);
 
-                Hashtable htuageData = new Hashtable();
-                htuageData = GetUserFromGroupAndUser(workflowEntity.PartitionKey, sendTo);
-                foreach (DictionaryEntry item in htuageData)
+                Hashtable userEmails = new Hashtable();
+                userEmails = GetUserFromGroupAndUser(workflowEntity.PartitionKey, sendTo);
+                foreach (DictionaryEntry item in userEmails)
                 {
                     notificationEntity.NotificationDescription = NotificationDescription.Replace("{Send To}", item.Key.ToString());
                     notificationEntity.UserID = item.Key.ToString();
