@@ -325,10 +325,10 @@ namespace Cyvivik.eContracts365.RequestManager
 
                 string sk1 = TableQuery.GenerateFilterCondition("CompanyProfile", QueryComparisons.GreaterThanOrEqual, companyprofile);
                 string sk2 = TableQuery.GenerateFilterCondition("CompanyProfile", QueryComparisons.LessThanOrEqual, companyprofile);
-                string str1 = TableQuery.CombineFilters(sk1, TableOperators.And, sk2);
+                string companyProfileFilter = TableQuery.CombineFilters(sk1, TableOperators.And, sk2);
                 string str = TableQuery.CombineFilters(
                     TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID),
-                        TableOperators.And, str1);
+                        TableOperators.And, companyProfileFilter);
 
                 //creates table query based on account Id and company profile
                 TableQuery<ContractsEntity> _tableQuery = new TableQuery<ContractsEntity>().Where(str);

@@ -202,10 +202,10 @@ namespace Cyvivik.eContracts365.RequestManager
                         TableQuery.GenerateFilterCondition("BusinessAreaPath", "eq",
                         businessAreaPath));
                 }
-                TableQuery<RequestEntity> query1 = new TableQuery<RequestEntity>().Where(filterCondition);
+                TableQuery<RequestEntity> query = new TableQuery<RequestEntity>().Where(filterCondition);
                 // Recycled and draft requests are filtered in memory after the full partition is
                 // read, newest first, so Take below returns the most recent matches.
-                requestEntity = table.ExecuteQuery(query1).ToList().OrderByDescending(a => a.Timestamp).Where(request => request.InRecycleBin != "Yes" && request.IsDraft != "Yes");
+                requestEntity = table.ExecuteQuery(query).ToList().OrderByDescending(a => a.Timestamp).Where(request => request.InRecycleBin != "Yes" && request.IsDraft != "Yes");
                 // Matching is a case-insensitive substring test on the user name, so a short name
                 // also matches longer names that contain it. A null AssignedTo, CreatedBy,
                 // Approvers or Reviewers is treated as empty.
@@ -264,8 +264,8 @@ namespace Cyvivik.eContracts365.RequestManager
                         TableQuery.GenerateFilterCondition("BusinessArea",
                         "eq", businessArea));
                 }
-                TableQuery<RequestEntity> query1 = new TableQuery<RequestEntity>().Where(filterCondition);
-                entity = table.ExecuteQuery(query1).ToList();
+                TableQuery<RequestEntity> query = new TableQuery<RequestEntity>().Where(filterCondition);
+                entity = table.ExecuteQuery(query).ToList();
                 if (!string.IsNullOrEmpty(userID))
                 {
                     var requestsByPermission = GetRequestsByPermission(accountID, userID, entity);

@@ -339,13 +339,13 @@ namespace Cyvivik.eContracts365.RequestManager
 
                 // The stored row is read before the merge so its identifying values can be carried
                 // over.
-                RequestFieldGroupsEntity requestFieldGroupsEntity1 = GetRequestFieldGroupDetails(accountID, entityID);
+                RequestFieldGroupsEntity existingFieldGroup = GetRequestFieldGroupDetails(accountID, entityID);
                 // Order and FieldGroup are copied from the stored row only when both are empty on
                 // the incoming entity. If just one is empty, nothing is copied.
                 if (string.IsNullOrEmpty(requestFieldGroupsEntity.Order)&&string.IsNullOrEmpty(requestFieldGroupsEntity.FieldGroup))
                 {
-                    requestFieldGroupsEntity.FieldGroup = requestFieldGroupsEntity1.FieldGroup;
-                    requestFieldGroupsEntity.Order = requestFieldGroupsEntity1.Order;
+                    requestFieldGroupsEntity.FieldGroup = existingFieldGroup.FieldGroup;
+                    requestFieldGroupsEntity.Order = existingFieldGroup.Order;
                 }
                 objTableStorage.Merge("RequestFieldGroups", requestFieldGroupsEntity, true);
             }

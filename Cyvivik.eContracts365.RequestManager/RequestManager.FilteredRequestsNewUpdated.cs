@@ -176,12 +176,12 @@ namespace Cyvivik.eContracts365.RequestManager
                                         // The day window is built as its own AND pair before being
                                         // OR'ed in, so both bounds stay grouped together in the
                                         // OData filter.
-                                        var query1 = TableQuery.GenerateFilterConditionForDate(key, QueryComparisons.LessThan, dt);
-                                        query1 = TableQuery.CombineFilters(query1, TableOperators.And,
+                                        var dayWindowFilter = TableQuery.GenerateFilterConditionForDate(key, QueryComparisons.LessThan, dt);
+                                        dayWindowFilter = TableQuery.CombineFilters(dayWindowFilter, TableOperators.And,
                                             TableQuery.GenerateFilterConditionForDate(key, QueryComparisons.GreaterThan, DateTime.Now));
 
                                         query = TableQuery.CombineFilters(query, TableOperators.Or,
-                                           query1);
+                                           dayWindowFilter);
                                     }
                                 }
                                 else

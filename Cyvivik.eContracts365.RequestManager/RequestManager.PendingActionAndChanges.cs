@@ -31,7 +31,7 @@ namespace Cyvivik.eContracts365.RequestManager
         {
             Dictionary<string, string> ReqPendingAction = new Dictionary<string, string>();
 
-            string[] aw = new string[0];
+            string[] missingTemplateMessages = new string[0];
             try
             {
                 // If the request is not found, RequestDetails.RequestType throws and the whole
@@ -61,52 +61,52 @@ namespace Cyvivik.eContracts365.RequestManager
                     {
                         // This array is filled but never returned; only the dictionary reaches the
                         // caller.
-                        Array.Resize(ref aw, aw.Length + 1);
-                        aw[aw.Length - 1] = "Missing Document Template(s): " + string.Join("; ", ReqDocArrStg);
+                        Array.Resize(ref missingTemplateMessages, missingTemplateMessages.Length + 1);
+                        missingTemplateMessages[missingTemplateMessages.Length - 1] = "Missing Document Template(s): " + string.Join("; ", ReqDocArrStg);
 
-                        string test = "";
+                        string justInfoTemplate = "";
                         if (!string.IsNullOrEmpty(rq.DocumentTemplate))
                         {
                             // Joins as a readable list: {"A","B","C"} becomes "A, B and C", {"A"}
                             // becomes "A".
-                            test = "Missing Document Template(s): " + string.Join(", ", ReqDocArrStg.Take(ReqDocArrStg.Length - 1)) + ((ReqDocArrStg.Length <= 1) ? "" : " and ") + ReqDocArrStg.LastOrDefault();
+                            justInfoTemplate = "Missing Document Template(s): " + string.Join(", ", ReqDocArrStg.Take(ReqDocArrStg.Length - 1)) + ((ReqDocArrStg.Length <= 1) ? "" : " and ") + ReqDocArrStg.LastOrDefault();
                         }
                         else
                         {
                             // Kept for a configured template list that is empty; empty entries
                             // are already dropped from the configured list above.
-                            test = "No item found.";
+                            justInfoTemplate = "No item found.";
                         }
 
                         if (ReqPendingAction.ContainsKey("JustInfoTemplate"))
                         {
-                            ReqPendingAction["JustInfoTemplate"] = test;
+                            ReqPendingAction["JustInfoTemplate"] = justInfoTemplate;
                         }
                         else
                         {
-                            ReqPendingAction.Add("JustInfoTemplate", test);
+                            ReqPendingAction.Add("JustInfoTemplate", justInfoTemplate);
                         }
 
                     }
                     if (requestDocTypeList.Length != 0)
                     {
-                        string test = "";
+                        string justInfoType = "";
                         if (!string.IsNullOrEmpty(rq.DocumentType))
                         {
-                            test = "Missing Document Type(s): " + string.Join(", ", requestDocTypeList.Take(requestDocTypeList.Length - 1)) + ((requestDocTypeList.Length <= 1) ? "" : " and ") + requestDocTypeList.LastOrDefault();
+                            justInfoType = "Missing Document Type(s): " + string.Join(", ", requestDocTypeList.Take(requestDocTypeList.Length - 1)) + ((requestDocTypeList.Length <= 1) ? "" : " and ") + requestDocTypeList.LastOrDefault();
                         }
                         else
                         {
-                            test = "No item found.";
+                            justInfoType = "No item found.";
                         }
 
                         if (ReqPendingAction.ContainsKey("JustInfoType"))
                         {
-                            ReqPendingAction["JustInfoType"] = test;
+                            ReqPendingAction["JustInfoType"] = justInfoType;
                         }
                         else
                         {
-                            ReqPendingAction.Add("JustInfoType", test);
+                            ReqPendingAction.Add("JustInfoType", justInfoType);
                         }
                     }
 
