@@ -65,7 +65,7 @@ namespace Cyvivik.eContracts365.RequestManager
                 // nothing matches or the query fails.
                 if (result.Count() > 0)
                 {
-                    entity = result.First() as RequestEntity;
+                    entity = result.First();
                 }
             }
             catch (Exception ex)
@@ -161,7 +161,7 @@ namespace Cyvivik.eContracts365.RequestManager
                         "and", TableQuery.GenerateFilterCondition("RowKey", "eq", requestID)));
                 var result = table.ExecuteQuery(query);
                 if (result.Count() > 0)
-                    entity = result.First() as IRequestEntity;
+                    entity = result.First();
             }
             catch (Exception ex)
             {

@@ -70,7 +70,7 @@ namespace Cyvivik.eContracts365.RequestManager
 
                     // The whole URL, query string included, is HTML-encoded so it can sit inside
                     // an href.
-                    alertText = alertText.Replace("{Request URL}", WebUtility.HtmlEncode(hostUrl + "/Pipeline/RequestDetails?RequestID=" + ((TableEntity)requests).RowKey + "&SPHostUrl=" + hostURL));
+                    alertText = alertText.Replace("{Request URL}", WebUtility.HtmlEncode(hostUrl + "/Pipeline/RequestDetails?RequestID=" + requests.RowKey + "&SPHostUrl=" + hostURL));
                 }
 
                 // Line breaks become <br /> last, after encoding, so the added tags are not
