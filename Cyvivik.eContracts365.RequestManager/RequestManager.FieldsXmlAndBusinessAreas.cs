@@ -160,7 +160,7 @@ namespace Cyvivik.eContracts365.RequestManager
 
                 CloudTable objCloudTable = objTableStorage.GetTableReference("BusinessAreas");
                 objCloudTable.CreateIfNotExists();
-                var tempargs = !string.IsNullOrEmpty(businessArea.DocumentTypes) ? businessArea.DocumentTypes : "";
+                var documentTypes = !string.IsNullOrEmpty(businessArea.DocumentTypes) ? businessArea.DocumentTypes : "";
                 var templates = !string.IsNullOrEmpty(businessArea.DocumentTemplates) ? businessArea.DocumentTemplates : "";
                 // The incoming document lists are held in locals and blanked on the shared entity,
                 // so the later RemoveRequestTypeFromContractArea call and the error log see this
@@ -173,14 +173,14 @@ namespace Cyvivik.eContracts365.RequestManager
                 foreach (var businessAreaName in orgName.Split(';'))
                 {
                     businessArea.BusinessAreaName = businessAreaName;
-                    BusinessAreasEntity businessAre = GetBusinessAreaByName(accountID, businessArea).FirstOrDefault();
+                    BusinessAreasEntity storedArea = GetBusinessAreaByName(accountID, businessArea).FirstOrDefault();
                     // GetBusinessAreaByName returns null when its query throws, and FirstOrDefault
                     // yields null when no area has this name. Either way the dereference here
                     // throws, the catch below logs it, and areas earlier in the list stay updated.
-                    if (string.IsNullOrEmpty(businessAre.RequestType))
+                    if (string.IsNullOrEmpty(storedArea.RequestType))
                     {
-                        businessAre.RequestType = businessArea.RequestType;
-                        objTableStorage.Merge("BusinessAreas", businessAre, true);
+                        storedArea.RequestType = businessArea.RequestType;
+                        objTableStorage.Merge("BusinessAreas", storedArea, true);
                     }
                     else
                     {
@@ -188,42 +188,42 @@ namespace Cyvivik.eContracts365.RequestManager
                         // saving the same request type twice leaves a single entry. Distinct
                         // compares case-sensitively and keeps the first occurrence, so existing
                         // order is preserved.
-                        businessAre.RequestType = businessAre.RequestType + ";" + businessArea.RequestType;
-                        var rt = businessAre.RequestType.Split(';').ToList();
-                        businessAre.RequestType = string.Join(";", rt.Distinct().ToArray());
+                        storedArea.RequestType = storedArea.RequestType + ";" + businessArea.RequestType;
+                        var rt = storedArea.RequestType.Split(';').ToList();
+                        storedArea.RequestType = string.Join(";", rt.Distinct().ToArray());
                     }
 
-                    if (!string.IsNullOrEmpty(tempargs))
+                    if (!string.IsNullOrEmpty(documentTypes))
                     {
-                        if (string.IsNullOrEmpty(businessAre.DocumentTypes))
+                        if (string.IsNullOrEmpty(storedArea.DocumentTypes))
                         {
-                            businessAre.DocumentTypes = tempargs;
+                            storedArea.DocumentTypes = documentTypes;
                         }
                         else
                         {
-                            businessAre.DocumentTypes = businessAre.DocumentTypes + ";" + tempargs;
-                            var rt = businessAre.DocumentTypes.Split(';').ToList();
-                            businessAre.DocumentTypes = string.Join(";", rt.Distinct().ToArray());
+                            storedArea.DocumentTypes = storedArea.DocumentTypes + ";" + documentTypes;
+                            var rt = storedArea.DocumentTypes.Split(';').ToList();
+                            storedArea.DocumentTypes = string.Join(";", rt.Distinct().ToArray());
                         }
                     }
 
                     if (!string.IsNullOrEmpty(templates))
                     {
-                        if (string.IsNullOrEmpty(businessAre.DocumentTemplates))
+                        if (string.IsNullOrEmpty(storedArea.DocumentTemplates))
                         {
-                            businessAre.DocumentTemplates = templates;
+                            storedArea.DocumentTemplates = templates;
                         }
                         else
                         {
-                            businessAre.DocumentTemplates = businessAre.DocumentTemplates + ";" + templates;
-                            var rt = businessAre.DocumentTemplates.Split(';').ToList();
-                            businessAre.DocumentTemplates = string.Join(";", rt.Distinct().ToArray());
+                            storedArea.DocumentTemplates = storedArea.DocumentTemplates + ";" + templates;
+                            var rt = storedArea.DocumentTemplates.Split(';').ToList();
+                            storedArea.DocumentTemplates = string.Join(";", rt.Distinct().ToArray());
                         }
                     }
                     // This merge writes the combined request type, document type and template
                     // lists for each area. In the empty-RequestType branch the record is merged
                     // once above and then again here.
-                    objTableStorage.Merge("BusinessAreas", businessAre, true);
+                    objTableStorage.Merge("BusinessAreas", storedArea, true);
                 }
                 // The name is restored to the full semicolon list, because the loop overwrote it
                 // with a single name and RemoveRequestTypeFromContractArea needs every assigned
