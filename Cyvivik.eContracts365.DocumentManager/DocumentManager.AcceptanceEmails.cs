@@ -28,47 +28,47 @@ namespace Cyvivik.eContracts365.DocumentManager
 		{
 			Cyvivik.eContracts365.ContractManager.ContractManager contractManager = new Cyvivik.eContracts365.ContractManager.ContractManager();
 			DocumentEntity documentDetails = this.GetDocumentDetails(accountid, documentCollaboration.DocumentID);
-			string text = "MM/dd/yyyy";
-			string text2 = "no-reply@notifications.example";
+			string dateFormat = "MM/dd/yyyy";
+			string fromAddress = "no-reply@notifications.example";
 			string emailHeader = "";
 			string emailFooter = "";
 			string emailFooterUrl = "";
-			AccountSettingEntity singleEntityByAccountID = this.objUtilityManager.GetSingleEntityByAccountID<AccountSettingEntity>(accountid, "AccountSetting");
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.DateFormat))
+			AccountSettingEntity accountSettings = this.objUtilityManager.GetSingleEntityByAccountID<AccountSettingEntity>(accountid, "AccountSetting");
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.DateFormat))
 			{
 				// Only the lowercase "mm" is turned back into "MM", so any account format becomes
 				// month-based. For example, "DD/MM/YYYY" becomes "dd/MM/yyyy". Minutes cannot be
 				// expressed through this setting.
-				text = singleEntityByAccountID.DateFormat.ToLower().Replace("mm", "MM");
+				dateFormat = accountSettings.DateFormat.ToLower().Replace("mm", "MM");
 			}
 			// A custom sender address is used only when the branding feature is enabled. Otherwise
 			// the default no-reply sender is kept.
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.NotificationEmail) && singleEntityByAccountID.CompanyBrandingFeature)
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.NotificationEmail) && accountSettings.CompanyBrandingFeature)
 			{
-				text2 = singleEntityByAccountID.NotificationEmail;
+				fromAddress = accountSettings.NotificationEmail;
 			}
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.EmailHeader))
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.EmailHeader))
 			{
-				emailHeader = singleEntityByAccountID.EmailHeader;
+				emailHeader = accountSettings.EmailHeader;
 			}
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.EmailFooter))
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.EmailFooter))
 			{
-				emailFooter = singleEntityByAccountID.EmailFooter;
+				emailFooter = accountSettings.EmailFooter;
 			}
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.EmailFooterUrl))
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.EmailFooterUrl))
 			{
-				emailFooterUrl = singleEntityByAccountID.EmailFooterUrl;
+				emailFooterUrl = accountSettings.EmailFooterUrl;
 			}
-			string text3 = string.Empty;
+			string siteUrl = string.Empty;
 			// SiteUrl is taken from the cloud setting first, falling back to web.config. If both
 			// are empty, links become relative paths that start with "/Documents".
 			if (!string.IsNullOrEmpty(Microsoft.Azure.CloudConfigurationManager.GetSetting("SiteUrl")))
 			{
-				text3 = Microsoft.Azure.CloudConfigurationManager.GetSetting("SiteUrl");
+				siteUrl = Microsoft.Azure.CloudConfigurationManager.GetSetting("SiteUrl");
 			}
 			else if (!string.IsNullOrEmpty(Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl"))))
 			{
-				text3 = Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl"));
+				siteUrl = Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl"));
 			}
 			IEnumerable<DocumentCollaborationUser> documentCollaborationUsers = null;
 			documentCollaborationUsers = this.GetDocumentCollaborationUsers(accountid, documentCollaboration.RowKey);
@@ -103,96 +103,96 @@ namespace Cyvivik.eContracts365.DocumentManager
 					// The whole mailing depends on an account alert named "Document New Version
 					// Accepted by Initiator". If it is missing, no mail is sent and no user rows
 					// are updated, yet the method still returns true.
-					AlertsEntity singleEntity = this.objUtilityManager.GetSingleEntity<AlertsEntity>(accountid, "Alerts", "EventName", "Document New Version Accepted by Initiator");
-					if (singleEntity != null)
+					AlertsEntity alert = this.objUtilityManager.GetSingleEntity<AlertsEntity>(accountid, "Alerts", "EventName", "Document New Version Accepted by Initiator");
+					if (alert != null)
 					{
-						string text4 = singleEntity.AlertTitle;
-						string text5 = singleEntity.AlertText;
+						string alertTitle = alert.AlertTitle;
+						string alertText = alert.AlertText;
 						// Body placeholders are filled with HTML-encoded values because the body
 						// is sent as HTML. Title placeholders further down are inserted raw. Any
 						// placeholder the template lacks is simply left untouched by Replace.
-						text5 = text5.Replace("{Collaboration Of}", "document");
-						text5 = text5.Replace("{Item Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.DocumentName));
-						text5 = text5.Replace("{User}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
-						text5 = text5.Replace("{Comment}", "[Not Available]");
-						text5 = text5.Replace("{User Name}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
-						ContractsEntity singleEntity2 = this.objUtilityManager.GetSingleEntity<ContractsEntity>(accountid, "Contracts", "RowKey", documentDetails.ContractID);
+						alertText = alertText.Replace("{Collaboration Of}", "document");
+						alertText = alertText.Replace("{Item Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.DocumentName));
+						alertText = alertText.Replace("{User}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
+						alertText = alertText.Replace("{Comment}", "[Not Available]");
+						alertText = alertText.Replace("{User Name}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
+						ContractsEntity contract = this.objUtilityManager.GetSingleEntity<ContractsEntity>(accountid, "Contracts", "RowKey", documentDetails.ContractID);
 						// When the contract row is missing, the {Cover Sheet URL} and {Legal
 						// Entity} placeholders stay in the text unreplaced.
-						if (singleEntity2 != null)
+						if (contract != null)
 						{
-							if (!string.IsNullOrEmpty(singleEntity2.SummeryBlobURL))
+							if (!string.IsNullOrEmpty(contract.SummeryBlobURL))
 							{
 								// The cover sheet link wraps the summary blob URL in the Office
 								// Online viewer. "?wdStartOn=1" is appended without escaping the
 								// blob URL.
-								text5 = text5.Replace("{Cover Sheet URL}", "https://view.officeapps.live.com/op/embed.aspx?src=" + singleEntity2.SummeryBlobURL + "?wdStartOn=1");
+								alertText = alertText.Replace("{Cover Sheet URL}", "https://view.officeapps.live.com/op/embed.aspx?src=" + contract.SummeryBlobURL + "?wdStartOn=1");
 							}
 							else
 							{
-								text5 = text5.Replace("{Cover Sheet URL}", "[Not Available]");
+								alertText = alertText.Replace("{Cover Sheet URL}", "[Not Available]");
 							}
 
-							if (!string.IsNullOrEmpty(singleEntity2.CompanyProfile))
+							if (!string.IsNullOrEmpty(contract.CompanyProfile))
 							{
-								text5 = text5.Replace("{Legal Entity}", System.Web.HttpUtility.HtmlEncode(singleEntity2.CompanyProfile));
+								alertText = alertText.Replace("{Legal Entity}", System.Web.HttpUtility.HtmlEncode(contract.CompanyProfile));
 							}
 							else
 							{
-								text5 = text5.Replace("{Legal Entity}", "[Not Available]");
+								alertText = alertText.Replace("{Legal Entity}", "[Not Available]");
 							}
 						}
 						if (!string.IsNullOrEmpty(documentDetails.Counterparty))
 						{
-							text5 = text5.Replace("{Counterparty Name}", System.Web.HttpUtility.HtmlEncode(documentDetails.Counterparty));
+							alertText = alertText.Replace("{Counterparty Name}", System.Web.HttpUtility.HtmlEncode(documentDetails.Counterparty));
 						}
 						else
 						{
-							text5 = text5.Replace("{Counterparty Name}", "[Not Available]");
+							alertText = alertText.Replace("{Counterparty Name}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.BusinessArea))
 						{
-							text5 = text5.Replace("{Business Area}", System.Web.HttpUtility.HtmlEncode(documentDetails.BusinessArea));
+							alertText = alertText.Replace("{Business Area}", System.Web.HttpUtility.HtmlEncode(documentDetails.BusinessArea));
 						}
 						else
 						{
-							text5 = text5.Replace("{Business Area}", "[Not Available]");
+							alertText = alertText.Replace("{Business Area}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.ContractTitle))
 						{
-							text5 = text5.Replace("{Contract Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.ContractTitle));
+							alertText = alertText.Replace("{Contract Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.ContractTitle));
 						}
 						else
 						{
-							text5 = text5.Replace("{Contract Title}", "[Not Available]");
+							alertText = alertText.Replace("{Contract Title}", "[Not Available]");
 						}
-						text4 = text4.Replace("{Collaboration Of}", "document");
-						text4 = text4.Replace("{Item Title}", documentDetails.DocumentName);
-						text4 = text4.Replace("{User}", documentCollaboration.CreatedBy);
+						alertTitle = alertTitle.Replace("{Collaboration Of}", "document");
+						alertTitle = alertTitle.Replace("{Item Title}", documentDetails.DocumentName);
+						alertTitle = alertTitle.Replace("{User}", documentCollaboration.CreatedBy);
 
 						if (!string.IsNullOrEmpty(documentDetails.Counterparty))
 						{
-							text4 = text4.Replace("{Counterparty Name}", documentDetails.Counterparty);
+							alertTitle = alertTitle.Replace("{Counterparty Name}", documentDetails.Counterparty);
 						}
 						else
 						{
-							text4 = text4.Replace("{Counterparty Name}", "[Not Available]");
+							alertTitle = alertTitle.Replace("{Counterparty Name}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.BusinessArea))
 						{
-							text4 = text4.Replace("{Business Area}", documentDetails.BusinessArea);
+							alertTitle = alertTitle.Replace("{Business Area}", documentDetails.BusinessArea);
 						}
 						else
 						{
-							text4 = text4.Replace("{Business Area}", "[Not Available]");
+							alertTitle = alertTitle.Replace("{Business Area}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.ContractTitle))
 						{
-							text4 = text4.Replace("{Contract Title}", documentDetails.ContractTitle);
+							alertTitle = alertTitle.Replace("{Contract Title}", documentDetails.ContractTitle);
 						}
 						else
 						{
-							text4 = text4.Replace("{Contract Title}", "[Not Available]");
+							alertTitle = alertTitle.Replace("{Contract Title}", "[Not Available]");
 						}
 						// The Cc-style list holds every internal user plus the one collaborator
 						// whose share is being accepted. Other external collaborators never see
@@ -204,19 +204,19 @@ namespace Cyvivik.eContracts365.DocumentManager
 						foreach (DocumentCollaborationUser documentCollaborationUser in documentCollaborationUsers)
 						{
 							string mailTo = "";
-							string mailBody = text5;
+							string mailBody = alertText;
 							// Each recipient gets a copy of the shared body, so the per-user
 							// expiry and link never leak into the next user's mail.
 							mailBody = mailBody.Replace("{Expires In}", documentCollaborationUser.ExpIn);
-							int num = 0;
+							int expiresInDays = 0;
 							// ExpIn is read as a whole number of days from now, in UTC. For
 							// example, "7" on 01/10 gives 01/17 in the account format. Any
 							// non-integer value, including empty or null, yields "N/A".
-							if (int.TryParse(documentCollaborationUser.ExpIn, out num))
+							if (int.TryParse(documentCollaborationUser.ExpIn, out expiresInDays))
 							{
-								DateTime dateTime = default(DateTime);
-								dateTime = DateTime.UtcNow.AddDays(Convert.ToDouble(num));
-								mailBody = mailBody.Replace("{Valid till date}", dateTime.ToString(text));
+								DateTime validTillDate = default(DateTime);
+								validTillDate = DateTime.UtcNow.AddDays(Convert.ToDouble(expiresInDays));
+								mailBody = mailBody.Replace("{Valid till date}", validTillDate.ToString(dateFormat));
 							}
 							else
 							{
@@ -227,14 +227,14 @@ namespace Cyvivik.eContracts365.DocumentManager
 								// The link carries the account, the user's e-mail, the user's
 								// access code and the document RowKey. None of these values are
 								// URL-encoded.
-								mailTo = text3 + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey;
+								mailTo = siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey;
 								// One NotificationsEntity instance is reused for every recipient.
 								// SeriesID, UserID, NotificationDescription and RowKey must be
 								// reassigned before each insert, or rows would collide or carry
 								// the previous user's data.
 								notificationsEntity.SeriesID = this.objTableStorage.GenerateRowKey();
 
-								this.objUtilityManager.SendEmail(text2, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, text4, mailBody.Replace("{Item URL}", mailTo), text, "", true, emailHeader, emailFooter, emailFooterUrl, "");
+								this.objUtilityManager.SendEmail(fromAddress, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, alertTitle, mailBody.Replace("{Item URL}", mailTo), dateFormat, "", true, emailHeader, emailFooter, emailFooterUrl, "");
 								// The in-app notice fills {Task URL} instead of {Item URL}, so a
 								// template must use {Task URL} for the link to appear in the
 								// notice.
@@ -256,14 +256,14 @@ namespace Cyvivik.eContracts365.DocumentManager
 								{
 									if (string.IsNullOrEmpty(strDisclose))
 									{
-										this.objUtilityManager.SendEmail(text2, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, text4, mailBody.Replace("{Item URL}", text3 + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey), text, "", true, emailHeader, emailFooter, emailFooterUrl, "");
+										this.objUtilityManager.SendEmail(fromAddress, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, alertTitle, mailBody.Replace("{Item URL}", siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey), dateFormat, "", true, emailHeader, emailFooter, emailFooterUrl, "");
 									}
 									else
 									{
 										// When strDisclose is non-empty, the fixed KXlnm parameter
 										// is appended to the link. This send passes false for the
 										// flag that every other send passes as true.
-										this.objUtilityManager.SendEmail(text2, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, text4, mailBody.Replace("{Item URL}", text3 + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey + "&KXlnm=EXoUSV5OXbGtZ7O2TTl1aVEmYUBZMQ"), text, "", false, emailHeader, emailFooter, emailFooterUrl, "");
+										this.objUtilityManager.SendEmail(fromAddress, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, alertTitle, mailBody.Replace("{Item URL}", siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey + "&KXlnm=EXoUSV5OXbGtZ7O2TTl1aVEmYUBZMQ"), dateFormat, "", false, emailHeader, emailFooter, emailFooterUrl, "");
 									}
 								}
 							}
@@ -315,89 +315,89 @@ namespace Cyvivik.eContracts365.DocumentManager
 							// The alert template is looked up again for every other collaboration,
 							// even though it does not change between iterations. If no "Other
 							// Group User" alert exists, that collaboration is skipped silently.
-							AlertsEntity singleEntity3 = this.objUtilityManager.GetSingleEntity<AlertsEntity>(accountid, "Alerts", "EventName", "Other Group User");
-							if (singleEntity3 != null)
+							AlertsEntity otherAlert = this.objUtilityManager.GetSingleEntity<AlertsEntity>(accountid, "Alerts", "EventName", "Other Group User");
+							if (otherAlert != null)
 							{
-								string text6 = singleEntity3.AlertTitle;
-								string text7 = singleEntity3.AlertText;
-								text7 = text7.Replace("{Collaboration Of}", "document");
-								text7 = text7.Replace("{Item Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.DocumentName));
-								text7 = text7.Replace("{User}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
-								text7 = text7.Replace("{Comment}", "[Not Available]");
-								text7 = text7.Replace("{User Name}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
-								ContractsEntity singleEntity4 = this.objUtilityManager.GetSingleEntity<ContractsEntity>(accountid, "Contracts", "RowKey", documentDetails.ContractID);
-								if (singleEntity4 != null)
+								string otherAlertTitle = otherAlert.AlertTitle;
+								string otherAlertText = otherAlert.AlertText;
+								otherAlertText = otherAlertText.Replace("{Collaboration Of}", "document");
+								otherAlertText = otherAlertText.Replace("{Item Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.DocumentName));
+								otherAlertText = otherAlertText.Replace("{User}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
+								otherAlertText = otherAlertText.Replace("{Comment}", "[Not Available]");
+								otherAlertText = otherAlertText.Replace("{User Name}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
+								ContractsEntity otherContract = this.objUtilityManager.GetSingleEntity<ContractsEntity>(accountid, "Contracts", "RowKey", documentDetails.ContractID);
+								if (otherContract != null)
 								{
-									if (!string.IsNullOrEmpty(singleEntity4.SummeryBlobURL))
+									if (!string.IsNullOrEmpty(otherContract.SummeryBlobURL))
 									{
-										text7 = text7.Replace("{Cover Sheet URL}", "https://view.officeapps.live.com/op/embed.aspx?src=" + singleEntity4.SummeryBlobURL + "?wdStartOn=1");
+										otherAlertText = otherAlertText.Replace("{Cover Sheet URL}", "https://view.officeapps.live.com/op/embed.aspx?src=" + otherContract.SummeryBlobURL + "?wdStartOn=1");
 									}
 									else
 									{
-										text7 = text7.Replace("{Cover Sheet URL}", "[Not Available]");
+										otherAlertText = otherAlertText.Replace("{Cover Sheet URL}", "[Not Available]");
 									}
-									if (!string.IsNullOrEmpty(singleEntity4.CompanyProfile))
+									if (!string.IsNullOrEmpty(otherContract.CompanyProfile))
 									{
-										text7 = text7.Replace("{Legal Entity}", System.Web.HttpUtility.HtmlEncode(singleEntity4.CompanyProfile));
+										otherAlertText = otherAlertText.Replace("{Legal Entity}", System.Web.HttpUtility.HtmlEncode(otherContract.CompanyProfile));
 									}
 									else
 									{
-										text7 = text7.Replace("{Legal Entity}", "[Not Available]");
+										otherAlertText = otherAlertText.Replace("{Legal Entity}", "[Not Available]");
 									}
 								}
 								if (!string.IsNullOrEmpty(documentDetails.Counterparty))
 								{
-									text7 = text7.Replace("{Counterparty Name}", System.Web.HttpUtility.HtmlEncode(documentDetails.Counterparty));
+									otherAlertText = otherAlertText.Replace("{Counterparty Name}", System.Web.HttpUtility.HtmlEncode(documentDetails.Counterparty));
 								}
 								else
 								{
-									text7 = text7.Replace("{Counterparty Name}", "[Not Available]");
+									otherAlertText = otherAlertText.Replace("{Counterparty Name}", "[Not Available]");
 								}
 								if (!string.IsNullOrEmpty(documentDetails.BusinessArea))
 								{
-									text7 = text7.Replace("{Business Area}", System.Web.HttpUtility.HtmlEncode(documentDetails.BusinessArea));
+									otherAlertText = otherAlertText.Replace("{Business Area}", System.Web.HttpUtility.HtmlEncode(documentDetails.BusinessArea));
 								}
 								else
 								{
-									text7 = text7.Replace("{Business Area}", "[Not Available]");
+									otherAlertText = otherAlertText.Replace("{Business Area}", "[Not Available]");
 								}
 								if (!string.IsNullOrEmpty(documentDetails.ContractTitle))
 								{
-									text7 = text7.Replace("{Contract Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.ContractTitle));
+									otherAlertText = otherAlertText.Replace("{Contract Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.ContractTitle));
 								}
 								else
 								{
-									text7 = text7.Replace("{Contract Title}", "[Not Available]");
+									otherAlertText = otherAlertText.Replace("{Contract Title}", "[Not Available]");
 								}
-								text6 = text6.Replace("{Collaboration Of}", "document");
-								text6 = text6.Replace("{Item Title}", documentDetails.DocumentName);
+								otherAlertTitle = otherAlertTitle.Replace("{Collaboration Of}", "document");
+								otherAlertTitle = otherAlertTitle.Replace("{Item Title}", documentDetails.DocumentName);
 								// The {User} placeholder is blanked in this title, so other groups
 								// do not see who uploaded the new version. The body still names
 								// the uploader.
-								text6 = text6.Replace("{User}", "");
+								otherAlertTitle = otherAlertTitle.Replace("{User}", "");
 								if (!string.IsNullOrEmpty(documentDetails.Counterparty))
 								{
-									text6 = text6.Replace("{Counterparty Name}", documentDetails.Counterparty);
+									otherAlertTitle = otherAlertTitle.Replace("{Counterparty Name}", documentDetails.Counterparty);
 								}
 								else
 								{
-									text6 = text6.Replace("{Counterparty Name}", "[Not Available]");
+									otherAlertTitle = otherAlertTitle.Replace("{Counterparty Name}", "[Not Available]");
 								}
 								if (!string.IsNullOrEmpty(documentDetails.BusinessArea))
 								{
-									text6 = text6.Replace("{Business Area}", documentDetails.BusinessArea);
+									otherAlertTitle = otherAlertTitle.Replace("{Business Area}", documentDetails.BusinessArea);
 								}
 								else
 								{
-									text6 = text6.Replace("{Business Area}", "[Not Available]");
+									otherAlertTitle = otherAlertTitle.Replace("{Business Area}", "[Not Available]");
 								}
 								if (!string.IsNullOrEmpty(documentDetails.ContractTitle))
 								{
-									text6 = text6.Replace("{Contract Title}", documentDetails.ContractTitle);
+									otherAlertTitle = otherAlertTitle.Replace("{Contract Title}", documentDetails.ContractTitle);
 								}
 								else
 								{
-									text6 = text6.Replace("{Contract Title}", "[Not Available]");
+									otherAlertTitle = otherAlertTitle.Replace("{Contract Title}", "[Not Available]");
 								}
 								// Users are reloaded per other collaboration and filtered to
 								// internal users only. The InternalUser check inside the loop is
@@ -412,14 +412,14 @@ namespace Cyvivik.eContracts365.DocumentManager
 								foreach (DocumentCollaborationUser documentCollaborationUser2 in documentCollaborationUsers)
 								{
 									string mailTo2 = "";
-									string mailBody2 = text7;
+									string mailBody2 = otherAlertText;
 									mailBody2 = mailBody2.Replace("{Expires In}", documentCollaborationUser2.ExpIn);
-									int num2 = 0;
-									if (int.TryParse(documentCollaborationUser2.ExpIn, out num2))
+									int expiresInDays2 = 0;
+									if (int.TryParse(documentCollaborationUser2.ExpIn, out expiresInDays2))
 									{
-										DateTime dateTime2 = default(DateTime);
-										dateTime2 = DateTime.UtcNow.AddDays(Convert.ToDouble(num2));
-										mailBody2 = mailBody2.Replace("{Valid till date}", dateTime2.ToString(text));
+										DateTime validTillDate2 = default(DateTime);
+										validTillDate2 = DateTime.UtcNow.AddDays(Convert.ToDouble(expiresInDays2));
+										mailBody2 = mailBody2.Replace("{Valid till date}", validTillDate2.ToString(dateFormat));
 									}
 									else
 									{
@@ -427,7 +427,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 									}
 									if (documentCollaborationUser2.InternalUser == "Yes")
 									{
-										mailTo2 = text3 + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser2.EmailID + "&Code=" + documentCollaborationUser2.Code + "&UserCode=" + documentDetails.RowKey;
+										mailTo2 = siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser2.EmailID + "&Code=" + documentCollaborationUser2.Code + "&UserCode=" + documentDetails.RowKey;
 										// If the other collaboration is not marked Disclose, the
 										// KXlnm parameter is added to that user's link. The link
 										// differs per collaboration, not per user.
@@ -436,7 +436,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 											mailTo2 += "&KXlnm=EXoUSV5OXbGtZ7O2TTl1aVEmYUBZMQ";
 										}
 										notificationsEntity2.SeriesID = this.objTableStorage.GenerateRowKey();
-										this.objUtilityManager.SendEmail(text2, documentCollaborationUser2.EmailID, documentCollaborationUser2.SendTo, emailTo2, text6, mailBody2.Replace("{Item URL}", mailTo2), text, "", true, emailHeader, emailFooter, emailFooterUrl, "");
+										this.objUtilityManager.SendEmail(fromAddress, documentCollaborationUser2.EmailID, documentCollaborationUser2.SendTo, emailTo2, otherAlertTitle, mailBody2.Replace("{Item URL}", mailTo2), dateFormat, "", true, emailHeader, emailFooter, emailFooterUrl, "");
 										notificationsEntity2.NotificationDescription = mailBody2.Replace("{Task URL}", mailTo2);
 										// Notices for other collaborations are keyed by EmailID.
 										notificationsEntity2.UserID = documentCollaborationUser2.EmailID;
@@ -481,40 +481,40 @@ namespace Cyvivik.eContracts365.DocumentManager
 			Cyvivik.eContracts365.ContractManager.ContractManager contractManager = new Cyvivik.eContracts365.ContractManager.ContractManager();
 			bool result = false;
 			DocumentEntity documentDetails = this.GetDocumentDetails(accountid, documentCollaboration.DocumentID);
-			string text = "MM/dd/yyyy";
-			string text2 = "no-reply@notifications.example";
+			string dateFormat = "MM/dd/yyyy";
+			string fromAddress = "no-reply@notifications.example";
 			string emailHeader = "";
 			string emailFooter = "";
 			string emailFooterUrl = "";
-			AccountSettingEntity singleEntityByAccountID = this.objUtilityManager.GetSingleEntityByAccountID<AccountSettingEntity>(accountid, "AccountSetting");
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.DateFormat))
+			AccountSettingEntity accountSettings = this.objUtilityManager.GetSingleEntityByAccountID<AccountSettingEntity>(accountid, "AccountSetting");
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.DateFormat))
 			{
-				text = singleEntityByAccountID.DateFormat.ToLower().Replace("mm", "MM");
+				dateFormat = accountSettings.DateFormat.ToLower().Replace("mm", "MM");
 			}
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.NotificationEmail) && singleEntityByAccountID.CompanyBrandingFeature)
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.NotificationEmail) && accountSettings.CompanyBrandingFeature)
 			{
-				text2 = singleEntityByAccountID.NotificationEmail;
+				fromAddress = accountSettings.NotificationEmail;
 			}
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.EmailHeader))
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.EmailHeader))
 			{
-				emailHeader = singleEntityByAccountID.EmailHeader;
+				emailHeader = accountSettings.EmailHeader;
 			}
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.EmailFooter))
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.EmailFooter))
 			{
-				emailFooter = singleEntityByAccountID.EmailFooter;
+				emailFooter = accountSettings.EmailFooter;
 			}
-			if (singleEntityByAccountID != null && !string.IsNullOrEmpty(singleEntityByAccountID.EmailFooterUrl))
+			if (accountSettings != null && !string.IsNullOrEmpty(accountSettings.EmailFooterUrl))
 			{
-				emailFooterUrl = singleEntityByAccountID.EmailFooterUrl;
+				emailFooterUrl = accountSettings.EmailFooterUrl;
 			}
-			string text3 = string.Empty;
+			string siteUrl = string.Empty;
 			if (!string.IsNullOrEmpty(Microsoft.Azure.CloudConfigurationManager.GetSetting("SiteUrl")))
 			{
-				text3 = Microsoft.Azure.CloudConfigurationManager.GetSetting("SiteUrl");
+				siteUrl = Microsoft.Azure.CloudConfigurationManager.GetSetting("SiteUrl");
 			}
 			else if (!string.IsNullOrEmpty(Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl"))))
 			{
-				text3 = Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl"));
+				siteUrl = Convert.ToString(System.Web.Configuration.WebConfigurationManager.AppSettings.Get("SiteUrl"));
 			}
 			IEnumerable<DocumentCollaborationUser> documentCollaborationUsers = null;
 			documentCollaborationUsers = this.GetDocumentCollaborationUsers(accountid, documentCollaboration.RowKey);
@@ -534,86 +534,86 @@ namespace Cyvivik.eContracts365.DocumentManager
 					notificationsEntity.UserDismissed = "No";
 					notificationsEntity.UserViewed = "No";
 					notificationsEntity.Priority = "Medium";
-					AlertsEntity singleEntity = this.objUtilityManager.GetSingleEntity<AlertsEntity>(accountid, "Alerts", "EventName", "Document New Version Shared by Initiator");
-					if (singleEntity != null)
+					AlertsEntity alert = this.objUtilityManager.GetSingleEntity<AlertsEntity>(accountid, "Alerts", "EventName", "Document New Version Shared by Initiator");
+					if (alert != null)
 					{
-						string text4 = singleEntity.AlertTitle;
-						string text5 = singleEntity.AlertText;
-						text5 = text5.Replace("{Collaboration Of}", "document");
-						text5 = text5.Replace("{Item Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.DocumentName));
-						text5 = text5.Replace("{User}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
-						text5 = text5.Replace("{Comment}", "[Not Available]");
-						text5 = text5.Replace("{User Name}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
-						ContractsEntity singleEntity2 = this.objUtilityManager.GetSingleEntity<ContractsEntity>(accountid, "Contracts", "RowKey", documentDetails.ContractID);
-						if (singleEntity2 != null)
+						string alertTitle = alert.AlertTitle;
+						string alertText = alert.AlertText;
+						alertText = alertText.Replace("{Collaboration Of}", "document");
+						alertText = alertText.Replace("{Item Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.DocumentName));
+						alertText = alertText.Replace("{User}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
+						alertText = alertText.Replace("{Comment}", "[Not Available]");
+						alertText = alertText.Replace("{User Name}", System.Web.HttpUtility.HtmlEncode(documentCollaboration.CreatedBy));
+						ContractsEntity contract = this.objUtilityManager.GetSingleEntity<ContractsEntity>(accountid, "Contracts", "RowKey", documentDetails.ContractID);
+						if (contract != null)
 						{
-							if (!string.IsNullOrEmpty(singleEntity2.SummeryBlobURL))
+							if (!string.IsNullOrEmpty(contract.SummeryBlobURL))
 							{
-								text5 = text5.Replace("{Cover Sheet URL}", "https://view.officeapps.live.com/op/embed.aspx?src=" + singleEntity2.SummeryBlobURL + "?wdStartOn=1");
+								alertText = alertText.Replace("{Cover Sheet URL}", "https://view.officeapps.live.com/op/embed.aspx?src=" + contract.SummeryBlobURL + "?wdStartOn=1");
 							}
 							else
 							{
-								text5 = text5.Replace("{Cover Sheet URL}", "[Not Available]");
+								alertText = alertText.Replace("{Cover Sheet URL}", "[Not Available]");
 							}
-							if (!string.IsNullOrEmpty(singleEntity2.CompanyProfile))
+							if (!string.IsNullOrEmpty(contract.CompanyProfile))
 							{
-								text5 = text5.Replace("{Legal Entity}", System.Web.HttpUtility.HtmlEncode(singleEntity2.CompanyProfile));
+								alertText = alertText.Replace("{Legal Entity}", System.Web.HttpUtility.HtmlEncode(contract.CompanyProfile));
 							}
 							else
 							{
-								text5 = text5.Replace("{Legal Entity}", "[Not Available]");
+								alertText = alertText.Replace("{Legal Entity}", "[Not Available]");
 							}
 						}
 						if (!string.IsNullOrEmpty(documentDetails.Counterparty))
 						{
-							text5 = text5.Replace("{Counterparty Name}", System.Web.HttpUtility.HtmlEncode(documentDetails.Counterparty));
+							alertText = alertText.Replace("{Counterparty Name}", System.Web.HttpUtility.HtmlEncode(documentDetails.Counterparty));
 						}
 						else
 						{
-							text5 = text5.Replace("{Counterparty Name}", "[Not Available]");
+							alertText = alertText.Replace("{Counterparty Name}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.BusinessArea))
 						{
-							text5 = text5.Replace("{Business Area}", System.Web.HttpUtility.HtmlEncode(documentDetails.BusinessArea));
+							alertText = alertText.Replace("{Business Area}", System.Web.HttpUtility.HtmlEncode(documentDetails.BusinessArea));
 						}
 						else
 						{
-							text5 = text5.Replace("{Business Area}", "[Not Available]");
+							alertText = alertText.Replace("{Business Area}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.ContractTitle))
 						{
-							text5 = text5.Replace("{Contract Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.ContractTitle));
+							alertText = alertText.Replace("{Contract Title}", System.Web.HttpUtility.HtmlEncode(documentDetails.ContractTitle));
 						}
 						else
 						{
-							text5 = text5.Replace("{Contract Title}", "[Not Available]");
+							alertText = alertText.Replace("{Contract Title}", "[Not Available]");
 						}
-						text4 = text4.Replace("{Collaboration Of}", "document");
-						text4 = text4.Replace("{Item Title}", documentDetails.DocumentName);
-						text4 = text4.Replace("{User}", documentCollaboration.CreatedBy);
+						alertTitle = alertTitle.Replace("{Collaboration Of}", "document");
+						alertTitle = alertTitle.Replace("{Item Title}", documentDetails.DocumentName);
+						alertTitle = alertTitle.Replace("{User}", documentCollaboration.CreatedBy);
 						if (!string.IsNullOrEmpty(documentDetails.Counterparty))
 						{
-							text4 = text4.Replace("{Counterparty Name}", documentDetails.Counterparty);
+							alertTitle = alertTitle.Replace("{Counterparty Name}", documentDetails.Counterparty);
 						}
 						else
 						{
-							text4 = text4.Replace("{Counterparty Name}", "[Not Available]");
+							alertTitle = alertTitle.Replace("{Counterparty Name}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.BusinessArea))
 						{
-							text4 = text4.Replace("{Business Area}", documentDetails.BusinessArea);
+							alertTitle = alertTitle.Replace("{Business Area}", documentDetails.BusinessArea);
 						}
 						else
 						{
-							text4 = text4.Replace("{Business Area}", "[Not Available]");
+							alertTitle = alertTitle.Replace("{Business Area}", "[Not Available]");
 						}
 						if (!string.IsNullOrEmpty(documentDetails.ContractTitle))
 						{
-							text4 = text4.Replace("{Contract Title}", documentDetails.ContractTitle);
+							alertTitle = alertTitle.Replace("{Contract Title}", documentDetails.ContractTitle);
 						}
 						else
 						{
-							text4 = text4.Replace("{Contract Title}", "[Not Available]");
+							alertTitle = alertTitle.Replace("{Contract Title}", "[Not Available]");
 						}
 						// Unlike the accept path, the recipient list here includes every
 						// collaborator, external ones too.
@@ -634,14 +634,14 @@ namespace Cyvivik.eContracts365.DocumentManager
 								this.CompleteDocumentCollaborationUser(accountid, documentCollaborationUser);
 							}
 							string mailTo = "";
-							string mailBody = text5;
+							string mailBody = alertText;
 							mailBody = mailBody.Replace("{Expires In}", documentCollaborationUser.ExpIn);
-							int num = 0;
-							if (int.TryParse(documentCollaborationUser.ExpIn, out num))
+							int expiresInDays = 0;
+							if (int.TryParse(documentCollaborationUser.ExpIn, out expiresInDays))
 							{
-								DateTime dateTime = default(DateTime);
-								dateTime = DateTime.UtcNow.AddDays(Convert.ToDouble(num));
-								mailBody = mailBody.Replace("{Valid till date}", dateTime.ToString(text));
+								DateTime validTillDate = default(DateTime);
+								validTillDate = DateTime.UtcNow.AddDays(Convert.ToDouble(expiresInDays));
+								mailBody = mailBody.Replace("{Valid till date}", validTillDate.ToString(dateFormat));
 							}
 							else
 							{
@@ -649,11 +649,11 @@ namespace Cyvivik.eContracts365.DocumentManager
 							}
 							if (documentCollaborationUser.InternalUser == "Yes")
 							{
-								mailTo = text3 + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey;
+								mailTo = siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey;
 								// objTableStorage is used without the lazy creation found in the
 								// accept path, so it must already be set.
 								notificationsEntity.SeriesID = this.objTableStorage.GenerateRowKey();
-								this.objUtilityManager.SendEmail(text2, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, text4, mailBody.Replace("{Item URL}", mailTo), text, "", true, emailHeader, emailFooter, emailFooterUrl, "");
+								this.objUtilityManager.SendEmail(fromAddress, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, alertTitle, mailBody.Replace("{Item URL}", mailTo), dateFormat, "", true, emailHeader, emailFooter, emailFooterUrl, "");
 								notificationsEntity.NotificationDescription = mailBody.Replace("{Task URL}", mailTo);
 								notificationsEntity.UserID = documentCollaborationUser.EmailID;
 								notificationsEntity.RowKey = this.objTableStorage.GenerateRowKey();
@@ -665,11 +665,11 @@ namespace Cyvivik.eContracts365.DocumentManager
 								// The KXlnm parameter depends only on strDisclose being non-empty.
 								if (string.IsNullOrEmpty(strDisclose))
 								{
-									this.objUtilityManager.SendEmail(text2, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, text4, mailBody.Replace("{Item URL}", text3 + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey), text, "", true, emailHeader, emailFooter, emailFooterUrl, "");
+									this.objUtilityManager.SendEmail(fromAddress, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, alertTitle, mailBody.Replace("{Item URL}", siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey), dateFormat, "", true, emailHeader, emailFooter, emailFooterUrl, "");
 								}
 								else
 								{
-									this.objUtilityManager.SendEmail(text2, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, text4, mailBody.Replace("{Item URL}", text3 + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey + "&KXlnm=EXoUSV5OXbGtZ7O2TTl1aVEmYUBZMQ"), text, "", true, emailHeader, emailFooter, emailFooterUrl, "");
+									this.objUtilityManager.SendEmail(fromAddress, documentCollaborationUser.EmailID, documentCollaborationUser.SendTo, emailTo, alertTitle, mailBody.Replace("{Item URL}", siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + documentCollaborationUser.EmailID + "&Code=" + documentCollaborationUser.Code + "&UserCode=" + documentDetails.RowKey + "&KXlnm=EXoUSV5OXbGtZ7O2TTl1aVEmYUBZMQ"), dateFormat, "", true, emailHeader, emailFooter, emailFooterUrl, "");
 								}
 							}
 						}
