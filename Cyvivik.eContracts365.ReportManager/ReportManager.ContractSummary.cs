@@ -96,9 +96,9 @@ namespace Cyvivik.eContracts365.ReportManager
                         // Empty items are skipped, so a trailing '~' adds nothing; most branches
                         // below break after one pass because they apply the whole value list at
                         // once.
-                        foreach (string Datess in filter.Split(':').Last().Split('~'))
+                        foreach (string filterValue in filter.Split(':').Last().Split('~'))
                         {
-                            if (!string.IsNullOrEmpty(Datess))
+                            if (!string.IsNullOrEmpty(filterValue))
                             {
                                 DateTime dtToDate = new DateTime();
                                 DateTime dtFromDate = new DateTime();
@@ -106,10 +106,10 @@ namespace Cyvivik.eContracts365.ReportManager
                                 // a date range, for example "01/01/2023 to 06/30/2023" with both
                                 // ends inclusive; a part that fails to parse leaves
                                 // DateTime.MinValue.
-                                if (columnName != "Status" && Datess.Contains(" to "))
+                                if (columnName != "Status" && filterValue.Contains(" to "))
                                 {
                                     
-                                    var dates = Datess.Split(new string[] { " to " }, StringSplitOptions.RemoveEmptyEntries);
+                                    var dates = filterValue.Split(new string[] { " to " }, StringSplitOptions.RemoveEmptyEntries);
                                     DateTime.TryParseExact(dates[0], "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out dtFromDate);
                                     DateTime.TryParseExact(dates[1], "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out dtToDate);
                                     DateTime dateval;
@@ -145,13 +145,13 @@ namespace Cyvivik.eContracts365.ReportManager
                                     dt = valueArr[0];
                                     break;
                                 }
-                                else if (columnName == "Status" && Datess != "All" && Datess != "0")
+                                else if (columnName == "Status" && filterValue != "All" && filterValue != "0")
                                 {
                                     valueArr = filter.Split(':').Last().Split('~');
                                     lmContract = lmContract.Where(x => valueArr.Contains(x["Status"].StringValue)).ToList();
                                     break;
                                 }
-                                else if (columnName == "CompanyProfile" && Datess != "All"&& Datess != "0")
+                                else if (columnName == "CompanyProfile" && filterValue != "All"&& filterValue != "0")
                                 {
                                     valueArr = filter.Split(':').Last().Split('~');
                                     // Empty values are removed and the rest trimmed, and each
@@ -161,28 +161,28 @@ namespace Cyvivik.eContracts365.ReportManager
                                     lmContract = lmContract.Where(x => valueArr.Contains(x["CompanyProfile"].StringValue)).ToList();
                                     break;
                                 }
-                                else if (columnName == "Approvers" && Datess != "All" && Datess != "0")
+                                else if (columnName == "Approvers" && filterValue != "All" && filterValue != "0")
                                 {
                                     valueArr = filter.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray(); 
                                     lmContract = lmContract.Where(x =>  valueArr.Contains(x["Approvers"].StringValue)).ToList();
                                     break;
                                 }
-                                else if (columnName == "Reviewers" && Datess != "All" && Datess != "0")
+                                else if (columnName == "Reviewers" && filterValue != "All" && filterValue != "0")
                                 {
                                     valueArr = filter.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray(); 
                                     lmContract = lmContract.Where(x =>   valueArr.Contains(x["Reviewers"].StringValue)).ToList();
                                     break;
                                 }
-                                else if (columnName == "Signees" && Datess != "All" && Datess != "0")
+                                else if (columnName == "Signees" && filterValue != "All" && filterValue != "0")
                                 {
                                     valueArr = filter.Split(':').Last().Split('~');
                                     valueArr = valueArr.Where(DX => !string.IsNullOrEmpty(DX)).Select(DT => DT.Trim()).ToArray(); 
                                     lmContract = lmContract.Where(x =>   valueArr.Contains(x["Signees"].StringValue)).ToList();
                                     break;
                                 }
-                                else if ((columnName == "Status" || columnName == "CompanyProfile" || columnName == "Approvers" || columnName == "Reviewers" || columnName == "Signees") && (Datess == "All" || Datess == "0"))
+                                else if ((columnName == "Status" || columnName == "CompanyProfile" || columnName == "Approvers" || columnName == "Reviewers" || columnName == "Signees") && (filterValue == "All" || filterValue == "0"))
                                 {
                                     break;
                                 }

@@ -105,9 +105,9 @@ namespace Cyvivik.eContracts365.ReportManager
 
                             // Multiple values of one parameter are separated by '~'. Empty values
                             // and "All" add no condition.
-                            foreach (var item1 in pramvalue.Split('~'))
+                            foreach (var filterValue in pramvalue.Split('~'))
                             {
-                                if (!string.IsNullOrEmpty(item1) && item1 != "All")
+                                if (!string.IsNullOrEmpty(filterValue) && filterValue != "All")
                                 {
 
 
@@ -120,12 +120,12 @@ namespace Cyvivik.eContracts365.ReportManager
                                     // be in MM/dd/yyyy form. A side that fails to parse stays at
                                     // DateTime.MinValue, because the TryParseExact results are
                                     // ignored.
-                                    if (pramname != "Status" && pramname != "ObligationCatalogName" && pramname != "ObligationOwner" && pramname != "FinancialAvailable" && pramname != "ProductAvailable" && item1.Contains(" to "))
+                                    if (pramname != "Status" && pramname != "ObligationCatalogName" && pramname != "ObligationOwner" && pramname != "FinancialAvailable" && pramname != "ProductAvailable" && filterValue.Contains(" to "))
                                     {
                                         string[] Strsepdate = new string[] { " to " };
                                         // A value with nothing after " to " yields one element,
                                         // and indexing DateFilter[1] then throws.
-                                        string[] DateFilter = item1.Split(Strsepdate, StringSplitOptions.RemoveEmptyEntries);
+                                        string[] DateFilter = filterValue.Split(Strsepdate, StringSplitOptions.RemoveEmptyEntries);
 
                                         DateTime.TryParseExact(DateFilter[0], "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateParseFrom);
                                         DateTime.TryParseExact(DateFilter[1], "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateParseTo);
@@ -152,23 +152,23 @@ namespace Cyvivik.eContracts365.ReportManager
                                     }
                                     else if (pramname == "Status")
                                     {
-                                        if (item1 != "0")
+                                        if (filterValue != "0")
                                         {
-                                            if (string.IsNullOrEmpty(FinalFilterCondition)) FinalFilterCondition = TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1);
-                                            else FinalFilterCondition = TableQuery.CombineFilters(FinalFilterCondition, TableOperators.Or, TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1));
+                                            if (string.IsNullOrEmpty(FinalFilterCondition)) FinalFilterCondition = TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, filterValue);
+                                            else FinalFilterCondition = TableQuery.CombineFilters(FinalFilterCondition, TableOperators.Or, TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, filterValue));
                                         }
                                     }
                                     else if (pramname == "PerformedBy")
                                     {
                                         blnIsOwner = true;
-                                        if (string.IsNullOrEmpty(PerformedByCond)) PerformedByCond = TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, item1);
-                                        else PerformedByCond = TableQuery.CombineFilters(PerformedByCond, TableOperators.Or, TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, item1));
+                                        if (string.IsNullOrEmpty(PerformedByCond)) PerformedByCond = TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, filterValue);
+                                        else PerformedByCond = TableQuery.CombineFilters(PerformedByCond, TableOperators.Or, TableQuery.GenerateFilterCondition("PerformedBy", QueryComparisons.Equal, filterValue));
                                     }
                                     else if (pramname == "FinancialAvailable")
                                     {
                                         blnIsFinancial = true;
                                         //intIsFinancial=1 meaning obligation amount is available
-                                        if (item1 != "All" && item1 != "0" && item1 != "Yes")
+                                        if (filterValue != "All" && filterValue != "0" && filterValue != "Yes")
                                         {
                                             // Any value other than "All", "0" or "Yes" switches
                                             // the filter to entries whose amount is zero.
@@ -181,8 +181,8 @@ namespace Cyvivik.eContracts365.ReportManager
                                         blnIsFinancial = true;
                                         // Transaction types are collected here, and the flag also
                                         // turns on the amount filter.
-                                        if (TransactionCondition == string.Empty) TransactionCondition = TableQuery.GenerateFilterCondition("ObligationTransactionType", QueryComparisons.Equal, item1);
-                                        else TransactionCondition = TableQuery.CombineFilters(TransactionCondition, TableOperators.Or, TableQuery.GenerateFilterCondition("ObligationTransactionType", QueryComparisons.Equal, item1));
+                                        if (TransactionCondition == string.Empty) TransactionCondition = TableQuery.GenerateFilterCondition("ObligationTransactionType", QueryComparisons.Equal, filterValue);
+                                        else TransactionCondition = TableQuery.CombineFilters(TransactionCondition, TableOperators.Or, TableQuery.GenerateFilterCondition("ObligationTransactionType", QueryComparisons.Equal, filterValue));
 
 
                                     }
@@ -190,7 +190,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                     {
                                         blnIsProduct = true;
                                         //intIsProduct=1 meaning obligation quantity is available
-                                        if (item1 != "All" && item1 != "0" && item1 != "Yes")
+                                        if (filterValue != "All" && filterValue != "0" && filterValue != "Yes")
                                         {
                                             // Any value other than "All", "0" or "Yes" switches
                                             // the filter to entries with no quantity.
@@ -199,8 +199,8 @@ namespace Cyvivik.eContracts365.ReportManager
                                     }
                                     else
                                     {
-                                        if (string.IsNullOrEmpty(FinalFilterCondition)) FinalFilterCondition = TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1);
-                                        else FinalFilterCondition = TableQuery.CombineFilters(FinalFilterCondition, TableOperators.Or, TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, item1));
+                                        if (string.IsNullOrEmpty(FinalFilterCondition)) FinalFilterCondition = TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, filterValue);
+                                        else FinalFilterCondition = TableQuery.CombineFilters(FinalFilterCondition, TableOperators.Or, TableQuery.GenerateFilterCondition(pramname, QueryComparisons.Equal, filterValue));
                                     }
 
 

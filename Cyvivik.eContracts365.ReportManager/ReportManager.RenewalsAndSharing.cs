@@ -267,21 +267,21 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
 
                 string[] ToGroups = sendTo.Trim().Split(';');
-                AlertsEntity offendingalert = null;
+                AlertsEntity shareAlert = null;
                 // The template is the tenant's "External Share" alert. If it is absent, no email
                 // is sent, but the method still returns true.
-                offendingalert = objUtilityManager.GetSingleEntity<AlertsEntity>(tenantID, "Alerts", "EventName", "External Share");
+                shareAlert = objUtilityManager.GetSingleEntity<AlertsEntity>(tenantID, "Alerts", "EventName", "External Share");
 
-                if (offendingalert != null)
+                if (shareAlert != null)
                 {
-                    string strEmailSubject = offendingalert.AlertTitle;
-                    string strEmailTemplate = offendingalert.AlertText;
+                    string strEmailSubject = shareAlert.AlertTitle;
+                    string strEmailTemplate = shareAlert.AlertText;
                     #region Generate Notification
 
                     // The body and the subject are built from separate template fields. Only the
                     // body gets HTML-encoded values.
-                    strEmailTemplate = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, offendingalert.AlertText, false);
-                    strEmailSubject = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, offendingalert.AlertTitle, true);
+                    strEmailTemplate = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, shareAlert.AlertText, false);
+                    strEmailSubject = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, shareAlert.AlertTitle, true);
 
                     // Blank recipients, such as the one left by a trailing ';', are dropped.
                     ToGroups = ToGroups.Where(m => !string.IsNullOrEmpty(m.Trim())).ToArray();
@@ -368,17 +368,17 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
 
                 string[] ToGroups = sendTo.Replace(" ", "").Trim().Split(';');
-                AlertsEntity offendingalert = null;
-                offendingalert = objUtilityManager.GetSingleEntity<AlertsEntity>(tenantID, "Alerts", "EventName", "External Share");
+                AlertsEntity shareAlert = null;
+                shareAlert = objUtilityManager.GetSingleEntity<AlertsEntity>(tenantID, "Alerts", "EventName", "External Share");
 
-                if (offendingalert != null)
+                if (shareAlert != null)
                 {
-                    string strEmailSubject = offendingalert.AlertTitle;
-                    string strEmailTemplate = offendingalert.AlertText;
+                    string strEmailSubject = shareAlert.AlertTitle;
+                    string strEmailTemplate = shareAlert.AlertText;
                     #region Generate Notification
 
-                    strEmailTemplate = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, offendingalert.AlertText, false);
-                    strEmailSubject = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, offendingalert.AlertTitle, true);
+                    strEmailTemplate = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, shareAlert.AlertText, false);
+                    strEmailSubject = GenerateNotificationDescriptionShare(tenantID, reportTitle, sendBy, description, shareAlert.AlertTitle, true);
 
                     ToGroups = ToGroups.Where(m => !string.IsNullOrEmpty(m.Trim())).ToArray();
                     foreach (string gp in ToGroups)
