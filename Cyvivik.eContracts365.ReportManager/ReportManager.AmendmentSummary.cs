@@ -238,7 +238,7 @@ namespace Cyvivik.eContracts365.ReportManager
                             string[] strparticipantsarray = strCOFilter.Split('~');
                             for (int iCheck = 0; iCheck < strparticipantsarray.Length; iCheck++)
                             {
-                                string strparticipants = strparticipantsarray[iCheck].ToString().ToLower().Trim();
+                                string strparticipants = strparticipantsarray[iCheck].ToLower().Trim();
                                 if (iCheck == 0)
                                 {
                                     // A participant matches when any ';'-separated entry in any of

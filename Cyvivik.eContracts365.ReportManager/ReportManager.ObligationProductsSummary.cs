@@ -274,7 +274,7 @@ namespace Cyvivik.eContracts365.ReportManager
                         //Check for each Obligation owner seperatly
                         for (int idxObligation = 0; idxObligation < obligationowner.Length; idxObligation++)
                         {
-                            var strparticipants = obligationowner[idxObligation].ToString().ToLower().Trim();
+                            var strparticipants = obligationowner[idxObligation].ToLower().Trim();
                             if (idxObligation == 0)
                             {
                                 // Owners are matched case-insensitively by substring against each

@@ -69,7 +69,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                     var dates = value.Split(new string[] { " to " }, StringSplitOptions.RemoveEmptyEntries);
                                     DateTime.TryParseExact(dates[0], "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out dtFromDate);
                                     DateTime.TryParseExact(dates[1], "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out dtToDate);
-                                    tableEntityCollection = tableEntityCollection.Where(m => DateTime.Parse((string)m[columnName].StringValue) >= dtFromDate && DateTime.Parse((string)m[columnName].StringValue) <= dtToDate).ToList();
+                                    tableEntityCollection = tableEntityCollection.Where(m => DateTime.Parse(m[columnName].StringValue) >= dtFromDate && DateTime.Parse(m[columnName].StringValue) <= dtToDate).ToList();
                               }
                                 else if (columnName == "Labels")
                                 {
