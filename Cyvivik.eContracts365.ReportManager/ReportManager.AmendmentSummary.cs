@@ -286,11 +286,11 @@ namespace Cyvivik.eContracts365.ReportManager
                
                 // Errors are logged with the business area and filter text. The method then
                 // returns whatever list it held, usually the empty one, instead of throwing.
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractAmmendmentSummaryReportWithBusinessArea", accountID, LogPriority.Medium.ToString(), ModuleType.Reports.ToString(), LogType.Application.ToString(), new string[] { businessAreaPath, filterBy });
+                objErrorLog.LogError(ex, "ReportManager : GetContractAmmendmentSummaryReportWithBusinessArea", accountID, LogPriority.Medium.ToString(), ModuleType.Reports.ToString(), LogType.Application.ToString(), new string[] { businessAreaPath, filterBy });
             }
             return lstContractAmendments;
         }

@@ -108,12 +108,12 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
-                obj.LogError(ex, "ReportManager : GetContractsByPermission", accountID, LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Code.ToString(), userID);
+                objErrorLog.LogError(ex, "ReportManager : GetContractsByPermission", accountID, LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Code.ToString(), userID);
             }
             return contractsAll;
         }
@@ -316,12 +316,12 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
-                obj.LogError(ex, "ReportManager : GetMilestoneSummary", accountID,
+                objErrorLog.LogError(ex, "ReportManager : GetMilestoneSummary", accountID,
                                 LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Code.ToString(), filterBy);
             }
 
@@ -523,12 +523,12 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
-                obj.LogError(ex, "ReportManager : GetCounterpartySummary", accountID,
+                objErrorLog.LogError(ex, "ReportManager : GetCounterpartySummary", accountID,
                                 LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Code.ToString(), filterBy);
             }
 

@@ -324,11 +324,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractSharedSummaryReportWithBusinessArea", accountID, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
+                objErrorLog.LogError(ex, "ReportManager : GetContractSharedSummaryReportWithBusinessArea", accountID, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
                     , businessAreaPath, filterBy);
             }
 
@@ -364,11 +364,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractCollaborationUsers", accountId, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
+                objErrorLog.LogError(ex, "ReportManager : GetContractCollaborationUsers", accountId, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
                     , status);
             }
 
@@ -403,11 +403,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetDocumentCollaborationUsers", accountId, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
+                objErrorLog.LogError(ex, "ReportManager : GetDocumentCollaborationUsers", accountId, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
                     , status);
             }
 
@@ -565,11 +565,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetWorkflowTaskActivitySummary", accountID, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
+                objErrorLog.LogError(ex, "ReportManager : GetWorkflowTaskActivitySummary", accountID, LogPriority.Medium.ToString(), ModuleType.Analytics.ToString(), LogType.Error.ToString()
                     , businessAreaPath, userID, filterBy);
             }
 

@@ -285,9 +285,9 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
-                    obj = new eContracts365ErrorLog();
-                obj.LogError(ex, "ReportManager : GetContractSummary", accountID, LogPriority.FatalCode.ToString(), ModuleType.ReportManagerCode.ToString(),
+                if (objErrorLog == null)
+                    objErrorLog = new eContracts365ErrorLog();
+                objErrorLog.LogError(ex, "ReportManager : GetContractSummary", accountID, LogPriority.FatalCode.ToString(), ModuleType.ReportManagerCode.ToString(),
                   LogType.DatabaseCode.ToString(), new[] { businessAreaPath, userID, filterBy, stage });
                 lmContract = new List<IContractsEntity>();
             }

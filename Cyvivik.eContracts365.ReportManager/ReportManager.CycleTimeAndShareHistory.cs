@@ -44,11 +44,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : getSavedReport", accountID, LogPriority.High.ToString(), ModuleType.ReportManager.ToString(), LogType.Exception.ToString(), accountID);
+                objErrorLog.LogError(ex, "ReportManager : getSavedReport", accountID, LogPriority.High.ToString(), ModuleType.ReportManager.ToString(), LogType.Exception.ToString(), accountID);
             }
             finally
             { }
@@ -89,12 +89,12 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 // The log tag reads getSavedReport even though this is the by-id lookup.
-                obj.LogError(ex, "ReportManager : getSavedReport", accountID, LogPriority.High.ToString(), ModuleType.ReportManager.ToString(), LogType.Exception.ToString(), accountID);
+                objErrorLog.LogError(ex, "ReportManager : getSavedReport", accountID, LogPriority.High.ToString(), ModuleType.ReportManager.ToString(), LogType.Exception.ToString(), accountID);
             }
             finally
             { }
@@ -180,11 +180,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetCounterpartyContactsAll", accountID, LogPriority.MediumHigh.ToString(), ModuleType.Contracts.ToString(), LogType.Exception.ToString(), filterBy);
+                objErrorLog.LogError(ex, "ReportManager : GetCounterpartyContactsAll", accountID, LogPriority.MediumHigh.ToString(), ModuleType.Contracts.ToString(), LogType.Exception.ToString(), filterBy);
             }
             return mcounterPartyContact;
         }
@@ -258,11 +258,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetCycleTimePipeline", accountID, LogPriority.MediumHigh.ToString(), ModuleType.Contracts.ToString(), LogType.Exception.ToString(), itemCategory);
+                objErrorLog.LogError(ex, "ReportManager : GetCycleTimePipeline", accountID, LogPriority.MediumHigh.ToString(), ModuleType.Contracts.ToString(), LogType.Exception.ToString(), itemCategory);
             }
 
             return resultAction;
@@ -450,11 +450,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : getCycleTimeContracts", accountID, LogPriority.MediumHigh.ToString(), ModuleType.Contracts.ToString(), LogType.Exception.ToString(), businessAreaPath, userID, filterBy);
+                objErrorLog.LogError(ex, "ReportManager : getCycleTimeContracts", accountID, LogPriority.MediumHigh.ToString(), ModuleType.Contracts.ToString(), LogType.Exception.ToString(), businessAreaPath, userID, filterBy);
             }
             finally
             { }
@@ -487,9 +487,9 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
                 // The whole history entity is serialised as XML into the log so the failed insert
@@ -497,7 +497,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 System.IO.StringWriter writer = new System.IO.StringWriter();
                 var ser = new System.Xml.Serialization.XmlSerializer(ReportHistory.GetType());
                 ser.Serialize(writer, ReportHistory);
-                obj.LogError(ex, "Report : CreateShareReportHistory", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Exception.ToString(), writer.ToString());
+                objErrorLog.LogError(ex, "Report : CreateShareReportHistory", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Exception.ToString(), writer.ToString());
             }
         }
 
@@ -652,11 +652,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "Report : GetShareReportHistory", accountID, "");
+                objErrorLog.LogError(ex, "Report : GetShareReportHistory", accountID, "");
             }
             return resultReport;
         }

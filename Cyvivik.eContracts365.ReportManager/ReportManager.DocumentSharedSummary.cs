@@ -257,11 +257,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractDocumentSharedSummaryReportWithBusinessArea", accountID, LogPriority.High.ToString(), ModuleType.REPORT.ToString(), LogType.SYSTEM.ToString(), businessAreaPath, filterBy);
+                objErrorLog.LogError(ex, "ReportManager : GetContractDocumentSharedSummaryReportWithBusinessArea", accountID, LogPriority.High.ToString(), ModuleType.REPORT.ToString(), LogType.SYSTEM.ToString(), businessAreaPath, filterBy);
             }
             return _documentsList;
         }

@@ -294,11 +294,11 @@ namespace Cyvivik.eContracts365.ReportManager
             catch (Exception ex)
             {
                 // The logger is created lazily and kept on the instance for later calls.
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetMilestoneSummaryReportWithBusinessArea", accountID,
+                objErrorLog.LogError(ex, "ReportManager : GetMilestoneSummaryReportWithBusinessArea", accountID,
                     LogPriority.Normal.ToString(),
                    ModuleType.ReportManager.ToString(),
                     LogType.BusinessProcessLog.ToString(), businessAreaPath, filterBy);

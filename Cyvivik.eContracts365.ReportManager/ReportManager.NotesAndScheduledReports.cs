@@ -217,11 +217,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractNoteSummaryReportWithBusinessArea", accountID, LogPriority.High.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString(), businessAreaPath, filterBy);
+                objErrorLog.LogError(ex, "ReportManager : GetContractNoteSummaryReportWithBusinessArea", accountID, LogPriority.High.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString(), businessAreaPath, filterBy);
             }
             // On any failure the empty list is returned, not null, and the error is logged with
             // the filter arguments.
@@ -249,11 +249,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetScheduledReports", tenantID, LogPriority.High.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString());
+                objErrorLog.LogError(ex, "ReportManager : GetScheduledReports", tenantID, LogPriority.High.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString());
             }
             // Returns null when the query fails, and the table's entities for the tenant
             // otherwise.
@@ -332,11 +332,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetScheduledReportDetails", tenantID, LogPriority.High.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString(), reportID);
+                objErrorLog.LogError(ex, "ReportManager : GetScheduledReportDetails", tenantID, LogPriority.High.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString(), reportID);
             }
             return scheduledReportDetialsEntity;
         }
@@ -371,13 +371,13 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 // Failures are logged and reported as "not present", so the check does not block a
                 // save.
-                obj.LogError(ex, "ReportManager : IsScheduledReportNamePresent", accountId, LogPriority.High.ToString(), ModuleType.Authentication.ToString(), LogType.Error.ToString(), "", reportName);
+                objErrorLog.LogError(ex, "ReportManager : IsScheduledReportNamePresent", accountId, LogPriority.High.ToString(), ModuleType.Authentication.ToString(), LogType.Error.ToString(), "", reportName);
             }
             return isScheduledReportNamePresent;
         }
@@ -406,9 +406,9 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
                 // The failing record is serialized to XML so the log holds its full content. An
@@ -416,7 +416,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 StringWriter sw3 = new StringWriter();
                 var scheduledReportSerializer3 = new XmlSerializer(scheduledReportRecord.GetType());
                 scheduledReportSerializer3.Serialize(sw3, scheduledReportRecord);
-                obj.LogError(ex, "ReportManager : CreateUserScheduledReport", accountID, LogPriority.Highest.ToString(), ModuleType.Authentication.ToString(), LogType.Error.ToString(), sw3.ToString());
+                objErrorLog.LogError(ex, "ReportManager : CreateUserScheduledReport", accountID, LogPriority.Highest.ToString(), ModuleType.Authentication.ToString(), LogType.Error.ToString(), sw3.ToString());
                 return false;
             }
         }
@@ -442,15 +442,15 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
                 StringWriter sw3 = new StringWriter();
                 var scheduledReportSerializer3 = new XmlSerializer(scheduledReportRecord.GetType());
                 scheduledReportSerializer3.Serialize(sw3, scheduledReportRecord);
-                obj.LogError(ex, "ReportManager : UpdateScheduledReport", accountID, LogPriority.Highest.ToString(), ModuleType.Authentication.ToString(), LogType.Error.ToString(), reportID, sw3.ToString());
+                objErrorLog.LogError(ex, "ReportManager : UpdateScheduledReport", accountID, LogPriority.Highest.ToString(), ModuleType.Authentication.ToString(), LogType.Error.ToString(), reportID, sw3.ToString());
                 return false;
             }
         }
@@ -488,11 +488,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : DeleteScheduledReport", tenantID, LogPriority.Highest.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString(), reportID);
+                objErrorLog.LogError(ex, "ReportManager : DeleteScheduledReport", tenantID, LogPriority.Highest.ToString(), ModuleType.Service.ToString(), LogType.Error.ToString(), reportID);
                 return false;
             }
         }
@@ -514,11 +514,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : CreateReport", accountID, "");
+                objErrorLog.LogError(ex, "ReportManager : CreateReport", accountID, "");
                 return false;
             }
             finally
@@ -543,11 +543,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : UpdateReport", accountID, "");
+                objErrorLog.LogError(ex, "ReportManager : UpdateReport", accountID, "");
                 return false;
             }
             finally

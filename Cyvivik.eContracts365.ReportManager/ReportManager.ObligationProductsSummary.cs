@@ -383,11 +383,11 @@ namespace Cyvivik.eContracts365.ReportManager
             catch (Exception ex)
             {
                 // The logger is created only when an error occurs, and then reused.
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetObligationProductsSummaryReportWithBusinessArea", accountID, Cyvivik.eContracts365.ErrorLogManager.LogPriority.High.ToString(),
+                objErrorLog.LogError(ex, "ReportManager : GetObligationProductsSummaryReportWithBusinessArea", accountID, Cyvivik.eContracts365.ErrorLogManager.LogPriority.High.ToString(),
                 Cyvivik.eContracts365.ErrorLogManager.ModuleType.ObligationCatalog.ToString(), Cyvivik.eContracts365.ErrorLogManager.LogType.Exception.ToString(), businessAreaPath, filterBy);
             }
             return ResultObligationResponse;

@@ -575,11 +575,11 @@ namespace Cyvivik.eContracts365.ReportManager
             {
                 // Errors are logged, not rethrown. The caller gets whatever oblAccountResultBA
                 // held at the moment of failure, often the empty list from initialisation.
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetObligationSummaryReportWithBusinessArea", accountID, LogPriority.Medium.ToString(), ModuleType.ReportManager.ToString(), LogType.Logic.ToString(), new String[] { businessAreaPath, filterBy });
+                objErrorLog.LogError(ex, "ReportManager : GetObligationSummaryReportWithBusinessArea", accountID, LogPriority.Medium.ToString(), ModuleType.ReportManager.ToString(), LogType.Logic.ToString(), new String[] { businessAreaPath, filterBy });
             }
             return oblAccountResultBA;
         }

@@ -263,11 +263,11 @@ namespace Cyvivik.eContracts365.ReportManager
             catch (Exception ex)
             {
                 // The error logger is created on first use.
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetPipelineContractSummary", accountID, LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Backend.ToString(), businessAreaPath, userID, filterBy);
+                objErrorLog.LogError(ex, "ReportManager : GetPipelineContractSummary", accountID, LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Backend.ToString(), businessAreaPath, userID, filterBy);
                 // On any error, an empty list is returned, so callers never receive null.
                 tableEntityCollection = new List<IContractsEntity>();
             }

@@ -80,11 +80,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractUpcomingRenewalReports",
+                objErrorLog.LogError(ex, "ReportManager : GetContractUpcomingRenewalReports",
                        accountID,
                        LogPriority.High.ToString(),
                        ModuleType.eContracts365WebApp.ToString(),
@@ -153,11 +153,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractFinancialReport",
+                objErrorLog.LogError(ex, "ReportManager : GetContractFinancialReport",
                        accountID,
                        LogPriority.High.ToString(),
                        ModuleType.eContracts365WebApp.ToString(),
@@ -243,11 +243,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractActivityReport",
+                objErrorLog.LogError(ex, "ReportManager : GetContractActivityReport",
                        accountID,
                        LogPriority.High.ToString(),
                        ModuleType.eContracts365WebApp.ToString(),

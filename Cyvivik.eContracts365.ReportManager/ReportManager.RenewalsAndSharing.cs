@@ -210,8 +210,8 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null) { obj = new eContracts365ErrorLog(); }
-                obj.LogError(ex, "ReportManager : GetRenewalandExpirationsContractSummary", accountID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), businessAreaPath, userID, filterBy);
+                if (objErrorLog == null) { objErrorLog = new eContracts365ErrorLog(); }
+                objErrorLog.LogError(ex, "ReportManager : GetRenewalandExpirationsContractSummary", accountID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), businessAreaPath, userID, filterBy);
             }
 
             return contractsEntities;
@@ -323,8 +323,8 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null) { obj = new eContracts365ErrorLog(); }
-                obj.LogError(ex, "ReportManager : SendReportShare", tenantID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), reportTitle, sendBy, description, sendTo, filename);
+                if (objErrorLog == null) { objErrorLog = new eContracts365ErrorLog(); }
+                objErrorLog.LogError(ex, "ReportManager : SendReportShare", tenantID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), reportTitle, sendBy, description, sendTo, filename);
             }
 
             return Success;
@@ -406,8 +406,8 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null) { obj = new eContracts365ErrorLog(); }
-                obj.LogError(ex, "ReportManager : SendReportShareSchedule", tenantID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), reportTitle, sendBy, description, sendTo, filename);
+                if (objErrorLog == null) { objErrorLog = new eContracts365ErrorLog(); }
+                objErrorLog.LogError(ex, "ReportManager : SendReportShareSchedule", tenantID, LogPriority.Normal.ToString(), ModuleType.ContractServices.ToString(), LogType.ClassMethodLog.ToString(), reportTitle, sendBy, description, sendTo, filename);
             }
 
             return Success;

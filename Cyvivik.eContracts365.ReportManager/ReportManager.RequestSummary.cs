@@ -288,11 +288,11 @@ namespace Cyvivik.eContracts365.ReportManager
             {
                 // On any failure the error is logged and the method returns null.
                 request = null;
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetRequestSummary", accountID, LogPriority.High.ToString(), ModuleType.Request.ToString(), LogType.Request.ToString(), businessAreaPath, userID, filterBy, stage);
+                objErrorLog.LogError(ex, "ReportManager : GetRequestSummary", accountID, LogPriority.High.ToString(), ModuleType.Request.ToString(), LogType.Request.ToString(), businessAreaPath, userID, filterBy, stage);
             }
             return request;
         }
@@ -373,11 +373,11 @@ namespace Cyvivik.eContracts365.ReportManager
             catch (Exception ex)
             {
                 // On failure the permissions marked so far are returned, possibly an empty list.
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetRequestsByPermission", accountID, LogPriority.High.ToString(), ModuleType.Request.ToString(), LogType.Request.ToString(), userID);
+                objErrorLog.LogError(ex, "ReportManager : GetRequestsByPermission", accountID, LogPriority.High.ToString(), ModuleType.Request.ToString(), LogType.Request.ToString(), userID);
             }
             return requestsAll;
         }

@@ -85,11 +85,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetContractActivity", accountID, LogPriority.Critical.ToString(), ModuleType.Contracts.ToString(), LogType.Error.ToString());
+                objErrorLog.LogError(ex, "ReportManager : GetContractActivity", accountID, LogPriority.Critical.ToString(), ModuleType.Contracts.ToString(), LogType.Error.ToString());
             }
             // On any failure this returns whatever was collected before the exception. That can be
             // an empty list or the review rows alone, never null.
@@ -120,11 +120,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetUserSavedReports", tenantID, LogPriority.Critical.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString());
+                objErrorLog.LogError(ex, "ReportManager : GetUserSavedReports", tenantID, LogPriority.Critical.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString());
             }
             return ret;
         }
@@ -155,11 +155,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetUserSavedReportsByParent", tenantID, LogPriority.Critical.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString());
+                objErrorLog.LogError(ex, "ReportManager : GetUserSavedReportsByParent", tenantID, LogPriority.Critical.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString());
             }
             return ret;
         }
@@ -205,12 +205,12 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 // On failure the method reports false, meaning "name not present".
-                obj.LogError(ex, "ReportManager : IsSavedReportNamePresent", accountId, LogPriority.Critical.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportFor, reportName);
+                objErrorLog.LogError(ex, "ReportManager : IsSavedReportNamePresent", accountId, LogPriority.Critical.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportFor, reportName);
             }
             return ret;
         }
@@ -261,11 +261,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : IsSavedReportNamePresent", accountId, LogPriority.Critical.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportFor, reportName);
+                objErrorLog.LogError(ex, "ReportManager : IsSavedReportNamePresent", accountId, LogPriority.Critical.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportFor, reportName);
             }
             return ret;
         }
@@ -308,11 +308,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetUserSavedReports", tenantID, LogPriority.Critical.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportFor, userID);
+                objErrorLog.LogError(ex, "ReportManager : GetUserSavedReports", tenantID, LogPriority.Critical.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportFor, userID);
             }
             return ret;
         }
@@ -346,11 +346,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetUserSavedReportDetails", tenantID, LogPriority.Critical.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString(), reportID);
+                objErrorLog.LogError(ex, "ReportManager : GetUserSavedReportDetails", tenantID, LogPriority.Critical.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString(), reportID);
             }
             return ret;
         }
@@ -399,16 +399,16 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 // The whole record is serialised to XML and attached to the log entry, so a failed
                 // save can be inspected.
                 StringWriter stringwriter = new StringWriter();
                 var serializer = new XmlSerializer(savedReportRecord.GetType());
                 serializer.Serialize(stringwriter, savedReportRecord);
-                obj.LogError(ex, "ReportManager : CreateUserSavedReport", accountID, LogPriority.Low.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), stringwriter.ToString());
+                objErrorLog.LogError(ex, "ReportManager : CreateUserSavedReport", accountID, LogPriority.Low.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), stringwriter.ToString());
                 return false;
             }
 
@@ -453,14 +453,14 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 StringWriter stringwriter = new StringWriter();
                 var serializer = new XmlSerializer(savedReportRecord.GetType());
                 serializer.Serialize(stringwriter, savedReportRecord);
-                obj.LogError(ex, "ReportManager : UpdateUserSavedReport", accountID, LogPriority.Low.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportID, stringwriter.ToString());
+                objErrorLog.LogError(ex, "ReportManager : UpdateUserSavedReport", accountID, LogPriority.Low.ToString(), ModuleType.UserClassification.ToString(), LogType.Error.ToString(), reportID, stringwriter.ToString());
                 return false;
             }
         }
@@ -497,11 +497,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : DeleteUserSavedReport", tenantID, LogPriority.Low.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString(), reportID);
+                objErrorLog.LogError(ex, "ReportManager : DeleteUserSavedReport", tenantID, LogPriority.Low.ToString(), ModuleType.Reports.ToString(), LogType.Error.ToString(), reportID);
                 return false;
             }
         }
@@ -528,11 +528,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetRelatedContractsForRequests", tenantID, LogPriority.Critical.ToString(), ModuleType.Contracts.ToString(), LogType.Error.ToString(), "");
+                objErrorLog.LogError(ex, "ReportManager : GetRelatedContractsForRequests", tenantID, LogPriority.Critical.ToString(), ModuleType.Contracts.ToString(), LogType.Error.ToString(), "");
             }
             return relatedContracts;
         }

@@ -252,11 +252,11 @@ namespace Cyvivik.eContracts365.ReportManager
             {
                 // On any failure the error is logged and an empty list is returned.
                 retVals = new List<IContractsEntity>();
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetUntendedContractSummary", accountID, LogPriority.High.ToString(), ModuleType.Rest.ToString(), LogType.Api.ToString(), businessAreaPath, userID, filterBy);
+                objErrorLog.LogError(ex, "ReportManager : GetUntendedContractSummary", accountID, LogPriority.High.ToString(), ModuleType.Rest.ToString(), LogType.Api.ToString(), businessAreaPath, userID, filterBy);
             }
             return retVals;
         }

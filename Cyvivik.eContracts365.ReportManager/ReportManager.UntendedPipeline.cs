@@ -309,11 +309,11 @@ namespace Cyvivik.eContracts365.ReportManager
           }
           catch (Exception ex)
           {
-              if (obj == null)
+              if (objErrorLog == null)
               {
-                  obj = new eContracts365ErrorLog();
+                  objErrorLog = new eContracts365ErrorLog();
               }
-              obj.LogError(ex, "ReportManager : GetUntendedPipelineContracts", accountID, LogPriority.AddReportPriority.ToString(), ModuleType.Report.ToString(), LogType.AddReport.ToString(),
+              objErrorLog.LogError(ex, "ReportManager : GetUntendedPipelineContracts", accountID, LogPriority.AddReportPriority.ToString(), ModuleType.Report.ToString(), LogType.AddReport.ToString(),
                   new string[] { businessAreaPath, userID, filterBy });
               return new List<IContractsEntity>();
           }

@@ -242,11 +242,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetProductsYearlySummaryReport", accountID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
+                objErrorLog.LogError(ex, "ReportManager : GetProductsYearlySummaryReport", accountID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
                     LogType.Async.ToString(), businessAreaPath, filterBy);
             }
             return finalCatalogList;
@@ -428,11 +428,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetCounterpartyYearlySummaryReport", accountID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
+                objErrorLog.LogError(ex, "ReportManager : GetCounterpartyYearlySummaryReport", accountID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
                     LogType.Async.ToString(), businessAreaPath, filterBy);
             }           
             return finalCatalogList;
@@ -462,11 +462,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetObligationCatalogs", tenantID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
+                objErrorLog.LogError(ex, "ReportManager : GetObligationCatalogs", tenantID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
                     LogType.Async.ToString());
             }
             return catalogList;
@@ -494,11 +494,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception ex)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetObligationFinancials", tenantID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
+                objErrorLog.LogError(ex, "ReportManager : GetObligationFinancials", tenantID, LogPriority.Critical.ToString(), ModuleType.DALEngine.ToString(),
                     LogType.Async.ToString());
             }
             return financialsList;

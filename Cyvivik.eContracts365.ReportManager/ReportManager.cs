@@ -15,13 +15,13 @@ namespace Cyvivik.eContracts365.ReportManager
     public partial class ReportManager
     {
         private TableStorageHandler tbl = new TableStorageHandler();
-        private eContracts365ErrorLog obj = new eContracts365ErrorLog();
+        private eContracts365ErrorLog objErrorLog = new eContracts365ErrorLog();
         private UtilityManager objUtilityManager = new UtilityManager();
 
         public ReportManager()
         {
             tbl = new TableStorageHandler();
-            obj = new eContracts365ErrorLog();
+            objErrorLog = new eContracts365ErrorLog();
             objUtilityManager = new UtilityManager();
         }
 
@@ -47,13 +47,13 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
                 // Failures are logged and swallowed, so callers must treat null as either "no
                 // dashboard" or "error".
-                obj.LogError(exc, $"ReportManager : GetDashboard", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
+                objErrorLog.LogError(exc, $"ReportManager : GetDashboard", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
             }
             return dashBoard;
         }
@@ -71,9 +71,9 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
                 StringWriter sw = new StringWriter();
@@ -81,7 +81,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 // entry.
                 XmlSerializer xs = new XmlSerializer(dashboard.GetType());
                 xs.Serialize(sw, dashboard);
-                obj.LogError(exc, $"ReportManager : AddUpdateDashboard", accountID, LogPriority.Medium.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), sw.ToString());
+                objErrorLog.LogError(exc, $"ReportManager : AddUpdateDashboard", accountID, LogPriority.Medium.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), sw.ToString());
             }
         }
 
@@ -126,11 +126,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(exc, $"ReportManager : GetUsersByBusinessAreaPathandAcess", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), businessAreaPath, access);
+                objErrorLog.LogError(exc, $"ReportManager : GetUsersByBusinessAreaPathandAcess", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), businessAreaPath, access);
             }
             return result;
         }
@@ -298,12 +298,12 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
 
-                obj.LogError(exc, $"ReportManager : GetWorkflowActivitySummary", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), businessAreaPath, userID, filterBy);
+                objErrorLog.LogError(exc, $"ReportManager : GetWorkflowActivitySummary", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), businessAreaPath, userID, filterBy);
             }
             return entities;
         }
@@ -328,11 +328,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(exc, $"ReportManager : GetWorkflows", tenantID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
+                objErrorLog.LogError(exc, $"ReportManager : GetWorkflows", tenantID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
             }
             return entities;
         }
@@ -364,11 +364,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(exc, $"ReportManager : GetActivities", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
+                objErrorLog.LogError(exc, $"ReportManager : GetActivities", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
             }
             return userActivity;
         }
@@ -411,11 +411,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(exc, $"ReportManager : GetActivities", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
+                objErrorLog.LogError(exc, $"ReportManager : GetActivities", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString());
             }
             return filteredContracts;
         }
@@ -555,11 +555,11 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (Exception exc)
             {
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(exc, $"ReportManager : GetDocumentRecentlyUpdatedSummary", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), businessAreaPath, userID, filterBy);
+                objErrorLog.LogError(exc, $"ReportManager : GetDocumentRecentlyUpdatedSummary", accountID, LogPriority.High.ToString(), ModuleType.Reports.ToString(), LogType.Function.ToString(), businessAreaPath, userID, filterBy);
             }
             return entities;
         }
