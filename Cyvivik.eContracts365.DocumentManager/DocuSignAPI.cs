@@ -746,8 +746,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                         DocumentPDF[] docPDFs = pdfs.DocumentPDF;
                         for (int i = 0; i < docPDFs.Length - 1; i++)
                         {
-                            byte[] xyz = docPDFs[i].PDFBytes;
-                            fileMemStream = new MemoryStream(xyz);
+                            byte[] pdfBytes = docPDFs[i].PDFBytes;
+                            fileMemStream = new MemoryStream(pdfBytes);
                         }
                     }
                 }

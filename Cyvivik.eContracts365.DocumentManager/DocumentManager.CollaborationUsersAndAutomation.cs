@@ -89,10 +89,10 @@ namespace Cyvivik.eContracts365.DocumentManager
                 StringWriter strSuperCollaborationUser = new StringWriter();
                 XmlSerializer srlSuperCollaborationUser = new XmlSerializer(documentCollaborationUser.GetType());
                 srlSuperCollaborationUser.Serialize(strSuperCollaborationUser, documentCollaborationUser);
-                string z = strSuperCollaborationUser.ToString();
+                string entityXml = strSuperCollaborationUser.ToString();
 
                 objErrorLog.LogError(exception, @"DocumentManager : CompleteDocumentCollaborationUser", accountId, LogPriority.Notice.ToString(),
-                   (ModuleType.Storage).ToString(), LogType.Warning.ToString(), z);
+                   (ModuleType.Storage).ToString(), LogType.Warning.ToString(), entityXml);
                 // The result is false when the replace did not succeed.
                 return false;
             }
@@ -162,10 +162,10 @@ namespace Cyvivik.eContracts365.DocumentManager
                 StringWriter strSuperCollaborationUser = new StringWriter();
                 XmlSerializer srlSuperCollaborationUser = new XmlSerializer(documentCollaborationComment.GetType());
                 srlSuperCollaborationUser.Serialize(strSuperCollaborationUser, documentCollaborationComment);
-                string z = strSuperCollaborationUser.ToString();
+                string entityXml = strSuperCollaborationUser.ToString();
 
                 objErrorLog.LogError(exception, @"DocumentManager : CreateDocumentCollaborationComment", accountId, LogPriority.Highest.ToString(),
-                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), z);
+                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), entityXml);
                 return false;
             }
         }
@@ -206,10 +206,10 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                 srlSuperCollaborationUser.Serialize(strSuperCollaborationUser, DocumentInAutomation);
 
-                string z = strSuperCollaborationUser.ToString();
+                string entityXml = strSuperCollaborationUser.ToString();
 
                 objErrorLog.LogError(exception, @"DocumentManager : AddDocumentSendForAutomation", tenantID, LogPriority.Highest.ToString(),
-                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), z);
+                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), entityXml);
 
 
             }
@@ -243,10 +243,10 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                 srlSuperCollaborationUser.Serialize(strSuperCollaborationUser, DocumentInAutomation);
 
-                string z = strSuperCollaborationUser.ToString();
+                string entityXml = strSuperCollaborationUser.ToString();
 
                 objErrorLog.LogError(exception, @"DocumentManager : UpdateDocumentSendForAutomation", tenantID, LogPriority.Highest.ToString(),
-                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), z);
+                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), entityXml);
                 return false;
             }
         }
@@ -385,10 +385,10 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                 srlSuperCollaborationUser.Serialize(strSuperCollaborationUser, DocumentInAutomation);
 
-                string z = strSuperCollaborationUser.ToString();
+                string entityXml = strSuperCollaborationUser.ToString();
 
                 objErrorLog.LogError(exception, @"DocumentManager : DeleteDocumentSendForAutomation", tenantID, LogPriority.Highest.ToString(),
-                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), z);
+                (ModuleType.Storage).ToString(), LogType.Warning.ToString(), entityXml);
                 return false;
             }
         }

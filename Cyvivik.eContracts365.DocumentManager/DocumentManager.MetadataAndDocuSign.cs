@@ -387,15 +387,15 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                         tempFileName = docNames.Last();
 
-                        DocuSignDemo.Document aa = new DocuSignDemo.Document();
-                        aa.PDFBytes = byteDoc;
-                        aa.Name = tempFileName;
+                        DocuSignDemo.Document document = new DocuSignDemo.Document();
+                        document.PDFBytes = byteDoc;
+                        document.Name = tempFileName;
                         // The extension is the text after the last dot of the file name. A name
                         // without a dot gives the whole name as its extension.
-                        aa.FileExtension = tempFileName.Split('.').Last();
+                        document.FileExtension = tempFileName.Split('.').Last();
                         // IDs are numbered from 1 in URL order.
-                        aa.ID = Convert.ToString(k + 1);
-                        documents[k] = aa;
+                        document.ID = Convert.ToString(k + 1);
+                        documents[k] = document;
                         k++;
                     }
                     else
@@ -490,12 +490,12 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                         tempFileName = docNames.Last();
 
-                        DocuSignDemo.Document aa = new DocuSignDemo.Document();
-                        aa.PDFBytes = byteDoc;
-                        aa.Name = tempFileName;
-                        aa.FileExtension = tempFileName.Split('.').Last();
-                        aa.ID = Convert.ToString(k + 1);
-                        documents[k] = aa;
+                        DocuSignDemo.Document document = new DocuSignDemo.Document();
+                        document.PDFBytes = byteDoc;
+                        document.Name = tempFileName;
+                        document.FileExtension = tempFileName.Split('.').Last();
+                        document.ID = Convert.ToString(k + 1);
+                        documents[k] = document;
                         k++;
                     }
                     else
