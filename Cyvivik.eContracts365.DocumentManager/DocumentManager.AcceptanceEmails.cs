@@ -281,14 +281,14 @@ namespace Cyvivik.eContracts365.DocumentManager
 							{
 								documentCollaborationUser.Approved = "Yes";
 								documentCollaborationUser.ReadyToShare = "Yes";
-								TableResult tableResult = this.objTableStorage.Merge("DocumentCollaborationUser", documentCollaborationUser, true);
+								this.objTableStorage.Merge("DocumentCollaborationUser", documentCollaborationUser, true);
 							}
 							else
 							{
 								if (documentCollaborationUser.Approved != "No")
 								{
 									documentCollaborationUser.ReadyToShare = "No";
-									TableResult tableResult2 = this.objTableStorage.Merge("DocumentCollaborationUser", documentCollaborationUser, true);
+									this.objTableStorage.Merge("DocumentCollaborationUser", documentCollaborationUser, true);
 								}
 							}
 						}
