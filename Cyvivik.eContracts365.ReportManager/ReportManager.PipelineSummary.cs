@@ -69,7 +69,7 @@ namespace Cyvivik.eContracts365.ReportManager
                                     var dates = value.Split(new string[] { " to " }, StringSplitOptions.RemoveEmptyEntries);
                                     DateTime.TryParseExact(dates[0], "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out dtFromDate);
                                     DateTime.TryParseExact(dates[1], "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out dtToDate);
-                                    tableEntityCollection = tableEntityCollection.Where(m => DateTime.Parse((string)m[columnName].StringValue) >= dtFromDate && DateTime.Parse((string)m[columnName].StringValue) <= dtToDate).ToList();
+                                    tableEntityCollection = tableEntityCollection.Where(m => DateTime.Parse(m[columnName].StringValue) >= dtFromDate && DateTime.Parse(m[columnName].StringValue) <= dtToDate).ToList();
                               }
                                 else if (columnName == "Labels")
                                 {
@@ -263,11 +263,11 @@ namespace Cyvivik.eContracts365.ReportManager
             catch (Exception ex)
             {
                 // The error logger is created on first use.
-                if (obj == null)
+                if (objErrorLog == null)
                 {
-                    obj = new eContracts365ErrorLog();
+                    objErrorLog = new eContracts365ErrorLog();
                 }
-                obj.LogError(ex, "ReportManager : GetPipelineContractSummary", accountID, LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Backend.ToString(), businessAreaPath, userID, filterBy);
+                objErrorLog.LogError(ex, "ReportManager : GetPipelineContractSummary", accountID, LogPriority.High.ToString(), ModuleType.Report.ToString(), LogType.Backend.ToString(), businessAreaPath, userID, filterBy);
                 // On any error, an empty list is returned, so callers never receive null.
                 tableEntityCollection = new List<IContractsEntity>();
             }
