@@ -352,9 +352,9 @@ namespace Cyvivik.eContracts365.ContractManager
                 // shares the id.
                 string filter1 = TableQuery.GenerateFilterCondition("CopyLinkId", QueryComparisons.Equal, copylinkid);
 
-                TableQuery<ContractsEntity> ContractDetailss = new TableQuery<ContractsEntity>()
+                TableQuery<ContractsEntity> copyLinkQuery = new TableQuery<ContractsEntity>()
                     .Where(filter1);
-                ContractDetails = cloudTable.ExecuteQuery(ContractDetailss).FirstOrDefault();
+                ContractDetails = cloudTable.ExecuteQuery(copyLinkQuery).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -388,25 +388,25 @@ namespace Cyvivik.eContracts365.ContractManager
                 // The pattern is written in JavaScript literal style, so .NET reads the leading
                 // and trailing slashes and the "g" as literal characters; the character class
                 // strips symbols only where they appear in that exact sequence.
-                string replace3 = System.Text.RegularExpressions.Regex.Replace(searchStr, @"/[\*\|\,\""\:\<\>\[\}\{\}\'\(\)\&\#\%\.\-\!]/g", "");
+                string cleanedSearchStr = System.Text.RegularExpressions.Regex.Replace(searchStr, @"/[\*\|\,\""\:\<\>\[\}\{\}\'\(\)\&\#\%\.\-\!]/g", "");
                 // Escapes any double quotes left after the regex step, so the second filter
                 // compares against a backslash-escaped title, e.g. Acme "Gold" becomes Acme
                 // \"Gold\".
-                replace3 = replace3.Replace("\"", "\\\"");
-                replace3 = replace3.Replace("/", "");
-                replace3 = System.Text.RegularExpressions.Regex.Replace(replace3, @"/\//g", "");
+                cleanedSearchStr = cleanedSearchStr.Replace("\"", "\\\"");
+                cleanedSearchStr = cleanedSearchStr.Replace("/", "");
+                cleanedSearchStr = System.Text.RegularExpressions.Regex.Replace(cleanedSearchStr, @"/\//g", "");
                 // Like the pattern above, this only matches a literal slash, whitespace, slash and
                 // "g" sequence, so runs of spaces are not collapsed; Trim still removes leading
                 // and trailing whitespace.
-                replace3 = System.Text.RegularExpressions.Regex.Replace(replace3, @"/\s\s+/g", " ").Trim();
+                cleanedSearchStr = System.Text.RegularExpressions.Regex.Replace(cleanedSearchStr, @"/\s\s+/g", " ").Trim();
 
 
-                string searchExpression1 = TableQuery.GenerateFilterCondition(columnName, QueryComparisons.Equal, replace3);
+                string cleanedSearchExpression = TableQuery.GenerateFilterCondition(columnName, QueryComparisons.Equal, cleanedSearchStr);
 
                 // The raw title and the cleaned title are ORed, so a row stored in either form
                 // matches; when cleaning changes nothing, both conditions are identical and the
                 // query behaves as a single equality.
-                string combinedFilter = TableQuery.CombineFilters(searchExpression, TableOperators.Or, searchExpression1);
+                string combinedFilter = TableQuery.CombineFilters(searchExpression, TableOperators.Or, cleanedSearchExpression);
 
                 string fullSearchExpression = TableQuery.CombineFilters
                     (TableQuery.GenerateFilterCondition(TableConstants.PartitionKey, QueryComparisons.Equal, partitionKey),

@@ -492,10 +492,10 @@ namespace Cyvivik.eContracts365.ContractManager
                     string area = contractRecord["BusinessArea"].StringValue + "~" + contractRecord["ContractArea"].StringValue;
                     string contractType = contractRecord["ContractType"].StringValue;
 
-                    var abc = GenerateContractNumber1(((TableEntity)contractRecord).PartitionKey, lastContractRow.CreatedBy, area, contractType);
+                    var splitContractNo = GenerateContractNumber1(((TableEntity)contractRecord).PartitionKey, lastContractRow.CreatedBy, area, contractType);
                     string sCNo = "";
                     string sANo = "";
-                    foreach (KeyValuePair<string, string> knvPr in abc)
+                    foreach (KeyValuePair<string, string> knvPr in splitContractNo)
                     {
                         sCNo += knvPr.Value.ToString();
                         if (knvPr.Key.IndexOf("Auto Increment Number") > -1)

@@ -425,24 +425,24 @@ namespace Cyvivik.eContracts365.ContractManager
                 if (!string.IsNullOrEmpty(customQuery))
                 {
                     string[] customQueries = customQuery.Split(';');
-                    foreach (string item1 in customQueries)
+                    foreach (string queryPart in customQueries)
                     {
                         // An entry with no colon has the same First and Last part, so the whole
                         // entry is used both as the field name and as the value.
-                        string fieldName = item1.Split(':').First();
-                        string[] fieldValue = item1.Split(':').Last().Split(',');
-                        foreach (string item2 in fieldValue)
+                        string fieldName = queryPart.Split(':').First();
+                        string[] fieldValue = queryPart.Split(':').Last().Split(',');
+                        foreach (string value in fieldValue)
                         {
                             // Empty values, as in "Status:" or a trailing comma, add no condition
                             // and no parameter.
-                            if (!string.IsNullOrEmpty(item2))
+                            if (!string.IsNullOrEmpty(value))
                             {
                                 string propertyName = GetCustomQueryPropertyName(fieldName);
                                 if (string.IsNullOrEmpty(joinQuery))
                                     joinQuery = propertyName + " = @" + queryParameters.Count;
                                 else
                                     joinQuery = joinQuery + " OR " + propertyName + " = @" + queryParameters.Count;
-                                queryParameters.Add(item2);
+                                queryParameters.Add(value);
                             }
                         }
                         // A field whose values are all empty adds nothing to the query.
@@ -545,20 +545,20 @@ namespace Cyvivik.eContracts365.ContractManager
                 if (!string.IsNullOrEmpty(customQuery))
                 {
                     string[] customQueries = customQuery.Split(';');
-                    foreach (string item1 in customQueries)
+                    foreach (string queryPart in customQueries)
                     {
-                        string fieldName = item1.Split(':').First();
-                        string[] fieldValue = item1.Split(':').Last().Split(',');
-                        foreach (string item2 in fieldValue)
+                        string fieldName = queryPart.Split(':').First();
+                        string[] fieldValue = queryPart.Split(':').Last().Split(',');
+                        foreach (string value in fieldValue)
                         {
-                            if (!string.IsNullOrEmpty(item2))
+                            if (!string.IsNullOrEmpty(value))
                             {
                                 string propertyName = GetCustomQueryPropertyName(fieldName);
                                 if (string.IsNullOrEmpty(joinQuery))
                                     joinQuery = propertyName + " = @" + queryParameters.Count;
                                 else
                                     joinQuery = joinQuery + " OR " + propertyName + " = @" + queryParameters.Count;
-                                queryParameters.Add(item2);
+                                queryParameters.Add(value);
                             }
                         }
                         if (!string.IsNullOrEmpty(joinQuery))

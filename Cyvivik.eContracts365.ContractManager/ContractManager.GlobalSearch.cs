@@ -66,22 +66,22 @@ namespace Cyvivik.eContracts365.ContractManager {
                                         DateTime? fromDate = null, toDate = null;
                                         DateTime DateVal = DateTime.Now;
                                         if (!string.IsNullOrEmpty(arr[0].Trim())) {
-                                            DateTime temp;
-                                            if (!DateTime.TryParseExact(arr[0].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out temp))
-                                                temp = Convert.ToDateTime(arr[0].Trim());
-                                            QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.GreaterThanOrEqual, temp);
-                                            fromDate = temp;
+                                            DateTime startDate;
+                                            if (!DateTime.TryParseExact(arr[0].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out startDate))
+                                                startDate = Convert.ToDateTime(arr[0].Trim());
+                                            QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.GreaterThanOrEqual, startDate);
+                                            fromDate = startDate;
                                         }
                                         if (arr.Length == 2) {
                                             if (!string.IsNullOrEmpty(arr[1].Trim())) {
-                                                DateTime temp;
-                                                if (!DateTime.TryParseExact(arr[1].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out temp))
-                                                    temp = Convert.ToDateTime(arr[1].Trim());
+                                                DateTime endDate;
+                                                if (!DateTime.TryParseExact(arr[1].Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out endDate))
+                                                    endDate = Convert.ToDateTime(arr[1].Trim());
                                                 if (string.IsNullOrEmpty(QueryStr))
-                                                    QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, temp.AddDays(1));
+                                                    QueryStr = TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, endDate.AddDays(1));
                                                 else
-                                                    QueryStr = TableQuery.CombineFilters(QueryStr, TableOperators.And, TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, temp.AddDays(1)));
-                                                toDate = temp.AddDays(1);
+                                                    QueryStr = TableQuery.CombineFilters(QueryStr, TableOperators.And, TableQuery.GenerateFilterConditionForDate(columnName, QueryComparisons.LessThan, endDate.AddDays(1)));
+                                                toDate = endDate.AddDays(1);
                                             }
                                         }
                                         if (fromDate != null && toDate != null)

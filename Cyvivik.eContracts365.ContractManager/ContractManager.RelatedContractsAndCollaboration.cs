@@ -138,20 +138,20 @@ namespace Cyvivik.eContracts365.ContractManager
 
                 if (isDeleted)
                 {
-                    RelatedContractsEntity relatedContractsEntity1 = null;
+                    RelatedContractsEntity reverseRelatedContract = null;
 
                     // The arguments are swapped to find the reverse link that points from the
                     // related contract back to this one.
-                    relatedContractsEntity1 = GetRelatedContractDetail(tenantID, relatedContractID, contractid);
+                    reverseRelatedContract = GetRelatedContractDetail(tenantID, relatedContractID, contractid);
 
                     if (objTableStorage == null)
                     {
                         objTableStorage = new TableStorageHandler();
                     }
 
-                    if (relatedContractsEntity1 != null)
+                    if (reverseRelatedContract != null)
                     {
-                        objTableStorage.Delete("RelatedContracts", relatedContractsEntity1);
+                        objTableStorage.Delete("RelatedContracts", reverseRelatedContract);
                         // isDeleted is already true at this point, so a missing reverse row does
                         // not change the result.
                         isDeleted = true;

@@ -200,28 +200,28 @@ namespace Cyvivik.eContracts365.ContractManager
             // and is not returned.
             if (lstupdate.Count() != 0) isinserted = objTableStorage.InsertOrMergeBulk("ContractRenewalHistory", lstupdate.AsEnumerable(), true);
                 if (lstdelete.Count() != 0) isinserted = objTableStorage.DeleteBulk("ContractRenewalHistory", lstdelete.AsEnumerable(), true);
-                RenewalHistoryEntity tempf = new RenewalHistoryEntity();
+                RenewalHistoryEntity renewalTerm = new RenewalHistoryEntity();
                 // The first "Current" term drives the effective, end and renewal dates. Only terms
                 // updated or inserted in this call are considered, and the same applies to the
                 // lookups below.
-                tempf = lstupdate.Where(x => x.TermStatus == "Current").FirstOrDefault();
-                if (tempf != null)
+                renewalTerm = lstupdate.Where(x => x.TermStatus == "Current").FirstOrDefault();
+                if (renewalTerm != null)
                 {
                     if (contractrecord.Status == "On Hold")
                         contractrecord.Status = "Active";
-                    contractrecord.EffectiveDate = tempf.RenewedDate;
-                    contractrecord.TermEndDate = tempf.TermEndDate;
-                    contractrecord.RenewalDate = tempf.TermEndDate;
-                    if (tempf.NextRenewalDate != null)
+                    contractrecord.EffectiveDate = renewalTerm.RenewedDate;
+                    contractrecord.TermEndDate = renewalTerm.TermEndDate;
+                    contractrecord.RenewalDate = renewalTerm.TermEndDate;
+                    if (renewalTerm.NextRenewalDate != null)
                     {
-                        contractrecord.NextTermStartDate = tempf.NextRenewalDate;
+                        contractrecord.NextTermStartDate = renewalTerm.NextRenewalDate;
                         RenewalHistoryEntity renewalobj = new RenewalHistoryEntity();
-                        if (tempf.NextRenewalDate != null)
+                        if (renewalTerm.NextRenewalDate != null)
                         {
                             // The following term is the one whose start day equals the current
                             // term's NextRenewalDate. If none matches, Renewable and
                             // NextTermEndDate keep their previous values.
-                            renewalobj = lstupdate.Where(x => x.RenewedDate.HasValue?x.RenewedDate.Value.Date == tempf.NextRenewalDate.Value.Date:false).Select(x => x).FirstOrDefault();
+                            renewalobj = lstupdate.Where(x => x.RenewedDate.HasValue?x.RenewedDate.Value.Date == renewalTerm.NextRenewalDate.Value.Date:false).Select(x => x).FirstOrDefault();
                             if (renewalobj != null)
                             {
                                 // A term counts as renewable when RenewedBy and RenewalType are
@@ -317,40 +317,40 @@ namespace Cyvivik.eContracts365.ContractManager
                         // Fallback for LastRenewedDate: use the current term's RenewedOn, else the
                         // day before EffectiveDate (a start of 1 Apr gives 31 Mar), else the
                         // current UTC time with its time part kept.
-                        contractrecord.LastRenewedDate = tempf.RenewedOn == null ?(contractrecord.EffectiveDate == null? DateTime.UtcNow : contractrecord.EffectiveDate.Value.AddDays(-1).Date) : tempf.RenewedOn.Value.Date;
+                        contractrecord.LastRenewedDate = renewalTerm.RenewedOn == null ?(contractrecord.EffectiveDate == null? DateTime.UtcNow : contractrecord.EffectiveDate.Value.AddDays(-1).Date) : renewalTerm.RenewedOn.Value.Date;
                     }
                 }
                 // An "Ended" term supplies LastRenewedDate only when nothing earlier has set it.
-                tempf = lstupdate.Where(x => x.TermStatus == "Ended").FirstOrDefault();
-                if (tempf != null)
+                renewalTerm = lstupdate.Where(x => x.TermStatus == "Ended").FirstOrDefault();
+                if (renewalTerm != null)
                 {
                     if (!renewalcompleted)
                     {
                         renewalcompleted = true;
-                        contractrecord.LastRenewedDate = tempf.RenewedOn == null ? (tempf.RenewedDate == null ? DateTime.UtcNow : tempf.RenewedDate.Value.Date) : tempf.RenewedOn.Value.Date;
+                        contractrecord.LastRenewedDate = renewalTerm.RenewedOn == null ? (renewalTerm.RenewedDate == null ? DateTime.UtcNow : renewalTerm.RenewedDate.Value.Date) : renewalTerm.RenewedOn.Value.Date;
                     }
                 }
                 // The "Initial Term" defines the contract's original start, initial end and term
                 // length.
-                tempf = lstupdate.Where(x => x.RenewableTermName == "Initial Term").FirstOrDefault();
-                if (tempf != null)
+                renewalTerm = lstupdate.Where(x => x.RenewableTermName == "Initial Term").FirstOrDefault();
+                if (renewalTerm != null)
                 {
-                    contractrecord.StartDate = tempf.RenewedDate;
-                    contractrecord.InitialTermEndDate = tempf.TermEndDate;
-                    contractrecord.ContractTerm = tempf.ContractTermEach;
-                    contractrecord.ContractTermChoices = tempf.ContractTermChoicesEach;
+                    contractrecord.StartDate = renewalTerm.RenewedDate;
+                    contractrecord.InitialTermEndDate = renewalTerm.TermEndDate;
+                    contractrecord.ContractTerm = renewalTerm.ContractTermEach;
+                    contractrecord.ContractTermChoices = renewalTerm.ContractTermChoicesEach;
                 }
                 // Any expired term in this batch clears the pending renewal confirmation. The
                 // next-term dates are cleared only when that term has no NextRenewalDate.
-                tempf = lstupdate.Where(x => x.TermStatus == "Expired").FirstOrDefault();
-                if (tempf != null)
+                renewalTerm = lstupdate.Where(x => x.TermStatus == "Expired").FirstOrDefault();
+                if (renewalTerm != null)
                 {
 
                     contractrecord.RenewalConfirmParticipantsXML = "";
                     contractrecord.RenewalConfirmOverall = "";
                     contractrecord.ContractConfirmSendDateNextCC = null;
                     contractrecord.ContractConfirmSendDate = null;
-                    if(tempf.NextRenewalDate==null)
+                    if(renewalTerm.NextRenewalDate==null)
                     {
                         contractrecord.NextTermStartDate=null;
                         contractrecord.NextTermEndDate = null;
@@ -358,10 +358,10 @@ namespace Cyvivik.eContracts365.ContractManager
                 }
                 // The contract EndDate is the latest TermEndDate among the written terms. Null end
                 // dates sort first, so they are only picked when every term's end date is null.
-                tempf = lstupdate.OrderBy(x => x.TermEndDate).LastOrDefault();
-                if (tempf != null)
+                renewalTerm = lstupdate.OrderBy(x => x.TermEndDate).LastOrDefault();
+                if (renewalTerm != null)
                 {
-                    contractrecord.EndDate = tempf.TermEndDate;
+                    contractrecord.EndDate = renewalTerm.TermEndDate;
                 }
             }
             catch (Exception ex)

@@ -264,16 +264,16 @@ namespace Cyvivik.eContracts365.ContractManager
                 if (System.Web.HttpContext.Current != null)
                 {
                     ContractCache objContractCache = new ContractCache();
-                    var result1 = objContractCache.GetContractCache(accountID);
-                    result = result1.Where(u => u.ContractNumber == ContractNumber).FirstOrDefault();
+                    var cachedContracts = objContractCache.GetContractCache(accountID);
+                    result = cachedContracts.Where(u => u.ContractNumber == ContractNumber).FirstOrDefault();
                 }
                 else
                 {
 
-                    var result1 = CloudExtensions.EqualContractNumber<ContractsEntity>("Contracts", accountID, ContractNumber, "ContractNumber");
-                    if (result1 != null)
+                    var matches = CloudExtensions.EqualContractNumber<ContractsEntity>("Contracts", accountID, ContractNumber, "ContractNumber");
+                    if (matches != null)
                     {
-                        result = result1.FirstOrDefault();
+                        result = matches.FirstOrDefault();
                     }
                 }
             }
