@@ -33,12 +33,12 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                 var predicate = PredicateBuilder.New<ICounterpartyEntity>();
                 if (!string.IsNullOrEmpty(filterXml))
                 {
-                    XmlDocument doc1 = new XmlDocument();
+                    XmlDocument filterDoc = new XmlDocument();
                     // With no resolver, loading the caller's XML does not fetch external DTDs or
                     // entities.
-                    doc1.XmlResolver = null;
-                    doc1.LoadXml(filterXml);
-                    var filterNode = doc1.SelectNodes("//filter");
+                    filterDoc.XmlResolver = null;
+                    filterDoc.LoadXml(filterXml);
+                    var filterNode = filterDoc.SelectNodes("//filter");
                     // Each filter node's children are read by position: 0 active flag, 1 kind, 3
                     // column, 4 field type, 5 value, 6 criteria, 7 view scope. A node with fewer
                     // than eight children throws and lands in the catch.
@@ -121,13 +121,13 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                                 }
                                 else if (criteria == "notlike")
                                 {
-                                    string[] columnValueArr1 = null;
-                                    columnValueArr1 = columnValue.Split(',').Select(s => s.ToLower()).ToArray();
-                                    if (columnValueArr1 != null)
+                                    string[] excludedValueArr = null;
+                                    excludedValueArr = columnValue.Split(',').Select(s => s.ToLower()).ToArray();
+                                    if (excludedValueArr != null)
                                     {
                                         // Matches only when the value contains none of the
                                         // comma-separated filter values.
-                                        predicate = predicate.Or(p => p.Keys.Contains(columnName) && !columnValueArr1.Any(val => p[columnName].StringValue.Trim().ToLower().Contains(val.Trim().ToLower())));
+                                        predicate = predicate.Or(p => p.Keys.Contains(columnName) && !excludedValueArr.Any(val => p[columnName].StringValue.Trim().ToLower().Contains(val.Trim().ToLower())));
                                     }
                                     else
                                     {

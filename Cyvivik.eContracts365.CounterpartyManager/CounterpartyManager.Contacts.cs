@@ -133,7 +133,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                 // A fresh key per call means calling this twice with the same entity stores two
                 // separate contacts rather than conflicting.
                 counterpartycontact.RowKey = objTableStorage.GenerateRowKey();
-                TableResult insertResult1 = this.objTableStorage.InsertItem("CounterpartyContacts", counterpartycontact);
+                TableResult insertResult = this.objTableStorage.InsertItem("CounterpartyContacts", counterpartycontact);
             }
             catch (Exception ex)
             {
@@ -157,7 +157,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
             {
                 if (this.objTableStorage == null)
                     this.objTableStorage = new TableStorageHandler();
-                TableResult insertResult1 = this.objTableStorage.InsertItem("CounterpartyContacts", counterpartycontact);
+                TableResult insertResult = this.objTableStorage.InsertItem("CounterpartyContacts", counterpartycontact);
             }
             catch (Exception ex)
             {

@@ -171,10 +171,10 @@ namespace Cyvivik.eContracts365.CounterpartyManager
 
                 //To 'Create'/'Insert' parent record (in 'RelatedCounterparties' table: 1st insert)
                 
-                string temp = relatedCounterpartiesEntity.RelatedCounterpartyID;
+                string relatedCounterpartyID = relatedCounterpartiesEntity.RelatedCounterpartyID;
                 // The original related ID and title are saved first, because the second row stores
                 // them as its own CounterpartyID and title after the first insert.
-                string temp1 = relatedCounterpartiesEntity.RelatedCounterpartyTitle;
+                string relatedCounterpartyTitle = relatedCounterpartiesEntity.RelatedCounterpartyTitle;
                 relatedCounterpartiesEntity.PartitionKey = tenantID;
                 // Both row keys are generated before either insert, so each row can store the
                 // other's key as its RelatedRowKey from the start.
@@ -187,8 +187,8 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                 relatedCounterpartiesEntity.RelatedRowKey = rowKey;
                 relatedCounterpartiesEntity.RelatedCounterpartyID = relatedCounterpartiesEntity.CounterpartyID;
                 relatedCounterpartiesEntity.RelatedCounterpartyTitle = relatedCounterpartiesEntity.CounterpartyTitle;
-                relatedCounterpartiesEntity.CounterpartyID = temp;
-                relatedCounterpartiesEntity.CounterpartyTitle = temp1;
+                relatedCounterpartiesEntity.CounterpartyID = relatedCounterpartyID;
+                relatedCounterpartiesEntity.CounterpartyTitle = relatedCounterpartyTitle;
                 // The second row takes the caller's ChildRelationshipType. Its
                 // RelatedRelationshipType takes the type the first row was given.
                 relatedCounterpartiesEntity.RelationshipType = ChildRelationshipType;                

@@ -177,7 +177,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                 // Get Counterparties
                 counterpartyList = GetCounterparties(accountID);
                 string finalQuery = "";
-                string temp = string.Empty;
+                string fieldQuery = string.Empty;
 
                 // customQuery takes the form "key:v1,v2;key2:v3". Values within one group are ORed
                 // and the groups are ANDed, so that input becomes (Key = "v1" OR Key = "v2") AND
@@ -200,26 +200,26 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                                 // An unknown key throws here, before any filter is applied. The
                                 // catch block then returns the full account list.
                                 string field = GetFilterPropertyName(key);
-                                if (string.IsNullOrEmpty(temp))
-                                    temp = field + " = " + "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                                if (string.IsNullOrEmpty(fieldQuery))
+                                    fieldQuery = field + " = " + "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                                 else
-                                    temp = temp + " OR " + field + " = " + "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                                    fieldQuery = fieldQuery + " OR " + field + " = " + "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                             }
                         }
 
                         // A group whose values were all empty adds nothing, so the query never
                         // gains an empty "()" clause.
-                        if (!string.IsNullOrEmpty(temp))
+                        if (!string.IsNullOrEmpty(fieldQuery))
                         {
                             if (string.IsNullOrEmpty(finalQuery))
-                                finalQuery = "(" + temp + ")";
+                                finalQuery = "(" + fieldQuery + ")";
                             else
-                                finalQuery = finalQuery + " AND " + "(" + temp + ")";
+                                finalQuery = finalQuery + " AND " + "(" + fieldQuery + ")";
                         }
                         
                         // The buffer is cleared so each key's OR group stays separate from the
                         // next.
-                        temp = string.Empty;
+                        fieldQuery = string.Empty;
                     }
                 }
 
@@ -281,7 +281,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                 // Get Counterparties
                 counterpartyList = GetCounterparties(accountID);
                 string finalQuery = "";
-                string temp = string.Empty;
+                string fieldQuery = string.Empty;
 
                 if (!string.IsNullOrEmpty(customQuery))
                 {
@@ -300,22 +300,22 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                                 if (!string.IsNullOrEmpty(val))
                                 {
                                     string field = GetFilterPropertyName(key);
-                                    if (string.IsNullOrEmpty(temp))
-                                        temp = field + " = " + "\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                                    if (string.IsNullOrEmpty(fieldQuery))
+                                        fieldQuery = field + " = " + "\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                                     else
-                                        temp = temp + " OR " + field + " = " + "\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                                        fieldQuery = fieldQuery + " OR " + field + " = " + "\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                                 }
                             }
                         }
 
-                        if (!string.IsNullOrEmpty(temp))
+                        if (!string.IsNullOrEmpty(fieldQuery))
                         {
                             if (string.IsNullOrEmpty(finalQuery))
-                                finalQuery = "(" + temp + ")";
+                                finalQuery = "(" + fieldQuery + ")";
                             else
-                                finalQuery = finalQuery + " AND " + "(" + temp + ")";
+                                finalQuery = finalQuery + " AND " + "(" + fieldQuery + ")";
                         }
-                        temp = string.Empty;
+                        fieldQuery = string.Empty;
                     }
                 }
 
