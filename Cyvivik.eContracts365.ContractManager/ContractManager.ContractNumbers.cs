@@ -381,7 +381,7 @@ namespace Cyvivik.eContracts365.ContractManager
                                                         {
                                                             // Normalises "; " to ";" before splitting. Each name
                                                             // is still trimmed below.
-                                                            var result = businessArea.LegalEntity.ToString().Replace("; ", ";");
+                                                            var result = businessArea.LegalEntity.Replace("; ", ";");
                                                             var legalNames = result.Split(';');
                                                             foreach (var legalName in legalNames)
                                                             {
@@ -821,7 +821,7 @@ namespace Cyvivik.eContracts365.ContractManager
                                                         // if multiple Legal is assigned
                                                         if (businessArea.LegalEntity.Contains(';'))
                                                         {
-                                                            var result = businessArea.LegalEntity.ToString().Replace("; ", ";");
+                                                            var result = businessArea.LegalEntity.Replace("; ", ";");
                                                             var legalNames = result.Split(';');
                                                             foreach (var legalName in legalNames)
                                                             {

@@ -42,14 +42,14 @@ namespace Cyvivik.eContracts365.ContractManager
                 // constraintStatuses is a comma-separated list matched exactly after trimming each
                 // entry. An empty string means no status filter. A null value throws here because
                 // it is compared to "" before Split.
-                filterContractList = filterContractList.Where(c => c.Status != null && constraintStatuses.Split(',').Any(x => x.Trim() == c.Status.ToString()));
+                filterContractList = filterContractList.Where(c => c.Status != null && constraintStatuses.Split(',').Any(x => x.Trim() == c.Status));
             }
             if (constraintBusinessAreaPath != "")
             {
                 // Area constraints use substring matching, so a parent path also matches all of
                 // its child paths. Records with a null BusinessAreaPath are always excluded when a
                 // constraint is given.
-                filterContractList = filterContractList.Where(c => c.BusinessAreaPath != null && constraintBusinessAreaPath.Split(',').Any(x => c.BusinessAreaPath.ToString().Contains(x.Trim())));
+                filterContractList = filterContractList.Where(c => c.BusinessAreaPath != null && constraintBusinessAreaPath.Split(',').Any(x => c.BusinessAreaPath.Contains(x.Trim())));
             }
             // A quoted key is matched as one phrase: every double quote is removed and the spaces
             // inside are kept, so "late fee" matches only text containing "late fee" in that

@@ -377,7 +377,7 @@ namespace Cyvivik.eContracts365.ContractManager
                                                         // B" with "-" gives "AbbrA-AbbrB".
                                                         if (objBusinessArea.LegalEntity.Contains(';'))
                                                         {
-                                                            string strGroups = objBusinessArea.LegalEntity.ToString().Replace("; ", ";");
+                                                            string strGroups = objBusinessArea.LegalEntity.Replace("; ", ";");
                                                             string[] strPeoples = strGroups.Split(';');
                                                             foreach (string strPeople in strPeoples)
                                                             {
