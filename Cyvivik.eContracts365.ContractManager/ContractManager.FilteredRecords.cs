@@ -477,8 +477,7 @@ namespace Cyvivik.eContracts365.ContractManager
                 {
                     // Permissions are applied after all view filters. With no userID, no
                     // permission filter is applied.
-                    IEnumerable<ContractsEntity> res1 = GetContractsByPermission(accountID, userID, res);
-                    res = res1;
+                    res = GetContractsByPermission(accountID, userID, res);
                 }
 
                 //Sort results, based on column name only

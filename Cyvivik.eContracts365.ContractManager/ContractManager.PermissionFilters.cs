@@ -80,9 +80,7 @@ namespace Cyvivik.eContracts365.ContractManager
 
         public List<ContractsEntity> GetContractsByPermission(string accountID, string userID, IEnumerable<ContractsEntity> contracts)
         {
-            List<ContractsEntity> v = null;
-            v = GetContractsByPermissionNew(accountID, userID, contracts);
-            return v;
+            return GetContractsByPermissionNew(accountID, userID, contracts);
         }
 
         public ContractsEntity GetContractsByPermission(string accountID, string userID, ContractsEntity contracts)
