@@ -487,8 +487,8 @@ namespace Cyvivik.eContracts365.ContractManager
                 {
                     // When there is no userID, permission filtering is skipped and every matched
                     // contract is shown as view-only.
-                    List<ContractsEntity> lstProfiles = GetContractsByPermission(accountID, userID, myProjectContracts);
-                    myProjectContracts = lstProfiles;
+                    List<ContractsEntity> lstPermittedContracts = GetContractsByPermission(accountID, userID, myProjectContracts);
+                    myProjectContracts = lstPermittedContracts;
                 }
                 else
                 {

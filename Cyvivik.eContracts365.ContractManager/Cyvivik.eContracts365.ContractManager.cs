@@ -377,11 +377,11 @@ namespace Cyvivik.eContracts365.ContractManager
                                                         // B" with "-" gives "AbbrA-AbbrB".
                                                         if (objBusinessArea.LegalEntity.Contains(';'))
                                                         {
-                                                            string strGroups = objBusinessArea.LegalEntity.Replace("; ", ";");
-                                                            string[] strPeoples = strGroups.Split(';');
-                                                            foreach (string strPeople in strPeoples)
+                                                            string strLegalEntities = objBusinessArea.LegalEntity.Replace("; ", ";");
+                                                            string[] strLegalEntityNames = strLegalEntities.Split(';');
+                                                            foreach (string strLegalEntity in strLegalEntityNames)
                                                             {
-                                                                objLegalEntityDetails = objUtilityManager.GetSingleEntity<LegalEntity>(accountID, TableNames.LegalEntities.ToString(), TableEntityColumnNames.LegalEntityName.ToString(), strPeople.Trim());
+                                                                objLegalEntityDetails = objUtilityManager.GetSingleEntity<LegalEntity>(accountID, TableNames.LegalEntities.ToString(), TableEntityColumnNames.LegalEntityName.ToString(), strLegalEntity.Trim());
 
                                                                 if (objLegalEntityDetails != null)
                                                                 {
