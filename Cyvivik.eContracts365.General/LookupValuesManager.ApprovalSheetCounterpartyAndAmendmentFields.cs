@@ -57,10 +57,10 @@ namespace Cyvivik.eContracts365.General
                     // table field are added here. A property whose table field is a File Upload is
                     // still added as a plain field.
                     var req = contrFields.Where(x => !ContractFieldsTb.Contains(x)).ToList();
-                    var rrr = properties.Where(x => req.Contains(x.Name)).AsEnumerable();
+                    var reqProperties = properties.Where(x => req.Contains(x.Name)).AsEnumerable();
 
                     List<ApprovalSheetField> fields = new List<ApprovalSheetField>();
-                    foreach (PropertyInfo p in rrr)
+                    foreach (PropertyInfo p in reqProperties)
                     {
                         ApprovalSheetField objfield = new ApprovalSheetField();
                         objfield.FieldName = p.Name;

@@ -135,8 +135,8 @@ namespace Cyvivik.eContracts365.General
                                     // example, "A;B" plus "B;C" gives "A;B;B;C", then "A;B;C".
                                     // Distinct keeps each value at its first position.
                                     finalbusinessArea.DocumentTypes = finalbusinessArea.DocumentTypes + ";" + DocumentTypeColumnName;
-                                    List<string> itemmenu1 = finalbusinessArea.DocumentTypes.Split(';').ToList();                                   
-                                    finalbusinessArea.DocumentTypes = String.Join(";", itemmenu1.Distinct().ToArray());
+                                    List<string> documentTypes = finalbusinessArea.DocumentTypes.Split(';').ToList();                                   
+                                    finalbusinessArea.DocumentTypes = String.Join(";", documentTypes.Distinct().ToArray());
                                 }
                                 if (string.IsNullOrEmpty(finalbusinessArea.DocumentTemplates))
                                 {
@@ -147,8 +147,8 @@ namespace Cyvivik.eContracts365.General
                                     // This merges the same way as the document types above:
                                     // append, split, then drop repeats in first-seen order.
                                     finalbusinessArea.DocumentTemplates = finalbusinessArea.DocumentTemplates + ";" + DocumentTemplateColumnName;
-                                    List<string> itemmenu2 = finalbusinessArea.DocumentTemplates.Split(';').ToList();
-                                    finalbusinessArea.DocumentTemplates = String.Join(";", itemmenu2.Distinct().ToArray());
+                                    List<string> documentTemplates = finalbusinessArea.DocumentTemplates.Split(';').ToList();
+                                    finalbusinessArea.DocumentTemplates = String.Join(";", documentTemplates.Distinct().ToArray());
                                 }
                             }
                             else if (string.IsNullOrEmpty(finalbusinessArea.ContractType) && columnName == "ContractTypes")
@@ -161,8 +161,8 @@ namespace Cyvivik.eContracts365.General
                                 else
                                 {
                                     finalbusinessArea.DocumentTypes = finalbusinessArea.DocumentTypes + ";" + DocumentTypeColumnName;
-                                    List<string> itemmenu1 = finalbusinessArea.DocumentTypes.Split(';').ToList();
-                                    finalbusinessArea.DocumentTypes = String.Join(";", itemmenu1.Distinct().ToArray());
+                                    List<string> documentTypes = finalbusinessArea.DocumentTypes.Split(';').ToList();
+                                    finalbusinessArea.DocumentTypes = String.Join(";", documentTypes.Distinct().ToArray());
                                 }
                                 if (string.IsNullOrEmpty(finalbusinessArea.DocumentTemplates))
                                 {
@@ -171,8 +171,8 @@ namespace Cyvivik.eContracts365.General
                                 else
                                 {
                                     finalbusinessArea.DocumentTemplates = finalbusinessArea.DocumentTemplates + ";" + DocumentTemplateColumnName;
-                                    List<string> itemmenu2 = finalbusinessArea.DocumentTemplates.Split(';').ToList();
-                                    finalbusinessArea.DocumentTemplates = String.Join(";", itemmenu2.Distinct().ToArray());
+                                    List<string> documentTemplates = finalbusinessArea.DocumentTemplates.Split(';').ToList();
+                                    finalbusinessArea.DocumentTemplates = String.Join(";", documentTemplates.Distinct().ToArray());
                                 }
                             }
                             else if (string.IsNullOrEmpty(finalbusinessArea.DocumentTypes) && columnName == "DocumentType")

@@ -39,7 +39,7 @@ namespace Cyvivik.eContracts365.General
                 // CreateIfNotExists makes a storage request on every call. A missing table is
                 // created empty, so First() then throws and the method returns null.
                 objTable.CreateIfNotExists();
-                TableQuery<ContractTypesEntity> objRresolver =
+                TableQuery<ContractTypesEntity> objResolver =
                     new TableQuery<ContractTypesEntity>().Where(
                         TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", "eq",
                                 accountID), "and",
@@ -47,7 +47,7 @@ namespace Cyvivik.eContracts365.General
                 // First() throws InvalidOperationException when no row matches the account and
                 // contract type. The catch block logs it, so callers get null rather than an
                 // exception and cannot tell "not found" from a storage or parse failure.
-                objContractTypes = (from a in objTable.ExecuteQuery(objRresolver) select a).First();
+                objContractTypes = (from a in objTable.ExecuteQuery(objResolver) select a).First();
                 // When the byte column is null, Metadata becomes "" and the IsNullOrEmpty check
                 // skips parsing, so the method returns null rather than an empty list.
                 objContractTypes.Metadata = objContractTypes.MetadataInBytes != null ? Encoding.UTF8.GetString(objContractTypes.MetadataInBytes) : "";
@@ -127,14 +127,14 @@ namespace Cyvivik.eContracts365.General
 
                 var objTable = objTableStorage.GetTableReference("ContractTypes");
                 objTable.CreateIfNotExists();
-                TableQuery<ContractTypesEntity> objRresolver =
+                TableQuery<ContractTypesEntity> objResolver =
                     new TableQuery<ContractTypesEntity>().Where(
                         TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", "eq",
                                 accountID), "and",
                             TableQuery.GenerateFilterCondition("RowKey", "eq", contractTypeID)));
                 // First() throws when the row is missing. The catch below logs the error and the
                 // method returns null.
-                objContractTypes = (from a in objTable.ExecuteQuery(objRresolver) select a).First();
+                objContractTypes = (from a in objTable.ExecuteQuery(objResolver) select a).First();
                 objContractTypes.Metadata = objContractTypes.MetadataInBytes != null ? Encoding.UTF8.GetString(objContractTypes.MetadataInBytes) : "";
                 string CUSTOMFIELDSSTRING = Convert.ToString(objContractTypes.Metadata);
                 if (!string.IsNullOrEmpty(CUSTOMFIELDSSTRING))
@@ -203,14 +203,14 @@ namespace Cyvivik.eContracts365.General
 
                 var objTable = objTableStorage.GetTableReference("ContractTypes");
                 objTable.CreateIfNotExists();
-                TableQuery<ContractTypesEntity> objRresolver =
+                TableQuery<ContractTypesEntity> objResolver =
                     new TableQuery<ContractTypesEntity>().Where(
                         TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", "eq",
                                 accountID), "and",
                             TableQuery.GenerateFilterCondition("ContractType", "eq", contractTypeName)));
                 // First() throws when no row has this name. The error is logged and null is
                 // returned.
-                objContractTypes = (from a in objTable.ExecuteQuery(objRresolver) select a).First();
+                objContractTypes = (from a in objTable.ExecuteQuery(objResolver) select a).First();
                 objContractTypes.Metadata = objContractTypes.MetadataInBytes != null ? Encoding.UTF8.GetString(objContractTypes.MetadataInBytes) : "";
                 string CUSTOMFIELDSSTRING = Convert.ToString(objContractTypes.Metadata);
                 if (!string.IsNullOrEmpty(CUSTOMFIELDSSTRING))

@@ -24,7 +24,7 @@ namespace Cyvivik.eContracts365.General
         /// </summary>
         public bool GetLabelFit(string accountID, IContractsEntity icontracts, IEnumerable<LabelRulesEntity> labelRulesEntity, IEnumerable<CounterpartyEntity> counterpartylt)
         {
-            bool flag = false;
+            bool labelFits = false;
             try
             {
                 ContractManager.ContractManager objContractManager = new ContractManager.ContractManager();
@@ -79,7 +79,7 @@ namespace Cyvivik.eContracts365.General
                         checkcondition = true;
                         // match starts false for each rule. A rule with no conditions, with empty
                         // ConditionInXML, or in OR mode where nothing matched, therefore never
-                        // sets flag.
+                        // sets labelFits.
                         match = false;
                         // Only this exact operator text switches to AND mode, where the first
                         // failed condition sets match to false and ends the rule. Any other
@@ -378,7 +378,7 @@ namespace Cyvivik.eContracts365.General
                             // rule that matches ends the search over all rules.
                             if (match)
                             {
-                                flag = true;
+                                labelFits = true;
                                 break;
                             }
                         }
@@ -401,7 +401,7 @@ namespace Cyvivik.eContracts365.General
                     ErrorLogManager.LogType.ExceptionLog.ToString(),
                     new string[0]);
             }
-            return flag;
+            return labelFits;
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace Cyvivik.eContracts365.General
                         }
                         else
                         {
-                            LabelEntity LabelTtem = new LabelEntity();
+                            LabelEntity LabelItem = new LabelEntity();
 
                             if (IsAddEdit)
                             {

@@ -119,7 +119,7 @@ namespace Cyvivik.eContracts365.General
                                 {
                                     if (dataType == "String")
                                     {
-                                        string temp = "";
+                                        string fieldText = "";
                                         Value = Value.ToLower();
                                         // The counterparty type is not read from the contract
                                         // record; it is the semicolon-joined list of types
@@ -127,13 +127,13 @@ namespace Cyvivik.eContracts365.General
                                         // "Contains" and "Is Empty" work on that list.
                                         if (FieldInternalName == "CounterpartyType")
                                         {
-                                            temp = string.Join(";", CounterpartyTypes);
+                                            fieldText = string.Join(";", CounterpartyTypes);
                                         }
                                         else
                                         {
-                                            temp = Convert.ToString(ContractValue);
+                                            fieldText = Convert.ToString(ContractValue);
                                         }
-                                        temp = temp.ToLower();
+                                        fieldText = fieldText.ToLower();
 
                                         if (condition == "Equal To")
                                         {
@@ -144,7 +144,7 @@ namespace Cyvivik.eContracts365.General
                                             // to "bob".
                                             if (CustomFields.Contains(CustomFieldType))
                                             {
-                                                if (temp.Contains(Value))
+                                                if (fieldText.Contains(Value))
                                                 {
                                                     IsTrueCondition = true;
                                                     if (IsSame) break;
@@ -199,7 +199,7 @@ namespace Cyvivik.eContracts365.General
                                             {
                                                 // Plain equality after both sides were lower-cased,
                                                 // so "Equal To" on ordinary text ignores case.
-                                                if (temp == Value)
+                                                if (fieldText == Value)
                                                 {
                                                     IsTrueCondition = true;
                                                     if (IsSame) break;
@@ -214,12 +214,12 @@ namespace Cyvivik.eContracts365.General
                                                 }
                                             }
                                         }
-                                        else if (condition == "Contains" && temp.ToLower().Contains(Value.ToLower()))
+                                        else if (condition == "Contains" && fieldText.ToLower().Contains(Value.ToLower()))
                                         {
                                             IsTrueCondition = true;
                                             if (IsSame) break;
                                         }
-                                        else if (condition == "Is Empty" && (string.IsNullOrEmpty(temp)))
+                                        else if (condition == "Is Empty" && (string.IsNullOrEmpty(fieldText)))
                                         {
                                             IsTrueCondition = true;
 
@@ -498,7 +498,7 @@ namespace Cyvivik.eContracts365.General
                                 {
                                     if (dataType == "String")
                                     {
-                                        string temp = "";
+                                        string fieldText = "";
                                         Value = Value.ToLower();
                                         // The counterparty type is not read from the contract
                                         // record; it is the semicolon-joined list of types
@@ -506,13 +506,13 @@ namespace Cyvivik.eContracts365.General
                                         // "Contains" and "Is Empty" work on that list.
                                         if (FieldInternalName == "CounterpartyType")
                                         {
-                                            temp = string.Join(";", CounterpartyTypes);
+                                            fieldText = string.Join(";", CounterpartyTypes);
                                         }
                                         else
                                         {
-                                            temp = Convert.ToString(ContractValue);
+                                            fieldText = Convert.ToString(ContractValue);
                                         }
-                                        temp = temp.ToLower();
+                                        fieldText = fieldText.ToLower();
 
                                         if (condition == "Equal To")
                                         {
@@ -523,7 +523,7 @@ namespace Cyvivik.eContracts365.General
                                             // to "bob".
                                             if (CustomFields.Contains(CustomFieldType))
                                             {
-                                                if (temp.Contains(Value))
+                                                if (fieldText.Contains(Value))
                                                 {
                                                     IsTrueCondition = true;
                                                     if (IsSame) break;
@@ -579,7 +579,7 @@ namespace Cyvivik.eContracts365.General
                                             {
                                                 // Plain equality after both sides were lower-cased,
                                                 // so "Equal To" on ordinary text ignores case.
-                                                if (temp == Value)
+                                                if (fieldText == Value)
                                                 {
                                                     IsTrueCondition = true;
                                                     if (IsSame) break;
@@ -594,12 +594,12 @@ namespace Cyvivik.eContracts365.General
                                                 }
                                             }
                                         }
-                                        else if (condition == "Contains" && temp.ToLower().Contains(Value.ToLower()))
+                                        else if (condition == "Contains" && fieldText.ToLower().Contains(Value.ToLower()))
                                         {
                                             IsTrueCondition = true;
                                             if (IsSame) break;
                                         }
-                                        else if (condition == "Is Empty" && (string.IsNullOrEmpty(temp)))
+                                        else if (condition == "Is Empty" && (string.IsNullOrEmpty(fieldText)))
                                         {
                                             IsTrueCondition = true;
 

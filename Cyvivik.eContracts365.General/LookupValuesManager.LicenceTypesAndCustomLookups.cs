@@ -27,17 +27,17 @@ namespace Cyvivik.eContracts365.General
                             TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, accountID));
                 contractTypesEntity = objtable.ExecuteQuery(query).ToList().OrderBy(a => a.ContractType);
                 contractTypesEntity = contractTypesEntity.Select(c => { c.Metadata = c.MetadataInBytes == null ? "" : System.Text.Encoding.UTF8.GetString(c.MetadataInBytes); return c; });
-                List<ContractTypesEntity> contracts = contractTypesEntity.Where(p => p.DocumentTemplate.Contains(DocumentTempName.Trim())).ToList();
-                if (contracts.Count() > 0)
+                List<ContractTypesEntity> contractTypes = contractTypesEntity.Where(p => p.DocumentTemplate.Contains(DocumentTempName.Trim())).ToList();
+                if (contractTypes.Count() > 0)
                 {
-                    foreach (var cm in contracts)
+                    foreach (var contractType in contractTypes)
                     {
-                        List<string> temp = cm.DocumentTemplate.Split(';').ToList<string>();
-                        temp.Remove(DocumentTempName.Trim());
-                        cm.DocumentTemplate = string.Join(";", temp.ToArray());
-                        cm.MetadataInBytes = Encoding.UTF8.GetBytes(Convert.ToString(cm.Metadata != null ? cm.Metadata : ""));
-                        cm.Metadata = "";
-                        objTableStorage.Merge("ContractTypes", cm, true);
+                        List<string> templateNames = contractType.DocumentTemplate.Split(';').ToList<string>();
+                        templateNames.Remove(DocumentTempName.Trim());
+                        contractType.DocumentTemplate = string.Join(";", templateNames.ToArray());
+                        contractType.MetadataInBytes = Encoding.UTF8.GetBytes(Convert.ToString(contractType.Metadata != null ? contractType.Metadata : ""));
+                        contractType.Metadata = "";
+                        objTableStorage.Merge("ContractTypes", contractType, true);
                     }
                 }
             }
@@ -323,12 +323,12 @@ namespace Cyvivik.eContracts365.General
                 foreach (string mbusinessArea in businessAreaNames.Split(';'))
                 {
                     businessArea.BusinessAreaName = mbusinessArea;
-                    var searchMilestone = GetBusinessAreaByName(accountID, businessArea);
-                    BusinessAreasEntity mses = searchMilestone.FirstOrDefault();
-                    List<string> temp = mses.DocumentTypes.Split(';').ToList<string>();
-                    temp.Remove(documenttype);
-                    mses.DocumentTypes = string.Join(";", temp.ToArray());
-                    objTableStorage.Merge("BusinessAreas", mses, true);
+                    var matchingAreas = GetBusinessAreaByName(accountID, businessArea);
+                    BusinessAreasEntity storedArea = matchingAreas.FirstOrDefault();
+                    List<string> typeNames = storedArea.DocumentTypes.Split(';').ToList<string>();
+                    typeNames.Remove(documenttype);
+                    storedArea.DocumentTypes = string.Join(";", typeNames.ToArray());
+                    objTableStorage.Merge("BusinessAreas", storedArea, true);
                 }
 
             }

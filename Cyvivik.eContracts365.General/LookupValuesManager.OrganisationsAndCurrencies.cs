@@ -30,8 +30,8 @@ namespace Cyvivik.eContracts365.General
 
                 // The new instance is replaced by the lookup below. If the entity is not found,
                 // the lookup returns null and the Created read below throws into the catch.
-                var object1 = new TableEntities.LegalEntity();
-                object1 = GetLegalEntityDetail(accountID, entityID);
+                var storedLegalEntity = new TableEntities.LegalEntity();
+                storedLegalEntity = GetLegalEntityDetail(accountID, entityID);
 
                 // The keys come from the arguments, not the caller's object, so the merge always
                 // targets this tenant's row with this ID.
@@ -45,8 +45,8 @@ namespace Cyvivik.eContracts365.General
                 legalEntity.ETag = "*";
                 // The incoming object does not set the creation fields, so they are copied from
                 // the stored row to keep the merge from overwriting them.
-                legalEntity.Created = object1.Created;
-                legalEntity.CreatedBy = object1.CreatedBy;
+                legalEntity.Created = storedLegalEntity.Created;
+                legalEntity.CreatedBy = storedLegalEntity.CreatedBy;
                 objTableStorage.Merge("LegalEntities", legalEntity, true);
 
                 // The legal entity's default currency is added to the tenant's currency list in
@@ -62,7 +62,7 @@ namespace Cyvivik.eContracts365.General
                 syncMessage += "<Message>";
                 syncMessage += "<TenantID>" + accountID + "</TenantID>";
                 syncMessage += "<NewLegalEntity>" + System.Security.SecurityElement.Escape(legalEntity.LegalEntityName) + "</NewLegalEntity>";
-                syncMessage += "<OldLegalEntity>" + System.Security.SecurityElement.Escape(object1.LegalEntityName) + "</OldLegalEntity>";
+                syncMessage += "<OldLegalEntity>" + System.Security.SecurityElement.Escape(storedLegalEntity.LegalEntityName) + "</OldLegalEntity>";
                 syncMessage += "<RelationalData>LegalEntity</RelationalData>";
                 syncMessage += "<Operation>Update</Operation>";
                 syncMessage += "</Message>";
@@ -103,14 +103,14 @@ namespace Cyvivik.eContracts365.General
 
                 // The row is read first because the delete needs the stored entity, and its name
                 // is needed for the message and activity after it is gone.
-                var object1 = GetLegalEntityDetail(accountID, entityID);
-                var results = objTableStorage.Delete("LegalEntities", object1, true);
+                var storedLegalEntity = GetLegalEntityDetail(accountID, entityID);
+                var results = objTableStorage.Delete("LegalEntities", storedLegalEntity, true);
 
                 //Add Sync Message
                 string syncMessage = string.Empty;
                 syncMessage += "<Message>";
                 syncMessage += "<TenantID>" + accountID + "</TenantID>";
-                syncMessage += "<LegalEntity>" + System.Security.SecurityElement.Escape(object1.LegalEntityName) + "</LegalEntity>";
+                syncMessage += "<LegalEntity>" + System.Security.SecurityElement.Escape(storedLegalEntity.LegalEntityName) + "</LegalEntity>";
                 syncMessage += "<RelationalData>LegalEntity</RelationalData>";
                 syncMessage += "<Operation>Delete</Operation>";
                 syncMessage += "</Message>";
@@ -123,9 +123,9 @@ namespace Cyvivik.eContracts365.General
                 UserActivityEntity user_Activity = new UserActivityEntity();
 
                 user_Activity.ActionType = "Delete";
-                user_Activity.Activity = "Delete Legal Entities" + object1.LegalEntityName;
+                user_Activity.Activity = "Delete Legal Entities" + storedLegalEntity.LegalEntityName;
                 user_Activity.Object = "Contract";
-                user_Activity.ObjectID = object1.RowKey;
+                user_Activity.ObjectID = storedLegalEntity.RowKey;
                 user_Activity.ParentObject = "Settings";
                 user_Activity.ParentObjectID = "";
                 user_Activity.UserID = entityID;
@@ -296,15 +296,15 @@ namespace Cyvivik.eContracts365.General
                     objTableStorage = new StorageHandler.TableStorageHandler();
                 }
 
-                var object1 = new TableEntities.OrganisationsEntity();
-                object1 = GetOrganisationDetail(accountID, organisationID);
+                var storedOrganisation = new TableEntities.OrganisationsEntity();
+                storedOrganisation = GetOrganisationDetail(accountID, organisationID);
 
-                organisation.PartitionKey = object1.PartitionKey;
-                organisation.RowKey = object1.RowKey;
+                organisation.PartitionKey = storedOrganisation.PartitionKey;
+                organisation.RowKey = storedOrganisation.RowKey;
                 // A wildcard ETag makes the merge overwrite the row whatever its current version.
                 organisation.ETag = "*";
-                organisation.Created = object1.Created;
-                organisation.CreatedBy = object1.CreatedBy;
+                organisation.Created = storedOrganisation.Created;
+                organisation.CreatedBy = storedOrganisation.CreatedBy;
                 objTableStorage.Merge("Organisations", organisation, true);
             }
             catch (Exception ex)
@@ -384,8 +384,8 @@ namespace Cyvivik.eContracts365.General
                     objTableStorage = new StorageHandler.TableStorageHandler();
                 }
 
-                var object1 = GetOrganisationDetail(accountID, organisationID);
-                objTableStorage.Delete("Organisations", object1, true);
+                var storedOrganisation = GetOrganisationDetail(accountID, organisationID);
+                objTableStorage.Delete("Organisations", storedOrganisation, true);
             }
             catch (Exception ex)
             {
