@@ -524,7 +524,7 @@ namespace Cyvivik.eContracts365.General
         public IEnumerable<Notifications> GetNotifications(string tenantID, string contractID)
         {
             IEnumerable<NotificationsEntity> lstNotifications = null;
-            IEnumerable<Notifications> lstNotifications1 = null;
+            IEnumerable<Notifications> groupedNotifications = null;
             try
             {
                 if (objTableStorage == null)
@@ -560,7 +560,7 @@ namespace Cyvivik.eContracts365.General
                             Priority = groupingData.FirstOrDefault().Priority,
                             NotificationDescription = groupingData.FirstOrDefault().NotificationDescription
                         });
-                        lstNotifications1 = records;
+                        groupedNotifications = records;
                     }
                 }
             }
@@ -572,7 +572,7 @@ namespace Cyvivik.eContracts365.General
                 }
                 objErrorLog.LogError(ex, "NotificationsManager : GetNotifications", tenantID, LogPriority.High.ToString(), ModuleType.Notifications.ToString(), LogType.Service.ToString(), contractID);
             }
-            return lstNotifications1;
+            return groupedNotifications;
         }
 
         /// <summary>
@@ -583,7 +583,7 @@ namespace Cyvivik.eContracts365.General
         public IEnumerable<Notifications> GetContractNotifications(string tenantID, string contractID)
         {
             IEnumerable<NotificationsEntity> lstNotifications = null;
-            IEnumerable<Notifications> lstNotifications1 = null;
+            IEnumerable<Notifications> groupedNotifications = null;
             try
             {
                 if (objTableStorage == null)
@@ -614,7 +614,7 @@ namespace Cyvivik.eContracts365.General
                             Priority = groupingData.FirstOrDefault().Priority,
                             NotificationDescription = groupingData.FirstOrDefault().NotificationDescription
                         });
-                        lstNotifications1 = records;
+                        groupedNotifications = records;
                     }
                 }
             }
@@ -626,7 +626,7 @@ namespace Cyvivik.eContracts365.General
                 }
                 objErrorLog.LogError(ex, "NotificationsManager : GetContractNotifications", tenantID, LogPriority.High.ToString(), ModuleType.Notifications.ToString(), LogType.Service.ToString(), contractID);
             }
-            return lstNotifications1;
+            return groupedNotifications;
         }
 
         /// <summary>
@@ -851,7 +851,7 @@ namespace Cyvivik.eContracts365.General
         public IEnumerable<NotificationsEntity> GetNotificationsUserUnViewed(string tenantID, string userID, int? pageSize, int? startIndex)
         {
             IEnumerable<NotificationsEntity> lstNotifications = null;
-            List<NotificationsEntity> lstNotifications1 = new List<NotificationsEntity>();
+            List<NotificationsEntity> unviewedNotifications = new List<NotificationsEntity>();
             TableContinuationToken token = null;
             try
             {
@@ -875,7 +875,7 @@ namespace Cyvivik.eContracts365.General
                     // One ExecuteQuerySegmented call can stop early even when more rows match, so
                     // the loop is needed to read them all.
                     TableQuerySegment<NotificationsEntity> result = tblNotification.ExecuteQuerySegmented<NotificationsEntity>(new TableQuery<NotificationsEntity>().Where(filterConditions).Take(1000),token);
-                    lstNotifications1.AddRange(result.Results.ToList());
+                    unviewedNotifications.AddRange(result.Results.ToList());
                     token = result.ContinuationToken;
                 } 
                 while (token != null);
@@ -884,19 +884,19 @@ namespace Cyvivik.eContracts365.General
                     if (pageSize != 0 && startIndex != 0)
                     {
                         int skipRows = (Convert.ToInt32(startIndex) - 1) * Convert.ToInt32(pageSize);
-                        lstNotifications = lstNotifications1.OrderByDescending(a => a.NotificationDate).Skip(skipRows).Take(Convert.ToInt32(pageSize));
+                        lstNotifications = unviewedNotifications.OrderByDescending(a => a.NotificationDate).Skip(skipRows).Take(Convert.ToInt32(pageSize));
                     }
                     else
                     {
                         // With paging switched off (zero values), the date filter is applied again
                         // in memory and the list is materialised, so the caller gets a complete,
                         // stable list.
-                        lstNotifications = lstNotifications1.Where(u => u.NotificationDate >= dtLess).OrderByDescending(a => a.NotificationDate).ToList();
+                        lstNotifications = unviewedNotifications.Where(u => u.NotificationDate >= dtLess).OrderByDescending(a => a.NotificationDate).ToList();
                     }
                 }
                 else
                 {
-                    lstNotifications = lstNotifications1.Where(u => u.NotificationDate >= dtLess).OrderByDescending(a => a.NotificationDate).ToList();
+                    lstNotifications = unviewedNotifications.Where(u => u.NotificationDate >= dtLess).OrderByDescending(a => a.NotificationDate).ToList();
                 }
             }
             catch (Exception ex)
@@ -1131,7 +1131,7 @@ namespace Cyvivik.eContracts365.General
         public IEnumerable<Notifications> GetNotificationsByUserViewStatus(string tenantID, string contractID, string userID, string UserDismissed, string priority, int? pageSize, int? startIndex)
         {
             IEnumerable<NotificationsEntity> lstNotifications = null;
-            IEnumerable<Notifications> lstNotifications1 = null;
+            IEnumerable<Notifications> groupedNotifications = null;
             try
             {
                 if (objTableStorage == null)
@@ -1173,7 +1173,7 @@ namespace Cyvivik.eContracts365.General
                         Priority = groupingData.FirstOrDefault().Priority,
                         NotificationDescription = groupingData.FirstOrDefault().NotificationDescription
                     });
-                    lstNotifications1 = records;
+                    groupedNotifications = records;
 
                     // Paging counts grouped series, not raw rows.
                     if (pageSize != null && startIndex != null)
@@ -1181,7 +1181,7 @@ namespace Cyvivik.eContracts365.General
                         if (pageSize != 0 && startIndex != 0)
                         {
                             int skipRows = (Convert.ToInt32(startIndex) - 1) * Convert.ToInt32(pageSize);
-                            lstNotifications1 = lstNotifications1.Skip(skipRows).Take(Convert.ToInt32(pageSize)).OrderByDescending(a => a.NotificationDate);
+                            groupedNotifications = groupedNotifications.Skip(skipRows).Take(Convert.ToInt32(pageSize)).OrderByDescending(a => a.NotificationDate);
                         }
                     }
                 }
@@ -1194,7 +1194,7 @@ namespace Cyvivik.eContracts365.General
                 }
                 objErrorLog.LogError(ex, "NotificationsManager : GetNotificationsByUserViewStatus", tenantID, LogPriority.High.ToString(), ModuleType.Notifications.ToString(), LogType.Service.ToString(), contractID, userID, UserDismissed, priority, Convert.ToString(pageSize), Convert.ToString(startIndex));
             }
-            return lstNotifications1;
+            return groupedNotifications;
         }
 
         /// <summary>
@@ -1269,7 +1269,7 @@ namespace Cyvivik.eContracts365.General
         public IEnumerable<Notifications> GetNotificationsByPriority(string tenantID, string priority, int? pageSize, int? startIndex)
         {
             IEnumerable<NotificationsEntity> lstNotifications = null;
-            IEnumerable<Notifications> lstNotifications1 = null;
+            IEnumerable<Notifications> groupedNotifications = null;
             try
             {
                 if (objTableStorage == null)
@@ -1301,14 +1301,14 @@ namespace Cyvivik.eContracts365.General
                         Priority = groupingData.FirstOrDefault().Priority,
                         NotificationDescription = groupingData.FirstOrDefault().NotificationDescription
                     });
-                    lstNotifications1 = records;
+                    groupedNotifications = records;
 
                     if (pageSize != null && startIndex != null)
                     {
                         if (pageSize != 0 && startIndex != 0)
                         {
                             int skipRows = (Convert.ToInt32(startIndex) - 1) * Convert.ToInt32(pageSize);
-                            lstNotifications1 = lstNotifications1.Skip(skipRows).Take(Convert.ToInt32(pageSize)).OrderByDescending(a => a.NotificationDate);
+                            groupedNotifications = groupedNotifications.Skip(skipRows).Take(Convert.ToInt32(pageSize)).OrderByDescending(a => a.NotificationDate);
                         }
                     }
                 }
@@ -1321,7 +1321,7 @@ namespace Cyvivik.eContracts365.General
                 }
                 objErrorLog.LogError(ex, "NotificationsManager : GetNotificationsByPriority", tenantID, LogPriority.High.ToString(), ModuleType.Notifications.ToString(), LogType.Service.ToString(), priority, Convert.ToString(pageSize), Convert.ToString(startIndex));
             }
-            return lstNotifications1;
+            return groupedNotifications;
         }
 
         /// <summary>
@@ -1594,9 +1594,9 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.NewContract == "Yes")
@@ -1607,11 +1607,11 @@ namespace Cyvivik.eContracts365.General
                                     // (NewItems here) and the Unsubscribe field both contain that
                                     // channel's text. A user with neither channel switched on is
                                     // still added, with both flags false.
-                                    if (ua.NewItems.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.NewItems.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
+                                    if (ua.NewItems.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.NewItems.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
                                     // Guards against adding the same UserID twice when a user
                                     // reached the working list by more than one route.
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -1623,18 +1623,18 @@ namespace Cyvivik.eContracts365.General
                     #region  Contract Ownership Assigned
                     // Only the explicit recipients (sendTo plus the request roles) are considered
                     // for ownership events. No role lists are added.
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.OwnershipAssigned == "Yes")
                             {
                                 if (!string.IsNullOrEmpty(ua.OwnershipUpdate))
                                 {
-                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -1644,18 +1644,18 @@ namespace Cyvivik.eContracts365.General
                 else if (alertEvent == "Reassigning Ownership")
                 {
                     #region  Reassigning Ownership
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.OwnershipChanged == "Yes")
                             {
                                 if (!string.IsNullOrEmpty(ua.OwnershipUpdate))
                                 {
-                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -1683,9 +1683,9 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             // First audience: any non-empty StatusSigned value, for example "All
@@ -1693,9 +1693,9 @@ namespace Cyvivik.eContracts365.General
                             // be non-null here, because its Contains is called without a check.
                             if (!string.IsNullOrEmpty(ua.StatusSigned))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1722,9 +1722,9 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             // Second audience: only the exact value "My Contracts" qualifies, so a
@@ -1732,9 +1732,9 @@ namespace Cyvivik.eContracts365.General
                             // pass.
                             if (ua.StatusSigned == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1759,16 +1759,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (!string.IsNullOrEmpty(ua.StatusActive))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1790,16 +1790,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.StatusActive == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1823,16 +1823,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (!string.IsNullOrEmpty(ua.StatusRenewed))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1854,16 +1854,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.StatusRenewed == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1887,16 +1887,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (!string.IsNullOrEmpty(ua.StatusExpires))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1918,16 +1918,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.StatusExpires == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1951,16 +1951,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (!string.IsNullOrEmpty(ua.StatusCancelled))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -1982,16 +1982,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.StatusCancelled == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2015,16 +2015,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (!string.IsNullOrEmpty(ua.StatusUpRenewal))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2046,16 +2046,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.StatusUpRenewal == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2079,16 +2079,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (!string.IsNullOrEmpty(ua.StatusAboutExpire))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2110,16 +2110,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.StatusAboutExpire == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2143,16 +2143,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (!string.IsNullOrEmpty(ua.StatusArchived))
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2174,16 +2174,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.StatusArchived == "My Contracts")
                             {
-                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.StatusUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.StatusUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2209,16 +2209,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.DocumentAdded == "Yes")
                             {
-                                if (ua.DocumentNotification.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.DocumentNotification.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.DocumentNotification.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.DocumentNotification.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2243,16 +2243,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.DocStatusUpdated == "Yes")
                             {
-                                if (ua.DocumentNotification.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.DocumentNotification.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.DocumentNotification.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.DocumentNotification.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2276,16 +2276,16 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.DocumentPublished == "Yes")
                             {
-                                if (ua.DocumentNotification.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                if (ua.DocumentNotification.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                if (ua.DocumentNotification.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                if (ua.DocumentNotification.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                             }
                         }
                     }
@@ -2339,18 +2339,18 @@ namespace Cyvivik.eContracts365.General
                 if (alertEvent == "New Counterparty Created")
                 {
                     #region  New Counterparty Created                    
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.NewCounterparty == "Yes")
                             {
                                 if (!string.IsNullOrEmpty(ua.NewItems))
                                 {
-                                    if (ua.NewItems.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.NewItems.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.NewItems.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.NewItems.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -2450,18 +2450,18 @@ namespace Cyvivik.eContracts365.General
                         }
                     }
 
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.NewRequest == "Yes")
                             {
                                 if (!string.IsNullOrEmpty(ua.NewItems))
                                 {
-                                    if (ua.NewItems.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.NewItems.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.NewItems.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.NewItems.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -2471,18 +2471,18 @@ namespace Cyvivik.eContracts365.General
                 else if (alertEvent == "Request Ownership Assigned")
                 {
                     #region  Request Ownership Assigned
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.RequestOwnershipAssigned == "Yes")
                             {
                                 if (!string.IsNullOrEmpty(ua.OwnershipUpdate))
                                 {
-                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -2492,9 +2492,9 @@ namespace Cyvivik.eContracts365.General
                 else if (alertEvent == "Request Ownership Reassigning")
                 {
                     #region  Request Ownership Reassigning
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             // Reassignment uses the same RequestOwnershipAssigned preference as
@@ -2503,9 +2503,9 @@ namespace Cyvivik.eContracts365.General
                             {
                                 if (!string.IsNullOrEmpty(ua.OwnershipUpdate))
                                 {
-                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.OwnershipUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.OwnershipUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -2515,9 +2515,9 @@ namespace Cyvivik.eContracts365.General
                 else if (alertEvent == "Request is Cancelled")
                 {
                     #region  Request is Cancelled
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             // Cancelled and completed requests share the RequestCompleted
@@ -2526,9 +2526,9 @@ namespace Cyvivik.eContracts365.General
                             {
                                 if (!string.IsNullOrEmpty(ua.RequestUpdate))
                                 {
-                                    if (ua.RequestUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.RequestUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.RequestUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.RequestUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
@@ -2538,18 +2538,18 @@ namespace Cyvivik.eContracts365.General
                 else if (alertEvent == "Request is Completed")
                 {
                     #region  Request is Completed
-                    foreach (var ua1 in _lstUsers)
+                    foreach (var recipient in _lstUsers)
                     {
-                        ua = GetUserAlertDetail(accountID, ua1.UserID);
+                        ua = GetUserAlertDetail(accountID, recipient.UserID);
                         if (ua != null)
                         {
                             if (ua.RequestCompleted == "Yes")
                             {
                                 if (!string.IsNullOrEmpty(ua.RequestUpdate))
                                 {
-                                    if (ua.RequestUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) ua1.SendAsNotification = true;
-                                    if (ua.RequestUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) ua1.SendAsEmail = true;
-                                    if (lstUsers.Where(x => x.UserID == ua1.UserID).Count() == 0) lstUsers.Add(ua1);
+                                    if (ua.RequestUpdate.Contains("App Alert") && ua.Unsubscribe.Contains("App Alert")) recipient.SendAsNotification = true;
+                                    if (ua.RequestUpdate.Contains("Email Notification") && ua.Unsubscribe.Contains("Email Notification")) recipient.SendAsEmail = true;
+                                    if (lstUsers.Where(x => x.UserID == recipient.UserID).Count() == 0) lstUsers.Add(recipient);
                                 }
                             }
                         }
