@@ -66,7 +66,7 @@ namespace Cyvivik.eContracts365.General
             IEnumerable<IssuesEntity> objIssueList = null;
             // A startIndex of 0 or less gives a negative skip count, which Skip treats as skipping
             // nothing.
-            int ummyPaging = (startIndex - 1) * pageSize;
+            int skipRows = (startIndex - 1) * pageSize;
             try
             {
 
@@ -79,7 +79,7 @@ namespace Cyvivik.eContracts365.General
                 // Paging is 1-based: startIndex 3 with pageSize 10 skips 20 rows and takes rows 21
                 // to 30. Skip and Take run on rows in the order storage returns them, so the sort
                 // by IssueName orders only the rows inside the chosen page.
-                objIssueList = OrderByHelper.OrderBy(_TableReference.ExecuteQuery(_TableQuery).Skip(ummyPaging).Take(pageSize), "IssueName");
+                objIssueList = OrderByHelper.OrderBy(_TableReference.ExecuteQuery(_TableQuery).Skip(skipRows).Take(pageSize), "IssueName");
             }
             catch (Exception ex)
             {
