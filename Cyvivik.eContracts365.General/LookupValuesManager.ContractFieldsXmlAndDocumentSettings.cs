@@ -28,7 +28,7 @@ namespace Cyvivik.eContracts365.General
                 var FieldTypeData = this.GetContractTypeDetails(accountID, contracttypeid);
                 if (FieldTypeData != null)
                 {
-                    //To fix the issue - 13171 - Contract Type Metadata: the ampersand (&) was not supported in the check boxes.
+                    //Lets the ampersand (&) stand in the check boxes of the contract type metadata.
                     do
                     {
                         // Stored metadata may carry "&amp;" escaped more than once, so this loop
@@ -112,7 +112,7 @@ namespace Cyvivik.eContracts365.General
                     // empty name.
                     var selectedRows = table.Select("FieldName = '" + (modifiedEntity.FieldName ?? "").Replace("'", "''") + "'");
 
-                    //issue- 7643 - when add or edit field for any group, form is misaligned
+                    //Keeps the form aligned when a field of any group is added or edited.
                     if (selectedRows.Count() > 0)
                     {
                         var firstRow = selectedRows[0];

@@ -12,7 +12,7 @@ namespace Cyvivik.eContracts365.General
     public partial class LookupValuesManager
     {
         /// <summary>
-        /// Get all Contract Term Types 0000074
+        /// Get all Contract Term Types
         /// </summary>
         public IEnumerable<ContractTermTypeEntity> GetContractTermTypesAll(String accountID)
         {
@@ -95,7 +95,7 @@ namespace Cyvivik.eContracts365.General
             return objContractTermType;
         }
         /// <summary>
-        /// 0000074:: Update Term Type
+        /// Update Term Type
         /// </summary>
         public void UpdateContractTermType(String accountID, String contractTermTypeID,ContractTermTypeEntity contractTermType)
         {
@@ -129,7 +129,7 @@ namespace Cyvivik.eContracts365.General
         }
         /// <summary>
         /// Get Contract Trem Type detail - the first four items
-        /// used by Contract Header 0000165
+        /// used by Contract Header
         /// </summary>
         public List<ContractTermTypeEntity> GetContractTermTypeLookup(String accountID)
         {
@@ -212,7 +212,7 @@ namespace Cyvivik.eContracts365.General
             return objContractTermTypes;
         }
         /// <summary>
-        /// Get Contract Type names 0000166
+        /// Get Contract Type names
         /// </summary>
         public IEnumerable<ContractTypesEntity> GetContractTypesNames(string accountID)
         {
@@ -323,8 +323,8 @@ namespace Cyvivik.eContracts365.General
 
         /// <summary>
         /// Get Contract Type tail by ID
-        /// Used to check the validation in Add/delete/ Update Metadata - Casemanagement 0000013: Contract Case Form - V1.0
-        /// and 0000114: Manage Term Types
+        /// Used to check the validation in Add/delete/ Update Metadata of the Contract Case Form
+        /// and of Manage Term Types
         /// </summary>
         public ContractTermTypeEntity GetContractTermTypesById(String accountID, String TermTypeID)
         {
@@ -487,7 +487,7 @@ namespace Cyvivik.eContracts365.General
 
         }
         /// <summary>
-        /// To Get All available Contract ApprovalSheets 0000200
+        /// To Get All available Contract ApprovalSheets
         /// </summary>
         public IEnumerable<ContractApprovalSheetsEntity> GetContractApprovalSheetsAll(String accountID)
         {
