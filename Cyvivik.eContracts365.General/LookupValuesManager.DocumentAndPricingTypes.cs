@@ -339,9 +339,9 @@ namespace Cyvivik.eContracts365.General
         /// For Adding Contract Pricing Type
         /// </summary>
         /// <param name="accountID"></param>
-        /// <param name="milestoneType"></param>
+        /// <param name="contractPricingType"></param>
         /// <param name="userName"></param>
-        public void AddContractPricingType(string accountID, string milestoneType, string userName)
+        public void AddContractPricingType(string accountID, string contractPricingType, string userName)
         {
             SettingsEntity objSettings = null;
             try
@@ -358,12 +358,12 @@ namespace Cyvivik.eContracts365.General
                 //Note : Update the existing entity 
                 if (!string.IsNullOrEmpty(strContractPricingType))
                 {
-                    strContractPricingType = strContractPricingType.Replace("</Setting>", "<ContractPricingTypes><ContractPricingType>" + milestoneType +
+                    strContractPricingType = strContractPricingType.Replace("</Setting>", "<ContractPricingTypes><ContractPricingType>" + contractPricingType +
                         "</ContractPricingType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ContractPricingTypes></Setting>");
                 }
                 else
                 {
-                    strContractPricingType = "<Setting><ContractPricingTypes><ContractPricingType>" + milestoneType +
+                    strContractPricingType = "<Setting><ContractPricingTypes><ContractPricingType>" + contractPricingType +
                        "</ContractPricingType><CreatedBy>" + userName + "</CreatedBy><Modified>" + DateTime.UtcNow.ToString("o") + "</Modified></ContractPricingTypes></Setting>";
                 }
 
@@ -381,7 +381,7 @@ namespace Cyvivik.eContracts365.General
                     objErrorLog = new eContracts365ErrorLog();
 
                 //Note : Call ErrorLog Method
-                objErrorLog.LogError(ex, "LookupValuesManager : AddContractPricingType", accountID, LogPriority.Low.ToString(), ModuleType.Object_Manager.ToString(), LogType.Azure.ToString(), milestoneType, userName);
+                objErrorLog.LogError(ex, "LookupValuesManager : AddContractPricingType", accountID, LogPriority.Low.ToString(), ModuleType.Object_Manager.ToString(), LogType.Azure.ToString(), contractPricingType, userName);
             }
         }
 

@@ -339,10 +339,10 @@ namespace Cyvivik.eContracts365.General
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
-                StringWriter swMilestones = new StringWriter();
-                XmlSerializer xsMilestones = new XmlSerializer(businessArea.GetType());
-                xsMilestones.Serialize(swMilestones, businessArea);
-                string businessAreaInputString = swMilestones.ToString();
+                StringWriter swBusinessArea = new StringWriter();
+                XmlSerializer xsBusinessArea = new XmlSerializer(businessArea.GetType());
+                xsBusinessArea.Serialize(swBusinessArea, businessArea);
+                string businessAreaInputString = swBusinessArea.ToString();
                 objErrorLog.LogError(ex, "LookupValuesManager : RemoveDocTypeinBusinessArea", accountID, LogPriority.High.ToString(), ModuleType.BusinessAreas.ToString(), LogType.Database.ToString(), businessAreaInputString, documenttype);
             }
             finally

@@ -359,8 +359,8 @@ namespace Cyvivik.eContracts365.General
         /// To Delete the Obligation Type
         /// </summary>
         /// <param name="accountID">AccountID</param>
-        /// <param name="milestoneType">Obligation Type</param>
-        public void DeleteObligationType(string accountID, string milestoneType, string userName)
+        /// <param name="obligationType">Obligation Type</param>
+        public void DeleteObligationType(string accountID, string obligationType, string userName)
         {
             string strCreatedBy = "";
             string strModifiedDate = "";
@@ -372,22 +372,22 @@ namespace Cyvivik.eContracts365.General
 
                 objRecord = GetSettings(accountID);
                 string xmlrec = Convert.ToString(objRecord.ObligationTypes);
-                XDocument objMilestone = new XDocument();
+                XDocument objObligations = new XDocument();
 
                 xmlrec = HttpUtility.HtmlEncode(xmlrec);
                 xmlrec = xmlrec.Replace("&lt;", "<").Replace("&gt;", ">");
 
-                objMilestone = XDocument.Parse(xmlrec);
-                var objMilestones = from x in objMilestone.Descendants("ObligationTypes")
-                                    where x.Element("ObligationType").Value.Trim().ToLower() == milestoneType.Trim().ToLower()
+                objObligations = XDocument.Parse(xmlrec);
+                var objObligation = from x in objObligations.Descendants("ObligationTypes")
+                                    where x.Element("ObligationType").Value.Trim().ToLower() == obligationType.Trim().ToLower()
                                     select x;
 
-                foreach (XElement objMilestonetype in objMilestones)
+                foreach (XElement objObligationtype in objObligation)
                 {
-                    strCreatedBy = objMilestonetype.Element("CreatedBy").Value;
-                    strModifiedDate = objMilestonetype.Element("Modified").Value;
+                    strCreatedBy = objObligationtype.Element("CreatedBy").Value;
+                    strModifiedDate = objObligationtype.Element("Modified").Value;
                 }
-                xmlrec = xmlrec.Replace("<ObligationTypes><ObligationType>" + HttpUtility.HtmlEncode(milestoneType) + "</ObligationType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></ObligationTypes>", "");
+                xmlrec = xmlrec.Replace("<ObligationTypes><ObligationType>" + HttpUtility.HtmlEncode(obligationType) + "</ObligationType><CreatedBy>" + strCreatedBy + "</CreatedBy><Modified>" + strModifiedDate + "</Modified></ObligationTypes>", "");
                 xmlrec = HttpUtility.HtmlDecode(xmlrec);
 
                 objRecord.ObligationTypes = xmlrec;
@@ -400,7 +400,7 @@ namespace Cyvivik.eContracts365.General
             {
                 if (objErrorLog == null)
                     objErrorLog = new eContracts365ErrorLog();
-                objErrorLog.LogError(ex, "LookupValuesManager : DeleteObligationType", accountID, LogPriority.Normal.ToString(), ModuleType.ObligationManager.ToString(), LogType.General.ToString(), milestoneType, userName);
+                objErrorLog.LogError(ex, "LookupValuesManager : DeleteObligationType", accountID, LogPriority.Normal.ToString(), ModuleType.ObligationManager.ToString(), LogType.General.ToString(), obligationType, userName);
             }
         }
 
