@@ -441,10 +441,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     clientContext.Load(NewFolder);
                                     clientContext.ExecuteQuery();
 
-                                    var item0 = NewFolder.ListItemAllFields;
-                                    clientContext.Load(item0);
+                                    var folderItem = NewFolder.ListItemAllFields;
+                                    clientContext.Load(folderItem);
 
-                                    var list = item0.ParentList;
+                                    var list = folderItem.ParentList;
                                     clientContext.Load(list);
                                     clientContext.ExecuteQuery();
 
@@ -452,26 +452,26 @@ namespace Cyvivik.eContracts365.oAuthManager
                                     // and clears the field.
                                     if (!string.IsNullOrEmpty(contractID) && Convert.ToString(contractID) != "0")
                                     {
-                                        item0["ContractId"] = contractID;
+                                        folderItem["ContractId"] = contractID;
                                     }
                                     else
                                     {
-                                        item0["ContractId"] = "";
+                                        folderItem["ContractId"] = "";
                                     }
                                     // Update is only queued here and is sent by the ExecuteQuery
                                     // after the role assignments are loaded.
-                                    item0.Update();
+                                    folderItem.Update();
 
 
                                     // false means no assignments are copied from the parent. The
                                     // existing assignments are then deleted as well, so the user
                                     // added below ends up as the only one.
-                                    item0.BreakRoleInheritance(false, true);
+                                    folderItem.BreakRoleInheritance(false, true);
 
-                                    clientContext.Load(item0.RoleAssignments);
+                                    clientContext.Load(folderItem.RoleAssignments);
                                     clientContext.ExecuteQuery();
 
-                                    item0.RoleAssignments.ToList().ForEach(LiR => LiR.DeleteObject());
+                                    folderItem.RoleAssignments.ToList().ForEach(LiR => LiR.DeleteObject());
                                     clientContext.ExecuteQuery();
 
                                     Principal user1 = null;
@@ -517,7 +517,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                         roleCollection1.Add(clientweb.RoleDefinitions.GetByType(RoleType.Administrator));
 
-                                        item0.RoleAssignments.Add(user1, roleCollection1);
+                                        folderItem.RoleAssignments.Add(user1, roleCollection1);
                                         clientContext.ExecuteQuery();
                                     }
 

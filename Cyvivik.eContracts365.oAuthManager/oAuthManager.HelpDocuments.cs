@@ -247,8 +247,8 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                             Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
                                             System.IO.File.Delete(localFilePath);
-                                            Stream srmm12 = new MemoryStream(bytes);
-                                            FileCreationInfo.ContentStream = srmm12;
+                                            Stream contentStream = new MemoryStream(bytes);
+                                            FileCreationInfo.ContentStream = contentStream;
                                         }
                                         catch (DocumentFormat.OpenXml.Packaging.OpenXmlPackageException e)
                                         {
@@ -289,8 +289,8 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                                                 Byte[] bytes = System.IO.File.ReadAllBytes(localFilePath);
                                                 System.IO.File.Delete(localFilePath);
-                                                Stream srmm12 = new MemoryStream(bytes);
-                                                FileCreationInfo.ContentStream = srmm12;
+                                                Stream contentStream = new MemoryStream(bytes);
+                                                FileCreationInfo.ContentStream = contentStream;
                                             }
                                             else
                                             {

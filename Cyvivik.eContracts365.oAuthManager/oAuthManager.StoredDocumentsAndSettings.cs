@@ -42,10 +42,10 @@ namespace Cyvivik.eContracts365.oAuthManager
           contractTypesEntity.Metadata = Encoding.UTF8.GetString(contractTypesEntity.MetadataInBytes);
         else
           contractTypesEntity.Metadata = "";
-        string input = Convert.ToString(contractTypesEntity.Metadata);
-        if (!string.IsNullOrEmpty(input))
+        string metadata = Convert.ToString(contractTypesEntity.Metadata);
+        if (!string.IsNullOrEmpty(metadata))
         {
-          string xml = input.Replace("&", "&amp;");
+          string xml = metadata.Replace("&", "&amp;");
           // The ampersand is escaped before parsing, so a stored value with a bare "&" still
           // parses; an already escaped "&amp;" becomes "&amp;amp;" and its text then reads back as
           // "&amp;" rather than "&".
@@ -89,7 +89,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
     public DocumentLibrarySettingEntity GetDocumentSettings(string accountID)
     {
-      DocumentLibrarySettingEntity librarySettingEntity1 = (DocumentLibrarySettingEntity) null;
+      DocumentLibrarySettingEntity librarySettingEntity = (DocumentLibrarySettingEntity) null;
       try
       {
         if (this.objTableStorage == null)
@@ -102,7 +102,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // Settings are read per account; if several rows exist for the account, only the first one
         // returned is used.
         if (result.Count<DocumentLibrarySettingEntity>() > 0)
-          librarySettingEntity1 = result.FirstOrDefault<DocumentLibrarySettingEntity>();
+          librarySettingEntity = result.FirstOrDefault<DocumentLibrarySettingEntity>();
       }
       catch (Exception ex)
       {
@@ -110,7 +110,7 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetDocumentSettings", accountID, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString());
       }
-      return librarySettingEntity1;
+      return librarySettingEntity;
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public DocumentEntity GetDocumentsByDocumentUrl(string accountID, string documentUrl)
     {
-      DocumentEntity documentEntity1 = (DocumentEntity) null;
+      DocumentEntity documentEntity = (DocumentEntity) null;
       try
       {
         if (this.objTableStorage == null)
@@ -134,7 +134,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // When several visible rows share the same address, the first one the query returns is
         // used.
         if (result.Count<DocumentEntity>() > 0)
-          documentEntity1 = result.FirstOrDefault<DocumentEntity>();
+          documentEntity = result.FirstOrDefault<DocumentEntity>();
       }
       catch (Exception ex)
       {
@@ -142,7 +142,7 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetDocumentsByDocumentUrl", accountID, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString(), documentUrl);
       }
-      return documentEntity1;
+      return documentEntity;
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public bool UpdateDocument(string accountID, string documentID, DocumentEntity documentRecord)
     {
-      bool flag = false;
+      bool updated = false;
       try
       {
         if (this.objTableStorage == null)
@@ -168,7 +168,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // overwritten rather than rejected.
         documentRecord.ETag = "*";
         if (this.objTableStorage.Merge("ContractDocuments", (TableEntity) documentRecord, true) != null)
-          flag = true;
+          updated = true;
       }
       catch (Exception ex)
       {
@@ -182,12 +182,12 @@ namespace Cyvivik.eContracts365.oAuthManager
         string error = content.ToString();
         this.objErrorLog.LogError(ex, "oAuthManager : UpdateDocument", accountID, LogPriority.Critical.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString(), documentID, error);
       }
-      return flag;
+      return updated;
     }
 
     public DocumentEntity GetDocumentDetails(string accountID, string documentID)
     {
-      DocumentEntity documentEntity1 = (DocumentEntity) null;
+      DocumentEntity documentEntity = (DocumentEntity) null;
       try
       {
         if (this.objTableStorage == null)
@@ -199,7 +199,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // PartitionKey and RowKey together identify at most one row, so this either finds the
         // document or returns null.
         if (result.Count<DocumentEntity>() > 0)
-          documentEntity1 = result.FirstOrDefault<DocumentEntity>();
+          documentEntity = result.FirstOrDefault<DocumentEntity>();
       }
       catch (Exception ex)
       {
@@ -207,7 +207,7 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetDocumentDetails", accountID, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString(), documentID);
       }
-      return documentEntity1;
+      return documentEntity;
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public bool UpdateDocumentWithout0365(string accountID, string documentID, DocumentEntity documentRecord)
     {
-      bool flag = false;
+      bool updated = false;
       try
       {
         if (this.objTableStorage == null)
@@ -227,30 +227,30 @@ namespace Cyvivik.eContracts365.oAuthManager
           documentRecord.DocumentStatus = "New";
         documentRecord.ETag = "*";
         if (this.objTableStorage.Merge("ContractDocuments", (TableEntity) documentRecord, true) != null)
-          flag = true;
+          updated = true;
       }
       catch
       {
       }
-      return flag;
+      return updated;
     }
 
     public bool UpdateUserBulk(string accountID, IEnumerable<UsersEntity> user)
     {
-      bool flag = false;
+      bool saved = false;
       try
       {
         if (this.objTableStorage == null)
           this.objTableStorage = new TableStorageHandler();
         // The bool comes straight from the bulk insert-or-merge; the users are written to the
         // "Users" table and are not keyed by accountID here.
-        flag = this.objTableStorage.InsertOrMergeBulk("Users", (IEnumerable<TableEntity>) user, true);
+        saved = this.objTableStorage.InsertOrMergeBulk("Users", (IEnumerable<TableEntity>) user, true);
       }
       catch (Exception ex)
       {
         if (this.objErrorLog == null)
           this.objErrorLog = new eContracts365ErrorLog();
-        string str = "";
+        string usersXml = "";
         // The sequence is enumerated a second time to build the log text; each user's XML is
         // appended in turn, so a large batch produces a long entry.
         foreach (UsersEntity usersEntity in user)
@@ -258,11 +258,11 @@ namespace Cyvivik.eContracts365.oAuthManager
           StringWriter content = new StringWriter();
           XmlSerializer xmlSerializer = new XmlSerializer(((object) usersEntity).GetType());
           xmlSerializer.Serialize((TextWriter) content, (object) usersEntity);
-          str += content.ToString();
+          usersXml += content.ToString();
         }
-        this.objErrorLog.LogError(ex, "AccountManager : UpdateUserBulk", accountID, LogPriority.Critical.ToString(), ModuleType.Accounts.ToString(), LogType.Exception.ToString(), str);
+        this.objErrorLog.LogError(ex, "AccountManager : UpdateUserBulk", accountID, LogPriority.Critical.ToString(), ModuleType.Accounts.ToString(), LogType.Exception.ToString(), usersXml);
       }
-      return flag;
+      return saved;
     }
   }
 }
