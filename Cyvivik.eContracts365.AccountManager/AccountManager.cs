@@ -562,8 +562,8 @@ namespace Cyvivik.eContracts365.AccountManager
                         if (!string.IsNullOrEmpty(PathName))
                         {
                             List<string> strArray = PathName.Split('>').ToList();
-                            int result2 = strArray.FindIndex(x => x.Trim().Equals(businessArea));
-                            if (result2 >= 0)
+                            int businessAreaIndex = strArray.FindIndex(x => x.Trim().Equals(businessArea));
+                            if (businessAreaIndex >= 0)
                             {
                                 return true;
                             }
@@ -1164,7 +1164,7 @@ namespace Cyvivik.eContracts365.AccountManager
         #region ApiKey
         public bool ValidateApiKey(string accountID, string apiKey)
         {
-            bool flag = false;
+            bool isValid = false;
             AccountsEntity account = null;
             try
             {
@@ -1181,7 +1181,7 @@ namespace Cyvivik.eContracts365.AccountManager
                 {
                     if (account.ApiKey == apiKey)
                     {
-                        flag = true;
+                        isValid = true;
                     }
                 }
             }
@@ -1193,7 +1193,7 @@ namespace Cyvivik.eContracts365.AccountManager
                 }
                 objErrorLog.LogError(ex, "AccountManager : ValidateApiKey", accountID, LogPriority.Critical.ToString(), ModuleType.Account.ToString(), LogType.ExceptionLog.ToString());
             }
-            return flag;
+            return isValid;
         }
 
         #endregion ApiKey
