@@ -1070,14 +1070,14 @@ namespace Cyvivik.eContracts365.ClauseManager
             IEnumerable<ClauseTagEntity> objclausetag = null;
             // The input is split before the try, so a null contracttypeandtemp throws to the
             // caller instead of being logged.
-            var array = contracttypeandtemp.Split(';');
+            var contractTypeAndTemplateParts = contracttypeandtemp.Split(';');
             try
             {
                 objclausetag = GetClauseAllTag(tenantID);
                 foreach (var obk in objclausetag)
                 {
                     int count = 0;
-                    foreach (var strvalue in array)
+                    foreach (var strvalue in contractTypeAndTemplateParts)
                     {
                         // Contains is a substring test on the raw ObjectValue, so a value like "A"
                         // also matches a tag whose ObjectValue holds "AB". An empty segment, such
