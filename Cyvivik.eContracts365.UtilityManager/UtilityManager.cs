@@ -904,7 +904,7 @@ namespace Cyvivik.eContracts365.UtilityManager
         {
             try
             {
-                string body1 = "";
+                string htmlBody = "";
                 
                 if (!string.IsNullOrEmpty(SendGridKey) && !string.IsNullOrEmpty(SendGridPwd))
                 {
@@ -953,17 +953,17 @@ namespace Cyvivik.eContracts365.UtilityManager
                     objMailMessage.Subject = subject;
                     if(ContractUpForRenewal == "Contract Up for Renewal")
                     {
-                        body1 = string.Format(ConOrDocFrame, body, sentTo, DateTime.Now.ToString(AcDateFormat));
+                        htmlBody = string.Format(ConOrDocFrame, body, sentTo, DateTime.Now.ToString(AcDateFormat));
                     }
                     else
                     {
-                        body1 = string.Format(EmailFrame, body, sentTo, DateTime.Now.ToString(AcDateFormat));
+                        htmlBody = string.Format(EmailFrame, body, sentTo, DateTime.Now.ToString(AcDateFormat));
                     }
                     
                     objMailMessage.IsBodyHtml = true;
                 
 
-                    objMailMessage.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(body1, null, "text/html"));
+                    objMailMessage.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(htmlBody, null, "text/html"));
                     SmtpClient objSmtpClient = new SmtpClient(SendGridServer);
                     if (!string.IsNullOrEmpty(SendGridPort))
                     {
