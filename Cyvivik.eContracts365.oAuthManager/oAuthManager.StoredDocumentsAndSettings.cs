@@ -19,8 +19,8 @@ namespace Cyvivik.eContracts365.oAuthManager
     {
       // Returns null when no row matches, when the stored metadata is empty, or when the XML fails
       // to parse; a parsed root with no "Metadata" elements gives an empty list.
-      ContractTypesEntity contractTypesEntity = (ContractTypesEntity) null;
-      List<ContractTypeMetadata> contractTypeMetadataList = (List<ContractTypeMetadata>) null;
+      ContractTypesEntity contractTypesEntity = null;
+      List<ContractTypeMetadata> contractTypeMetadataList = null;
       try
       {
         // The storage handler is created lazily on first use and reused by every later call on
@@ -53,27 +53,27 @@ namespace Cyvivik.eContracts365.oAuthManager
           // Only direct "Metadata" children of the root are read, and each one becomes one entry;
           // a missing child element yields a null field.
           if (xdocument.Root != null)
-            contractTypeMetadataList = xdocument.Root.Elements((XName)"Metadata").Select<XElement, ContractTypeMetadata>((Func<XElement, ContractTypeMetadata>)(r => new ContractTypeMetadata()
+            contractTypeMetadataList = xdocument.Root.Elements("Metadata").Select<XElement, ContractTypeMetadata>(r => new ContractTypeMetadata()
             {
-              FieldName = (string)r.Element((XName)"FieldName"),
-              FieldType = (string)r.Element((XName)"FieldType"),
-              FieldDisplayName = (string)r.Element((XName)"FieldDisplayName"),
-              ChoiceValues = (string)r.Element((XName)"ChoiceValues"),
-              Description = (string)r.Element((XName)"Description"),
-              FieldGroup = (string)r.Element((XName)"FieldGroup"),
-              FieldHelp = (string)r.Element((XName)"FieldHelp"),
-              FeaturedMetadata = (object)(string)r.Element((XName)"FeaturedMetadata") != null ? (string)r.Element((XName)"FeaturedMetadata") : "",
-              HelpText = (string)r.Element((XName)"HelpText"),
-              Newform = (object)(string)r.Element((XName)"Newform") == null || !((string)r.Element((XName)"Newform") != "") ? "Show" : (string)r.Element((XName)"Newform"),
-              Finalizingfrom = (object)(string)r.Element((XName)"Finalizingfrom") == null || !((string)r.Element((XName)"Finalizingfrom") != "") ? "Show" : (string)r.Element((XName)"Finalizingfrom"),
-              Closeoutform = (object)(string)r.Element((XName)"Closeoutform") == null || !((string)r.Element((XName)"Closeoutform") != "") ? "Show" : (string)r.Element((XName)"Closeoutform"),
-              CustomFieldsGroupName = (string)r.Element((XName)"CustomFieldsGroupName"),
-              DefaultURL = (object)(string)r.Element((XName)"DefaultURL") != null ? (string)r.Element((XName)"DefaultURL") : "",
-              Country = (string)r.Element((XName)"Country"),
-              CommentYes = (string)r.Element((XName)"CommentYes"),
-              CommentNo = (string)r.Element((XName)"CommentNo"),
-              CommentRequired = (string)r.Element((XName)"CommentRequired")
-            })).ToList<ContractTypeMetadata>();
+              FieldName = (string)r.Element("FieldName"),
+              FieldType = (string)r.Element("FieldType"),
+              FieldDisplayName = (string)r.Element("FieldDisplayName"),
+              ChoiceValues = (string)r.Element("ChoiceValues"),
+              Description = (string)r.Element("Description"),
+              FieldGroup = (string)r.Element("FieldGroup"),
+              FieldHelp = (string)r.Element("FieldHelp"),
+              FeaturedMetadata = (string)r.Element("FeaturedMetadata") != null ? (string)r.Element("FeaturedMetadata") : "",
+              HelpText = (string)r.Element("HelpText"),
+              Newform = (string)r.Element("Newform") == null || !((string)r.Element("Newform") != "") ? "Show" : (string)r.Element("Newform"),
+              Finalizingfrom = (string)r.Element("Finalizingfrom") == null || !((string)r.Element("Finalizingfrom") != "") ? "Show" : (string)r.Element("Finalizingfrom"),
+              Closeoutform = (string)r.Element("Closeoutform") == null || !((string)r.Element("Closeoutform") != "") ? "Show" : (string)r.Element("Closeoutform"),
+              CustomFieldsGroupName = (string)r.Element("CustomFieldsGroupName"),
+              DefaultURL = (string)r.Element("DefaultURL") != null ? (string)r.Element("DefaultURL") : "",
+              Country = (string)r.Element("Country"),
+              CommentYes = (string)r.Element("CommentYes"),
+              CommentNo = (string)r.Element("CommentNo"),
+              CommentRequired = (string)r.Element("CommentRequired")
+            }).ToList<ContractTypeMetadata>();
         }
       }
       catch (Exception ex)
@@ -83,13 +83,12 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetContractTypeMetadataByType", accountID, LogPriority.High.ToString(), ModuleType.OAuthManager.ToString(), LogType.Exception.ToString(), contractTypeName);
       }
-      List<ContractTypeMetadata> contractTypeMetadataList1 = contractTypeMetadataList;
-      return contractTypeMetadataList1;
+      return contractTypeMetadataList;
     }
 
     public DocumentLibrarySettingEntity GetDocumentSettings(string accountID)
     {
-      DocumentLibrarySettingEntity librarySettingEntity = (DocumentLibrarySettingEntity) null;
+      DocumentLibrarySettingEntity librarySettingEntity = null;
       try
       {
         if (this.objTableStorage == null)
@@ -119,7 +118,7 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public DocumentEntity GetDocumentsByDocumentUrl(string accountID, string documentUrl)
     {
-      DocumentEntity documentEntity = (DocumentEntity) null;
+      DocumentEntity documentEntity = null;
       try
       {
         if (this.objTableStorage == null)
@@ -167,7 +166,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // The "*" ETag makes the merge unconditional, so a concurrent change to the same row is
         // overwritten rather than rejected.
         documentRecord.ETag = "*";
-        if (this.objTableStorage.Merge("ContractDocuments", (TableEntity) documentRecord, true) != null)
+        if (this.objTableStorage.Merge("ContractDocuments", documentRecord, true) != null)
           updated = true;
       }
       catch (Exception ex)
@@ -177,8 +176,8 @@ namespace Cyvivik.eContracts365.oAuthManager
         StringWriter content = new StringWriter();
         // On failure the whole record is serialized as XML into the log entry, so the attempted
         // values can be inspected later.
-        XmlSerializer xmlSerializer = new XmlSerializer(((object) documentRecord).GetType());
-        xmlSerializer.Serialize((TextWriter) content, (object) documentRecord);
+        XmlSerializer xmlSerializer = new XmlSerializer(documentRecord.GetType());
+        xmlSerializer.Serialize(content, documentRecord);
         string error = content.ToString();
         this.objErrorLog.LogError(ex, "oAuthManager : UpdateDocument", accountID, LogPriority.Critical.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString(), documentID, error);
       }
@@ -187,7 +186,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
     public DocumentEntity GetDocumentDetails(string accountID, string documentID)
     {
-      DocumentEntity documentEntity = (DocumentEntity) null;
+      DocumentEntity documentEntity = null;
       try
       {
         if (this.objTableStorage == null)
@@ -226,7 +225,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         if (string.IsNullOrEmpty(documentRecord.DocumentStatus))
           documentRecord.DocumentStatus = "New";
         documentRecord.ETag = "*";
-        if (this.objTableStorage.Merge("ContractDocuments", (TableEntity) documentRecord, true) != null)
+        if (this.objTableStorage.Merge("ContractDocuments", documentRecord, true) != null)
           updated = true;
       }
       catch
@@ -256,8 +255,8 @@ namespace Cyvivik.eContracts365.oAuthManager
         foreach (UsersEntity usersEntity in user)
         {
           StringWriter content = new StringWriter();
-          XmlSerializer xmlSerializer = new XmlSerializer(((object) usersEntity).GetType());
-          xmlSerializer.Serialize((TextWriter) content, (object) usersEntity);
+          XmlSerializer xmlSerializer = new XmlSerializer(usersEntity.GetType());
+          xmlSerializer.Serialize(content, usersEntity);
           usersXml += content.ToString();
         }
         this.objErrorLog.LogError(ex, "AccountManager : UpdateUserBulk", accountID, LogPriority.Critical.ToString(), ModuleType.Accounts.ToString(), LogType.Exception.ToString(), usersXml);
