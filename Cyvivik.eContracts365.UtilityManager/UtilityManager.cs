@@ -990,7 +990,7 @@ namespace Cyvivik.eContracts365.UtilityManager
             foreach (char c in asciiString)
             {
                int tmp = c;
-                hex += String.Format("{0:x2}", (uint)Convert.ToUInt32(tmp.ToString()));
+                hex += String.Format("{0:x2}", Convert.ToUInt32(tmp.ToString()));
             }
             return hex;
         }
