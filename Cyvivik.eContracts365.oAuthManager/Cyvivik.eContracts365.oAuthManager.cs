@@ -51,7 +51,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteUri = new Uri(accountURL);
 
                 // Get the access token for the URL.  
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
 
                 // Get client context with access token  
                 using (ClientContext ctx = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
@@ -291,7 +291,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
 
                 // Get the access token for the URL.  
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
 
                 IEnumerable<UsersEntity> users = GetUsers(accountID);
 
@@ -376,7 +376,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteUri = new Uri(accountURL);
 
                 // Get the access token for the URL.  
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
 
                 using (ClientContext ctx = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
                 {
@@ -597,7 +597,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
 
                 // Get the access token for the URL.  
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
 
                 // Get client context with access token  
                 using (ClientContext ctx = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))

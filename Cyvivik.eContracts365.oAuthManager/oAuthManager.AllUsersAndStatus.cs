@@ -34,7 +34,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri sharePointSiteUrl = new Uri(hostWeb);                
                 // The token is requested for the site's authority and the realm taken from the
                 // site URL. The resource GUID here is passed through unchanged.
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
                     if (clientContext != null)
@@ -198,7 +198,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = ltTenant.ClientID;
                 TokenHelper.ClientSecret = ltTenant.ClientSecret;
                 Uri sharePointSiteUrl = new Uri(hostWeb);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
                     if (clientContext != null)

@@ -39,7 +39,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 var targetSite = new Uri(strSiteURL);
 
                 // Getting Access Token
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
 
 
                 // Getting Client Context
@@ -287,7 +287,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 var targetSite = new Uri(strSiteURL);
 
                 // Getting Access Token
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
 
 
                 // Getting Client Context
@@ -465,7 +465,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 var targetSite = new Uri(strSiteURL);
 
                 // Getting Access Token
-                var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
 
                 // Getting Client Context
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(targetSite.ToString(), accessToken))
@@ -607,7 +607,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                         var targetSite = new Uri(strSiteURL);
 
                         // Getting Access Token
-                        var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
+                        var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite)).AccessToken;
 
                         // Getting Client Context
                         using (var clientContext = TokenHelper.GetClientContextWithAccessToken(targetSite.ToString(), accessToken))

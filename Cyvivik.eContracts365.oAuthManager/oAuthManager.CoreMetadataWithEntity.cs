@@ -35,7 +35,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
                 Uri targetUri = new Uri(TargetSiteURL);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetUri.Authority, TokenHelper.GetRealmFromTargetUrl(targetUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetUri.Authority, TokenHelper.GetRealmFromTargetUrl(targetUri)).AccessToken;
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(targetUri.ToString(), accessToken))
                 {
                     if (clientContext != null)

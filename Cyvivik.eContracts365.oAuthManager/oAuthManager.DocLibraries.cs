@@ -56,7 +56,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
                 var hostWebSPUri = new Uri(hostWebUrl);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", hostWebSPUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebSPUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, hostWebSPUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebSPUri)).AccessToken;
 
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(hostWebSPUri.ToString(), accessToken))
                 {
@@ -500,7 +500,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
                 var hostWebSPUri = new Uri(hostWebUrl);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", hostWebSPUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebSPUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, hostWebSPUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebSPUri)).AccessToken;
 
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(hostWebSPUri.ToString(), accessToken))
                 {
@@ -555,7 +555,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
                 var hostWebSPUri = new Uri(hostWebUrl);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", hostWebSPUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebSPUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, hostWebSPUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebSPUri)).AccessToken;
 
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(hostWebSPUri.ToString(), accessToken))
                 {

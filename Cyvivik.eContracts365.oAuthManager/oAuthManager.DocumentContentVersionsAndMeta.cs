@@ -47,7 +47,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 string realm = TokenHelper.GetRealmFromTargetUrl(siteUri);
                 // The access token is requested for the SharePoint resource principal ID, scoped
                 // to the tenant host's authority and its realm.
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000",
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal,
                  siteUri.Authority, realm).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
@@ -167,7 +167,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteUri = new Uri(myTenantUrl);
 
                 string realm = TokenHelper.GetRealmFromTargetUrl(siteUri);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000",
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal,
                  siteUri.Authority, realm).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
@@ -242,7 +242,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteUri = new Uri(myTenantUrl);
 
                 string realm = TokenHelper.GetRealmFromTargetUrl(siteUri);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000",
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal,
                  siteUri.Authority, realm).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
@@ -335,7 +335,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteUri = new Uri(myTenantUrl);
 
                 string realm = TokenHelper.GetRealmFromTargetUrl(siteUri);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000",
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal,
                  siteUri.Authority, realm).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
@@ -461,7 +461,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteUri = new Uri(myTenantUrl);
 
                 string realm = TokenHelper.GetRealmFromTargetUrl(siteUri);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000",
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal,
                  siteUri.Authority, realm).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
@@ -604,7 +604,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteUri = new Uri(myTenantUrl);
 
                 string realm = TokenHelper.GetRealmFromTargetUrl(siteUri);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000",
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal,
                  siteUri.Authority, realm).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))

@@ -45,7 +45,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 // from it.
                 Uri sharePointSiteUrl = new Uri(hostURL);
 
-                string contextTokenString = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string contextTokenString = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), contextTokenString))
                 {
@@ -254,7 +254,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri sharePointSiteUrl = new Uri(hostURL);
                 // One access token is taken up front and shared by every batch and every parallel
                 // document.
-                string contextTokenString = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string contextTokenString = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
 
                 IEnumerable<DocPermissionUpdate> Docbatch;

@@ -36,7 +36,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = account.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(HostUrl);
-                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 do
                 {
@@ -264,7 +264,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = account.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(HostUrl);
-                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
@@ -365,7 +365,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = account.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(account.HostURL);
-                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {

@@ -33,7 +33,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 // One access token is fetched before any batch and reused for all of them. If a
                 // run has many batches and long pauses, the token must stay valid for that whole
                 // time.
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
                 do
                 {
@@ -213,7 +213,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
 
                 do
@@ -349,7 +349,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
 
                 do
@@ -488,7 +488,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
@@ -539,7 +539,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
@@ -589,7 +589,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
@@ -654,7 +654,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
@@ -703,7 +703,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
-                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
+                var authorizationToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl));
                 string accessToken = authorizationToken.AccessToken;
                 using (ClientContext context = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {

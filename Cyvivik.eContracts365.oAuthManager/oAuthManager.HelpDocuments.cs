@@ -45,7 +45,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
 
                 var targetSite = new Uri(siteUrl);
-                var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite));
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite));
                 string createdToken = accessToken.AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(targetSite.ToString(), createdToken))
@@ -464,7 +464,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                         TokenHelper.ClientSecret = accountEntity.ClientSecret;
 
                         var targetSite = new Uri(siteUrl);
-                        var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite));
+                        var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite));
                         string createdToken = accessToken.AccessToken;
 
                         using (var clientContext = TokenHelper.GetClientContextWithAccessToken(targetSite.ToString(), createdToken))
@@ -534,7 +534,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = clientSecret;
 
                 var targetSite = new Uri(siteUrl);
-                var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite));
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, targetSite.Authority, TokenHelper.GetRealmFromTargetUrl(targetSite));
                 string createdToken = accessToken.AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(targetSite.ToString(), createdToken))

@@ -60,7 +60,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
 
                 Uri spAuthority = new Uri(siteurl);
-                string accesstoken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", spAuthority.Authority, TokenHelper.GetRealmFromTargetUrl(spAuthority)).AccessToken;
+                string accesstoken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, spAuthority.Authority, TokenHelper.GetRealmFromTargetUrl(spAuthority)).AccessToken;
                 using (ClientContext clientcontext = TokenHelper.GetClientContextWithAccessToken(spAuthority.ToString(), accesstoken))
                 {
                     if (clientcontext != null)

@@ -32,7 +32,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 var sharePointSiteUrl = new Uri(hostWebUrl);
 
-                string accessTokenSite = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessTokenSite = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessTokenSite))
                 {
                     if (clientContext != null)

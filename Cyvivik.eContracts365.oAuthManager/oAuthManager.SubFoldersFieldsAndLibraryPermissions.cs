@@ -165,7 +165,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 // app-only/OAuth token requests against the host's authority.
                 string accessToken = TokenHelper
                   .GetAccessToken(refreshToken
-                  , "00000003-0000-0ff1-ce00-000000000000"
+                  , TokenHelper.SharePointPrincipal
                   , siteURI.Authority
                   , TokenHelper.GetRealmFromTargetUrl(siteURI))
                   .AccessToken;
@@ -311,7 +311,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteURI = new Uri(strHostWeb);
                 string accessToken = TokenHelper
                   .GetAccessToken(refreshToken
-                  , "00000003-0000-0ff1-ce00-000000000000"
+                  , TokenHelper.SharePointPrincipal
                   , siteURI.Authority
                   , TokenHelper.GetRealmFromTargetUrl(siteURI))
                   .AccessToken;
@@ -381,7 +381,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri siteURI = new Uri(strHostWeb);
                 string accessToken = TokenHelper
                   .GetAccessToken(refreshToken
-                  , "00000003-0000-0ff1-ce00-000000000000"
+                  , TokenHelper.SharePointPrincipal
                   , siteURI.Authority
                   , TokenHelper.GetRealmFromTargetUrl(siteURI))
                   .AccessToken;

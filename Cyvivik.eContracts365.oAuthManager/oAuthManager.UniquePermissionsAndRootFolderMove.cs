@@ -49,7 +49,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri hostWebUri = new Uri(hostWeb);
                 // The GUID is the resource ID SharePoint Online uses for app-only and refresh
                 // token requests; the token is issued for the host web's authority and its realm.
-                var accessToken = TokenHelper.GetAccessToken(this.refreshToken, "00000003-0000-0ff1-ce00-000000000000", hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
                 using (var ctx = TokenHelper.GetClientContextWithAccessToken(hostWebUri.ToString(), accessToken))
                 {
                     if (ctx != null)
@@ -386,7 +386,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = objAccountsEntity.ClientID;
                 TokenHelper.ClientSecret = objAccountsEntity.ClientSecret;
                 Uri hostWebUri = new Uri(hostWeb);
-                var accessToken = TokenHelper.GetAccessToken(this.refreshToken, "00000003-0000-0ff1-ce00-000000000000", hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
                 using (var ctx = TokenHelper.GetClientContextWithAccessToken(hostWebUri.ToString(), accessToken))
                 {
                     if (ctx != null)

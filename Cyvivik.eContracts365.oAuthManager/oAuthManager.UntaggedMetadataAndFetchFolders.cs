@@ -56,7 +56,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri spUrl = new Uri(SPOUrl);
                 // This requests a SharePoint access token for the site authority, using the realm
                 // discovered from the site URL.
-                var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(spUrl.ToString(), accessToken))
                 {
@@ -464,7 +464,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = leaseDetail.ClientSecret;
 
                 Uri spUrl = new Uri(SPOUrl);
-                var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(spUrl.ToString(), accessToken))
                 {
@@ -523,7 +523,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = leaseDetail.ClientSecret;
 
                 Uri spUrl = new Uri(SPOUrl);
-                var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(spUrl.ToString(), accessToken))
                 {
@@ -574,7 +574,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = leaseDetail.ClientSecret;
 
                 Uri spUrl = new Uri(SPOUrl);
-                var accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, spUrl.Authority, TokenHelper.GetRealmFromTargetUrl(spUrl)).AccessToken;
 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(spUrl.ToString(), accessToken))
                 {

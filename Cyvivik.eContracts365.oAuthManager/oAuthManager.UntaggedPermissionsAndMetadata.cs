@@ -53,7 +53,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(HostURL);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority,
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority,
                                                                 TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 do
@@ -224,7 +224,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(HostURL);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority,
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority,
                                                                 TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))

@@ -35,7 +35,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
-                return TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", site.Authority, TokenHelper.GetRealmFromTargetUrl(site)).AccessToken;
+                return TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, site.Authority, TokenHelper.GetRealmFromTargetUrl(site)).AccessToken;
             }
         }
 

@@ -39,7 +39,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountInfo.ClientID;
                 TokenHelper.ClientSecret = accountInfo.ClientSecret;
                 Uri siteUri = new Uri(SiteURL);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri)).AccessToken;
                 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(siteUri.ToString(), accessToken))
                 {

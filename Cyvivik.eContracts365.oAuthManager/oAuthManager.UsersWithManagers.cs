@@ -409,7 +409,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri SPHostUrl = new Uri(hostWeb);
                 // Exchanges the refresh token for a SharePoint access token, scoped to the host's
                 // authority and the realm reported by the site.
-                accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000",
+                accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal,
                 SPHostUrl.Authority, TokenHelper.GetRealmFromTargetUrl(SPHostUrl)).AccessToken;
 
                 IEnumerable<UsersEntity> tblUsers = GetUsers(accountID);

@@ -46,7 +46,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 Uri sharepointUri = new Uri(targetsharepointsite);
                 // The fixed GUID is the SharePoint principal ID that TokenHelper uses as the
                 // target resource; the realm is read from the tenant site URL.
-                string accesstoken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
+                string accesstoken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharepointUri.ToString(), accesstoken))
                 {
                     if (clientContext != null)
@@ -98,7 +98,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);
-                string accesstoken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
+                string accesstoken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharepointUri.ToString(), accesstoken))
                 {
                     if (clientContext != null)
@@ -165,7 +165,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);
-                string accesstoken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
+                string accesstoken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharepointUri.ToString(), accesstoken))
                 {
                     if (clientContext != null)
@@ -251,7 +251,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);
-                string accesstoken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
+                string accesstoken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharepointUri.ToString(), accesstoken))
                 {
                     if (clientContext != null)
@@ -352,7 +352,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);
-                string accesstoken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
+                string accesstoken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharepointUri.Authority, TokenHelper.GetRealmFromTargetUrl(sharepointUri)).AccessToken;
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharepointUri.ToString(), accesstoken))
                 {
                     if (clientContext != null)

@@ -111,7 +111,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 // Exchanges the refresh token for a SharePoint access token scoped to the site's
                 // host and realm; the audience passed is the SharePoint Online principal id, so
                 // the token is valid only for that host.
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
                 IEnumerable<UsersEntity> tblUsers = GetUsers(accountID);
 
                 using (ClientContext clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
@@ -235,7 +235,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 TokenHelper.ClientId = ltTenant.ClientID;
                 TokenHelper.ClientSecret = ltTenant.ClientSecret;
                 Uri sharePointSiteUrl = new Uri(hostWeb);
-                string accessToken = TokenHelper.GetAccessToken(refreshToken, "00000003-0000-0ff1-ce00-000000000000", sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
                 IEnumerable<UsersEntity> tblGroups = GetUsersAndGroups(accountID);
                 // Only entries flagged "Yes" count as known groups; a group is reported only if
                 // its title is not among them.
