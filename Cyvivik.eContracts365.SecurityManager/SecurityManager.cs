@@ -118,7 +118,7 @@ namespace Cyvivik.eContracts365.SecurityManager
         /// <returns></returns>
         public UserRoleAndPermission GetUserPermission(string accountID, string userID)
         {
-            UserRoleAndPermission obj = new UserRoleAndPermission();
+            UserRoleAndPermission roleAndPermission = new UserRoleAndPermission();
             try
             {
                 if (objAccMng == null)
@@ -255,13 +255,13 @@ namespace Cyvivik.eContracts365.SecurityManager
                         // missing, SelectSingleNode returns null and reading InnerText throws
                         // before this point, so the caller gets an object with no role and no
                         // permissions, not a partly filled one.
-                        obj.UserRole = strRole;
-                        obj.ContractPermission = strContract;
-                        obj.DocumentPermission = strDocument;
-                        obj.ActivityPermission = strActivity;
-                        obj.CounterpartyPermission = strCounterparty;
-                        obj.UserPermission = strUsers;
-                        obj.ReportPermission = strReports;
+                        roleAndPermission.UserRole = strRole;
+                        roleAndPermission.ContractPermission = strContract;
+                        roleAndPermission.DocumentPermission = strDocument;
+                        roleAndPermission.ActivityPermission = strActivity;
+                        roleAndPermission.CounterpartyPermission = strCounterparty;
+                        roleAndPermission.UserPermission = strUsers;
+                        roleAndPermission.ReportPermission = strReports;
                     }
                 }
             }
@@ -274,7 +274,7 @@ namespace Cyvivik.eContracts365.SecurityManager
                 objErrorLog.LogError(ex, "SecurityManager : GetUserPermission", accountID, LogPriority.High.ToString(), ModuleType.Account.ToString(), LogType.Error.ToString(), userID);
             }
 
-            return obj;
+            return roleAndPermission;
         }
 
         /// <summary>
