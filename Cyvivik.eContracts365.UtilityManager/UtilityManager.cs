@@ -1017,9 +1017,9 @@ namespace Cyvivik.eContracts365.UtilityManager
                 {
                     objBusinessAreasEntityList.Add(item);
 
-                    List<BusinessAreasEntity> test = new List<BusinessAreasEntity>();
-                    test = GetChildBusinessAreasListEntity(tenantID, item.RowKey);
-                    objBusinessAreasEntityList.AddRange(test);
+                    List<BusinessAreasEntity> childBusinessAreas = new List<BusinessAreasEntity>();
+                    childBusinessAreas = GetChildBusinessAreasListEntity(tenantID, item.RowKey);
+                    objBusinessAreasEntityList.AddRange(childBusinessAreas);
                 }
             }
             catch (Exception ex)
