@@ -19,8 +19,8 @@ namespace Cyvivik.eContracts365.oAuthManager
     {
       // Returns null when no row matches, when the stored metadata is empty, or when the XML fails
       // to parse; a parsed root with no "Metadata" elements gives an empty list.
-      ContractTypesEntity contractTypesEntity = (ContractTypesEntity) null;
-      List<ContractTypeMetadata> contractTypeMetadataList = (List<ContractTypeMetadata>) null;
+      ContractTypesEntity contractTypesEntity = null;
+      List<ContractTypeMetadata> contractTypeMetadataList = null;
       try
       {
         // The storage handler is created lazily on first use and reused by every later call on
@@ -42,10 +42,10 @@ namespace Cyvivik.eContracts365.oAuthManager
           contractTypesEntity.Metadata = Encoding.UTF8.GetString(contractTypesEntity.MetadataInBytes);
         else
           contractTypesEntity.Metadata = "";
-        string input = Convert.ToString(contractTypesEntity.Metadata);
-        if (!string.IsNullOrEmpty(input))
+        string metadata = Convert.ToString(contractTypesEntity.Metadata);
+        if (!string.IsNullOrEmpty(metadata))
         {
-          string xml = input.Replace("&", "&amp;");
+          string xml = metadata.Replace("&", "&amp;");
           // The ampersand is escaped before parsing, so a stored value with a bare "&" still
           // parses; an already escaped "&amp;" becomes "&amp;amp;" and its text then reads back as
           // "&amp;" rather than "&".
@@ -53,27 +53,27 @@ namespace Cyvivik.eContracts365.oAuthManager
           // Only direct "Metadata" children of the root are read, and each one becomes one entry;
           // a missing child element yields a null field.
           if (xdocument.Root != null)
-            contractTypeMetadataList = xdocument.Root.Elements((XName)"Metadata").Select<XElement, ContractTypeMetadata>((Func<XElement, ContractTypeMetadata>)(r => new ContractTypeMetadata()
+            contractTypeMetadataList = xdocument.Root.Elements("Metadata").Select<XElement, ContractTypeMetadata>(r => new ContractTypeMetadata()
             {
-              FieldName = (string)r.Element((XName)"FieldName"),
-              FieldType = (string)r.Element((XName)"FieldType"),
-              FieldDisplayName = (string)r.Element((XName)"FieldDisplayName"),
-              ChoiceValues = (string)r.Element((XName)"ChoiceValues"),
-              Description = (string)r.Element((XName)"Description"),
-              FieldGroup = (string)r.Element((XName)"FieldGroup"),
-              FieldHelp = (string)r.Element((XName)"FieldHelp"),
-              FeaturedMetadata = (object)(string)r.Element((XName)"FeaturedMetadata") != null ? (string)r.Element((XName)"FeaturedMetadata") : "",
-              HelpText = (string)r.Element((XName)"HelpText"),
-              Newform = (object)(string)r.Element((XName)"Newform") == null || !((string)r.Element((XName)"Newform") != "") ? "Show" : (string)r.Element((XName)"Newform"),
-              Finalizingfrom = (object)(string)r.Element((XName)"Finalizingfrom") == null || !((string)r.Element((XName)"Finalizingfrom") != "") ? "Show" : (string)r.Element((XName)"Finalizingfrom"),
-              Closeoutform = (object)(string)r.Element((XName)"Closeoutform") == null || !((string)r.Element((XName)"Closeoutform") != "") ? "Show" : (string)r.Element((XName)"Closeoutform"),
-              CustomFieldsGroupName = (string)r.Element((XName)"CustomFieldsGroupName"),
-              DefaultURL = (object)(string)r.Element((XName)"DefaultURL") != null ? (string)r.Element((XName)"DefaultURL") : "",
-              Country = (string)r.Element((XName)"Country"),
-              CommentYes = (string)r.Element((XName)"CommentYes"),
-              CommentNo = (string)r.Element((XName)"CommentNo"),
-              CommentRequired = (string)r.Element((XName)"CommentRequired")
-            })).ToList<ContractTypeMetadata>();
+              FieldName = (string)r.Element("FieldName"),
+              FieldType = (string)r.Element("FieldType"),
+              FieldDisplayName = (string)r.Element("FieldDisplayName"),
+              ChoiceValues = (string)r.Element("ChoiceValues"),
+              Description = (string)r.Element("Description"),
+              FieldGroup = (string)r.Element("FieldGroup"),
+              FieldHelp = (string)r.Element("FieldHelp"),
+              FeaturedMetadata = (string)r.Element("FeaturedMetadata") != null ? (string)r.Element("FeaturedMetadata") : "",
+              HelpText = (string)r.Element("HelpText"),
+              Newform = (string)r.Element("Newform") == null || !((string)r.Element("Newform") != "") ? "Show" : (string)r.Element("Newform"),
+              Finalizingfrom = (string)r.Element("Finalizingfrom") == null || !((string)r.Element("Finalizingfrom") != "") ? "Show" : (string)r.Element("Finalizingfrom"),
+              Closeoutform = (string)r.Element("Closeoutform") == null || !((string)r.Element("Closeoutform") != "") ? "Show" : (string)r.Element("Closeoutform"),
+              CustomFieldsGroupName = (string)r.Element("CustomFieldsGroupName"),
+              DefaultURL = (string)r.Element("DefaultURL") != null ? (string)r.Element("DefaultURL") : "",
+              Country = (string)r.Element("Country"),
+              CommentYes = (string)r.Element("CommentYes"),
+              CommentNo = (string)r.Element("CommentNo"),
+              CommentRequired = (string)r.Element("CommentRequired")
+            }).ToList<ContractTypeMetadata>();
         }
       }
       catch (Exception ex)
@@ -83,13 +83,12 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetContractTypeMetadataByType", accountID, LogPriority.High.ToString(), ModuleType.OAuthManager.ToString(), LogType.Exception.ToString(), contractTypeName);
       }
-      List<ContractTypeMetadata> contractTypeMetadataList1 = contractTypeMetadataList;
-      return contractTypeMetadataList1;
+      return contractTypeMetadataList;
     }
 
     public DocumentLibrarySettingEntity GetDocumentSettings(string accountID)
     {
-      DocumentLibrarySettingEntity librarySettingEntity1 = (DocumentLibrarySettingEntity) null;
+      DocumentLibrarySettingEntity librarySettingEntity = null;
       try
       {
         if (this.objTableStorage == null)
@@ -102,7 +101,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // Settings are read per account; if several rows exist for the account, only the first one
         // returned is used.
         if (result.Count<DocumentLibrarySettingEntity>() > 0)
-          librarySettingEntity1 = result.FirstOrDefault<DocumentLibrarySettingEntity>();
+          librarySettingEntity = result.FirstOrDefault<DocumentLibrarySettingEntity>();
       }
       catch (Exception ex)
       {
@@ -110,7 +109,7 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetDocumentSettings", accountID, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString());
       }
-      return librarySettingEntity1;
+      return librarySettingEntity;
     }
 
     /// <summary>
@@ -119,7 +118,7 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public DocumentEntity GetDocumentsByDocumentUrl(string accountID, string documentUrl)
     {
-      DocumentEntity documentEntity1 = (DocumentEntity) null;
+      DocumentEntity documentEntity = null;
       try
       {
         if (this.objTableStorage == null)
@@ -134,7 +133,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // When several visible rows share the same address, the first one the query returns is
         // used.
         if (result.Count<DocumentEntity>() > 0)
-          documentEntity1 = result.FirstOrDefault<DocumentEntity>();
+          documentEntity = result.FirstOrDefault<DocumentEntity>();
       }
       catch (Exception ex)
       {
@@ -142,7 +141,7 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetDocumentsByDocumentUrl", accountID, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString(), documentUrl);
       }
-      return documentEntity1;
+      return documentEntity;
     }
 
     /// <summary>
@@ -151,7 +150,7 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public bool UpdateDocument(string accountID, string documentID, DocumentEntity documentRecord)
     {
-      bool flag = false;
+      bool updated = false;
       try
       {
         if (this.objTableStorage == null)
@@ -167,8 +166,8 @@ namespace Cyvivik.eContracts365.oAuthManager
         // The "*" ETag makes the merge unconditional, so a concurrent change to the same row is
         // overwritten rather than rejected.
         documentRecord.ETag = "*";
-        if (this.objTableStorage.Merge("ContractDocuments", (TableEntity) documentRecord, true) != null)
-          flag = true;
+        if (this.objTableStorage.Merge("ContractDocuments", documentRecord, true) != null)
+          updated = true;
       }
       catch (Exception ex)
       {
@@ -177,17 +176,17 @@ namespace Cyvivik.eContracts365.oAuthManager
         StringWriter content = new StringWriter();
         // On failure the whole record is serialized as XML into the log entry, so the attempted
         // values can be inspected later.
-        XmlSerializer xmlSerializer = new XmlSerializer(((object) documentRecord).GetType());
-        xmlSerializer.Serialize((TextWriter) content, (object) documentRecord);
+        XmlSerializer xmlSerializer = new XmlSerializer(documentRecord.GetType());
+        xmlSerializer.Serialize(content, documentRecord);
         string error = content.ToString();
         this.objErrorLog.LogError(ex, "oAuthManager : UpdateDocument", accountID, LogPriority.Critical.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString(), documentID, error);
       }
-      return flag;
+      return updated;
     }
 
     public DocumentEntity GetDocumentDetails(string accountID, string documentID)
     {
-      DocumentEntity documentEntity1 = (DocumentEntity) null;
+      DocumentEntity documentEntity = null;
       try
       {
         if (this.objTableStorage == null)
@@ -199,7 +198,7 @@ namespace Cyvivik.eContracts365.oAuthManager
         // PartitionKey and RowKey together identify at most one row, so this either finds the
         // document or returns null.
         if (result.Count<DocumentEntity>() > 0)
-          documentEntity1 = result.FirstOrDefault<DocumentEntity>();
+          documentEntity = result.FirstOrDefault<DocumentEntity>();
       }
       catch (Exception ex)
       {
@@ -207,7 +206,7 @@ namespace Cyvivik.eContracts365.oAuthManager
           this.objErrorLog = new eContracts365ErrorLog();
         this.objErrorLog.LogError(ex, "oAuthManager : GetDocumentDetails", accountID, LogPriority.High.ToString(), ModuleType.Documents.ToString(), LogType.Exception.ToString(), documentID);
       }
-      return documentEntity1;
+      return documentEntity;
     }
 
     /// <summary>
@@ -216,7 +215,7 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// </summary>
     public bool UpdateDocumentWithout0365(string accountID, string documentID, DocumentEntity documentRecord)
     {
-      bool flag = false;
+      bool updated = false;
       try
       {
         if (this.objTableStorage == null)
@@ -226,43 +225,43 @@ namespace Cyvivik.eContracts365.oAuthManager
         if (string.IsNullOrEmpty(documentRecord.DocumentStatus))
           documentRecord.DocumentStatus = "New";
         documentRecord.ETag = "*";
-        if (this.objTableStorage.Merge("ContractDocuments", (TableEntity) documentRecord, true) != null)
-          flag = true;
+        if (this.objTableStorage.Merge("ContractDocuments", documentRecord, true) != null)
+          updated = true;
       }
       catch
       {
       }
-      return flag;
+      return updated;
     }
 
     public bool UpdateUserBulk(string accountID, IEnumerable<UsersEntity> user)
     {
-      bool flag = false;
+      bool saved = false;
       try
       {
         if (this.objTableStorage == null)
           this.objTableStorage = new TableStorageHandler();
         // The bool comes straight from the bulk insert-or-merge; the users are written to the
         // "Users" table and are not keyed by accountID here.
-        flag = this.objTableStorage.InsertOrMergeBulk("Users", (IEnumerable<TableEntity>) user, true);
+        saved = this.objTableStorage.InsertOrMergeBulk("Users", (IEnumerable<TableEntity>) user, true);
       }
       catch (Exception ex)
       {
         if (this.objErrorLog == null)
           this.objErrorLog = new eContracts365ErrorLog();
-        string str = "";
+        string usersXml = "";
         // The sequence is enumerated a second time to build the log text; each user's XML is
         // appended in turn, so a large batch produces a long entry.
         foreach (UsersEntity usersEntity in user)
         {
           StringWriter content = new StringWriter();
-          XmlSerializer xmlSerializer = new XmlSerializer(((object) usersEntity).GetType());
-          xmlSerializer.Serialize((TextWriter) content, (object) usersEntity);
-          str += content.ToString();
+          XmlSerializer xmlSerializer = new XmlSerializer(usersEntity.GetType());
+          xmlSerializer.Serialize(content, usersEntity);
+          usersXml += content.ToString();
         }
-        this.objErrorLog.LogError(ex, "AccountManager : UpdateUserBulk", accountID, LogPriority.Critical.ToString(), ModuleType.Accounts.ToString(), LogType.Exception.ToString(), str);
+        this.objErrorLog.LogError(ex, "AccountManager : UpdateUserBulk", accountID, LogPriority.Critical.ToString(), ModuleType.Accounts.ToString(), LogType.Exception.ToString(), usersXml);
       }
-      return flag;
+      return saved;
     }
   }
 }
