@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Cyvivik.eContracts365.Tests
 {
-    /// <summary>The settings pages and JSON actions of SettingsController pieces .cs and .2-.17, called as MVC calls them.</summary>
+    /// <summary>The settings pages and JSON actions of SettingsController.cs and its pieces CurrenciesAndAlerts to DeleteUserGroup, called as MVC calls them.</summary>
     public class SettingsControllerTests
     {
         readonly string account = Guid.NewGuid().ToString("N");

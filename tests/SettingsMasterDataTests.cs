@@ -17,7 +17,7 @@ using Xunit;
 namespace Cyvivik.eContracts365.Tests
 {
     /// <summary>
-    /// The master-data settings (SettingsController.36): contract statuses, default milestones, projects, contract
+    /// The master-data settings (SettingsController.MasterData): contract statuses, default milestones, projects, contract
     /// fields, lookups, the field mapping and the two pages, called as MVC calls them in a request of a fresh account.
     /// </summary>
     public class SettingsMasterDataTests : IDisposable

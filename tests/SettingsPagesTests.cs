@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Cyvivik.eContracts365.Tests
 {
-    /// <summary>The settings pages and JSON actions of SettingsController pieces .18-.35, called as MVC calls them.</summary>
+    /// <summary>The settings pages and JSON actions of the SettingsController pieces ReplaceUser to IntegrationSettings, called as MVC calls them.</summary>
     public class SettingsPagesTests
     {
         readonly string account = Guid.NewGuid().ToString("N");
