@@ -257,5 +257,17 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(true, Field(Mvc(account).UpdateTemplate(Form("TemplateID", "d1", "NewTemplateName", "R&D <Ops>", "DocumentType", "", "ContractArea", "", "IsBlankDocument", "No", "Description", "")), "success"));
             Assert.NotNull(GeneralTests.RelationalMessage(tenant, "<NewTemplateName>R&amp;D &lt;Ops&gt;</NewTemplateName>"));
         }
+
+        [Fact]
+        public void TheSessionIsSetOnlyForTheAccountsOwnApiKey()
+        {
+            string key = new AccountManager.AccountManager().Encrypt(account + "~" + Guid.NewGuid().ToString("N"));
+            table.InsertItem("Accounts", new AccountsEntity { PartitionKey = account, RowKey = account, ApiKey = key, CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            SettingsController stranger = Mvc(null), caller = Mvc(null);
+            Assert.Equal(false, Field(stranger.SetSession(Form("AccountID", account, "UserName", "Ann", "APIKey", "any")), "success"));
+            Assert.Null(stranger.Session["AccountID"]);
+            Assert.Equal(true, Field(caller.SetSession(Form("AccountID", account, "UserName", "Ann", "APIKey", key)), "success"));
+            Assert.Equal(account, caller.Session["AccountID"]);
+        }
     }
 }

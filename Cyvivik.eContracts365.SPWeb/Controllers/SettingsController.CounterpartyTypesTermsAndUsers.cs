@@ -209,7 +209,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         {
             try
             {
-                if (Session != null)
+                if (Session != null && new AccountManager.AccountManager().ValidateApiKey(collection["AccountID"], collection["APIKey"]))
                 {
                     Session["AccountID"] = collection["AccountID"];
                     Session["SPHostUrl"] = collection["SPHostUrl"];
