@@ -65,6 +65,17 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AnotherAccountsDetailsAndSettingsAreRefused()
+        {
+            string other = Guid.NewGuid().ToString("N");
+            new TableStorageHandler().InsertItem("Accounts", new AccountsEntity { PartitionKey = other, RowKey = other, AccountName = "Globex", CurrentVersionDate = DateTime.UtcNow, Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            manager.UpdateAccountSetting(other, new AccountSettingEntity { PartitionKey = other, RowKey = other, CompanyName = "Globex" });
+            var controller = Mvc(new AccountsController(), account);
+            Assert.Equal("Invalid account id", ((JsonResult)controller.GetAccountDetails(other)).Data);
+            Assert.Equal("Invalid account id", ((JsonResult)controller.GetAccountSetting(other)).Data);
+        }
+
+        [Fact]
         public void AccountResourcesCountTheUsersAgainstTheLicence()
         {
             manager.AddUser(account, new UsersEntity { UserName = "Bea", O365EmailID = "bea@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });

@@ -397,7 +397,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         {
             AccountsEntity objAccound = null;
 
-            if (accountid == "{accountid}")
+            if (accountid == "{accountid}" || accountid != Convert.ToString(Session["AccountID"]))
             {
                 return Json("Invalid account id", JsonRequestBehavior.AllowGet);
             }
@@ -418,7 +418,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
         {
             AccountSettingEntity objAccoundSetting = null;
 
-            if (accountid == "{accountid}")
+            if (accountid == "{accountid}" || accountid != Convert.ToString(Session["AccountID"]))
             {
                 return Json("Invalid account id", JsonRequestBehavior.AllowGet);
             }
