@@ -34,53 +34,39 @@ namespace Cyvivik.eContracts365.SPWeb
 
 
 
-                IEnumerable<string> restrictHeaderValues = null;
-
-                string isToRestrictInput = "Yes";
-                if (request.Headers.TryGetValues("eContracts-RestrictionHeader", out restrictHeaderValues))
+                var postGetBody = string.Empty;
+                if(request.GetQueryNameValuePairs().Any())
+                    postGetBody = request.GetQueryNameValuePairs().FirstOrDefault().Value;
+                if (request.RequestUri != null)
                 {
-                    isToRestrictInput = restrictHeaderValues.First();
-                }
-                if(isToRestrictInput != "No")
-                {
-                    var postGetBody = string.Empty;
-                    if(request.GetQueryNameValuePairs().Any())
-                        postGetBody = request.GetQueryNameValuePairs().FirstOrDefault().Value;
-                    if (request.RequestUri != null)
+                    if (!string.IsNullOrEmpty(request.RequestUri.AbsolutePath))
                     {
-                        if (!string.IsNullOrEmpty(request.RequestUri.AbsolutePath))
-                        {
 
-                            if (request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "correspondence" || request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "addwithdoc" || request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "amendments" || (request.Method.Method == "POST" && request.RequestUri.AbsolutePath.Split('/').Take(request.RequestUri.AbsolutePath.Split('/').Length - 2).LastOrDefault() == "amendments"))
+                        if (request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "correspondence" || request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "addwithdoc" || request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "amendments" || (request.Method.Method == "POST" && request.RequestUri.AbsolutePath.Split('/').Take(request.RequestUri.AbsolutePath.Split('/').Length - 2).LastOrDefault() == "amendments"))
+                        {
+                            if (!eContractsSanitizer.IsValidInputMsg(requestBody))
                             {
-                                if (!eContractsSanitizer.IsValidInputMsg(requestBody))
-                                {
-                                    return requestCancel(request, cancellationToken, "Invalid Input");
-                                }                                
-                            }
-                            else if (string.IsNullOrEmpty(requestBody) && request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "GetRequestUser")
-                            {
-                                if (!eContractsSanitizer.IsValidInput(postGetBody))
-                                {
-                                    return requestCancel(request, cancellationToken, "Invalid Input");
-                                }
-                            }
-                            else if (request.RequestUri.AbsolutePath.Split('/').LastOrDefault() != "Logout" && !string.IsNullOrEmpty(requestBody))
-                            {
-                                if (!eContractsSanitizer.IsValidInput(requestBody))
-                                {
-                                    return requestCancel(request, cancellationToken, "Invalid Input");
-                                }
-                            }
+                                return requestCancel(request, cancellationToken, "Invalid Input");
+                            }                                
                         }
-                        else if (string.IsNullOrEmpty(requestBody) && request.RequestUri.Query != "")
+                        else if (string.IsNullOrEmpty(requestBody) && request.RequestUri.AbsolutePath.Split('/').LastOrDefault() == "GetRequestUser")
                         {
                             if (!eContractsSanitizer.IsValidInput(postGetBody))
                             {
                                 return requestCancel(request, cancellationToken, "Invalid Input");
                             }
                         }
-                        else if (!eContractsSanitizer.IsValidInput(requestBody))
+                        else if (request.RequestUri.AbsolutePath.Split('/').LastOrDefault() != "Logout" && !string.IsNullOrEmpty(requestBody))
+                        {
+                            if (!eContractsSanitizer.IsValidInput(requestBody))
+                            {
+                                return requestCancel(request, cancellationToken, "Invalid Input");
+                            }
+                        }
+                    }
+                    else if (string.IsNullOrEmpty(requestBody) && request.RequestUri.Query != "")
+                    {
+                        if (!eContractsSanitizer.IsValidInput(postGetBody))
                         {
                             return requestCancel(request, cancellationToken, "Invalid Input");
                         }
@@ -89,6 +75,10 @@ namespace Cyvivik.eContracts365.SPWeb
                     {
                         return requestCancel(request, cancellationToken, "Invalid Input");
                     }
+                }
+                else if (!eContractsSanitizer.IsValidInput(requestBody))
+                {
+                    return requestCancel(request, cancellationToken, "Invalid Input");
                 }
             }
             else 

@@ -59,6 +59,15 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void MarkupIsRefusedWhateverTheRestrictionHeaderSays()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, client.BaseAddress) { Content = new StringContent("{\"CounterpartyName\":\"<b>Acme</b>\"}", Encoding.UTF8, "application/json") };
+            request.Headers.Add("eContracts-ApiKey", key);
+            request.Headers.Add("eContracts-RestrictionHeader", "No");
+            Assert.Equal("Invalid Input", Body(client.SendAsync(request).Result));
+        }
+
+        [Fact]
         public void ACounterpartyIsCreatedReadUpdatedAndListedByStatusAndType()
         {
             Assert.Contains("Counterparty name cannot be empty", Body(Send(HttpMethod.Post, "", "{\"CounterpartyName\":\" \"}")));
