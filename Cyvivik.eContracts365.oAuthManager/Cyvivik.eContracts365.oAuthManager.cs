@@ -43,8 +43,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                     refreshToken = objAccount.RefreshToken;
                 }
 
-                // TokenHelper holds the client id and secret in static members, so they must be
-                // set from this account before the access token request below.
+                // TokenHelper's client id and secret must be set from this account before the
+                // access token request below.
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
                 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
+using System.Threading;
 using System.Web;
 using System.Web.Configuration;
 using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
@@ -20,12 +21,25 @@ namespace Cyvivik.eContracts365.oAuthManager
         /// <summary>SharePoint's principal id, the target of the add-in's access tokens.</summary>
         public const string SharePointPrincipal = "00000003-0000-0ff1-ce00-000000000000";
 
+        private static readonly AsyncLocal<string> clientId = new AsyncLocal<string>();
+        private static readonly AsyncLocal<string> clientSecret = new AsyncLocal<string>();
+
         /// <summary>
-        /// The add-in's client id and secret (base64). They start from the ClientId and ClientSecret appSettings;
-        /// callers set them from the account before each use, and being static they are shared by every caller.
+        /// The add-in's client id and secret (base64). Callers set them from the account before each use; a value set
+        /// holds for the request or flow that set it (and the tasks it starts), so concurrent callers for other
+        /// accounts do not see it. Where none is set they are the ClientId and ClientSecret appSettings.
         /// </summary>
-        public static string ClientId = WebConfigurationManager.AppSettings.Get("ClientId");
-        public static string ClientSecret = WebConfigurationManager.AppSettings.Get("ClientSecret");
+        public static string ClientId
+        {
+            get { return clientId.Value ?? WebConfigurationManager.AppSettings.Get("ClientId"); }
+            set { clientId.Value = value; }
+        }
+
+        public static string ClientSecret
+        {
+            get { return clientSecret.Value ?? WebConfigurationManager.AppSettings.Get("ClientSecret"); }
+            set { clientSecret.Value = value; }
+        }
 
         /// <summary>
         /// The context token of the request (form or query string "AppContext", "AppContextToken", "AccessToken" or

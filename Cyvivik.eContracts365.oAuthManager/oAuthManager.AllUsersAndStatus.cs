@@ -27,8 +27,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 // A token given to the constructor is used; otherwise the account's own, held in a
                 // local so that it is not reused for a later account on this instance.
                 string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? ltTenant.RefreshToken : this.refreshToken;
-                // TokenHelper holds the client id and secret in static fields, so these
-                // assignments affect every other caller that uses TokenHelper at the same time.
+                // TokenHelper holds the client id and secret for this call's flow, so these
+                // assignments do not affect other callers that use TokenHelper at the same time.
                 TokenHelper.ClientId = ltTenant.ClientID;
                 TokenHelper.ClientSecret = ltTenant.ClientSecret;                
                 Uri sharePointSiteUrl = new Uri(hostWeb);                

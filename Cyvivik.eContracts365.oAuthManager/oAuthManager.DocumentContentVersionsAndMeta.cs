@@ -37,8 +37,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                     refreshToken = objAccount.RefreshToken;
                 }
 
-                // These are static settings on TokenHelper, so they hold for every caller in the
-                // process until the next call sets them again.
+                // These settings on TokenHelper hold for this call's flow until it sets them
+                // again; other callers keep their own.
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
 

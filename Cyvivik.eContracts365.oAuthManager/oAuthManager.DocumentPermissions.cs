@@ -35,8 +35,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = accEntity.RefreshToken;
                 }
-                // These are static on TokenHelper, so they apply to every token request in the
-                // process, not just this call.
+                // TokenHelper keeps these for this call's flow, so they apply to its token
+                // requests, not to other calls running at the same time.
                 TokenHelper.ClientId = accEntity.ClientID;
                 TokenHelper.ClientSecret = accEntity.ClientSecret;
                 #endregion

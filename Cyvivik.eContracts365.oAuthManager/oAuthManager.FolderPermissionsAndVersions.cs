@@ -25,7 +25,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = Accountcs.RefreshToken;
                 }
-                // TokenHelper is given this tenant's client credentials through static properties,
+                // TokenHelper is given this tenant's client credentials for this call's flow,
                 // right before the token request that needs them.
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;

@@ -46,8 +46,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                     this.refreshToken = oTenantDetail.RefreshToken;
                 }
 
-                // These are assigned on the shared TokenHelper before each token request.
-                // Concurrent calls for different tenants can overwrite each other's client
+                // These are assigned on TokenHelper before each token request and hold for this
+                // call's flow, so concurrent calls for different tenants keep their own client
                 // credentials between assignment and use.
                 TokenHelper.ClientId = oTenantDetail.ClientID;
                 TokenHelper.ClientSecret = oTenantDetail.ClientSecret;

@@ -48,8 +48,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = leaseDetail.RefreshToken;
                 }
-                // ClientId and ClientSecret are static on TokenHelper, so concurrent calls for
-                // different tenants can overwrite each other's credentials.
+                // ClientId and ClientSecret on TokenHelper hold for this call's flow, so
+                // concurrent calls for different tenants each keep their own credentials.
                 TokenHelper.ClientId = leaseDetail.ClientID;
                 TokenHelper.ClientSecret = leaseDetail.ClientSecret;
 

@@ -26,8 +26,8 @@ namespace Cyvivik.eContracts365.oAuthManager
         private static readonly object tokenHelperCredentialsLock = new object();
 
         /// <summary>
-        /// TokenHelper takes its client credentials from static members, so this tenant's app
-        /// credentials are set and used for the access token under one lock.
+        /// Sets this tenant's app credentials on TokenHelper (for this call's flow) and gets the
+        /// access token with them, under one lock.
         /// </summary>
         private static string GetAccessTokenWithCredentials(AccountsEntity account, string refreshToken, Uri site)
         {

@@ -60,8 +60,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 #region Verify Refresh Token Exisit
 
                 // A refresh token already set on this instance takes precedence over the tenant's
-                // stored one. Only the client credentials are replaced on every call, and they are
-                // static on TokenHelper, so they are set and used for the token under a lock.
+                // stored one. Only the client credentials are replaced on every call; they are set
+                // on TokenHelper and used for the token under a lock.
                 if (string.IsNullOrEmpty(refreshToken))
                 {
                     refreshToken = ltTenant.RefreshToken;

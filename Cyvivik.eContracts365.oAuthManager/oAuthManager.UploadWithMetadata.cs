@@ -34,8 +34,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = accountInfo.RefreshToken;
                 }
-                // These are set on shared static members, so calls for different tenants running
-                // at the same time can overwrite each other's credentials.
+                // These hold for this call's flow only, so calls for different tenants running
+                // at the same time each keep their own credentials.
                 TokenHelper.ClientId = accountInfo.ClientID;
                 TokenHelper.ClientSecret = accountInfo.ClientSecret;
                 Uri siteUri = new Uri(SiteURL);

@@ -401,8 +401,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                     refreshToken = account.RefreshToken;
                 }
 
-                // Static helper settings are shared process-wide, so concurrent calls for
-                // different accounts can overwrite each other's client credentials.
+                // TokenHelper keeps these for this call's flow, so concurrent calls for
+                // different accounts each use their own client credentials.
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
 

@@ -40,8 +40,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 }
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
-                // TokenHelper.ClientId and ClientSecret are static, so they must be set before
-                // GetAccessToken and hold whichever tenant's credentials were assigned last.
+                // TokenHelper.ClientId and ClientSecret must be set before GetAccessToken; they
+                // hold this call's tenant's credentials for this call's flow.
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);
                 // The fixed GUID is the SharePoint principal ID that TokenHelper uses as the

@@ -102,9 +102,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = ltTenant.RefreshToken;
                 }
-                // TokenHelper holds the client id and secret in static fields, so every call
-                // overwrites them for all callers; the token request below must run after these
-                // assignments.
+                // TokenHelper holds the client id and secret for this call's flow; the token
+                // request below must run after these assignments.
                 TokenHelper.ClientId = ltTenant.ClientID;
                 TokenHelper.ClientSecret = ltTenant.ClientSecret;
                 Uri sharePointSiteUrl = new Uri(hostWeb);

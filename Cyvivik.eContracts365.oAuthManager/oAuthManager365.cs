@@ -38,8 +38,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 {
                     refreshToken = accountEntity.RefreshToken;
                 }
-                // TokenHelper.ClientId and ClientSecret are static, so they apply to every caller
-                // in the process until they are set again.
+                // TokenHelper.ClientId and ClientSecret apply to this call's flow until they are
+                // set again.
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
 

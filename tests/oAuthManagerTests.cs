@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using DocumentFormat.OpenXml.Packaging;
@@ -217,6 +219,21 @@ namespace Cyvivik.eContracts365.Tests
             var oauth = new OAuth("");
             Assert.DoesNotContain("bob@contoso.com", oauth.GetAllSiteUsersFromO365(account).Result.Select(u => u.EmailID));
             Assert.Contains("bob@contoso.com", oauth.GetAllSiteUsersFromO365(other).Result.Select(u => u.EmailID));
+        }
+
+        [Fact]
+        public void ClientCredentialsSetByAnotherAccountsRequestDoNotReachThisOne()
+        {
+            TokenHelper.ClientId = TokenServiceStandIn.ClientId;
+            TokenHelper.ClientSecret = TokenServiceStandIn.ClientSecret;
+            // Another account's request, on a thread of its own, sets its registration in the meantime.
+            var request = new Thread(() => { TokenHelper.ClientId = Guid.NewGuid().ToString(); TokenHelper.ClientSecret = Convert.ToBase64String(new byte[32]); });
+            using (ExecutionContext.SuppressFlow()) request.Start();
+            request.Join();
+
+            Uri site = new Uri(host);
+            string refresh = TokenServiceStandIn.IssueRefreshToken(host, "i:0#.f|membership|ann@contoso.com");
+            Assert.NotEmpty(TokenHelper.GetAccessToken(refresh, TokenHelper.SharePointPrincipal, site.Authority, TokenHelper.GetRealmFromTargetUrl(site)).AccessToken);
         }
 
         [Fact]
