@@ -36,12 +36,9 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 string accountURL = objAccount.HostURL;
 
-                // refreshToken is a field, so a token already set on this instance is reused and
-                // the stored account token is read only when it is still empty.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                // A token given to the constructor is used; otherwise the stored account token,
+                // held in a local so that it is not reused for a later account on this instance.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 // TokenHelper's client id and secret must be set from this account before the
                 // access token request below.
@@ -276,10 +273,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(accountID);
                 string accountURL = objAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
@@ -365,10 +359,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 string accountURL = objAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
@@ -582,9 +573,9 @@ namespace Cyvivik.eContracts365.oAuthManager
 
 
 
-                // This method always reloads the refresh token from the account, unlike the other
-                // methods, which keep a token already set on the instance.
-                refreshToken = objAccount.RefreshToken;
+                // This method always uses the account's refresh token, unlike the other methods,
+                // which use a token given to the constructor first.
+                string refreshToken = objAccount.RefreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;

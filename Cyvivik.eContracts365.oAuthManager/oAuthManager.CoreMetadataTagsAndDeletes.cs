@@ -24,12 +24,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity prmAccount = GetAccountDetail(TenantID);
                 string strSiteURL = prmAccount.HostURL;
                 
-                // refreshToken is a class member, so once it is set it is reused for later calls,
-                // even those for another tenant.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = prmAccount.RefreshToken;
-                }
+                // A token given to the constructor is used; otherwise the account's own, held in
+                // a local so that it is not reused for another tenant on this instance.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? prmAccount.RefreshToken : this.refreshToken;
 
                 // Setting Host Authorization (ClientID and Client Secret)
                 TokenHelper.ClientId = prmAccount.ClientID;
@@ -274,10 +271,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity prmAccount = GetAccountDetail(TenantID);
                 string strSiteURL = prmAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = prmAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? prmAccount.RefreshToken : this.refreshToken;
 
                 // Setting Host Authorization (ClientID and Client Secret)
                 TokenHelper.ClientId = prmAccount.ClientID;
@@ -453,10 +447,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity prmAccount = GetAccountDetail(TenantID);
                 string strSiteURL = prmAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = prmAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? prmAccount.RefreshToken : this.refreshToken;
                 // Setting Host Authorization (ClientID and Client Secret)
                 TokenHelper.ClientId = prmAccount.ClientID;
                 TokenHelper.ClientSecret = prmAccount.ClientSecret;
@@ -586,10 +577,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity prmAccount = GetAccountDetail(TenantID);
                 string strSiteURL = prmAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = prmAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? prmAccount.RefreshToken : this.refreshToken;
                 // The parent path must have at least two non-empty segments after the host URL is
                 // removed. For example, "/Lib/Sub" passes and "/Lib" does not, so a folder that
                 // sits directly in a library root is never deleted.

@@ -24,12 +24,9 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string TargetSiteURL = objAccount.HostURL;
-                // refreshToken is a member kept across calls, so the account's stored token is
-                // read only when none is held yet.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                // A token given to the constructor is used; the account's stored token is read
+                // only when none was given.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
                 // The client id and secret go onto TokenHelper before the token request below,
                 // which uses them.
                 TokenHelper.ClientId = objAccount.ClientID;

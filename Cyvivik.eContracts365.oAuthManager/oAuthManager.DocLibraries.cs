@@ -45,12 +45,9 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 var accountEntity = GetAccountDetail(accountID);
                 string hostWebUrl = accountEntity.HostURL;
-                // The refresh token held on the instance is reused when present. It is filled from
-                // the account record only when empty.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountEntity.RefreshToken;
-                }
+                // The refresh token given to the constructor is used when present. Otherwise the
+                // one from the account record is used for this call.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountEntity.RefreshToken : this.refreshToken;
                 // The client id and secret are assigned to TokenHelper before GetAccessToken,
                 // because the token request reads them from there.
                 TokenHelper.ClientId = accountEntity.ClientID;
@@ -493,10 +490,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 var accountEntity = GetAccountDetail(accountID);
                 string hostWebUrl = accountEntity.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountEntity.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
                 var hostWebSPUri = new Uri(hostWebUrl);
@@ -548,10 +542,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 var accountEntity = GetAccountDetail(accountID);
                 string hostWebUrl = accountEntity.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountEntity.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
                 var hostWebSPUri = new Uri(hostWebUrl);

@@ -29,13 +29,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(accountID);
                 string myTenantUrl = objAccount.HostURL;
 
-                // The refresh token is taken from the account only when none is already cached on
-                // this instance, so a token left over from an earlier call is reused even when
-                // accountID names a different account.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                // The refresh token is taken from the account unless one was given to the
+                // constructor; it is held for this call only, so a later call for another account
+                // reads its own.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 // These settings on TokenHelper hold for this call's flow until it sets them
                 // again; other callers keep their own.
@@ -156,10 +153,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string myTenantUrl = objAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
@@ -231,10 +225,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string myTenantUrl = objAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
@@ -324,10 +315,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string myTenantUrl = objAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
@@ -450,10 +438,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string myTenantUrl = objAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
@@ -526,10 +511,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 string myTenantUrl = ltTenant.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = ltTenant.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? ltTenant.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = ltTenant.ClientID;
                 TokenHelper.ClientSecret = ltTenant.ClientSecret;
@@ -593,10 +575,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string myTenantUrl = objAccount.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;

@@ -32,10 +32,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                  AccountsEntity accountDetail = GetAccountDetail(TenantID);
                  string hostWeb = accountDetail.HostURL;
 
-                 // A refresh token already held by this instance takes precedence over the
-                 // account's stored one.
-                 if (string.IsNullOrEmpty(refreshToken))
-                     refreshToken = accountDetail.RefreshToken;
+                 // A refresh token given to the constructor takes precedence over the account's
+                 // stored one.
+                 string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
 
                  TokenHelper.ClientId = accountDetail.ClientID;
                  TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -251,8 +250,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 accountDetail = GetAccountDetail(TenantID);
                 string hostWeb = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                    refreshToken = accountDetail.RefreshToken;
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -376,8 +374,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string hostWeb = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                    refreshToken = accountDetail.RefreshToken;
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -500,8 +497,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string hostWeb = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                    refreshToken = accountDetail.RefreshToken;
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -611,8 +607,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string hostWeb = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                    refreshToken = accountDetail.RefreshToken;
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -665,8 +660,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string hostWeb = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                    refreshToken = accountDetail.RefreshToken;
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;

@@ -29,12 +29,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 #region dbing
                 AccountsEntity accEntity = GetAccountDetail(TenantID);
                 string hostURL = accEntity.HostURL;
-                // A refresh token already held by this instance takes precedence; the account's
-                // stored token is used only when none is set.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accEntity.RefreshToken;
-                }
+                // A refresh token given to the constructor takes precedence; the account's
+                // stored token is used only when none was given.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accEntity.RefreshToken : this.refreshToken;
                 // TokenHelper keeps these for this call's flow, so they apply to its token
                 // requests, not to other calls running at the same time.
                 TokenHelper.ClientId = accEntity.ClientID;
@@ -243,10 +240,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 #region dbing
                 AccountsEntity accEntity = GetAccountDetail(TenantID);
                 string hostURL = accEntity.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accEntity.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = accEntity.ClientID;
                 TokenHelper.ClientSecret = accEntity.ClientSecret;
                 #endregion

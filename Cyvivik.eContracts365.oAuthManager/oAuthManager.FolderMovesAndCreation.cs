@@ -27,16 +27,13 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity account = GetAccountDetail(TenantID);
                 string HostUrl = account.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(HostUrl);
-                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 do
                 {
@@ -255,16 +252,13 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity account = GetAccountDetail(TenantID);
                 string HostUrl = account.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(HostUrl);
-                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {
@@ -356,16 +350,13 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity account = GetAccountDetail(TenantID);
                 string HostUrl = account.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
                 UsersEntity usersChecking = string.IsNullOrEmpty(oUsers) ? null : GetUserDetails(TenantID, "", "", oUsers);
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
 
                 Uri sharePointSiteUrl = new Uri(account.HostURL);
-                string accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
+                string accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, sharePointSiteUrl.Authority, TokenHelper.GetRealmFromTargetUrl(sharePointSiteUrl)).AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(sharePointSiteUrl.ToString(), accessToken))
                 {

@@ -19,12 +19,9 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                // A refresh token already on the instance takes priority. The tenant's stored
-                // token is used only when none is set yet.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                // A refresh token given to the constructor takes priority. The tenant's stored
+                // token is used only when none was given.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 // TokenHelper is given this tenant's client credentials for this call's flow,
                 // right before the token request that needs them.
                 TokenHelper.ClientId = Accountcs.ClientID;
@@ -206,10 +203,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
@@ -342,10 +336,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
@@ -481,10 +472,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
@@ -532,10 +520,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
@@ -582,10 +567,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
@@ -647,10 +629,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);
@@ -696,10 +675,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity Accountcs = GetAccountDetail(TenantID);
                 string hostURL = Accountcs.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = Accountcs.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? Accountcs.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = Accountcs.ClientID;
                 TokenHelper.ClientSecret = Accountcs.ClientSecret;
                 var sharePointSiteUrl = new Uri(hostURL);

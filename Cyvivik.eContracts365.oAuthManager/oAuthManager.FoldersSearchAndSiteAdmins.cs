@@ -38,13 +38,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                 var oTenantDetail = GetAccountDetail(TenantID);
                 var HostURL = oTenantDetail.HostURL;
 
-                // A refresh token already held by this instance takes precedence over the tenant's
-                // stored one. A later call for a different tenant therefore reuses the first token
-                // it saw.
-                if (string.IsNullOrEmpty(this.refreshToken))
-                {
-                    this.refreshToken = oTenantDetail.RefreshToken;
-                }
+                // A refresh token given to the constructor takes precedence over the tenant's
+                // stored one. The stored one is held for this call only, so a later call for a
+                // different tenant uses that tenant's token.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? oTenantDetail.RefreshToken : this.refreshToken;
 
                 // These are assigned on TokenHelper before each token request and hold for this
                 // call's flow, so concurrent calls for different tenants keep their own client
@@ -54,7 +51,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 Uri siteUri = new Uri(HostURL);
                 string accessToken = TokenHelper.GetAccessToken(
-                                            this.refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri))
+                                            refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri))
                                             .AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(
@@ -169,17 +166,14 @@ namespace Cyvivik.eContracts365.oAuthManager
                 var oTenantDetail = GetAccountDetail(TenantID);
                 var HostURL = oTenantDetail.HostURL;
 
-                if (string.IsNullOrEmpty(this.refreshToken))
-                {
-                    this.refreshToken = oTenantDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? oTenantDetail.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = oTenantDetail.ClientID;
                 TokenHelper.ClientSecret = oTenantDetail.ClientSecret;
 
                 Uri siteUri = new Uri(HostURL);
                 string accessToken = TokenHelper.GetAccessToken(
-                                            this.refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri))
+                                            refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri))
                                             .AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(
@@ -307,17 +301,14 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 var oTenantDetail = GetAccountDetail(TenantID);
                 var HostURL = oTenantDetail.HostURL;
-                if (string.IsNullOrEmpty(this.refreshToken))
-                {
-                    this.refreshToken = oTenantDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? oTenantDetail.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = oTenantDetail.ClientID;
                 TokenHelper.ClientSecret = oTenantDetail.ClientSecret;
 
                 Uri siteUri = new Uri(HostURL);
                 string accessToken = TokenHelper.GetAccessToken(
-                                            this.refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri))
+                                            refreshToken, TokenHelper.SharePointPrincipal, siteUri.Authority, TokenHelper.GetRealmFromTargetUrl(siteUri))
                                             .AccessToken;
 
                 using (var clientContext = TokenHelper.GetClientContextWithAccessToken(

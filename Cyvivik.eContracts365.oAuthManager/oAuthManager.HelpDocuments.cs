@@ -36,10 +36,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity accountEntity = GetAccountDetail(TenantID);
                 string siteUrl = accountEntity.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountEntity.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
@@ -446,10 +443,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 tempSharePointLocationUrl = LocationURL;
                 AccountsEntity accountEntity = GetAccountDetail(TenantID);
                 string siteUrl = accountEntity.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountEntity.RefreshToken : this.refreshToken;
 
                 // Reduces a full URL to its path so the depth check below can count segments.
                 tempSharePointLocationUrl = tempSharePointLocationUrl.Replace(accountEntity.HostURL, "");

@@ -28,12 +28,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string hostURL = objAccount.HostURL;
 
-                // A refresh token this instance already holds is kept. The account's own token is
-                // read only when none is held yet.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                // A refresh token given to the constructor is used. The account's own token is
+                // read only when none was given.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 Uri webUri = new Uri(hostURL);
 
@@ -390,12 +387,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(accountID);
                 string hostURL = objAccount.HostURL;
 
-                // Same rule as above: a refresh token already held by this instance takes priority
-                // over the account's stored token.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                // Same rule as above: a refresh token given to the constructor takes priority over
+                // the account's stored token.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 Uri webUri = new Uri(hostURL);
 

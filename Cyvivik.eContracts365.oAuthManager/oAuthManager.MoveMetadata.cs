@@ -50,12 +50,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string siteurl = objAccount.HostURL;
 
-                // A refresh token already held by this instance takes precedence. The account's
-                // stored token is used only when none is held yet.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    this.refreshToken = objAccount.RefreshToken;
-                }
+                // A refresh token given to the constructor takes precedence. The account's
+                // stored token is used only when none was given.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
 

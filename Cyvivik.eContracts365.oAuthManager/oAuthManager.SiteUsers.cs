@@ -21,10 +21,8 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity objAccountDetails = GetAccountDetail(accountID);
                 string hostWebUrl = objAccountDetails.HostURL;
-                // A refresh token already held by this instance wins over the account's stored
-                // one.
-                if (string.IsNullOrEmpty(refreshToken))
-                    refreshToken = objAccountDetails.RefreshToken;
+                // A refresh token given to the constructor wins over the account's stored one.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccountDetails.RefreshToken : this.refreshToken;
                 // These must be set before GetAccessToken below, which signs the request with
                 // them.
                 TokenHelper.ClientId = objAccountDetails.ClientID;

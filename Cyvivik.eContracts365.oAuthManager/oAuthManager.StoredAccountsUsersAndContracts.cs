@@ -27,12 +27,9 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 TableEntities.AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string _hostURL = objAccount.HostURL;
-                // refreshToken is only taken from the account when this instance has none yet, so
-                // a token set earlier on the instance wins over the stored one.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                // refreshToken is only taken from the account when none was given to the
+                // constructor, so a token given there wins over the stored one.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
                 // ClientId and ClientSecret are set on TokenHelper itself, so they stay in effect
                 // for any later token request made through it.
                 Uri siteUri = new Uri(_hostURL);

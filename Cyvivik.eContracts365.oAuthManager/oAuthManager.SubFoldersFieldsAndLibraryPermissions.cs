@@ -152,12 +152,9 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity account = GetAccountDetail(accountID);
                 string strHostWeb = account.HostURL;
 
-                // A refresh token already held by this instance takes precedence over the
-                // account's stored one.
-                if (String.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                // A refresh token given to the constructor takes precedence over the account's
+                // stored one.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
                 Uri siteURI = new Uri(strHostWeb);
@@ -302,10 +299,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 AccountsEntity account = GetAccountByHostURL(siteURL);
                 string strHostWeb = account.HostURL;
-                if (String.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
                 Uri siteURI = new Uri(strHostWeb);
@@ -372,10 +366,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity account = GetAccountDetail(accountID);
                 string strHostWeb = account.HostURL;
-                if (String.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
                 Uri siteURI = new Uri(strHostWeb);

@@ -38,18 +38,15 @@ namespace Cyvivik.eContracts365.oAuthManager
                 //Get tenant Details 
                 AccountsEntity objAccountsEntity = GetAccountDetail(TenantID);
                 string hostWeb = objAccountsEntity.HostURL;
-                // The refresh token from the account record is used only when this instance does
-                // not already hold one.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                     refreshToken = objAccountsEntity.RefreshToken;
-                }
+                // The refresh token from the account record is used only when none was given to
+                // the constructor.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccountsEntity.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = objAccountsEntity.ClientID;
                 TokenHelper.ClientSecret = objAccountsEntity.ClientSecret;
                 Uri hostWebUri = new Uri(hostWeb);
                 // The GUID is the resource ID SharePoint Online uses for app-only and refresh
                 // token requests; the token is issued for the host web's authority and its realm.
-                var accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
                 using (var ctx = TokenHelper.GetClientContextWithAccessToken(hostWebUri.ToString(), accessToken))
                 {
                     if (ctx != null)
@@ -377,16 +374,13 @@ namespace Cyvivik.eContracts365.oAuthManager
                 //Get tenant Details 
                 AccountsEntity objAccountsEntity = GetAccountDetail(TenantID);
                 string hostWeb = objAccountsEntity.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                     refreshToken = objAccountsEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccountsEntity.RefreshToken : this.refreshToken;
 
     
                 TokenHelper.ClientId = objAccountsEntity.ClientID;
                 TokenHelper.ClientSecret = objAccountsEntity.ClientSecret;
                 Uri hostWebUri = new Uri(hostWeb);
-                var accessToken = TokenHelper.GetAccessToken(this.refreshToken, TokenHelper.SharePointPrincipal, hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
+                var accessToken = TokenHelper.GetAccessToken(refreshToken, TokenHelper.SharePointPrincipal, hostWebUri.Authority, TokenHelper.GetRealmFromTargetUrl(hostWebUri)).AccessToken;
                 using (var ctx = TokenHelper.GetClientContextWithAccessToken(hostWebUri.ToString(), accessToken))
                 {
                     if (ctx != null)

@@ -41,13 +41,10 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 var leaseDetail = GetAccountDetail(TenantID);
                 string SPOUrl = leaseDetail.HostURL;
-                // The refresh token is taken from the account record only when the instance has
-                // none yet. A token already held on this instance is reused, even for a different
-                // TenantID.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = leaseDetail.RefreshToken;
-                }
+                // The refresh token is taken from the account record only when none was given to
+                // the constructor. It is held for this call only, so another TenantID gets its
+                // own.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? leaseDetail.RefreshToken : this.refreshToken;
                 // ClientId and ClientSecret on TokenHelper hold for this call's flow, so
                 // concurrent calls for different tenants each keep their own credentials.
                 TokenHelper.ClientId = leaseDetail.ClientID;
@@ -456,10 +453,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 var leaseDetail = GetAccountDetail(TenantID);
                 string SPOUrl = leaseDetail.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = leaseDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? leaseDetail.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = leaseDetail.ClientID;
                 TokenHelper.ClientSecret = leaseDetail.ClientSecret;
 
@@ -515,10 +509,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 var leaseDetail = GetAccountDetail(TenantID);
                 string SPOUrl = leaseDetail.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = leaseDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? leaseDetail.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = leaseDetail.ClientID;
                 TokenHelper.ClientSecret = leaseDetail.ClientSecret;
 
@@ -566,10 +557,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 var leaseDetail = GetAccountDetail(TenantID);
                 string SPOUrl = leaseDetail.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = leaseDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? leaseDetail.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = leaseDetail.ClientID;
                 TokenHelper.ClientSecret = leaseDetail.ClientSecret;
 

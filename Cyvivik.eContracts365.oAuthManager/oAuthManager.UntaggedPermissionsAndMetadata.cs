@@ -42,12 +42,9 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string HostURL = objAccount.HostURL;
-                // The token is kept once set, so later calls on this instance reuse the first
-                // account's refresh token even for another tenant.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                // The account's refresh token is held for this call only, so later calls on
+                // this instance for another tenant use that tenant's token.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;
@@ -215,10 +212,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity objAccount = GetAccountDetail(TenantID);
                 string HostURL = objAccount.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = objAccount.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? objAccount.RefreshToken : this.refreshToken;
 
                 TokenHelper.ClientId = objAccount.ClientID;
                 TokenHelper.ClientSecret = objAccount.ClientSecret;

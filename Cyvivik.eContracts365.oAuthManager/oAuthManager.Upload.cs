@@ -53,13 +53,9 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 var account = GetAccountDetail(TenantID);
                 string sharePointSiteBase = account.HostURL;
-                // The refresh token is an instance field. The tenant's stored token is used only
-                // when none has been set yet, so a token already set on this instance takes
-                // precedence.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                // The tenant's stored refresh token is used only when none was given to the
+                // constructor, so a token given there takes precedence.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
                 Uri targetSite = new Uri(sharePointSiteBase);
                 string accessToken = GetAccessTokenWithCredentials(account, refreshToken, targetSite);
 

@@ -59,13 +59,10 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 #region Verify Refresh Token Exisit
 
-                // A refresh token already set on this instance takes precedence over the tenant's
+                // A refresh token given to the constructor takes precedence over the tenant's
                 // stored one. Only the client credentials are replaced on every call; they are set
                 // on TokenHelper and used for the token under a lock.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = ltTenant.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? ltTenant.RefreshToken : this.refreshToken;
 
 
                 // pass the import's SharePoint Client id and Access Key

@@ -28,12 +28,9 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity accountInfo = GetAccountDetail(TenantID);
                 string SiteURL = accountInfo.HostURL;
-                // An already held refresh token is kept; the tenant's stored one is used only when
-                // none is set.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountInfo.RefreshToken;
-                }
+                // A refresh token given to the constructor is used; the tenant's stored one is
+                // used only when none was given.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountInfo.RefreshToken : this.refreshToken;
                 // These hold for this call's flow only, so calls for different tenants running
                 // at the same time each keep their own credentials.
                 TokenHelper.ClientId = accountInfo.ClientID;

@@ -394,12 +394,9 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity account = GetAccountDetail(accountID);
                 string accessToken = "", hostWeb = account.HostURL;
-                // A refresh token already held by this instance takes precedence over the one
-                // stored with the account.
-                if (String.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                // A refresh token given to the constructor takes precedence over the one stored
+                // with the account.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
 
                 // TokenHelper keeps these for this call's flow, so concurrent calls for
                 // different accounts each use their own client credentials.

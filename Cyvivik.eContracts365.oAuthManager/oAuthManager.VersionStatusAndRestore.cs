@@ -31,13 +31,10 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                // refreshToken is a class field, so once it is set, later calls reuse that token
-                // even when they pass a different TenantID. Only an empty field is filled from
-                // this tenant's account.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                // A refresh token given to the constructor is used for every call; otherwise
+                // this tenant's account token is, held for this call only so that a later call
+                // for another TenantID uses its own.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
                 // TokenHelper.ClientId and ClientSecret must be set before GetAccessToken; they
@@ -90,10 +87,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -157,10 +151,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -243,10 +234,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -345,10 +333,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);

@@ -96,12 +96,8 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity ltTenant = GetAccountDetail(accountID);
                 string hostWeb = ltTenant.HostURL;
                 // A token given to the constructor takes precedence; the account's stored refresh
-                // token is used only when none was supplied, and it is then kept on this instance
-                // for later calls.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = ltTenant.RefreshToken;
-                }
+                // token is used only when none was supplied, and only for this call.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? ltTenant.RefreshToken : this.refreshToken;
                 // TokenHelper holds the client id and secret for this call's flow; the token
                 // request below must run after these assignments.
                 TokenHelper.ClientId = ltTenant.ClientID;
@@ -227,10 +223,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity ltTenant = GetAccountDetail(accountID);
                 string hostWeb = ltTenant.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = ltTenant.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? ltTenant.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = ltTenant.ClientID;
                 TokenHelper.ClientSecret = ltTenant.ClientSecret;
                 Uri sharePointSiteUrl = new Uri(hostWeb);

@@ -31,13 +31,9 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 string spSiteURLs = accountEntity.HostURL;
 
-                // refreshToken is a field, and the stored account token is only used when it is
-                // empty. A value already set on this instance takes priority over the account's
-                // token.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountEntity.RefreshToken;
-                }
+                // The stored account token is only used when no token was given to the
+                // constructor; a token given there takes priority over the account's token.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountEntity.RefreshToken : this.refreshToken;
                 // TokenHelper.ClientId and ClientSecret apply to this call's flow until they are
                 // set again.
                 TokenHelper.ClientId = accountEntity.ClientID;
@@ -313,10 +309,7 @@ namespace Cyvivik.eContracts365.oAuthManager
 
                 string spSiteURLs = accountEntity.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountEntity.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = accountEntity.ClientID;
                 TokenHelper.ClientSecret = accountEntity.ClientSecret;
 

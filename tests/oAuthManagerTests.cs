@@ -222,6 +222,20 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AnotherAccountsCallGetsItsOwnTokenNotTheFirstOnes()
+        {
+            string other = Guid.NewGuid().ToString("N");
+            TestSite.Provision(other);
+            new OAuth("").CreateDocLibrary(account, Library, "", null);
+            new OAuth("").CreateDocLibrary(other, Library, "", null);
+
+            // One manager, used for one account and then for another.
+            var oauth = new OAuth("");
+            Assert.True(oauth.CreateFolderInO365JqTree(account, Library, "Acme"));
+            Assert.True(oauth.CreateFolderInO365JqTree(other, Library, "Acme"));
+        }
+
+        [Fact]
         public void ClientCredentialsSetByAnotherAccountsRequestDoNotReachThisOne()
         {
             TokenHelper.ClientId = TokenServiceStandIn.ClientId;
