@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Azure;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
@@ -9,7 +10,8 @@ namespace Cyvivik.eContracts365.oAuthManager
     /// <summary>
     /// Signs the add-in's Azure AD application in to the directory (client id and key) and hands
     /// out the Azure AD Graph client or a Microsoft Graph access token. The settings are static:
-    /// the caller sets them right before each use.
+    /// the caller sets them right before each use; ResourceUrl, which differs between callers,
+    /// holds for the flow that set it.
     /// </summary>
     public static class AuthenticationHelper
     {
@@ -26,7 +28,13 @@ namespace Cyvivik.eContracts365.oAuthManager
         /// <summary>
         /// The service the token is asked for ("https://graph.windows.net" or "https://graph.microsoft.com").
         /// </summary>
-        public static string ResourceUrl { get; set; }
+        public static string ResourceUrl
+        {
+            get { return resourceUrl.Value; }
+            set { resourceUrl.Value = value; }
+        }
+
+        private static readonly AsyncLocal<string> resourceUrl = new AsyncLocal<string>();
 
         /// <summary>
         /// An Azure AD Graph client for the directory ADDomainId under ResourceUrl, signed in as the application.

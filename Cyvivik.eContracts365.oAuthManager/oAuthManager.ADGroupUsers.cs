@@ -22,7 +22,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 // These static settings are shared by every caller of AuthenticationHelper, so
                 // calls made at the same time with different domains could overwrite each other's
-                // values.
+                // values; ResourceUrl holds for this call's flow only.
                 AuthenticationHelper.ADDomainName = ADDomainName;
                 AuthenticationHelper.ADDomainId = ADDomainId;
                 AuthenticationHelper.ADApplicationId = ADApplicationId;

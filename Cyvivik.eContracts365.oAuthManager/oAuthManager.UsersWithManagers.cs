@@ -32,7 +32,8 @@ namespace Cyvivik.eContracts365.oAuthManager
             try
             {
                 // The helper settings are static, so they are shared by every caller in the
-                // process and must be set before the token is requested below.
+                // process (ResourceUrl only by this call's flow) and must be set before the token
+                // is requested below.
                 AuthenticationHelper.ADDomainName = ADDomainName;
                 AuthenticationHelper.ADDomainId = ADDomainId;
                 AuthenticationHelper.ADApplicationId = ADApplicationId;

@@ -236,18 +236,25 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
-        public void ClientCredentialsSetByAnotherAccountsRequestDoNotReachThisOne()
+        public void CredentialsAndResourceSetByAnotherRequestDoNotReachThisOne()
         {
             TokenHelper.ClientId = TokenServiceStandIn.ClientId;
             TokenHelper.ClientSecret = TokenServiceStandIn.ClientSecret;
-            // Another account's request, on a thread of its own, sets its registration in the meantime.
-            var request = new Thread(() => { TokenHelper.ClientId = Guid.NewGuid().ToString(); TokenHelper.ClientSecret = Convert.ToBase64String(new byte[32]); });
+            AuthenticationHelper.ResourceUrl = "https://graph.windows.net";
+            // Another account's request, on a thread of its own, sets its registration (and another Graph) in the meantime.
+            var request = new Thread(() =>
+            {
+                TokenHelper.ClientId = Guid.NewGuid().ToString();
+                TokenHelper.ClientSecret = Convert.ToBase64String(new byte[32]);
+                AuthenticationHelper.ResourceUrl = "https://graph.microsoft.com";
+            });
             using (ExecutionContext.SuppressFlow()) request.Start();
             request.Join();
 
             Uri site = new Uri(host);
             string refresh = TokenServiceStandIn.IssueRefreshToken(host, "i:0#.f|membership|ann@contoso.com");
             Assert.NotEmpty(TokenHelper.GetAccessToken(refresh, TokenHelper.SharePointPrincipal, site.Authority, TokenHelper.GetRealmFromTargetUrl(site)).AccessToken);
+            Assert.Equal("https://graph.windows.net", AuthenticationHelper.ResourceUrl);
         }
 
         [Fact]
