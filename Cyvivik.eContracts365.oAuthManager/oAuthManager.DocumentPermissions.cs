@@ -29,14 +29,11 @@ namespace Cyvivik.eContracts365.oAuthManager
                 #region dbing
                 AccountsEntity accEntity = GetAccountDetail(TenantID);
                 string hostURL = accEntity.HostURL;
-                // A refresh token already held by this instance takes precedence; the account's
-                // stored token is used only when none is set.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accEntity.RefreshToken;
-                }
-                // These are static on TokenHelper, so they apply to every token request in the
-                // process, not just this call.
+                // A refresh token given to the constructor takes precedence; the account's
+                // stored token is used only when none was given.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accEntity.RefreshToken : this.refreshToken;
+                // TokenHelper keeps these for this call's flow, so they apply to its token
+                // requests, not to other calls running at the same time.
                 TokenHelper.ClientId = accEntity.ClientID;
                 TokenHelper.ClientSecret = accEntity.ClientSecret;
                 #endregion
@@ -243,10 +240,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 #region dbing
                 AccountsEntity accEntity = GetAccountDetail(TenantID);
                 string hostURL = accEntity.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accEntity.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accEntity.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = accEntity.ClientID;
                 TokenHelper.ClientSecret = accEntity.ClientSecret;
                 #endregion

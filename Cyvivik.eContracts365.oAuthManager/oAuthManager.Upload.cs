@@ -26,8 +26,8 @@ namespace Cyvivik.eContracts365.oAuthManager
         private static readonly object tokenHelperCredentialsLock = new object();
 
         /// <summary>
-        /// TokenHelper takes its client credentials from static members, so this tenant's app
-        /// credentials are set and used for the access token under one lock.
+        /// Sets this tenant's app credentials on TokenHelper (for this call's flow) and gets the
+        /// access token with them, under one lock.
         /// </summary>
         private static string GetAccessTokenWithCredentials(AccountsEntity account, string refreshToken, Uri site)
         {
@@ -53,13 +53,9 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 var account = GetAccountDetail(TenantID);
                 string sharePointSiteBase = account.HostURL;
-                // The refresh token is an instance field. The tenant's stored token is used only
-                // when none has been set yet, so a token already set on this instance takes
-                // precedence.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                // The tenant's stored refresh token is used only when none was given to the
+                // constructor, so a token given there takes precedence.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
                 Uri targetSite = new Uri(sharePointSiteBase);
                 string accessToken = GetAccessTokenWithCredentials(account, refreshToken, targetSite);
 

@@ -32,7 +32,8 @@ namespace Cyvivik.eContracts365.oAuthManager
             try
             {
                 // The helper settings are static, so they are shared by every caller in the
-                // process and must be set before the token is requested below.
+                // process (ResourceUrl only by this call's flow) and must be set before the token
+                // is requested below.
                 AuthenticationHelper.ADDomainName = ADDomainName;
                 AuthenticationHelper.ADDomainId = ADDomainId;
                 AuthenticationHelper.ADApplicationId = ADApplicationId;
@@ -394,15 +395,12 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity account = GetAccountDetail(accountID);
                 string accessToken = "", hostWeb = account.HostURL;
-                // A refresh token already held by this instance takes precedence over the one
-                // stored with the account.
-                if (String.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = account.RefreshToken;
-                }
+                // A refresh token given to the constructor takes precedence over the one stored
+                // with the account.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? account.RefreshToken : this.refreshToken;
 
-                // Static helper settings are shared process-wide, so concurrent calls for
-                // different accounts can overwrite each other's client credentials.
+                // TokenHelper keeps these for this call's flow, so concurrent calls for
+                // different accounts each use their own client credentials.
                 TokenHelper.ClientId = account.ClientID;
                 TokenHelper.ClientSecret = account.ClientSecret;
 

@@ -31,17 +31,14 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                // refreshToken is a class field, so once it is set, later calls reuse that token
-                // even when they pass a different TenantID. Only an empty field is filled from
-                // this tenant's account.
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                // A refresh token given to the constructor is used for every call; otherwise
+                // this tenant's account token is, held for this call only so that a later call
+                // for another TenantID uses its own.
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
-                // TokenHelper.ClientId and ClientSecret are static, so they must be set before
-                // GetAccessToken and hold whichever tenant's credentials were assigned last.
+                // TokenHelper.ClientId and ClientSecret must be set before GetAccessToken; they
+                // hold this call's tenant's credentials for this call's flow.
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);
                 // The fixed GUID is the SharePoint principal ID that TokenHelper uses as the
@@ -90,10 +87,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -157,10 +151,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -243,10 +234,7 @@ namespace Cyvivik.eContracts365.oAuthManager
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
 
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 //// Request an AccessToken with OAuth using the Refresh token.
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
@@ -345,10 +333,7 @@ namespace Cyvivik.eContracts365.oAuthManager
             {
                 AccountsEntity accountDetail = GetAccountDetail(TenantID);
                 string targetsharepointsite = accountDetail.HostURL;
-                if (string.IsNullOrEmpty(refreshToken))
-                {
-                    refreshToken = accountDetail.RefreshToken;
-                }
+                string refreshToken = string.IsNullOrEmpty(this.refreshToken) ? accountDetail.RefreshToken : this.refreshToken;
                 TokenHelper.ClientId = accountDetail.ClientID;
                 TokenHelper.ClientSecret = accountDetail.ClientSecret;
                 Uri sharepointUri = new Uri(targetsharepointsite);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using Cyvivik.eContracts365.oAuthManager;
 using Cyvivik.eContracts365.StorageHandler;
 using Cyvivik.eContracts365.TableEntities;
 using DocumentFormat.OpenXml.Packaging;
@@ -217,6 +219,42 @@ namespace Cyvivik.eContracts365.Tests
             var oauth = new OAuth("");
             Assert.DoesNotContain("bob@contoso.com", oauth.GetAllSiteUsersFromO365(account).Result.Select(u => u.EmailID));
             Assert.Contains("bob@contoso.com", oauth.GetAllSiteUsersFromO365(other).Result.Select(u => u.EmailID));
+        }
+
+        [Fact]
+        public void AnotherAccountsCallGetsItsOwnTokenNotTheFirstOnes()
+        {
+            string other = Guid.NewGuid().ToString("N");
+            TestSite.Provision(other);
+            new OAuth("").CreateDocLibrary(account, Library, "", null);
+            new OAuth("").CreateDocLibrary(other, Library, "", null);
+
+            // One manager, used for one account and then for another.
+            var oauth = new OAuth("");
+            Assert.True(oauth.CreateFolderInO365JqTree(account, Library, "Acme"));
+            Assert.True(oauth.CreateFolderInO365JqTree(other, Library, "Acme"));
+        }
+
+        [Fact]
+        public void CredentialsAndResourceSetByAnotherRequestDoNotReachThisOne()
+        {
+            TokenHelper.ClientId = TokenServiceStandIn.ClientId;
+            TokenHelper.ClientSecret = TokenServiceStandIn.ClientSecret;
+            AuthenticationHelper.ResourceUrl = "https://graph.windows.net";
+            // Another account's request, on a thread of its own, sets its registration (and another Graph) in the meantime.
+            var request = new Thread(() =>
+            {
+                TokenHelper.ClientId = Guid.NewGuid().ToString();
+                TokenHelper.ClientSecret = Convert.ToBase64String(new byte[32]);
+                AuthenticationHelper.ResourceUrl = "https://graph.microsoft.com";
+            });
+            using (ExecutionContext.SuppressFlow()) request.Start();
+            request.Join();
+
+            Uri site = new Uri(host);
+            string refresh = TokenServiceStandIn.IssueRefreshToken(host, "i:0#.f|membership|ann@contoso.com");
+            Assert.NotEmpty(TokenHelper.GetAccessToken(refresh, TokenHelper.SharePointPrincipal, site.Authority, TokenHelper.GetRealmFromTargetUrl(site)).AccessToken);
+            Assert.Equal("https://graph.windows.net", AuthenticationHelper.ResourceUrl);
         }
 
         [Fact]
