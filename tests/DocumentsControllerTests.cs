@@ -211,6 +211,21 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void DocumentUploadedInChunksIsReadWithTheKeyButNotByItsPlainUrl()
+        {
+            var metadata = Post("POST", "AccountID", account, "ContractID", "c1", "ParentFoldertoPass", "f1", "CreatedBy", "Ann", "ModifiedBy", "Ann",
+                                "DocumentType", "Lease", "DocumentStatus", "Draft", "RefreshToken", "undefined", "IsDocumentExist", "No");
+            Mvc(metadata).SetMetadata(1, "lease.docx", 5, 0);
+            var request = new TestRequest("http://localhost/", "POST", session: metadata.Session);
+            ((PostedFiles)request.Request.Files).Add("Slice", "blob", Encoding.UTF8.GetBytes("hello"));
+            string url = ((DocumentEntity)Field(Mvc(request).UploadChunk(1, 0), "document")).DocumentUrl;
+            Messages("documentupload");
+
+            Assert.Equal("hello", Text(new BlobStorageHandler().GetDocumentFromPath(url)));
+            Assert.Throws<Microsoft.WindowsAzure.Storage.StorageException>(() => new Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob(new Uri(url)).DownloadText());
+        }
+
+        [Fact]
         public void UploadForANewContractGoesToItsFolderAndAnUploadOfAnExistingDocumentReplacesIt()
         {
             var metadata = Post("POST", "AccountID", account, "ContractTitle", "Office lease", "ParentFoldertoPass", "Contract Documents/Office lease", "CreatedBy", "Ann", "ModifiedBy", "Ann",

@@ -133,7 +133,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             container.SetPermissions(
                 new BlobContainerPermissions
                 {
-                    PublicAccess = BlobContainerPublicAccessType.Blob
+                    PublicAccess = BlobContainerPublicAccessType.Off
                 });
 
             string NVfileName = fileName.Remove(fileName.LastIndexOf('.')) + "_NV" + DateTime.UtcNow.ToString("MMddyyyyHHmmss") + "." + fileName.Split('.').Last();
@@ -175,7 +175,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
             container.SetPermissions(
                 new BlobContainerPermissions
                 {
-                    PublicAccess = BlobContainerPublicAccessType.Blob
+                    PublicAccess = BlobContainerPublicAccessType.Off
                 });
 
             string NVfileName = fileName.Remove(fileName.LastIndexOf('.')) + "_NV" + DateTime.UtcNow.ToString("MMddyyyyHHmmss") + "." + fileName.Split('.').Last();
@@ -270,7 +270,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 container.SetPermissions(
                   new BlobContainerPermissions
                   {
-                      PublicAccess = BlobContainerPublicAccessType.Blob
+                      PublicAccess = BlobContainerPublicAccessType.Off
                   });
                 CloudBlockBlob blockBlob = container.GetBlockBlobReference(model.FileName);
                 model.URL = blockBlob.Uri.ToString();
