@@ -138,9 +138,10 @@ namespace Cyvivik.eContracts365.Tests
             storage.InsertItem("Alerts", new AlertsEntity { PartitionKey = account, RowKey = "a", EventName = "New Comment to Task by External User", AlertTitle = "{User} commented {Item Title}", AlertText = "<p>{User} says {Comment}</p>" }, false);
             string contractID;
             string collaborationID = Share("", out contractID, "Gil");
-            Assert.Equal("Send for Sharing", Data(Mvc().PostShareComment(account, new ContractCollaborationComment { ContractCollaborationID = collaborationID, Comment = "Clause 4 " + account, PostBy = "Gil" })));
-            Assert.Equal("Clause 4 " + account, contracts.GetContractCollaborationComment(account, collaborationID).Single().Comment);
-            Assert.Contains("Gil says Clause 4 " + account, Mail("bea@" + account + ".test"));
+            using (new WebRequestScope()) // the comment is HTML-encoded into the mail: under Mono, HttpUtility's encoding needs the request's configuration
+                Assert.Equal("Send for Sharing", Data(Mvc().PostShareComment(account, new ContractCollaborationComment { ContractCollaborationID = collaborationID, Comment = "Clause <b>4</b> " + account, PostBy = "Gil" })));
+            Assert.Equal("Clause <b>4</b> " + account, contracts.GetContractCollaborationComment(account, collaborationID).Single().Comment);
+            Assert.Contains("Gil says Clause &lt;b&gt;4&lt;/b&gt; " + account, Mail("bea@" + account + ".test"));
         }
 
         [Fact]

@@ -353,6 +353,21 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void CommentWithMarkupIsMailedAsText()
+        {
+            AddAlert("New Comment to Task by External User", "{Item Title}", "<p>{User} wrote {Comment}</p>");
+            var shared = Share(StoreDocument("nda.txt", "nda"));
+            var request = Post("POST", "UserEmailID", bob, "Code", shared.Item2.Code);
+            string comment = "see <b>clause 7</b> " + account, mailed = "see &lt;b&gt;clause 7&lt;/b&gt; " + account;
+
+            Mvc(request).PostShareComment(account, new DocumentCollaborationComment { DocumentCollaborationID = shared.Item1.RowKey, Comment = comment, PostBy = "Bob", IsSendToUser = true });
+            Mvc(request).PostShareComment(account, new DocumentCollaborationComment { DocumentCollaborationID = shared.Item1.RowKey, Comment = comment, PostBy = "Ann", IsSendToUser = true });
+
+            Assert.NotNull(Mail("ann." + account + "@contoso.test", "Bob wrote " + mailed));
+            Assert.NotNull(Mail(bob, "Ann has added a comment to the document version", mailed));
+        }
+
+        [Fact]
         public void CollaboratorCompletingTheShareCompletesItAndTheDocument()
         {
             DocumentEntity doc = StoreDocument("nda.txt", "nda");

@@ -473,7 +473,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                         EventDescription = GenerateNotificationDescriptionShareComent(accountid,
                             contractCollaborationComment.PostBy, objContract.ContractTitle, objContract.RowKey,
-                            contractCollaborationComment.Comment, objAlert.AlertText, objContract.BusinessArea);
+                            HttpUtility.HtmlEncode(contractCollaborationComment.Comment), objAlert.AlertText, objContract.BusinessArea);
 
                         EventName = objAlert.EventName + ": " + GenerateNotificationDescriptionShareComent(accountid,
                                         contractCollaborationComment.PostBy, objContract.ContractTitle,

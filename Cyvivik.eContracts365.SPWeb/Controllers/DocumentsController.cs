@@ -940,7 +940,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         string alertTitle = alert.AlertTitle;
                         string alertText = alert.AlertText;
                         alertText = GenerateNotificationDescriptionShareComent(accountid,
-                            documentCollaborationComment.PostBy, document,CollabUser, documentCollaborationComment.Comment, alert.AlertText);
+                            documentCollaborationComment.PostBy, document,CollabUser, HttpUtility.HtmlEncode(documentCollaborationComment.Comment), alert.AlertText);
                         alertTitle = alert.EventName + ": " + GenerateNotificationDescriptionShareComent(accountid,
                             documentCollaborationComment.PostBy, document,CollabUser, documentCollaborationComment.Comment, alert.AlertTitle);
 
@@ -977,7 +977,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                                 siteUrl = Convert.ToString(WebConfigurationManager.AppSettings.Get("SiteUrl"));
                             }
 
-                            string alertTextExternalUser = "<font face=\"verdana\" size=\"2\" color=\"#656565\"><b>" + documentCollaboration.CreatedBy + "</b> added a comment to the version <b>" + document.DocumentName + "</b>.<br><br><table style=\"padding:5px 0\" cellspacing=\"0\" cellpadding=\"0\" width=\"100%\"><tbody><tr><td style=\"padding:5px 5px 3px 0px;color: #a6a6a6;font-size: 12px;\" width=\"20%\" align=\"left\"><font color=\"#656565\">Comment</font>: </td><td width=\"70%\">" + documentCollaborationComment.Comment + "</td></tr></tbody></table><br><br><font face=\"verdana\" size=\"2\" color=\"#656565\"><a target=\"\" title=\"View Item Details\" href=\"{Item URL}\"><font color=\"#44A6D8\">View Item Details</font></a></font></font>";
+                            string alertTextExternalUser = "<font face=\"verdana\" size=\"2\" color=\"#656565\"><b>" + documentCollaboration.CreatedBy + "</b> added a comment to the version <b>" + document.DocumentName + "</b>.<br><br><table style=\"padding:5px 0\" cellspacing=\"0\" cellpadding=\"0\" width=\"100%\"><tbody><tr><td style=\"padding:5px 5px 3px 0px;color: #a6a6a6;font-size: 12px;\" width=\"20%\" align=\"left\"><font color=\"#656565\">Comment</font>: </td><td width=\"70%\">" + HttpUtility.HtmlEncode(documentCollaborationComment.Comment) + "</td></tr></tbody></table><br><br><font face=\"verdana\" size=\"2\" color=\"#656565\"><a target=\"\" title=\"View Item Details\" href=\"{Item URL}\"><font color=\"#44A6D8\">View Item Details</font></a></font></font>";
                             string itemURLForExternalUser = siteUrl + "/Documents/SharedDocument?AccountID=" + accountid + "&UserName=" + CollabUser.EmailID + "&Code=" + CollabUser.Code + "&UserCode=" + document.RowKey + "";
                             
                             if (CollabUser.InternalUser == "No")
