@@ -200,6 +200,19 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ExportsOfTwoAccountsOnOneDayAreEachTheirOwnFile()
+        {
+            string other = Guid.NewGuid().ToString("N");
+            foreach (Func<SettingsController, ActionResult> export in new Func<SettingsController, ActionResult>[] { c => c.GetExportConfiguration(), c => c.GetExportCounterparty(), c => c.GetExportContractsandMetadata() })
+            {
+                string mine = (string)Field(export(Mvc(account)), "url"), theirs = (string)Field(export(Mvc(other)), "url");
+                foreach (var link in new[] { Tuple.Create(mine, account), Tuple.Create(theirs, other) })
+                    using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, link.Item1.Substring(3))))
+                        Assert.Equal(link.Item2, System.Xml.Linq.XDocument.Load(zip.GetInputStream(zip[0])).Root.Attribute("AccountID").Value);
+            }
+        }
+
+        [Fact]
         public void MilestonesAndObligationsAreFoundByOneOfTheirOwnersAndIntegrationsGetTheirNextRun()
         {
             var general = new General.General();

@@ -279,6 +279,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
             string AccountID = Convert.ToString(Session["AccountID"]);
             string Message = "";
+            string DownloadURL = "";
             if (AccountID == "{accountid}")
             {
                 return Json(new { success = false, msg = "Invalid account id" }, JsonRequestBehavior.AllowGet);
@@ -289,7 +290,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     string filepath = HttpContext.Server.MapPath(@"~/ExportedFiles");
                     DateTime dt = DateTime.Now;
-                    string zipfilepath= HttpContext.Server.MapPath(@"~/ExportedFiles/Configuration_" + dt.ToString("MMddyyyy") + ".zip");
+                    string zipfilepath= HttpContext.Server.MapPath(@"~/ExportedFiles/Configuration_" + dt.ToString("MMddyyyy") + "_" + AccountID + "_" + Guid.NewGuid().ToString("N") + ".zip");
                     string fileName = "eContracts_Configuration_" + dt.ToString("MMddyyyy") + "_.xml";
                     string newfilepath = System.IO.Path.Combine(filepath, fileName);
                     General.General general = new General.General();
@@ -297,13 +298,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     general.GetExportConfiguration(AccountID, fileName, zipfilepath);
 
                     Message = "Successfully Exported Configurations";
+                    DownloadURL = "../ExportedFiles/" + System.IO.Path.GetFileName(zipfilepath);
                 }
                 else
                 {
                     Message = "accountid null will not allow";
                 }
 
-                return Json(new { success = true, msg = Message }, JsonRequestBehavior.AllowGet);
+                return Json(new { success = true, msg = Message, url = DownloadURL }, JsonRequestBehavior.AllowGet);
 
             }
             catch (Exception ex)
@@ -328,6 +330,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
             string AccountID = Convert.ToString(Session["AccountID"]);
             string Message = "";
+            string DownloadURL = "";
             if (AccountID == "{accountid}")
             {
                 return Json("Invalid account id", JsonRequestBehavior.AllowGet);
@@ -340,7 +343,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                     string filepath = HttpContext.Server.MapPath(@"~/ExportedFiles");
                     DateTime dt = DateTime.Now;
-                    string zipfilepath = HttpContext.Server.MapPath(@"~/ExportedFiles/Counterparty_" + dt.ToString("MMddyyyy") + ".zip");
+                    string zipfilepath = HttpContext.Server.MapPath(@"~/ExportedFiles/Counterparty_" + dt.ToString("MMddyyyy") + "_" + AccountID + "_" + Guid.NewGuid().ToString("N") + ".zip");
                     string fileName = "eContracts_CounterpartyList_" + dt.ToString("MMddyyyy") + "_.xml";
                     string newfilepath = System.IO.Path.Combine(filepath, fileName);
                     
@@ -350,13 +353,14 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     general.GetExportCounterparty(AccountID, fileName, zipfilepath);
 
                     Message = "Successfully Exported Counterparty";
+                    DownloadURL = "../ExportedFiles/" + System.IO.Path.GetFileName(zipfilepath);
                 }
                 else
                 {
                     Message = "accountid null will not allow";
                 }
 
-                return Json(Message, JsonRequestBehavior.AllowGet);
+                return Json(new { success = true, msg = Message, url = DownloadURL }, JsonRequestBehavior.AllowGet);
 
             }
             catch (Exception ex)
@@ -380,6 +384,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
             string AccountID = Convert.ToString(Session["AccountID"]);
             string Message = "";
+            string DownloadURL = "";
             if (AccountID == "{accountid}")
             {
                 return Json("Invalid account id", JsonRequestBehavior.AllowGet);
@@ -390,7 +395,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 {
                     string filepath = HttpContext.Server.MapPath(@"~/ExportedFiles");
                     DateTime dt = DateTime.Now;
-                    string zipfilepath = HttpContext.Server.MapPath(@"~/ExportedFiles/ContractsandMetadata_" + dt.ToString("MMddyyyy") + ".zip");
+                    string zipfilepath = HttpContext.Server.MapPath(@"~/ExportedFiles/ContractsandMetadata_" + dt.ToString("MMddyyyy") + "_" + AccountID + "_" + Guid.NewGuid().ToString("N") + ".zip");
                     string fileName = "eContracts_ContractsAndMetadata_" + dt.ToString("MMddyyyy") + "_.xml";
                     string newfilepath = System.IO.Path.Combine(filepath, fileName);
                     General.General general = new General.General();
@@ -399,6 +404,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     general.GetExportContractsandMetadata(AccountID, fileName, zipfilepath);
 
                     Message = "Successfully Exported ContractsandMetadata";
+                    DownloadURL = "../ExportedFiles/" + System.IO.Path.GetFileName(zipfilepath);
 
                 }
                 else
@@ -406,7 +412,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     Message = "accountid null will not allow";
                 }
 
-                return Json(Message, JsonRequestBehavior.AllowGet);
+                return Json(new { success = true, msg = Message, url = DownloadURL }, JsonRequestBehavior.AllowGet);
 
             }
             catch (Exception ex)
