@@ -211,6 +211,21 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void DocumentUploadedInChunksIsReadWithTheKeyButNotByItsPlainUrl()
+        {
+            var metadata = Post("POST", "AccountID", account, "ContractID", "c1", "ParentFoldertoPass", "f1", "CreatedBy", "Ann", "ModifiedBy", "Ann",
+                                "DocumentType", "Lease", "DocumentStatus", "Draft", "RefreshToken", "undefined", "IsDocumentExist", "No");
+            Mvc(metadata).SetMetadata(1, "lease.docx", 5, 0);
+            var request = new TestRequest("http://localhost/", "POST", session: metadata.Session);
+            ((PostedFiles)request.Request.Files).Add("Slice", "blob", Encoding.UTF8.GetBytes("hello"));
+            string url = ((DocumentEntity)Field(Mvc(request).UploadChunk(1, 0), "document")).DocumentUrl;
+            Messages("documentupload");
+
+            Assert.Equal("hello", Text(new BlobStorageHandler().GetDocumentFromPath(url)));
+            Assert.Throws<Microsoft.WindowsAzure.Storage.StorageException>(() => new Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob(new Uri(url)).DownloadText());
+        }
+
+        [Fact]
         public void UploadForANewContractGoesToItsFolderAndAnUploadOfAnExistingDocumentReplacesIt()
         {
             var metadata = Post("POST", "AccountID", account, "ContractTitle", "Office lease", "ParentFoldertoPass", "Contract Documents/Office lease", "CreatedBy", "Ann", "ModifiedBy", "Ann",
@@ -335,6 +350,21 @@ namespace Cyvivik.eContracts365.Tests
             // The initiator's answer goes to the collaborator.
             Mvc(request).PostShareComment(account, new DocumentCollaborationComment { DocumentCollaborationID = shared.Item1.RowKey, Comment = "agreed " + account, PostBy = "Ann", IsSendToUser = true });
             Assert.NotNull(Mail(bob, "Ann has added a comment to the document version", "agreed " + account));
+        }
+
+        [Fact]
+        public void CommentWithMarkupIsMailedAsText()
+        {
+            AddAlert("New Comment to Task by External User", "{Item Title}", "<p>{User} wrote {Comment}</p>");
+            var shared = Share(StoreDocument("nda.txt", "nda"));
+            var request = Post("POST", "UserEmailID", bob, "Code", shared.Item2.Code);
+            string comment = "see <b>clause 7</b> " + account, mailed = "see &lt;b&gt;clause 7&lt;/b&gt; " + account;
+
+            Mvc(request).PostShareComment(account, new DocumentCollaborationComment { DocumentCollaborationID = shared.Item1.RowKey, Comment = comment, PostBy = "Bob", IsSendToUser = true });
+            Mvc(request).PostShareComment(account, new DocumentCollaborationComment { DocumentCollaborationID = shared.Item1.RowKey, Comment = comment, PostBy = "Ann", IsSendToUser = true });
+
+            Assert.NotNull(Mail("ann." + account + "@contoso.test", "Bob wrote " + mailed));
+            Assert.NotNull(Mail(bob, "Ann has added a comment to the document version", mailed));
         }
 
         [Fact]
