@@ -483,7 +483,7 @@ namespace Cyvivik.eContracts365.General
                 string strMessage = string.Empty;
                 strMessage = string.Concat(strMessage, "<Message>");
                 strMessage = string.Concat(strMessage, "<TenantID>", accountID, "</TenantID>");
-                strMessage = string.Concat(strMessage, "<ContractType>", objContractType.ContractType, "</ContractType>");
+                strMessage = string.Concat(strMessage, "<ContractType>", System.Security.SecurityElement.Escape(objContractType.ContractType), "</ContractType>");
                 strMessage = string.Concat(strMessage, "<RelationalData>ContractType</RelationalData>");
                 strMessage = string.Concat(strMessage, "<Operation>Delete</Operation>");
                 strMessage = string.Concat(strMessage, "</Message>");
@@ -497,8 +497,8 @@ namespace Cyvivik.eContracts365.General
                 strMessage = "";
                 strMessage = string.Concat(strMessage, "<Message>");
                 strMessage = string.Concat(strMessage, "<TenantID>", accountID, "</TenantID>");
-                strMessage = string.Concat(strMessage, "<ContractType>", objContractType.ContractType, "</ContractType>");
-                strMessage = string.Concat(strMessage, "<RelatedApprovalSheetNames>", relatedAppSheetNames, "</RelatedApprovalSheetNames>");
+                strMessage = string.Concat(strMessage, "<ContractType>", System.Security.SecurityElement.Escape(objContractType.ContractType), "</ContractType>");
+                strMessage = string.Concat(strMessage, "<RelatedApprovalSheetNames>", System.Security.SecurityElement.Escape(relatedAppSheetNames), "</RelatedApprovalSheetNames>");
                 strMessage = string.Concat(strMessage, "<RelationalData>SummarySheetContractType</RelationalData>");
                 strMessage = string.Concat(strMessage, "<Operation>Delete</Operation>");
                 strMessage = string.Concat(strMessage, "</Message>");

@@ -436,10 +436,10 @@ namespace Cyvivik.eContracts365.WorkflowManager
                         strApprovalSheetMessage += "<ContractID>" + objWorkflow.ObjectID + "</ContractID>";
                         strApprovalSheetMessage += "<WorkflowID>" + objWorkflow.RowKey + "</WorkflowID>";
                         strApprovalSheetMessage += "<User>" + System.Security.SecurityElement.Escape(objWorkflow.Initiator) + "</User>";
-                        strApprovalSheetMessage += "<ContractApprovalSheet>" + objWorkflow.ContractApprovalSheetName + "</ContractApprovalSheet>";
+                        strApprovalSheetMessage += "<ContractApprovalSheet>" + System.Security.SecurityElement.Escape(objWorkflow.ContractApprovalSheetName) + "</ContractApprovalSheet>";
                         // The document name is the sheet name and the new run key joined by '_',
                         // so each restart produces a separately named document.
-                        strApprovalSheetMessage += "<DocumentName>" + objWorkflow.ContractApprovalSheetName + "_" + objWorkflow.RowKey + "</DocumentName>";
+                        strApprovalSheetMessage += "<DocumentName>" + System.Security.SecurityElement.Escape(objWorkflow.ContractApprovalSheetName + "_" + objWorkflow.RowKey) + "</DocumentName>";
                         strApprovalSheetMessage += "<Contract>CreateContractApprovalSheetTemplate</Contract>";
                         strApprovalSheetMessage += "</Message>";
                         QueueStorageHandler objContractQueueStorage = new QueueStorageHandler("contracts");

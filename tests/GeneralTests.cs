@@ -124,6 +124,15 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ADeletedContractTypeWithMarkupReachesTheRelationalQueueEscaped()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("ContractTypes", new ContractTypesEntity { PartitionKey = account, RowKey = "ct", ContractType = "R&D <Ops>", RelatedApprovalSheetNames = "Q&A", Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            new LookupValuesManager().DeleteContractType(account, "ct");
+            Assert.NotNull(RelationalMessage("<TenantID>" + account + "</TenantID><ContractType>R&amp;D &lt;Ops&gt;</ContractType><RelatedApprovalSheetNames>Q&amp;A</RelatedApprovalSheetNames>"));
+        }
+
+        [Fact]
         public void OrganisationsAreListedByNameAndAnUpdateKeepsTheirCreation()
         {
             string account = NewAccount();
