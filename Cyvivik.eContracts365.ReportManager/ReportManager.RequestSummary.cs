@@ -278,11 +278,12 @@ namespace Cyvivik.eContracts365.ReportManager
                 {
                     requests = GetRequestsByPermission(accountID, userID, requests);
                 }
-                // to check which user have the access of the request.
+                // to check which user have the access of the request, carrying the permission
+                // found for it.
                 request = request.Join(requests,
                     r => r.RowKey,
                     d => d.RowKey,
-                    (r, d) => r).ToList();
+                    (r, d) => { r["Permission"] = new EntityProperty(d.Permission); return r; }).ToList();
             }
             catch (Exception ex)
             {

@@ -254,6 +254,13 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void RequestSummaryCarriesTheUsersPermission()
+        {
+            tsh.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = "r1", Status = "New", AssignedTo = "Al", BusinessAreaPath = "Sales" }, false);
+            Assert.Equal("Manage", reports.GetRequestSummary(account, "", User("Al"), "", "").Single()["Permission"].StringValue);
+        }
+
+        [Fact]
         public void PipelineReportTakesThePendingActivityAndTheDuration()
         {
             DateTime start = DateTime.UtcNow.AddDays(-10);
