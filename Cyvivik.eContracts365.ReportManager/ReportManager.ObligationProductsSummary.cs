@@ -179,8 +179,9 @@ namespace Cyvivik.eContracts365.ReportManager
                                     {
 
                                         blnIsFinancial = true;
-                                        // Transaction types are collected here, and the flag also
-                                        // turns on the amount filter.
+                                        // Transaction types are collected here and applied to the
+                                        // catalog query below; the flag also turns on the amount
+                                        // filter.
                                         if (TransactionCondition == string.Empty) TransactionCondition = TableQuery.GenerateFilterCondition("ObligationTransactionType", QueryComparisons.Equal, filterValue);
                                         else TransactionCondition = TableQuery.CombineFilters(TransactionCondition, TableOperators.Or, TableQuery.GenerateFilterCondition("ObligationTransactionType", QueryComparisons.Equal, filterValue));
 
@@ -217,6 +218,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
 
                 if (!string.IsNullOrEmpty(PerformedByCond)) ObligationOwnerCond = TableQuery.CombineFilters(ObligationOwnerCond, TableOperators.And, PerformedByCond);
+                if (!string.IsNullOrEmpty(TransactionCondition)) FilterFinalCondition = TableQuery.CombineFilters(FilterFinalCondition, TableOperators.And, TransactionCondition);
 
                 // Always at least the partition-key condition, so the query is limited to this
                 // account.

@@ -168,6 +168,18 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ProductReportTakesTheTransactionType()
+        {
+            Contract("a", "Active");
+            foreach (var o in new[] { new[] { "c1", "Pay fee", "Payable" }, new[] { "c2", "Get fee", "Receivable" } })
+            {
+                tsh.InsertItem("Obligations", new ObligationsEntity { PartitionKey = account, RowKey = o[0], ContractID = "a", ObligationText = o[1] }, false);
+                tsh.InsertItem("ObligationCatalog", new ObligationCatalogEntity { PartitionKey = account, RowKey = o[0], ContractID = "a", ObligationText = o[1], ObligationAmount = 100, ObligationTransactionType = o[2] }, false);
+            }
+            Assert.Equal(new[] { "c2" }, reports.GetObligationProductsSummaryReportWithBusinessArea(account, "Sales", "TransactionType:Receivable").Select(c => c.RowKey));
+        }
+
+        [Fact]
         public void CounterpartyReportsTakeTheFilterGroups()
         {
             Action<string, string, string, string> counterparty = (key, name, type, status) =>
