@@ -369,7 +369,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                             // with no whitespace between elements and whose name is encoded
                             // exactly as HtmlEncode produces it. Otherwise the text is left
                             // unchanged, although result is still set.
-                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + fielddisplayname + "</FieldDisplayName><FieldType>" + fieldtype + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldType) + "</FieldType></Field>");
+                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fielddisplayname) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldtype) + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldType) + "</FieldType></Field>");
                             XMLcontent = HttpUtility.HtmlDecode(XMLcontent);
                             objGlobalField.ReportCounterPartyFields = XMLcontent;
                             result = true;
@@ -394,7 +394,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                         }
                         if (detail != null && detail.Count() > 0)
                         {
-                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + fielddisplayname + "</FieldDisplayName><FieldType>" + fieldtype + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldType) + "</FieldType></Field>");
+                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fielddisplayname) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldtype) + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(counterpartyFieldsEntity.FieldType) + "</FieldType></Field>");
                             XMLcontent = HttpUtility.HtmlDecode(XMLcontent);
                             objGlobalField.SearchCounterPartyFields = XMLcontent;
                             result = true;
@@ -451,7 +451,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                             // Replacing the entry with an empty string removes it from the list.
                             // The same exact-text matching rule applies as in
                             // UpdateCounterpartyField.
-                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + fielddisplayname + "</FieldDisplayName><FieldType>" + fieldtype + "</FieldType></Field>", "");
+                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fielddisplayname) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldtype) + "</FieldType></Field>", "");
                             XMLcontent = HttpUtility.HtmlDecode(XMLcontent);
                             objGlobalField.ReportCounterPartyFields = XMLcontent;
                             result = true;
@@ -475,7 +475,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                         }
                         if (detail != null && detail.Count() > 0)
                         {
-                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + fielddisplayname + "</FieldDisplayName><FieldType>" + fieldtype + "</FieldType></Field>", "");
+                            XMLcontent = XMLcontent.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fielddisplayname) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldtype) + "</FieldType></Field>", "");
                             XMLcontent = HttpUtility.HtmlDecode(XMLcontent);
                             objGlobalField.SearchCounterPartyFields = XMLcontent;
                             result = true;

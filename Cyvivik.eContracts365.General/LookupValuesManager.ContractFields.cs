@@ -197,9 +197,9 @@ namespace Cyvivik.eContracts365.General
                         existingFieldList = HttpUtility.HtmlEncode(existingFieldList);
                         existingFieldList = existingFieldList.Replace("&lt;", "<").Replace("&gt;", ">");
                         // Only the angle brackets are turned back after HtmlEncode, so ampersands
-                        // and quotes stay entity-escaped inside the parsed text; element values
-                        // read below therefore still carry their encoded form, which the
-                        // exact-string Replace further down relies on.
+                        // and quotes stay entity-escaped in the text; the parsed element values
+                        // read below come back decoded, so the exact-string Replace further down
+                        // encodes them again.
                         xmlExistingFields = XDocument.Parse(@existingFieldList);
 
                         IEnumerable<XElement> ContractFields = from x in xmlExistingFields.Descendants("Field")
@@ -220,7 +220,7 @@ namespace Cyvivik.eContracts365.General
                             // fixed child order with no whitespace; if the stored XML differs in
                             // order, spacing or extra children, Replace finds nothing and the
                             // setting stays unchanged even though bchanged is set.
-                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + fieldDisplayName + "</FieldDisplayName><FieldType>" + fieldType + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldType) + "</FieldType></Field>");
+                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldType) + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldType) + "</FieldType></Field>");
                             // The whole list is decoded once at the end, so values that were
                             // encoded on the way in and the replacement values encoded here both
                             // come back to plain text before saving.
@@ -263,7 +263,7 @@ namespace Cyvivik.eContracts365.General
                             // entries, so their match string must include Description,
                             // DefaultField and ChoiceValues in this order to line up with the
                             // stored element.
-                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + fieldDisplayName + "</FieldDisplayName><FieldType>" + fieldType + "</FieldType><Description>" + description + "</Description><DefaultField>" + defaultField + "</DefaultField><ChoiceValues>" + choiceValues + "</ChoiceValues></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldType) + "</FieldType><Description>" + HttpUtility.HtmlEncode(contractFieldsEntity.Description) + "</Description><DefaultField>" + HttpUtility.HtmlEncode(contractFieldsEntity.DefaultField) + "</DefaultField><ChoiceValues>" + HttpUtility.HtmlEncode(contractFieldsEntity.ChoiceValues) + "</ChoiceValues></Field>");
+                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldType) + "</FieldType><Description>" + HttpUtility.HtmlEncode(description) + "</Description><DefaultField>" + HttpUtility.HtmlEncode(defaultField) + "</DefaultField><ChoiceValues>" + HttpUtility.HtmlEncode(choiceValues) + "</ChoiceValues></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldType) + "</FieldType><Description>" + HttpUtility.HtmlEncode(contractFieldsEntity.Description) + "</Description><DefaultField>" + HttpUtility.HtmlEncode(contractFieldsEntity.DefaultField) + "</DefaultField><ChoiceValues>" + HttpUtility.HtmlEncode(contractFieldsEntity.ChoiceValues) + "</ChoiceValues></Field>");
                             existingFieldList = HttpUtility.HtmlDecode(existingFieldList);
                             globalConfig.SearchFields = existingFieldList;
                             bchanged = true;
@@ -295,7 +295,7 @@ namespace Cyvivik.eContracts365.General
 
                         if (ContractFields != null && ContractFields.Count() > 0)
                         {
-                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + fieldDisplayName + "</FieldDisplayName><FieldType>" + fieldType + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldType) + "</FieldType></Field>");
+                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractField.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldType) + "</FieldType></Field>", "<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldType) + "</FieldType></Field>");
                             existingFieldList = HttpUtility.HtmlDecode(existingFieldList);
                             globalConfig.WorkFlowContractFields = existingFieldList;
                             bchanged = true;
@@ -366,7 +366,7 @@ namespace Cyvivik.eContracts365.General
                             // Replacing with an empty string drops the whole Field element from
                             // the report list; the same exact-string rule as in the update
                             // applies.
-                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + fieldDisplayName + "</FieldDisplayName><FieldType>" + fieldType + "</FieldType></Field>", "");
+                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldType) + "</FieldType></Field>", "");
                             existingFieldList = HttpUtility.HtmlDecode(existingFieldList);
                             globalConfig.ReportContractFields = existingFieldList;
                             bchanged = true;
@@ -402,7 +402,7 @@ namespace Cyvivik.eContracts365.General
 
                         if (contractFields != null && contractFields.Count() > 0)
                         {
-                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + fieldDisplayName + "</FieldDisplayName><FieldType>" + fieldType + "</FieldType><Description>" + description + "</Description><DefaultField>" + defaultField + "</DefaultField><ChoiceValues>" + choiceValues + "</ChoiceValues></Field>", "");
+                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldType) + "</FieldType><Description>" + HttpUtility.HtmlEncode(description) + "</Description><DefaultField>" + HttpUtility.HtmlEncode(defaultField) + "</DefaultField><ChoiceValues>" + HttpUtility.HtmlEncode(choiceValues) + "</ChoiceValues></Field>", "");
                             existingFieldList = HttpUtility.HtmlDecode(existingFieldList);
                             globalConfig.SearchFields = existingFieldList;
                             bchanged = true;
@@ -433,7 +433,7 @@ namespace Cyvivik.eContracts365.General
 
                         if (contractFields != null && contractFields.Count() > 0)
                         {
-                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + fieldDisplayName + "</FieldDisplayName><FieldType>" + fieldType + "</FieldType></Field>", "");
+                            existingFieldList = existingFieldList.Replace("<Field><FieldName>" + HttpUtility.HtmlEncode(contractFieldsEntity.FieldName) + "</FieldName><FieldDisplayName>" + HttpUtility.HtmlEncode(fieldDisplayName) + "</FieldDisplayName><FieldType>" + HttpUtility.HtmlEncode(fieldType) + "</FieldType></Field>", "");
                             existingFieldList = HttpUtility.HtmlDecode(existingFieldList);
                             globalConfig.WorkFlowContractFields = existingFieldList;
                             bchanged = true;

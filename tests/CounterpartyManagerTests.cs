@@ -255,5 +255,16 @@ namespace Cyvivik.eContracts365.Tests
             var report = tsh.GetTableReference("UserSavedReports").Execute(Microsoft.WindowsAzure.Storage.Table.TableOperation.Retrieve<UserSavedReportsEntity>(account, "r")).Result as UserSavedReportsEntity;
             Assert.Equal("<Field><FieldName>City</FieldName></Field>", report.ReportDisplayColumns);
         }
+
+        [Fact]
+        public void AFieldWhoseDisplayNameHoldsAnAmpersandIsEditedInTheReportTemplate()
+        {
+            var f = new CounterpartyFieldsEntity { FieldName = "Terms", FieldDisplayName = "T&C", FieldType = "Text" };
+            cm.AddCounterpartyField(account, f);
+            tsh.InsertItem("GlobalFieldConfiguration", new GlobalFieldConfiguration { PartitionKey = account, RowKey = "g",
+                ReportCounterPartyFields = "<Fields><Field><FieldName>Terms</FieldName><FieldDisplayName>T&C</FieldDisplayName><FieldType>Text</FieldType></Field></Fields>" }, false);
+            cm.UpdateCounterpartyField(account, f.RowKey, new CounterpartyFieldsEntity { FieldDisplayName = "Terms", FieldType = "Text" });
+            Assert.Contains("<FieldDisplayName>Terms</FieldDisplayName>", cm.GetGlobalFields(account).ReportCounterPartyFields);
+        }
     }
 }

@@ -124,6 +124,18 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AFieldWhoseDisplayNameHoldsAnAmpersandIsEditedInTheFieldLists()
+        {
+            string account = NewAccount();
+            var tsh = new TableStorageHandler();
+            tsh.InsertItem("ContractFields", new ContractFieldsEntity { PartitionKey = account, RowKey = "f1", FieldName = "Cost", FieldDisplayName = "R&D Cost", FieldType = "Text" }, false);
+            tsh.InsertItem("GlobalFieldConfiguration", new GlobalFieldConfiguration { PartitionKey = account, RowKey = "g",
+                ReportContractFields = "<Fields><Field><FieldName>Cost</FieldName><FieldDisplayName>R&D Cost</FieldDisplayName><FieldType>Text</FieldType></Field></Fields>" }, false);
+            new LookupValuesManager().UpdateContractField(account, "f1", new ContractFieldsEntity { FieldDisplayName = "Research Cost", FieldType = "Text" });
+            Assert.Contains("<FieldDisplayName>Research Cost</FieldDisplayName>", new UtilityManager.UtilityManager().GetSingleEntityByAccountID<GlobalFieldConfiguration>(account, "GlobalFieldConfiguration").ReportContractFields);
+        }
+
+        [Fact]
         public void ADeletedContractTypeWithMarkupReachesTheRelationalQueueEscaped()
         {
             string account = NewAccount();
