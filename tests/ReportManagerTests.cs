@@ -168,6 +168,18 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ProductReportTakesTheTransactionType()
+        {
+            Contract("a", "Active");
+            foreach (var o in new[] { new[] { "c1", "Pay fee", "Payable" }, new[] { "c2", "Get fee", "Receivable" } })
+            {
+                tsh.InsertItem("Obligations", new ObligationsEntity { PartitionKey = account, RowKey = o[0], ContractID = "a", ObligationText = o[1] }, false);
+                tsh.InsertItem("ObligationCatalog", new ObligationCatalogEntity { PartitionKey = account, RowKey = o[0], ContractID = "a", ObligationText = o[1], ObligationAmount = 100, ObligationTransactionType = o[2] }, false);
+            }
+            Assert.Equal(new[] { "c2" }, reports.GetObligationProductsSummaryReportWithBusinessArea(account, "Sales", "TransactionType:Receivable").Select(c => c.RowKey));
+        }
+
+        [Fact]
         public void CounterpartyReportsTakeTheFilterGroups()
         {
             Action<string, string, string, string> counterparty = (key, name, type, status) =>
@@ -251,6 +263,13 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(new[] { "r2" }, reports.GetRequestSummary(account, "", al, "", "").Select(r => r.RowKey));
             request("r4", "New", "Alan", "No");
             Assert.Equal(new[] { "r2" }, reports.GetRequestSummary(account, "", al, "", "").Select(r => r.RowKey));
+        }
+
+        [Fact]
+        public void RequestSummaryCarriesTheUsersPermission()
+        {
+            tsh.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = "r1", Status = "New", AssignedTo = "Al", BusinessAreaPath = "Sales" }, false);
+            Assert.Equal("Manage", reports.GetRequestSummary(account, "", User("Al"), "", "").Single()["Permission"].StringValue);
         }
 
         [Fact]
