@@ -106,7 +106,7 @@ namespace Cyvivik.eContracts365.DocumentManager
 
                     DocumentCreationInfo documentCreationInfo = new DocumentCreationInfo(htSignees, htCC, subject, testMessage,
                                                                                         newFiles, securityOptions, SignatureType.ESIGN,
-                                                                                        SignatureFlow.SENDER_SIGNATURE_NOT_REQUIRED, expday);
+                                                                                        string.Equals(strSelfSign, "Yes", StringComparison.OrdinalIgnoreCase) ? SignatureFlow.SENDER_SIGNS_LAST : SignatureFlow.SENDER_SIGNATURE_NOT_REQUIRED, expday);
 
 
                     // set up callback to receive Document Signed by all events                

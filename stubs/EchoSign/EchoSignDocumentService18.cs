@@ -184,7 +184,7 @@ namespace Cyvivik.eContracts365.DocumentManager.com.echosign.secure
 
     public enum SignatureType { ESIGN }
 
-    public enum SignatureFlow { SENDER_SIGNATURE_NOT_REQUIRED }
+    public enum SignatureFlow { SENDER_SIGNATURE_NOT_REQUIRED, SENDER_SIGNS_LAST }
 
     public class DocumentCreationInfo
     {
