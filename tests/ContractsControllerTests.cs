@@ -130,6 +130,8 @@ namespace Cyvivik.eContracts365.Tests
                 storage.InsertItem("ContractCollaborationComment", new ContractCollaborationComment { PartitionKey = account, RowKey = "c" + minute, ContractCollaborationID = "collab", Comment = "at " + minute, PostDate = start.AddMinutes(minute) }, false);
             var comments = JsonConvert.DeserializeObject<ContractCollaborationComment[]>((string)Data(Mvc().GetContractCollaborationComment(account, "collab")));
             Assert.Equal(new[] { "at 0", "at 20", "at 10" }, comments.Select(c => c.Comment));
+            // A collaboration that nobody has commented on yet answers an empty list.
+            Assert.Equal("[]", Data(Mvc().GetContractCollaborationComment(account, "quiet")));
         }
 
         [Fact]

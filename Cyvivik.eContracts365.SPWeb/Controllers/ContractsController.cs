@@ -316,9 +316,9 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                 }
 
                 var ordered = contractCollaborationComment.ToList().OrderBy(x => x.PostDate).ToList();
-                var ordered1 = ordered.First();
+                var ordered1 = ordered.FirstOrDefault();
                 var ordered2 = ordered.Skip(1).ToList().OrderByDescending(x => x.PostDate).ToList();
-                ordered2.Insert(0, ordered1);
+                if (ordered1 != null) ordered2.Insert(0, ordered1);
                 contractCollaborationComment = ordered2.AsEnumerable();
             }
             catch (Exception ex)
