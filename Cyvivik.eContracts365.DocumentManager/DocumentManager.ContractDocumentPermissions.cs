@@ -133,8 +133,8 @@ namespace Cyvivik.eContracts365.DocumentManager
                         #endregion
 
                         #region Contribute Permission Documents List
-                        // The Contribute pass runs after Manage and is evaluated against all input
-                        // documents, not only those still unassigned.
+                        // The Contribute pass runs after Manage and skips documents already given
+                        // Manage, so they keep their higher level.
                         if (documents.Count() > 0)
                         {
                             // Being an approver, reviewer or shared-with user on the contract
@@ -144,8 +144,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // Custom Manage or View on the contract suppresses Contribute. As in
                             // the Manage pass, documents without a ContractID are not filtered.
                             documentManagePermission = documentManagePermission.Where(d => !String.IsNullOrEmpty(d.ContractID) ? !CusManagecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
-                            // These are the same objects that may already be in the result with
-                            // "Manage", so this assignment overwrites that level on them.
+                            documentManagePermission = documentManagePermission.Where(d => !documentsWithPermission.Any(e => e.RowKey == d.RowKey)).ToList();
                             documentManagePermission.ForEach(d => d.Permission = "Contribute");
                             if (documentManagePermission.Count > 0)
                             {

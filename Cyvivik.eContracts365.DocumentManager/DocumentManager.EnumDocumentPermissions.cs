@@ -141,10 +141,9 @@ namespace Cyvivik.eContracts365.DocumentManager
                         // administration and business area. Documents with an empty ContractID are
                         // always kept.
                         DocumentsByManage = DocumentsByManage.Where(d=> !string.IsNullOrEmpty(d.ContractID) ? !CusContributecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
-                        // Permission is written onto the same instances the caller passed in. A
-                        // document matched by more than one group ends up with the value written
-                        // last, in this order: Manage, then Contribute. View is written only on
-                        // documents not already in the result.
+                        // Permission is written onto the same instances the caller passed in.
+                        // Contribute and View are written only on documents not already in the
+                        // result, so a document matched by more than one group keeps the highest.
                         DocumentsByManage.ForEach(d => d.Permission = "Manage");
                         // Adding document group to the final list.
                         if (DocumentsByManage.Count > 0)
@@ -174,6 +173,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             // Manage or View permission. Documents with an empty ContractID are
                             // always kept.
                             DocumentsByContribute = DocumentsByContribute.Where(d => !string.IsNullOrEmpty(d.ContractID) ? !CusManagecontractIDs.Contains(d.ContractID) && !CusViewcontractIDs.Contains(d.ContractID) : true).ToList();
+                            DocumentsByContribute = DocumentsByContribute.Where(d => !lstResultingDocuments.Any(r => r.RowKey == d.RowKey)).ToList();
                             DocumentsByContribute.ForEach(d => d.Permission = "Contribute");
                             // Adding document group to the final list.
                             if (DocumentsByContribute.Count > 0)

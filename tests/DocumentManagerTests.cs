@@ -497,5 +497,16 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(new[] { "own:Manage" }, manager.EnumGetDocumentsByPermission(account, user.RowKey, docs()).Select(d => d.RowKey + ":" + d.Permission));
             Assert.Equal(new[] { "own:Manage" }, manager.EnumGetDocumentsByPermissionbyContract(account, user.RowKey, docs(), "").Select(d => d.RowKey + ":" + d.Permission));
         }
+
+        [Fact]
+        public void BeingItsReviewerDoesNotLowerAManagedDocument()
+        {
+            var user = new UsersEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), UserName = "Al", UserType = "Business User" };
+            new TableStorageHandler().InsertItem("Users", user, false);
+            Func<DocumentEntity[]> docs = () => new[] { new DocumentEntity { RowKey = "own", CreatedBy = "Al", Reviewers = "Al" }, new DocumentEntity { RowKey = "shared", CreatedBy = "Bea", Reviewers = "Al" } };
+
+            Assert.Equal(new[] { "own:Manage", "shared:Contribute" }, manager.EnumGetDocumentsByPermission(account, user.RowKey, docs()).Select(d => d.RowKey + ":" + d.Permission).OrderBy(p => p));
+            Assert.Equal(new[] { "own:Manage", "shared:Contribute" }, manager.EnumGetDocumentsByPermissionbyContract(account, user.RowKey, docs(), "").Select(d => d.RowKey + ":" + d.Permission).OrderBy(p => p));
+        }
     }
 }
