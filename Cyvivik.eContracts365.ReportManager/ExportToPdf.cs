@@ -82,13 +82,15 @@ namespace Cyvivik.eContracts365.ReportManager
             }
             catch (DocumentException dex)
             {
-                // Failures are logged as critical with the target file name and are not rethrown.
+                // Failures are logged as critical with the target file name and rethrown, so the caller
+                // does not hand out a missing or unfinished file.
                 if (objErrorLog == null)
                 {
                     objErrorLog = new eContracts365ErrorLog();
                 }
 
                 objErrorLog.LogError(dex, "ContractManager : ExportFileToPdf", "", LogPriority.Critical.ToString(), ModuleType.UTILITYMANAGER.ToString(), LogType.ERROR.ToString(), pdfFileName);
+                throw;
             }
             catch (IOException ioex)
             {
@@ -98,6 +100,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
 
                 objErrorLog.LogError(ioex, "ContractManager : ExportFileToPdf", "", LogPriority.Critical.ToString(), ModuleType.UTILITYMANAGER.ToString(), LogType.ERROR.ToString(), pdfFileName);
+                throw;
             }
             catch (Exception ex)
             {
@@ -107,6 +110,7 @@ namespace Cyvivik.eContracts365.ReportManager
                 }
 
                 objErrorLog.LogError(ex, "ContractManager : ExportFileToPdf", "", LogPriority.Critical.ToString(), ModuleType.UTILITYMANAGER.ToString(), LogType.ERROR.ToString(), pdfFileName);
+                throw;
             }
             finally
             {

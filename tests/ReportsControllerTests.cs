@@ -137,6 +137,13 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void PdfExportOfAReportWithoutATableIsAnsweredWithTheError()
+        {
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportedFiles"));
+            Assert.Equal("The document has no pages.", ((JsonResult)Mvc().ExportToPdf("<p>No contracts match</p>", "Empty " + account)).Data);
+        }
+
+        [Fact]
         public void ReportPagesExportFormPostsTheTableAsJsonWithTheTokenInTheHeader()
         {
             // As the export actions read it (AntiForgeryTokenAttribute's header); a plain form post of a table is refused by request validation.
