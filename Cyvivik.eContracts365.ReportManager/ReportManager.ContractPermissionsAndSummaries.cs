@@ -78,9 +78,6 @@ namespace Cyvivik.eContracts365.ReportManager
 
                         if (contracts.Count() > 0)
                         {
-                            // ContractAreaAdministrators passes the first filter but is not
-                            // checked in any tier, so a contract matched only through that list is
-                            // returned in no tier unless it is also public.
                             cl = contracts.Where(d => IsUserListed(d.ReadWritePermissions, userName)).ToList();
                             cl.ForEach(d => d.Permission = "Contribute");
 
@@ -94,8 +91,9 @@ namespace Cyvivik.eContracts365.ReportManager
                         if (contracts.Count() > 0)
                         {
                             // Public contracts the user has no explicit right to fall into View
-                            // here, after the higher tiers have taken theirs.
-                            cl = contracts.Where(d => IsUserListed(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
+                            // here, after the higher tiers have taken theirs, and so do those of
+                            // a contract area administrator, as on the contract itself.
+                            cl = contracts.Where(d => IsUserListed(d.ReadOnlyPermissions, userName) || IsUserListed(d.ContractAreaAdministrators, userName) || d.IsPublic == "Yes").ToList();
                             cl.ForEach(d => d.Permission = "View");
 
                             if (cl.Count > 0)

@@ -69,6 +69,14 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ContractAreaAdministratorSeesTheAreasContracts()
+        {
+            Contract("area", "Approved", c => c.ContractAreaAdministrators = "Bea");
+            Contract("other", "Approved");
+            Assert.Equal(new[] { "area" }, reports.GetContractSummary(account, "", User("Bea"), "", "Contracts").Select(c => c.RowKey));
+        }
+
+        [Fact]
         public void RenewalAndExpiryReportsTakeTheirDateBounds()
         {
             DateTime now = DateTime.UtcNow;
