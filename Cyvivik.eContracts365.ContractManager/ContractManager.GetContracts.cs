@@ -292,9 +292,9 @@ namespace Cyvivik.eContracts365.ContractManager
                         if (contracts.Count() > 0)
                         {
 
-                            // Public contracts fall to View only if no higher grant matched them
-                            // earlier.
-                            list = contracts.Where(d => IsInUserList(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes").ToList();
+                            // Public contracts, and those of a contract area administrator, fall to
+                            // View only if no higher grant matched them earlier.
+                            list = contracts.Where(d => IsInUserList(d.ReadOnlyPermissions, userName) || IsInUserList(d.ContractAreaAdministrators, userName) || d.IsPublic == "Yes").ToList();
                             list.ForEach(d => d.Permission = "View");
                             if (list.Count() > 0)
                             {

@@ -200,7 +200,7 @@ namespace Cyvivik.eContracts365.ContractManager
 
                         if (contracts.Count() > 0)
                         {
-                            filtered = contracts.Where(d => (IsInUserList(d.ReadOnlyPermissions, userName) || d.IsPublic == "Yes")).ToList();
+                            filtered = contracts.Where(d => (IsInUserList(d.ReadOnlyPermissions, userName) || IsInUserList(d.ContractAreaAdministrators, userName) || d.IsPublic == "Yes")).ToList();
                             filtered.ForEach(d => d.Permission = "View");
                             if (filtered.Count > 0)
                             {

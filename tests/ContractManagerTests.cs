@@ -327,6 +327,20 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ContractAreaAdministratorGetsViewAccessInTheListsToo()
+        {
+            var bea = new UsersEntity { PartitionKey = account, RowKey = storage.GenerateRowKey(), UserName = "Bea", UserType = "Business User" };
+            storage.InsertItem("Users", bea, false);
+            var record = Contract("Office lease");
+            record.Add("ContractAreaAdministrators", "Bea");
+            string id = Create(record);
+
+            Assert.Equal("View", manager.GetContractsByPermission(account, bea.RowKey, Read(id)).Permission);
+            Assert.Equal("View", manager.GetContractsByPermission(account, bea.RowKey, new[] { Read(id) }).Select(c => c.Permission).SingleOrDefault());
+            Assert.Equal("View", manager.GetMyContracts(account, "", bea.RowKey, "Bea", 0).Select(c => c.Permission).SingleOrDefault());
+        }
+
+        [Fact]
         public void ReadWriteUsersAndTheProjectManagerGetContributeAccess()
         {
             foreach (string name in new[] { "Alan", "Pam" })
