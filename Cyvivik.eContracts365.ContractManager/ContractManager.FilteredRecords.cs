@@ -288,19 +288,20 @@ namespace Cyvivik.eContracts365.ContractManager
 
                     //Apply Contract Tasks view filter
                     IEnumerable<WorkflowTaskEntity> workflowTasks = null;
-                    // Only workflow tasks whose status is "In Progress" are loaded, and their
-                    // WorkflowID values are kept.
+                    // Only workflow tasks whose status is "In Progress" are loaded, and the
+                    // WorkflowID values of those assigned to the user are kept.
                     workflowTasks = objUtilityManager.GetEntities<WorkflowTaskEntity>(accountID, "WorkflowTasks", "Status", "In Progress");
 
                     string[] arrWorkflowTasksInProgress = null;
                     if (workflowTasks != null)
                     {
-                        arrWorkflowTasksInProgress = workflowTasks.Select(b => (b.WorkflowID)).ToArray();
+                        arrWorkflowTasksInProgress = workflowTasks.Where(a => a.AssignTo.ToLower().Trim().Replace("; ",";").Split(';').Select(x => x.Trim()).Contains(userName.ToLower()))
+                                                        .Select(b => (b.WorkflowID)).ToArray();
                     }
 
                     IEnumerable<WorkflowEntity> workflows = null;
                     // A contract is kept only if it is the ObjectID of an in-progress workflow on
-                    // "Contracts" that has at least one in-progress task.
+                    // "Contracts" that has at least one in-progress task assigned to the user.
                     workflows = objUtilityManager.GetEntities<WorkflowEntity>(accountID, "Workflows", "Status", "In Progress"); //filter by Status eq 'In Progress'
                     workflows = workflows.Where(w => w.Object == "Contracts");
                     workflows = workflows.Where(i => arrWorkflowTasksInProgress.Contains(i.RowKey));

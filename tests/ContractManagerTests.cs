@@ -224,6 +224,19 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void WaitingOnMeShowsOnlyContractsWithTheUsersOpenTasks()
+        {
+            foreach (string title in new[] { "Office lease", "Supply deal" })
+            {
+                string id = Create(Contract(title));
+                string workflow = storage.GenerateRowKey();
+                storage.InsertItem("Workflows", new WorkflowEntity { PartitionKey = account, RowKey = workflow, Object = "Contracts", ObjectID = id, Status = "In Progress" }, false);
+                storage.InsertItem("WorkflowTasks", new WorkflowTaskEntity { PartitionKey = account, RowKey = storage.GenerateRowKey(), WorkflowID = workflow, Status = "In Progress", AssignTo = title == "Office lease" ? "Bea" : "Ann" }, false);
+            }
+            Assert.Equal(new[] { "Office lease" }, manager.GetFilteredRecords(account, "", "", "", "Bea", "", "", "", "", "WaitingOnMe").Select(c => c.ContractTitle));
+        }
+
+        [Fact]
         public void RenewalSettingsAndHistoryAreSavedUpdatedAndDeleted()
         {
             string id = Create(Contract("Office lease"));
