@@ -478,13 +478,11 @@ namespace Cyvivik.eContracts365.ContractManager
                     if (!String.IsNullOrEmpty(contractRecord["ContractNumber"].StringValue))
                     {
                         // Looks up an existing row in the same partition whose AutoIncrmentNumber
-                        // matches the incoming one; First throws when there is no match, so a
-                        // ContractNumber with no matching row goes to the catch block and is never
-                        // inserted.
+                        // matches the incoming one; with no match the supplied number is kept.
                         string combinedFilter = TableQuery.CombineFilters(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, ((TableEntity)contractRecord).PartitionKey), "and",
                         TableQuery.GenerateFilterCondition("AutoIncrmentNumber", QueryComparisons.Equal, contractRecord["AutoIncrmentNumber"].StringValue));//here auto incr# should be checked instead of contractnumber
                         TableQuery<ContractsEntity> query = new TableQuery<ContractsEntity>().Where(combinedFilter);
-                        lastContractRow = table.ExecuteQuery(query).First();
+                        lastContractRow = table.ExecuteQuery(query).FirstOrDefault();
                     }
                 }
                 if (lastContractRow != null)

@@ -224,6 +224,19 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void InsertStoresANumberedContractWhoseNumberIsNotTaken()
+        {
+            var record = Contract("Office lease");
+            record.Remove("Created");
+            record.Add("ContractNumber", "NDA-0041");
+            record.Add("AutoIncrmentNumber", "41");
+            record.PartitionKey = account;
+            record.RowKey = storage.GenerateRowKey();
+            manager.InsertContract(record, null);
+            Assert.Equal("NDA-0041", Read(record.RowKey).ContractNumber);
+        }
+
+        [Fact]
         public void WaitingOnMeShowsOnlyContractsWithTheUsersOpenTasks()
         {
             foreach (string title in new[] { "Office lease", "Supply deal" })
