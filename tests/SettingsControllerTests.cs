@@ -124,6 +124,13 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void TheFirstDateFormatSavedIsKept()
+        {
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).DateFormatSettings(Form("DateFormat", "dd/MM/yyyy"))).Data);
+            Assert.Equal("dd/MM/yyyy", new General.LookupValuesManager().GetDocumentSettings(account).DateFormat);
+        }
+
+        [Fact]
         public void NumberingAndAlertSenderAreKeptInTheAccountSettingsAndDocumentTypesInTheirList()
         {
             Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveContractNumber(Form("NumberAssignment", "Automatic", "NumberFormat", "CT-{0000}"))).Data);

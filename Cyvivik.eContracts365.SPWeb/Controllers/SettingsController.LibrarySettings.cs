@@ -443,7 +443,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         newDocumentLibraryEntity.SaveDraftInCloud = "off";
                         newDocumentLibraryEntity.AllowSaveDraftInCloud = "off";
                         newDocumentLibraryEntity.SaveFinalInCloud = "off";
-                        newDocumentLibraryEntity.DateFormat = "MMMM dd, yyyy";
+                        newDocumentLibraryEntity.DateFormat = dateFormat;
                         lookupValuesManager.AddDocumentSetting(Convert.ToString(Session["AccountID"]), newDocumentLibraryEntity);
 
                         #region User Activity For Create
