@@ -466,6 +466,20 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AReplacedAreaAdministratorAndOwnerIsReplacedOnTheAreasContracts()
+        {
+            var table = new TableStorageHandler();
+            var users = new AccountManager.AccountManager();
+            users.AddUser(account, new UsersEntity { UserName = "Bob", O365EmailID = "Bob@" + account + ".test", UserType = "Business User; Contract Area Administrator; Business Area Owner", OwnerOfBusinessAreas = "Legal", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            users.AddUser(account, new UsersEntity { UserName = "Cy", O365EmailID = "Cy@" + account + ".test", UserType = "Business User", IsEnabled = "Yes", Created = DateTime.UtcNow, Modified = DateTime.UtcNow });
+            string bob = users.GetUserDetails(account, "", "Bob@" + account + ".test", "").RowKey, cy = users.GetUserDetails(account, "", "Cy@" + account + ".test", "").RowKey;
+            table.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = "c1", ContractTitle = "Lease", BusinessArea = "Legal", ContractAreaAdministrators = "Ann; Bob", BusinessAreaOwners = "Bob" }, false);
+            Assert.Equal("Saved", Data(Settings().ReplaceUser(Form("UserID", bob, "UserName", "Bob", "NewUserID", cy, "NewUserName", "Cy", "ReplaceBy", "Ann", "ContractAreaAdmin", "Yes", "BusinessAreaOwner", "Yes"))));
+            var contract = new ContractManager.ContractManager().GetContracts(account).Single();
+            Assert.Equal(new[] { "Ann; Cy", "Cy" }, new[] { contract.ContractAreaAdministrators, contract.BusinessAreaOwners });
+        }
+
+        [Fact]
         public void ANewFieldKeepsItsGroupInTheTypeItIsMadeForWhenOtherTypesTakeItToo()
         {
             Settings().SaveRequestField(Form("RowKey", "", "FieldDisplayName", "Budget", "FieldType", "Number", "FieldGroup", "Primary Fields", "Order", "1", "RequestTypes", ""));

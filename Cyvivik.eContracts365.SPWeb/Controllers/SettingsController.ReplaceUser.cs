@@ -105,7 +105,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             }
                             IEnumerable<ContractsEntity> tempList = cmDetails.Where(p => p.ContractAreaAdministrators.ToLower().Split(';').Select(s => s.Trim()).Contains(userName.ToLower()));
                             contractAreaAdmin = true;
-                            contractAreaAdminEntities = tempList.ToList();
+                            contractAreaAdminEntities = tempList.Select(p => { p.ContractAreaAdministrators = p.ContractAreaAdministrators.Replace(userName, newUserName); return p; }).ToList();
                         }
 
                         activityDescription = activityDescription + "ContractArea Admin replaced from " + userName + " to " + newUserName + ";";
@@ -145,7 +145,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             {
                                 cmDetails = cMngr.GetContracts(tenantID);
                             }
-                            businessAreaOwnerEntities = cmDetails.Where(p => baArrNew.Contains(p.BusinessArea)).ToList();
+                            businessAreaOwnerEntities = cmDetails.Where(p => baArrNew.Contains(p.BusinessArea)).Select(p => { p.BusinessAreaOwners = p.BusinessAreaOwners.Replace(userName, newUserName); return p; }).ToList();
                             businessAreaOwnerFlag = true;
                         }
                         activityDescription = activityDescription + "BusinessArea Owner replaced from " + userName + " to " + newUserName + ";";
