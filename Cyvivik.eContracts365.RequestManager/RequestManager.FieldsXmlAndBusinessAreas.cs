@@ -168,15 +168,15 @@ namespace Cyvivik.eContracts365.RequestManager
                 businessArea.DocumentTypes = "";
                 businessArea.DocumentTemplates = "";
                 // A name with no semicolon gives one iteration. A trailing semicolon gives an
-                // empty name, which matches no area and so leads to the null dereference described
-                // below.
+                // empty name, which matches no area and so is skipped like any unknown name below.
                 foreach (var businessAreaName in orgName.Split(';'))
                 {
                     businessArea.BusinessAreaName = businessAreaName;
                     BusinessAreasEntity storedArea = GetBusinessAreaByName(accountID, businessArea).FirstOrDefault();
-                    // GetBusinessAreaByName returns null when its query throws, and FirstOrDefault
-                    // yields null when no area has this name. Either way the dereference here
-                    // throws, the catch below logs it, and areas earlier in the list stay updated.
+                    // FirstOrDefault yields null when no area has this name; that name is skipped
+                    // and the other areas of the list are still updated.
+                    if (storedArea == null)
+                        continue;
                     if (string.IsNullOrEmpty(storedArea.RequestType))
                     {
                         storedArea.RequestType = businessArea.RequestType;

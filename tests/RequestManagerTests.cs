@@ -163,6 +163,16 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ARequestTypeSavedForAreasGoesPastANameThatIsNotStored()
+        {
+            foreach (string name in new[] { "Legal", "HR" })
+                storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = name, ParentBusinessAreaID = "0", BusinessAreaName = name, RequestType = name == "HR" ? "NDA" : "" }, false);
+            manager.UpdateBusinessArea(account, new BusinessAreasEntity { BusinessAreaName = "Gone;Legal;", RequestType = "NDA" });
+            Assert.Equal("NDA", manager.GetBusinessAreaByName(account, new BusinessAreasEntity { BusinessAreaName = "Legal" }).Single().RequestType);
+            Assert.Equal("", manager.GetBusinessAreaByName(account, new BusinessAreasEntity { BusinessAreaName = "HR" }).Single().RequestType);
+        }
+
+        [Fact]
         public void ApprovalActivitiesAndPendingActionsOfARequest()
         {
             manager.AddRequestType(account, new RequestTypesEntity { RequestType = "NDA", DocumentTemplate = "Lease form", Metadata = "<Metadata><Metadata><FieldName>Counterparty</FieldName><FieldDisplayName>Counterparty</FieldDisplayName><Required>true</Required><ShowInEditForm>true</ShowInEditForm></Metadata></Metadata>" });
