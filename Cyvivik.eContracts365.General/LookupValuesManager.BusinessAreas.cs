@@ -116,12 +116,14 @@ namespace Cyvivik.eContracts365.General
                         if (finalbusinessArea == null)
                             continue;
 
-                        // An area with no ContractType yet only gets empty columns filled. An area
-                        // that already has one goes to the replace-old-with-new branch below.
-                        if (string.IsNullOrEmpty(finalbusinessArea.ContractType))
+                        // An area whose column for this change is still empty only gets it filled.
+                        // An area that already holds values in it goes to the replace-old-with-new
+                        // branch below.
+                        if (string.IsNullOrEmpty(columnName == "DocumentTemplate" ? finalbusinessArea.DocumentTemplates : columnName == "RequestTypes" ? finalbusinessArea.RequestType
+                            : columnName == "DocumentType" ? finalbusinessArea.DocumentTypes : finalbusinessArea.ContractType))
                         {
                             if (string.IsNullOrEmpty(finalbusinessArea.DocumentTemplates) && columnName == "DocumentTemplate")
-                                finalbusinessArea.DocumentTemplates = businessArea.DocumentTemplates;
+                                finalbusinessArea.DocumentTemplates = newValue;
                             else if (string.IsNullOrEmpty(finalbusinessArea.RequestType) && columnName == "RequestTypes")
                             {
                                 finalbusinessArea.RequestType = businessArea.RequestType;
@@ -176,7 +178,7 @@ namespace Cyvivik.eContracts365.General
                                 }
                             }
                             else if (string.IsNullOrEmpty(finalbusinessArea.DocumentTypes) && columnName == "DocumentType")
-                                finalbusinessArea.DocumentTypes = businessArea.DocumentTypes;
+                                finalbusinessArea.DocumentTypes = newValue;
 
                             // The area is written back even when no branch changed it.
                             objTableStorage.Merge("BusinessAreas", finalbusinessArea, true);

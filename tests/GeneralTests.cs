@@ -306,6 +306,16 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ATemplateIsRenamedInABusinessAreaWithoutAContractType()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "s", ParentBusinessAreaID = "0", BusinessAreaName = "Sales", DocumentTemplates = "Lease;NDA" }, false);
+            var lookups = new LookupValuesManager();
+            lookups.UpdateBusinessArea(account, new BusinessAreasEntity { BusinessAreaName = "Sales", DocumentTemplates = "Loan" }, "DocumentTemplate", "Lease", "Loan");
+            Assert.Equal("NDA;Loan", lookups.GetBusinessAreaByName(account, new BusinessAreasEntity { BusinessAreaName = "Sales" }).Single().DocumentTemplates);
+        }
+
+        [Fact]
         public void AnApprovalSheetFieldKeepsAnAngleBracketWhenAnotherFieldIsRemoved()
         {
             string account = NewAccount();
