@@ -188,11 +188,11 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                         {
                                             if (arrMultiSelectFields.Contains(FieldType))
                                             {
-                                                // For multi-select field types, "Equal To" is a
-                                                // lowercase substring test on the whole stored
-                                                // value. A value of "ann" therefore also matches
-                                                // "joanna;bob".
-                                                if (strValue.Contains(value))
+                                                // For multi-select field types, "Equal To" holds
+                                                // when one trimmed entry of the ";"-separated
+                                                // stored value equals the value, so "ann" matches
+                                                // "bob; ann" but not "joanna;bob".
+                                                if (strValue.Split(';').Select(x => x.Trim()).Contains(value))
                                                 {
                                                     IsConditionTrue = true;
                                                     if (isAND)
@@ -205,8 +205,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                             {
                                                 // Counterparty, RelatedContract and CounterpartyType
                                                 // use an exact match against one trimmed, lowercased
-                                                // element, unlike the substring test used for
-                                                // multi-select field types.
+                                                // element, as multi-select field types do.
                                                 if (arrCounterpaerty.Contains(value))
                                                 {
                                                     IsConditionTrue = true;

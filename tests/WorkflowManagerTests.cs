@@ -138,6 +138,21 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AnEqualToRuleOnAUserFieldMatchesWholeNamesOnly()
+        {
+            var condition = new WorkflowCondition { FieldName = "Contract Owner(s)", FieldInternalName = "ContractManagers", FieldType = "String", Operator = "Equal To", FieldValue = "Ann", MapFieldType = "User", FieldBelongsTo = "Contract" };
+            manager.SaveWorkflowConfiguration(account, new WorkflowConfiguration { WorkflowTitle = "Owner check", WorkflowType = "Contract Approval", ContractArea = "Sales", BusinessArea = "Europe", IsDefault = "No",
+                WorkflowRule = new[] { new WorkflowRule { IsDefault = "Yes", WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Owner", Participants = "Cat", Order = "Serial" } } },
+                                       new WorkflowRule { RuleName = "Ann's", Operator = "Only when all conditions are met", WorkflowCondition = new[] { condition }, WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Ann", Participants = "Ann", Order = "Serial" } } } } });
+            string joanne = Guid.NewGuid().ToString("N"), ann = Guid.NewGuid().ToString("N");
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = joanne, ContractTitle = "Joanne's", ContractManagers = "Joanne; Bob" }, false);
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = ann, ContractTitle = "Ann's", ContractManagers = "Bob; Ann" }, false);
+
+            Assert.Equal("Default", manager.GetEvaluatedRules(account, "Contract Approval", "Sales", "Europe", joanne).Single().RuleName);
+            Assert.Equal("Ann's", manager.GetEvaluatedRules(account, "Contract Approval", "Sales", "Europe", ann).Single().RuleName);
+        }
+
+        [Fact]
         public void ContractApprovalStartsWithTheFirstSerialParticipantAndTellsThem()
         {
             string contract = Contract("Lease " + tag);
