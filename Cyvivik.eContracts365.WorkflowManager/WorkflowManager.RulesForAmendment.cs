@@ -33,7 +33,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
              try
              {
                  // Lookup kinds whose stored values may hold several entries. Matching for these
-                 // uses Contains rather than equality.
+                 // needs one whole entry to be equal.
                  string[] otherLookup = { "User", "Lookup (Multi Select)", "Multi- Choice (Dropdown)", "Multi- Choice (Browse)" };
                  if (objTableStorage == null)
                  {
@@ -192,12 +192,12 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                                  if (!breakOut) breakin = false;
                                                  // For user, multi-select lookup and multi-choice
                                                  // fields, the stored value can hold several entries.
-                                                 // "Equal To" is therefore a substring test. For
-                                                 // example, "anna;ben" matches an expected value of
-                                                 // "ben".
+                                                 // "Equal To" therefore needs one trimmed entry of the
+                                                 // ";"-separated value to equal it. For example,
+                                                 // "anna; ben" matches "ben" but not "ann".
                                                  if (otherLookup.Contains(valueForOtherLookup))
                                                  {
-                                                     if (contractValue.Contains(expectedValue))
+                                                     if (contractValue.Split(';').Select(x => x.Trim()).Contains(expectedValue))
                                                      {
                                                          breakin = true;
                                                          if (breakOut) break;

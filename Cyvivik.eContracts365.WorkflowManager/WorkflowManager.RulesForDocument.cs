@@ -200,13 +200,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
 
                                                 if (rule == "Equal To")
                                                 {
-                                                    // For user and multi-value fields this is a
-                                                    // substring match on the stored text. For example,
-                                                    // the rule value "ann" matches a stored
-                                                    // "joanne;mark".
+                                                    // For user and multi-value fields one trimmed
+                                                    // entry of the ";"-separated stored text must
+                                                    // equal the rule value. For example, "ann"
+                                                    // matches "mark; ann" but not "joanne;mark".
                                                     if (UsersFieldTypes.Contains(FieldDataType))
                                                     {
-                                                        if (strRuleValue.Contains(valueOfRule))
+                                                        if (strRuleValue.Split(';').Select(x => x.Trim()).Contains(valueOfRule))
                                                         { booConditionPassed = true; if (booAndOperator) break; }
                                                         else if (!booAndOperator)
                                                         { booConditionPassed = false; break; }

@@ -25,7 +25,7 @@ namespace Cyvivik.eContracts365.WorkflowManager
             List<WorkflowRulesEntity> lstWorkflowRules = new List<WorkflowRulesEntity>();
             RequestManager.RequestManager objRequestManager = new RequestManager.RequestManager();
             // Comparison field types whose stored value can hold several entries. Equal To matches
-            // these by containment.
+            // these by one whole entry.
             string[] containsTypeArray = new string[] { "User", "Lookup (Multi Select)", "Multi- Choice (Dropdown)", "Multi- Choice (Browse)" };
             try
             {
@@ -137,12 +137,12 @@ namespace Cyvivik.eContracts365.WorkflowManager
                                         totalRequestValue = totalRequestValue.ToLower();
                                         if (ComparisonOperator == "Equal To") //for equal to
                                         {
-                                            // For multi-value field types the match is a substring
-                                            // test on the joined value. For example, "ann" matches
-                                            // a stored value of "joanne;bob".
+                                            // For multi-value field types one trimmed entry of the
+                                            // ";"-separated value must equal the compare value. For
+                                            // example, "ann" matches "bob; ann" but not "joanne;bob".
                                             if (containsTypeArray.Contains(ComparisonFieldType))
                                             {
-                                                if (totalRequestValue.Contains(CompareValue))
+                                                if (totalRequestValue.Split(';').Select(x => x.Trim()).Contains(CompareValue))
                                                 {
                                                     isRuleok = true;
                                                     if (isAnd) { break; };

@@ -152,6 +152,55 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("Ann's", manager.GetEvaluatedRules(account, "Contract Approval", "Sales", "Europe", ann).Single().RuleName);
         }
 
+        /// <summary>A workflow of this type whose rule "Ann's" asks that the user field name Ann; its default rule names Cat.</summary>
+        void AnnsRule(string type, string field, string belongsTo)
+        {
+            var condition = new WorkflowCondition { FieldName = field, FieldInternalName = field, FieldType = "String", Operator = "Equal To", FieldValue = "Ann", MapFieldType = "User", FieldBelongsTo = belongsTo };
+            manager.SaveWorkflowConfiguration(account, new WorkflowConfiguration { WorkflowTitle = type + " check", WorkflowType = type, ContractArea = "Sales", BusinessArea = "Europe", IsDefault = "No",
+                WorkflowRule = new[] { new WorkflowRule { IsDefault = "Yes", WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Owner", Participants = "Cat", Order = "Serial" } } },
+                                       new WorkflowRule { RuleName = "Ann's", Operator = "Only when all conditions are met", WorkflowCondition = new[] { condition }, WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Ann", Participants = "Ann", Order = "Serial" } } } } });
+        }
+
+        [Fact]
+        public void AnEqualToRuleOnARequestUserFieldMatchesWholeNamesOnly()
+        {
+            AnnsRule("Request Approval", "Approvers", "Request");
+            string joanne = Guid.NewGuid().ToString("N"), ann = Guid.NewGuid().ToString("N");
+            tables.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = joanne, RequestTitle = "Joanne's", Approvers = "Joanne; Bob" }, false);
+            tables.InsertItem("Requests", new RequestEntity { PartitionKey = account, RowKey = ann, RequestTitle = "Ann's", Approvers = "Bob; Ann" }, false);
+
+            Assert.Equal("Default", manager.GetEvaluatedRules(account, "Request Approval", "Sales", "Europe", joanne).Single().RuleName);
+            Assert.Equal("Ann's", manager.GetEvaluatedRules(account, "Request Approval", "Sales", "Europe", ann).Single().RuleName);
+        }
+
+        [Fact]
+        public void AnEqualToRuleOnTheUserFieldOfADocumentsContractMatchesWholeNamesOnly()
+        {
+            AnnsRule("Document Review", "ContractManagers", "Contract");
+            string joanne = Guid.NewGuid().ToString("N"), ann = Guid.NewGuid().ToString("N");
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = joanne, ContractTitle = "Joanne's", ContractManagers = "Joanne; Bob" }, false);
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = ann, ContractTitle = "Ann's", ContractManagers = "Bob; Ann" }, false);
+            tables.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = "d" + joanne, ContractID = joanne }, false);
+            tables.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = "d" + ann, ContractID = ann }, false);
+
+            Assert.Equal("Default", manager.GetEvaluatedRules(account, "Document Review", "Sales", "Europe", "d" + joanne).Single().RuleName);
+            Assert.Equal("Ann's", manager.GetEvaluatedRules(account, "Document Review", "Sales", "Europe", "d" + ann).Single().RuleName);
+        }
+
+        [Fact]
+        public void AnEqualToRuleOnTheUserFieldOfAnAmendmentsContractMatchesWholeNamesOnly()
+        {
+            AnnsRule("Amendment Approval", "ContractManagers", "Contract");
+            string joanne = Guid.NewGuid().ToString("N"), ann = Guid.NewGuid().ToString("N");
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = joanne, ContractTitle = "Joanne's", ContractManagers = "Joanne; Bob" }, false);
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = ann, ContractTitle = "Ann's", ContractManagers = "Bob; Ann" }, false);
+            tables.InsertItem("Amendments", new AmendmentsEntity { PartitionKey = account, RowKey = "a" + joanne, ContractID = joanne }, false);
+            tables.InsertItem("Amendments", new AmendmentsEntity { PartitionKey = account, RowKey = "a" + ann, ContractID = ann }, false);
+
+            Assert.Equal("Default", manager.GetEvaluatedRules(account, "Amendment Approval", "Sales", "Europe", "a" + joanne).Single().RuleName);
+            Assert.Equal("Ann's", manager.GetEvaluatedRules(account, "Amendment Approval", "Sales", "Europe", "a" + ann).Single().RuleName);
+        }
+
         [Fact]
         public void ContractApprovalStartsWithTheFirstSerialParticipantAndTellsThem()
         {
