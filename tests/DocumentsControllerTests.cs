@@ -198,6 +198,7 @@ namespace Cyvivik.eContracts365.Tests
             ActionResult done = chunk(2, "world");
             Assert.Equal(true, Field(done, "chunkUploadCompleted"));
             Assert.StartsWith("File uploaded successfully.", (string)Field(done, "statusMessage"));
+            Assert.Equal(true, Field(done, "uploaded"));
 
             DocumentEntity stored = manager.GetDocumentDetails(account, ((DocumentEntity)Field(done, "document")).RowKey);
             Assert.Equal(new[] { "lease.docx", "c1", "f1", "Draft", "No" }, new[] { stored.DocumentName, stored.ContractID, stored.ParentFolderID, stored.DocumentStatus, stored.IsActive });

@@ -403,11 +403,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                 }
                 qHandler.InsertMessage(queueText);
+                result = true;
             }
             catch (StorageException ex)
             {
                 model.UploadStatusMessage = "Failed to Upload file. Exception - " + ex.Message;
-                result = true;
+                result = false;
             }
             finally
             {
