@@ -140,13 +140,9 @@ namespace Cyvivik.eContracts365.Tests
         [Fact]
         public void AnEqualToRuleOnAUserFieldMatchesWholeNamesOnly()
         {
-            var condition = new WorkflowCondition { FieldName = "Contract Owner(s)", FieldInternalName = "ContractManagers", FieldType = "String", Operator = "Equal To", FieldValue = "Ann", MapFieldType = "User", FieldBelongsTo = "Contract" };
-            manager.SaveWorkflowConfiguration(account, new WorkflowConfiguration { WorkflowTitle = "Owner check", WorkflowType = "Contract Approval", ContractArea = "Sales", BusinessArea = "Europe", IsDefault = "No",
-                WorkflowRule = new[] { new WorkflowRule { IsDefault = "Yes", WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Owner", Participants = "Cat", Order = "Serial" } } },
-                                       new WorkflowRule { RuleName = "Ann's", Operator = "Only when all conditions are met", WorkflowCondition = new[] { condition }, WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Ann", Participants = "Ann", Order = "Serial" } } } } });
+            AnnsRule("Contract Approval", "ContractManagers", "Contract");
             string joanne = Guid.NewGuid().ToString("N"), ann = Guid.NewGuid().ToString("N");
-            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = joanne, ContractTitle = "Joanne's", ContractManagers = "Joanne; Bob" }, false);
-            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = ann, ContractTitle = "Ann's", ContractManagers = "Bob; Ann" }, false);
+            OwnedByJoanneAndAnn(joanne, ann);
 
             Assert.Equal("Default", manager.GetEvaluatedRules(account, "Contract Approval", "Sales", "Europe", joanne).Single().RuleName);
             Assert.Equal("Ann's", manager.GetEvaluatedRules(account, "Contract Approval", "Sales", "Europe", ann).Single().RuleName);
@@ -159,6 +155,13 @@ namespace Cyvivik.eContracts365.Tests
             manager.SaveWorkflowConfiguration(account, new WorkflowConfiguration { WorkflowTitle = type + " check", WorkflowType = type, ContractArea = "Sales", BusinessArea = "Europe", IsDefault = "No",
                 WorkflowRule = new[] { new WorkflowRule { IsDefault = "Yes", WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Owner", Participants = "Cat", Order = "Serial" } } },
                                        new WorkflowRule { RuleName = "Ann's", Operator = "Only when all conditions are met", WorkflowCondition = new[] { condition }, WorkflowPaticipant = new[] { new WorkflowPaticipant { StageTitle = "Ann", Participants = "Ann", Order = "Serial" } } } } });
+        }
+
+        /// <summary>Two contracts: the first owned by Joanne and Bob, the second by Bob and Ann.</summary>
+        void OwnedByJoanneAndAnn(string joanne, string ann)
+        {
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = joanne, ContractTitle = "Joanne's", ContractManagers = "Joanne; Bob" }, false);
+            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = ann, ContractTitle = "Ann's", ContractManagers = "Bob; Ann" }, false);
         }
 
         [Fact]
@@ -178,8 +181,7 @@ namespace Cyvivik.eContracts365.Tests
         {
             AnnsRule("Document Review", "ContractManagers", "Contract");
             string joanne = Guid.NewGuid().ToString("N"), ann = Guid.NewGuid().ToString("N");
-            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = joanne, ContractTitle = "Joanne's", ContractManagers = "Joanne; Bob" }, false);
-            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = ann, ContractTitle = "Ann's", ContractManagers = "Bob; Ann" }, false);
+            OwnedByJoanneAndAnn(joanne, ann);
             tables.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = "d" + joanne, ContractID = joanne }, false);
             tables.InsertItem("ContractDocuments", new DocumentEntity { PartitionKey = account, RowKey = "d" + ann, ContractID = ann }, false);
 
@@ -192,8 +194,7 @@ namespace Cyvivik.eContracts365.Tests
         {
             AnnsRule("Amendment Approval", "ContractManagers", "Contract");
             string joanne = Guid.NewGuid().ToString("N"), ann = Guid.NewGuid().ToString("N");
-            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = joanne, ContractTitle = "Joanne's", ContractManagers = "Joanne; Bob" }, false);
-            tables.InsertItem("Contracts", new ContractsEntity { PartitionKey = account, RowKey = ann, ContractTitle = "Ann's", ContractManagers = "Bob; Ann" }, false);
+            OwnedByJoanneAndAnn(joanne, ann);
             tables.InsertItem("Amendments", new AmendmentsEntity { PartitionKey = account, RowKey = "a" + joanne, ContractID = joanne }, false);
             tables.InsertItem("Amendments", new AmendmentsEntity { PartitionKey = account, RowKey = "a" + ann, ContractID = ann }, false);
 
