@@ -534,12 +534,22 @@ namespace Cyvivik.eContracts365.oAuthManager
                                 {
                                     if (folder == folders[1])
                                     {
-                                        // Here the second level is loaded without any fallback. If
-                                        // it is missing, the call throws and the method returns
-                                        // false.
-                                        newFolder = ctx.Web.GetFolderByServerRelativeUrl(folders.First() + "/" + folder);
-                                        ctx.Load(newFolder);
-                                        ctx.ExecuteQuery();
+                                        // The second level is loaded; if it is missing, the load
+                                        // throws and the catch creates it, as CopyDocumentInO365 does.
+                                        try
+                                        {
+                                            newFolder = ctx.Web.GetFolderByServerRelativeUrl(folders.First() + "/" + folder);
+                                            ctx.Load(newFolder);
+                                            ctx.ExecuteQuery();
+                                        }
+                                        catch(Exception)
+                                        {
+                                            newFolder = ctx.Web.GetFolderByServerRelativeUrl(folders.First());
+                                            ctx.Load(newFolder);
+                                            ctx.ExecuteQuery();
+                                            newFolder = newFolder.Folders.Add(folder);
+                                            ctx.ExecuteQuery();
+                                        }
                                     }
                                     else
                                     {

@@ -206,6 +206,17 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void DocumentIsCopiedWithMetadataIntoAFolderNotYetThere()
+        {
+            var oauth = new OAuth("");
+            oauth.CreateDocLibrary(account, Library, "", null);
+            string url = Upload("Acme", "a.txt", new byte[] { 1 }, new DocumentEntity { RowKey = "d1" });
+            string target = host + "/" + Library + "/Beta/a.txt";
+            Assert.True(oauth.CopyDocumentAndMetadataInO365(account, url, target));
+            Assert.Equal(new byte[] { 1 }, oauth.GetDocumentInByte(account, target));
+        }
+
+        [Fact]
         public void SiteUsersOfASecondAccountComeFromItsOwnSite()
         {
             string other = Guid.NewGuid().ToString("N");
