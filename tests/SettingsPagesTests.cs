@@ -415,6 +415,23 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void AContractTypesFieldGroupMovesWithAFieldTextHoldingAMarkupCharacter()
+        {
+            string columns = "<FieldType/><ChoiceValues/><Description/><FieldHelp/><HelpText/><FieldDisplayName/><Newform/><Finalizingfrom/><Closeoutform/><DefaultURL/><FeaturedMetadata/><FinancialField/><CustomFieldsGroupName/><Country/><CommentYes/><CommentNo/><CommentRequired/>";
+            new TableStorageHandler().InsertItem("ContractTypes", new ContractTypesEntity { PartitionKey = account, RowKey = "ct", ContractType = "Lease", Created = DateTime.UtcNow,
+                MetadataInBytes = System.Text.Encoding.UTF8.GetBytes("<ContractTypeMetadata><Metadata><FieldName>Title</FieldName><FieldGroup>Primary Fields</FieldGroup>" + columns + "</Metadata></ContractTypeMetadata>") }, false);
+            var lookups = new General.LookupValuesManager();
+            lookups.AddFieldToContractType(account, "ct", new ContractFieldsEntity { FieldName = "Rent", FieldDisplayName = "Rent", FieldType = "Number", FieldGroup = "Terms", Description = "Rent < 5000" });
+            string description = lookups.GetContractTypeMetadata(account, "ct").Single(f => f.FieldName == "Rent").Description;
+
+            Assert.Equal("Group Saved", Data(Settings().SaveContractTypeFieldGroupOrder(Form("ContractTypeID", "ct", "Group1", "Primary Fields", "Group2", "Terms", "Type", "UP"))));
+
+            var fields = lookups.GetContractTypeMetadata(account, "ct");
+            Assert.Equal(new[] { "Rent", "Title" }, fields.Select(f => f.FieldName).ToArray());
+            Assert.Equal(description, fields[0].Description);
+        }
+
+        [Fact]
         public void GlobalSettingsChangeOnlyThePostedValues()
         {
             Assert.Equal("Saved", Data(Settings().SaveGlobalSettings(Form("BackupsLimit", "5", "RenewalReminders", "30%3B60"))));

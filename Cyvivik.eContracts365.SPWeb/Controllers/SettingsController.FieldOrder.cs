@@ -82,7 +82,9 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
 
                     objContractTypeDetails = objLookupManager.GetContractTypeDetails(Convert.ToString(Session["AccountID"]), Convert.ToString(collection["ContractTypeID"]));
 
-                    StringReader objstrread = new StringReader(HttpUtility.HtmlDecode(objContractTypeDetails.Metadata).Replace("&", "&amp;"));
+                    // The stored metadata is XML whose '&' are bare; escaping each one keeps every value in its stored
+                    // form (e.g. "&lt;"), so that the values are written back below as they are stored.
+                    StringReader objstrread = new StringReader(objContractTypeDetails.Metadata.Replace("&", "&amp;"));
                     DataSet dsData = new DataSet();
                     dsData.ReadXml(objstrread);
                     DataTable dtblCustomData = dsData.Tables[0];
