@@ -479,6 +479,15 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void DocuSignCallbackOfAnEnvelopeSentToItsSignerIsAnswered()
+        {
+            string status = "<DocuSignEnvelopeInformation><EnvelopeStatus><RecipientStatuses><RecipientStatus><Type>Signer</Type><Email>" + bob + "</Email><UserName>Bob</UserName>"
+                          + "<Status>Sent</Status><Sent>2026-03-01T10:00:00</Sent></RecipientStatus></RecipientStatuses><EnvelopeID>" + account + "</EnvelopeID><Status>Sent</Status></EnvelopeStatus></DocuSignEnvelopeInformation>";
+
+            Assert.Equal("Success", Data(Mvc(Body(status)).CallbackDocuSign()));
+        }
+
+        [Fact]
         public void AdvancedDocuSignSendRecordsTheEnvelopeAndReturnsToTheContract()
         {
             string contract = CreateContract();

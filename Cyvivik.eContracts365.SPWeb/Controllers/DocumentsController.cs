@@ -1838,6 +1838,11 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             i++;
                             status = Convert.ToString(drSorted["Status"]);
                             type = Convert.ToString(drSorted["Type"]);
+                            // A Completed or Sent recipient is read with the next one (Rows[i]); the last has none.
+                            if (i == dtUserStatus.Rows.Count && (status == "Completed" || status == "Sent"))
+                            {
+                                continue;
+                            }
                             if (status == "Delivered")
                             {
                                 statusString = Convert.ToString(drSorted["UserName"]) + " viewed the Document sent for signature";
