@@ -28,20 +28,20 @@ namespace Cyvivik.eContracts365.RequestManager
 
                 foreach (var field in requestFields)
                 {
-                    // Field values are concatenated without XML escaping, so a value containing
-                    // '<' or '&' yields malformed XML.
-                    strXML = strXML + "<Metadata><FieldName>" + field.FieldName + "</FieldName><FieldType>" + field.FieldType + "</FieldType><ChoiceValues>" + field.ChoiceValues + "</ChoiceValues><Description>" + field.Description + "</Description><FieldGroup>" + field.FieldGroup + "</FieldGroup><FieldHelp>" + field.FieldHelp + "</FieldHelp><HelpText>" + field.HelpText + "</HelpText><Required>" + field.Required + "</Required><Country>" + field.Country + "</Country><CommentYes>" + field.CommentYes + "</CommentYes><CommentNo>" + field.CommentNo + "</CommentNo><CommentRequired>" + field.CommentRequired + "</CommentRequired><FieldDisplayName>" + field.FieldDisplayName + "</FieldDisplayName>";
+                    // '<' and '>' in field values are escaped; '&' stays bare, as in the stored
+                    // request type metadata, whose readers escape it before parsing.
+                    strXML = strXML + "<Metadata><FieldName>" + XmlText(field.FieldName) + "</FieldName><FieldType>" + XmlText(field.FieldType) + "</FieldType><ChoiceValues>" + XmlText(field.ChoiceValues) + "</ChoiceValues><Description>" + XmlText(field.Description) + "</Description><FieldGroup>" + XmlText(field.FieldGroup) + "</FieldGroup><FieldHelp>" + XmlText(field.FieldHelp) + "</FieldHelp><HelpText>" + XmlText(field.HelpText) + "</HelpText><Required>" + XmlText(field.Required) + "</Required><Country>" + XmlText(field.Country) + "</Country><CommentYes>" + XmlText(field.CommentYes) + "</CommentYes><CommentNo>" + XmlText(field.CommentNo) + "</CommentNo><CommentRequired>" + XmlText(field.CommentRequired) + "</CommentRequired><FieldDisplayName>" + XmlText(field.FieldDisplayName) + "</FieldDisplayName>";
                     // An empty or null flag is written as "false", so consumers always receive an
                     // explicit value for both form-visibility elements.
                     if (string.IsNullOrEmpty(field.ShowInCreateForm))
                         strXML += "<ShowInCreateForm>false</ShowInCreateForm>";
                     else
-                        strXML = strXML + "<ShowInCreateForm>" + field.ShowInCreateForm + "</ShowInCreateForm>";
+                        strXML = strXML + "<ShowInCreateForm>" + XmlText(field.ShowInCreateForm) + "</ShowInCreateForm>";
                     if (string.IsNullOrEmpty(field.ShowInEditForm))
                         strXML += "<ShowInEditForm>false</ShowInEditForm>";
                     else
-                        strXML = strXML + "<ShowInEditForm>" + field.ShowInEditForm + "</ShowInEditForm>";
-                    strXML = strXML + "<DefaultURL>" + field.DefaultURL + "</DefaultURL>";
+                        strXML = strXML + "<ShowInEditForm>" + XmlText(field.ShowInEditForm) + "</ShowInEditForm>";
+                    strXML = strXML + "<DefaultURL>" + XmlText(field.DefaultURL) + "</DefaultURL>";
                    
                     strXML += "</Metadata>";
                 }
@@ -60,6 +60,15 @@ namespace Cyvivik.eContracts365.RequestManager
             }
             // On failure this returns whatever was built so far: empty, or an unclosed fragment.
             return strXML;
+        }
+
+        /// <summary>
+        /// Only "&lt;" and "&gt;" are escaped, so "&amp;" stays bare, matching how request type
+        /// metadata is stored. A null value becomes an empty string through Convert.ToString.
+        /// </summary>
+        private static string XmlText(object value)
+        {
+            return Convert.ToString(value).Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
         public void UpdateRequestTypeMetadata(string accountID, string requestTypeID, string metadataXml, RequestTypesEntity requestType)

@@ -173,6 +173,14 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ATypeWithoutFieldsGetsTheAccountFieldsWhoseHelpHasAngleBrackets()
+        {
+            storage.InsertItem("RequestFields", new RequestFieldsEntity { PartitionKey = account, RowKey = "f", FieldName = "Amount", FieldGroup = "Primary Fields", Order = "1", Description = "Amount < 5000 & more", HelpText = "Say > 0" }, false);
+            manager.AddRequestType(account, new RequestTypesEntity { RequestType = "NDA", Metadata = "", CreatedBy = "Bea", Created = DateTime.UtcNow });
+            Assert.Equal("Amount", manager.GetRequestTypeMetadataByType(account, "NDA").Single().FieldName);
+        }
+
+        [Fact]
         public void ApprovalActivitiesAndPendingActionsOfARequest()
         {
             manager.AddRequestType(account, new RequestTypesEntity { RequestType = "NDA", DocumentTemplate = "Lease form", Metadata = "<Metadata><Metadata><FieldName>Counterparty</FieldName><FieldDisplayName>Counterparty</FieldDisplayName><Required>true</Required><ShowInEditForm>true</ShowInEditForm></Metadata></Metadata>" });
