@@ -322,10 +322,9 @@ namespace Cyvivik.eContracts365.DocumentManager
                     foreach (DocumentEntity item in folderWithinFolder)
                     {
                         string docName = item.DocumentName;
-                        // A name containing a dot is treated as a document and anything else as a
-                        // folder. A folder name with a dot would be deleted as a single row, and
-                        // its children would remain.
-                        if (item.DocumentName.IndexOf('.') > -1)
+                        // A row not marked IsFolder "True" is a document; a folder, whatever its
+                        // name, has its children deleted first.
+                        if (item.IsFolder != "True")
                         {
                             //Delete from document table
                             DeleteHelpDocument(accountid, ((TableEntity)item).RowKey);
@@ -451,7 +450,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                     {
                         foreach (DocumentEntity item in lstSubFolderandDocument)
                         {
-                            if (item.DocumentName.IndexOf('.') > -1)
+                            if (item.IsFolder != "True")
                             {
                                 //Delete from document table
                                 DeleteHelpDocument(accountid, ((TableEntity)item).RowKey);

@@ -488,6 +488,17 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void DeletingAHelpFolderDeletesASubfolderWithADotInItsNameAndItsDocuments()
+        {
+            string top = manager.CreateHelpDocument(account, new DocumentEntity { DocumentName = "Guides", IsFolder = "True", FolderUrl = "/HelpDocuments/Guides" });
+            string release = manager.CreateHelpDocument(account, new DocumentEntity { DocumentName = "Release 2.0", IsFolder = "True", ParentFolderID = top });
+            manager.CreateHelpDocument(account, new DocumentEntity { DocumentName = "Notes.docx", IsFolder = "False", ParentFolderID = release });
+
+            Assert.True(manager.DeleteHelpFolderandSubFolder(account, top, "Ann", false));
+            Assert.Empty(manager.GetHelpDocuments(account));
+        }
+
+        [Fact]
         public void ReadOnlyBusinessAreasDoNotLowerAManagedDocumentAndBlankAreasMatchNothing()
         {
             var user = new UsersEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), UserName = "Al", UserType = "Business User", BusinessArea = " ", BusinessAreaRead = "Legal" };
