@@ -236,11 +236,9 @@ namespace Cyvivik.eContracts365.ContractManager
                                         {
                                             // When the company profile differs from the area's
                                             // legal entity, the "Legal Entity Name" segment is
-                                            // replaced by the abbreviation of the area's legal
-                                            // entity (strContractArea), not by strCompantProfile,
-                                            // which is computed but never used here.
+                                            // replaced by the company profile's abbreviation.
                                             if (knvPr.Key.IndexOf("Legal Entity Name") > -1) //Legal Entity NameReplace with Entity Abbreviation
-                                                sCNo += strContractArea;
+                                                sCNo += strCompantProfile;
                                             else
                                                 sCNo += knvPr.Value.ToString();
                                             if (knvPr.Key.IndexOf("Auto Increment Number") > -1)
@@ -255,7 +253,7 @@ namespace Cyvivik.eContracts365.ContractManager
                                             foreach (KeyValuePair<string, string> knvPr in splitContractNo)
                                             {
                                                 if (knvPr.Key.IndexOf("Legal Entity Name") > -1) //Legal Entity NameReplace with Entity Abbreviation
-                                                    sCNo += strContractArea;
+                                                    sCNo += legconEnt.Select(le => le.Abbreviation).FirstOrDefault();
                                                 else
                                                     sCNo += knvPr.Value.ToString();
                                                 if (knvPr.Key.IndexOf("Auto Increment Number") > -1 && !contractRecord.ContainsKey("AutoIncrmentNumber"))

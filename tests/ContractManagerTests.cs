@@ -224,6 +224,25 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ATakenNumberIsRenumberedWithTheChosenCompanyProfilesAbbreviation()
+        {
+            storage.InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, ContractNumberFormat = "{Legal Entity Name}-{Auto Increment Number~0001}" }, false);
+            storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "uk", LegalEntityName = "Acme UK", Abbreviation = "AUK" }, false);
+            storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "bv", LegalEntityName = "Acme BV", Abbreviation = "ABV" }, false);
+            storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "emea", ParentBusinessAreaID = "0", BusinessAreaName = "EMEA", LegalEntity = "Acme UK" }, false);
+            var first = Contract("Office lease");
+            first.Add("ContractNumber", "AUK-0041");
+            first.Add("AutoIncrmentNumber", "41");
+            Create(first);
+
+            var second = Contract("Supply deal");
+            second.Add("ContractNumber", "AUK-0041");
+            second.Add("AutoIncrmentNumber", "41");
+            second.Add("CompanyProfile", "Acme BV");
+            Assert.Equal("ABV-0042", Read(Create(second)).ContractNumber);
+        }
+
+        [Fact]
         public void InsertStoresANumberedContractWhoseNumberIsNotTaken()
         {
             var record = Contract("Office lease");
