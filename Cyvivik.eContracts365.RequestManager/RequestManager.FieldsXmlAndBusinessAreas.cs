@@ -30,18 +30,18 @@ namespace Cyvivik.eContracts365.RequestManager
                 {
                     // '<' and '>' in field values are escaped; '&' stays bare, as in the stored
                     // request type metadata, whose readers escape it before parsing.
-                    strXML = strXML + "<Metadata><FieldName>" + XmlText(field.FieldName) + "</FieldName><FieldType>" + XmlText(field.FieldType) + "</FieldType><ChoiceValues>" + XmlText(field.ChoiceValues) + "</ChoiceValues><Description>" + XmlText(field.Description) + "</Description><FieldGroup>" + XmlText(field.FieldGroup) + "</FieldGroup><FieldHelp>" + XmlText(field.FieldHelp) + "</FieldHelp><HelpText>" + XmlText(field.HelpText) + "</HelpText><Required>" + XmlText(field.Required) + "</Required><Country>" + XmlText(field.Country) + "</Country><CommentYes>" + XmlText(field.CommentYes) + "</CommentYes><CommentNo>" + XmlText(field.CommentNo) + "</CommentNo><CommentRequired>" + XmlText(field.CommentRequired) + "</CommentRequired><FieldDisplayName>" + XmlText(field.FieldDisplayName) + "</FieldDisplayName>";
+                    strXML = strXML + "<Metadata><FieldName>" + LookupValuesManager.XmlText(field.FieldName) + "</FieldName><FieldType>" + LookupValuesManager.XmlText(field.FieldType) + "</FieldType><ChoiceValues>" + LookupValuesManager.XmlText(field.ChoiceValues) + "</ChoiceValues><Description>" + LookupValuesManager.XmlText(field.Description) + "</Description><FieldGroup>" + LookupValuesManager.XmlText(field.FieldGroup) + "</FieldGroup><FieldHelp>" + LookupValuesManager.XmlText(field.FieldHelp) + "</FieldHelp><HelpText>" + LookupValuesManager.XmlText(field.HelpText) + "</HelpText><Required>" + LookupValuesManager.XmlText(field.Required) + "</Required><Country>" + LookupValuesManager.XmlText(field.Country) + "</Country><CommentYes>" + LookupValuesManager.XmlText(field.CommentYes) + "</CommentYes><CommentNo>" + LookupValuesManager.XmlText(field.CommentNo) + "</CommentNo><CommentRequired>" + LookupValuesManager.XmlText(field.CommentRequired) + "</CommentRequired><FieldDisplayName>" + LookupValuesManager.XmlText(field.FieldDisplayName) + "</FieldDisplayName>";
                     // An empty or null flag is written as "false", so consumers always receive an
                     // explicit value for both form-visibility elements.
                     if (string.IsNullOrEmpty(field.ShowInCreateForm))
                         strXML += "<ShowInCreateForm>false</ShowInCreateForm>";
                     else
-                        strXML = strXML + "<ShowInCreateForm>" + XmlText(field.ShowInCreateForm) + "</ShowInCreateForm>";
+                        strXML = strXML + "<ShowInCreateForm>" + LookupValuesManager.XmlText(field.ShowInCreateForm) + "</ShowInCreateForm>";
                     if (string.IsNullOrEmpty(field.ShowInEditForm))
                         strXML += "<ShowInEditForm>false</ShowInEditForm>";
                     else
-                        strXML = strXML + "<ShowInEditForm>" + XmlText(field.ShowInEditForm) + "</ShowInEditForm>";
-                    strXML = strXML + "<DefaultURL>" + XmlText(field.DefaultURL) + "</DefaultURL>";
+                        strXML = strXML + "<ShowInEditForm>" + LookupValuesManager.XmlText(field.ShowInEditForm) + "</ShowInEditForm>";
+                    strXML = strXML + "<DefaultURL>" + LookupValuesManager.XmlText(field.DefaultURL) + "</DefaultURL>";
                    
                     strXML += "</Metadata>";
                 }
@@ -60,15 +60,6 @@ namespace Cyvivik.eContracts365.RequestManager
             }
             // On failure this returns whatever was built so far: empty, or an unclosed fragment.
             return strXML;
-        }
-
-        /// <summary>
-        /// Only "&lt;" and "&gt;" are escaped, so "&amp;" stays bare, matching how request type
-        /// metadata is stored. A null value becomes an empty string through Convert.ToString.
-        /// </summary>
-        private static string XmlText(object value)
-        {
-            return Convert.ToString(value).Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
         public void UpdateRequestTypeMetadata(string accountID, string requestTypeID, string metadataXml, RequestTypesEntity requestType)
