@@ -249,6 +249,15 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     taskList = taskList.ToList().OrderByDescending(o => o.DueDate);
                 }
                 #endregion
+
+                #region pagination
+                // Paging applies only when both values are present and non-zero, as in
+                // GetUserTasks: startIndex is a 1-based page number.
+                if (pageSize != null && startIndex != null && pageSize != 0 && startIndex != 0)
+                {
+                    taskList = taskList.Skip((Convert.ToInt32(startIndex) - 1) * Convert.ToInt32(pageSize)).Take(Convert.ToInt32(pageSize));
+                }
+                #endregion
             }
             catch (Exception ex)
             {
@@ -259,8 +268,6 @@ namespace Cyvivik.eContracts365.WorkflowManager
                 objErrorLog.LogError(ex, "WorkflowManager : GetFilteredUserTasks",
                accountID, LogPriority.Medium.ToString(), ModuleType.Workflow.ToString(), LogType.Exception.ToString(), new string[] { assignTo, searchKeyword, customQuery, sortBy, orderBy, Convert.ToString(pageSize), Convert.ToString(startIndex) });
             }
-            // pageSize and startIndex are only logged on failure in this method; no paging is
-            // applied to the result.
             return taskList;
         }
 

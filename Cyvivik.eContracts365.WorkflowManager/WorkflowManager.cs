@@ -384,6 +384,13 @@ namespace Cyvivik.eContracts365.WorkflowManager
                     // sortBy, the result stays in table-service order.
                     listOfWorkflowEntity = OrderByHelper.OrderBy<WorkflowEntity>(listOfWorkflowEntity.ToList(), sortBy + " " + orderBy.ToUpper());
                 }
+
+                // Paging applies only when both values are set and non-zero, as in
+                // GetWorkflowsByInitiator: startIndex is a 1-based page number.
+                if (pageSize != null && startIndex != null && pageSize != 0 && startIndex != 0)
+                {
+                    listOfWorkflowEntity = listOfWorkflowEntity.Skip((Convert.ToInt32(startIndex) - 1) * Convert.ToInt32(pageSize)).Take(Convert.ToInt32(pageSize));
+                }
             }
             catch (Exception ex)
             {

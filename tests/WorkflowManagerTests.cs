@@ -203,6 +203,19 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void FilteredWorkflowsAndTasksComeAPageAtATime()
+        {
+            foreach (string title in new[] { "B", "C", "A" })
+            {
+                tables.InsertItem("Workflows", new WorkflowEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), WorkflowTitle = title, Initiator = "Ini" }, false);
+                tables.InsertItem("WorkflowTasks", new WorkflowTaskEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), TaskTitle = title, AssignTo = "Ann" }, false);
+            }
+
+            Assert.Equal(new[] { "C" }, manager.GetFilteredWorkflows(account, "Ini", "", "", "WorkflowTitle", "ASC", 2, 2).Select(w => w.WorkflowTitle));
+            Assert.Equal(new[] { "C" }, manager.GetFilteredUserTasks(account, "Ann", "", "", "TaskTitle", "ASC", 2, 2).Select(t => t.TaskTitle));
+        }
+
+        [Fact]
         public void ContractApprovalStartsWithTheFirstSerialParticipantAndTellsThem()
         {
             string contract = Contract("Lease " + tag);
