@@ -89,10 +89,10 @@ namespace Cyvivik.eContracts365.General
         }
 
         /// <summary>
-        /// Deletes a legal entity, then queues a sync message and records a user activity. Any step
-        /// that fails stops the later ones and is logged, not rethrown.
+        /// Deletes a legal entity, then queues a sync message and records a user activity of
+        /// userName. Any step that fails stops the later ones and is logged, not rethrown.
         /// </summary>
-        public void DeleteLegalEntity(string accountID, string entityID)
+        public void DeleteLegalEntity(string accountID, string entityID, string userName)
         {
             try
             {
@@ -128,7 +128,7 @@ namespace Cyvivik.eContracts365.General
                 user_Activity.ObjectID = storedLegalEntity.RowKey;
                 user_Activity.ParentObject = "Settings";
                 user_Activity.ParentObjectID = "";
-                user_Activity.UserID = entityID;
+                user_Activity.UserID = userName;
 
                 UserActivityManager obj = new UserActivityManager();
                 obj.CreateUserActivity(accountID, user_Activity);

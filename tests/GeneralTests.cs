@@ -183,6 +183,18 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ADeletedLegalEntityIsRecordedAsDoneByTheUserWhoDeletedIt()
+        {
+            string account = NewAccount();
+            new TableStorageHandler().InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "le", LegalEntityName = "South" }, false);
+            var lookups = new LookupValuesManager();
+
+            lookups.DeleteLegalEntity(account, "le", "al");
+            Assert.Null(lookups.GetLegalEntityDetail(account, "le"));
+            Assert.Equal("al", new UserActivityManager().GetActivitiesForObject(account, "le", "Contract", "Delete").Single().UserID);
+        }
+
+        [Fact]
         public void MilestoneTypesAreAddedRenamedAndDeletedInTheSettingsList()
         {
             string account = NewAccount();
