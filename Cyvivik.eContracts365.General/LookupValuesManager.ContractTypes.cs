@@ -483,9 +483,10 @@ namespace Cyvivik.eContracts365.General
 				}
 				objErrorLog.LogError(ex, "LookupValuesManager : RemoveFinancialValue", "", LogPriority.Critical.ToString(), ModuleType.LookupValuesManager.ToString(),
 					LogType.LookupValues.ToString(), "");
+				MetadataXml = contracttypemetada != null ? Encoding.UTF8.GetString(contracttypemetada) : "";
 			}
-			// If an exception occurs, the error is logged and the partly built string, or an empty
-			// one, is returned.
+			// If an exception occurs, the error is logged and the metadata is returned as it was
+			// given, so that a caller saving the result keeps its fields.
 			return MetadataXml;
 		}
 	}

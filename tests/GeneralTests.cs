@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Cyvivik.eContracts365.General;
@@ -192,6 +193,19 @@ namespace Cyvivik.eContracts365.Tests
             lookups.DeleteLegalEntity(account, "le", "al");
             Assert.Null(lookups.GetLegalEntityDetail(account, "le"));
             Assert.Equal("al", new UserActivityManager().GetActivitiesForObject(account, "le", "Contract", "Delete").Single().UserID);
+        }
+
+        [Fact]
+        public void AContractTypeMadeALegalAgreementKeepsMetadataThatDoesNotParse()
+        {
+            string account = NewAccount();
+            string metadata = "<ContractTypeMetadata><Metadata><FieldName>Budget</FieldName><FieldType>Text</FieldType><Description>Under < 100</Description></Metadata></ContractTypeMetadata>";
+            new TableStorageHandler().InsertItem("ContractTypes", new ContractTypesEntity { PartitionKey = account, RowKey = "ct", ContractType = "Supply", TransactionType = "Sales", MetadataInBytes = Encoding.UTF8.GetBytes(metadata), Created = DateTime.UtcNow, Modified = DateTime.UtcNow }, false);
+            var lookups = new LookupValuesManager();
+
+            lookups.UpdateContractType(account, "ct", new ContractTypesEntity { ContractType = "Supply", TransactionType = "Legal/General Agreement", Modified = DateTime.UtcNow });
+            Assert.Equal("Legal/General Agreement", lookups.GetContractTypeDetails(account, "ct").TransactionType);
+            Assert.Equal(metadata, lookups.GetContractTypeDetails(account, "ct").Metadata);
         }
 
         [Fact]
