@@ -124,6 +124,29 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void LibraryMappingIsClearedWhenNoFieldIsPosted()
+        {
+            Mvc(account).SaveContractField(Form("FieldDisplayName", "F1", "FieldType", "Single Line Text", "FieldGroup", "Other", "RowKey", ""));
+            Mvc(account).SaveDraftLibrarySettings(Form("DraftLibraryFieldMapping", "F1"));
+            Mvc(account).SaveFinalLibrarySettings(Form("FinalLibraryFieldMapping", "F1"));
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveDraftLibrarySettings(Form())).Data);
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveFinalLibrarySettings(Form())).Data);
+            var settings = new General.LookupValuesManager().GetDocumentSettings(account);
+            Assert.Equal(new[] { "<draftlibrarysettings></draftlibrarysettings>", "<finalizedlibrarysettings></finalizedlibrarysettings>" }, new[] { settings.DraftLibraryFieldMapping, settings.FinalLibraryFieldMapping });
+        }
+
+        [Fact]
+        public void LibraryMappingOfAFieldNamedWithMarkupIsShownAndRemoved()
+        {
+            Mvc(account).SaveContractField(Form("FieldDisplayName", "R&D <Legal>", "FieldType", "Single Line Text", "FieldGroup", "Other", "RowKey", ""));
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveDraftLibrarySettings(Form("DraftLibraryFieldMapping", "RDLegal"))).Data);
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveFinalLibrarySettings(Form("FinalLibraryFieldMapping", "RDLegal"))).Data);
+            Assert.IsType<ViewResult>(Mvc(account).DraftLibrarySettings());
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveDraftLibrarySettings(Form("DraftLibraryFieldMapping", ""))).Data);
+            Assert.Equal("Saved", ((JsonResult)Mvc(account).SaveFinalLibrarySettings(Form("FinalLibraryFieldMapping", ""))).Data);
+        }
+
+        [Fact]
         public void TheFirstDateFormatSavedIsKept()
         {
             Assert.Equal("Saved", ((JsonResult)Mvc(account).DateFormatSettings(Form("DateFormat", "dd/MM/yyyy"))).Data);

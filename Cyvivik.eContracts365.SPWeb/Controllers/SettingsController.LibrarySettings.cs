@@ -117,12 +117,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         newDocumentLibraryEntity.DraftDocumentLibraryLink = "http://O365library/draftlibrary";
                         newDocumentLibraryEntity.FinalDocumentLibraryLink = "http://O365library/finalizedlibrary";
                         string draftXML = "<draftlibrarysettings>";
-                        foreach (var fieldName in collection["DraftLibraryFieldMapping"].Split(','))
+                        foreach (var fieldName in (collection["DraftLibraryFieldMapping"] ?? "").Split(','))
                         {
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                draftXML += "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName + "</displayname><description>" + fieldvalue.Description + "</description></field>";
+                                draftXML += "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
                             }
                         }
                         draftXML += "</draftlibrarysettings>";
@@ -149,13 +149,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         removedViewField = documentLibraryEntity.DraftLibraryFieldMapping ?? "";
                         string draftXML = "<draftlibrarysettings>";
                         string removeField = "";
-                        foreach (var fieldName in collection["DraftLibraryFieldMapping"].Split(','))
+                        foreach (var fieldName in (collection["DraftLibraryFieldMapping"] ?? "").Split(','))
                         {
 
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                removeField = "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName + "</displayname><description>" + fieldvalue.Description + "</description></field>";
+                                removeField = "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
                                 draftXML += removeField;
                                 removedViewField = removedViewField.Replace(removeField, "");
                             }
@@ -185,7 +185,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     if (!string.IsNullOrEmpty(removedViewField))
                     {
 
-                        var reader = new StringReader("<draftlibrarysettings>" + removedViewField + "</draftlibrarysettings>");
+                        var reader = new StringReader(("<draftlibrarysettings>" + removedViewField + "</draftlibrarysettings>").Replace("&", "&amp;"));
                         var dataSet = new DataSet();
                         dataSet.ReadXml(reader);
                         var dataTable = dataSet.Tables[0];
@@ -244,12 +244,12 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         newDocumentLibraryEntity.DraftDocumentLibraryLink = "http://O365library/draftlibrary";
                         newDocumentLibraryEntity.FinalDocumentLibraryLink = "http://O365library/finalizedlibrary";
                         string finalXML = "<finalizedlibrarysettings>";
-                        foreach (var fieldName in collection["FinalLibraryFieldMapping"].Split(','))
+                        foreach (var fieldName in (collection["FinalLibraryFieldMapping"] ?? "").Split(','))
                         {
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                finalXML += "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName + "</displayname><description>" + fieldvalue.Description + "</description></field>";
+                                finalXML += "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
                             }
                         }
                         finalXML += "</finalizedlibrarysettings>";
@@ -261,13 +261,13 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                         removedViewField = documentLibraryEntity.FinalLibraryFieldMapping ?? "";
                         string finalXML = "<finalizedlibrarysettings>";
                         string removeField = "";
-                        foreach (var fieldName in collection["FinalLibraryFieldMapping"].Split(','))
+                        foreach (var fieldName in (collection["FinalLibraryFieldMapping"] ?? "").Split(','))
                         {
 
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                removeField = "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName + "</displayname><description>" + fieldvalue.Description + "</description></field>";
+                                removeField = "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
                                 finalXML += removeField;
                                 removedViewField = removedViewField.Replace(removeField, "");
                             }
@@ -284,7 +284,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                     removedViewField = removedViewField.Replace("</finalizedlibrarysettings>", "");
                     if (!string.IsNullOrEmpty(removedViewField))
                     {
-                        var reader = new StringReader("<finalizedlibrarysettings>" + removedViewField + "</finalizedlibrarysettings>");
+                        var reader = new StringReader(("<finalizedlibrarysettings>" + removedViewField + "</finalizedlibrarysettings>").Replace("&", "&amp;"));
                         var dataSet = new DataSet();
                         dataSet.ReadXml(reader);
                         var dataTable = dataSet.Tables[0];
