@@ -350,7 +350,7 @@ namespace Cyvivik.eContracts365.General
         /// Only "&lt;" and "&gt;" are escaped, so "&amp;" stays bare, matching how metadata is
         /// stored. A null value becomes an empty string through Convert.ToString.
         /// </summary>
-        internal static string XmlText(object value)
+        public static string XmlText(object value)
         {
             return Convert.ToString(value).Replace("<", "&lt;").Replace(">", "&gt;");
         }

@@ -122,7 +122,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                draftXML += "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
+                                draftXML += "<field><name>" + fieldName + "</name><displayname>" + LookupValuesManager.XmlText(fieldvalue.FieldDisplayName) + "</displayname><description>" + LookupValuesManager.XmlText(fieldvalue.Description) + "</description></field>";
                             }
                         }
                         draftXML += "</draftlibrarysettings>";
@@ -155,7 +155,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                removeField = "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
+                                removeField = "<field><name>" + fieldName + "</name><displayname>" + LookupValuesManager.XmlText(fieldvalue.FieldDisplayName) + "</displayname><description>" + LookupValuesManager.XmlText(fieldvalue.Description) + "</description></field>";
                                 draftXML += removeField;
                                 removedViewField = removedViewField.Replace(removeField, "");
                             }
@@ -249,7 +249,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                finalXML += "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
+                                finalXML += "<field><name>" + fieldName + "</name><displayname>" + LookupValuesManager.XmlText(fieldvalue.FieldDisplayName) + "</displayname><description>" + LookupValuesManager.XmlText(fieldvalue.Description) + "</description></field>";
                             }
                         }
                         finalXML += "</finalizedlibrarysettings>";
@@ -267,7 +267,7 @@ namespace Cyvivik.eContracts365.SPWeb.Controllers
                             var fieldvalue = lookupValuesManager.GetContractFieldbyFieldName(Convert.ToString(Session["AccountID"]), fieldName);
                             if (fieldvalue != null)
                             {
-                                removeField = "<field><name>" + fieldName + "</name><displayname>" + fieldvalue.FieldDisplayName.Replace("<", "&lt;").Replace(">", "&gt;") + "</displayname><description>" + fieldvalue.Description.Replace("<", "&lt;").Replace(">", "&gt;") + "</description></field>";
+                                removeField = "<field><name>" + fieldName + "</name><displayname>" + LookupValuesManager.XmlText(fieldvalue.FieldDisplayName) + "</displayname><description>" + LookupValuesManager.XmlText(fieldvalue.Description) + "</description></field>";
                                 finalXML += removeField;
                                 removedViewField = removedViewField.Replace(removeField, "");
                             }
