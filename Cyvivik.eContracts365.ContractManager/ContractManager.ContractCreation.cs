@@ -224,14 +224,13 @@ namespace Cyvivik.eContracts365.ContractManager
                                 if (legAreaEnt != null)
                                 {
                                     // legAreaEnt is a Where result and is never null, so this
-                                    // check always passes; FirstOrDefault returns null when no
-                                    // legal entity has the area's name, and reading Abbreviation
-                                    // then throws, which lands in the catch block and makes
-                                    // CreateContract return true.
-                                    string strContractArea = legAreaEnt.FirstOrDefault().Abbreviation;
+                                    // check always passes; when no legal entity has the area's
+                                    // name (e.g. an area of several entities) the abbreviation is
+                                    // null and the number takes the company profile's below.
+                                    string strContractArea = legAreaEnt.FirstOrDefault()?.Abbreviation;
                                     if (strContractArea != null && strContractArea != "" && legconEnt != null)
                                     {
-                                        string strCompantProfile = legconEnt.FirstOrDefault().Abbreviation == null ? "" : legconEnt.FirstOrDefault().Abbreviation;
+                                        string strCompantProfile = legconEnt.FirstOrDefault()?.Abbreviation == null ? "" : legconEnt.FirstOrDefault().Abbreviation;
                                         foreach (KeyValuePair<string, string> knvPr in splitContractNo)
                                         {
                                             // When the company profile differs from the area's

@@ -243,6 +243,33 @@ namespace Cyvivik.eContracts365.Tests
         }
 
         [Fact]
+        public void ATakenNumberIsRenumberedWhenNoLegalEntityHasTheAreasOrTheProfilesName()
+        {
+            storage.InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, ContractNumberFormat = "{Legal Entity Name}-{Auto Increment Number~0001}" }, false);
+            storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "uk", LegalEntityName = "Acme UK", Abbreviation = "AUK" }, false);
+            storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "bv", LegalEntityName = "Acme BV", Abbreviation = "ABV" }, false);
+            storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "emea", ParentBusinessAreaID = "0", BusinessAreaName = "EMEA", LegalEntity = "Acme UK; Acme BV" }, false);
+            storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "apac", ParentBusinessAreaID = "0", BusinessAreaName = "APAC", LegalEntity = "Acme UK" }, false);
+            var first = Contract("Office lease");
+            first.Add("ContractNumber", "AUK-0041");
+            first.Add("AutoIncrmentNumber", "41");
+            Create(first);
+
+            var second = Contract("Supply deal");
+            second.Add("ContractNumber", "AUK-0041");
+            second.Add("AutoIncrmentNumber", "41");
+            second.Add("CompanyProfile", "Acme BV");
+            Assert.Equal("ABV-0042", Read(Create(second)).ContractNumber);
+
+            var third = Contract("Service deal");
+            third["ContractArea"].StringValue = "APAC";
+            third.Add("ContractNumber", "AUK-0041");
+            third.Add("AutoIncrmentNumber", "41");
+            third.Add("CompanyProfile", "Acme NL");
+            Assert.Equal("-0043", Read(Create(third)).ContractNumber);
+        }
+
+        [Fact]
         public void InsertStoresANumberedContractWhoseNumberIsNotTaken()
         {
             var record = Contract("Office lease");
