@@ -241,7 +241,7 @@ namespace Cyvivik.eContracts365.DocumentManager
                             else
                             {
                                 var tenantusers = objUtilityManager.GetEntitiesByAccountID<UsersEntity>(accountID, "Users").OrderBy(a => a.UserName).Where(x => x.IsEnabled != "No");
-                                var document = objUtilityManager.GetEntityByID<Cyvivik.eContracts365.TableEntities.DocumentEntity>("eCDocuments", ((TableEntity)doc).RowKey);
+                                var document = objUtilityManager.GetEntityByID<Cyvivik.eContracts365.TableEntities.DocumentEntity>("ContractDocuments", ((TableEntity)doc).RowKey);
                                 // When full control changed, editors become the enabled global
                                 // contract owners. They are repeated once for each stored copy of
                                 // the document without custom user permissions, and are empty if

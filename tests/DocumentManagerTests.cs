@@ -31,6 +31,7 @@ namespace Cyvivik.eContracts365.Tests
 
         private readonly string account = Guid.NewGuid().ToString("N");
         private readonly DocManager manager = new DocManager();
+        private readonly string host;
 
         /// <summary>
         /// The mails are HTML-encoded with HttpUtility, which under Mono starts System.Web's configuration system; a web
@@ -43,7 +44,7 @@ namespace Cyvivik.eContracts365.Tests
 
         public DocumentManagerTests()
         {
-            string host = TestSite.Provision(account);
+            host = TestSite.Provision(account);
         }
 
         /// <summary>The file goes to the site's library, its record to the account's documents.</summary>
@@ -518,6 +519,36 @@ namespace Cyvivik.eContracts365.Tests
 
             Assert.Equal(new[] { "own:Manage", "shared:Contribute" }, manager.EnumGetDocumentsByPermission(account, user.RowKey, docs()).Select(d => d.RowKey + ":" + d.Permission).OrderBy(p => p));
             Assert.Equal(new[] { "own:Manage", "shared:Contribute" }, manager.EnumGetDocumentsByPermissionbyContract(account, user.RowKey, docs(), "").Select(d => d.RowKey + ":" + d.Permission).OrderBy(p => p));
+        }
+
+        /// <summary>An untagged document of the account, and Al, an enabled user.</summary>
+        private DocumentEntity UntaggedDocumentAndAl()
+        {
+            DocumentEntity doc = StoreDocument("memo.txt", Encoding.UTF8.GetBytes("memo"));
+            doc.ContractID = "";
+            manager.UpdateDocument(account, doc.RowKey, doc);
+            new TableStorageHandler().InsertItem("Users", new UsersEntity { PartitionKey = account, RowKey = Guid.NewGuid().ToString("N"), UserName = "Al", O365EmailID = "al@contoso.com" }, false);
+            return doc;
+        }
+
+        private string[] RolesOn(string fileUrl, string email)
+        {
+            using (var context = new ClientContext(host))
+            {
+                var bindings = context.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(new Uri(fileUrl).AbsolutePath)).ListItemAllFields.RoleAssignments.GetByPrincipal(context.Web.SiteUsers.GetByLoginName("i:0#.f|membership|" + email)).RoleDefinitionBindings;
+                context.Load(bindings);
+                try { context.ExecuteQuery(); }
+                catch (ServerException) { return new string[0]; }
+                return bindings.Select(b => b.Name).ToArray();
+            }
+        }
+
+        [Fact]
+        public void AGlobalOwnerGetsFullControlOnUntaggedDocuments()
+        {
+            DocumentEntity doc = UntaggedDocumentAndAl();
+            Assert.True(manager.UpdateGlobalOwnerforContractFolder(account, "al@contoso.com"));
+            Assert.Equal(new[] { "Full Control" }, RolesOn(doc.DocumentUrl, "al@contoso.com"));
         }
     }
 }
