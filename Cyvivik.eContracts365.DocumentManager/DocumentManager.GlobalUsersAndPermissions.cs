@@ -203,13 +203,13 @@ namespace Cyvivik.eContracts365.DocumentManager
                 var ltUpdateUntagDocument = new List<DocumentEntity>();
                 var arrDocuments = GetContractDocumentsNotTagged(accountID, "");
                 var arrusers = objUtilityManager.GetEntitiesByAccountID<UsersEntity>(accountID, "Users").OrderBy(a => a.UserName).Where(x => x.IsEnabled != "No");
-                // The whole UserMailID is compared with a single user's O365EmailID, so the
-                // document step runs only when the value equals one enabled user's email exactly.
-                var Users = arrusers.FirstOrDefault(u => u.O365EmailID.Equals(UserMailID));
-                if (Users != null)
+                // Each address of UserMailID is compared with the enabled users' O365EmailID, so the
+                // document step runs when at least one of them is an enabled user's email exactly.
+                var Users = arrusers.Where(u => UserMailID.Split(';').Select(UT => UT.Trim()).Contains(u.O365EmailID)).ToArray();
+                if (Users.Length > 0)
                 {
-                    string[] FullcontrolBA = Users.BusinessArea.Split(';').Where(BAE => !String.IsNullOrEmpty(BAE)).Select(BAT => BAT.Trim()).Distinct().ToArray();
-                    // The list of business areas this user holds is removed from each document's
+                    string[] FullcontrolBA = Users.SelectMany(u => u.BusinessArea.Split(';')).Where(BAE => !String.IsNullOrEmpty(BAE)).Select(BAT => BAT.Trim()).Distinct().ToArray();
+                    // The list of business areas these users hold is removed from each document's
                     // full-control list below.
                     FullcontrolBA = FullcontrolBA.Length > 0 ? FullcontrolBA : new string[] { };
 

@@ -550,5 +550,13 @@ namespace Cyvivik.eContracts365.Tests
             Assert.True(manager.UpdateGlobalOwnerforContractFolder(account, "al@contoso.com"));
             Assert.Equal(new[] { "Full Control" }, RolesOn(doc.DocumentUrl, "al@contoso.com"));
         }
+
+        [Fact]
+        public void GlobalOwnersGivenTogetherGetFullControlOnUntaggedDocuments()
+        {
+            DocumentEntity doc = UntaggedDocumentAndAl();
+            Assert.True(manager.UpdateGlobalOwnerforContractFolder(account, "al@contoso.com;bea@contoso.com"));
+            Assert.Equal(new[] { "Full Control" }, RolesOn(doc.DocumentUrl, "bea@contoso.com"));
+        }
     }
 }
