@@ -531,24 +531,13 @@ namespace Cyvivik.eContracts365.Tests
             return doc;
         }
 
-        private string[] RolesOn(string fileUrl, string email)
-        {
-            using (var context = new ClientContext(host))
-            {
-                var bindings = context.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(new Uri(fileUrl).AbsolutePath)).ListItemAllFields.RoleAssignments.GetByPrincipal(context.Web.SiteUsers.GetByLoginName("i:0#.f|membership|" + email)).RoleDefinitionBindings;
-                context.Load(bindings);
-                try { context.ExecuteQuery(); }
-                catch (ServerException) { return new string[0]; }
-                return bindings.Select(b => b.Name).ToArray();
-            }
-        }
 
         [Fact]
         public void AGlobalOwnerGetsFullControlOnUntaggedDocuments()
         {
             DocumentEntity doc = UntaggedDocumentAndAl();
             Assert.True(manager.UpdateGlobalOwnerforContractFolder(account, "al@contoso.com"));
-            Assert.Equal(new[] { "Full Control" }, RolesOn(doc.DocumentUrl, "al@contoso.com"));
+            Assert.Equal(new[] { "Full Control" }, TestSite.RolesOn(host, doc.DocumentUrl, "al@contoso.com"));
         }
 
         [Fact]
@@ -556,7 +545,7 @@ namespace Cyvivik.eContracts365.Tests
         {
             DocumentEntity doc = UntaggedDocumentAndAl();
             Assert.True(manager.UpdateGlobalOwnerforContractFolder(account, "al@contoso.com;bea@contoso.com"));
-            Assert.Equal(new[] { "Full Control" }, RolesOn(doc.DocumentUrl, "bea@contoso.com"));
+            Assert.Equal(new[] { "Full Control" }, TestSite.RolesOn(host, doc.DocumentUrl, "bea@contoso.com"));
         }
     }
 }

@@ -3,6 +3,8 @@ using Cyvivik.eContracts365.TableEntities;
 using Cyvivik.eContracts365.oAuthManager;
 using Microsoft.SharePoint.Client;
 using Microsoft.IdentityModel.S2S.Protocols.OAuth2;
+using System;
+using System.Linq;
 
 namespace Cyvivik.eContracts365.Tests
 {
@@ -22,6 +24,20 @@ namespace Cyvivik.eContracts365.Tests
             }, false);
             SharePointStandIn.SetCurrentUser(host, login, "ann@contoso.com", "Ann");
             return host;
+        }
+
+        /// <summary>The role names that the user with this e-mail holds on the file.</summary>
+        public static string[] RolesOn(string host, string fileUrl, string email)
+        {
+            using (var context = new ClientContext(host))
+            {
+                User user = context.Web.SiteUsers.GetByLoginName("i:0#.f|membership|" + email);
+                var bindings = context.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(new Uri(fileUrl).AbsolutePath)).ListItemAllFields.RoleAssignments.GetByPrincipal(user).RoleDefinitionBindings;
+                context.Load(bindings);
+                try { context.ExecuteQuery(); }
+                catch (ServerException) { return new string[0]; }
+                return bindings.Select(b => b.Name).ToArray();
+            }
         }
     }
 }

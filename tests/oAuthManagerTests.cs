@@ -47,19 +47,6 @@ namespace Cyvivik.eContracts365.Tests
                 return new OAuth("").UploadDocumentInO365(account, "", "/" + Library + "/", folder, name, stream, doc);
         }
 
-        private string[] RolesOn(string fileUrl, string email)
-        {
-            using (var context = new ClientContext(host))
-            {
-                User user = context.Web.SiteUsers.GetByLoginName("i:0#.f|membership|" + email);
-                var bindings = context.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(new Uri(fileUrl).AbsolutePath)).ListItemAllFields.RoleAssignments.GetByPrincipal(user).RoleDefinitionBindings;
-                context.Load(bindings);
-                try { context.ExecuteQuery(); }
-                catch (ServerException) { return new string[0]; }
-                return bindings.Select(b => b.Name).ToArray();
-            }
-        }
-
         [Fact]
         public void CreateDocLibraryProvisionsTheLibraryOnce()
         {
@@ -186,12 +173,12 @@ namespace Cyvivik.eContracts365.Tests
 
             // The file still inherits its roles from the library.
             oauth.UpdateUntaggedDocumentPermission(account, new[] { first }, new[] { "bob@contoso.com" });
-            Assert.Equal(new[] { "Full Control" }, RolesOn(first, "bob@contoso.com"));
+            Assert.Equal(new[] { "Full Control" }, TestSite.RolesOn(host, first, "bob@contoso.com"));
 
             // The site knows no "contoso\ghost": the users after it still get their roles.
             oauth.UpdateDocumentPermissionAndMetadata(account, "", second, "contoso\\ghost;bob@contoso.com", "", "carol@contoso.com");
-            Assert.Equal(new[] { "Full Control" }, RolesOn(second, "bob@contoso.com"));
-            Assert.Equal(new[] { "Read" }, RolesOn(second, "carol@contoso.com"));
+            Assert.Equal(new[] { "Full Control" }, TestSite.RolesOn(host, second, "bob@contoso.com"));
+            Assert.Equal(new[] { "Read" }, TestSite.RolesOn(host, second, "carol@contoso.com"));
         }
 
         [Fact]
