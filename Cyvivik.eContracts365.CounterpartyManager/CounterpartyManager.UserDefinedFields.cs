@@ -189,6 +189,10 @@ namespace Cyvivik.eContracts365.CounterpartyManager
                     QueueStorageHandler messageQueue = new QueueStorageHandler("contracts");
                     messageQueue.InsertMessage(tsmessage);
                 }
+                else
+                {
+                    counterpartyId = "";
+                }
 
             }
             catch (Exception ex)
@@ -214,7 +218,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
         /// <returns>returns whether record is updated or not</returns>
         public bool UpdateCounterparty(string accountID, string counterpartyID, ICounterpartyEntity counterpartyRecord)
         {
-            // Starts true and is set false only when an exception is caught.
+            // Starts true and is set false when the merge fails or an exception is caught.
             bool commandResult = true;
             try
             {
@@ -239,7 +243,7 @@ namespace Cyvivik.eContracts365.CounterpartyManager
 
                 // Merge leaves any stored column that this record does not carry untouched, so
                 // leaving a property out of the record does not clear it.
-                objTableStorage.Merge("Counterparty", counterpartyRecord);
+                commandResult = objTableStorage.Merge("Counterparty", counterpartyRecord) != null;
 
 
             }

@@ -84,5 +84,24 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "?status=Active").StatusCode);
             Assert.Contains("\"CounterpartyName\":\"Acme Ltd\"", Body(Send(HttpMethod.Get, "?counterpartytype=Vendor")));
         }
+
+        [Fact]
+        public void ACounterpartyThatStorageRefusesIsNotAnsweredAsCreatedOrUpdated()
+        {
+            string notes = new string('a', 40000); // longer than a table property may be
+            Assert.Equal(HttpStatusCode.ExpectationFailed, Send(HttpMethod.Post, "", "{\"CounterpartyName\":\"Acme\",\"Notes\":\"" + notes + "\"}").StatusCode);
+            string id = Body(Send(HttpMethod.Post, "", "{\"CounterpartyName\":\"Acme\"}")).Trim('"');
+            var contract = new IContractsEntity { { "ContractTitle", "Supply" }, { "ContractType", "NDA" }, { "BusinessArea", "Sales" }, { "ContractArea", "EMEA" }, { "Counterparty", "Acme" }, { "CreatedBy", "Bea" }, { "ModifiedBy", "Bea" }, { "Created", DateTime.UtcNow } };
+            Assert.False(new ContractManager.ContractManager().CreateContract(account, contract));
+            Assert.Equal(HttpStatusCode.ExpectationFailed, Send(HttpMethod.Put, "?counterpartyid=" + id, "{\"CounterpartyName\":\"Acme Ltd\",\"Notes\":\"" + notes + "\"}").StatusCode);
+            Assert.Single(new ContractManager.ContractManager().GetContractsByCounterpartyAll(account, "Acme"));
+        }
+
+        [Fact]
+        public void TheDetailEscapesItsValues()
+        {
+            string id = Body(Send(HttpMethod.Post, "", "{\"CounterpartyName\":\"Smith & Sons\"}")).Trim('"');
+            Assert.Contains("<CounterpartyName>Smith &amp; Sons</CounterpartyName>", Body(Send(HttpMethod.Get, "/Detail?counterpartyid=" + id)));
+        }
     }
 }

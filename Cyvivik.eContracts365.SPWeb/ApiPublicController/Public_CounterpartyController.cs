@@ -143,6 +143,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                         {
                             ApplicationException exp = new ApplicationException();
                             oeContracts365ErrorLog.LogError(exp, "CounterpartyManager : CreateCounterparty", account_id, LogPriority.High.ToString(), ModuleType.Counterparty.ToString(), LogType.Error.ToString());
+                            return Request.CreateErrorResponse(HttpStatusCode.ExpectationFailed, new HttpError("Counterparty could not be created"));
                         }
 
                         #region CreateAudit Rule
@@ -280,7 +281,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                         new CounterpartyCache().UpdateCounterpartyCache(account_id, counterpartyid);
                         ContractManager.ContractManager oContractManager = new ContractManager.ContractManager();
                         cntctEntity = oContractManager.GetContractsByCounterpartyAll(account_id, oOldCounterpartyProperties.CounterpartyName).FirstOrDefault();
-                        if (cntctEntity != null)
+                        if (isupdated && cntctEntity != null)
                         {
                             List<string> oCounterparty = cntctEntity.Counterparty.Split(new[] { ';' }).ToList();
                             if (oCounterparty.Contains(oOldCounterpartyProperties.CounterpartyName) == true)
@@ -305,6 +306,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                         {
                             ApplicationException exp = new ApplicationException();
                             oeContracts365ErrorLog.LogError(exp, "CounterpartyManager : UpdateCounterparty", account_id, LogPriority.High.ToString(), ModuleType.Counterparty.ToString(), LogType.Error.ToString(), counterpartyid, oldCounterpartyName);
+                            return Request.CreateErrorResponse(HttpStatusCode.ExpectationFailed, new HttpError("Counterparty could not be updated"));
                         }
 
                         // Queue for relationship update...
@@ -352,7 +354,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
 
             else
             {
-                return Request.CreateErrorResponse(HttpStatusCode.NonAuthoritativeInformation, new HttpError("Invalid account id"));
+                return Request.CreateErrorResponse(HttpStatusCode.BadRequest, new HttpError("Invalid account id"));
             }
 
             return Request.CreateResponse(HttpStatusCode.OK, new HttpError("Request Created"));
@@ -376,7 +378,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
 
             if (account_id == "")
             {
-                return Request.CreateErrorResponse(HttpStatusCode.NonAuthoritativeInformation, new HttpError("Invalid account id"));
+                return Request.CreateErrorResponse(HttpStatusCode.BadRequest, new HttpError("Invalid account id"));
             }
 
             if (counterpartyid == "")
@@ -424,7 +426,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
                 }
                 else
                 {
-                    xmlCounterParty += "<" + entry.Key + ">" + entry.Value.StringValue + "</" + entry.Key + ">";
+                    xmlCounterParty += "<" + entry.Key + ">" + System.Security.SecurityElement.Escape(entry.Value.StringValue) + "</" + entry.Key + ">";
                 }
             }
 
@@ -456,7 +458,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
 
             if (account_id == "{accountid}")
             {
-                return Request.CreateErrorResponse(HttpStatusCode.NonAuthoritativeInformation, new HttpError("Invalid account id"));
+                return Request.CreateErrorResponse(HttpStatusCode.BadRequest, new HttpError("Invalid account id"));
             }
 
             try
@@ -508,7 +510,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
 
             if (account_id == "")
             {
-                return Request.CreateErrorResponse(HttpStatusCode.NonAuthoritativeInformation, new HttpError("Invalid account id"));
+                return Request.CreateErrorResponse(HttpStatusCode.BadRequest, new HttpError("Invalid account id"));
             }
 
             if (status == "")
@@ -553,7 +555,7 @@ namespace Cyvivik.eContracts365.SPWeb.ApiPublicController
 
             if (account_id == "")
             {
-                return Request.CreateErrorResponse(HttpStatusCode.NonAuthoritativeInformation, new HttpError("Invalid account id"));
+                return Request.CreateErrorResponse(HttpStatusCode.BadRequest, new HttpError("Invalid account id"));
             }
 
             if (counterpartytype == "")
