@@ -223,49 +223,44 @@ namespace Cyvivik.eContracts365.Tests
             Assert.Equal("NDA-0042", stored.ContractNumber);
         }
 
-        [Fact]
-        public void ATakenNumberIsRenumberedWithTheChosenCompanyProfilesAbbreviation()
+        // Numbers by legal entity (Acme UK "AUK", Acme BV "ABV"), the EMEA area holding emeaLegalEntity, and
+        // AUK-0041 taken by a first contract.
+        void LegalEntityNumbersWithAUK0041Taken(string emeaLegalEntity)
         {
             storage.InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, ContractNumberFormat = "{Legal Entity Name}-{Auto Increment Number~0001}" }, false);
             storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "uk", LegalEntityName = "Acme UK", Abbreviation = "AUK" }, false);
             storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "bv", LegalEntityName = "Acme BV", Abbreviation = "ABV" }, false);
-            storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "emea", ParentBusinessAreaID = "0", BusinessAreaName = "EMEA", LegalEntity = "Acme UK" }, false);
-            var first = Contract("Office lease");
-            first.Add("ContractNumber", "AUK-0041");
-            first.Add("AutoIncrmentNumber", "41");
-            Create(first);
+            storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "emea", ParentBusinessAreaID = "0", BusinessAreaName = "EMEA", LegalEntity = emeaLegalEntity }, false);
+            Create(TakenNumber("Office lease", null));
+        }
 
-            var second = Contract("Supply deal");
-            second.Add("ContractNumber", "AUK-0041");
-            second.Add("AutoIncrmentNumber", "41");
-            second.Add("CompanyProfile", "Acme BV");
-            Assert.Equal("ABV-0042", Read(Create(second)).ContractNumber);
+        // A contract posted with the taken number AUK-0041 and, unless null, a company profile.
+        IContractsEntity TakenNumber(string title, string companyProfile)
+        {
+            var record = Contract(title);
+            record.Add("ContractNumber", "AUK-0041");
+            record.Add("AutoIncrmentNumber", "41");
+            if (companyProfile != null)
+                record.Add("CompanyProfile", companyProfile);
+            return record;
+        }
+
+        [Fact]
+        public void ATakenNumberIsRenumberedWithTheChosenCompanyProfilesAbbreviation()
+        {
+            LegalEntityNumbersWithAUK0041Taken("Acme UK");
+            Assert.Equal("ABV-0042", Read(Create(TakenNumber("Supply deal", "Acme BV"))).ContractNumber);
         }
 
         [Fact]
         public void ATakenNumberIsRenumberedWhenNoLegalEntityHasTheAreasOrTheProfilesName()
         {
-            storage.InsertItem("Settings", new SettingsEntity { PartitionKey = account, RowKey = account, ContractNumberFormat = "{Legal Entity Name}-{Auto Increment Number~0001}" }, false);
-            storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "uk", LegalEntityName = "Acme UK", Abbreviation = "AUK" }, false);
-            storage.InsertItem("LegalEntities", new LegalEntity { PartitionKey = account, RowKey = "bv", LegalEntityName = "Acme BV", Abbreviation = "ABV" }, false);
-            storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "emea", ParentBusinessAreaID = "0", BusinessAreaName = "EMEA", LegalEntity = "Acme UK; Acme BV" }, false);
+            LegalEntityNumbersWithAUK0041Taken("Acme UK; Acme BV");
             storage.InsertItem("BusinessAreas", new BusinessAreasEntity { PartitionKey = account, RowKey = "apac", ParentBusinessAreaID = "0", BusinessAreaName = "APAC", LegalEntity = "Acme UK" }, false);
-            var first = Contract("Office lease");
-            first.Add("ContractNumber", "AUK-0041");
-            first.Add("AutoIncrmentNumber", "41");
-            Create(first);
+            Assert.Equal("ABV-0042", Read(Create(TakenNumber("Supply deal", "Acme BV"))).ContractNumber);
 
-            var second = Contract("Supply deal");
-            second.Add("ContractNumber", "AUK-0041");
-            second.Add("AutoIncrmentNumber", "41");
-            second.Add("CompanyProfile", "Acme BV");
-            Assert.Equal("ABV-0042", Read(Create(second)).ContractNumber);
-
-            var third = Contract("Service deal");
+            var third = TakenNumber("Service deal", "Acme NL");
             third["ContractArea"].StringValue = "APAC";
-            third.Add("ContractNumber", "AUK-0041");
-            third.Add("AutoIncrmentNumber", "41");
-            third.Add("CompanyProfile", "Acme NL");
             Assert.Equal("-0043", Read(Create(third)).ContractNumber);
         }
 
