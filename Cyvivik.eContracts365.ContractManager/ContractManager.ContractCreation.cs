@@ -230,7 +230,7 @@ namespace Cyvivik.eContracts365.ContractManager
                                     string strContractArea = legAreaEnt.FirstOrDefault()?.Abbreviation;
                                     if (strContractArea != null && strContractArea != "" && legconEnt != null)
                                     {
-                                        string strCompantProfile = legconEnt.FirstOrDefault()?.Abbreviation == null ? "" : legconEnt.FirstOrDefault().Abbreviation;
+                                        string strCompantProfile = legconEnt.FirstOrDefault()?.Abbreviation ?? "";
                                         foreach (KeyValuePair<string, string> knvPr in splitContractNo)
                                         {
                                             // When the company profile differs from the area's
